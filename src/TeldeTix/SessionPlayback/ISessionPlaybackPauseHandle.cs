@@ -1,0 +1,11 @@
+namespace TeldeTix.SessionPlayback
+{
+    /// <summary>
+    /// Returned by ISessionPlaybackControl.AcquirePauseHandle for one SessionPlaybackPauseType.
+    /// </summary>
+    public interface ISessionPlaybackPauseHandle
+    {
+        void Close();
+        void Detach();
+    }
+}

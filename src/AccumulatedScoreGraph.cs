@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using Flow;
 
 using TeldeTix.Biofeedback;
 using TeldeTix.Data;
@@ -171,7 +170,7 @@ public sealed class AccumulatedScoreGraph : AdvancedLineGraph
         GraphLine.ConfigSettings  lineSettings  = new GraphLine.ConfigSettings();
         lineSettings.LineWidth          = 4;
         lineSettings.LineRenderMode     = GraphLineBase.RenderMode.GL;
-        lineSettings.DisabledLineTintColor = AdvancedLineGraph.DisabledGUITintColor;
+        lineSettings.DisabledLineTintColor = DisabledGUITintColor;
         AddLine( MeasurementId, lineSettings );
 
         AxisMin                         = new Vector2( 0, -5 );

@@ -6,7 +6,6 @@ using System.Linq;
 
 using TeldeTix;
 using TeldeTix.Project;
-using Flow;
 
 using UnityEngine;
 

@@ -1,7 +1,4 @@
-using TeldeTix.AssetBundle;
-using TeldeTix.CustomException;
-using TeldeTix.Simulation;
-using TeldeTix.VideoFeedback;
+using AssetBundle = TeldeTix.AssetBundle;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -19,7 +16,7 @@ public abstract class AdvancedPlaylist<T> : Playlist<T> where T : UnityEngine.Ob
         /// Null means no load has been started, and Ready stays false until MakeCurrent issues a
         /// request.
         /// </summary>
-        private AssetBundleRequest assetBundleRequest;
+        private AssetBundle.AssetBundleRequest assetBundleRequest;
         /// The actual content as defined in derived classes
         private T clip;
 

@@ -559,7 +559,7 @@ public class AudioOptionsDialog
             else if (toggleState == ToggleButton.ToggleStateType.FromOffToOn)
             {
                 //Selected audio was selected, set it on the server.
-                string id = button.Tag;
+                string id = (string)button.Tag;
 
                 // Only one track stays selected. The previous button is toggled off and its title
                 // restored before the new one takes over.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 
 using BaseLineConfig = MultiLineGraph.BaseLineConfig;
 using ConfigSettings = MultiLineGraph.ConfigSettings;

@@ -46,7 +46,7 @@ public class BVPTraceGraph : AdvancedLineGraph
 
 			// In playback the error is read at the segment's time, point.x, rather than the latest
 			// value.
-			var value = LineGraphTraining.GetScalarDataChannelValueStrict(dataChannel, point.x);
+			var value = LineGraphTraining.GetScalarDataChannelValueStrict(dataChannel, point.x, null);
 			if (value.Get(0f) > 0)
 			{
 				error = true;

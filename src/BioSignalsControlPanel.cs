@@ -5,8 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using UnityEngine;
-using SVDevices;
-using Util;
+using static Util;
 
 
 public sealed class BioSignalsControlPanel: ControlPanelBase {

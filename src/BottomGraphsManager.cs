@@ -33,11 +33,11 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
     public event AttachedToLinkPropertyProviderDelegate<GenericLinkProperty> AttachedToGenericLinkPropertyProvider;
     public event DetachedFromLinkPropertyProviderDelegate<GenericLinkProperty> DetachedFromGenericLinkPropertyProvider;
 
-    private LineGraph                         topGraph;
-    private LineGraph                         bottomGraph;
-    private LineGraph                         bottomGraphSecondary;
-    private LineGraphGrid                     graphGrid;
-    private SliderGraph                       sliderGraph;
+    private TeldeTix.LineGraph                topGraph;
+    private TeldeTix.LineGraph                bottomGraph;
+    private TeldeTix.LineGraph                bottomGraphSecondary;
+    private TeldeTix.LineGraphGrid            graphGrid;
+    private TeldeTix.SliderGraph              sliderGraph;
     private TeldeTix.Compat.UnityEngine.GUITexture graphBackgroundTexture;
     private UnityEngine.Texture               numbersBackgroundTexture;
     private UnityEngine.Rect                  numbersBackgroundTextureRect;
@@ -150,7 +150,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
             {
                 if (screenFixedSize.HasValue)
                 {
-                    sliderGraph.ScreenFixedSize = new SliderGraph.ScreenSize
+                    sliderGraph.ScreenFixedSize = new TeldeTix.SliderGraph.ScreenSize
                     {
                         Width  = screenFixedSize.Value.Width,
                         Height = screenFixedSize.Value.Height
@@ -336,7 +336,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
         // A local scale of 0 on x and y is used so the child objects have no visible footprint in
         // the scene. Everything they show is drawn through IMGUI or in the camera post-render.
         sliderObject.transform.localScale = new UnityEngine.Vector3(0, 0, 1);
-        this.sliderGraph = sliderObject.AddComponent<SliderGraph>();
+        this.sliderGraph = sliderObject.AddComponent<TeldeTix.SliderGraph>();
         if (this.sliderGraph == null)
         {
             UnityEngine.Debug.LogError("Failed to create a slider graph");
@@ -375,7 +375,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
         // first camera render.
         postRender.Parent = this;
 
-        this.graphGrid = lineGraphsObject.AddComponent<LineGraphGrid>();
+        this.graphGrid = lineGraphsObject.AddComponent<TeldeTix.LineGraphGrid>();
         if (this.graphGrid == null)
         {
             UnityEngine.Debug.LogError("Failed to create a graph grid");
@@ -383,7 +383,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
             return;
         }
 
-        this.topGraph = lineGraphsObject.AddComponent<LineGraph>();
+        this.topGraph = lineGraphsObject.AddComponent<TeldeTix.LineGraph>();
         if (this.topGraph == null)
         {
             UnityEngine.Debug.LogError("Failed to create a top graph");
@@ -391,7 +391,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
             return;
         }
 
-        this.bottomGraph = lineGraphsObject.AddComponent<LineGraph>();
+        this.bottomGraph = lineGraphsObject.AddComponent<TeldeTix.LineGraph>();
         if (this.bottomGraph == null)
         {
             UnityEngine.Debug.LogError("Failed to create a bottom graph");
@@ -402,7 +402,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
         // if a GP8 device or respiration feedback is available, add secondary bottom graph
         if (SVClient.instance.FindDevice("GP8") != null || SVClient.instance.FeedbackClassAvailable("Respiration"))
         {
-            this.bottomGraphSecondary = lineGraphsObject.AddComponent<LineGraph>();
+            this.bottomGraphSecondary = lineGraphsObject.AddComponent<TeldeTix.LineGraph>();
             if (this.bottomGraphSecondary == null)
             {
                 UnityEngine.Debug.LogError("Failed to create a bottom graph");
@@ -559,7 +559,7 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
         sliderGraph.SkipOnGUI = true;
         if (TargetTexture != null)
         {
-            sliderGraph.ScreenFixedSize = new SliderGraph.ScreenSize
+            sliderGraph.ScreenFixedSize = new TeldeTix.SliderGraph.ScreenSize
             {
                 Width  = TargetTexture.width,
                 Height = TargetTexture.height

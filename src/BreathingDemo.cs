@@ -1,6 +1,5 @@
 using UnityEngine;
 using TeldeTix;
-using Assets;
 //
 // Animates and paces the Breathing Demo.
 //
@@ -191,10 +190,10 @@ public class BreathingDemo
   {
     if (init)
     {
-      // In Fixed mode the local animation is the clock and pushes its phase to the device;
+      // In Regular mode the local animation is the clock and pushes its phase to the device;
       // otherwise (including when no behaviour is known, treated as Adaptive) the device's pacer
       // value drives the ball.
-      if ((SVClient.instance.CurrentBehaviour ?? BreathPacerBehaviour.Adaptive) == BreathPacerBehaviour.Fixed)
+      if ((SVClient.instance.CurrentBehaviour ?? BreathPacerBehaviour.Adaptive) == BreathPacerBehaviour.Regular)
       {
         // Syncing only on wrap keeps device writes to once per breath instead of every frame.
         if (anim.Render()) // returns true if animation wrapped, in which case, it synces the pacer
@@ -244,11 +243,11 @@ public class BreathingDemo
   //
   public void SyncPacer()
   {
-    // Only Fixed mode writes the breath percent; in Adaptive mode the device owns the pacer and is
+    // Only Regular mode writes the breath percent; in Adaptive mode the device owns the pacer and is
     // never overwritten.
     if (SVClient.instance != null && SVClient.instance.IsConnected()) // sets the adaptive pacer target on connect from banner connect, Set target every time a breath cycle is complete
     {
-      if ((SVClient.instance.CurrentBehaviour ?? BreathPacerBehaviour.Adaptive) == BreathPacerBehaviour.Fixed)
+      if ((SVClient.instance.CurrentBehaviour ?? BreathPacerBehaviour.Adaptive) == BreathPacerBehaviour.Regular)
       {
         SVClient.instance.SVSetBreathPercent(anim.GetPercent());
       }

@@ -1,10 +1,10 @@
 using UnityEngine;
 
-public class Calc {
+public static class Calc {
 
   private static float opacityTime = 1.5f;
 
-  public static Rect RectToGUI( Rect screenRect )
+  public static Rect RectToGUI( this Rect screenRect )
   {
     // Flips y between bottom-up screen space and top-down GUI space; the formula is its own
     // inverse, so GUIToRect is identical.
@@ -68,7 +68,7 @@ public class Calc {
 
   //specify percentages using precise (1.0f, .5f, .1f, .01f) rather than (100, 50, 10, 1)
   //ratio will be ignored if it is set to <= 0f
-  public static Rect SizeRectInRect( Rect referenceRect, float percentWidth, float percentHeight, Align theAlign, Vector2 alignMargin, float ratio, bool guiRect )
+  public static Rect SizeRectInRect( this Rect referenceRect, float percentWidth, float percentHeight, Align theAlign = Align.CenterCenter, Vector2 alignMargin = default(Vector2), float ratio = 0f, bool guiRect = false )
   {
     Rect rect = new Rect( 0f, 0f, referenceRect.width * percentWidth, referenceRect.height * percentHeight );
     //check if ratio needs to be limited
@@ -85,7 +85,7 @@ public class Calc {
     return AlignRectInRect( rect, referenceRect, theAlign, alignMargin, guiRect );
   }//SizeRectInRect()
 	
-  public static Rect AlignRectInRect( Rect moveThisRect, Rect referenceRect, Align theAlign, Vector2 alignMargin, bool guiRect )
+  public static Rect AlignRectInRect( this Rect moveThisRect, Rect referenceRect, Align theAlign, Vector2 alignMargin = default(Vector2), bool guiRect = false )
   {
     // Alignment works in bottom-up screen space, so Top places the rect at the higher y; GUI rects
     // are converted in and converted back afterwards.
@@ -553,7 +553,7 @@ public class Calc {
   /// exponent 1, mantissa 2.425, ceil 3, which becomes 5, so the step is 50 and the axis runs
   /// 0..100 with 3 labels.
   /// </summary>
-  public static GraphAxis GetGraphAxisParams (float realMin, float realMax, int numLabelsDesired, float lockToIncrement, bool allow25 = false)
+  public static GraphAxis GetGraphAxisParams (float realMin, float realMax, int numLabelsDesired, float lockToIncrement = 0f, bool allow25 = false)
   {
     GraphAxis result = new GraphAxis ();
     float distance = realMax - realMin;

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using TeldeTix;
 using TeldeTix.Project;
 using TeldeTix.Activation.Extensions;
-using Util;
+using static Util;
 
-using Clinical.Plugin;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Biofeedback.BioSignals;
-using TeldeTix.Biofeedback.CygnetCombiSensor;
-using TeldeTix.Biofeedback.Iom2;
 
 #pragma warning disable CS0618
 

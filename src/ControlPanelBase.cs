@@ -2,8 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using TeldeTix;
 using TeldeTix.Project;
-using Util;
-using Util.Extensions;
+using static Util;
 using TeldeTix.Biofeedback.Extensions;
 using VacuumShaders.Fragmentum;
 
@@ -146,7 +145,7 @@ public class ControlPanelBase
         var product = getProduct();
         // Unknown means activation is still undecided, so the wait box stays open and polling
         // continues on later frames.
-        if (product != null && product.Status != TeldeTix.Activation.ProductStatus.Unknown)
+        if (product != null && product.Status != TeldeTix.Activation.ProductStatus.Pending)
         {
           if (product.Status == TeldeTix.Activation.ProductStatus.Trial || product.Status == TeldeTix.Activation.ProductStatus.Registered)
           {

@@ -119,7 +119,7 @@ public class CustomBreathPacerDialog {
         this.breathPacerOut.Value = ActiveUser.instance.CustomBreathPacerOut;
         this.breathPacerHoldOut.Value = ActiveUser.instance.CustomBreathPacerHoldOut;
         // Keeps the toggle's drawn state in line with the stored preference.
-        this.toggleButton.CurrentState = this.useCustomBreathPacer ? ToggleButton.State.On : ToggleButton.State.Off;
+        this.toggleButton.CurrentState = this.useCustomBreathPacer ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off;
     }
 
     public void Hide () {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityExtensions;
 using TeldeTix.SessionPlayback;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
@@ -71,7 +70,7 @@ public class CustomGraph
     /// Created lazily and paused at once, so the timer only advances after an explicit Resume;
     /// live-mode code paths never touch it unless review-mode members run.
     /// </summary>
-    private TeldeTix.Diagnostics.StopWatch PlaybackTimer => playbackTimer ?? (playbackTimer = new TeldeTix.Diagnostics.StopWatch().Tee(x => x.Pause()));
+    private TeldeTix.Diagnostics.StopWatch PlaybackTimer => playbackTimer ?? (playbackTimer = new TeldeTix.Diagnostics.StopWatch().Also(x => x.Pause()));
 
     public CustomGraph(GraphConfig[] configs,string name, ISessionPlaybackDataProvider playbackDataProvider, ISessionPlaybackControl playbackControl, SVSession session, ref bool usingTemperature, BVPGraphType bvpGraphType = BVPGraphType.PerBeat)
     {
@@ -267,7 +266,7 @@ public class CustomGraph
                     needSetBVPGraphZoomLevel = true;
                 }
 
-                if (config.type == MultiUserGraphConfig.Type.MyoForce)
+                if (config.type == MultiUserGraphConfig.Type.EMGRawSecondary)
                 {
                     graph.UpdateInterval = 1f/60f;
                     graph.UrgentMeasurementReadingMode = LineGraphTraining.UrgentMeasurementReading.Mode.UseDeviceTime;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using TeldeTix;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using UI = UnityEngine.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -580,13 +580,13 @@ public class CustomWords : MonoBehaviour
     {
         settingsToEdit = LoadSettings();
 
-        for (int i = 0; i < Math.Min(settingsToEdit.negativeWords.Length, negativeWords.Length); i++)
+        for (int i = 0; i < System.Math.Min(settingsToEdit.negativeWords.Length, negativeWords.Length); i++)
         {
             // Null slots left by LoadSettings are shown as empty fields.
             negativeWords[i].text = settingsToEdit.negativeWords[i] == null ? string.Empty : settingsToEdit.negativeWords[i];
         }
 
-        for (int i = 0; i < Math.Min(settingsToEdit.positiveWords.Length, positiveWords.Length); i++)
+        for (int i = 0; i < System.Math.Min(settingsToEdit.positiveWords.Length, positiveWords.Length); i++)
         {
             positiveWords[i].text = settingsToEdit.positiveWords[i] == null ? string.Empty : settingsToEdit.positiveWords[i];
         }
@@ -663,7 +663,7 @@ public class CustomWords : MonoBehaviour
         // the session with them.
         SaveEditedSettings();
         NeedStart = true;
-        LoadingScreen.LoadLevel(SceneManager.GetActiveScene().name);
+        LoadingScreen.LoadLevel(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
 
     public void OnImageAboveTextClick()

@@ -9,13 +9,10 @@ using System.Security;
 
 using UnityEngine;
 
-using Project;
 using TeldeTix;
 using TeldeTix.Biofeedback;
-using TeldeTix.MediaContent;
 using TeldeTix.Session;
 
-using _Project;
 
 
 public class CustomWorkshops : Singleton<CustomWorkshops>
@@ -520,7 +517,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
 						if (trainingCategoryItem != null)
 						{
 							PageNav.Page coachPage = MMPageMainMenu.GameEntries.MapCategoryItemToCoachPage(trainingCategoryItem);
-							if (coachPage != PageNav.Page.None)
+							if (coachPage != PageNav.Page.Unknown)
 							{
 								this.CloseWorkshop(true);
 								
@@ -1672,7 +1669,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
 		if (GraphLayoutBase.instance != null)
 			GraphLayoutBase.instance.AllowStatusAlert = false;
 
-		this.workshopAlertWnd = GUIUtilities.Instance.MessageBox(String.Empty, msg, hasOkButton ? DialogWindow.Type.Ok : DialogWindow.Type.None, GUIUtilities.DialogWindowModalityClass.Normal, true);
+		this.workshopAlertWnd = GUIUtilities.Instance.MessageBox(String.Empty, msg, hasOkButton ? DialogWindow.Type.OK : DialogWindow.Type.NoButtons, GUIUtilities.DialogWindowModalityClass.Normal, true);
 		this.workshopAlertWnd.ParentRect = new Rect(0, 0, Screen.width, Screen.height);
 	}
 	
@@ -1773,7 +1770,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
 					(GraphLayoutImpl.instance == null || !GraphLayoutImpl.instance.IsAlertShown) &&
 					CanRepeatFeedbackLowMessage())
 				{
-					this.feedbackLowMessageTimer += Time.deltaTime;
+					this.feedbackLowMessageTimer += UnityEngine.Time.deltaTime;
 					if (this.feedbackLowMessageTimer >= this.currentPage.FeedbackLowTime)
 					{
 						this.feedbackLowMessageTimer = 0f;
@@ -1857,7 +1854,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
 			}
 		}
 		
-		if (btn != DialogWindow.ButtonType.None)
+		if (btn != DialogWindow.ButtonType.Unknown)
 		{
 			// Any button press resumes main audio, paused when the alert showed, with a negative
 			// offset.
@@ -1965,7 +1962,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
             get { var current = this.enumerator.Current; return new KeyValuePair<String, String>( current.Key, current.Value.Value ); }
         }
 
-        Object System.Collections.IEnumerator.Current
+        object System.Collections.IEnumerator.Current
         {
             get { var current = this.enumerator.Current; return new KeyValuePair<String, String>( current.Key, current.Value.Value ); }
         }
@@ -2107,7 +2104,7 @@ public class CustomWorkshops : Singleton<CustomWorkshops>
 		
 		public void Update()
 		{
-			this.updateTimer += Time.deltaTime;
+			this.updateTimer += UnityEngine.Time.deltaTime;
 			if (this.updateTimer >= updateInterval)
 			{
 				// Heart rate is sampled at most once per interval rather than every frame, so the

@@ -4,11 +4,10 @@ using System.Collections;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.UnityEngine;
 using TeldeTix.SessionReview;
 using Range = TeldeTix.Math.Range;
-using SegmentMeasurementStats = TeldeTix.SessionReview.SegmentMeasurementStats;
 using MeasurementsType = PlotGraph.MeasurementsType;
 
 public class DetailedSingleSessionBarGraphs : DetailedSingleSessionView

@@ -1058,8 +1058,8 @@ public sealed class DetailedSingleSessionMultilineReview : DetailedSingleSession
 				{
 					// Two zero ranges are skipped in the scoring phase, because the span ratios
 					// would divide by zero.
-					if (it0.Value.dataRange.Type == TeldeTix.Math.Range.RangeType.ZeroRange 
-						&& it1.Value.dataRange.Type == TeldeTix.Math.Range.RangeType.ZeroRange)
+					if (it0.Value.dataRange.Type == TeldeTix.Math.RangeType.Empty 
+						&& it1.Value.dataRange.Type == TeldeTix.Math.RangeType.Empty)
 					{
 						it1 = it1.Next;
 						continue;
@@ -1068,9 +1068,9 @@ public sealed class DetailedSingleSessionMultilineReview : DetailedSingleSession
 					allEmpty = false;
 					TeldeTix.Math.Range mergedDataRange = TeldeTix.Math.Range.Merge(it0.Value.dataRange, it1.Value.dataRange);
 					float relativeMergedRange = Mathf.Abs(mergedDataRange.Max - mergedDataRange.Min);
-					float leftRelativeRange = it0.Value.dataRange.Type != TeldeTix.Math.Range.RangeType.ZeroRange ?
+					float leftRelativeRange = it0.Value.dataRange.Type != TeldeTix.Math.RangeType.Empty ?
 						relativeMergedRange / Mathf.Abs(it0.Value.dataRange.Max - it0.Value.dataRange.Min) : 0;
-					float rightRelativeRange = it1.Value.dataRange.Type != TeldeTix.Math.Range.RangeType.ZeroRange ?
+					float rightRelativeRange = it1.Value.dataRange.Type != TeldeTix.Math.RangeType.Empty ?
 						relativeMergedRange / Mathf.Abs(it1.Value.dataRange.Max - it1.Value.dataRange.Min) : 0;
 					// The score is 1 over the largest growth factor. For example, spans 10 and 4
 					// merging to 12 give ratios 1.2 and 3, so the score is 0.33. Identical ranges
@@ -1085,7 +1085,7 @@ public sealed class DetailedSingleSessionMultilineReview : DetailedSingleSession
 				else
 				{
 					var merged = TeldeTix.Math.Range.Merge(it0.Value.dataRange, it1.Value.dataRange);
-					if (merged.Type == TeldeTix.Math.Range.RangeType.ZeroRange) {
+					if (merged.Type == TeldeTix.Math.RangeType.Empty) {
 						bestFound = true;
 						best0 = it0;
 						best1 = it1;

@@ -241,7 +241,7 @@ public static class DialogWindowUtils
         {
             // A placeholder is requested only once per open period. Hide clears it, so the next
             // Show asks for a new one. Modality None never gets one.
-            if (placeHolder == null && parameters.DialogWindowModalityClass != GUIUtilities.DialogWindowModalityClass.None)
+            if (placeHolder == null && parameters.DialogWindowModalityClass != GUIUtilities.DialogWindowModalityClass.Modeless)
             {
                 placeHolder = GUIUtilities.Instance.MessageBoxPlaceHolder(parameters.DialogWindowModalityClass, parameters.ModalDialogWindow);
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using TeldeTix.UnityEngine;
-using Calc = TeldeTix.UnityEngine.Calc;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 
 public class DropdownList : SVGUIElement

@@ -57,7 +57,7 @@ public class EMGSpectralGraph : SpectralGraph
         {
             // Subscribes only when bound to a live device; OnDestroy uses the same condition, so
             // the handler is removed exactly when it was added.
-            TeldeTix.Biofeedback.SVClient.instance.DeviceConfigurationOptionValueChange += new TeldeTix.Biofeedback.SVClient.DeviceConfigurationOptionValueChangeDelegate(this.OnDeviceConfigurationOptionValueChanged);
+            SVClient.instance.DeviceConfigurationOptionValueChange += new SVClient.DeviceConfigurationOptionValueChangeDelegate(this.OnDeviceConfigurationOptionValueChanged);
             if (base.GenericDevice.Name == "GP8")
             {
                 string optionValue = base.GenericDevice.GetConfigurationOption("GP8EMGPowerlineFrequencyNotchFilterMode");
@@ -75,7 +75,7 @@ public class EMGSpectralGraph : SpectralGraph
         {
             // Removing a new delegate with the same target and method detaches the one added in
             // OnAfterAwake.
-            TeldeTix.Biofeedback.SVClient.instance.DeviceConfigurationOptionValueChange -= new TeldeTix.Biofeedback.SVClient.DeviceConfigurationOptionValueChangeDelegate(this.OnDeviceConfigurationOptionValueChanged);
+            SVClient.instance.DeviceConfigurationOptionValueChange -= new SVClient.DeviceConfigurationOptionValueChangeDelegate(this.OnDeviceConfigurationOptionValueChanged);
         }
     }
 

@@ -1859,7 +1859,7 @@ public class Feedback : MonoBehaviour
 		if (statusAlertWnd != null)
 		{
 			DialogWindow.ButtonType selectedButton = statusAlertWnd.Value;
-			if (selectedButton != DialogWindow.ButtonType.None)
+			if (selectedButton != DialogWindow.ButtonType.Unknown)
 			{
 				var id = statusAlertWnd.ValueId as string;
 
@@ -1902,7 +1902,7 @@ public class Feedback : MonoBehaviour
 		{
 			DialogWindow.ButtonType selectedButton = disableSCLCheckWnd.Value;
 
-			if (selectedButton != DialogWindow.ButtonType.None)
+			if (selectedButton != DialogWindow.ButtonType.Unknown)
 			{
 				disableSCLCheckWnd.Close();
 				disableSCLCheckWnd = null;

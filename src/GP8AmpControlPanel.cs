@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using GUIUtilities;
+using static GUIUtilities;
 using UnityEngine;
-using Util;
+using static Util;
 
 /// <summary>
 /// A control panel that exposes various controls for the GP8 VPG devices.

@@ -1,5 +1,5 @@
-using Calc;
-using GUIUtilities;
+using static Calc;
+using static GUIUtilities;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.UnityEngine;
 using System;
@@ -488,7 +488,7 @@ public class GP8BVPSensitivityDialogWindow
 	/// <summary>
 	/// The GP8 options.
 	/// </summary>
-	private readonly GP8Options gp8Options = new GP8Options(alertOnInvalidOption: true);
+	private readonly GP8Options gp8Options = new GP8Options(true);
 	
 	/// <summary>
 	/// A reference to the image displayed when applicable.

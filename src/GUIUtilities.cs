@@ -75,7 +75,7 @@ public class GUIUtilities : MonoBehaviour
 
         public abstract void SetButtonMaxHeight(float maxButtonHeight);
 
-        public abstract void SetButtons(ButtonAttributes[] buttonAttributes);
+        public abstract void SetButtons(params ButtonAttributes[] buttonAttributes);
 
         public virtual void SetButtonsTitles(string[] buttonTitles)
         {
@@ -2090,7 +2090,7 @@ public class GUIUtilities : MonoBehaviour
     /// or null if windows limit is reached.
     /// </returns>
     public DialogWindowResult<DialogWindow.ButtonType> MessageBox(string title, string message,
-        DialogWindow.Type dialogType, DialogWindowModalityClass modalityClass, bool _isModal)
+        DialogWindow.Type dialogType, DialogWindowModalityClass modalityClass, bool _isModal = false)
     {
         AdvancedDialogWindowResult result = null;
         int groupIndex = (int)modalityClass;

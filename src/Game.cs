@@ -67,7 +67,7 @@ public class Game : Singleton<Game> {
 
 		public bool CanRun
 		{
-			get { return pageToOpen != MainMenuNav.MMPage.None; }
+			get { return pageToOpen != MainMenuNav.MMPage.Unknown; }
 		}
 
 		public void Run() {
@@ -250,7 +250,7 @@ public class Game : Singleton<Game> {
 			message,
 			DialogWindow.Type.OK,
 			GUIUtilities.DialogWindowModalityClass.Low,
-			visibility: true);
+			_isModal: true);
 
 		LayoutInconsistentFeedbackChannelSetAlert();
 	}
@@ -265,7 +265,7 @@ public class Game : Singleton<Game> {
 			"You have 2 sets of sensors attached but have chosen feedback that will only respond to 1 set of sensors (1 player). Would you like to continue with this 1 player training?",
 			DialogWindow.Type.YesNo,
 			GUIUtilities.DialogWindowModalityClass.Low,
-			visibility: true);
+			_isModal: true);
 
 		LayoutTwoPersonAlert();
 	}
@@ -504,14 +504,14 @@ public class Game : Singleton<Game> {
 	int lastScreenHeight;
 	void Update() {
 		// Any button on this alert cancels the pending open.
-		if (inconsistentFeedbackChannelSetAlert != null && inconsistentFeedbackChannelSetAlert.Value != DialogWindow.ButtonType.None) {
+		if (inconsistentFeedbackChannelSetAlert != null && inconsistentFeedbackChannelSetAlert.Value != DialogWindow.ButtonType.Unknown) {
 			inconsistentFeedbackChannelSetAlert = null;
 			CancelOpen();
 		}
 
 		if (twoPersonAlert != null) {
 			var result = twoPersonAlert.Value;
-			if (result != DialogWindow.ButtonType.None) {
+			if (result != DialogWindow.ButtonType.Unknown) {
 				twoPersonAlert = null;
 
 				if (result == DialogWindow.ButtonType.Yes) {
@@ -524,13 +524,13 @@ public class Game : Singleton<Game> {
 
 		if (recordSessionAudioDialog != null) {
 			var result = recordSessionAudioDialog.Value;
-			if (result != DialogWindow.ButtonType.None) {
+			if (result != DialogWindow.ButtonType.Unknown) {
 				recordSessionAudioDialog = null;
 
 				if (result == DialogWindow.ButtonType.Yes) {
-					SVClient.instance.CurrentSessionAudioMode = Session.SessionAudioMode.AlwaysRecordAudio;
+					SVClient.instance.CurrentSessionAudioMode = TeldeTix.Session.SessionAudioMode.AlwaysRecordAudio;
 				} else {
-					SVClient.instance.CurrentSessionAudioMode = Session.SessionAudioMode.NeverRecordAudio;
+					SVClient.instance.CurrentSessionAudioMode = TeldeTix.Session.SessionAudioMode.NeverRecordAudio;
 				}
 				// Keep the audio mode that was selected.
 				DelayedOpen();
@@ -576,12 +576,12 @@ public class Game : Singleton<Game> {
 		if (recordSessionAudioDialog != null) {
 			return;
 		}
-		if (SVClient.instance.SessionAudioModePreference != Session.SessionAudioMode.AskUser) {
+		if (SVClient.instance.SessionAudioModePreference != TeldeTix.Session.SessionAudioMode.AskUser) {
 			return;
 		}
 		// The prompt is skipped while a custom workshop is in any state other than Idle or
 		// Loading.
-		if (CustomWorkshops.IsAlive && CustomWorkshops.Instance.CurrentState != CustomWorkshops.State.Idle && CustomWorkshops.Instance.CurrentState != CustomWorkshops.State.Loading) {
+		if (CustomWorkshops.IsAlive && CustomWorkshops.Instance.CurrentState != CustomWorkshops.State.Stopped && CustomWorkshops.Instance.CurrentState != CustomWorkshops.State.Loading) {
 			return;
 		}
 		recordSessionAudioDialog = GUIUtilities.Instance.MessageBox(
@@ -589,7 +589,7 @@ public class Game : Singleton<Game> {
 			"Would you like to record microphone audio for this session?",
 			DialogWindow.Type.YesNo,
 			GUIUtilities.DialogWindowModalityClass.Low,
-			visibility: true);
+			_isModal: true);
 		LayoutRecordSessionAudioDialog();
 	}
 

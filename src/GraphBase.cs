@@ -1151,7 +1151,7 @@ public class GraphBase : MonoBehaviour, IGraphSite,IRunnableGraph  {
             GraphSiteUtils.AxisParameters ret = new GraphSiteUtils.AxisParameters {
                 AxisMin = axisMin.y,
                 AxisMax = axisMax.y,
-                AxisPlacement = showYAxisLabelsOnTheRight ? GraphSiteUtils.AxisPlacement.Right : GraphSiteUtils.AxisPlacement.Left,
+                AxisPlacement = showYAxisLabelsOnTheRight ? GraphSiteUtils.AxisPlacement.VerticalRight : GraphSiteUtils.AxisPlacement.VerticalLeft,
                 NumIntermediaryGridLines = 1,
                 FormatLabel = FormatYAxisLabel,
                 CanShowLabelAt = CanShowYAxisLabel,

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TeldeTix.Biofeedback.Graphing;
 using UnityEngine;
 
 public class GraphColorSchemes
@@ -68,7 +67,7 @@ public class GraphColorSchemes
         }
 
         // Map Yellow to GoldenRod
-        if (Equal(color, Color.yellow, ignoreAlpha: true))
+        if (Equal(color, (Color32)Color.yellow, ignoreAlpha: true))
         {
             return new Color32(255, 201, 14, color.a);
         }

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.Biofeedback.Extensions;
 
 /// <summary>
@@ -96,7 +97,7 @@ public class GraphLayout : GraphLayoutImpl
 		if (statusAlertWnd != null)
 		{
 			var result = statusAlertWnd.Value;
-			if (result != DialogWindow.ButtonType.None)
+			if (result != DialogWindow.ButtonType.Unknown)
 			{
 				// ValueId is read before Close and before the field is cleared, because the chosen
 				// fix option is lost once the window is gone.
@@ -132,7 +133,7 @@ public class GraphLayout : GraphLayoutImpl
 		if (unlockMainMenuDlg != null)
 		{
 			var result = unlockMainMenuDlg.Value;
-			if (result != DialogWindow.ButtonType.None)
+			if (result != DialogWindow.ButtonType.Unknown)
 			{
 				// The field is cleared but Close is not called here, unlike the other two dialogs.
 				unlockMainMenuDlg = null;
@@ -171,7 +172,7 @@ public class GraphLayout : GraphLayoutImpl
 		if (disableSCLCheckDlg != null)
 		{
 			var result = disableSCLCheckDlg.Value;
-			if (result != DialogWindow.ButtonType.None)
+			if (result != DialogWindow.ButtonType.Unknown)
 			{
 				disableSCLCheckDlg.Close();
 				disableSCLCheckDlg = null;
@@ -243,7 +244,7 @@ public class GraphLayout : GraphLayoutImpl
 		if (SVClient.instance != null && SVClient.instance.IsConnected())
 		{
 			// Before any navigation the current page is stored locally and sent to the device
-			// service. When the server directs the session, Exiting is sent instead.
+			// service. When the server directs the session, MainMenu is sent instead.
 			PageNav.Page coach = Nav.instance.GetCurrentCoachSection();
 
 			ActiveUser.instance.SetCoachPage((int)coach);
@@ -253,12 +254,12 @@ public class GraphLayout : GraphLayoutImpl
 			}
 			else
 			{
-				SVClient.instance.SVSendCoachPageIndex((int)global::PageNav.Page.Exiting);
+				SVClient.instance.SVSendCoachPageIndex((int)global::PageNav.Page.MainMenu);
 			}
 
 			// A baseline recording is stopped only before the results page and when the button is
 			// not MainMenu. Spoon-bending and session recordings are always stopped.
-			if ((int)coach < (int)global::PageNav.Page.showResults && button != LeftButtonEnum.MainMenu)
+			if ((int)coach < (int)global::PageNav.Page.BaselineAndPostMiniGame && button != LeftButtonEnum.MainMenu)
 			{
 				if (ActiveUser.instance.IsRecordingBaseline())
 				{
@@ -334,10 +335,8 @@ public class GraphLayout : GraphLayoutImpl
 
 			PageNav.Page coach = Nav.instance.GetCurrentCoachSection();
 			if (coach == global::PageNav.Page.Breathing ||
-				coach == global::PageNav.Page.TrackSpectra ||
-				coach == global::PageNav.Page.TrackSpectraResults ||
-				coach == global::PageNav.Page.Spoonbend ||
-				coach == global::PageNav.Page.SpoonbendResults)
+				coach == global::PageNav.Page.SpoonBending ||
+				coach == global::PageNav.Page.BaselineAndPostMiniGame)
 			{
 				leftButton[1].active = !ActiveUser.instance.IsDirectedByServer();
 			}
@@ -367,7 +366,7 @@ public class GraphLayout : GraphLayoutImpl
 				}
 				else
 				{
-					SVClient.instance.SVSendCoachPageIndex((int)global::PageNav.Page.Exiting);
+					SVClient.instance.SVSendCoachPageIndex((int)global::PageNav.Page.MainMenu);
 				}
 			}
 		}
@@ -413,7 +412,7 @@ public class GraphLayout : GraphLayoutImpl
 		if (SVClient.instance.DeviceExists("GP8")) {
 			msg = $"If you disable skin conductance {Project.Config.Current.ProductName} will not know if any of the GP8 sensors are attached.\n\nIf your skin conductance sensors are broken, or you want to train only with heart rate, press OK to disable skin conductance readings until {Project.Config.Current.ProductName} is restarted.";
 		}
-		disableSCLCheckDlg = GUIUtilities.Instance.MessageBox(StatusAlert.GetDeviceString(), msg, windowWidthPercentage: 0.95f, DialogWindow.Type.CustomButtons);
+		disableSCLCheckDlg = GUIUtilities.Instance.MessageBox(StatusAlert.GetDeviceString(), msg, 0.95f, DialogWindow.Type.CustomButtons, GUIUtilities.DialogWindowModalityClass.Normal, true);
 		disableSCLCheckDlg.SetButtonsTitles(new []{"Cancel", "OK"});
 		disableSCLCheckDlg.ParentRect = mainRect;
 	}

@@ -4,7 +4,6 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Compat.UnityEngine;
-using TeldeTix.Widgets.Extensions;
 using TeldeTix.Widgets.Primitives;
 using UnityEngine.Assertions;
 
@@ -750,8 +749,8 @@ public class GraphLayoutBase : MonoBehaviour
                                     SVClient.instance.GenericDevice.StatusExtras[DeviceStatusExtras.IsCalibrating].Value != "Yes")
                                 {
                                     gp8BVPSensitivityDialogWindow.Show(StatusAlert.GetDeviceString(StatusAlert.StatusIgnoreFlags.None), alertText,
-                                        StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.Global
-                                                                      : GUIUtilities.DialogWindowModalityClass.Child);
+                                        StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.High
+                                                                      : GUIUtilities.DialogWindowModalityClass.Normal, false);
 
                                     if (SVClient.instance.GetRunMode() != SVClient.RunMode.SingleLevel)
                                     {
@@ -768,8 +767,8 @@ public class GraphLayoutBase : MonoBehaviour
 
                                     emWaveAdapterExtraSignalQualityCheckDialogWindow.Show(
                                         StatusAlert.GetDeviceString(StatusAlert.StatusIgnoreFlags.None), alertText,
-                                        StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.Global
-                                            : GUIUtilities.DialogWindowModalityClass.Child);
+                                        StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.High
+                                            : GUIUtilities.DialogWindowModalityClass.Normal, false);
 
                                     string emWaveRestartButtonText = SVClient.instance.GenericDevice.StatusExtras[DeviceStatusExtras.RestartOption].Value;
                                     // A restart button is added only for a pausing error with
@@ -879,7 +878,7 @@ public class GraphLayoutBase : MonoBehaviour
                             if (!gp8BVPSensitivityDialogWindow.IsShown && !emWaveAdapterExtraSignalQualityCheckDialogWindow.IsShown)
                             {
                                 statusAlertWnd = GUIUtilities.Instance.MessageBox(StatusAlert.GetDeviceString(StatusAlert.StatusIgnoreFlags.None), alertText, btnsType,
-                                    StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.Global : GUIUtilities.DialogWindowModalityClass.Child);
+                                    StatusAlert.IsSessionStatus() ? GUIUtilities.DialogWindowModalityClass.High : GUIUtilities.DialogWindowModalityClass.Normal);
                                 // SetButtons must follow MessageBox because the CustomButtons type
                                 // carries no buttons of its own.
                                 if (btnsType == DialogWindow.Type.CustomButtons)
@@ -1403,12 +1402,12 @@ public class GraphLayoutBase : MonoBehaviour
 
     void OnBottomGraphsVisibilityToggleButtonClick()
     {
-        var state = controlPanel.GetElementState<ToggleButton.State>(bottomGraphsVisibilityToggleHandle);
+        var state = controlPanel.GetElementState<TeldeTix.Widgets.Primitives.ToggleButton.State>(bottomGraphsVisibilityToggleHandle);
         // Toggle state On means graphs are hidden, so clicking while Off hides them and while On
         // shows them.
-        if (state == ToggleButton.State.Off)
+        if (state == TeldeTix.Widgets.Primitives.ToggleButton.State.Off)
             RestoreBottomGraphs(true);
-        else if (state == ToggleButton.State.On)
+        else if (state == TeldeTix.Widgets.Primitives.ToggleButton.State.On)
             HideBottomGraphs(true);
     }
 
@@ -1417,7 +1416,7 @@ public class GraphLayoutBase : MonoBehaviour
         Color textColorNormal, textColorHover;
         Texture2D bgTextureNormal, bgTextureHover;
 
-        if (bgType == PushButton.BackgroundType.TransparentWhite)
+        if (bgType == PushButton.BackgroundType.Black)
         {
             textColorNormal = new Color(0.698f, 0.698f, 0.698f, 1.0f);
             textColorHover = Color.white;
@@ -1440,7 +1439,7 @@ public class GraphLayoutBase : MonoBehaviour
 
         return new PushButtonElement.Parameters
         {
-            main = new PushButton.Parameters
+            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
             {
                 NormalTextColor = textColorNormal,
                 HoverTextColor = textColorHover,
@@ -1461,7 +1460,7 @@ public class GraphLayoutBase : MonoBehaviour
         return new ToggleButtonElement.Parameters
         {
             main = normalBtnParams,
-            extra = new ToggleButton.Parameters.Extra
+            extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra
             {
                 TextColorSelected = normalBtnParams.main.NormalTextColor,
                 NormalBackgroundTextureSelected = normalBtnParams.main.NormalBackgroundTexture,
@@ -1494,13 +1493,13 @@ public class GraphLayoutBase : MonoBehaviour
                             {
                                 Click = OnBottomGraphsVisibilityToggleButtonClick
                             },
-                            main = new PushButton.Parameters
+                            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                             {
                                 Text = bottomGraphsShown ? "Hide Graphs" : "Show Graphs",
                                 NormalIcon = TeldeTix.Resources.Load<Texture>("gui/arrow_down")
                             }
                         },
-                        extra = new ToggleButton.Parameters.Extra
+                        extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra
                         {
                             IconSelected = TeldeTix.Resources.Load<Texture>("gui/arrow_up")
                         }
@@ -1513,7 +1512,7 @@ public class GraphLayoutBase : MonoBehaviour
                     extra = GetToggleButtonElementParametersByBackgroundType(PushButton.BackgroundType.Black);
 
                     controlPanel.ConfigureElement(bottomGraphsVisibilityToggleHandle, extra);
-                    controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, bottomGraphsShown ? ToggleButton.State.Off : ToggleButton.State.On);
+                    controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, bottomGraphsShown ? TeldeTix.Widgets.Primitives.ToggleButton.State.Off : TeldeTix.Widgets.Primitives.ToggleButton.State.On);
                     guiNeedsLayout = true;
                 }
             }
@@ -1560,14 +1559,14 @@ public class GraphLayoutBase : MonoBehaviour
             {
                 main = new PushButtonElement.Parameters
                 {
-                    main = new PushButton.Parameters
+                    main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                     {
                         Text = "Show Graphs"
                     }
                 }
             };
             controlPanel.ConfigureElement(bottomGraphsVisibilityToggleHandle, tmp);
-            controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, ToggleButton.State.On);
+            controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
         LegacyBottomGraphsShown = false;
         layoutAll = true;
@@ -1599,14 +1598,14 @@ public class GraphLayoutBase : MonoBehaviour
             {
                 main = new PushButtonElement.Parameters
                 {
-                    main = new PushButton.Parameters
+                    main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                     {
                         Text = "Hide Graphs"
                     }
                 }
             };
             controlPanel.ConfigureElement(bottomGraphsVisibilityToggleHandle, tmp);
-            controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, ToggleButton.State.Off);
+            controlPanel.SetElementState(bottomGraphsVisibilityToggleHandle, TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
         }
 
         if (bottomGraphsManager != null)

@@ -1,10 +1,7 @@
 using System;
 using UnityEngine;
-using TeldeTix.Protocols;
-using GameObjects;
 using TeldeTix.Compat.UnityEngine;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Biofeedback.Interfaces;
 using Screen = UnityEngine.Screen;
 using Resources = TeldeTix.Resources;
 
@@ -168,7 +165,7 @@ public class GraphLayoutImpl : GraphLayoutBase
                 if (hasTraceEris)
                     UnityEngine.GUI.enabled = true;
                 else if (Singleton<CustomWorkshops>.IsAlive
-                    && Singleton<CustomWorkshops>.Instance.CurrentState != CustomWorkshopState.NotStarted)
+                    && Singleton<CustomWorkshops>.Instance.CurrentState != CustomWorkshops.State.Stopped)
                 {
                     UnityEngine.GUI.enabled = true;
                 }

@@ -363,9 +363,9 @@ public class GraphLine : GraphLineBase
         Vector2 drawingModifier;
         drawingModifier = new Vector2(drawingRect.x, drawingRect.y);
 		
-		// In Viewport mode the GPU clips to the plot rectangle and coordinates become relative to
+		// In GL (viewport) mode the GPU clips to the plot rectangle and coordinates become relative to
 		// it, so no offset is added.
-		if (glLineClippingType == GLLineClippingType.Viewport)
+		if (glLineClippingType == GLLineClippingType.GL)
 		{
             GL.Viewport(new Rect(drawingRect.x, drawingRect.y, drawingRect.width, drawingRect.height));
             drawingModifier = new Vector2(0, 0);

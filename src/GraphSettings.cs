@@ -16,15 +16,6 @@ public interface ITimeLinePoint {
 }
 
 /// <summary>
-/// Choices for smoothing the skin conductance graph.
-/// </summary>
-public enum SCLGraphJerkinessFix {
-    None,
-    RaiseServerTickRate,
-    UseUrgentMeasurementReadings,
-}
-
-/// <summary>
 /// Each statistic is null when it is not available. isValuesInPercent says whether the values are
 /// percentages.
 /// </summary>

@@ -341,7 +341,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
 
                     // The state kept in isToggleAutoRangeButtonOn while no button existed is
                     // carried over to the new button.
-                    controlGrid.SetElementStateByIndex(controlGrid.ElementCount - 1, isToggleAutoRangeButtonOn ? ToggleButton.State.On : ToggleButton.State.Off);
+                    controlGrid.SetElementStateByIndex(controlGrid.ElementCount - 1, isToggleAutoRangeButtonOn ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
 
                     // New elements are always appended, so the button is moved from the end into
                     // its reserved slot.
@@ -756,7 +756,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
             {
                 return isToggleAutoRangeButtonOn;
             }
-            return (controlGrid.GetElementStateByIndex<ToggleButton.State>(ToggleAutoRangeButtonIndex) == ToggleButton.State.On);
+            return (controlGrid.GetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(ToggleAutoRangeButtonIndex) == TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
         set
         {
@@ -766,7 +766,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
             }
             else
             {
-                controlGrid.SetElementStateByIndex<ToggleButton.State>(ToggleAutoRangeButtonIndex, value ? ToggleButton.State.On : ToggleButton.State.Off);
+                controlGrid.SetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(ToggleAutoRangeButtonIndex, value ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
             }
         }
     }
@@ -791,14 +791,14 @@ public class GraphSite : MonoBehaviour, IGraphSite {
             {
                 // The clicked button's own state is reported first. Then every registered update
                 // callback runs against the element at the same index.
-                click(controlGrid.GetElementStateByIndex<ToggleButton.State>(index) == ToggleButton.State.On);
+                click(controlGrid.GetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(index) == TeldeTix.Widgets.Primitives.ToggleButton.State.On);
 
                 for (int i = 0; i < toggleButtonUpdateCallbacks.Count; i++)
                 {
                     ToggleButtonUpdateDelegate value = toggleButtonUpdateCallbacks[i];
                     if (value != null)
                     {
-                        bool isOn = (controlGrid.GetElementStateByIndex<ToggleButton.State>(i) == ToggleButton.State.On);
+                        bool isOn = (controlGrid.GetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(i) == TeldeTix.Widgets.Primitives.ToggleButton.State.On);
                         // This holds the state before the callback runs, so the grid is only
                         // written when the callback actually flips it.
                         bool isOnWasChanged = isOn;
@@ -807,12 +807,12 @@ public class GraphSite : MonoBehaviour, IGraphSite {
 
                         if (isOn != isOnWasChanged)
                         {
-                            controlGrid.SetElementStateByIndex<ToggleButton.State>(i, isOn ? ToggleButton.State.On : ToggleButton.State.Off);
+                            controlGrid.SetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(i, isOn ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
                         }
                         // A null text from the callback means the button keeps its current text.
                         if (newText != null)
                         {
-                            controlGrid.ConfigureElementByIndex(i, new GridToggleButtonElement<Index>.Parameters { main = new PushButton.Parameters { Text = newText } });
+                            controlGrid.ConfigureElementByIndex(i, new GridToggleButtonElement<Index>.Parameters { main = new TeldeTix.Widgets.Primitives.PushButton.Parameters { Text = newText } });
                         }
 
                     }
@@ -824,7 +824,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
         controlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(p);
 
         // The element was just appended, so it is the last index.
-        controlGrid.SetElementStateByIndex(controlGrid.ElementCount - 1, defaultState ? ToggleButton.State.On : ToggleButton.State.Off);
+        controlGrid.SetElementStateByIndex(controlGrid.ElementCount - 1, defaultState ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
         // While the auto-range button sits at the end of the grid or the end of a short first row,
         // it is moved back behind the new button. In that case the new callback is inserted before
         // the auto-range button's null placeholder.
@@ -858,7 +858,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
         GridPushButtonElement<Index>.Parameters p = GetPushButtonParameters(text, onClickHandler);
         // An always-enabled button stays clickable even when GUI input is disabled. Otherwise
         // clickability follows the current GUI input state.
-        p.main.Clickability = alwaysEnabled ? ButtonClickability.Always : ButtonClickability.InputState;
+        p.main.Clickability = alwaysEnabled ? ButtonClickability.AlwaysClickable : ButtonClickability.Inheritable;
         controlGrid.AddElementWithDefaultKey<GridPushButtonElement<Index>, GridPushButtonElement<Index>.Parameters>(p);
         // Push buttons take the same slot handling as toggle buttons. They get a null callback so
         // that callback indices stay aligned with grid indices.
@@ -895,7 +895,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
                     {
                         // "Grid" parameters include cross-element settings:
                         extra = new GridPushButtonElement<K>.Parameters.Extra { Click = click },
-                        main = new PushButton.Parameters // the "root" sub-element parameters
+                        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters // the "root" sub-element parameters
                         {
                             Text = text,
                             // Default (or "normal") state parameters:
@@ -906,7 +906,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
                             HoverBackgroundTexture = Resources.Load<Texture2D>("gui/MainMenu/MMBottomButtonOver")
                         }
                     },
-                extra = new ToggleButton.Parameters.Extra
+                extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra
                 {
                     IconSelected = Resources.Load<Texture>("gui/bulb_on"),
                     TextColorSelected = Color.white
@@ -926,7 +926,7 @@ public class GraphSite : MonoBehaviour, IGraphSite {
         {
             // "Grid" parameters include cross-element settings:
             extra = new GridPushButtonElement<K>.Parameters.Extra { Click = click },
-            main = new PushButton.Parameters // the "root" sub-element parameters
+            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters // the "root" sub-element parameters
             {
                 Text = text,
                 // Default (or "normal") state parameters:

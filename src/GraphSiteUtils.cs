@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TeldeTix.UnityEngine;
-using TeldeTix.Utils.Runtime;
 using UnityEngine;
 
 public static class GraphSiteUtils

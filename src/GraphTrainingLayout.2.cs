@@ -548,7 +548,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         PageDataEntry pageDataEntry = FindPageDataEntry(pageId);
         // Null or Unknown status leaves NeedsUpdating set, so the item is retried on the next
         // refresh.
-        if (pageDataEntry.ProductStatus == null || pageDataEntry.ProductStatus == ProductStatus.Unknown)
+        if (pageDataEntry.ProductStatus == null || pageDataEntry.ProductStatus == ProductStatus.Pending)
         {
             return;
         }
@@ -614,7 +614,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         PageDataEntry pageDataEntry = FindPageDataEntry(pageId);
         if (pageDataEntry.ProductStatus != null)
         {
-            if (pageDataEntry.ProductStatus != ProductStatus.Unknown)
+            if (pageDataEntry.ProductStatus != ProductStatus.Pending)
             {
                 return;
             }

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using DialogWindowUtils;
+using static DialogWindowUtils;
 using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Alive.Links;
@@ -14,7 +14,7 @@ using TeldeTix.Links;
 using TeldeTix.Project;
 using TeldeTix.Session;
 using TeldeTix.SessionPlayback;
-using DefaultFontProvider = Calc.DefaultFontProvider;
+using static Calc;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 using Resources = TeldeTix.Resources;
 
@@ -65,7 +65,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 		MovementErrorAlert.Enabled = sessionPlaybackDataProvider == null;
 
 		//This little hack makes sure we at least record all of the data from the alive.
-		Time.fixedDeltaTime = 0.0166f;
+		TeldeTix.Time.fixedDeltaTime = 0.0166f;
 
 		sessionTimer = new StopWatch();
 

@@ -1,17 +1,12 @@
 using UnityEngine;
 using System;
-using VacuumShaders.CurvedWorld;
 using System.Collections.Generic;
-using Uniject;
-using RhythmicallyRhymedRhododendron;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Project;
 using static GUIUtilities;
-using Calc = TeldeTix.Calculations;
-using UniExtensions;
-using DialogWindowUtils;
+using static DialogWindowUtils;
 using KeyValuePair = System.Collections.Generic.KeyValuePair<string, string>;
 using DeviceStatusExtras = GraphLayoutBase.DeviceStatusExtras;
 
@@ -238,8 +233,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
 				if (IgnoreStatusAlerts) {
 					// OR-ing the complement of these two flags sets every other ignore bit, so
 					// during a recording with alerts ignored only movement and
-					// respiration-coherence problems still count.
-					si_flags |= ~(StatusAlert.StatusIgnoreFlags.IgnoreMovement | StatusAlert.StatusIgnoreFlags.IgnoreRespirationCoherence);
+					// respiration-coherence (licence and online service) problems still count.
+					si_flags |= ~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError);
 				}
 				if (sessionPauseHandle != null) {
 					si_flags |= StatusAlert.StatusIgnoreFlags.IgnoreSession;
@@ -247,8 +242,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			}
 			else {
 				// When not recording, every ignore bit except IgnoreRespirationCoherence is set,
-				// so only respiration-coherence status is reported.
-				si_flags = ~StatusAlert.StatusIgnoreFlags.IgnoreRespirationCoherence;
+				// so only respiration-coherence (online service) status is reported.
+				si_flags = ~StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError;
 			}
 
 			StatusAlert.StatusIgnoreFlags mask = StatusAlert.GetStatusIgnoreMask (si_flags);
@@ -289,7 +284,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 		else
 		{
 			// playback sessionPlaybackDataProvider
-			StatusAlert.StatusIgnoreFlags si_flags = ~(StatusAlert.StatusIgnoreFlags.IgnoreMovement | StatusAlert.StatusIgnoreFlags.IgnoreRespirationCoherence);
+			StatusAlert.StatusIgnoreFlags si_flags = ~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError);
 			int status = StatusAlert.GetStatus(si_flags);
 			string statusDesc = StatusAlert.GetStatusString(si_flags);
 			StatusAlert.StatusIgnoreFlags ignoreMask = StatusAlert.GetStatusIgnoreMask (si_flags);
@@ -311,15 +306,15 @@ public partial class GraphTrainingLayout : MonoBehaviour
 					DialogWindow.Type licenseMessageBoxType;
 					// With this exact mask the box offers only OK, which shuts the application
 					// down. Otherwise Cancel also appears and returns to the main menu.
-					if (ignoreMask == ~StatusAlert.StatusIgnoreFlags.IgnoreMovement)
+					if (ignoreMask == ~StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus)
 						licenseMessageBoxType = DialogWindow.Type.OK;
 					else
-						licenseMessageBoxType = DialogWindow.Type.OKCancel;
+						licenseMessageBoxType = DialogWindow.Type.YesNo;
 					
 					licenseStatusAlert = new MessageBox(new MessageBoxParameters() { Caption = StatusAlert.GetDeviceString(si_flags), Text = statusDesc,
 						DialogWindowType = licenseMessageBoxType, TextAlignment = TextAnchor.MiddleCenter, Action = (DialogWindow.ButtonType btn) => {
 							licenseStatusAlert = null;
-							if(btn == DialogWindow.ButtonType.OK) {
+							if(btn == DialogWindow.ButtonType.OK || btn == DialogWindow.ButtonType.Yes) {
 								// OK - shut down application
 								SVClient.ShutDown();
 							}
@@ -384,9 +379,9 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			// The appearing animation slows down: speed drops by the acceleration each frame. It
 			// ends when speed reaches zero or the percent reaches 1, and the percent then snaps to
 			// 1.
-			bottomGraphsVisibilityPercent += bottomGraphsSlidingSpeedPercent * Time.deltaTime;
+			bottomGraphsVisibilityPercent += bottomGraphsSlidingSpeedPercent * UnityEngine.Time.deltaTime;
 			
-			bottomGraphsSlidingSpeedPercent -= bottomGraphsSlidingAccelerationPercent * Time.deltaTime;
+			bottomGraphsSlidingSpeedPercent -= bottomGraphsSlidingAccelerationPercent * UnityEngine.Time.deltaTime;
 			
 			if (bottomGraphsSlidingSpeedPercent <= 0f || bottomGraphsVisibilityPercent >= 1f)
 			{
@@ -403,9 +398,9 @@ public partial class GraphTrainingLayout : MonoBehaviour
 		{
 			// The disappearing animation speeds up. Once it reaches 0, the bottom controls are
 			// disabled so they stop drawing.
-			bottomGraphsVisibilityPercent -= bottomGraphsSlidingSpeedPercent * Time.deltaTime;
+			bottomGraphsVisibilityPercent -= bottomGraphsSlidingSpeedPercent * UnityEngine.Time.deltaTime;
 			
-			bottomGraphsSlidingSpeedPercent += bottomGraphsSlidingAccelerationPercent * Time.deltaTime;
+			bottomGraphsSlidingSpeedPercent += bottomGraphsSlidingAccelerationPercent * UnityEngine.Time.deltaTime;
 			
 			if (bottomGraphsVisibilityPercent <= 0f)
 			{
@@ -466,7 +461,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			if (showSuggestion && suggestionText.Length != 0) {
 				ShowSuggestion();
 			} else if (suggestionWnd != null) {
-				if (!showSuggestion || hideSuggestionTime < Time.realtimeSinceStartup) {
+				if (!showSuggestion || hideSuggestionTime < UnityEngine.Time.realtimeSinceStartup) {
 					HideSuggestion();
 				}
 			}
@@ -533,9 +528,9 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			
 		// Each flag is true only when the mask equals that exact complement, so at most one of the
 		// four can be true.
-		bool ignoreMovements = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreSignalQuality);
-		bool ignoreStatusMessages = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreMovement);
-		bool ignoreCoherenceMessages = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreRespirationCoherence);
+		bool ignoreMovements = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreDevice);
+		bool ignoreStatusMessages = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus);
+		bool ignoreCoherenceMessages = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError);
 		bool ignoreInvalidDataMessages = (mask == ~StatusAlert.StatusIgnoreFlags.IgnoreSession);
 
 		DialogWindow.Type dlgType = DialogWindow.Type.NoButtons;
@@ -613,7 +608,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 				}
 
 				// Invalid-data messages open non-modal. All other status alerts block input.
-				statusAlertWnd = GUIUtilities.Instance.MessageBox (StatusAlert.GetDeviceString(statusIgnoreFlags), statusText, dlgType, ignoreInvalidDataMessages ? DialogWindowModalityClass.Normal : DialogWindowModalityClass.Modal, false);
+				statusAlertWnd = GUIUtilities.Instance.MessageBox (StatusAlert.GetDeviceString(statusIgnoreFlags), statusText, dlgType, ignoreInvalidDataMessages ? DialogWindowModalityClass.Normal : DialogWindowModalityClass.High, false);
 				if (dlgType == DialogWindow.Type.CustomButtons) {
 					if (!String.IsNullOrEmpty(restartButtonText) && !String.IsNullOrEmpty(disableSCLButtonText)) {
 						statusAlertWnd.SetButtons(new ButtonAttributes[] {new ButtonAttributes {Text = restartButtonText, Id = DeviceStatusExtras.RestartOption},
@@ -647,7 +642,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			// The page stays interactive only while no movement alert shows, the mask is not the
 			// coherence one, and the pause is user-initiated or the mask is the session one.
 			currentPageObject.Enabled = !MovementErrorAlert.IsShown &&
-				(statusIgnoreMask != ~StatusAlert.StatusIgnoreFlags.IgnoreRespirationCoherence) &&
+				(statusIgnoreMask != ~StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError) &&
 				(userInitiatedPause || statusIgnoreMask == ~StatusAlert.StatusIgnoreFlags.IgnoreSession);
 		}
 

@@ -3,14 +3,9 @@ using UnityEngine;
 using VacuumShaders.Fragmentum;
 using TeldeTix;
 using TeldeTix.Project;
-using AVProVideo;
 using Event = UnityEngine.Event;
-using Flow;
-using TeldeTix.LogUploader;
-using TeldeTix.GamePlay;
 using System.Collections.Generic;
 using TeldeTix.SessionPlayback;
-using TeldeTix.EmWaveSession;
 
 public partial class GraphTrainingLayout : MonoBehaviour {
 
@@ -330,7 +325,7 @@ public partial class GraphTrainingLayout : MonoBehaviour {
 		if (statusAlertWnd != null) {
 			DialogWindow.ButtonType result = statusAlertWnd.Value;
 
-			if (result != DialogWindow.ButtonType.Undefined) {
+			if (result != DialogWindow.ButtonType.Unknown) {
 				// The value id decides the follow-up action. It is read regardless of which button
 				// was pressed.
 				string statusAlertWndValueId = (string)statusAlertWnd.ValueId;
@@ -360,7 +355,7 @@ public partial class GraphTrainingLayout : MonoBehaviour {
 
 		if(confirmationWnd != null) {
 			DialogWindow.ButtonType result = confirmationWnd.Value;
-			if (result != DialogWindow.ButtonType.Undefined) {
+			if (result != DialogWindow.ButtonType.Unknown) {
 				// The window is cleared before acting, so the answer is handled only once.
 				confirmationWnd.Close();
 				confirmationWnd = null;
@@ -377,7 +372,7 @@ public partial class GraphTrainingLayout : MonoBehaviour {
 
 		if(openReviewConfirmationDlg != null) {
 			DialogWindow.ButtonType result = openReviewConfirmationDlg.Value;
-			if (result != DialogWindow.ButtonType.Undefined) {
+			if (result != DialogWindow.ButtonType.Unknown) {
 				// The primary also notifies the server, so other displays close their copy of the
 				// dialog.
 				CloseOpenSessionReviewDialog();

@@ -4,9 +4,7 @@ using System.Reflection;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Biofeedback.Guid;
 using TeldeTix.Compat.UnityEngine;
-using TeldeTix.DomainReload;
 using UnityEngine;
 
 public partial class GraphTrainingLayout : MonoBehaviour
@@ -354,7 +352,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         float x = (mainGraphRect.x + mainGraphRect.width) - rightPadding - size.width;
         if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Hidden)
             toggleBottomGraphsVisibilityButton.Position = new Vector2(x, Screen.height - size.height - 5);
-        else if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Visible)
+        else if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Normal)
             toggleBottomGraphsVisibilityButton.Position = new Vector2(x, Screen.height - hrvRect.height + 5);
         else if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Disappearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing)
         {
@@ -512,7 +510,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
                 // The registration dialog is created once and reused; while it is open, a repeated
                 // selection with a known status other than 0 falls back to another page and closes
                 // it.
-                registrationDialog = GUIUtilities.Instance.MessageBox(string.Empty, "Checking Registration of Advanced Graphing...\n\nIf you do not see a trial or registration window appear please minimize " + TeldeTix.Project.Config.Current.ProductName + " or check the task bar at the bottom of your computer screen for the trial or activation window.", DialogWindow.Type.NoButtons, GUIUtilities.DialogWindowModalityClass.Normal, stackable: false);
+                registrationDialog = GUIUtilities.Instance.MessageBox(string.Empty, "Checking Registration of Advanced Graphing...\n\nIf you do not see a trial or registration window appear please minimize " + TeldeTix.Project.Config.Current.ProductName + " or check the task bar at the bottom of your computer screen for the trial or activation window.", DialogWindow.Type.NoButtons, GUIUtilities.DialogWindowModalityClass.Normal, false);
                 registrationDialog.ParentRect = mainRect;
             }
             else if (pageDataEntry.ProductStatus.HasValue && pageDataEntry.ProductStatus.Value != 0)
@@ -604,8 +602,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
             {
                 forceBottomGraphsVisibility = null;
             }
-            else if (SVClient.instance.DeviceExists(DeviceKinds.GP8) && isEmgPage &&
-                gp8HRSourceOptions != null && gp8HRSourceOptions.GetCurrentOptionValue(GP8HRSourceOptions.Options.GP8HRSource.ToString()) == hrOptions[2])
+            else if (SVClient.instance.DeviceExists("GP8") && isEmgPage &&
+                gp8HRSourceOptions != null && gp8HRSourceOptions.GetCurrentOptionValue(GP8HRSourceOptions.Options.GP8HRSource.ToString()) == "BVP - GP8")
             {
                 forceBottomGraphsVisibility = null;
             }
@@ -718,7 +716,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         // hide bottom graphs if requested
         if (forceBottomGraphsVisibility == null)
         {
-            if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Visible)
+            if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Normal)
             {
                 HideBottomGraphs();
                 toggleBottomGraphsVisibilityButton.Toggle();
@@ -737,7 +735,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
                     // choice they are restored.
                     if (pageDataEntry.HidesBottomGraphsByDefault
                         || sessionPlaybackDataProvider == null
-                        && SVClient.instance.DeviceExists(DeviceKinds.GP8) &&
+                        && SVClient.instance.DeviceExists("GP8") &&
                         (currentPage == PageEnum.PageSkinConductance ||
                         currentPage == PageEnum.PageSCLStability ||
                         currentPage == PageEnum.PageTemperature ||
@@ -748,7 +746,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
                         currentPage == PageEnum.PageRespirationSimple ||
                         currentPage == PageEnum.PageRespirationFull))
                     {
-                        if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Visible)
+                        if (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Normal)
                         {
                             HideBottomGraphs();
                             toggleBottomGraphsVisibilityButton.Toggle();
@@ -761,7 +759,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
                             RestoreBottomGraphs();
                             toggleBottomGraphsVisibilityButton.Toggle();
                         }
-                        else if (userChoseToHideBottomGraphs == true && (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Visible))
+                        else if (userChoseToHideBottomGraphs == true && (bottomGraphsVisibilityState == BottomGraphsVisibilityState.Appearing || bottomGraphsVisibilityState == BottomGraphsVisibilityState.Normal))
                         {
                             HideBottomGraphs();
                             toggleBottomGraphsVisibilityButton.Toggle();

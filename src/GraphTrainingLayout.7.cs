@@ -11,93 +11,19 @@ using TeldeTix.Links;
 using TeldeTix.SessionPlayback;
 using UnityEngine.Profiling;
 using TeldeTix.Alive.Links.Enumeration;
-using TeldeTix.CanonicalCommands;
 using TeldeTix.Collections;
 using TeldeTix.Session;
-using TeldeTix.Messages;
-using static TeldeTix.Biofeedback.Extensions.MeasurementExtensions;
-using static DialogWindowUtils.MessageBoxUtils;
-using static TeldeTix.JsonExtensions;
-using static SVData.BiosignalsDeviceObject.CalibrationState;
-using static SVData.BiosignalsDeviceObject.STATUS;
-using static SVData.BiosignalsDeviceObject.SYSTEMSTATE;
-using static GraphTrainingLayout.GenericDevice;
-using static UnitsData;
-using static UnityUtils.RawImageUtils;
 using static GraphLayoutBase;
 using static GraphTrainingPageBase;
 using ArgumentMap = System.Collections.Generic.Dictionary<string, object>;
-using static DialogWindowUtils.CheckBoxUtils;
 using static GraphTrainingPageGroupTraining;
-using static DorvolioCSharpLib.Property_Access;
-using static TeldeTix.Biofeedback.Commands;
-using TeldeTix.Fitness;
-using TeldeTix.Biofeedback.Exceptions;
-using static TeldeTix.Coaching.Commands;
-using static TeldeTix.Alive.Utils.EmptyObject;
-using static TeldeTix.Alive.Messages.Commands.SetLicenseKey;
-using TeldeTix.Alive.Users;
-using TeldeTix.Fitness.Biofeedback;
-using TeldeTix.Links.Plug;
-using static TeldeTix.Biofeedback.Commands.ListMeasurements;
-using static TeldeTix.Commands.Load;
-using static TeldeTix.Commands.Save;
-using static TeldeTix.Commands.SwapGraphingMeasurements;
 using static TeldeTix.SessionPlayback.DefaultSessionPlaybackDataProvider;
-using static TeldeTix.Biofeedback.Commands.GetDeviceStatus;
-using static GraphTrainingLayout.AccumulatedScore;
-using static TeldeTix.Biofeedback.Commands.GetMeasurementsData;
-using Epoch = TeldeTix.SignalToNoiseRatio.Epoch;
 using ChannelIndex2 = TeldeTix.FeedbackChannelNumber;
-using static SessionEventHelper;
-using TeldeTix.QuickStart;
 using UnityEngine.UI;
-using static TeldeTix.Biofeedback.Extensions.DeviceExtensions;
-using static TeldeTix.Calibration.DeviceControlState;
-using static TeldeTix.Dorvolio.DorvolioExtensions;
-using static SynchronousActionHelper;
-using static UnityUtils.TextUtils;
-using static TeldeTix.Localization.Extensions.LocalizationMetaDataExtensions;
-using Ease.UI;
-using static DummyInternal;
-using DorvolioCSharpLib;
-using static TeldeTix.Alive.Links.BiosignalsDevice;
-using static TeldeTix.Alive.Links.Support.AliveUtils;
-using static TeldeTix.Biofeedback.Extensions.GenericDeviceExtensions;
 using TeldeTix.Alive;
-using TeldeTix.Alive.Links.Point;
-using static TeldeTix.Persistence.FileHelper;
-using TeldeTix.Persistence;
-using SessionReviewEntryFilter = SessionLibrary.SessionReviewEntryFilter;
-using static GraphTrainingLayout.SessionLoadHelper;
-using static TeldeTix.Biofeedback.Commands.FeedbackChannelCommandHelper;
-using static TeldeTix.Biofeedback.Commands.FeedbackChannelCommandHelper.ISelectionFeedback;
-using TeldeTix.Ease.Links;
-using TeldeTix.Ease.Organizer;
-using TeldeTix.Links.Display;
-using TeldeTix.Messages.Hosting;
-using TeldeTix.Organizer.Domain;
 using ExpandoObject = System.Dynamic.ExpandoObject;
-using TeldeTix.Fitness.Display;
-using static VisualizerState;
 using TeldeTix.Activation;
-using TeldeTix.Organizer;
-using TeldeTix.Hosting;
-using SponsorStatus = TeldeTix.Organizer.SponsorStatus;
-using TeldeTix.Session.Biofeedback;
 using static System.Diagnostics.Debug;
-using static ExternalDisplayHelper;
-using static DotNetUtils.TypeExtensions;
-using static DotNetUtils.ArrayExtensions;
-using static TeldeTix.Links.System.Display;
-using static TeldeTix.Links.System.Multimedia;
-using static DotNetUtils.SetExtensions;
-using static TeldeTix.Activation.Entities.Definition;
-using OrganizerSponsorStatus = TeldeTix.Organizer.SponsorStatus;
-using TeldeTix.Links.System;
-using static TeldeTix.EventExtensions;
-using static UnityEngineExtensions;
-using TeldeTix.Activation.Entities;
 
 public partial class GraphTrainingLayout : MonoBehaviour
 {
@@ -374,15 +300,15 @@ public partial class GraphTrainingLayout : MonoBehaviour
             return preferredSuitablePage;
         
         // This fallback scans PageEnum in declaration order and takes the first value that is
-        // neither Noop nor already ignored. Reordering the enum therefore changes which page
+        // neither None nor already ignored. Reordering the enum therefore changes which page
         // appears when the preferred page cannot be built.
         foreach(PageEnum pageId in Enum.GetValues(typeof (PageEnum)))
         {
-            if (pageId != PageEnum.Noop && !ingnoredPageIdsSet.Contains(pageId))
+            if (pageId != PageEnum.None && !ingnoredPageIdsSet.Contains(pageId))
             	return pageId;
         }
 
-        // This is reached only when every value except Noop is in the ignored set. Since Count is
+        // This is reached only when every value except None is in the ignored set. Since Count is
         // itself an enum value, it is returned from the loop if it is not ignored, so the caller
         // must treat Count as "nothing left to try".
         return PageEnum.Count;

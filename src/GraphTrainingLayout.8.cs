@@ -10,7 +10,7 @@ using TeldeTix.Project;
 using TeldeTix.Session;
 using TeldeTix.SessionPlayback;
 using TeldeTix.UnityEngine;
-using RTLSupport;
+using static RTLSupport;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -87,7 +87,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
     float tabHeight = 24f;
 
     string commentsTextInputText = "";
-    TextControl commentsTextField = TextControl.CreateTextField("UserCommentInput", true);
+    RTLSupport.TextControl commentsTextField = RTLSupport.TextControl.CreateTextField("UserCommentInput", true);
 
     TeldeTix.UnityEngine.GUIStyle addCommentLabelStyle = new TeldeTix.UnityEngine.GUIStyle();
 
@@ -173,7 +173,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         // force a refresh of pacer rate display according to whether or not timer is active
         // note, we pause the timer only after the cooldown elapsed
 
-        UtilLinkProperty llb = breathRateModeSwitchTimer.IsPaused ? UtilLinkProperty.Percent3Result : UtilLinkProperty.BreathPacerRate;
+        UtilLinkProperty llb = breathRateModeSwitchTimer.IsPaused ? UtilLinkProperty.BreathRate : UtilLinkProperty.BreathPacerRate;
         ILinkProperty lp = ((ILinkPropertyProvider<UtilLinkProperty>)sv).FindLinkProperty(llb);
 
         if (lp != null)
@@ -186,15 +186,15 @@ public partial class GraphTrainingLayout : MonoBehaviour
 
     private void OnUtilLinkPropertyUpdated(UtilLinkProperty link, ILinkProperty linkProperty, LinkPropertyUpdateFlags flags)
     {
-        if (link != UtilLinkProperty.BreathPacerRate && link != UtilLinkProperty.Percent3Result)
+        if (link != UtilLinkProperty.BreathPacerRate && link != UtilLinkProperty.BreathRate)
             return;
 
         // Only one source drives the pacer box at a time: the pacer rate while the cooldown timer
-        // runs, Percent3Result once it is paused. Updates from the other source are ignored so the
+        // runs, BreathRate once it is paused. Updates from the other source are ignored so the
         // two never fight over PacerText.
         if (breathRateModeSwitchTimer.IsPaused && link == UtilLinkProperty.BreathPacerRate)
             return;
-        if (!breathRateModeSwitchTimer.IsPaused && link == UtilLinkProperty.Percent3Result)
+        if (!breathRateModeSwitchTimer.IsPaused && link == UtilLinkProperty.BreathRate)
             return;
 
         // A result update without a value leaves the previous text on screen rather than blanking
@@ -375,7 +375,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
         {
             // Real time is used, so the hide deadline still passes while Time.timeScale is paused
             // or scaled.
-            hideSuggestionTime = Time.realtimeSinceStartup + suggestionShowDuration;
+            hideSuggestionTime = UnityEngine.Time.realtimeSinceStartup + suggestionShowDuration;
             suggestionWnd = GUIUtilities.Instance.MessageBox(string.Empty, suggestionText, DialogWindow.Type.NoButtons, GUIUtilities.DialogWindowModalityClass.Low, false);
             suggestionText = "";
             suggestionShowDuration = 0.0f;
@@ -858,7 +858,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
             return realDevice.GetDataChannel(measurementId);
         }
 
-        public ISpectralDataChannel GetSpectralDataChannel(string measurementId)
+        public TeldeTix.Data.ISpectralDataChannel GetSpectralDataChannel(string measurementId)
         {
             return realDevice.GetSpectralDataChannel(measurementId);
         }

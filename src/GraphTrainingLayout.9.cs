@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System;
 using System.Collections.Generic;
-using Flow;
 using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Biofeedback;

@@ -497,7 +497,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
     DropdownListButton newGraphButton; // no Visibility
     DropdownListButton openSessionReviewButton; // no Visibility
 
-    ActiveUser.DifficultyLevel lastDifficultyLevel = ActiveUser.DifficultyLevel.None; // no Visibility
+    ActiveUser.DifficultyLevel lastDifficultyLevel = new ActiveUser.DifficultyLevel(); // no Visibility
     string lastStatusDescription = ""; // no Visibility
 
     GraphTrainingLayout.LayoutFlags layoutFlags;
@@ -548,7 +548,6 @@ public partial class GraphTrainingLayout : MonoBehaviour
     private Dictionary<PageEnum, PageDataEntry> pageData;
     private Dictionary<PageEnum, List<PageEnum>> submenus;
 
-    public static GraphTrainingLayout instance;
 
     StopWatch breathRateModeSwitchTimer;
     bool behaviourStarted;

@@ -5,7 +5,6 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using UnityEngine.UI;
-using UniExtensions;
 
 
 [PrimaryFeedbackChannel("EMG")]
@@ -270,7 +269,7 @@ public class GraphTrainingPage2ChannelEMG : GraphTrainingPioneerPage
     var secondaryBr = graphFactory.NewMultiLineGraph(secondaryBrConfig);
     // The temperature graph type follows the client's scale at build time; NeedsReload rebuilds
     // the page when that scale changes.
-    var secondaryTempConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TSecondaryC : MultiUserGraphConfig.Type.TSecondaryF).Value;
+    var secondaryTempConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary).Value;
     secondaryTempConfig.SingleLineColor = new Color(138 / 255f, 209 / 255f, 238 / 255f, 1);
     var secondaryTemp = graphFactory.NewMultiLineGraph(secondaryTempConfig);
     var secondarySCLConfig = graphFactory.GetMultiUserGraphConfig(MultiUserGraphConfig.Type.SCLSecondary).Value;

@@ -57,7 +57,7 @@ public class GraphTrainingPageBFBLibTest : GraphTrainingPageBase
         legendItemTextStyle.alignment = TextAnchor.MiddleLeft;
 
         legendBackground =
-            SVClient.instance.GraphColorScheme == SVClient.GraphColorSchemeT.Standard
+            SVClient.instance.GraphColorScheme == GraphColorSchemes.SchemeType.Standard
                 ? TeldeTix.Resources.Load<Texture>("gui/ColorSchemes/Standard/single_number_bg")
                 : TeldeTix.Resources.Load<Texture>("gui/ColorSchemes/HighContrast/single_number_bg");
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 
 [PrimaryFeedbackChannel("BVPRange")]

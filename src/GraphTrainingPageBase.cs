@@ -10,10 +10,8 @@ using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Biofeedback;
 using TeldeTix.Collections;
-using TeldeTix.Common;
 using TeldeTix.Data;
 using TeldeTix.Diagnostics;
-using TeldeTix.Utility;
 
 using Comment = System.String;
 

@@ -5,7 +5,6 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Extensions;
-using SVClient = TeldeTix.SVClientUnity;
 using TeldeTix.SessionPlayback;
 using UnityEngine.SceneManagement;
 
@@ -79,7 +78,7 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
         {
             if (SVClient.instance.DeviceExists("GP8"))
             {
-                hrSourceOptions = new GP8HRSourceOptions();
+                hrSourceOptions = new GP8HRSourceOptions(SVClient.instance.mAdvancedGraphing);
             }
             else if (SVClient.instance.DeviceExists("IFEEL"))
             {
@@ -92,7 +91,7 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
 
         // The Celsius setting picks the skin temperature config once at construction. A later
         // change in the scale is reported through NeedsReload rather than handled live.
-        MultiUserGraphConfig.Type skinTempConfigType = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.SkinTempCelsiusPrimary : MultiUserGraphConfig.Type.SkinTempPrimary;
+        MultiUserGraphConfig.Type skinTempConfigType = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusPrimary : MultiUserGraphConfig.Type.TemperatureFahrenheitPrimary;
         bool hasEMG = false;
 
         // Create the graphs
@@ -108,8 +107,8 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
             topLeftIncludedGraphs.Add(MultiUserGraphConfig.Type.SpO2Secondary);
         }
         topLeftIncludedGraphs.Add(MultiUserGraphConfig.Type.ArousalActivationSecondary);
-        topLeftGraph = usePlaybackDataProvider ? new CustomGraph(topLeftIncludedGraphs.ToArray(), "CustomGraphsTopLeft", playbackDataProvider, playbackControl, session, out hasEMG, CustomGraph.BVPGraphType.PerBeat) :
-            new CustomGraph(topLeftIncludedGraphs.ToArray(), "CustomGraphsTopLeft", out hasEMG, CustomGraph.BVPGraphType.PerBeat);
+        topLeftGraph = usePlaybackDataProvider ? new CustomGraph(topLeftIncludedGraphs.ToArray(), "CustomGraphsTopLeft", playbackDataProvider, playbackControl, session, ref hasEMG, CustomGraph.BVPGraphType.PerBeat) :
+            new CustomGraph(topLeftIncludedGraphs.ToArray(), "CustomGraphsTopLeft", ref hasEMG, CustomGraph.BVPGraphType.PerBeat);
 
         List<CustomGraph.GraphConfig> topRightIncludedGraphs = new List<CustomGraph.GraphConfig>{
             MultiUserGraphConfig.Type.SmoothnessSecondary,
@@ -123,14 +122,14 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
         {
             topRightIncludedGraphs.Add(MultiUserGraphConfig.Type.SpO2Secondary);
         }
-        topRightGraph = usePlaybackDataProvider ? new CustomGraph(topRightIncludedGraphs.ToArray(), "CustomGraphsTopRight", playbackDataProvider, playbackControl, session, out hasEMG, CustomGraph.BVPGraphType.PerBeat) :
-            new CustomGraph(topRightIncludedGraphs.ToArray(), "CustomGraphsTopRight", out hasEMG, CustomGraph.BVPGraphType.PerBeat);
+        topRightGraph = usePlaybackDataProvider ? new CustomGraph(topRightIncludedGraphs.ToArray(), "CustomGraphsTopRight", playbackDataProvider, playbackControl, session, ref hasEMG, CustomGraph.BVPGraphType.PerBeat) :
+            new CustomGraph(topRightIncludedGraphs.ToArray(), "CustomGraphsTopRight", ref hasEMG, CustomGraph.BVPGraphType.PerBeat);
 
         CustomGraph.GraphConfig[] bottomLeftIncludedGraphs = new CustomGraph.GraphConfig[] {
             MultiUserGraphConfig.Type.RespirationSecondary, MultiUserGraphConfig.Type.AverageHeartRateSecondary, MultiUserGraphConfig.Type.BVPSecondary, MultiUserGraphConfig.Type.SCLSecondary, skinTempConfigType
         };
-        bottomLeftGraph = usePlaybackDataProvider ? new CustomGraph(bottomLeftIncludedGraphs, "CustomGraphsBottomLeft", playbackDataProvider, playbackControl, session, out hasEMG, CustomGraph.BVPGraphType.PerBeat) :
-            new CustomGraph(bottomLeftIncludedGraphs, "CustomGraphsBottomLeft", out hasEMG, CustomGraph.BVPGraphType.PerBeat);
+        bottomLeftGraph = usePlaybackDataProvider ? new CustomGraph(bottomLeftIncludedGraphs, "CustomGraphsBottomLeft", playbackDataProvider, playbackControl, session, ref hasEMG, CustomGraph.BVPGraphType.PerBeat) :
+            new CustomGraph(bottomLeftIncludedGraphs, "CustomGraphsBottomLeft", ref hasEMG, CustomGraph.BVPGraphType.PerBeat);
 
         List<CustomGraph.GraphConfig> bottomRightIncludedGraphs = new List<CustomGraph.GraphConfig> {
             MultiUserGraphConfig.Type.BreathPacerSecondary, MultiUserGraphConfig.Type.AverageHeartRateSecondary, MultiUserGraphConfig.Type.BVPSecondary, MultiUserGraphConfig.Type.SCLSecondary, skinTempConfigType
@@ -148,7 +147,7 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
             if (device != null)
             {
                 bool isUsingEcg = hrSourceOptions.GetCurrentOptionValue(GP8HRSourceOptions.Options.GP8HRSource.ToString()) == "ECG - GP8 Electrodes"
-                                  || new GP8User2HRSourceOptions().GetCurrentOptionValue(GP8HRSourceOptions.Options.GP8HRSource.ToString()) == "ECG - GP8 Electrodes";
+                                  || new GP8User2HRSourceOptions(SVClient.instance.mAdvancedGraphing).GetCurrentOptionValue(GP8HRSourceOptions.Options.GP8HRSource.ToString()) == "ECG - GP8 Electrodes";
                 // EMG is left out while either GP8 user's heart rate source is ECG from the GP8
                 // electrodes.
                 if (!isUsingEcg)
@@ -165,8 +164,8 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
             }
         }
 
-        bottomRightGraph = usePlaybackDataProvider ? new CustomGraph(bottomRightIncludedGraphs.ToArray(), "CustomGraphsBottomRight", playbackDataProvider, playbackControl, session, out hasEMG, CustomGraph.BVPGraphType.OverTime) :
-            new CustomGraph(bottomRightIncludedGraphs.ToArray(), "CustomGraphsBottomRight", out hasEMG, CustomGraph.BVPGraphType.OverTime);
+        bottomRightGraph = usePlaybackDataProvider ? new CustomGraph(bottomRightIncludedGraphs.ToArray(), "CustomGraphsBottomRight", playbackDataProvider, playbackControl, session, ref hasEMG, CustomGraph.BVPGraphType.OverTime) :
+            new CustomGraph(bottomRightIncludedGraphs.ToArray(), "CustomGraphsBottomRight", ref hasEMG, CustomGraph.BVPGraphType.OverTime);
 
         showAllGraphsButton = new PushButton();
         showAllGraphsButton.Title = "Show Hidden Graphs";
@@ -177,8 +176,8 @@ public class GraphTrainingPageCustom : GraphTrainingPageBase
         showAllGraphsButton.Visible = true;
 
 
-        // hasEMG is reassigned by each CustomGraph constructor, so only the bottom-right graph's
-        // value reaches this line. The scale is remembered only in that case.
+        // hasEMG is passed by ref to every CustomGraph constructor, which sets it once any graph
+        // keeps a temperature line. The scale is remembered only in that case.
         temperatureScale = hasEMG ? SVClient.instance.CurrentTemperatureScale : (SVClient.TemperatureScale?)null;
     }
 

@@ -128,8 +128,8 @@ using TeldeTix.SessionPlayback;
             MultiLineGraph emgRaw = graphFactory.NewMultiLineGraph(emgRawConfig);
 
             MultiLineGraph.ConfigSettings skinTempConfig = (SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius
-                                                                ? MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.TempCelsiusSecondary)
-                                                                : MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.TempFahrenheitSecondary)).Value;
+                                                                ? MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.TemperatureCelsiusSecondary)
+                                                                : MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary)).Value;
             skinTempConfig.SingleLineColor = new Color(0.541f, 0.819f, 0.933f);
             MultiLineGraph skinTemp = graphFactory.NewMultiLineGraph(skinTempConfig);
 
@@ -471,8 +471,8 @@ using TeldeTix.SessionPlayback;
                     
                     if (primaryFeedbackIsEMG)
                     {
-                        GP8HRSourceOptions gp8User1HRSourceOptions = new GP8HRSourceOptions();
-                        GP8User2HRSourceOptions gp8User2HRSourceOptions = new GP8User2HRSourceOptions();
+                        GP8HRSourceOptions gp8User1HRSourceOptions = new GP8HRSourceOptions(SVClient.instance.mAdvancedGraphing);
+                        GP8User2HRSourceOptions gp8User2HRSourceOptions = new GP8User2HRSourceOptions(SVClient.instance.mAdvancedGraphing);
 
                         // EMG and this heart-rate source share the GP8 electrodes, so either user
                         // selecting it blocks EMG.

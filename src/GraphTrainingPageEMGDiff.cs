@@ -1,15 +1,10 @@
-using UniExtensions;
-using OldPSSystemClientIFC;
-using PSSystemUIControls;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Plots;
 using TeldeTix.SessionPlayback;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using WindowsInterop;
 using static GraphTrainingPioneerGraphManager;
 
 
@@ -113,7 +108,7 @@ public class GraphTrainingPageEMGDiff : GraphTrainingPioneerPage
         EMG2ndRawGraphConfig.SingleLineColor = new Color(0.541f, 0.819f, 0.933f, 1.0f);
         var EMG2ndRawGraph = graphFactory.NewMultiLineGraph(EMG2ndRawGraphConfig);
 
-        var _2ndTemperatureGraphConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureSecondaryC : MultiUserGraphConfig.Type.TemperatureSecondaryF);
+        var _2ndTemperatureGraphConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary);
         var _2ndTemperatureGraphSetup = _2ndTemperatureGraphConfig.Value;
         _2ndTemperatureGraphSetup.SingleLineColor = new Color(0.541f, 0.819f, 0.933f, 1.0f);
         var _2ndTemperatureGraph = graphFactory.NewMultiLineGraph(_2ndTemperatureGraphSetup);
@@ -345,7 +340,7 @@ public class GraphTrainingPageEMGDiff : GraphTrainingPioneerPage
             var backup = StatusAlert.GetStatusAsPausing();
             // The warning is shown while stopped, or while running under the play status, and
             // needShowWarningMessage makes it appear only once until it is cleared again.
-            if (!sensorExists && (!isRunning || backup == StatusAlert.USING_PLAY_STATUS))
+            if (!sensorExists && (!isRunning || backup == 1))
             {
                 if (needShowWarningMessage)
                 {
@@ -377,7 +372,7 @@ public class GraphTrainingPageEMGDiff : GraphTrainingPioneerPage
             {
                 // When running with the don't-care status, an open warning is closed and the flag
                 // is reset so it can be shown again later.
-                if (backup == StatusAlert.DONT_CARE_STATUS && isRunning)
+                if (backup == -1 && isRunning)
                 {
                     if (emgNotAvailableWarningDialog != null && emgNotAvailableWarningDialog.IsShown)
                     {

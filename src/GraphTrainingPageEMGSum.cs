@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UniExtensions;
 
-using SVClient = TeldeTix.SVClient;
-using SVSession = TeldeTix.SVSession;
-using FeedbackMenu = TeldeTix.FeedbackMenu;
 using FeedbackChannelNumber = TeldeTix.FeedbackChannelNumber;
 
-using DebugUtility = TeldeTix.DebugUtility;
 using DeviceSensorType = TeldeTix.Biofeedback.DeviceSensorType;
 using TeldeTix.Biofeedback;
 using TeldeTix.SessionPlayback;
@@ -43,7 +38,7 @@ public class GraphTrainingPageEMGSum : GraphTrainingPioneerPage
 	static GraphTrainingPioneerPage.Setup GetSuperSetup (GraphFactory graphFactory, out bool usingTemperature, out MultiLineGraph EMGMainGraph)
 	{
 		GraphTrainingPioneerPage.Setup ret = new GraphTrainingPioneerPage.Setup (GraphTrainingPioneerPage.Setup.Default)
-			.Also (s => {
+			.Also ((ref GraphTrainingPioneerPage.Setup s) => {
 				s.AudioVolumeLinkedMeasurement = "GP8EMG2CHSUMP";
 				s.MeasurementClassUserFriendlyName = "EMG";
 
@@ -125,7 +120,7 @@ public class GraphTrainingPageEMGSum : GraphTrainingPioneerPage
 
         // The temperature graph config is chosen by the scale current at build time; a later scale
         // change is caught through NeedsReload rather than by updating this graph.
-        var tmpType = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureSecondaryC : MultiUserGraphConfig.Type.TemperatureSecondaryF;
+        var tmpType = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary;
         lineGraphConfig = MultiUserGraphConfig.Get (tmpType).Value;
         lineGraphConfig.SingleLineColor = new Color(0.541f, 0.819f, 0.933f, 1);
 		MultiLineGraph multiLineGraph_Skin_Temperature = graphFactory.NewMultiLineGraph (lineGraphConfig);
@@ -365,7 +360,7 @@ public class GraphTrainingPageEMGSum : GraphTrainingPioneerPage
 
 					// The dialog opens only while feedback is stopped or its status is unknown,
 					// and needShowWarningMessage limits it to once until reset.
-					if (status == StatusAlert.StatusNotDetermined || isRunning == false) {
+					if (status == 1 || isRunning == false) {
                         if (needShowWarningMessage) {
                             // The dialog is built once and reused; later checks only show it
                             // again.
@@ -393,7 +388,7 @@ public class GraphTrainingPageEMGSum : GraphTrainingPioneerPage
 				}
 				//EMG not accessible and feedback running
 				var pausingStatus = StatusAlert.GetStatusAsPausing ();
-				if (pausingStatus == StatusAlert.StatusIsPausing && isRunning == true && emgNotAvailableWarningDialog != null && emgNotAvailableWarningDialog.IsShown) 
+				if (pausingStatus == -1 && isRunning == true && emgNotAvailableWarningDialog != null && emgNotAvailableWarningDialog.IsShown) 
 				{
 					emgNotAvailableWarningDialog.Hide ();
 					needShowWarningMessage = true;

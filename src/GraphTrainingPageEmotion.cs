@@ -250,7 +250,7 @@ public class GraphTrainingPageEmotion : GraphTrainingPageBase
     public override void PassUpdate()
     {
         // updateTimer grows without bound here, and nothing in this class reads or resets it.
-        updateTimer += Time.deltaTime;
+        updateTimer += UnityEngine.Time.deltaTime;
 
         quadrantGraph.PassUpdate();
     }

@@ -2,7 +2,7 @@ using UnityEngine;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Data;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 
 public class GraphTrainingPageEmotionQuadrantsWithHistory : GraphTrainingPageBase
 {
@@ -357,7 +357,7 @@ public class GraphTrainingPageEmotionQuadrantsWithHistory : GraphTrainingPageBas
     public override void PassUpdate()
     {
         // update the timer by frame-time, to better keep in line with update interval
-        this.updateTimer += Time.deltaTime;
+        this.updateTimer += UnityEngine.Time.deltaTime;
 
         // The most active quadrant is captured before the quadrant graph updates so a change can
         // be detected by comparing against it afterwards.
@@ -377,9 +377,8 @@ public class GraphTrainingPageEmotionQuadrantsWithHistory : GraphTrainingPageBas
             //  Save to the session log
             this.AddComment(quadrantName);
 
-            // The same name goes both to the graph comments and to the session log, with device
-            // info attached.
-            SVClient.instance.SVSessionComment(quadrantName, addDeviceInfo: true);
+            // The same name goes both to the graph comments and to the session log.
+            SVClient.instance.SVSessionComment(quadrantName, true);
         }
 
         // The array channel is read fresh every frame and may be null before a device streams it;

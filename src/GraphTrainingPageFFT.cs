@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TeldeTix.Biofeedback.Extensions;
 
-using SVClient = TeldeTix.Client.SVClient;
-using SVSession = TeldeTix.Models.Session;
 using GUI = UnityEngine.GUI;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 using Colorx = UnityEngine.Color;
@@ -382,7 +380,7 @@ public class GraphTrainingPageFFT : GraphTrainingPageBase {
 			new Colorx (0.624f, 0.957f, 0.298f, 1), new Colorx (0.003f, 0.557f, 0.173f, 1));
 
 		if (playbackDataProvider != null) {
-			smoothnessRatioBarGraph.Run (startTime: 0);
+			smoothnessRatioBarGraph.Run (0);
 			smoothnessRatioBarGraph.Pause ();
 		}
 
@@ -1029,10 +1027,10 @@ public class GraphTrainingPageFFT : GraphTrainingPageBase {
 		bool ok = base.Start (startTime);
 
 		if (ok && playbackDataProvider == null) {
-			absHRGraph.Run (startTime: startTime);
-			FFTGraph.Run (startTime: 0);
+			absHRGraph.Run (startTime);
+			FFTGraph.Run (0);
 			for (int i = 0; i < bottomLeftGraphs.Length; ++i)
-				(bottomLeftGraphs [i] as IRunnableGraph).Run (startTime: startTime);
+				(bottomLeftGraphs [i] as IRunnableGraph).Run (startTime);
 			// Heartbeat comments are added only while the per-beat BVP graph exists; Stop removes
 			// the handler.
 			if (bvpPerBeatGraph != null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using TeldeTix;
 using TeldeTix.Biofeedback;
+using DeviceSensorConfigurationOptions = TeldeTix.Biofeedback.DeviceSensorConfigurationOptions;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.SessionPlayback;
 using TeldeTix.Widgets.Primitives;
@@ -247,7 +248,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             main = new GridPushButtonElement<K>.Parameters
             {
                 extra = new GridPushButtonElement<K>.Parameters.Extra { Click = click },
-                main = new PushButton.Parameters
+                main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                 {
                     Text = text,
                     NormalIcon = Resources.Load<Texture>("gui/bulb_off"),
@@ -257,7 +258,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
                     HoverBackgroundTexture = Resources.Load<Texture2D>("gui/MainMenu/MMBottomButtonOver")
                 }
             },
-            extra = new ToggleButton.Parameters.Extra
+            extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra
             {
                 IconSelected = Resources.Load<Texture>("gui/bulb_on"),
                 TextColorSelected = Color.white
@@ -270,7 +271,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
         // each button together with its graph and in the same order. The toggle's new state is
         // read back from the grid rather than flipped here.
         bool oldVisible = items[buttonIndex].graph.Visible;
-        items[buttonIndex].graph.Visible = graphControlGrid.GetElementStateByIndex<ToggleButton.State>(buttonIndex) == ToggleButton.State.On;
+        items[buttonIndex].graph.Visible = graphControlGrid.GetElementStateByIndex<TeldeTix.Widgets.Primitives.ToggleButton.State>(buttonIndex) == TeldeTix.Widgets.Primitives.ToggleButton.State.On;
 
         // Sensors are only acquired and released for live data. In session review, nothing is read
         // from the device.
@@ -317,7 +318,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
                 {
                     main = new GridPushButtonElement<Index>.Parameters
                     {
-                        main = new PushButton.Parameters { Enabled = false }
+                        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters { Enabled = false }
                     }
                 });
         }
@@ -327,7 +328,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             {
                 main = new GridPushButtonElement<Index>.Parameters
                 {
-                    main = new PushButton.Parameters
+                    main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                     {
                         Enabled = true
                     }
@@ -418,8 +419,8 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
         // The temperature graph type is fixed here from the current scale. NeedsReload reports
         // when that scale has changed since.
         MultiUserGraphConfig.Type tempGraphType = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ?
-            MultiUserGraphConfig.Type.TemperatureSecondaryCelsius :
-            MultiUserGraphConfig.Type.TemperatureSecondaryFahrenheit;
+            MultiUserGraphConfig.Type.TemperatureCelsiusSecondary :
+            MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary;
 
         AvailableLiveSensorTypes availableLiveSensorTypes = AvailableLiveSensorTypes.Collect(SVClient.instance);
 
@@ -457,9 +458,9 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             GridToggleButtonElement<Index>.Parameters toggleButtonParams = GetGraphVisibilityToggleButtonParameters<Index>(lineGraph.LabelText,
                 OnGraphVisibilityToggleButtonClick);
 
-            graphControlGrid.AddElementWithDefaultKey(toggleButtonParams);
+            graphControlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(toggleButtonParams);
 
-            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), ToggleButton.State.On);
+            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
 
         lineGraph = playbackDataProvider != null ?
@@ -474,9 +475,9 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             GridToggleButtonElement<Index>.Parameters toggleButtonParams = GetGraphVisibilityToggleButtonParameters<Index>(lineGraph.LabelText,
                 OnGraphVisibilityToggleButtonClick);
 
-            graphControlGrid.AddElementWithDefaultKey(toggleButtonParams);
+            graphControlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(toggleButtonParams);
 
-            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), ToggleButton.State.On);
+            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
 
         lineGraph = playbackDataProvider != null ?
@@ -491,9 +492,9 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             GridToggleButtonElement<Index>.Parameters toggleButtonParams = GetGraphVisibilityToggleButtonParameters<Index>(lineGraph.LabelText,
                 OnGraphVisibilityToggleButtonClick);
 
-            graphControlGrid.AddElementWithDefaultKey(toggleButtonParams);
+            graphControlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(toggleButtonParams);
 
-            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), ToggleButton.State.On);
+            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
 
         lineGraph = playbackDataProvider != null ?
@@ -512,9 +513,9 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             GridToggleButtonElement<Index>.Parameters toggleButtonParams = GetGraphVisibilityToggleButtonParameters<Index>(lineGraph.LabelText,
                 OnGraphVisibilityToggleButtonClick);
 
-            graphControlGrid.AddElementWithDefaultKey(toggleButtonParams);
+            graphControlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(toggleButtonParams);
 
-            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), ToggleButton.State.On);
+            graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), TeldeTix.Widgets.Primitives.ToggleButton.State.On);
         }
 
         this.items = items.ToArray();
@@ -532,7 +533,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
                 if (lastVisible == this.items.Length) { lastVisible = i; }
             }
 
-            graphControlGrid.SetElementStateByIndex((Index)i, this.items[i].graph.Visible ? ToggleButton.State.On : ToggleButton.State.Off);
+            graphControlGrid.SetElementStateByIndex((Index)i, this.items[i].graph.Visible ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
 
             // In review mode no sensor is acquired, so ReleaseDeviceSensor and Destroy find
             // nothing to release.
@@ -548,7 +549,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             {
                 main = new GridPushButtonElement<Index>.Parameters
                 {
-                    main = new PushButton.Parameters { Enabled = false }
+                    main = new TeldeTix.Widgets.Primitives.PushButton.Parameters { Enabled = false }
                 }
             };
             graphControlGrid.ConfigureElementByIndex((Index)lastVisible, buttonParams);
@@ -559,7 +560,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
             {
                 this.items[i].graph.Visible = true;
                 PlayerPrefs.DeleteKey(GetItemPrefName(this.items[i]));
-                graphControlGrid.SetElementStateByIndex((Index)i, ToggleButton.State.On);
+                graphControlGrid.SetElementStateByIndex((Index)i, TeldeTix.Widgets.Primitives.ToggleButton.State.On);
                 if (playbackDataProvider == null)
                 {
                     AcquireDeviceSensor(this.items[i].sensorType);
@@ -614,7 +615,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
         const float totalHeightPercent = 0.04f;
 
         Rect graphControlGridRect = contentRect;
-        graphControlGridRect.height = (float)Math.Floor(totalHeightPercent * contentRect.height);
+        graphControlGridRect.height = (float)System.Math.Floor(totalHeightPercent * contentRect.height);
         // Screen.height minus a GUI y converts between top-down GUI coordinates and bottom-up
         // screen coordinates.
         graphControlGridRect.y = Screen.height - contentRect.yMax;
@@ -636,7 +637,7 @@ public class GraphTrainingPageGroupTraining : GraphTrainingPageBase
         Rect graphRect = contentRect;
         // The remaining height is split evenly between visible graphs. Math.Max avoids dividing by
         // zero when none is visible.
-        graphRect.height = (float)Math.Floor((Screen.height - contentRect.y - (origin.y + graphControlGridRect.height)) / Math.Max(numVisible, 1));
+        graphRect.height = (float)System.Math.Floor((Screen.height - contentRect.y - (origin.y + graphControlGridRect.height)) / System.Math.Max(numVisible, 1));
         graphRect.y = Screen.height - (origin.y + graphControlGridRect.height);
 
         bool originYSet = false;

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using SVMath;
-using MathExtensions;
-using FloatExtensions;
-using UnityExtensions;
 using SessionPlayback = TeldeTix.SessionPlayback;
 
 
@@ -31,20 +27,20 @@ public class GraphTrainingPageHFOverOther : GraphTrainingPioneerPage
             CellValueNumberDecimalPlaces = 2,
             TableCells = new Dictionary<Cell, GraphTrainingPioneerGraphManager.Setup.TableCell>()
             {
-                { Cell.User1Starting, null },
-                { Cell.User1Max, null },
-                { Cell.User2Max, null },
-                { Cell.User1Baseline, null },
-                { Cell.User1Target, null },
-                { Cell.User1Min, null },
-                { Cell.User2Min, null },
-                { Cell.User1Current, null },
-                { Cell.User2Current, null },
-                { Cell.User1PercentTarget, null },
-                { Cell.User2PercentTarget, null },
-                { Cell.User1Average, null },
-                { Cell.User2Average, null },
-                { Cell.AudioOptions, null },
+                { Cell.User1Starting, default },
+                { Cell.User1Max, default },
+                { Cell.User2Max, default },
+                { Cell.User1Baseline, default },
+                { Cell.User1Target, default },
+                { Cell.User1Min, default },
+                { Cell.User2Min, default },
+                { Cell.User1Current, default },
+                { Cell.User2Current, default },
+                { Cell.User1PercentTarget, default },
+                { Cell.User2PercentTarget, default },
+                { Cell.User1Average, default },
+                { Cell.User2Average, default },
+                { Cell.AudioOptions, default },
             },
         };
 

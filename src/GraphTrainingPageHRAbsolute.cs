@@ -1,10 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using SVMath;
-using MathExtensions;
-using FloatExtensions;
-using UnityExtensions;
 using SessionPlayback = TeldeTix.SessionPlayback;
 
 [PrimaryFeedbackChannel("HRV")]

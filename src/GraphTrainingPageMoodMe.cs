@@ -24,7 +24,7 @@ public class GraphTrainingPageMoodMe : GraphTrainingPageBase
 		// The temperature graph type follows the client's scale when the page is built;
 		// NeedsReload reports when that scale changes later.
 		var fbIDString = SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ?
-			MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFarenheitSecondary;
+			MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary;
 		var layoutCalled = false;
 
 		topGraph = new CustomGraph(new CustomGraph.GraphConfig[]
@@ -62,7 +62,7 @@ public class GraphTrainingPageMoodMe : GraphTrainingPageBase
 		toggleCameraImageVisibility.AutoFitsByWidth = false;
 		toggleCameraImageVisibility.AutoFitsByHeight = true;
 
-		moodMeGO = (GameObject)UnityEngine.Object.Instantiate(Resources.Load("MoodMe"));
+		moodMeGO = (GameObject)UnityEngine.Object.Instantiate(UnityEngine.Resources.Load("MoodMe"));
 		if (moodMeGO != null)
 		{
 			// The EventSystem bundled in the prefab is switched on only when the scene lacks one,
@@ -463,9 +463,9 @@ public class GraphTrainingPageMoodMe : GraphTrainingPageBase
 		{
 			if (base.Enabled != value)
 			{
-				// Disabling hides the contents only when every status alert except Normal is
+				// Disabling hides the contents only when every status alert except the licence one is
 				// ignored; otherwise the page stays visible and only passes the disabled state on.
-				if (!value && StatusAlert.GetStatusIgnoreMask(StatusAlert.StatusIgnoreFlags.All ^ StatusAlert.StatusIgnoreFlags.Normal) == (StatusAlert.StatusIgnoreFlags.All ^ StatusAlert.StatusIgnoreFlags.Normal))
+				if (!value && StatusAlert.GetStatusIgnoreMask(StatusAlert.StatusIgnoreFlags.IgnoreAll ^ StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus) == (StatusAlert.StatusIgnoreFlags.IgnoreAll ^ StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus))
 				{
 					showContents = false;
 					toggleCameraImageVisibility.Visible = false;

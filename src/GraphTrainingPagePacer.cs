@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using LineGraphTraining;
+using static LineGraphTraining;
 using TeldeTix;
 
 /// <summary>

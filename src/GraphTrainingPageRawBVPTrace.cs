@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using LineGraphTraining;
+using static LineGraphTraining;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
@@ -95,9 +95,9 @@ public class GraphTrainingPageRawBVPTrace: GraphTrainingPageBase {
 			} else {
 				processedBVPGraph=AdvancedLineGraph.Create(graphGameObject,SVClient.instance.GenericDevice);
 			}
-			GraphLine.ConfigSettings ecgFilteredSettings=
-					new GraphLine.ConfigSettings() {
-						Markers=GraphLine.Markers.AllowedWith(new MarkerAttributes() {
+			LineGraphTraining.GraphLine.ConfigSettings ecgFilteredSettings=
+					new LineGraphTraining.GraphLine.ConfigSettings() {
+						Markers=LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes() {
 								TransformValue=((v) => (Mathf.Round(60f/v))),
 							}),
 						LineWidth=3,
@@ -129,7 +129,7 @@ public class GraphTrainingPageRawBVPTrace: GraphTrainingPageBase {
 			// The settings object is reused for the baseline and threshold lines; only the color
 			// and markers change, so these two lines show no beat markers.
 			ecgFilteredSettings.LineColor=Color.magenta;
-			ecgFilteredSettings.Markers=GraphLine.Markers.NotAllowed;
+			ecgFilteredSettings.Markers=LineGraphTraining.GraphLine.Markers.NotAllowed;
 			processedBVPGraph.AddLine("GP8ECGFILTERED_BASELINE","Raw Pulse Data Not Available",ecgFilteredSettings);
 
 			ecgFilteredSettings.LineColor=Color.yellow;
@@ -180,12 +180,12 @@ public class GraphTrainingPageRawBVPTrace: GraphTrainingPageBase {
 		} else {
 			rawBVPTraceGraph=AdvancedLineGraph.Create<BVPTraceGraph>(graphGameObject,SVClient.instance.GenericDevice);
 		}
-		GraphLine.ConfigSettings rawBVPSettings=
-				new GraphLine.ConfigSettings() {
+		LineGraphTraining.GraphLine.ConfigSettings rawBVPSettings=
+				new LineGraphTraining.GraphLine.ConfigSettings() {
 					LineWidth=3,
 					LineRenderMode=GraphLineBase.RenderMode.GL,
 					DisabledLineTintColor=rawBVPTraceGraph.DisabledGUITintColor,
-					Markers=GraphLine.Markers.AllowedWith(new MarkerAttributes() {
+					Markers=LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes() {
 								TransformValue=((v) => (Mathf.Round(60f/v))),
 							})
 				};

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using TeldeTix;
 using TeldeTix.Biofeedback;
+using DeviceSensorConfigurationOptions = TeldeTix.Biofeedback.DeviceSensorConfigurationOptions;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Collections;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 using TeldeTix.UnityEngine;
 using TeldeTix.Widgets.Primitives;
-using TeldeTix.Widgets.Primitives.Extensions;
 using UnityEngine;
 using Index = TeldeTix.Widgets.Primitives.Index;
 
@@ -535,7 +535,7 @@ public class GraphTrainingPageRelativeChange : GraphTrainingPageBase
     private void AddItemToGraphControlGrid(Item item)
     {
         GridToggleButtonElement<Index>.Parameters graphVisibilityToggleButtonParameters = GetGraphVisibilityToggleButtonParameters<Index>(item.name, OnGraphVisibilityToggleButtonClick);
-        graphControlGrid.AddElementWithDefaultKey(graphVisibilityToggleButtonParameters);
+        graphControlGrid.AddElementWithDefaultKey<GridToggleButtonElement<Index>, GridToggleButtonElement<Index>.Parameters>(graphVisibilityToggleButtonParameters);
         graphControlGrid.SetElementStateByIndex((Index)(graphControlGrid.ElementCount - 1), TeldeTix.Widgets.Primitives.ToggleButton.State.On);
     }
 
@@ -930,7 +930,7 @@ public class GraphTrainingPageRelativeChange : GraphTrainingPageBase
         Rect graphRect = contentRect;
         // For example, with a total height of 600, 3 rows and a margin of 10, each graph is
         // floor((600 - 20) / 3) = 193 high.
-        graphRect.height = Mathf.Floor((totalHeight - (Math.Max(numRows, 1) - 1) * margin) / Math.Max(numRows, 1));
+        graphRect.height = Mathf.Floor((totalHeight - (System.Math.Max(numRows, 1) - 1) * margin) / System.Math.Max(numRows, 1));
         graphRect.y = Screen.height - (graphOrigin.y + graphControlGridRect.height + graphControlGridRect.height / 4f) + margin;
 
         bool first = false;

@@ -256,7 +256,7 @@ public class GraphTrainingPageRespirationBeltFull : GraphTrainingPageBase
 			rawECGBVPGraph.LabelText = "BVP/ECG";
 		}
 
-		var temperatureGraphConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureC : MultiUserGraphConfig.Type.TemperatureF).Value;
+		var temperatureGraphConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusSecondary : MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary).Value;
 		temperatureGraphConfig.XAxisLength = 90;
 
 		if (playbackDataProvider != null)

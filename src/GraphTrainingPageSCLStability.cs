@@ -39,7 +39,7 @@ public class GraphTrainingPageSCLStability : GraphTrainingPioneerPage
 
 
         var SCLStabilityPercentToTargetBarGraph = InstantiateGraph<BarGraphTraining>(
-            objectName: "SCL Stability Current To SCL Stability Target Percent Bar Graph");
+            "SCL Stability Current To SCL Stability Target Percent Bar Graph");
         SCLStabilityPercentToTargetBarGraph.AxisMin = new Vector2(0f, 0);
         SCLStabilityPercentToTargetBarGraph.AxisMax = new Vector2(1, 100);
         SCLStabilityPercentToTargetBarGraph.LabelText = "SCL Stability % To Target";
@@ -83,7 +83,7 @@ public class GraphTrainingPageSCLStability : GraphTrainingPioneerPage
         multiGraph2, // Needed for 2 users
         multiGraphAuto2 //Needed for HomeVersion
     },
-        currentFeedbackChannel: graphFactory.CurrentFeedback
+        graphFactory.CurrentFeedback
             );
 
             // For two users the table widens to 5 cells per row and the cells are reordered.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using TeldeTix.Extensions;
 
 /// <summary>
 /// Shows one large auto-ranged graph chosen from configTypes and loads the matching feedback

@@ -176,8 +176,8 @@ public class GraphTrainingPageSkinConductance : GraphTrainingPioneerPage
 				// The temperature graph type follows the current scale, which is why NeedsReload
 				// watches for a scale change.
 				var temperatureGraphConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius
-					? MultiUserGraphConfig.Type.WorkplaceCelsiusTemperatureSecondary
-					: MultiUserGraphConfig.Type.WorkplaceFahrenheitTemperatureSecondary).Value;
+					? MultiUserGraphConfig.Type.TemperatureCelsiusSecondary
+					: MultiUserGraphConfig.Type.TemperatureFahrenheitSecondary).Value;
 				temperatureGraphConfig.SingleLineColor = new Color(0.541f, 0.819f, 0.933f, 1.0f);
 
 				var temperatureGraph = graphFactory.NewMultiLineGraph(temperatureGraphConfig);				

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Math = System.Math;
 using UnityEngine;
 using TeldeTix;
+using SessionPlayback = TeldeTix.SessionPlayback;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using Resources = TeldeTix.Resources;
@@ -233,7 +234,7 @@ public class GraphTrainingPageSkinSweatWithHeartRate : GraphTrainingPageBase
 		legendItemTextStyle.clipping = TextClipping.Overflow;
 		legendItemTextStyle.alignment = TextAnchor.MiddleLeft;
 
-		legendBackground = SVClient.instance.GraphColorScheme == SVClient.GraphColorSchemeType.Standard
+		legendBackground = SVClient.instance.GraphColorScheme == GraphColorSchemes.SchemeType.Standard
 			? Resources.Load<Texture>("gui/ColorSchemes/Standard/single_number_bg")
 			: Resources.Load<Texture>("gui/ColorSchemes/HighContrast/single_number_bg");
 		legendItemBulletStyle.normal.background = Resources.Load<Texture2D>("gui/white");

@@ -1,6 +1,7 @@
 #pragma warning disable 0618
 using UnityEngine;
 using TeldeTix;
+using SessionPlayback = TeldeTix.SessionPlayback;
 using TeldeTix.Biofeedback.Extensions;
 
 /// <summary>
@@ -36,7 +37,7 @@ public class GraphTrainingPageSmoothness : GraphTrainingPageBase
         smoothnessGraph = playbackDataProvider != null ? 
             SmoothnessGraph.Create(lineGraphRoot, playbackDataProvider, playbackControl, new LineGraphTraining.ConfigSettings(LineGraphTraining.ConfigSettings.Default) { AllowComments = true }) : 
             SmoothnessGraph.Create(lineGraphRoot, SVClient.instance.GenericDevice);
-		smoothnessGraph.LabelText = Project.Config.Current.SmoothnessWordingCapitalized;
+		smoothnessGraph.LabelText = TeldeTix.Project.Config.Current.SmoothnessWordingCapitalized;
         smoothnessGraph.DrawBorder = false;
 		smoothnessGraph.ShowYAxisLabelsOnTheRight = true;
 		smoothnessGraph.CommentsMinimalInterval = 1f;
@@ -53,7 +54,7 @@ public class GraphTrainingPageSmoothness : GraphTrainingPageBase
 		toggleBottomGraphVisibilityButton.ButtonKind = ToggleButton.Kind.UpDown;
 
         heartRateGraph = playbackDataProvider != null ?
-            HeartRateGraph.Create(parent, "Heart Rate Line Graph", HeartRateGraph.Measurement.Smooth, playbackDataProvider, playbackControl) :
+            HeartRateGraph.Create(parent, "Heart Rate Line Graph", HeartRateGraph.Measurement.Smooth, playbackDataProvider, playbackControl, LineGraphTraining.ConfigSettings.Default) :
             HeartRateGraph.Create(parent, "Heart Rate Line Graph", HeartRateGraph.Measurement.Smooth, SVClient.instance.GenericDevice);
 		heartRateGraph.AxisMin = new Vector2(0f, 50f);
 		heartRateGraph.AxisMax = new Vector2(120f, 90f);

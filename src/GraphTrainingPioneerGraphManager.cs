@@ -1617,8 +1617,8 @@ public class GraphTrainingPioneerGraphManager
       // Appearing moves visibilityPercent up while the speed falls by the acceleration each
       // second. The slide ends when the speed reaches zero or the part is fully shown. Either way
       // the percent snaps to exactly 1 and the page is laid out again from scratch.
-      optionalPagePartsStates[n].visibilityPercent += optionalPagePartsStates[n].slidingSpeedPercent * Time.deltaTime;
-      optionalPagePartsStates[n].slidingSpeedPercent -= setup.OptionalPagePartSlidingAccelerationPercent * Time.deltaTime;
+      optionalPagePartsStates[n].visibilityPercent += optionalPagePartsStates[n].slidingSpeedPercent * UnityEngine.Time.deltaTime;
+      optionalPagePartsStates[n].slidingSpeedPercent -= setup.OptionalPagePartSlidingAccelerationPercent * UnityEngine.Time.deltaTime;
       if (optionalPagePartsStates[n].slidingSpeedPercent <= 0 || optionalPagePartsStates[n].visibilityPercent >= 1)
       {
         optionalPagePartsStates[n].slidingSpeedPercent = 0;
@@ -1636,8 +1636,8 @@ public class GraphTrainingPioneerGraphManager
       // Disappearing starts at speed a and speeds up by a each second, so it leaves faster than it
       // arrives. Only reaching 0 ends the slide. After that the part's graphs are made invisible
       // and the page is laid out again without them.
-      optionalPagePartsStates[n].visibilityPercent -= optionalPagePartsStates[n].slidingSpeedPercent * Time.deltaTime;
-      optionalPagePartsStates[n].slidingSpeedPercent += setup.OptionalPagePartSlidingAccelerationPercent * Time.deltaTime;
+      optionalPagePartsStates[n].visibilityPercent -= optionalPagePartsStates[n].slidingSpeedPercent * UnityEngine.Time.deltaTime;
+      optionalPagePartsStates[n].slidingSpeedPercent += setup.OptionalPagePartSlidingAccelerationPercent * UnityEngine.Time.deltaTime;
       if (optionalPagePartsStates[n].visibilityPercent <= 0)
       {
         optionalPagePartsStates[n].slidingSpeedPercent = 0;

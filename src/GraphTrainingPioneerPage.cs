@@ -7,9 +7,8 @@ using TeldeTix.Activation;
 using TeldeTix.Biofeedback;
 using TeldeTix.Data;
 using TeldeTix.Diagnostics;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
-using DisplayCell = TeldeTix.Display.UI.ReviewGraphsPage.Cell;
 using Range = TeldeTix.Math.Range;
 
 public class GraphTrainingPioneerPage : GraphTrainingPageBase
@@ -553,7 +552,7 @@ public class GraphTrainingPioneerPage : GraphTrainingPageBase
         if (setup.PrimaryGraph.Instance2 != null)
             setup.PrimaryGraph.Instance2.AllowYAxisSelectionAdjusting = !InputLocked;
 
-        updateTimer += Time.deltaTime;
+        updateTimer += UnityEngine.Time.deltaTime;
 
         // Level syncing and baseline setup run every frame in live mode only. In review mode the
         // level cells have already been removed by AddMissingTableCells.

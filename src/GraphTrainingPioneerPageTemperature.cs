@@ -55,7 +55,7 @@ public class GraphTrainingPageTemperature : GraphTrainingPioneerPage
 		graphFactory.ConfigureSetup(ref setup);
 
 		// Bar Graphs
-		var primaryConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureC : MultiUserGraphConfig.Type.TemperatureF)
+		var primaryConfig = MultiUserGraphConfig.Get(SVClient.instance.CurrentTemperatureScale == SVClient.TemperatureScale.Celsius ? MultiUserGraphConfig.Type.TemperatureCelsiusPrimary : MultiUserGraphConfig.Type.TemperatureFahrenheitPrimary)
 		.Value;
 		primaryConfig.LegendShown = MultiLineGraph.Legend.Shown.WhenApplicable;
 		primaryConfig.AllowComments = true;
@@ -96,7 +96,7 @@ public class GraphTrainingPageTemperature : GraphTrainingPioneerPage
 		}
 
 		// Secondary Graphs
-		var outputSensors = AvailableLiveSensorTypes.Collect(TeldeTix.SVClient.instance);
+		var outputSensors = AvailableLiveSensorTypes.Collect(SVClient.instance);
 
 		var secondaryTempConfig = MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.TemperatureAutoSecondary)
 			.Value;

@@ -1,7 +1,7 @@
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.SessionPlayback;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.Biofeedback.Extensions;
 using UnityEngine;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.UnityEngine;
-using Calc;
+using static Calc;
 using System.Text.RegularExpressions;
 
 public class IFeelBluetoothConnectionDialog

@@ -10,7 +10,7 @@ public class LIM_Hit_Zode : ZodiacProjectorRMFX {
 		
 		// Only duration timing is supported. Any other timing type destroys this effect before
 		// setup.
-		if (RMFXCore.EffectTimingType.DURATION != timing.timingType) {
+		if (EffectTimingRMFX.TimingType.Duration != timing.timingType) {
 			Destroy(gameObject);
 			return;
 		}

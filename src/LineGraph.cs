@@ -1,7 +1,7 @@
 using System;
 using TeldeTix.Data;
 using TeldeTix.Diagnostics;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 
 using UnityEngine;

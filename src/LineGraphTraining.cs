@@ -5,7 +5,7 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Collections;
 using TeldeTix.Data;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -1465,7 +1465,7 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
                 }
                 UrgentMeasurementReading.Mode previousMode = urgentMeasurementReadingMode;
                 urgentMeasurementReadingMode = value;
-                if (recording && RenreTor.instance != null && RenreTor.instance.IsConnected())
+                if (recording && SVClient.instance != null && SVClient.instance.IsConnected())
                 {
                     // The old subscription is removed before the new one is added, so a line never
                     // gets two handlers for the same reading.
@@ -1485,7 +1485,7 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
                             graphLines[i].DataPointsSorted = false;
                             if (previousMode == UrgentMeasurementReading.Mode.None)
                             {
-                                RenreTor.instance.SubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
+                                SVClient.instance.SubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
                             }
                             else if (previousMode == UrgentMeasurementReading.Mode.UseDeviceTime)
                             {
@@ -1507,7 +1507,7 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
                         {
                             LiveDataGraphLine liveDataGraphLine = (LiveDataGraphLine)graphLines[j];
                             graphLines[j].DataPointsSorted = true;
-                            RenreTor.instance.UnsubscribeToUrgentMeasurement(graphLines[j].MeasurementID, OnUrgentMeasurement);
+                            SVClient.instance.UnsubscribeToUrgentMeasurement(graphLines[j].MeasurementID, OnUrgentMeasurement);
                             if (previousMode == UrgentMeasurementReading.Mode.UseDeviceTime)
                             {
                                 liveDataGraphLine.Device.ScalarDataChannelEvents[graphLines[j].MeasurementID].Updated -= OnDataChannelUpdate;
@@ -2046,12 +2046,12 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
         }
         // The urgent subscriptions are removed while recording is still true, which is the
         // condition under which they were made.
-        if (recording && urgentMeasurementReadingMode != 0 && RenreTor.instance != null && RenreTor.instance.IsConnected() && GenericDevice != null)
+        if (recording && urgentMeasurementReadingMode != 0 && SVClient.instance != null && SVClient.instance.IsConnected() && GenericDevice != null)
         {
             for (int i = 0; i < graphLines.Count; i++)
             {
                 LiveDataGraphLine liveDataGraphLine = (LiveDataGraphLine)graphLines[i];
-                RenreTor.instance.UnsubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
+                SVClient.instance.UnsubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
                 if (urgentMeasurementReadingMode == UrgentMeasurementReading.Mode.UseDeviceTime)
                 {
                     liveDataGraphLine.Device.ScalarDataChannelEvents[graphLines[i].MeasurementID].Updated -= OnDataChannelUpdate;
@@ -2328,11 +2328,11 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
             float x = rangedPosition.x;
             // The dashed line runs from the graph bottom in pixel coordinates and stops short of
             // the label's lower edge.
-            DrawVerticalDashedLine(lineGraphRect.x + lineGraphRect.width * x, lineGraphRect.y, lineGraphRect.y + lineGraphRect.height - (rect.y + rect.height), commentLineSegmentSize, commentLineSegmentSpacing, lineColor);
+            DrawVerticalDashedLine(lineGraphRect.x + lineGraphRect.width * x, lineGraphRect.y, lineGraphRect.y + lineGraphRect.height - (rect.y + rect.height), commentLineSegmentSize, commentLineSegmentSpacing, lineColor, true);
         }
     }
 
-    public void AddComment(string commentText, float timeStamp)
+    public void AddComment(string commentText, float timeStamp = -1f)
     {
         AddMarker(new Marker
         {
@@ -2956,7 +2956,7 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
     /// Considers visible lines only. A line matches when it has all included flags and none of the
     /// excluded ones.
     /// </summary>
-    protected bool HasGraphLinesWithYAxisFlags(GraphLineBase.AxisFlags flagsIncluded, GraphLineBase.AxisFlags flagsExcluded = GraphLineBase.AxisFlags.None)
+    protected bool HasGraphLinesWithYAxisFlags(GraphLineBase.AxisFlags flagsIncluded, GraphLineBase.AxisFlags flagsExcluded = 0)
     {
         for (int i = 0; i < graphLines.Count; i++)
         {
@@ -3266,13 +3266,13 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
             result.DataPointsSorted = GenericDevice == null || urgentMeasurementReadingMode == UrgentMeasurementReading.Mode.None;
             result.YAxisAutoRangeEnabled = yAxisRangeMode == AxisRangeMode.Auto;
             result.YAxisFlipped = YAxisFlipped;
-            if (recording && urgentMeasurementReadingMode != 0 && RenreTor.instance != null && RenreTor.instance.IsConnected() && liveDataGraphLine != null)
+            if (recording && urgentMeasurementReadingMode != 0 && SVClient.instance != null && SVClient.instance.IsConnected() && liveDataGraphLine != null)
             {
                 if (!isNoDataMessageVisible.HasValue)
                 {
                     isNoDataMessageVisible = true;
                 }
-                RenreTor.instance.SubscribeToUrgentMeasurement(result.MeasurementID, OnUrgentMeasurement);
+                SVClient.instance.SubscribeToUrgentMeasurement(result.MeasurementID, OnUrgentMeasurement);
                 if (urgentMeasurementReadingMode == UrgentMeasurementReading.Mode.UseDeviceTime)
                 {
                     liveDataGraphLine.Device.ScalarDataChannelEvents[result.MeasurementID].Updated += OnDataChannelUpdate;
@@ -3865,13 +3865,13 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
         }
         recording = true;
         totalPauseDuration = 0f;
-        if (urgentMeasurementReadingMode != 0 && RenreTor.instance != null && RenreTor.instance.IsConnected() && GenericDevice != null)
+        if (urgentMeasurementReadingMode != 0 && SVClient.instance != null && SVClient.instance.IsConnected() && GenericDevice != null)
         {
             isNoDataMessageVisible = true;
             for (int i = 0; i < graphLines.Count; i++)
             {
                 LiveDataGraphLine liveDataGraphLine = (LiveDataGraphLine)graphLines[i];
-                RenreTor.instance.SubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
+                SVClient.instance.SubscribeToUrgentMeasurement(graphLines[i].MeasurementID, OnUrgentMeasurement);
                 if (urgentMeasurementReadingMode == UrgentMeasurementReading.Mode.UseDeviceTime)
                 {
                     liveDataGraphLine.Device.ScalarDataChannelEvents[graphLines[i].MeasurementID].Updated += OnDataChannelUpdate;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.Biofeedback.Extensions;
 
 /// <summary>
@@ -39,7 +40,7 @@ public abstract class MMComponentFactory
 				currentPageObject = null;
 			}
 			// Setting None only tears down the current page; PageObject then stays null.
-			if(currentPage != MainMenuNav.MMPage.None)
+			if(currentPage != MainMenuNav.MMPage.Unknown)
 			{
 				currentPageObject = CreatePage(currentPage);
 				// CreatePage may return null (unlisted page, or a subclass filter), in which case
@@ -173,7 +174,7 @@ public abstract class MMComponentFactory
     /// </summary>
     static MMComponentFactory()
     {
-        TeldeTix.Calc.DefaultFontProvider.FontSchemeChanged += OnCurrentFontSchemeChanged;
+        Calc.DefaultFontProvider.FontSchemeChanged += OnCurrentFontSchemeChanged;
     }
 }
 

@@ -92,7 +92,7 @@ public partial class MMHPIComponentFactory : MMComponentFactory
             // Position the radio buttons.
             float buttonsTop = textRect.y + textRect.height + 20;
             float backgroundTop = this.buttonBackgroundRect.y;
-            float bh = this.buttonHeightPercent * screenHeightMM;
+            float bh = buttonHeightPercent * screenHeightMM;
 
             // Caps the buttons' top so the whole stack of radio buttons ends at or above the top
             // of the button background.
@@ -132,7 +132,7 @@ public partial class MMHPIComponentFactory : MMComponentFactory
             {
 				// Once the dialog returns any result other than InProcess it is dropped, allowing
 				// the about button to open it again.
-				if (aboutWnd.Value != DialogWindow.ButtonType.InProcess)
+				if (aboutWnd.Value != DialogWindow.ButtonType.Unknown)
 				{
 	                aboutWnd = null;
 				}

@@ -172,6 +172,13 @@ public abstract partial class MMPageBase
 																{
 																	return 0;
 																}
+
+	/// <summary>
+	/// A page without parts has nothing to show or hide, so the base ignores the set.
+	/// </summary>
+	public virtual void											SetShownParts(IEnumerable<object> parts)
+																{
+																}
 	
 	public virtual bool											IsPartEntirelyVisible(object part)
 																{

@@ -2,12 +2,12 @@ using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.UnityEngine;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 
-using LUI;
 
 public class MMPageChooseUser : MMPageBase
 {
@@ -172,10 +172,10 @@ public class MMPageChooseUser : MMPageBase
                 float seconds = 2.0f;
                 // Despite its name this holds the deadline, not the elapsed time: start time plus
                 // two seconds.
-                float elapsedTime = Time.realtimeSinceStartup + seconds;
+                float elapsedTime = UnityEngine.Time.realtimeSinceStartup + seconds;
                 while (!SVClient.instance.GetUserListReturned())
                 {
-                    if (Time.realtimeSinceStartup > elapsedTime)
+                    if (UnityEngine.Time.realtimeSinceStartup > elapsedTime)
                     {
                         break;
                     }
@@ -198,7 +198,7 @@ public class MMPageChooseUser : MMPageBase
 
         searchBoxMagnifierImage = TeldeTix.Resources.Load<Texture>("gui/MainMenu/magnifying-glass");
         searchBoxClearButton = new RollButton(RollButton.Type.Default, "");
-        searchBoxClearButton.SetImages("gui/MainMenu/symbol-x", "gui/MainMenu/symbol-x");
+        searchBoxClearButton.SetImages("gui/MainMenu/symbol-x", "gui/MainMenu/symbol-x", false);
 
         // The array is indexed by UserButtonEnum, so Count must stay last in that enum and every
         // value below it needs a button assigned here before layout or drawing reads it.
@@ -587,7 +587,7 @@ public class MMPageChooseUser : MMPageBase
             // and is then centred again in the content area.
             float newHeight = buttonHeight + margin + textHeight + margin + margin;
             backgroundImageRect.height = newHeight;
-            backgroundImageRect = Calc.AlignRectInRect(backgroundImageRect, mainContentRect, Calc.Align.CenterCenter, new Vector2(0, 0));
+            backgroundImageRect = Calc.AlignRectInRect(backgroundImageRect, mainContentRect, Calc.Align.CenterCenter, new Vector2(0, 0), true);
 
             scrollRect = Calc.SizeRectInRect(backgroundImageRect, scrollPercentBackgroundX, scrollPercentBackgroundY, Calc.Align.CenterCenter, new Vector2(0.0f, 0.0f));
 
@@ -702,7 +702,7 @@ public class MMPageChooseUser : MMPageBase
 
         DialogWindow.ButtonType statusDialogResult = statusDialog.GUIWindow();
         // The action is cleared once it runs, so each dialog result reaches it only once.
-        if (statusDialogAction != null && statusDialogResult != DialogWindow.ButtonType.No_Button_Type)
+        if (statusDialogAction != null && statusDialogResult != DialogWindow.ButtonType.Unknown)
         {
             statusDialogAction(statusDialogResult);
             statusDialogAction = null;
@@ -995,7 +995,7 @@ public class MMPageChooseUser : MMPageBase
                 review_msg += Project.Config.Current.ProductName;
                 review_msg += ".";
 
-                GUIUtilities.Instance.MessageBox("Review mode", review_msg);
+                GUIUtilities.Instance.MessageBox("Review mode", review_msg, DialogWindow.Type.OK, GUIUtilities.DialogWindowModalityClass.High, true);
             }
             firstTimeOpen = false;
         }
@@ -1044,7 +1044,7 @@ public class MMPageChooseUser : MMPageBase
                     // Value stays No_Button_Type until the user answers; the alert is kept and
                     // checked again each frame until then.
                     var result = userAlreadyExportedAlert.Value;
-                    if (result != DialogWindow.ButtonType.No_Button_Type)
+                    if (result != DialogWindow.ButtonType.Unknown)
                     {
                         userAlreadyExportedAlert = null;
                         if (result == DialogWindow.ButtonType.Yes)
@@ -1071,7 +1071,7 @@ public class MMPageChooseUser : MMPageBase
                 if (this.userAlreadyExistsAlert != null)
                 {
                     var result = userAlreadyExistsAlert.Value;
-                    if (result != DialogWindow.ButtonType.No_Button_Type)
+                    if (result != DialogWindow.ButtonType.Unknown)
                     {
                         userAlreadyExistsAlert = null;
                         if (result == DialogWindow.ButtonType.Yes)
@@ -1127,7 +1127,7 @@ public class MMPageChooseUser : MMPageBase
             if (!statusDialog.IsShown() && firstTimePioneerAlert == null && SVClient.instance != null && SVClient.instance.IsSuggestionReceived())
             {
                 DialogWindow.Type currentDialogType = DialogWindow.Type.YesNo;
-                if (SVClient.instance.GetSuggestionType() == SVClient.DIALOG_WINDOWS.OK)
+                if (SVClient.instance.GetSuggestionType() == SVClient.SuggestionType.OK)
                 {
                     currentDialogType = DialogWindow.Type.OK;
                 }

@@ -1,12 +1,10 @@
 using UnityEngine;
 using TeldeTix;
-using TeldeTix.Collections.Generic;
-using UnityThreading;
 using System.Collections;
 using System.Collections.Generic;
 using TeldeTix.Widgets.Primitives;
-using RTLSupport;
-using TeldeTix.Math;
+using static RTLSupport;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 using SvGUIStyle = TeldeTix.UnityEngine.GUIStyle;
 using SvFont = TeldeTix.UnityEngine.Font;
@@ -212,8 +210,8 @@ public class MMPageDetailedSingleSession : MMPageBase
 				// This keeps waiting while the current time is within WAIT_SESSION_TIMEOUT seconds
 				// after startWaitingSessionTime. After that, or if that time lies in the future,
 				// it gives up and goes back to session review.
-				if (Time.realtimeSinceStartup >= this.startWaitingSessionTime
-					&& Time.realtimeSinceStartup - this.startWaitingSessionTime <= WAIT_SESSION_TIMEOUT)
+				if (UnityEngine.Time.realtimeSinceStartup >= this.startWaitingSessionTime
+					&& UnityEngine.Time.realtimeSinceStartup - this.startWaitingSessionTime <= WAIT_SESSION_TIMEOUT)
 				{
 					return;
 				}
@@ -246,8 +244,8 @@ public class MMPageDetailedSingleSession : MMPageBase
 				// The first test also catches a start time in the future, so only a wait of no
 				// more than 5 seconds keeps the page loading. After that it leaves for graph
 				// training or the multi-session page.
-				if (Time.realtimeSinceStartup < this.startWaitingSessionTime
-					|| Time.realtimeSinceStartup - this.startWaitingSessionTime > WAIT_SESSION_TIMEOUT)
+				if (UnityEngine.Time.realtimeSinceStartup < this.startWaitingSessionTime
+					|| UnityEngine.Time.realtimeSinceStartup - this.startWaitingSessionTime > WAIT_SESSION_TIMEOUT)
 				{
 					if (SVClient.instance.mAdvancedGraphing)
 					{
@@ -285,7 +283,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 			// SVClient.FeedbackClassAvailable() may not always return the right result
 			if (((this.useSCL == false) || (this.useBVP == false)) && svclientIsSimulation && (this.session != null))
 			{
-				IHashSet<SVSession.ScalarMeasurement> measures = this.session.GetMeasurements();
+				IList<SVSession.ScalarMeasurement> measures = this.session.GetMeasurements();
 				foreach (SVSession.ScalarMeasurement m in measures)
 				{
 					if (this.useSCL == false && m.ID == "WDSCL")
@@ -429,7 +427,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 				if (!PlotGraph.IsEmpty(this.session, SessionReview.CurrentSummary, PlotGraph.MeasurementsType.SCLRawUnitless, plotGraphUsers))
 				{
 					// this is while we transition from the mode for which SCL is displayed as raw
-					if (SVClient.RawSCLUnits == SVClient.SCLUnitsMode.Scalar)
+					if (SVClient.RawSCLUnits == SVClient.SCLUnits.Microsiemens)
 					{
 						graphsToDisplay.Add(PlotGraph.MeasurementsType.SCL);
 					}
@@ -1352,7 +1350,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 					SVClient.instance.RequestSessionFromServer(sum.FileName);
 					waitingForSessionToLoad = true;
 					this.requestSessionFromServer = false;
-					startWaitingSessionTime = Time.realtimeSinceStartup;
+					startWaitingSessionTime = UnityEngine.Time.realtimeSinceStartup;
 				}
 
 				if (!requestSessionFromServer)
@@ -1758,13 +1756,13 @@ public class MMPageDetailedSingleSession : MMPageBase
 			// Under a range with a direction, the inverse lerp can turn the order around, so the
 			// minimum ends up above the maximum. The swap puts the pair back in order. Free ranges
 			// are never swapped because their values were not mapped.
-			if (stats.Max.HasValue && stats.Min.HasValue && yAxisRange.HasValue && yAxisRange.Value.Type != RangeType.Free && stats.Max.Value < stats.Min.Value)
+			if (stats.Max.HasValue && stats.Min.HasValue && yAxisRange.HasValue && yAxisRange.Value.Type != RangeType.Empty && stats.Max.Value < stats.Min.Value)
 			{
 				float swap = stats.Min.Value;
 				stats.Min = stats.Max.Value;
 				stats.Max = swap;
 			}
-			stats.isValuesInPercent = yAxisRange.HasValue && yAxisRange.Value.Type != RangeType.Free;
+			stats.isValuesInPercent = yAxisRange.HasValue && yAxisRange.Value.Type != RangeType.Empty;
 			segment[measurement] = stats;
 		}
 	}
@@ -2071,7 +2069,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 							ReloadCurrentSession();
 						}
 						
-						if (sessionDurationAlert != null && sessionDurationAlert.Value != DialogWindow.ButtonType.Invalid)
+						if (sessionDurationAlert != null && sessionDurationAlert.Value != DialogWindow.ButtonType.Unknown)
 						{
 							CloseSessionDurationAlert();
 						}
@@ -2602,7 +2600,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 				// value it had before.
 				if (!float.IsNaN(value))
 				{
-					if (yAxisRange != null && yAxisRange.Value.Type != RangeType.Free)
+					if (yAxisRange != null && yAxisRange.Value.Type != RangeType.Empty)
 					{
 						// A change is a difference of two values, so it is scaled by the range
 						// width alone, without the range offset. Absolute statistics use the full
@@ -2896,7 +2894,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 			// to 55 on a 0–100 range gives a change of 15, which becomes 0.15.
 			stats.Change = (stats.End - stats.Start);
 			
-			stats.isValuesInPercent = yAxisRange != null && yAxisRange.Value.Type != RangeType.Free;
+			stats.isValuesInPercent = yAxisRange != null && yAxisRange.Value.Type != RangeType.Empty;
 			
 			if (stats.isValuesInPercent)
 			{

@@ -1,13 +1,9 @@
 using UnityEngine;
 using System.Linq;
-using KAI;
 using TeldeTix;
-using UniExtensions;
 using TeldeTix.UnityEngine;
-using TeldeTix.Flow;
 using TeldeTix.Project;
-using GUIUtilities;
-using GUIUtilities.Components;
+using static GUIUtilities;
 
 public partial class MMPageMainMenu : MMPageBase {
 
@@ -493,8 +489,8 @@ public partial class MMPageMainMenu : MMPageBase {
             // Chooser modes show a hint centered in the free space between the chosen section's
             // popup and the topmost button row (useY).
             if (runMode == SVClient.RunMode.MiniGamesChooser || runMode == SVClient.RunMode.EnvironmentsChooser) {
-                SectionEnum sectionChooser = (runMode == SVClient.RunMode.MiniGamesChooser) ? SectionEnum.MiniGames
-                                                                                            : SectionEnum.Environments;
+                SectionEnum sectionChooser = (runMode == SVClient.RunMode.MiniGamesChooser) ? SectionEnum.Games
+                                                                                            : SectionEnum.Alive;
 
                 chooserModeText = (runMode == SVClient.RunMode.MiniGamesChooser) ? "Select a mini-game" : "Select an environment";
 

@@ -2,10 +2,6 @@ using TeldeTix;
 using TeldeTix.SessionStatistics;
 using TeldeTix.Collections;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Extensions.ITrainingCategoryExtensions;
-using TeldeTix.Extensions.ITrainingCategoryItemExtensions;
-using TeldeTix.Extensions.ITrainingCategoryItemIGameEntryExtensions;
-using TeldeTix.Typing.Extensions;
 using TeldeTix.UnityEngine;
 using UnityEngine;
 using System.Collections.Generic;
@@ -668,7 +664,7 @@ public partial class MMPageMainMenu : MMPageBase {
 			for (int i = 0; i < GameEntries.Count; i++) {
 				// Loading waits until every entry has a product status, in addition to all
 				// statistics responses.
-				if (GameEntries.Get(i).ProductStatus == ProductStatus.NotSet) {
+				if (GameEntries.Get(i).ProductStatus == TeldeTix.Activation.ProductStatus.Pending) {
 					allCertified = false;
 					break;
 				}
@@ -706,7 +702,7 @@ public partial class MMPageMainMenu : MMPageBase {
 			
 			CheckCurrentDialogWindow();
 			
-			if (browserOpenedDlg != null && browserOpenedDlg.Value != global::DialogWindow.ButtonType.None) {
+			if (browserOpenedDlg != null && browserOpenedDlg.Value != global::DialogWindow.ButtonType.Unknown) {
 				browserOpenedDlg.Close();
 				browserOpenedDlg = null;
 			}
@@ -714,7 +710,7 @@ public partial class MMPageMainMenu : MMPageBase {
 			if (downloadDlg != null) {
 				global::DialogWindow.ButtonType buttonType = downloadDlg.Value;
 				
-				if (buttonType != global::DialogWindow.ButtonType.None) {
+				if (buttonType != global::DialogWindow.ButtonType.Unknown) {
 					if (buttonType == global::DialogWindow.ButtonType.Yes) {
 						if (SVClient.instance != null && SVClient.instance.IsConnected()) {
 							SVClient.instance.SVOpenUrl(selectedGameEntry.DownloadURL);
@@ -738,7 +734,7 @@ public partial class MMPageMainMenu : MMPageBase {
 			} else if (purchaseDlg != null) {
 				global::DialogWindow.ButtonType buttonType = purchaseDlg.Value;
 				
-				if (buttonType != global::DialogWindow.ButtonType.None) {
+				if (buttonType != global::DialogWindow.ButtonType.Unknown) {
 					purchaseDlg.Close();
 					purchaseDlg = null;
 					
@@ -839,6 +835,33 @@ public partial class MMPageMainMenu : MMPageBase {
 			}
 			
 			button.Title = "Heart Rate Source: " + options.GetCurrentOptionValue(CygnetCombiSensorOptions.Options.HRSource.ToString());
+			button.Background = PushButton.BackgroundType.Black;
+			button.Icon = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaret");
+			button.IconHover = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaretOver");
+			button.Visible = true;
+		}
+		
+		return button;
+	}
+
+	/// <summary>
+	/// The GP8 heart-rate source dropdown of one user: T is GP8HRSourceOptions for user 1 or
+	/// GP8User2HRSourceOptions for user 2. Without a GP8 device there is no button and options is null.
+	/// </summary>
+	DropdownListButton CreateHeartRateSourceButton<T>(out T options) where T : GP8HRSourceOptions {
+		DropdownListButton button = null;
+		options = null;
+		
+		if (SVClient.instance != null && SVClient.instance.DeviceExists("GP8")) {
+			button = new DropdownListButton();
+			
+			options = (T)Activator.CreateInstance(typeof(T), false, false);
+			
+			foreach (string option in options.GetOptionValues(GP8HRSourceOptions.Options.GP8HRSource.ToString())) {
+				button.AddItem(option);
+			}
+			
+			button.Title = options.GetTitleString();
 			button.Background = PushButton.BackgroundType.Black;
 			button.Icon = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaret");
 			button.IconHover = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaretOver");

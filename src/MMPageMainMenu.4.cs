@@ -455,7 +455,7 @@ public partial class MMPageMainMenu : MMPageBase
             downloadDlg = GUIUtilities.Instance.MessageBox(string.Empty, appName + " is not yet installed. " +
                     "While " + appName + " is downloading, you can continue to use " +
                     TeldeTix.Project.Config.Current.ProductName + " normally.\n\nWould you like to download and install " + appName + "?",
-                DialogWindow.Type.YesNo, GUIUtilities.DialogWindowModalityClass.Low);
+                global::DialogWindow.Type.YesNo, GUIUtilities.DialogWindowModalityClass.Low, true);
             // selectedGameEntry is set only together with a dialog, so the dialog's answer can be
             // matched to this entry.
             selectedGameEntry = gameEntry;
@@ -481,7 +481,7 @@ public partial class MMPageMainMenu : MMPageBase
             Debug.Log("Ask to purchase " + appName);
 
             purchaseDlg = GUIUtilities.Instance.MessageBox(string.Empty, "Would you like to purchase " + appName +
-                " or open " + appName + "?", DialogWindow.Type.CustomButtons, GUIUtilities.DialogWindowModalityClass.Low);
+                " or open " + appName + "?", global::DialogWindow.Type.CustomButtons, GUIUtilities.DialogWindowModalityClass.Low, true);
             purchaseDlg.SetButtonsTitles(new[] { "Open Purchase Page", "Open " + appName });
             selectedGameEntry = gameEntry;
             purchaseDlg.ParentRect = this.mainContentRect;

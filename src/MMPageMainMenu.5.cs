@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.UnityEngine;
 using PlayerPrefs = UnityEngine.PlayerPrefs;
-using UI = TeldeTix.UnityEngine.UI;
 using Color     = UnityEngine.Color;
 using Event     = UnityEngine.Event;
 using EventType = UnityEngine.EventType;
@@ -152,7 +152,7 @@ public partial class MMPageMainMenu : MMPageBase
             section[(int)sectionEnum].hrvLast3Text = string.Format(
                 "{0} last {1} sessions",
                 GetPercent(scoreL3),
-                Math.Min(sampleCountTotal, 3));
+                System.Math.Min(sampleCountTotal, 3));
 
         section[(int)sectionEnum].usageText = string.Format(
             "used {0} times for {1}",
@@ -214,7 +214,7 @@ public partial class MMPageMainMenu : MMPageBase
                     GUI.Label(popup.items[i].usageRect, popup.items[i].usageText, sectionItemsHistoryUsageStyle.Internal);
                     sectionItemsHistoryUsageStyle.font = oldFont;
                 }
-            } else if (popup.items[i].style == MMPageMainMenu.ItemStyle.Normal ||
+            } else if (popup.items[i].style == MMPageMainMenu.ItemStyle.Active ||
                        popup.items[i].style == MMPageMainMenu.ItemStyle.SlightlyDisabled)
             {
                 if (popup.items[i].visible &&
@@ -449,7 +449,7 @@ public partial class MMPageMainMenu : MMPageBase
                     // Disabled items draw as buttons and can report a click, but only Normal and
                     // SlightlyDisabled items yield a game entry.
                     if ((clickedItem == null) && click &&
-                        (popup.items[i].style == MMPageMainMenu.ItemStyle.Normal ||
+                        (popup.items[i].style == MMPageMainMenu.ItemStyle.Active ||
                          popup.items[i].style == MMPageMainMenu.ItemStyle.SlightlyDisabled))
                     {
                         clickedItem = popup.items[i].gameEntry;
@@ -754,7 +754,7 @@ public partial class MMPageMainMenu : MMPageBase
 		else if (runMode == SVClient.RunMode.Normal && SVClient.instance.IsSuggestionReceived())
 		{
 			var suggestionType = global::DialogWindow.Type.YesNo;
-			if (SVClient.instance.GetSuggestionType() == Suggestion.SuggestionType.Do)
+			if (SVClient.instance.GetSuggestionType() == SVClient.SuggestionType.OK)
 				suggestionType = global::DialogWindow.Type.OK;
 			currentDialogWindow = new MessageBox(
 				DialogWindowType.Suggestion,

@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UniExtensions;
 using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using static PageNav;
 using TeldeTix.Project;
-using TeldeTix.VRBouncing;
-using Flow;
-using SubjectNerd.Utilities;
 
 public partial class MMPageMainMenu : MMPageBase
 {
@@ -537,6 +533,8 @@ public partial class MMPageMainMenu : MMPageBase
             RequiresFeedbackCalibration = 4,
             UsesStatistics              = 8,
             SupportsTwoPersonMode       = 16,
+            SupportsAutopilot           = 32,
+            SupportsFeedbackCalibration = 64,
             HasBothSeparators           = HasUpperSeparator | HasLowerSeparator,
             /// <summary>
             /// All does not include SupportsTwoPersonMode.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using Util;
+using static Util;
 using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Arcade;
@@ -43,7 +43,7 @@ public partial class MMPageMainMenu : MMPageBase
 
 					Game.Open(new Game.Parameters<Game.TrainingCategoryItem>()
 					{
-						Data = this.trainingCategoryKey.TrainingCategoryItem as Game.TrainingCategoryItem,
+						Data = (Game.TrainingCategoryItem)this.trainingCategoryKey.TrainingCategoryItem,
 						CalibrationAllowed = this.RequiresFeedbackCalibration,
 						TwoPersonModeSupported = (flags | GameEntry.Flags.SupportsTwoPersonMode) == flags,
 						FeedbackChannelSet = this.FeedbackChannelSet,
@@ -107,7 +107,7 @@ public partial class MMPageMainMenu : MMPageBase
 					// None and Count are sentinels, not real pages, so an entry holding either is
 					// treated as not set.
 					return base.IsThisSet
-						&& (coachPage != PageNav.Page.None)
+						&& (coachPage != PageNav.Page.Unknown)
 						&& (coachPage != PageNav.Page.Count);
 				}
 			}
@@ -144,7 +144,7 @@ public partial class MMPageMainMenu : MMPageBase
 			{
 				get
 				{
-					return (coachPage != PageNav.Page.None)
+					return (coachPage != PageNav.Page.Unknown)
 						&& (coachPage != PageNav.Page.Count);
 				}
 			}
@@ -175,7 +175,7 @@ public partial class MMPageMainMenu : MMPageBase
 				get
 				{
 					return base.IsThisSet
-						&& (section != Nav.Section.None)
+						&& (section != Nav.Section.Unknown)
 						&& (section != Nav.Section.Count);
 				}
 			}
@@ -250,7 +250,7 @@ public partial class MMPageMainMenu : MMPageBase
 				{
 					// A main-menu page takes precedence over launching a game; the game path also
 					// needs a connected SVClient and a full key.
-					if (mainMenuPage != MainMenuNav.MMPage.None)
+					if (mainMenuPage != MainMenuNav.MMPage.Unknown)
 					{
 						Retval = true;
 						ActiveUser.instance.SetDirectedFromMMenu(true);
@@ -298,7 +298,7 @@ public partial class MMPageMainMenu : MMPageBase
 						{
 							Game.Open(new Game.Parameters<Game.TrainingCategoryItem>()
 							{
-								Data = trainingCategoryKey.TrainingCategoryItem as Game.TrainingCategoryItem,
+								Data = (Game.TrainingCategoryItem)trainingCategoryKey.TrainingCategoryItem,
 								CalibrationAllowed = this.RequiresFeedbackCalibration,
 								TwoPersonModeSupported = (flags | GameEntry.Flags.SupportsTwoPersonMode) == flags ,
 								FeedbackChannelSet = this.FeedbackChannelSet,
@@ -466,15 +466,15 @@ public partial class MMPageMainMenu : MMPageBase
 					{
 						// The user name is set before SetInt and Flush so the autopilot value is
 						// stored under the active user's preferences.
-						SharedPlayerPrefsByUser.Instance.UserName = ActiveUser.instance.Name;
+						TeldeTix.Arcade.SharedPlayerPrefsByUser.Instance.UserName = ActiveUser.instance.Name;
 					}
 
 					// Set the AutopilotOption value based on training category
-					SharedPlayerPrefsByUser.SetInt("AutopilotOption.value", trainingCategoryKey.TrainingCategoryItem.Name == "ArcadeAutopilot" ? 1 : 0);
+					TeldeTix.Arcade.SharedPlayerPrefsByUser.SetInt("AutopilotOption.value", trainingCategoryKey.TrainingCategoryItem.Name == "ArcadeAutopilot" ? 1 : 0);
 
 					// Flushed before base.OnNavigate launches the game, so the stored option is
 					// written out before that launch happens.
-					SharedPlayerPrefsByUser.Flush();
+					TeldeTix.Arcade.SharedPlayerPrefsByUser.Flush();
 
 					return base.OnNavigate();
 				}
@@ -482,7 +482,7 @@ public partial class MMPageMainMenu : MMPageBase
 				{
 					Game.Open(new Game.Parameters<Game.TrainingCategoryItem>()
 					{
-						Data = fallbackGame.TrainingCategoryFilter.TrainingCategoryItem as Game.TrainingCategoryItem,
+						Data = (Game.TrainingCategoryItem)fallbackGame.TrainingCategoryFilter.TrainingCategoryItem,
 						CalibrationAllowed = true,
 						TwoPersonModeSupported = (flags | GameEntry.Flags.SupportsTwoPersonMode) == flags ,
 						FeedbackChannelSet = this.FeedbackChannelSet,

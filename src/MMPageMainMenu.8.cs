@@ -139,7 +139,7 @@ public partial class MMPageMainMenu : MMPageBase {
     // If the cached status is missing or still Unknown, the status is read directly from the
     // client and written back into the shared feature-status table, so later entries see the same
     // value.
-    if(!this.productStatus.HasValue || this.productStatus == ProductStatus.Unknown) {
+    if(!this.productStatus.HasValue || this.productStatus == ProductStatus.Pending) {
      var alivePioneerPlus = SVClient.instance.GetProduct("AlivePioneerPlus");
      this.productStatus = alivePioneerPlus.Status;
      GameEntries.CustomWorkshop.ProductFeatureStatuses["AlivePioneerPlus"] = alivePioneerPlus.Status;
@@ -396,7 +396,9 @@ public partial class MMPageMainMenu : MMPageBase {
   InitializingReview,
   InitializingGameEntries,
   Loading,
-  Main
+  Main,
+  Downloading,
+  Unknown
  }
  #endregion
 }

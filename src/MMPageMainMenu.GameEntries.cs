@@ -118,7 +118,7 @@ public partial class MMPageMainMenu : MMPageBase
 
                     FeedbackChannelHandleSet feedbackChannelHandleSetEnteryItem = null;
 
-                    Games.DualDrive dualDrive = new Games.DualDrive { TrainingCategoryManager = trainingCategoryManager };
+                    TeldeTix.Games.DualDrive dualDrive = new TeldeTix.Games.DualDrive { TrainingCategoryManager = trainingCategoryManager };
 
                     // A DualDrive instance is made only to compare its training category item with
                     // this one; the AutoPilotEnabled setting on it is not used after this point.

@@ -3,19 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using AVProVideo;
 using TeldeTix;
-using TeldeTix.Unity;
-using TeldeTix.Calc;
 using TeldeTix.Project;
-using TeldeTix.Terrain;
 using TeldeTix.UnityEngine;
 using SV = TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Training;
-using VideoPlayer = AVProVideo.MediaPlayer;
-using TeldeTix.Profile;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 
 public partial class MMPageMainMenu : MMPageBase
@@ -137,7 +130,7 @@ public partial class MMPageMainMenu : MMPageBase
 	public override void InitPage(MainMenuNav.MMPage page)
 	{
 		Debug.Log("InitPage MainMenu");
-		Time.timeScale = 1.0f;
+		TeldeTix.Time.timeScale = 1.0f;
 
 		if (SVClient.instance != null)
 		{
@@ -337,7 +330,7 @@ public partial class MMPageMainMenu : MMPageBase
 		// pushes feedback changes from the new data.
 		if (SessionReview.IsActive())
 		{
-			MMPageMultiSession.BeginReviewIgnoreCurrentFilter(ignoreSVClient: true);
+			MMPageMultiSession.BeginReviewIgnoreCurrentFilter(force: true);
 
 			// this will potentially (likely) change statistics, so need to force refresh the statistics...
 			// as a shortcut, do this here, so the main update can do its work (e.g. push feedback changes...)

@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 
 using TeldeTix;
+using Project = TeldeTix.Project;
 
 public partial class MMPageMainMenuSoldeTo : MMPageBase
 {
@@ -52,7 +53,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 
 		// While entries are still loading, only the centred loading message is laid out. The
 		// section and button layout below is skipped until loading finishes.
-		if (currentSection == PageSection.Loading || currentSection == PageSection.Undefined || currentSection == PageSection.InitializingGameEntries)
+		if (currentSection == PageSection.Loading || currentSection == PageSection.Initializing || currentSection == PageSection.InitializingGameEntries)
 		{
 			var size = chooserModeTextStyle.CalcSize(new GUIContent(loadingMessage));
 			loadingMessageRect.width = size.x;
@@ -471,7 +472,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 
 	public override void PassOnGUIPage()
 	{
-		if (currentSection == PageSection.Loading || currentSection == PageSection.Undefined || currentSection == PageSection.InitializingGameEntries)
+		if (currentSection == PageSection.Loading || currentSection == PageSection.Initializing || currentSection == PageSection.InitializingGameEntries)
 		{
 			UnityEngine.GUI.Label(loadingMessageRect, loadingMessage, chooserModeTextStyle.Internal);
 			return;

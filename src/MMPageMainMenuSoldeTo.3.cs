@@ -2,6 +2,8 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using TeldeTix;
+using Project = TeldeTix.Project;
+using SessionStatistics = TeldeTix.SessionStatistics;
 using TeldeTix.UnityEngine;
 using TeldeTix.Biofeedback.Extensions;
 
@@ -285,7 +287,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
             {
                 // An Unknown product status means activation has not answered yet. The purchase
                 // and download choices depend on it, so the menus wait.
-                if (GameEntries.Get(i).ProductStatus == TeldeTix.Activation.ProductStatus.Unknown)
+                if (GameEntries.Get(i).ProductStatus == TeldeTix.Activation.ProductStatus.Pending)
                 {
                     gameEntriesAreReady = false;
                     break;
@@ -328,7 +330,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 
             CheckCurrentDialogWindow();
 
-            if (browserOpenedDlg != null && browserOpenedDlg.Value != global::DialogWindow.ButtonType.None)
+            if (browserOpenedDlg != null && browserOpenedDlg.Value != global::DialogWindow.ButtonType.Unknown)
             {
                 browserOpenedDlg.Close();
                 browserOpenedDlg = null;
@@ -337,7 +339,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
             if (downloadDlg != null)
             {
                 global::DialogWindow.ButtonType result = downloadDlg.Value;
-                if (result != global::DialogWindow.ButtonType.None)
+                if (result != global::DialogWindow.ButtonType.Unknown)
                 {
                     // Any answer closes the dialog, but the browser opens only on Yes with a live
                     // connection. The selected entry is cleared either way.
@@ -364,7 +366,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
             else if (purchaseDlg != null)
             {
                 global::DialogWindow.ButtonType result = purchaseDlg.Value;
-                if (result != global::DialogWindow.ButtonType.None)
+                if (result != global::DialogWindow.ButtonType.Unknown)
                 {
                     // The dialog is closed before its answer is acted on, and the purchase path
                     // below depends on selectedGameEntry still being set.
@@ -461,13 +463,42 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
         if (SVClient.instance != null && SVClient.instance.DeviceExists("CygnetCombiSensor"))
         {
             button = new DropdownListButton();
-            options = new CygnetCombiSensorOptions();
+            options = new CygnetCombiSensorOptions(false);
             
             foreach (var op in options.GetOptionValues(CygnetCombiSensorOptions.Options.HRSource.ToString()))
             {
                 button.AddItem(op);
             }
             button.Title = "Heart Rate Source: " + options.GetCurrentOptionValue(CygnetCombiSensorOptions.Options.HRSource.ToString());
+            button.Background = PushButton.BackgroundType.Black;
+            button.Icon = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaret");
+            button.IconHover = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaretOver");
+
+            button.Visible = true;
+        }
+
+        return button;
+    }
+
+    /// <summary>
+    /// The GP8 heart-rate source dropdown of one user: T is GP8HRSourceOptions for user 1 or
+    /// GP8User2HRSourceOptions for user 2. Without a GP8 device there is no button and options is null.
+    /// </summary>
+    private DropdownListButton CreateHeartRateSourceButton<T>(out T options) where T : GP8HRSourceOptions
+    {
+        DropdownListButton button = null;
+        options = null;
+
+        if (SVClient.instance != null && SVClient.instance.DeviceExists("GP8"))
+        {
+            button = new DropdownListButton();
+            options = (T)System.Activator.CreateInstance(typeof(T), false, false);
+
+            foreach (var op in options.GetOptionValues(GP8HRSourceOptions.Options.GP8HRSource.ToString()))
+            {
+                button.AddItem(op);
+            }
+            button.Title = options.GetTitleString();
             button.Background = PushButton.BackgroundType.Black;
             button.Icon = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaret");
             button.IconHover = TeldeTix.Resources.Load<Texture>("gui/MainMenu/MMCaretOver");
@@ -485,7 +516,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 
         if (SVClient.instance != null && SVClient.instance.DeviceExists("BioSignals"))
         {
-            options = new BioSignalsOptions();
+            options = new BioSignalsOptions(false);
 
             List<string> freqoptions = options.GetOptionValues(BioSignalsOptions.Options.HRSource.ToString());
             // With fewer than two heart rate sources there is nothing to choose, so no button is
@@ -769,7 +800,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
             popup.items[index].stat.avgHRVAverage = GetPercent(gcStatistic.Data.Value);
             
             gcStatistic = (SessionStatistics.Statistic)SVClient.instance.GetStatistic(trainingCategoryFilterParams, durationStatisticParameter);
-            popup.items[index].stat.totalDuration = GetRoundedTime((double)gcStatistic.Data.Value);
+            popup.items[index].stat.totalDuration = GetRoundedTime(gcStatistic.Data.Value);
             // SampleCount from the duration total is shown as the number of sessions.
             popup.items[index].stat.sessionCount = gcStatistic.Data.SampleCount;
 

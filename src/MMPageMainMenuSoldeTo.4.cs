@@ -342,7 +342,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase {
                     GUI.Label(popup.items[i].usageRect, popup.items[i].usageText, sectionItemsHistoryUsageStyle.Internal);
                     sectionItemsHistoryUsageStyle.font = savedFont;
                 }
-            } else if (popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.Enabled || popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.SlightlyDisabled) {
+            } else if (popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.Active || popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.SlightlyDisabled) {
                 if (popup.items[i].visible && Calc.MouseInRect(popup.items[i].rect)) {
                     CalculateItemHistoryRects(ref popup, i);
                     if (popup.items[i].stat.avgHRVAverage != "") {
@@ -530,7 +530,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase {
                     }
                     // Only enabled and slightly disabled items can be selected. A click on a
                     // disabled item is ignored.
-                    if (selected == null & clicked && (popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.Enabled || popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.SlightlyDisabled)) {
+                    if (selected == null & clicked && (popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.Active || popup.items[i].style == MMPageMainMenuSoldeTo.ItemStyle.SlightlyDisabled)) {
                         selected = popup.items[i].gameEntry;
                     }
                 } else if (separatorTexture != null) {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -216,7 +217,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 				// A text-focused suggestion only needs acknowledging, so it gets OK instead of
 				// Yes/No.
 				global::DialogWindow.Type messageBoxType = global::DialogWindow.Type.YesNo;
-				if (SVClient.instance.GetSuggestionType() == Suggestion.SuggestionType.TextFocused)
+				if (SVClient.instance.GetSuggestionType() == SVClient.SuggestionType.OK)
 				{
 					messageBoxType = global::DialogWindow.Type.OK;
 				}
@@ -380,6 +381,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 			RequiresFeedbackCalibration = (1 << 2),
 			UsesStatistics				= (1 << 3),
 			SupportsTwoPersonMode		= (1 << 4),
+			RequiresWindowsPC			= (1 << 5),
 			HasBothSeparators			= (HasUpperSeparator | HasLowerSeparator),
 			/// <summary>
 			/// All leaves out SupportsTwoPersonMode, so testing IsFlagSet(All) does not need or
@@ -540,7 +542,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
 				// Unknown is treated like a missing value, so while the product stays Unknown,
 				// every read fetches the product again. The request above is only sent when
 				// nothing has been cached yet.
-				if (productStatus == null || (TeldeTix.Activation.ProductStatus)productStatus == TeldeTix.Activation.ProductStatus.Unknown)
+				if (productStatus == null || (TeldeTix.Activation.ProductStatus)productStatus == TeldeTix.Activation.ProductStatus.Pending)
 				{
 					// get an updated copy of the product
 					TeldeTix.Activation.IProduct product = SVClient.instance.GetProduct(trainingCategoryKey.TrainingCategoryItem.DisplayName);

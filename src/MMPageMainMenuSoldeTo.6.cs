@@ -1,4 +1,5 @@
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.Activation;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Collections;
@@ -714,7 +715,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
                                 jetSkiProduct = SVClient.instance.GetProduct(categoryJS.FindItem("JetSki").DisplayName);
                             }
 
-                            if (jetSkiProduct.Status == ProductStatus.Unknown)
+                            if (jetSkiProduct.Status == ProductStatus.Pending)
                             {
                                 return entries;
                             }
@@ -731,7 +732,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
                             arcade = new Arcade(SectionEnum.TrainingGames, new TrainingCategoryFilter(categoryAA), GameEntry.Flags.HasUpperSeparator | GameEntry.Flags.HasLowerSeparator | GameEntry.Flags.UsesStatistics);
                         }
 
-                        if (arcade.ProductStatus == ProductStatus.Unknown)
+                        if (arcade.ProductStatus == ProductStatus.Pending)
                         {
                             return entries;
                         }

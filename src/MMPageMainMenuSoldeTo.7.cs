@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using TeldeTix;
-using Util;
+using static Util;
 using activation = TeldeTix.Activation;
 
 public partial class MMPageMainMenuSoldeTo : MMPageBase

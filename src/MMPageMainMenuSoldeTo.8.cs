@@ -95,7 +95,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase {
             }
             global::DialogWindow.ButtonType value = this.impl.Value;
             // Invalid means no button has been pressed yet; check again on the next Update.
-            if (global::DialogWindow.ButtonType.Invalid == value) {
+            if (global::DialogWindow.ButtonType.Unknown == value) {
                 return;
             }
             // State is cleared before the callback runs, so the callback can call Show and get a
@@ -232,6 +232,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase {
         InitializingGameEntries = 1,
         Loading = 2,
         Main = 3,
+        Initializing = 4,
     }
     /// <summary>
     /// Count stays last and equals the number of sections above it.
@@ -265,7 +266,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase {
         bool HasPurchaseURL { get; }
         string DownloadURL { get; }
         bool HasDownloadURL { get; }
-        Activation.ProductStatus ProductStatus { get; }
+        TeldeTix.Activation.ProductStatus ProductStatus { get; }
         FeedbackChannelHandleSet FeedbackChannelSet { get; }
         bool BelongsInAddOns { get; }
         bool SupportsFeedback(string feedback);

@@ -2,8 +2,10 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using TeldeTix;
+using Project = TeldeTix.Project;
 using TeldeTix.Widgets.Primitives;
 using TeldeTix.Biofeedback;
+using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.UnityEngine;
 using TeldeTix.SessionStatistics;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
@@ -174,7 +176,7 @@ public class MMPageMultiSession : MMPageBase
 			return;
 
 		FeedbackMenu.Item selectedItem = result.Value.selectedItem;
-		if (selectedItem.type == FeedbackMenu.Item.Type.None)
+		if (selectedItem.type == FeedbackMenu.Item.Type.NoSelection)
 			return;
 
 		// The "any feedback" item maps to an empty feedback name, which the filter treats as no

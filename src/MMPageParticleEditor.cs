@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using SVGame;
 using UnityEngine.UI;
 using TeldeTix;
 using TeldeTix.Biofeedback.Extensions;

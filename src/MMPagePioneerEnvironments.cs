@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Game;
+using static Game;
+using Display = Game.Display;
 using TeldeTix;
-using TeldeTix.TS;
 using TeldeTix.Collections;
 using TeldeTix.Activation.Extensions;
 using UnityEngine;
@@ -267,7 +267,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 							new MediaThumbnail(
 								singleAutoRangedMeasurementFeedbackParameters,
 								autoRangedMeasurementFeedback.UserFriendlyName,
-								"thumbs/" + autoRangedMeasurementFeedback.Name
+								"thumbs/" + autoRangedMeasurementFeedback.Name, string.Empty
 							),
 							pioEnv
 						)
@@ -339,7 +339,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 									new MediaThumbnail(
 										doubleFeedbackParameters,
 										autoRangedMeasurementFeedback.UserFriendlyName,
-										"thumbs/" + autoRangedMeasurementFeedback.Name
+										"thumbs/" + autoRangedMeasurementFeedback.Name, string.Empty
 									),
 									pioEnv
 								)
@@ -375,7 +375,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 									new MediaThumbnail(
 										twoPersonParameters,
 										autoRangedMeasurementFeedback.UserFriendlyName,
-										"thumbs/" + autoRangedMeasurementFeedback.Name
+										"thumbs/" + autoRangedMeasurementFeedback.Name, string.Empty
 									),
 									pioEnv
 								)
@@ -409,7 +409,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 							new MediaThumbnail(
 								singleManualRangedMeasurementFeedbackParameters,
 								manualRangedMeasurementFeedback.UserFriendlyName,
-								"thumbs/" + thumbnailImageName
+								"thumbs/" + thumbnailImageName, string.Empty
 							),
 							pioEnv
 						)
@@ -467,7 +467,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 							new MediaThumbnail(
 								parameters,
 								pioEnv.UserFriendlyName,
-								"thumbs/" + pioEnv.Name
+								"thumbs/" + pioEnv.Name, string.Empty
 							),
 							pioEnv
 						)
@@ -510,7 +510,7 @@ public class MMPagePioneerEnvironments : MMPageBase
 						new MediaThumbnail(
 							customImagesParameters,
 							thumbnailTitle,
-							"thumbs/" + workingName
+							"thumbs/" + workingName, string.Empty
 						),
 						pioEnv
 					)

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
-using Calc;
+using static Calc;
 using TeldeTix;
-using TeldeTix.Base64;
+using Project = TeldeTix.Project;
 using TeldeTix.GUI;
-using TeldeTix.HighResTimer;
-using TeldeTix.GuiUtilities;
 using TeldeTix.SessionPlayback;
 using TeldeTix.SessionStatistics;
 using TeldeTix.UnityEngine;
@@ -198,7 +196,7 @@ public class MMPageSessionReview : MMPageBase
                 FeedbackClass feedback = SVClient.instance.FindFeedbackClass(SessionReview.PreferredFeedbackForSummary(SessionReview.CurrentSummary));
 
 
-                reviewBGRect = mainContentRect.SizeRectInRect(backgroundPercentX, backgroundPercentY, Align.CenterCenter, new Vector2(0, 20), 0, preserveAspectRatio: true);
+                reviewBGRect = mainContentRect.SizeRectInRect(backgroundPercentX, backgroundPercentY, Align.CenterCenter, new Vector2(0, 20), 0, guiRect: true);
                 // The margin is 3% of the background width. For example, a width of 1000 gives a
                 // margin of 30, so the review area starts 60 in from the left and 36 down from the
                 // top, and is 910 wide.
@@ -251,7 +249,7 @@ public class MMPageSessionReview : MMPageBase
                                                                                                                                             tipRect.height - 2);
                 historySection.popUp.Offset = dropdownPosition;
 
-                suggestionRect = reviewRect.SizeRectInRect(0.65f, 0.3f, Align.BottomLeft, new Vector2(0, 0), preserveAspectRatio: true);
+                suggestionRect = reviewRect.SizeRectInRect(0.65f, 0.3f, Align.BottomLeft, new Vector2(0, 0), guiRect: true);
 
                 suggestionText = GetTotalsSuggestion();
 
@@ -264,7 +262,7 @@ public class MMPageSessionReview : MMPageBase
 
                 graphRect = graphBGRect.SizeRectInRect(0.94f, 0.6f, Align.TopCenter,
                     new Vector2(0, Mathf.RoundToInt(graphBGRect.height * 0.15f)),
-                    preserveAspectRatio: true);
+                    guiRect: true);
                 plotGraph.Frame = graphRect;
                 // user graph
                 if (!plotGraph.layout())
@@ -385,7 +383,7 @@ public class MMPageSessionReview : MMPageBase
             SetCurrentPage(Page.Loading);
         }
 
-        if (firstTimeOpenAlert != null && firstTimeOpenAlert.Value != DialogWindow.ButtonType.None)
+        if (firstTimeOpenAlert != null && firstTimeOpenAlert.Value != DialogWindow.ButtonType.Unknown)
         {
             PlayerPrefs.SetInt("FirstSimpleSingleSessionReview", 0);
             firstTimeOpenAlert.Close();

@@ -1,5 +1,6 @@
 using TeldeTix;
 using TeldeTix.Biofeedback;
+using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.UnityEngine;
 using UnityEngine;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
@@ -117,7 +118,7 @@ public class MMPageSetPacer : MMPageBase
 		sliderLabelStyle.font = Calc.DefaultFontProvider.GetFont(24);
 		sliderLabelUnitsStyle.font = Calc.DefaultFontProvider.GetFont(12);
 		sliderLabelUnitsStyle.alignment = TextAnchor.UpperCenter;
-		breathingDemo.SetBackgroundRender(backgroundRender: false);
+		breathingDemo.SetBackgroundRender(false);
 		// Runs after the fonts are set so the label measured on the next pass uses the 24-point
 		// font.
 		SetSecondsPerBreath(ActiveUser.instance.GetSecondsPerBreath());
@@ -127,7 +128,7 @@ public class MMPageSetPacer : MMPageBase
 		{
 			SVClient.instance.SVSetSessionType(SVClient.SessionType.Techniques, "Set Pacer");
 			SVClient.instance.SVSessionStart();
-			ActiveUser.instance.SetRecordingSession(isRecording: true);
+			ActiveUser.instance.SetRecordingSession(true);
 		}
 	}
 
@@ -150,7 +151,7 @@ public class MMPageSetPacer : MMPageBase
 		float num3 = 30f;
 		// Demo frame runs from the slider bottom to 30 pixels above the background bottom.
 		Rect frame = new Rect(mainBackgroundRect.x, num2, mainBackgroundRect.width, mainBackgroundRect.y + mainBackgroundRect.height - num2 - num3);
-		breathingDemo.SizeInRect(frame);
+		breathingDemo.SizeInRect(frame, 1f, 1f);
 		// The slider widens to the demo animation width minus 133 but never shrinks below
 		// sliderWidth, then is re-centred.
 		sliderRect.width = Mathf.Max(sliderRect.width, breathingDemo.AnimRect.width - 133f);
@@ -311,7 +312,7 @@ public class MMPageSetPacer : MMPageBase
 		ActiveUser.instance.OptimalBreathTime = secondsPerBreath;
 		if (SVClient.instance != null && SVClient.instance.IsConnected())
 		{
-			SVClient.instance.SetBreathTime(breathTime, overrideAdaptivePacer: true);
+			SVClient.instance.SetBreathTime(breathTime, true);
 		}
 	}
 
@@ -324,7 +325,7 @@ public class MMPageSetPacer : MMPageBase
 			break;
 		case PacerButtonEnum.OptimizeBreathPacer:
 			ActiveUser.instance.SetCoachPage(25);
-			ActiveUser.instance.SetDirectedFromMMenu(state: true);
+			ActiveUser.instance.SetDirectedFromMMenu(true);
 			Nav.instance.OpenSection(Nav.Section.Coach);
 			break;
 		case PacerButtonEnum.AdaptivePacer:
@@ -368,7 +369,7 @@ public class MMPageSetPacer : MMPageBase
 		if (SVClient.instance != null && SVClient.instance.IsConnected())
 		{
 			SVClient.instance.SVSessionCancelRecording();
-			ActiveUser.instance.SetRecordingSession(isRecording: false);
+			ActiveUser.instance.SetRecordingSession(false);
 		}
 	}
 }

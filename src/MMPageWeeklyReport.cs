@@ -160,7 +160,7 @@ public class MMPageWeeklyReport : MMPageBase
 		userButton.GUIButton();
 		navBar.AcceptsUserInput = true;
 		navBar.OnGUI();
-		graph.Render(layoutMode: true);
+		graph.Render(true);
 		if (navBar.LastClickedButton == MMReviewNavigationBar.ButtonEnum.Back)
 		{
 			MainMenuNav.instance.Open(MainMenuNav.MMPage.MultiSession);

@@ -133,7 +133,7 @@ public class MMPageZALRIRAChooseUser : MMPageBase
         DialogWindow.ButtonType status = statusDialog.GUIWindow();
         if (statusDialogAction != null)
         {
-            if (status != DialogWindow.ButtonType.InProcess)
+            if (status != DialogWindow.ButtonType.Unknown)
             {
                 statusDialogAction(status);
                 statusDialogAction = null;

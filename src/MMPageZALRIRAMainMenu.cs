@@ -1,7 +1,4 @@
 using System;
-using TeldeTix.Resourced.Media;
-using TeldeTix.Resourced.Media.Sessions;
-using TeldeTix.Shell;
 using UnityEngine;
 
 public class MMPageZALRIRAMainMenu : MMPageBase

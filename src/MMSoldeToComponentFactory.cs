@@ -171,7 +171,7 @@ public class MMSoldeToComponentFactory : MMComponentFactory
 		{
 			if (pageBackground == null)
 			{
-				pageBackground = new MMBackground("gui/MainMenu/MMMainBackground", darken: false);
+				pageBackground = new MMBackground("gui/MainMenu/MMMainBackground", keepAspect: false);
 			}
 			return pageBackground;
 		}

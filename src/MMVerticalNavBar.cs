@@ -226,7 +226,7 @@ public class MMVerticalNavBar : MMTextGUIElement
             // Width over height. For example, a 400x200 texture gives 2.0, which keeps the fitted
             // rect at that ratio.
             float logoAspect = (float)logo.width / logo.height;
-            logoRect = bounds.SizeRectInRect(0.8f, 0.4f, Calc.Align.TopCenter, new Vector2(0, 10), logoAspect, maintainAspect: true);
+            logoRect = bounds.SizeRectInRect(0.8f, 0.4f, Calc.Align.TopCenter, new Vector2(0, 10), logoAspect, guiRect: true);
 
             versionNumber.TargetLogoRect = logoRect;
         }
@@ -529,7 +529,7 @@ public class MMVerticalNavBar : MMTextGUIElement
 
         // Any button press closes the alert and clears it, which turns the controls back on on the
         // next pass.
-        if (gp8RawTraceSavingAlertWnd != null && gp8RawTraceSavingAlertWnd.Value != DialogWindow.ButtonType.None)
+        if (gp8RawTraceSavingAlertWnd != null && gp8RawTraceSavingAlertWnd.Value != DialogWindow.ButtonType.Unknown)
         {
             gp8RawTraceSavingAlertWnd.Close();
             gp8RawTraceSavingAlertWnd = null;

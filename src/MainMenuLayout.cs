@@ -1,10 +1,6 @@
 using TeldeTix;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.Collections;
-using TeldeTix.EmWave.Extensions;
-using TeldeTix.Environments.Configuration.Extensions;
-using TeldeTix.Games.Extensions;
-using TeldeTix.HMDs;
 using TeldeTix.Project;
 using System;
 using System.Collections;
@@ -227,7 +223,7 @@ public class MainMenuLayout : MonoBehaviour
 
 			try
 			{
-				json = ActiveUser.Serialize(selectedGraphsDescriptions);
+				json = ActiveUser.Serialize(selectedGraphsDescriptions, ',');
 			}
 			catch (Exception exception)
 			{
@@ -338,7 +334,7 @@ public class MainMenuLayout : MonoBehaviour
 					StatusAlert.GetDeviceString(StatusAlert.StatusIgnoreFlags.None),
 					StatusAlert.GetStatusString(StatusAlert.StatusIgnoreFlags.None),
 					modalityClass: GUIUtilities.DialogWindowModalityClass.Normal,
-					fadeMainLayer: false);
+					isModal: true);
 				emWaveAdapterExtraSignalQualityCheckDialogWindow.LayoutInRect(mainRect);
 			}
 			else
@@ -508,7 +504,7 @@ public class MainMenuLayout : MonoBehaviour
 		// texture matching that size replaces the previous one, which is released first.
 		if (printingWorkItem.pagePreparationStage == PrintingWorkItem.PagePreparationStage.Layout)
 		{
-			if (MainMenuNav.instance.CurrentPagePreferredOrientation == MMPageBase.PreferredOrientation.Landscape)
+			if (MainMenuNav.instance.CurrentPagePreferredOrientation == MMPageBase.Orientation.Landscape)
 			{
 				fullScreenWidth = PagePrintingWidthPixels;
 				fullScreenHeight = PagePrintingHeightPixels;
@@ -1045,7 +1041,7 @@ public class MainMenuLayout : MonoBehaviour
 		selectGraphsForPrintingDialogOld.Hide();
 		selectGraphsForPrintingDialogNew.Hide();
 		pagePrintingPreviewDialog.Hide();
-		if (page == MainMenuNav.MMPage.Nothing)
+		if (page == MainMenuNav.MMPage.Unknown)
 		{
 			ScreenCapture.KeyCode = KeyCode.P;
 		}
@@ -1087,7 +1083,7 @@ public class MainMenuLayout : MonoBehaviour
 		{
 			try
 			{
-				selectedGraphsFromPrefs = ActiveUser.Parse(json);
+				selectedGraphsFromPrefs = ActiveUser.Parse(json, ',');
 			}
 			catch (Exception exception)
 			{

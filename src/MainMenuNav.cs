@@ -171,7 +171,7 @@ public class MainMenuNav
 		}
 
 		// Drops a message once any button has been pressed, so a new one can replace it.
-		if (userSystemMessage != null && userSystemMessage.Value != DialogWindow.ButtonType.NONE)
+		if (userSystemMessage != null && userSystemMessage.Value != DialogWindow.ButtonType.Unknown)
 		{
 			userSystemMessage = null;
 		}
@@ -415,7 +415,7 @@ public class MainMenuNav
 		{
 			if (userSystemMessage != null)
 			{
-				if (userSystemMessage.Value == DialogWindow.ButtonType.NONE)
+				if (userSystemMessage.Value == DialogWindow.ButtonType.Unknown)
 				{
 					userSystemMessage.Close();
 				}

@@ -14,7 +14,7 @@ public class MaterialsSwapAndGradientRMFX : MaterialsSwapRMFX
 	{
 		// The gradient is sampled by elapsed over total duration, so any other timing type makes
 		// the effect remove itself.
-		if (timing.timingType != EffectTimingRMFX.TimingType.DURATION)
+		if (timing.timingType != EffectTimingRMFX.TimingType.Duration)
 		{
 			Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
 			Destroy(gameObject);

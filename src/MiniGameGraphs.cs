@@ -1,7 +1,6 @@
-using BiofeedbackManagerTracker;
 using TeldeTix;
 using TeldeTix.Biofeedback;
-using TeldeTix.Biofeedback.GenericDevice;
+using static TeldeTix.Biofeedback.GenericDevice;
 using TeldeTix.Widgets.Primitives;
 using UnityEngine;
 

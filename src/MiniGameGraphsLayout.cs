@@ -1,11 +1,8 @@
 using System;
-using BiofeedbackManagerTracker;
 using TeldeTix;
 using TeldeTix.Biofeedback;
-using TeldeTix.Biofeedback.CounteBox;
-using TeldeTix.Biofeedback.CounteWrist;
 using TeldeTix.Biofeedback.Extensions;
-using TeldeTix.Biofeedback.GenericDevice;
+using static TeldeTix.Biofeedback.GenericDevice;
 using TeldeTix.Widgets.Primitives;
 using UnityEngine;
 
@@ -40,7 +37,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 		if(Singleton<CustomWorkshops>.IsAlive)
 		{
 			var state = Singleton<CustomWorkshops>.Instance.CurrentState;
-			if(state != CustomWorkshops.State.Disable)
+			if(state != CustomWorkshops.State.Stopped)
 			{
 				// The bottom graph visibility is restored from PlayerPrefs and shows by default;
 				// OnUserChangedBottomGraphsVisibility saves it.
@@ -72,7 +69,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 				{
 					Click = () => Singleton<CustomWorkshops>.Instance.LoadNextPage(),
 				},
-				main = new PushButton.Parameters
+				main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
 				{
 					Text = "Next",
 					NormalIcon = TeldeTix.Resources.Load<Texture2D>("gui/MainMenu/MMCaret"),
@@ -95,7 +92,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 				{
 					Click = OnMainMenuButtonClicked,
 				},
-				main = new PushButton.Parameters
+				main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
 				{
 					Text = "Main Menu",
 					NormalIcon = TeldeTix.Resources.Load<Texture2D>("gui/MainMenu/MMCaret"),
@@ -117,7 +114,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 			// The dialog is polled each frame; once it has an answer, it is closed and cleared
 			// before acting, so the answer is handled only once.
 			var userAnswer = statusAlertWnd.Value;
-			if(userAnswer != DialogWindow.ButtonType.None)
+			if(userAnswer != DialogWindow.ButtonType.Unknown)
 			{
 				var userAnswerId = (string)statusAlertWnd.ValueId;
 				statusAlertWnd.Close();
@@ -145,7 +142,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 		if(disableSCLCheckDlg != null)
 		{
 			var dlgAnswer = disableSCLCheckDlg.Value;
-			if(dlgAnswer != DialogWindow.ButtonType.None)
+			if(dlgAnswer != DialogWindow.ButtonType.Unknown)
 			{
 				disableSCLCheckDlg.Close();
 				disableSCLCheckDlg = null;
@@ -208,7 +205,7 @@ public class MiniGameGraphsLayout : GraphLayoutBase
 			mainMenuButtonElementEnabled = mainMenuButtonElementTargetEnabled;
 			if(mainMenuButtonElement != null)
 			{
-				ControlPanelConfigureElement(mainMenuButtonElement, new PushButton.Parameters
+				ControlPanelConfigureElement(mainMenuButtonElement, new TeldeTix.Widgets.Primitives.PushButton.Parameters
 				{
 					Enabled = mainMenuButtonElementTargetEnabled,
 				});

@@ -4,7 +4,7 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Collections;
 using TeldeTix.Data;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionPlayback;
 using UnityEngine;
 using static LineGraphTraining;
@@ -84,7 +84,7 @@ public class MultiLineGraph : AdvancedLineGraph
                                                config.YAxisLabelPrecision);
         graph.ShowYAxisLabelsOnTheRight = true;
 
-        graph.YAxisRangeMode = config.AutoAdjustsYAxisRange ? AxisRangeMode.Auto : AxisRangeMode.Manual;
+        graph.YAxisRangeMode = config.AutoAdjustsYAxisRange ? AxisRangeMode.Auto : AxisRangeMode.Fixed;
 
         // The update interval is set only when a rate is given. For example, 20 points per second
         // gives 0.05 s. Without a rate, the base class interval stays as it is.
@@ -217,7 +217,7 @@ public class MultiLineGraph : AdvancedLineGraph
         {
             // In playback mode, the error is looked up at the segment's own x position, not at the
             // current time.
-            var channelValue = PlaybackDataProvider.GetScalarDataChannelValueStrict(
+            var channelValue = GetScalarDataChannelValueStrict(PlaybackDataProvider,
                 config.Lines[graphLine.Index].ErrorMeasurementId, point.x);
 
 
@@ -321,7 +321,7 @@ public class MultiLineGraph : AdvancedLineGraph
                     else if (PlaybackDataProvider != null)
                     {
                         DataChannelValue dataValue =
-                            PlaybackDataProvider.GetScalarDataChannelValueStrict(config.Lines[li].MeasurementId,
+                            GetScalarDataChannelValueStrict(PlaybackDataProvider, config.Lines[li].MeasurementId,
                                                                                  (float)CurrentTime);
                         Range measurementRange = PlaybackDataProvider.GetMeasurementRange(
                             config.Lines[li].MeasurementId);

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 using TeldeTix.Biofeedback;
-using LineGraphTraining;
+using static LineGraphTraining;
 using TeldeTix.SessionPlayback;
 using TeldeTix.Collections;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 
 public static class MultiUserGraphConfig
 {
@@ -332,7 +332,7 @@ public static class MultiUserGraphConfig
                     GetNormalColor = GetPrimaryLineColor,
                     GetErrorColor = GetErrorLineColor,
                     LegendText = "User 1",
-                    Markers = GraphLine.Markers.AllowedWith(new MarkerAttributes()
+                    Markers = LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes()
                     {
                         TransformValue = (v) => Mathf.Round(60f / v)
                     })
@@ -1468,7 +1468,7 @@ public static class MultiUserGraphConfig
                     ErrorMeasurementId = "BPDRD",
                     ErrorColor = new Color(0f,0f,0f,0f),
                     GraphColorSchemeAware = true,
-                    Markers = GraphLine.Markers.AllowedWith(new MarkerAttributes()
+                    Markers = LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes()
                      {
                        TextFormatString = "{0:0.0}",
                        LineColor=Color.yellow,
@@ -1537,7 +1537,7 @@ public static class MultiUserGraphConfig
                     LegendIsVisibilityToggle = true,
                     LegendFontSize = 15,
                     GraphColorSchemeAware=true,
-                    Markers = GraphLine.Markers.AllowedWith(new MarkerAttributes()
+                    Markers = LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes()
                      {
                       TextFormatString = "{0:0.0}",
                       LineColor=Color.yellow,
@@ -1554,7 +1554,7 @@ public static class MultiUserGraphConfig
                     LegendText = "HR",
                     LegendIsVisibilityToggle = true,
                     LegendFontSize = 15,
-                    Markers = GraphLine.Markers.AllowedWith(new MarkerAttributes()
+                    Markers = LineGraphTraining.GraphLine.Markers.AllowedWith(new MarkerAttributes()
                     {
                         TransformValue = (v) => Mathf.Round(60f / v),
                         MeasurementId = "WDBVP",
@@ -2431,7 +2431,7 @@ public static class MultiUserGraphConfig
                                         (retVal.Lines[i].MeasurementId == "WDBVP"))
                                     {
                                         markerAttributes.MeasurementId = candidateChannelId;
-                                        retVal.Lines[i].Markers = GraphLine.Markers.AllowedWith(markerAttributes);                                        
+                                        retVal.Lines[i].Markers = LineGraphTraining.GraphLine.Markers.AllowedWith(markerAttributes);                                        
                                     }
                                 }
                                 // Only the BVP view renames its line channels. The breathing view

@@ -128,6 +128,14 @@ public abstract class DeviceOptions
     public abstract void SetCurrentOptionValue(string optionName, string value, bool userInitiated);
 
     /// <summary>
+    /// The form the GUI calls: the value was picked by the user.
+    /// </summary>
+    public void SetCurrentOptionValue(string optionName, string value)
+    {
+        SetCurrentOptionValue(optionName, value, true);
+    }
+
+    /// <summary>
     /// While false, value changes are still stored and saved but not sent to the device. Switching
     /// it back to true resends every current value.
     /// </summary>

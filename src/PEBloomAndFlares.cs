@@ -35,19 +35,19 @@ public class PEBloomAndFlares : MonoBehaviour
         {
             BloomCS settings = bloom as BloomCS;
 
-            if (linkToBloomIntensity != Feedback.Links.NoLinks)
+            if (linkToBloomIntensity != Feedback.Links.None)
             {
                 // Each link maps its weighted feedback value, used as a 0..1 lerp factor, onto its
                 // min..max range. NoLinks leaves that setting unchanged.
                 settings.bloomIntensity = Mathf.Lerp(bloomIntensityMin, bloomIntensityMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToBloomIntensity], lerpWeight, useFeedbackLowHigh, feedbackLow, feedbackHigh));
             }
 
-            if (linkToBloomThreshold != Feedback.Links.NoLinks)
+            if (linkToBloomThreshold != Feedback.Links.None)
             {
                 settings.bloomThreshhold = Mathf.Lerp(bloomThresholdMin, bloomThresholdMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToBloomThreshold], lerpWeight, useFeedbackLowHigh, feedbackLow, feedbackHigh));
             }
 
-            if (linkToLensflareIntensity != Feedback.Links.NoLinks)
+            if (linkToLensflareIntensity != Feedback.Links.None)
             {
                 settings.lensflareIntensity = Mathf.Lerp(lensflareIntensityMin, lensflareIntensityMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToLensflareIntensity], lerpWeight, useFeedbackLowHigh, feedbackLow, feedbackHigh));
             }

@@ -33,13 +33,13 @@ public class PECameraFeedback : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        if (linkToFieldOfView != Feedback.Links.NoLinks)
+        if (linkToFieldOfView != Feedback.Links.None)
         {
             // The FOV follows feedback only after the session has reached this progress ratio. At
             // -1 it follows from the start.
             if (Feedback.instance != null && Feedback.instance.GetRatioSessionTimeToDuration() > sessionProgressBeforeFOVChanges)
             {
-                if (linkToFieldOfViewRange != Feedback.Links.NoLinks)
+                if (linkToFieldOfViewRange != Feedback.Links.None)
                 {
                     // The second link widens the range. Example: at a weighted value of 1, the
                     // range goes from 60..60 to 15..120.

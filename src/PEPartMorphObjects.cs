@@ -192,7 +192,7 @@ public class PEPartMorphObjects : MonoBehaviour
 				startScaleAdjusted = Vector3.Scale (startScale, new Vector3 (Mathf.Pow (Random.value, 2) * 7, Mathf.Pow (Random.value, 2) * 7, Mathf.Pow (Random.value, 2) * 7));
 				break;
 			case ScaleType.RewardSize:
-				startScaleAdjusted = Vector3.Scale (startScale, Feedback.linkValues[(int)Feedback.Links.RewardSize] * new Vector3(3, 3, 3));
+				startScaleAdjusted = Vector3.Scale (startScale, Feedback.linkValues[(int)Feedback.Links.Reward] * new Vector3(3, 3, 3));
 				// Each axis independently has an 8% chance of shrinking by a squared random
 				// factor, breaking proportions now and then.
 				if (Random.value < 0.08f)

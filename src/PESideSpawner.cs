@@ -181,7 +181,7 @@ public class PESideSpawner : MonoBehaviour {
             shapeScale = Vector3.Lerp(ScaleMin, ScaleMax, Feedback.linkValues[(int) linkToScale]);
         }
 
-        timeCounter += Time.deltaTime;
+        timeCounter += UnityEngine.Time.deltaTime;
         // reset around once per second -- prevents the while()
         // loop below from running away.
         if( timeCounter > releaseTime && timeCounter > 1.0f) {

@@ -1,8 +1,7 @@
 using UnityEngine;
 
 using TeldeTix;
-using TeldeTix.Graph;
-using TeldeTix.Unity;
+using Project = TeldeTix.Project;
 using TeldeTix.UnityEngine;
 using TeldeTix.Diagnostics;
 

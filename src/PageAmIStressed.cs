@@ -3,8 +3,6 @@ using System;
 using UnityEngine;
 
 using TeldeTix;
-using TeldeTix.Graph;
-using TeldeTix.Unity;
 using TeldeTix.UnityEngine;
 
 

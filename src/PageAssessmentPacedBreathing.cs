@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using TeldeTix;
-using TeldeTix.Graph;
-using TeldeTix.Unity;
 using TeldeTix.UnityEngine;
 using TeldeTix.Diagnostics;
 
@@ -74,8 +72,8 @@ public sealed class PageAssessmentPacedBreathing : PageBase
         // because no content event will come for it.
         switch (CustomWorkshops.Instance.CurrentState)
         {
-            case CustomWorkshops.State.Interrupted:
-            case CustomWorkshops.State.InProgress:
+            case CustomWorkshops.State.ReceivedPage:
+            case CustomWorkshops.State.Working:
                 SetCurrentPage(CustomWorkshops.Instance.GetCurrentPage());
                 break;
             default:
@@ -164,12 +162,12 @@ public sealed class PageAssessmentPacedBreathing : PageBase
             Rect rect = Calc.RectToGUI(
                 Calc.SizeRectInRect(
                     mainContentRect,
-                    sizeW: 1f, // NOTE: 'Calc.SizeRectInRect' is better at resizing to a rectangle with the same proportions as the initial rectangle of the object being resized
-                    sizeH: 0.8f,
+                    percentWidth: 1f, // NOTE: 'Calc.SizeRectInRect' is better at resizing to a rectangle with the same proportions as the initial rectangle of the object being resized
+                    percentHeight: 0.8f,
                     Calc.Align.TopCenter,
                     Vector2.zero,
-                    newProportions: breathingDemo.GetOriginalProportions(),
-                    rangeProportions: false
+                    ratio: breathingDemo.GetOriginalProportions(),
+                    guiRect: false
                 )
             );
 
@@ -320,22 +318,22 @@ public sealed class PageAssessmentPacedBreathing : PageBase
 
             // visual cue is important, but immediate breath compliance is preferable; therefore, if compliance is adverse at first, more elaborate animations can be used
 
-            ActiveUser.instance.UseRegularPacerTemporarily(currentPage.BreathTimes[currentBreathTimeIndex], immediateCompliance: true);
+            ActiveUser.instance.UseRegularPacerTemporarily(currentPage.BreathTimes[currentBreathTimeIndex], force: true);
 
             if (breathingDemo != null)
             {
                 breathingDemo.Init(
-                    seconds: currentPage.BreathTimes[currentBreathTimeIndex]
+                    secondsPerBreath: currentPage.BreathTimes[currentBreathTimeIndex]
                 );
             }
 
             // The session is tagged with the page name and then the rate on the same line, so each
             // rate is recorded with its segment.
-            SVClient.instance.SVSessionComment(currentPage.Name, no_break: false);
+            SVClient.instance.SVSessionComment(currentPage.Name, startSubsession: true);
 
             string breathPacerRate = $"{BreathPacerRateValueString(currentPage.BreathTimes[currentBreathTimeIndex])} {BreathPacerRateUnitsString}";
 
-            SVClient.instance.SVSessionComment(breathPacerRate, no_break: true);
+            SVClient.instance.SVSessionComment(breathPacerRate, startSubsession: false);
 
             string breathPacerUserMessage = currentPage.Name ?? "";
 
@@ -355,7 +353,7 @@ public sealed class PageAssessmentPacedBreathing : PageBase
 
             if (breathingDemo != null)
             {
-                breathingDemo.Init(seconds: ActiveUser.instance.GetSecondsPerBreath());
+                breathingDemo.Init(secondsPerBreath: ActiveUser.instance.GetSecondsPerBreath());
             }
         }
 
@@ -430,7 +428,7 @@ public sealed class PageAssessmentPacedBreathing : PageBase
                 segmentStopWatch.Pause();
             }
 
-            SVClient.instance.SetBreathTime(currentPage.BreathTimes[currentBreathTimeIndex], no_break: false);
+            SVClient.instance.SetBreathTime(currentPage.BreathTimes[currentBreathTimeIndex], save: false);
 
             segmentStopWatchLastTime = segmentStopWatch.Time; // not necessary
 
@@ -439,7 +437,7 @@ public sealed class PageAssessmentPacedBreathing : PageBase
             if (breathingDemo != null)
             {
                 breathingDemo.Init(
-                    seconds: currentPage.BreathTimes[currentBreathTimeIndex]
+                    secondsPerBreath: currentPage.BreathTimes[currentBreathTimeIndex]
                 );
 
                 if (base.Enabled)
@@ -454,7 +452,7 @@ public sealed class PageAssessmentPacedBreathing : PageBase
 
             string breathPacerRate = $"{BreathPacerRateValueString(currentPage.BreathTimes[currentBreathTimeIndex])} {BreathPacerRateUnitsString}";
 
-            SVClient.instance.SVSessionComment(breathPacerRate, no_break: true);
+            SVClient.instance.SVSessionComment(breathPacerRate, startSubsession: false);
 
             string breathPacerUserMessage = currentPage.Name ?? "";
 

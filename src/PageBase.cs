@@ -176,7 +176,7 @@ public abstract class PageBase
 		// measured again at that width.
 		if ( canScrollMainText )
 		{
-			var text = mainTextRaw.GetTextToDisplay( mainTextStyle, mainTextRect.width );
+			var text = mainTextRaw.GetTextToDisplay( mainTextStyle.Internal, mainTextRect.width );
 			var height = mainTextStyle.CalcHeight( new GUIContent( text ), mainTextRect.width );
 
 			// see if it Fits in the main text rectangle
@@ -376,7 +376,7 @@ public abstract class PageBase
 
 	protected string titleTextDisplayed
 	{
-		get { return titleTextRaw.GetTextToDisplay( qr, titleTextRect.width ); }
+		get { return titleTextRaw.GetTextToDisplay( qr.Internal, titleTextRect.width ); }
 	}
 	
 
@@ -399,7 +399,7 @@ public abstract class PageBase
 
 	protected string textBoxTextDisplayed
 	{
-		get { return textBoxTextRaw.GetTextToDisplay( textBoxTextStyle, textBoxTextRect.width ); }
+		get { return textBoxTextRaw.GetTextToDisplay( textBoxTextStyle.Internal, textBoxTextRect.width ); }
 	}
 
 	
@@ -442,7 +442,7 @@ public abstract class PageBase
 	{
 		// Wrapped at the scroll area width so it matches the width used to measure the scroll
 		// height.
-		get { return mainTextRaw.GetTextToDisplay( mainTextStyle, mainTextScrollArea.width ); }
+		get { return mainTextRaw.GetTextToDisplay( mainTextStyle.Internal, mainTextScrollArea.width ); }
 	}
 
     protected Color MainTextColor

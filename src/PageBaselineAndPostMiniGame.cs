@@ -1,5 +1,4 @@
 using UnityEngine;
-using Flow;
 using TeldeTix;
 using TeldeTix.SessionStatistics;
 using TeldeTix.UnityEngine;

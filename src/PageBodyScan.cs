@@ -1,4 +1,3 @@
-using Flow;
 using TeldeTix;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using Flow;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using RenderHeads.Media.AVProVideo;
 using Vuplex.WebView;
-using DialogWindowUtils;
+using static DialogWindowUtils;
 using TeldeTix.Activation;
 
 public class PageCustomWorkshop : PageBase
@@ -70,8 +69,8 @@ public class PageCustomWorkshop : PageBase
       acceptsUserInput = true
     };
 
-    ToggleButton.Parameters goNogoStartWithPracticeButtonParams = new ToggleButton.Parameters {
-      main = new PushButton.Parameters {
+    TeldeTix.Widgets.Primitives.ToggleButton.Parameters goNogoStartWithPracticeButtonParams = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters {
+      main = new TeldeTix.Widgets.Primitives.PushButton.Parameters {
         Text = "Start with Short Practice",
         NormalIcon = TeldeTix.Resources.Load<Texture>("gui/bulb_off"),
         NormalTextColor = new Color(0.247f, 0.247f, 0.247f, 0.7f),
@@ -82,14 +81,14 @@ public class PageCustomWorkshop : PageBase
         FontMinSize = goNogoStartWithPracticeButtonFontSize,
         FontMaxSize = goNogoStartWithPracticeButtonFontSize
       },
-      extra = new ToggleButton.Parameters.Extra {
+      extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra {
         IconSelected = TeldeTix.Resources.Load<Texture>("gui/bulb_on"),
         TextColorSelected = new Color(0.247f, 0.247f, 0.247f, 1f),
       }
     };
-    this.goNogoStartWithPracticeButton = new ToggleButton{ CurrentState = ToggleButton.State.On };
+    this.goNogoStartWithPracticeButton = new TeldeTix.Widgets.Primitives.ToggleButton{ CurrentState = TeldeTix.Widgets.Primitives.ToggleButton.State.On };
     this.goNogoStartWithPracticeButton.Configure(goNogoStartWithPracticeButtonParams);
-    this.goNogoStartWithPracticeButton.CurrentState = PageGoNogoTest.startState == PageGoNogoTest.StartState.Practice ? ToggleButton.State.On : ToggleButton.State.Off;
+    this.goNogoStartWithPracticeButton.CurrentState = PageGoNogoTest.startState == PageGoNogoTest.StartState.ShortPractice ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off;
 
     // Subscribe before reading the current state below, so an event raised in between is not lost.
     // The switch then replays content that arrived before this page existed.
@@ -115,8 +114,8 @@ public class PageCustomWorkshop : PageBase
       case CustomWorkshops.State.ReceivedCustomSettings:
         SetCustomSettings(Singleton<CustomWorkshops>.Instance.GetWorkshopName(), Singleton<CustomWorkshops>.Instance.WorkshopAttributes, Singleton<CustomWorkshops>.Instance.GetCustomSettings());
         break;
-      case CustomWorkshops.State.ReceivedCurrentPage:
-      case CustomWorkshops.State.ConfirmingCurrentPageLoaded:
+      case CustomWorkshops.State.ReceivedPage:
+      case CustomWorkshops.State.Working:
         SetCurrentPage(Singleton<CustomWorkshops>.Instance.GetCurrentPage());
         break;
     }
@@ -362,7 +361,7 @@ public class PageCustomWorkshop : PageBase
         
         if (IsGoNogoTest() && this.goNogoStartWithPracticeButton.Render() == ButtonState.Pressed)
         {
-          PageGoNogoTest.startState = this.goNogoStartWithPracticeButton.CurrentState == ToggleButton.State.On ? PageGoNogoTest.StartState.Practice : PageGoNogoTest.StartState.Normal;
+          PageGoNogoTest.startState = this.goNogoStartWithPracticeButton.CurrentState == TeldeTix.Widgets.Primitives.ToggleButton.State.On ? PageGoNogoTest.StartState.ShortPractice : PageGoNogoTest.StartState.Test;
         }
 
         if (IsGoNogoTest() && this.reviewGoNogoResultsButton.Click(this.bottomButtonStyle.Internal, this.reviewGoNogoResultsButtonDetails))
@@ -435,8 +434,8 @@ public class PageCustomWorkshop : PageBase
           case CustomWorkshops.State.ReceivedCustomSettings:
             SetCustomSettings(Singleton<CustomWorkshops>.Instance.GetWorkshopName(), Singleton<CustomWorkshops>.Instance.WorkshopAttributes, Singleton<CustomWorkshops>.Instance.GetCustomSettings());
             break;
-          case CustomWorkshops.State.ReceivedCurrentPage:
-          case CustomWorkshops.State.ConfirmingCurrentPageLoaded:
+          case CustomWorkshops.State.ReceivedPage:
+          case CustomWorkshops.State.Working:
             SetCurrentPage(Singleton<CustomWorkshops>.Instance.GetCurrentPage());
             break;
         }
@@ -840,13 +839,13 @@ public class PageCustomWorkshop : PageBase
             extra = new PushButtonElement.Parameters.Extra{
               Click = ToggleLeftTextVisibility
             },
-            main = new PushButton.Parameters
+            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
             {
               Text = RTLSupport.FixTextDirection(textBoxShown ? currentPage.LeftTextVisibilityToggleOnText : currentPage.LeftTextVisibilityToggleOffText),
               NormalIcon = TeldeTix.Resources.Load<Texture>("gui/bulb_off")
             }
           },
-          extra = new ToggleButton.Parameters.Extra{
+          extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra{
             IconSelected = TeldeTix.Resources.Load<Texture>("gui/bulb_on")
           }
         };
@@ -857,7 +856,7 @@ public class PageCustomWorkshop : PageBase
         parameters = (ToggleButtonElement.Parameters)GraphLayoutBase.GetPushButtonElementParametersByBackgroundType(PushButton.BackgroundType.Black);
         GraphLayoutImpl.instance.ControlPanelConfigureElement<ToggleButtonElement.Parameters>(leftTextVisibilityToggle, parameters);
 
-        GraphLayoutImpl.instance.ControlPanelSetElementState(leftTextVisibilityToggle, textBoxShown ? ToggleButton.State.On : ToggleButton.State.Off);
+        GraphLayoutImpl.instance.ControlPanelSetElementState(leftTextVisibilityToggle, textBoxShown ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
       }
     }
     else if (this.leftTextVisibilityToggle != null)
@@ -895,10 +894,10 @@ public class PageCustomWorkshop : PageBase
       // The alert only appears when no sensor status alert is pausing; skin and EEG are ignored.
       // It is rebuilt only when its caption or text change, which avoids flicker from showing it
       // again every call.
-      if (StatusAlert.GetStatusAsPausing(~(StatusAlert.StatusIgnoreFlags.skin | StatusAlert.StatusIgnoreFlags.EEG)) == -1)
+      if (StatusAlert.GetStatusAsPausing(~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError)) == -1)
       {
-        string deviceString = StatusAlert.GetDeviceString(~(StatusAlert.StatusIgnoreFlags.skin | StatusAlert.StatusIgnoreFlags.EEG));
-        string statusString = StatusAlert.GetStatusString(~(StatusAlert.StatusIgnoreFlags.skin | StatusAlert.StatusIgnoreFlags.EEG));
+        string deviceString = StatusAlert.GetDeviceString(~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError));
+        string statusString = StatusAlert.GetStatusString(~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError));
 
         if ((licenseStatusAlert == null) || (lastLicenseStatusName != deviceString) || (lastLicenseStatusDescription != statusString))
         {
@@ -938,7 +937,7 @@ public class PageCustomWorkshop : PageBase
 
     if (leftTextVisibilityToggle != null)
     {
-      GraphLayoutImpl.instance.ControlPanelConfigureElement<PushButton.Parameters>(leftTextVisibilityToggle, new PushButton.Parameters{ Text = RTLSupport.FixTextDirection(textBoxShown ? currentPage.LeftTextVisibilityToggleOnText : currentPage.LeftTextVisibilityToggleOffText) });
+      GraphLayoutImpl.instance.ControlPanelConfigureElement<TeldeTix.Widgets.Primitives.PushButton.Parameters>(leftTextVisibilityToggle, new TeldeTix.Widgets.Primitives.PushButton.Parameters{ Text = RTLSupport.FixTextDirection(textBoxShown ? currentPage.LeftTextVisibilityToggleOnText : currentPage.LeftTextVisibilityToggleOffText) });
     }
   }
 
@@ -1359,8 +1358,8 @@ public class PageCustomWorkshop : PageBase
     {
       this.settings = settings;
 
-      var pageToggleButtonParams = new ToggleButton.Parameters {
-        main = new PushButton.Parameters {
+      var pageToggleButtonParams = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters {
+        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters {
           Text = RTLSupport.FixTextDirection(settings.PageName),
           NormalIcon = TeldeTix.Resources.Load<Texture>("gui/bulb_off"),
           NormalTextColor = new Color(0.247f, 0.247f, 0.247f, 0.7f),
@@ -1369,13 +1368,13 @@ public class PageCustomWorkshop : PageBase
           IconScaleFactor = 2f,
           ScaleFactor = 1f / 3f
         },
-        extra = new ToggleButton.Parameters.Extra {
+        extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra {
           IconSelected = TeldeTix.Resources.Load<Texture>("gui/bulb_on"),
           TextColorSelected = new Color(0.247f, 0.247f, 0.247f, 1f),
         }
       };
-      this.pageToggleButton = new ToggleButton();
-      this.pageToggleButton.CurrentState = settings.IsEnabled ? ToggleButton.State.On : ToggleButton.State.Off;
+      this.pageToggleButton = new TeldeTix.Widgets.Primitives.ToggleButton();
+      this.pageToggleButton.CurrentState = settings.IsEnabled ? TeldeTix.Widgets.Primitives.ToggleButton.State.On : TeldeTix.Widgets.Primitives.ToggleButton.State.Off;
       this.pageToggleButton.Configure(pageToggleButtonParams);
     }
 
@@ -1386,7 +1385,7 @@ public class PageCustomWorkshop : PageBase
       // First pass: measure the name at the requested font size. With a null width limit, the
       // measured width becomes this row's name width.
       var size = pageToggleButton.GetSizeThatFits(pageNameMaxWidth, null, fontSize, fontSize, out result.fontSize);
-      this.pageToggleButton.Configure(new PushButton.Parameters
+      this.pageToggleButton.Configure(new TeldeTix.Widgets.Primitives.PushButton.Parameters
       {
         FontMinSize = result.fontSize,
         FontMaxSize = result.fontSize
@@ -1406,7 +1405,7 @@ public class PageCustomWorkshop : PageBase
       {
         result.pageNameMaxWidth -= totalWidth - totalMaxWidth;
         size = pageToggleButton.GetSizeThatFits(result.pageNameMaxWidth, null, null, fontSize, out result.fontSize);
-        this.pageToggleButton.Configure(new PushButton.Parameters
+        this.pageToggleButton.Configure(new TeldeTix.Widgets.Primitives.PushButton.Parameters
         {
           FontMinSize = result.fontSize,
           FontMaxSize = result.fontSize
@@ -1445,7 +1444,7 @@ public class PageCustomWorkshop : PageBase
       var state = pageToggleButton.Render();
       if (state == ButtonState.Pressed)
       {
-        this.settings.IsEnabled = (this.pageToggleButton.CurrentState == ToggleButton.State.On);
+        this.settings.IsEnabled = (this.pageToggleButton.CurrentState == TeldeTix.Widgets.Primitives.ToggleButton.State.On);
       }
       if (this.settings.PageTime != null)
       {
@@ -1564,7 +1563,7 @@ public class PageCustomWorkshop : PageBase
   private SimpleButton reviewGoNogoResultsButton;
   private SimpleButton.LayoutDetails reviewGoNogoResultsButtonDetails;
 
-  private ToggleButton goNogoStartWithPracticeButton;
+  private TeldeTix.Widgets.Primitives.ToggleButton goNogoStartWithPracticeButton;
 
   private object disableSensorErrorsButton;
   private Rect scrollRect;

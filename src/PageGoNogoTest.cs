@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using DialogWindowUtils;
+using static DialogWindowUtils;
 using TeldeTix;
 using TeldeTix.Activation;
-using UniExtensions;
 using UnityEngine;
 using TeldeTix.UnityEngine;
 using TeldeTix.Widgets.Primitives;
@@ -211,8 +210,8 @@ public class PageGoNogoTest : PageBase
         // applied immediately in that case.
         switch (Singleton<CustomWorkshops>.Instance.CurrentState)
         {
-            case CustomWorkshops.State.CurrentPageLoading:
-            case CustomWorkshops.State.CurrentPageLoaded:
+            case CustomWorkshops.State.ReceivedPage:
+            case CustomWorkshops.State.Working:
                 SetCurrentPage(Singleton<CustomWorkshops>.Instance.GetCurrentPage());
                 break;
         }
@@ -325,7 +324,7 @@ public class PageGoNogoTest : PageBase
                     GUI.Label(countDownLabelRect, Mathf.CeilToInt(countDownTimer).ToString(), countDownLabelStyle.Internal);
                 }
 
-                if (currentElementStartTime < Time.time)
+                if (currentElementStartTime < UnityEngine.Time.time)
                 {
                     var element = GetCurrentSequence()[currentElementIndex];
 
@@ -484,7 +483,7 @@ public class PageGoNogoTest : PageBase
 
                         var pushButtonParameters = new PushButtonElement.Parameters
                         {
-                            main = new PushButton.Parameters
+                            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
                             {
                                 Text = RTLSupport.FixTextDirection("repeat test"),
                                 Enabled = true,
@@ -564,16 +563,16 @@ public class PageGoNogoTest : PageBase
         {
             if (countDownTimer > 0)
             {
-                countDownTimer -= Time.deltaTime;
+                countDownTimer -= UnityEngine.Time.deltaTime;
             }
 
             // An element is live only after its start time. Until then, during the countdown or
             // the 0.25 s gap between elements, presses are consumed by CheckInput but ignored.
-            if (currentElementStartTime < Time.time)
+            if (currentElementStartTime < UnityEngine.Time.time)
             {
                 // The timeout is checked before the key press, so a press on the same frame as the
                 // 2 s limit still counts as a timeout.
-                if (Time.time - currentElementStartTime > maxReactionTimeInSeconds)
+                if (UnityEngine.Time.time - currentElementStartTime > maxReactionTimeInSeconds)
                 {
                     GetCurrentSequence()[currentElementIndex].Timeout();
                     SelectNextElement();
@@ -581,7 +580,7 @@ public class PageGoNogoTest : PageBase
                 }
                 else if (isReactionReceived)
                 {
-                    GetCurrentSequence()[currentElementIndex].React(Time.time - currentElementStartTime);
+                    GetCurrentSequence()[currentElementIndex].React(UnityEngine.Time.time - currentElementStartTime);
                     SelectNextElement();
                 }
             }
@@ -784,7 +783,7 @@ public class PageGoNogoTest : PageBase
     {
         countDownTimer = countDownInterval;
         currentElementIndex = 0;
-        currentElementStartTime = Time.time + countDownInterval;
+        currentElementStartTime = UnityEngine.Time.time + countDownInterval;
     }
 
     /// <summary>
@@ -805,7 +804,7 @@ public class PageGoNogoTest : PageBase
         if (currentElementIndex < sequence.Length - 1)
         {
             currentElementIndex += 1;
-            currentElementStartTime = Time.time + switchElementTimeout;
+            currentElementStartTime = UnityEngine.Time.time + switchElementTimeout;
         }
         else
         {

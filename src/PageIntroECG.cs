@@ -61,7 +61,7 @@ public class PageIntroECG : PageBase {
 		// use the raw channel name, others the processed one.
 		if (deviceInfo.Name == "CygnetCombiSensor")
 		{
-			CygnetCombiSensorOptions options = new CygnetCombiSensorOptions();
+			CygnetCombiSensorOptions options = new CygnetCombiSensorOptions(false);
 
 			bool isBeatDetectionMode = (options.GetCurrentOptionValue(
 					CygnetCombiSensorOptions.Options.HRSource.ToString()) == "Cygnet Beat Detection");
@@ -70,7 +70,7 @@ public class PageIntroECG : PageBase {
 		}
 		else if (deviceInfo.Name == "BioSignals")
 		{
-			BioSignalsOptions options = new BioSignalsOptions();
+			BioSignalsOptions options = new BioSignalsOptions(false);
 
 			bool isLegacyBeatDetectionMode = (options.GetCurrentOptionValue(
 				BioSignalsOptions.Options.HRSource.ToString()) == "Legacy Beat Detection");

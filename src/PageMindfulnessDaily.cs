@@ -1,5 +1,4 @@
 using UnityEngine;
-using Flow;
 
 /// <summary>
 /// Technique page that plays the five-minute coaching audio next to its text and records a session

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Flow;
 
 /// <summary>
 /// Short progressive muscle relaxation page with coaching audio; records a Techniques session only

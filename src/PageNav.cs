@@ -176,7 +176,7 @@ public class PageNav : MonoBehaviour {
 			ActiveUser.instance.SetRecordingBaseline(true);
 			/// start SV session here
 			if (SVClient.instance != null && SVClient.instance.IsConnected()) {
-				SVClient.instance.SVSetSessionType(SVClient.SessionType.BaseLine);
+				SVClient.instance.SVSetSessionType(SVClient.SessionType.BaseLine, "");
 				SVClient.instance.SVSessionStart();
 			}
 			page = Page.Unknown; // do it by default as before
@@ -356,6 +356,11 @@ public class PageNav : MonoBehaviour {
 			case Page.IntroHRV3:
 				currentPageObject = new PageIntroHRV3();
 				prevPage = Page.IntroHRV2;
+				nextPage = Page.IntroRelax;
+				break;
+			case Page.MeaningHRV:
+				currentPageObject = new PageMeaningHRV();
+				prevPage = Page.IntroHRV3;
 				nextPage = Page.IntroRelax;
 				break;
 			case Page.IntroRelax:
@@ -750,7 +755,7 @@ public class PageNav : MonoBehaviour {
 				suggestionDlg = GUIUtilities.Instance.MessageBox(
 					currentPageObject != null ? currentPageObject.SuggestionDlgTitle : string.Empty,
 					SVClient.instance.GetSuggestionText(),
-					suggestionType == SVClient.SuggestionType.YesNo ? DialogWindow.Type.YesNo : DialogWindow.Type.BreathFaster,
+					suggestionType == SVClient.SuggestionType.YesNo ? DialogWindow.Type.YesNo : DialogWindow.Type.OK,
 					GUIUtilities.DialogWindowModalityClass.Low,
 					false);
 				if (suggestionDlg != null) {
@@ -1055,7 +1060,7 @@ public class PageNav : MonoBehaviour {
 					};
 					graphLayout.ControlPanelConfigureElement(prevPageButton, prevPageButtonParameters);
 					// A second configure applies the black background parameters over the first.
-					prevPageButtonParameters = GraphLayoutBase.GetPushButtonElementParametersByBackgroundType(TeldeTix.Widgets.Primitives.PushButton.BackgroundType.Black);
+					prevPageButtonParameters = GraphLayoutBase.GetPushButtonElementParametersByBackgroundType(PushButton.BackgroundType.Black);
 					graphLayout.ControlPanelConfigureElement(prevPageButton, prevPageButtonParameters);
 				}
 			} else {
@@ -1094,7 +1099,7 @@ public class PageNav : MonoBehaviour {
 						}
 					};
 					graphLayout.ControlPanelConfigureElement(nextPageButton, nextPageButtonParameters);
-					nextPageButtonParameters = GraphLayoutBase.GetPushButtonElementParametersByBackgroundType(TeldeTix.Widgets.Primitives.PushButton.BackgroundType.Black);
+					nextPageButtonParameters = GraphLayoutBase.GetPushButtonElementParametersByBackgroundType(PushButton.BackgroundType.Black);
 					graphLayout.ControlPanelConfigureElement(nextPageButton, nextPageButtonParameters);
 				}
 			} else {

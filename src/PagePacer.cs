@@ -444,7 +444,7 @@ public class PagePacer : PageBase
 		DialogWindow.ButtonType buttonType = dlg.GUIWindow();
 
 		// render the breathing bubble
-		if (buttonType != DialogWindow.ButtonType.Close)testCompleted = false;
+		if (buttonType != DialogWindow.ButtonType.Unknown)testCompleted = false;
 		if (section == Section.RateSeries && testCompleted == false)
 		{
 			breathingDemo.Render();

@@ -128,7 +128,7 @@ public class PagePsychTest : PageBase {
 	public override void LayoutPage() {
 		textBoxTextStyle.font = Calc.DefaultFontProvider.GetFont(22);
 		titleText = "Stress and performance: self-assessment";
-		textBoxText = "Sharpen your awareness of how you respond to stress, perform, and manage your attention by taking the " + Project.Config.Current.ProductName + " Self-Assessment (questionnaire to the right).\n\n" + 
+		textBoxText = "Sharpen your awareness of how you respond to stress, perform, and manage your attention by taking the " + TeldeTix.Project.Config.Current.ProductName + " Self-Assessment (questionnaire to the right).\n\n" + 
 		              "Use the scale below to describe how you feel or respond when you are anxious or pressured.\n\n" +
 		              "Scale:\n\n" +
 		              "A. Almost always\n" +

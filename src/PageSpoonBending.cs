@@ -1,7 +1,6 @@
 using UnityEngine;
 using TeldeTix.SessionStatistics;
 
-using Data = TeldeTix.SessionStatistics.Data;
 using TeldeTix;
 
 public class PageSpoonBending : PageSpoonBendingBase

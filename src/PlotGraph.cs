@@ -5,10 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using TeldeTix.Collections;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.Activation;
 using TeldeTix.SessionReview;
 using TeldeTix;
+using SessionStatistics = TeldeTix.SessionStatistics;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Range = TeldeTix.Math.Range;
@@ -787,7 +788,7 @@ public class PlotGraph : MonoBehaviour
 
 		var yAxisRange = CalculateYAxisRange(session, measurementType, sessionSummary, true);
 		// An infinite axis range counts as no drawable data.
-		if ((yAxisRange.Type != Range.Kind.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
+		if ((yAxisRange.Type != RangeType.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
 		{
 			return true;
 		}
@@ -803,7 +804,7 @@ public class PlotGraph : MonoBehaviour
 		}
 
 		var yAxisRange = CalculateYAxisRange(session, measurementTypes, sessionSummary, true);
-		if ((yAxisRange.Type != Range.Kind.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
+		if ((yAxisRange.Type != RangeType.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
 		{
 			return true;
 		}
@@ -824,7 +825,7 @@ public class PlotGraph : MonoBehaviour
 		}
 
 		var yAxisRange = CalculateYAxisRange(session, measurementType, sessionSummary, true, users);
-		if ((yAxisRange.Type != Range.Kind.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
+		if ((yAxisRange.Type != RangeType.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
 		{
 			return true;
 		}
@@ -863,7 +864,7 @@ public class PlotGraph : MonoBehaviour
 		}
 
 		var yAxisRange = CalculateYAxisRange(session, measurementTypes, sessionSummary, true, users);
-		if ((yAxisRange.Type != Range.Kind.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
+		if ((yAxisRange.Type != RangeType.Empty) && (float.IsInfinity(yAxisRange.Min) || float.IsInfinity(yAxisRange.Max)))
 		{
 			return true;
 		}
@@ -931,7 +932,7 @@ public class PlotGraph : MonoBehaviour
 		if ((session != null) && (session.GetTimeStamps().Count > 0) && (measurementTypes != null))
 		{
 			var range = CalculateYAxisRange(session, measurementTypes, sessionSummary, !IsEditMode, wantedUsers);
-			bool goodToLoad = (range.Type == Range.Kind.Empty) || (!float.IsInfinity(range.Min) && !float.IsInfinity(range.Max));
+			bool goodToLoad = (range.Type == RangeType.Empty) || (!float.IsInfinity(range.Min) && !float.IsInfinity(range.Max));
 			if (goodToLoad)
 			{
 				verticalScroll.init(3);
@@ -2336,7 +2337,7 @@ public class PlotGraph : MonoBehaviour
 		// A smaller zoom size means more labels. For example, size 100 gives 5 labels and size 50
 		// gives 9.
 		int numLabels = Mathf.RoundToInt(400 / verticalScrollSize) + 1;
-		bool hasRange = range.Type != Range.Kind.Empty;
+		bool hasRange = range.Type != RangeType.Empty;
 
 		if (hasRange)
 		{
@@ -3937,7 +3938,7 @@ public class PlotGraph : MonoBehaviour
 		    // With no range, every marker is in the slice.
 		    endPoint = markers != null ? markers.Count : 0;
 
-		    if ((markers != null) && (timestamps != null) && (timestampsRange.Type != Range.Kind.Empty))
+		    if ((markers != null) && (timestamps != null) && (timestampsRange.Type != RangeType.Empty))
 		    {
 		        InitArtifactsEnumerator();
 		        float min = Mathf.Min(timestampsRange.Min, timestampsRange.Max);
@@ -4251,7 +4252,7 @@ public class PlotGraph : MonoBehaviour
 
 				bool dataPercented;
 				var ranges = CalculateYAxisRange(session, measureType, user, sessionSummary, useTrends, out dataPercented);
-				if (ranges.Type != Range.Kind.Empty)
+				if (ranges.Type != RangeType.Empty)
 				{
 					max = max != null
 						? Mathf.Max(max.Value, ranges.Max)
@@ -4328,7 +4329,7 @@ public class PlotGraph : MonoBehaviour
 
                 bool fixedRange;
 				var ranges = CalculateYAxisRange(session, measureType, user, sessionSummary, useTrends, out fixedRange);
-				if (ranges.Type != Range.Kind.Empty)
+				if (ranges.Type != RangeType.Empty)
 				{
 					// A fixed percent range from any user is widened to 0..1, so all percent lines
 					// share the same axis.
@@ -4432,7 +4433,7 @@ public class PlotGraph : MonoBehaviour
 		var isSummaryMeasurement = (measureType == MeasurementsType.PercentToTarget) && (sessionSummary != null);
 		if (useTrends)
 		{
-			foreach (var trend in measurement.Trends)
+			foreach (SessionTrend trend in measurement.Trends)
 			{
 				if (trend.ID == "Min")
 				{
@@ -4642,8 +4643,8 @@ public class PlotGraph : MonoBehaviour
 				localMaxValue = m;
 				isSummaryMeasurement = true;
 
-                    float roundLocalMaxValue = (float)Math.Truncate(localMaxValue.Value);
-                    float roudLocalMinValue = (float)Math.Truncate(localMinValue.Value);
+                    float roundLocalMaxValue = (float)System.Math.Truncate(localMaxValue.Value);
+                    float roudLocalMinValue = (float)System.Math.Truncate(localMinValue.Value);
                     // Ends within 1e-5 of a whole number are snapped to it, so float noise does
                     // not show up in the axis labels.
                     float epsilon = 1e-5f;

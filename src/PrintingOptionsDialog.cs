@@ -37,7 +37,7 @@ public class PrintingOptionsDialog
 
     var pushButtonParameters = new GridPushButtonElement<Option>.Parameters
     {
-      main = new PushButton.Parameters
+      main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
       {
         HoverBackgroundTexture = hoveredBackground,
         NormalBackgroundTexture = normalBackground,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Calc;
+using static Calc;
 using TeldeTix.Widgets.Primitives;
 
 using Resources = TeldeTix.Resources;
@@ -175,8 +175,8 @@ public class PrintingOptionsDialogTemplate {
 
     // Adds a button with the given text which invokes click when pressed.
     public void AddButton(string text, Action click) {
-        PushButton button = new PushButton();
-        button.Configure(new PushButton.Parameters{
+        TeldeTix.Widgets.Primitives.PushButton button = new TeldeTix.Widgets.Primitives.PushButton();
+        button.Configure(new TeldeTix.Widgets.Primitives.PushButton.Parameters{
             Text = text,
             NormalBackgroundTexture = Resources.Load<Texture2D>(
                                           "gui/MainMenu/MMBottomButton"),
@@ -1175,7 +1175,7 @@ public class PrintingOptionsDialogTemplate {
 
                 // Every visible button is given the smallest font size chosen by any of them, with
                 // min and max set equal, so the whole row uses one font size.
-                buttons[i].impl.Configure(new PushButton.Parameters{
+                buttons[i].impl.Configure(new TeldeTix.Widgets.Primitives.PushButton.Parameters{
                     FontMinSize = buttonsMinFontSize,
                     FontMaxSize = buttonsMinFontSize
                 });
@@ -1695,7 +1695,7 @@ public class PrintingOptionsDialogTemplate {
 
     /// <summary> A button at the bottom of the window, or a spacer when impl is null.</summary>
     private struct Button {
-        public PushButton impl;
+        public TeldeTix.Widgets.Primitives.PushButton impl;
         public Action click;
         public bool visible;
     }

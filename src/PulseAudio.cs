@@ -43,7 +43,7 @@ public class PulseAudio : MonoBehaviour
     void Update()
     {
         if(paused) { return; }
-        timeCounter += Time.deltaTime;
+        timeCounter += UnityEngine.Time.deltaTime;
 
         // Seconds per beat from beats per minute; at 75 bpm that is 0.8 s.
         float beatTime = 60.0f / ServerData.GetNonRangedProp(ServerData.LinkProperty.ABS_HEART_RATE);
@@ -60,7 +60,7 @@ public class PulseAudio : MonoBehaviour
 
         if (canPlayDup)
         {
-            dupTimer += Time.deltaTime;
+            dupTimer += UnityEngine.Time.deltaTime;
             // The dup follows the lub by a fraction of the beat; 0.3 at 0.8 s gives a 0.24 s gap.
             if(dupTimer > beatTime * dupStartTimePercent)
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TeldeTix;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.UnityEngine;
 using UnityEngine;
 
@@ -16,7 +16,7 @@ public class QuadrantGraph
 	protected Texture2D graphBackgroundImage;
 	protected Texture2D dotImage;
 	protected Texture2D areaImage;
-	protected Font labelFont;
+	protected TeldeTix.UnityEngine.Font labelFont;
 
 	protected bool guiNeedsRefresh;
 

@@ -384,7 +384,7 @@ public class QuadrantGraphEmotion : QuadrantGraph
         }
 
         var numBins = 0;
-        ISpectralDataChannel emotionStrengths = null;
+        TeldeTix.Data.ISpectralDataChannel emotionStrengths = null;
 
         if (playbackDataProvider != null)
         {

@@ -14,7 +14,7 @@ public class ROF_FireCluster_Flames : ParticleSystemRMFX {
 	public override void OnAwake()
 	{
 		// Timing must be a DurationTimingRMFX, or the cast below would leave liveTiming null.
-		if(timing.timingType != TImingRMFXType.Duration)
+		if(timing.timingType != EffectTimingRMFX.TimingType.Duration)
 		{
 			Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
 			Destroy(gameObject);

@@ -14,7 +14,7 @@ public class ROF_FireCluster_Ignite : AudioSourceRMFX {
 
 	public override void OnAwake()
 	{
-		if(timing.timingType != TImingRMFXType.Duration)
+		if(timing.timingType != EffectTimingRMFX.TimingType.Duration)
 		{
 			Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
 			Destroy(gameObject);

@@ -27,7 +27,7 @@ public class ROF_FireRing_MobBurner : TechEffectRMFX
  
 		// Only Duration timing exposes a duration this component can set, so any other timing type
 		// removes the object.
-		if(timing.timingType != TimingType.Duration)
+		if(timing.timingType != EffectTimingRMFX.TimingType.Duration)
         {
             Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
 			Destroy(gameObject);
@@ -152,7 +152,7 @@ public class ROF_FireRing_MobBurner : TechEffectRMFX
 			return;
 		}
 		
-		if(burned_implant.IsValidEffectResponder(launchThisEffect.effectName))
+		if(burned_implant.IsValidEffectResponder(launchThisEffect.effectName, burned_implant.gameObject, gameObject))
 		{
 			NamedEffectRMFX	instance			= Object.Instantiate(launchThisEffect) as NamedEffectRMFX;
 			instance.effectSource 				= spellCaster;

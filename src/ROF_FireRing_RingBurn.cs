@@ -9,7 +9,7 @@ public class ROF_FireRing_RingBurn : ROF_FireRing_Swirl
 	
 	public override void OnAwake()
 	{
-		if(timing.timingType != TimingType.Duration)
+		if(timing.timingType != EffectTimingRMFX.TimingType.Duration)
         {
             Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
 			Destroy(gameObject);

@@ -17,7 +17,7 @@ using TeldeTix;
 using UnityEditor;
 #endif
 
-public partial class RenreTor : MonoBehaviour,
+public partial class SVClient : MonoBehaviour,
                                 ITrainingCategoryManager,
                                 TeldeTix.SessionStatistics.ISessionStatisticProvider,
                                 TeldeTix.Links.ILinkPropertyProvider<TeldeTix.Alive.Links.Enumeration.UtilLinkProperty>,

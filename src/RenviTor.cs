@@ -115,7 +115,7 @@ public static class RenviTor
     public static char ATT_METER_2 = 'e';
     public static char ATT_FOG = 'f';
     public static char ATT_VOLUME = 'g';
-    public static char ATT_HEART_RATE = 'h';
+    public const char ATT_HEART_RATE = 'h';
     public static char ATT_CAR_REVERSE = 'i';
     public static char ATT_BALL_SPEED = 'j';
     public static char ATT_BVP = 'k';

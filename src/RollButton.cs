@@ -174,7 +174,7 @@ public class RollButton
         style.hover.background = textureOver;    
     }
 
-    public void SetImages(string textureFileNotOver, string textureFileOver, bool doShowCaret)
+    public void SetImages(string textureFileNotOver, string textureFileOver, bool doShowCaret = true)
     {
         texture = TeldeTix.Resources.Load<Texture2D>(textureFileNotOver);
         textureOver = TeldeTix.Resources.Load<Texture2D>(textureFileOver);

@@ -112,7 +112,7 @@ public class SENBDLGlowingOrbitingCube : MonoBehaviour
                 {
                     // Clamping the factor makes a long frame snap to the target instead of
                     // overshooting; a higher reactionSpeed tracks faster.
-                    percentToTargetColor = Mathf.Lerp(percentToTargetColor, percentToTargetColorLinkProperty.RangedResult.Value, Mathf.Clamp01(Time.deltaTime * colorFeedback.reactionSpeed));
+                    percentToTargetColor = Mathf.Lerp(percentToTargetColor, percentToTargetColorLinkProperty.RangedResult.Value, Mathf.Clamp01(UnityEngine.Time.deltaTime * colorFeedback.reactionSpeed));
                 }
                 else
                 {
@@ -160,7 +160,7 @@ public class SENBDLGlowingOrbitingCube : MonoBehaviour
 
         // The base stays in 0.02..1, so the squared pulse runs 0.0004..1 and never goes fully
         // dark.
-        float pulse = Mathf.Pow((Mathf.Sin(Time.time * pulseSpeed + phase) * 0.49f + 0.51f), 2);
+        float pulse = Mathf.Pow((Mathf.Sin(UnityEngine.Time.time * pulseSpeed + phase) * 0.49f + 0.51f), 2);
 
         // Scales alpha as well as RGB.
         glowColor *= pulse;

@@ -10,7 +10,7 @@ public class SFR_Sele_ZoomZode : SelectronZodiacProjectorRMFX
 	
 	public override void OnAwake()
 	{
-		if(timing.timingType != TimingType.Duration)
+		if(timing.timingType != EffectTimingRMFX.TimingType.Duration)
 		{
 			Destroy(gameObject);
 			return;

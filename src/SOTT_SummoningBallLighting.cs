@@ -8,7 +8,7 @@ public class SOTT_SummoningBallLighting : ParticleSystemRMFX {
     //-- from ActiveEffectRMFX ----
 
     public override void OnAwake() {
-        if (timing.timingType != TimingType.Duration){
+        if (timing.timingType != EffectTimingRMFX.TimingType.Duration){
             Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
             Destroy(gameObject);
             return;

@@ -13,7 +13,7 @@ public class SOTT_SummoningTendrils : MeshRMFX {
     //-- from ActiveEffectRMFX ------------------
 
     public override void OnAwake() {
-        if (timing.timingType != TimingType.Duration){
+        if (timing.timingType != EffectTimingRMFX.TimingType.Duration){
             Debug.LogWarning(GetType().Name + ": Requires Duration effect-timing. => " + name);
             Destroy(gameObject);
             return;

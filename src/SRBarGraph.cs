@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TeldeTix;
+using SessionStatistics = TeldeTix.SessionStatistics;
 using System;
 
 using UnityEngine;
@@ -1312,7 +1313,7 @@ public class SRBarGraph : MonoBehaviour {
 	}
 
 	void FixedUpdate () {
-		scrollTimer += Time.deltaTime;
+		scrollTimer += UnityEngine.Time.deltaTime;
 	}
 	
 	void CalculateVisibleBarRange() {
@@ -1670,7 +1671,7 @@ public class SRBarGraph : MonoBehaviour {
 		var summary = SessionReview.GetSummaryFromCurrentSet(GetSummaryIndex(index));
 		if (summary.CurrentState == SessionReview.Summary.State.Ready) {
 			bars[index] = CreateBar(summary);
-		} else if (summary.CurrentState == SessionReview.Summary.State.NotRequested) {
+		} else if (summary.CurrentState == SessionReview.Summary.State.None) {
 			bars[index] = new BarData("loading...");
 		} else if (summary.CurrentState == SessionReview.Summary.State.Pending) {
 			bars[index] = new BarData("loading...");

@@ -5,27 +5,20 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
 using System.Xml;
-using TeldeTix.NBTraining.NBFlow;
-using TeldeTix.NataraRNBio;
 using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Input;
-using TeldeTix.Log;
 using TeldeTix.Activation;
 using TeldeTix.Session;
 using TeldeTix.Alive.Links.Enumeration;
 using TeldeTix.Links;
 using TeldeTix.Links.Enumeration;
 using TeldeTix.SessionStatistics;
-using TeldeTixUI;
-using TeldeTix.Foundation.EventArgs;
-using NuitrackSDK.Tutorials.FaceTracking;
 using TeldeTix.Diagnostics;
 using System.Linq;
 using TeldeTix.Localization;
 using TeldeTix.Collections;
 using UnityEngine.UI;
-using TeldeTix.SystemCheck;
 
 public partial class SVClient : MonoBehaviour, ITrainingCategoryManager,
   ISessionStatisticProvider, ILinkPropertyProvider<UtilLinkProperty>,
@@ -687,9 +680,9 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager,
           var counter = joystickButtonsByFrame.Count;
           // Packets that arrive in the same frame are queued under one entry, so short presses
           // inside a frame are still seen.
-          if (counter == 0 || joystickButtonsByFrame[counter - 1].Key != Time.frameCount)
+          if (counter == 0 || joystickButtonsByFrame[counter - 1].Key != UnityEngine.Time.frameCount)
           {
-            joystickButtonsByFrame.Add(new KeyValuePair<int, ButtonsQueue>(Time.frameCount, new ButtonsQueue()));
+            joystickButtonsByFrame.Add(new KeyValuePair<int, ButtonsQueue>(UnityEngine.Time.frameCount, new ButtonsQueue()));
           }
           counter = joystickButtonsByFrame.Count;
           joystickButtonsByFrame[counter - 1].Value.buttonsStateQueue.Enqueue(joystickButtons);
@@ -828,10 +821,10 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager,
             // Each caller object sees an edge only during one frame. Calls made again in that same
             // frame still return true, and later frames do not.
             if (!value.requestedObjectFrame.ContainsKey(callbackObj) ||
-              (value.requestedObjectFrame.ContainsKey(callbackObj) && value.requestedObjectFrame[callbackObj] == Time.frameCount))
+              (value.requestedObjectFrame.ContainsKey(callbackObj) && value.requestedObjectFrame[callbackObj] == UnityEngine.Time.frameCount))
             {
               ret = true;
-              value.requestedObjectFrame[callbackObj] = Time.frameCount;
+              value.requestedObjectFrame[callbackObj] = UnityEngine.Time.frameCount;
               break;
             }
           }
@@ -893,10 +886,10 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager,
               )
           {
             if (!value.requestedObjectFrame.ContainsKey(callbackObj) ||
-              (value.requestedObjectFrame.ContainsKey(callbackObj) && value.requestedObjectFrame[callbackObj] == Time.frameCount))
+              (value.requestedObjectFrame.ContainsKey(callbackObj) && value.requestedObjectFrame[callbackObj] == UnityEngine.Time.frameCount))
             {
               ret = true;
-              value.requestedObjectFrame[callbackObj] = Time.frameCount;
+              value.requestedObjectFrame[callbackObj] = UnityEngine.Time.frameCount;
               break;
             }
           }

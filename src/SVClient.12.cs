@@ -6,7 +6,7 @@ using System.Xml;
 using System.Timers;
 using System.Text;
 using System;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.Collections;
 using TeldeTix.Input;
 using TeldeTix.Biofeedback;

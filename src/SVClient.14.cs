@@ -14,11 +14,7 @@ using System.IO.Compression;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using Unity.Collections;
-using Util;
-using Util.ColorSpace;
-using Visualization;
-using Random = Util.Random;
+using static Util;
 
 using UnityEngine.Profiling;
 
@@ -147,7 +143,7 @@ using UnityEngine.Profiling;
                 }
             }
 
-            if(sectionToOpenAfterAuthentification == Nav.Section.Default)
+            if(sectionToOpenAfterAuthentification == Nav.Section.Unknown)
             {
                 SVGetCurrentUser();
             }
@@ -331,7 +327,7 @@ using UnityEngine.Profiling;
 			{
                 Debug.LogException(se);
 
-                if (se.NativeErrorCode == 10060 || se.NativeErrorCode == 10054 || se.NativeErrorCode == 10053)
+                if ((int)se.SocketErrorCode == 10060 || (int)se.SocketErrorCode == 10054 || (int)se.SocketErrorCode == 10053)
 	            {
 	                return false;
 	            }
@@ -567,7 +563,7 @@ using UnityEngine.Profiling;
                 else if (state == State.None || state == State.PartiallyComplete || state == State.PendingPartialCompletion)
                 {
                     AdvancedMutableResultSet.RequestFlags flags = resultSet.Flags;
-                    if (flags == AdvancedMutableResultSet.RequestFlags.None)
+                    if (flags == AdvancedMutableResultSet.RequestFlags.Any)
                     {
                         if (state == State.None)
                         {
@@ -616,7 +612,7 @@ using UnityEngine.Profiling;
                     return advanced;
 
                 AdvancedMutableResultSet.RequestFlags flags = advancedResultSet.Flags;
-                if (flags == AdvancedMutableResultSet.RequestFlags.None)
+                if (flags == AdvancedMutableResultSet.RequestFlags.Any)
                 {
                     if (advancedResultSet.Initialized)
                     {

@@ -3,13 +3,10 @@ using System;
 using System.Net.Sockets;
 using System.Collections.Generic;
 using System.Xml;
-using Flow;
-using Flow.UI;
 using TeldeTix;
 using TeldeTix.Alive.Links.Enumeration;
 using TeldeTix.Collections;
 using TeldeTix.Input;
-using TeldeTix.Utilities;
 using TeldeTix.Diagnostics;
 using TeldeTix.Activation;
 using TeldeTix.SessionPlayback;
@@ -1549,7 +1546,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
             }
         }
 
-        public new ReadOnlyDictionaryView<OneBasedFeedbackChannelNumber, IReadOnlyCollection<DeviceSensorType>> ChannelSensorTypes
+        public new ReadOnlyDictionaryView<OneBasedFeedbackChannelNumber, TeldeTix.Collections.IReadOnlyCollection<DeviceSensorType>> ChannelSensorTypes
         {
             get
             {

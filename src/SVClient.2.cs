@@ -782,7 +782,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, IMeasur
     /// Unassigned clears both type and subtype; any other value sends the enum name as the type.
     /// </summary>
     public void SVSetSessionType(SessionType sType, string subType) {
-        if (sType == SessionType.Unassigned) {
+        if (sType == SessionType.noneType) {
             currentSessionType = string.Empty;
             currentSessionSubType = string.Empty;
         } else {

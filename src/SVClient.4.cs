@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Security;
 using System.Xml;
 
-using Util;
+using static Util;
 using TeldeTix;
 using TeldeTix.Activation;
 using TeldeTix.Alive.Links.Enumeration;
@@ -237,7 +237,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
                                             // sub-session has no data yet or is waiting on a
                                             // partial result, so a later reply cannot change a
                                             // sub-session that already holds data.
-                                            if (subSession.CurrentState == SubSessionReview.SubSession.State.NonExistent ||
+                                            if (subSession.CurrentState == SubSessionReview.SubSession.State.None ||
                                                 subSession.CurrentState == SubSessionReview.SubSession.State.PendingPartialCompletion)
                                             {
                                                 subSession.StartTime = subSessionStartTime;
@@ -908,7 +908,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
                                                                     // setting rather than on a per-session
                                                                     // arbitrary-units flag as in the saved-session
                                                                     // parser.
-                                                                    if (isSCL && SVClient.RawSCLUnits == SVClient.SCLUnits.kOhms)
+                                                                    if (isSCL && SVClient.RawSCLUnits == SVClient.SCLUnits.Microsiemens)
                                                                     {
                                                                         statisticValue *= SkinConductanceValueMultiplier;
                                                                     }

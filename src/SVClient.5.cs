@@ -5,7 +5,6 @@ using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using VacuumShaders;
 using System.Security;
 using System.Text;
 

@@ -18,24 +18,14 @@ using System.Net.Security;
 
 using TeldeTix;
 using TeldeTix.Activation;
-using TeldeTix.Activation.REST;
 using TeldeTix.Alive.Links.Enumeration;
 using TeldeTix.Biofeedback;
-using TeldeTix.Biofeedback.EMG;
-using TeldeTix.Biofeedback.REST;
-using TeldeTix.Biofeedback.Virtual;
 using TeldeTix.Diagnostics;
-using TeldeTix.HsmClient;
 using TeldeTix.Input;
 using TeldeTix.Links;
 using TeldeTix.Links.Enumeration;
 using TeldeTix.Session;
 using TeldeTix.SessionStatistics;
-using TeldeTix.User;
-using TeldeTix.UtilityFunction;
-using HRV.Data;
-using HRV.Links;
-using Unity;
 
 using UnityEngine;
 

@@ -8,30 +8,20 @@ using TeldeTix.Input;
 using TeldeTix.Links;
 using System.Xml;
 using TeldeTix.Project;
-using TeldeTix.SCON;
-using Scrawk.GameNetwork;
 using TeldeTix.Biofeedback;
 using System.Text;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using TeldeTix.SessionStatistics;
 using TeldeTix.Session;
-using TeldeTix.Session.Models;
-using TeldeTix.GSR;
-using TeldeTix.CommonFeedback;
 using UnityEngine.Assertions;
 using UnityEngine.Events;
 using UnityEngine.Profiling;
-using VacuumShaders.Fragmentum;
 
 using Alive2 = TeldeTix.Alive.Links.Enumeration;
 using Alive = TeldeTix.Links;
-using Data = TeldeTix.Session.Data;
 using Debug = UnityEngine.Debug;
-using Rethel = TeldeTix.CommonFeedback.Rethel;
 using Scon = TeldeTix.Links.Enumeration;
-using Signal = TeldeTix.Links.Signal;
-using SomatiKITFeedback = TeldeTix.CommonFeedback.SomatiKIT;
 using TeldeTix.SessionPlayback;
 
 /**
@@ -192,37 +182,6 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
 				}
 			}
 		}
-	}
-
-	/// <summary>
-	/// Contains the parameters for opening a game or standalone display.
-	/// </summary>
-	[Serializable]
-	public class GameParameters
-	{
-		/// <summary>
-		/// Gets or sets the file name of the display to open.
-		/// </summary>
-		/// <value>
-		/// The file name of the display.
-		/// </value>
-		public string DisplayName { get; set; }
-
-		/// <summary>
-		/// Gets or sets the file name (usually without the full path) of a session to open.
-		/// </summary>
-		/// <value>
-		/// The file name of the session.
-		/// </value>
-		public string FileName { get; set; }
-
-		/// <summary>
-		/// Gets or sets a collection of key/value pairs to pass as display properties.
-		/// </summary>
-		/// <value>
-		/// The display property collection.
-		/// </value>
-		public SerializableDictionary<string, string> Properties { get; set; }
 	}
 
 	/// <summary>
@@ -650,7 +609,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
 	            // or "0".
 	            markersXml += string.Format("<Marker Name='{0}' TimeStamp='{1}' OriginalTimeStamp='{2}' IsSubSession='{3}' State='{4}' />",
                     EscapeXMLSpecialCharacters(marker.Name), marker.TimeStamp, marker.OriginalTimeStamp, marker.IsSubsession ? "1" : "0",
-                    marker.State == SessionMarker.MarkerState.Normal ? String.Empty : marker.State.ToString());
+                    marker.State == SVSession.SessionMarker.MarkerState.None ? String.Empty : marker.State.ToString());
 	        }
 	        markersXml += "</Markers>";
 	    }

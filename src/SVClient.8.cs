@@ -111,7 +111,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
         if (!keys.TryGetValue(key, out status))
             return false;
 
-        return (status.FrameNumber == Time.frameCount) && (status.State == KeyState.Down);
+        return (status.FrameNumber == UnityEngine.Time.frameCount) && (status.State == KeyState.Down);
     }
 
     public bool GetKeyUp(KeyCode key)
@@ -121,7 +121,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
         if (!keys.TryGetValue(key, out status))
             return false;
 
-        return (status.FrameNumber == Time.frameCount) && (status.State == KeyState.Up);
+        return (status.FrameNumber == UnityEngine.Time.frameCount) && (status.State == KeyState.Up);
     }
 
     public bool GetKey(KeyCode key)
@@ -277,7 +277,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
         }
 
         if (status.State != ka.KeyState)
-            keys[ka.Key] = new KeyStatus { FrameNumber = Time.frameCount + 1, State = ka.KeyState };
+            keys[ka.Key] = new KeyStatus { FrameNumber = UnityEngine.Time.frameCount + 1, State = ka.KeyState };
         else
             keys[ka.Key] = status;
 

@@ -17,7 +17,7 @@ using TeldeTix.Session;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Util;
+using static Util;
 using TeldeTix.SessionStatistics;
 using Version = TeldeTix.Project.Version;
 
@@ -51,9 +51,9 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
     private bool suggestionIsReceived = false;
     private bool userProgressNotificationReceived = false;
     private uint processIDToAllowSetForegroundWindow = 0; //the process to allow to set foreground window to OUR window.
-    private RequestResult<List<string>> userImportList = null;
+    private RequestResult<List<string>> userImportList;
     private RunMode runMode = RunMode.Normal;
-    private BackgroundSoundType backgroundSound = BackgroundSoundType.Nature;
+    private BackgroundSoundType backgroundSound = BackgroundSoundType.Off;
     private bool completedVideosAreRequested = false;
     private int? instanceNumber = null;
 
@@ -114,7 +114,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
 
     #region Members part 1
 
-    SessionPlaybackCtx sessionPlayback = null;
+    SessionPlaybackCtx sessionPlayback;
 
     #endregion Members part 1
 
@@ -876,9 +876,9 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
             }
             else if (cmd == "Refresh")
             {
-                Debug.Log("Refreshing level: " + SceneManager.GetActiveScene().name);
+                Debug.Log("Refreshing level: " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 
-                if (SceneManager.GetActiveScene().name == "MainMenu" && MainMenuNav.instance != null)
+                if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu" && MainMenuNav.instance != null)
                 {
                     MainMenuNav.instance.RefreshCurrentPage();
                 }

@@ -131,7 +131,7 @@ public class SVInput : MonoBehaviour
 
     void Calibrate()
     {
-        calibrationTime += Time.unscaledDeltaTime;
+        calibrationTime += UnityEngine.Time.unscaledDeltaTime;
 
         // Q cancels at any step. Once the sequence is None, none of the branches below match, so
         // the rest of this frame does nothing.
@@ -416,7 +416,7 @@ public class SVInput : MonoBehaviour
     {
         // Every public getter returns 0 or false while a StatusAlert is shown, which blocks all
         // input behind it. The private key helpers at the bottom do not check this.
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         CreateSVInputIfNeed();
@@ -426,7 +426,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetGamepadVerticalPrimary()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         CreateSVInputIfNeed();
@@ -663,7 +663,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetGamepadHorizontalOthers()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         CreateSVInputIfNeed();
@@ -701,7 +701,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetGamepadVerticalOthers()
     {
-        if(StatusAlert.IsShown)
+        if(TeldeTix.StatusAlert.IsShown)
             return 0;
 
         CreateSVInputIfNeed();
@@ -729,7 +729,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetGamepadTriggers()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         CreateSVInputIfNeed();
@@ -769,7 +769,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetAxisRaw(string axis)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         if (axis == "Horizontal")
@@ -781,7 +781,7 @@ public class SVInput : MonoBehaviour
 
     public static float GetAxis(string axis)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return 0;
 
         if (axis == "Horizontal")
@@ -793,7 +793,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetButtonDown(string button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -810,7 +810,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetJoystickButtonDown(int button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
        
         CreateSVInputIfNeed();
@@ -823,7 +823,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetButton(string button)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -838,7 +838,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetJoystickButton(int button)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -851,7 +851,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetButtonUp(string button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -866,7 +866,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetJoystickButtonUp(int button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -879,7 +879,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainButtonDown(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return Input.GetMouseButtonDown(0) || IsAnyMainGamepadButtonDown(caller);
@@ -887,7 +887,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainGamepadButtonDown(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         // The public main-button queries return false while calibration runs, so presses used to
@@ -898,7 +898,7 @@ public class SVInput : MonoBehaviour
 
     private static bool IsAnyMainGamepadButtonDownInternal(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -913,7 +913,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainButtonUp(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return Input.GetMouseButtonUp(0) || IsAnyMainGamepadButtonUp(caller);
@@ -921,7 +921,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainGamepadButtonUp(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return calibrationSequence == CalibrationSequence.None && IsAnyMainGamepadButtonUpInternal(caller);
@@ -929,7 +929,7 @@ public class SVInput : MonoBehaviour
 
     private static bool IsAnyMainGamepadButtonUpInternal(object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -942,7 +942,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainButtonPressed()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return Input.GetMouseButton(0) || (calibrationSequence == CalibrationSequence.None && IsAnyMainGamepadButtonPressedInternal());
@@ -950,7 +950,7 @@ public class SVInput : MonoBehaviour
 
     public static bool IsAnyMainGamepadButtonPressed()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return calibrationSequence == CalibrationSequence.None && IsAnyMainGamepadButtonPressedInternal();
@@ -958,7 +958,7 @@ public class SVInput : MonoBehaviour
 
     private static bool IsAnyMainGamepadButtonPressedInternal()
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         CreateSVInputIfNeed();
@@ -968,7 +968,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetMouseButtonDown(int button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         // Any main button also counts, whichever mouse button is asked for. For example,
@@ -978,7 +978,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetMouseButtonUp(int button, object caller)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return Input.GetMouseButtonUp(button) || IsAnyMainButtonUp(caller);
@@ -986,7 +986,7 @@ public class SVInput : MonoBehaviour
 
     public static bool GetMouseButton(int button)
     {
-        if (StatusAlert.IsShown)
+        if (TeldeTix.StatusAlert.IsShown)
             return false;
 
         return Input.GetMouseButton(button) || IsAnyMainButtonPressed();

@@ -7,7 +7,7 @@ using System.Text;
 using System.Xml;
 using TeldeTix;
 using TeldeTix.Activation;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using TeldeTix.SessionReview;
 using UnityEngine;
 using Range = TeldeTix.Math.Range;
@@ -521,7 +521,7 @@ public class SVSession
 		{
 			startPoint = 0;
 			endPoint = ((timestamps != null) ? timestamps.Count : 0);
-			if (timestamps == null || timestampsRange.Type == Range.RangeType.Unlimited)
+			if (timestamps == null || timestampsRange.Type == RangeType.Empty)
 			{
 				return;
 			}

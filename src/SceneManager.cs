@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using UnityEngine;
-using Flow;
 
 [AddComponentMenu("")]
 public class SceneManager : GlobalSceneSettingsRMFX

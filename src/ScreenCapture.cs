@@ -143,7 +143,7 @@ public class ScreenCapture : MonoBehaviour
 
         if (messageState == MessageState.Visible)
         {
-            messageTimer += Time.deltaTime;
+            messageTimer += UnityEngine.Time.deltaTime;
             // Each message is shown for 0.75 s, then fades for 0.25 s, then the next queued
             // message starts.
             if (messageTimer >= messageVisibilityTime)
@@ -154,7 +154,7 @@ public class ScreenCapture : MonoBehaviour
         }
         else if (messageState == MessageState.FadingOut)
         {
-            messageTimer += Time.deltaTime;
+            messageTimer += UnityEngine.Time.deltaTime;
             if (messageTimer >= messageFadeOutTime)
             {
                 messageState = MessageState.Hidden;

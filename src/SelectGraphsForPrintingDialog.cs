@@ -88,7 +88,7 @@ public class SelectGraphsForPrintingDialog
     {
       main = new GridPushButtonElement<object>.Parameters
       {
-        main = new PushButton.Parameters
+        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
         {
           HoverBackgroundTexture = normalBackground,
           NormalBackgroundTexture = normalBackground,
@@ -96,7 +96,7 @@ public class SelectGraphsForPrintingDialog
           NormalTextColor = new Color(0.698f, 0.698f, 0.698f, 1.0f)
         },
       },
-      extra = new ToggleButton.Parameters.Extra
+      extra = new TeldeTix.Widgets.Primitives.ToggleButton.Parameters.Extra
       {
         TextColorSelected = Color.white,
         NormalBackgroundTextureSelected = hoveredBackground,
@@ -120,7 +120,7 @@ public class SelectGraphsForPrintingDialog
     this.template.AddGridElement<GridToggleButtonElement<object>, object, GridToggleButtonElement<object>.Parameters>(key, parameters);
     if(selected)
     {
-      this.template.SetGridElementState(key, ToggleButton.State.On);
+      this.template.SetGridElementState(key, TeldeTix.Widgets.Primitives.ToggleButton.State.On);
     }
   }
 
@@ -128,8 +128,8 @@ public class SelectGraphsForPrintingDialog
   {
     // Runs after the toggle has flipped, so the current state is the new one and the set is
     // brought in line with it.
-    var state = this.template.GetGridElementState<ToggleButton.State>(key);
-    if(state == ToggleButton.State.On)
+    var state = this.template.GetGridElementState<TeldeTix.Widgets.Primitives.ToggleButton.State>(key);
+    if(state == TeldeTix.Widgets.Primitives.ToggleButton.State.On)
     {
       this.selectedGraphOptions.Add(key);
     }
@@ -146,7 +146,7 @@ public class SelectGraphsForPrintingDialog
     {
       main = new GridPushButtonElement<object>.Parameters
       {
-        main = new PushButton.Parameters
+        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
         {
           AcceptsUserInput = this.selectedGraphOptions.Count < (this.maxNumSelectedGraphOptions).Value
         }
@@ -186,7 +186,7 @@ public class SelectGraphsForPrintingDialog
           foreach(var selectedGraphOption in this.selectedGraphOptions)
           {
             set.Add(selectedGraphOption);
-            this.template.SetGridElementState(selectedGraphOption, ToggleButton.State.Off);
+            this.template.SetGridElementState(selectedGraphOption, TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
             // Drops the first Count − cap items in set enumeration order; e.g. 5 ticked with cap 3
             // unticks 2, with no defined choice of which.
             if(set.Count == this.selectedGraphOptions.Count - maxNumSelectedGraphOptions)
@@ -203,7 +203,7 @@ public class SelectGraphsForPrintingDialog
         {
           main = new GridPushButtonElement<object>.Parameters
           {
-            main = new PushButton.Parameters
+            main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
             {
               AcceptsUserInput = this.selectedGraphOptions.Count < maxNumSelectedGraphOptions
             }
@@ -273,7 +273,7 @@ public class SelectGraphsForPrintingDialog
     {
       main = new GridPushButtonElement<object>.Parameters
       {
-        main = new PushButton.Parameters
+        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
         {
           AcceptsUserInput = this.selectedGraphOptions.Count < maxNumSelectedGraphOptions
         }
@@ -283,7 +283,7 @@ public class SelectGraphsForPrintingDialog
     {
       main = new GridPushButtonElement<object>.Parameters
       {
-        main = new PushButton.Parameters
+        main = new TeldeTix.Widgets.Primitives.PushButton.Parameters
         {
           AcceptsUserInput = true
         }
@@ -299,12 +299,12 @@ public class SelectGraphsForPrintingDialog
       if(!this.selectedGraphOptions.Contains(key))
       {
         this.template.ConfigureGridElementByIndex(i, parameters1);
-        this.template.SetGridElementStateByIndex(i, ToggleButton.State.Off);
+        this.template.SetGridElementStateByIndex(i, TeldeTix.Widgets.Primitives.ToggleButton.State.Off);
       }
       else
       {
         this.template.ConfigureGridElementByIndex(i, parameters2);
-        this.template.SetGridElementStateByIndex(i, ToggleButton.State.On);
+        this.template.SetGridElementStateByIndex(i, TeldeTix.Widgets.Primitives.ToggleButton.State.On);
       }
     }
   }

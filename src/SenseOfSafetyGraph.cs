@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using TeldeTix.Generic;
-using TeldeTix.Utility;
-using TeldeTix.Streaming;
 using TeldeTix.Collections;
-using TeldeTix.DataAccess;
 using TeldeTix.SessionPlayback;
-using TeldeTix.Platform;
 
 public class SenseOfSafetyGraph : LineGraphTraining
 {

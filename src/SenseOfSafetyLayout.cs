@@ -4,7 +4,6 @@ using TeldeTix;
 using TeldeTix.Biofeedback;
 using TeldeTix.Biofeedback.Extensions;
 using TeldeTix.UnityEngine;
-using TeldeTix.UnityEngine.InputExtensions;
 using Resources = TeldeTix.Resources;
 using GUIStyle = TeldeTix.UnityEngine.GUIStyle;
 
@@ -167,7 +166,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
         SetActiveTopGraph(topGraphs[0]);
 
         // BOTTOM GRAPH
-        toggleBottomGraphVisibilityButton = new ToggleButton(initialToggleState: false);
+        toggleBottomGraphVisibilityButton = new ToggleButton(isOn: false);
         toggleBottomGraphVisibilityButton.ButtonKind = ToggleButton.Kind.UpDown;
         toggleBottomGraphVisibilityButton.AutoFitsByWidth = false;
         toggleBottomGraphVisibilityButton.AutoFitsByHeight = true;
@@ -461,7 +460,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
             StartSession();
         }
 
-        updateTimer += Time.deltaTime;
+        updateTimer += UnityEngine.Time.deltaTime;
 
         if (isRecording)
         {
@@ -1223,7 +1222,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
             valueRect.height = valueRectHeight;
 
             valueRect.width = Mathf.Min(Mathf.Max(valueRect.width, valueRect.height), rect.width);
-            valueRect = Calc.AlignRectInRect(valueRect, rect, Calc.Align.TopCenter);
+            valueRect = Calc.AlignRectInRect(valueRect, rect, Calc.Align.TopCenter, Vector2.zero, true);
 
             int fontSize;
             labelRect.size = Calc.CalcSize(labelStyle, LabelText, new Vector2(Mathf.Min(valueRect.width * 2, rect.width), labelRectHeight),

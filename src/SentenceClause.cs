@@ -436,7 +436,7 @@ public sealed partial class MeditationBell
                 {
                     thresholdUnits = "(min 0, max 1)";
                 }
-                else if (measurement.Range.Type != RangeType.NoLimits)
+                else if (measurement.Range.Type != TeldeTix.Math.RangeType.Empty)
                 {
                     thresholdUnits = string.Format("(min {0}, max {1})", measurement.Range.Min, measurement.Range.Max);
                 }
@@ -476,7 +476,7 @@ public sealed partial class MeditationBell
                         return true;
                     }
                 }
-                else if (measurement.Range.Type != RangeType.NoLimits)
+                else if (measurement.Range.Type != TeldeTix.Math.RangeType.Empty)
                 {
                     return measurement.Range.Constrain(ref value);
                 }
@@ -1072,7 +1072,7 @@ public sealed partial class MeditationBell
 
         private void SaveFeedbackMenuItemSelection(FeedbackMenu.Item selectedFeedbackMenuItem)
         {
-            if (selectedFeedbackMenuItem.type == FeedbackMenu.Item.Type.None)
+            if (selectedFeedbackMenuItem.type == FeedbackMenu.Item.Type.NoSelection)
             {
                 PlayerPrefs.DeleteKey(prefNamePrefix + "SelectedFeedback");
                 PlayerPrefs.DeleteKey(prefNamePrefix + "SelectedMeasurement");

@@ -14,7 +14,7 @@ public class ServerConnect : MonoBehaviour {
 
 	public static ServerConnect instance;
 
-	public RenreTor renreTor;
+	public SVClient renreTor;
 
 	
 	private string[] statusMessage =	{
@@ -103,7 +103,7 @@ public class ServerConnect : MonoBehaviour {
 			return;
 		}
 
-		if (RenreTor.ShutdownStage == RenreTor.Shutdown.Stage.Termination) {
+		if (SVClient.ShutdownStage == SVClient.Shutdown.Stage.Termination) {
 			this.DisconnectServer();
 		}
 	}
@@ -151,7 +151,7 @@ public class ServerConnect : MonoBehaviour {
 		// block the main thread.
 		if (!this.startedServerConnect && this.splashScreenShown == true) {
 			Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US", true);
-			this.renreTor = RenreTor.instance;
+			this.renreTor = SVClient.instance;
 			if (this.renreTor.IsConnected() == false) {
 				this.ConnectServer ();
 				this.startedServerConnect = true;
@@ -202,11 +202,11 @@ public class ServerConnect : MonoBehaviour {
 	}
 
 	void DisconnectServer(){
-		if(RenreTor.instance != null && RenreTor.instance.IsConnected()){
+		if(SVClient.instance != null && SVClient.instance.IsConnected()){
 			this.renreTor.RequestMeasurementData(false);
 		}
 		this.ReceiveData(false);
-		if(RenreTor.instance != null && RenreTor.instance.IsConnected()){
+		if(SVClient.instance != null && SVClient.instance.IsConnected()){
 			this.renreTor.Close();
 		}
 		this.statIdx = (short)(0);
@@ -349,7 +349,7 @@ public class ServerConnect : MonoBehaviour {
 
 				if (GUI.Button (new Rect(120, 40, 160, 20), "Skip Server Connection")) {
 					this.showUI = false;
-					if (this.renreTor.sectionToOpenAfterAuthentification != Nav.Section.None) {
+					if (this.renreTor.sectionToOpenAfterAuthentification != Nav.Section.Unknown) {
 						Nav.instance.OpenSection (this.renreTor.sectionToOpenAfterAuthentification);
 					} else {
 						Nav.instance.OpenSection(Nav.Section.ChooseUser);

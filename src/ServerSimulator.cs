@@ -44,9 +44,9 @@ public static class ServerData{
 		// These two depend on whether the server registered the measurement, not on the stored
 		// value.
 		if (prop == LinkProperty.BREATH_PACER_REAL){
-			return RenreTor.instance.FindMeasurement ("REALBREATHPACER") != null;
+			return SVClient.instance.FindMeasurement ("REALBREATHPACER") != null;
 		} else if (prop == LinkProperty.BREATH_PACER_REAL_ERROR){
-			return RenreTor.instance.FindMeasurement ("WDZ55") != null;
+			return SVClient.instance.FindMeasurement ("WDZ55") != null;
 		}
 
 		return !float.IsNaN(linkProperty[(int)prop]);

@@ -1162,7 +1162,7 @@ public static class SessionReview
 
 	private static bool TimerEventHandler(SVTimer sender, SVTimer.EventType eventType)
 	{
-		if (eventType == SVTimer.EventType.Update)
+		if (eventType == SVTimer.EventType.IntervalElapsed)
 		{
             CheckPreloadBatch();
 		}

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PlotGraph;
-using Somatic;
+using static PlotGraph;
 using TeldeTix.Biofeedback;
-using TeldeTix.Biofeedback.Sensor;
-using TeldeTix.PlusInterface;
 using TeldeTix.Project;
 using TeldeTix.SessionReview;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using System.Linq;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using UnityEngine;
 
 public class SimplePlotGraph : MonoBehaviour {
@@ -471,7 +471,7 @@ public class SimplePlotGraph : MonoBehaviour {
 
 		var axisRange = YAxisRange;
 		int numLabels = 5;
-		if (axisRange.Type != RangeType.NoValue) {
+		if (axisRange.Type != RangeType.Empty) {
 			maxValue = axisRange.Max;
 			minValue = axisRange.Min;
 		}
@@ -484,7 +484,7 @@ public class SimplePlotGraph : MonoBehaviour {
 			return;
 		}
 
-		if (axisRange.Type != RangeType.NoValue) {
+		if (axisRange.Type != RangeType.Empty) {
 			// A reversed range is swapped for the axis calculation and swapped back afterwards
 			// with a negated increment, so labels still run from Max downwards.
 			bool changeMinMax = minValue > maxValue;
@@ -522,7 +522,7 @@ public class SimplePlotGraph : MonoBehaviour {
 
 	private Range CalculateYAxisRange() {
 		var range = CalculateRange(values);
-		if (range.Type == RangeType.NoValue) {
+		if (range.Type == RangeType.Empty) {
 			// All-NaN or empty data gives the axis 0 to YAxisRangeStep, which is 1 unless a step
 			// was set.
 			return new Range(0f, YAxisRangeStep);

@@ -39,7 +39,7 @@ public class SliderGraph : MonoBehaviour
     public ServerData.LinkProperty linkProp;
 
     private Rect middleLabelRect;
-    private GUIStyle middleLabelStyle = new GUIStyle();
+    private UnityEngine.GUIStyle middleLabelStyle = new UnityEngine.GUIStyle();
     private string middleLabel;
 
     private const int originalHRVAverageFontSize = 32;

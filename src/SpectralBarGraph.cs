@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Calc = TeldeTix.UnityEngine.Calc;
 using Range = TeldeTix.Math.Range;
 using Rect = UnityEngine.Rect;
 
@@ -154,7 +153,7 @@ public class SpectralBarGraph : MonoBehaviour
     #region PublicMethods
     void Awake()
     {
-        this.fontProvider = TeldeTix.UnityEngine.Calc.DefaultFontProvider;
+        this.fontProvider = Calc.DefaultFontProvider;
     }
     public void init()
     {
@@ -527,7 +526,7 @@ public class SpectralBarGraph : MonoBehaviour
             numGridLinesY = 3;
             var increment = 0.25f;
             CalcYAxisRange();
-            if (YAxisRange.Type != TeldeTix.Math.RangeType.Undefined)
+            if (YAxisRange.Type != TeldeTix.Math.RangeType.Empty)
             {
                 var isNegativeRange = yAxisRange.Type == TeldeTix.Math.RangeType.Negative;
                 if (isNegativeRange)
@@ -537,7 +536,7 @@ public class SpectralBarGraph : MonoBehaviour
                     // count down from Max.
                     yAxisRange = new Range(yAxisRange.Max, yAxisRange.Min);
                 }
-                var yAxis = Calc.GetGraphAxisParams(yAxisRange.Min, yAxisRange.Max, 5);
+                var yAxis = Calc.GetGraphAxisParams(yAxisRange.Min, yAxisRange.Max, 5, 0f);
 
                 this.numLabelsAxisY = yAxis.numLabels;
                 if (isNegativeRange)
@@ -653,17 +652,17 @@ public class SpectralBarGraph : MonoBehaviour
             minimalIncrement = (axisLabelStyleX.CalcSize(new GUIContent($"{totalGraphFrequency.Max:F2}")).x + axisLabelMargin.x)
                 * totalGraphSize / maxGraphWidth;
 
-            xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize);
+            xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize, 0f);
 
             // Steps below 0.1 are raised to 0.1. The label-width minimum is applied only when the
             // step is already 0.1 or more.
             if (xAxisGridData.increment < 0.1f)
             {
-                xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize, minIncrement: 0.1f);
+                xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize, 0.1f);
             }
             else if (xAxisGridData.increment < minimalIncrement)
             {
-                xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize, minIncrement: minimalIncrement);
+                xAxisGridData = Calc.GetGraphAxisParams(totalGraphFrequency.Min, totalGraphFrequency.Max, needSize, minimalIncrement);
             }
 
             gridSizeX = maxGraphWidth / totalGraphSize * xAxisGridData.increment;

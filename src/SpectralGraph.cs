@@ -4,7 +4,6 @@ using TeldeTix.UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Calc = UniExtensions.Calc;
 
 public class SpectralGraph : GraphBase
 {

@@ -192,7 +192,7 @@ public class StatusMessage : MonoBehaviour
         {
             // None means the dialog is still open; any button sets the once-per-user flag and
             // resumes only when connected.
-            if (statusAlert.Value != DialogWindow.ButtonType.None)
+            if (statusAlert.Value != DialogWindow.ButtonType.Unknown)
             {
                 ActiveUser.instance.SetUserFlag("FirstHeartRateErrorAlert", 1);
                 statusAlert = null;

@@ -877,7 +877,7 @@ public sealed class Iom2Options:DeviceOptions
     {
         // Raw trace saving is shown only when BVP feedback is available and this is the Pioneer
         // edition; IsOptionAvailable repeats the same test.
-        bool nonEmWaveAvailable = SVClient.instance != null && SVClient.instance.FeedbackClassAvailable(FeedbackClass.BVP.ToString()) && SVClient.instance.IsPioneerVersion;
+        bool nonEmWaveAvailable = SVClient.instance != null && SVClient.instance.FeedbackClassAvailable(DeviceSensorType.BVP.ToString()) && SVClient.instance.IsPioneerVersion;
         SetOptionAvailable(option, option.defaultValue, nonEmWaveAvailable);
     }
   }
@@ -886,7 +886,7 @@ public sealed class Iom2Options:DeviceOptions
   {
     if (optionName == Options.RawTraceSaving.ToString())
     {
-        return SVClient.instance != null && SVClient.instance.FeedbackClassAvailable(FeedbackClass.BVP.ToString()) && SVClient.instance.IsPioneerVersion;
+        return SVClient.instance != null && SVClient.instance.FeedbackClassAvailable(DeviceSensorType.BVP.ToString()) && SVClient.instance.IsPioneerVersion;
     }
     else if (optionName == Options.IgnoredSensorErrors.ToString())
     {

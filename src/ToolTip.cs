@@ -279,7 +279,7 @@ public class ToolTip : MonoBehaviour {
                     if (!hidesIfHoveringOverTheTrackedArea && followsMouseCursor) 
                             needsLayout = true;
 
-                    fadeTimer += Time.deltaTime;
+                    fadeTimer += UnityEngine.Time.deltaTime;
                     if(fadeTimer >= fadeInTime)
                         state = State.Visible;
                 }
@@ -294,7 +294,7 @@ public class ToolTip : MonoBehaviour {
                 if (Mathf.Abs(mousePos.x - lastMousePos.x) < 1 && Mathf.Abs(mousePos.y - lastMousePos.y) < 1)
                 {
                     // The delay counts only while the mouse stays still; any move resets it.
-                    displayTimer += Time.deltaTime;
+                    displayTimer += UnityEngine.Time.deltaTime;
                     if (displayTimer >= timeToWaitBeforeDisplay)
                     {
                         state = State.FadingIn;
@@ -306,7 +306,7 @@ public class ToolTip : MonoBehaviour {
             }
             else if (state == State.FadingOut)
             {
-                fadeTimer += Time.deltaTime;
+                fadeTimer += UnityEngine.Time.deltaTime;
                 if (fadeTimer >= fadeOutTime)
                 {
                     state = State.Hidden;

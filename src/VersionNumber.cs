@@ -143,7 +143,7 @@ public class VersionNumber
         set
         {
             // Negative minimums are clamped to 0, which never forces a larger font.
-            int fontSize = Math.Max(value, 0);
+            int fontSize = System.Math.Max(value, 0);
 
             if (this.minFontSize == fontSize)
             {

@@ -29,7 +29,7 @@ public abstract class VideoPageBase : PageBase
             if (clip != null)
             {
                 // The player receives a copy of the playlist clip.
-                videoPlayer.clip = Instantiate(clip);
+                videoPlayer.clip = UnityEngine.Object.Instantiate(clip);
 
                 // A player already prepared raises no prepareCompleted, so the handler is called
                 // directly.
@@ -119,13 +119,13 @@ public abstract class VideoPageBase : PageBase
 
         if (videoPlayer != null)
         {
-            Destroy(videoPlayer.gameObject);
+            UnityEngine.Object.Destroy(videoPlayer.gameObject);
             videoPlayer = null;
         }
 
         if (audioSource != null)
         {
-            Destroy(audioSource.gameObject);
+            UnityEngine.Object.Destroy(audioSource.gameObject);
             audioSource = null;
         }
 

@@ -1,4 +1,4 @@
-using Feedback;
+using static Feedback;
 using UnityEngine;
 
 [AddComponentMenu("Image Effects/Displacement/Vortex"), ExecuteInEditMode]
@@ -26,16 +26,16 @@ public class VortexEffect : ImageEffectBase
     {
         if (linkToRadius != Links.None)
         {
-            radius = Vector2.Lerp(RadiusMin, RadiusMax, Feedback.Feedback.GetWeightedLinkValue(Feedback.Feedback.linkValues[(int)linkToRadius], RadiusLerpWeight));
+            radius = Vector2.Lerp(RadiusMin, RadiusMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToRadius], RadiusLerpWeight));
         }
         if (linkToAngle != Links.None)
         {
-            angle = Mathf.Lerp(AngleMin, AngleMax, Feedback.Feedback.GetWeightedLinkValue(Feedback.Feedback.linkValues[(int)linkToAngle], AngleLerpWeight));
+            angle = Mathf.Lerp(AngleMin, AngleMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToAngle], AngleLerpWeight));
         }
 
         if (linkToCenter != Links.None)
         {
-            center = Vector2.Lerp(CenterMin, CenterMax, Feedback.Feedback.GetWeightedLinkValue(Feedback.Feedback.linkValues[(int)linkToCenter], CenterLerpWeight));
+            center = Vector2.Lerp(CenterMin, CenterMax, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToCenter], CenterLerpWeight));
         }
     }
     void OnRenderImage(RenderTexture source, RenderTexture destination)

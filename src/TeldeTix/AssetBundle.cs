@@ -169,7 +169,7 @@ namespace TeldeTix
                     m_completed(this);
             }
             private readonly AssetBundleCreateRequest assetBundleCreateRequest;
-            private UnityEngine.AssetBundleRequest assetBundleRequest;
+            private global::UnityEngine.AssetBundleRequest assetBundleRequest;
             private readonly string assetName;
             private readonly Type assetType;
 
@@ -215,7 +215,7 @@ namespace TeldeTix
         /// </summary>
         private class AssetBundleRequestImpl : AssetBundleRequest
         {
-            public AssetBundleRequestImpl(UnityEngine.AssetBundleRequest assetBundleRequest)
+            public AssetBundleRequestImpl(global::UnityEngine.AssetBundleRequest assetBundleRequest)
             {
                 this.assetBundleRequest = assetBundleRequest;
             }
@@ -244,7 +244,7 @@ namespace TeldeTix
                 if (m_completed != null)
                     m_completed(this);
             }
-            private readonly UnityEngine.AssetBundleRequest assetBundleRequest;
+            private readonly global::UnityEngine.AssetBundleRequest assetBundleRequest;
 
             private event Action<AssetBundleRequest> m_completed;
             public override event Action<AssetBundleRequest> completed
@@ -281,7 +281,7 @@ namespace TeldeTix
         {
             // Returns before the file is read; loads made meanwhile are deferred rather than
             // blocking.
-            AssetBundleCreateRequest assetBundleCreateRequest = UnityEngine.AssetBundle.LoadFromFileAsync(path);
+            AssetBundleCreateRequest assetBundleCreateRequest = global::UnityEngine.AssetBundle.LoadFromFileAsync(path);
             if (assetBundleCreateRequest == null)
             {
                 return null;
@@ -303,7 +303,7 @@ namespace TeldeTix
                 return new AssetBundleCreateRequestImpl(assetBundleCreateRequest, name, null);
             if (assetBundleCreateRequest.assetBundle == null)
                 return null;
-            UnityEngine.AssetBundleRequest assetBundleRequest = assetBundleCreateRequest.assetBundle.LoadAssetAsync(name);
+            global::UnityEngine.AssetBundleRequest assetBundleRequest = assetBundleCreateRequest.assetBundle.LoadAssetAsync(name);
             if (assetBundleRequest == null)
                 return null;
             return new AssetBundleRequestImpl(assetBundleRequest);
@@ -323,7 +323,7 @@ namespace TeldeTix
                 return new AssetBundleCreateRequestImpl(assetBundleCreateRequest, name, type);
             if (assetBundleCreateRequest.assetBundle == null)
                 return null;
-            UnityEngine.AssetBundleRequest assetBundleRequest = assetBundleCreateRequest.assetBundle.LoadAssetAsync(name, type);
+            global::UnityEngine.AssetBundleRequest assetBundleRequest = assetBundleCreateRequest.assetBundle.LoadAssetAsync(name, type);
             if (assetBundleRequest == null)
                 return null;
             return new AssetBundleRequestImpl(assetBundleRequest);
@@ -332,7 +332,7 @@ namespace TeldeTix
         /// <summary>
         /// Asynchronously loads an asset from the bundle.
         /// </summary>
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : UnityEngine.Object
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : global::UnityEngine.Object
         {
             return LoadAssetAsync(name, typeof(T));
         }

@@ -99,7 +99,7 @@ public class Cursor : MonoBehaviour
 	private void Update()
 	{
 		// 更新鼠标位置.
-		Vector3 mousePos = Input.mousePosition;
+		Vector3 mousePos = global::UnityEngine.Input.mousePosition;
 		cursorRect.x = mousePos.x -
 			cursorData[(int)currentType].activePointOffset.x;
 
@@ -170,7 +170,7 @@ public class Cursor : MonoBehaviour
 			{
 				if(cursorData[(int)currentType].texture != null)
 				{
-					UnityEngine.Cursor.visible = false;
+					global::UnityEngine.Cursor.visible = false;
 					this.enabled = true;
 	
 					// 记录鼠标区域大小.
@@ -180,7 +180,7 @@ public class Cursor : MonoBehaviour
 			}
 			else
 			{
-				UnityEngine.Cursor.visible = true;
+				global::UnityEngine.Cursor.visible = true;
 				// A disabled component gets no Update or OnGUI calls, so nothing is drawn over the
 				// system pointer.
 				this.enabled = false;
@@ -203,8 +203,8 @@ public class Cursor : MonoBehaviour
 		if(currentType != TypeEnum.Default)
 		{
 			// Lower depth draws on top, so the pointer stays above GUI at higher depths.
-			GUI.depth = -2001;
-			GUI.DrawTexture(cursorRect,
+			global::UnityEngine.GUI.depth = -2001;
+			global::UnityEngine.GUI.DrawTexture(cursorRect,
 			                cursorData[(int)currentType].texture);
 		}
 	}

@@ -426,7 +426,7 @@ namespace TeldeTix
 
 			// SVClient.instance is dereferenced here even when FixedColorScheme is set, because
 			// the default argument is evaluated eagerly.
-			var blueColor = GraphColorSchemes.Get(FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme)).SecondaryUserLineColor;
+			var blueColor = GraphColorSchemes.get(FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme)).SecondaryUserLineColor;
 
 			for (int i = 0; i < graphNum; i++)
 			{
@@ -455,64 +455,64 @@ namespace TeldeTix
 						plotGraph[i].impl.showAxisYLabels = true;
 						plotGraph[i].impl.pointSize = 5;
 						plotGraph[i].impl.AAsize = 1.5f;
-						plotGraph[i].impl.init(Session, SessionReview.CurrentSummary);
+						plotGraph[i].impl.init(Session, global::SessionReview.CurrentSummary);
 						// With more than one user, colours and legend labels depend on which EMG
 						// series exist for which user. User 2 always gets the secondary colour.
 						if (plotGraph[i].impl.ActualUsers.Count > 1)
 						{
 							if (measurementTypes[i] == PlotGraph.MeasurementsType.EMGAbsolute)
 							{
-								if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User2)))
+								if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(2)))
 								{
 									plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.Always;
-									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "EMG (User 1)");
-									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User2), blueColor, "EMG (User 2)");
-									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User1), new Color32(135, 218, 96, 255), "EMG RMS (User 1)");
-									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User2), new Color32(163, 73, 164, 255), "EMG RMS (User 2)");
+									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "EMG (User 1)");
+									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(2), blueColor, "EMG (User 2)");
+									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(1), new Color32(135, 218, 96, 255), "EMG RMS (User 1)");
+									plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(2), new Color32(163, 73, 164, 255), "EMG RMS (User 2)");
 								}
-								else if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User1)))
+								else if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(1)))
 								{
-									if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User2)))
+									if (plotGraph[i].impl.HasLineForUser(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(2)))
 									{
 										plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.Always;
-										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "EMG (User 1)");
-										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User2), blueColor, "EMG (User 2)");
-										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User1), new Color32(135, 218, 96, 255), "EMG RMS (User 1)");
+										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "EMG (User 1)");
+										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(2), blueColor, "EMG (User 2)");
+										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(1), new Color32(135, 218, 96, 255), "EMG RMS (User 1)");
 									}
 									else
 									{
 										plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.WhenApplicable;
-										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "EMG");
-										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User1), new Color32(135, 218, 96, 255), "EMG RMS");
+										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "EMG");
+										plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(1), new Color32(135, 218, 96, 255), "EMG RMS");
 									}
 								}
 								else
 								{
-									plotGraph[i].impl.SetUserAttributes(measurementTypes[i], PlotGraph.User.Index(PlotGraph.UserNumber.User2), blueColor, null);
+									plotGraph[i].impl.SetUserAttributes(measurementTypes[i], PlotGraph.User.Number(2), blueColor, null);
 								}
 							}
 							else
 							{
-								plotGraph[i].impl.SetUserAttributes(measurementTypes[i], PlotGraph.User.Index(PlotGraph.UserNumber.User2), blueColor, null);
+								plotGraph[i].impl.SetUserAttributes(measurementTypes[i], PlotGraph.User.Number(2), blueColor, null);
 							}
 						}
 						else if (measurementTypes[i] == PlotGraph.MeasurementsType.EMGAbsolute)
 						{
 							plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.WhenApplicable;
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "EMG");
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Index(PlotGraph.UserNumber.User1), new Color32(135, 218, 96, 255), "EMG RMS");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "EMG");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRMS, PlotGraph.User.Number(1), new Color32(135, 218, 96, 255), "EMG RMS");
 						}
 						else if (measurementTypes[i] == PlotGraph.MeasurementsType.EMGAbsoluteChannel2)
 						{
 							plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.Always;
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsoluteChannel2, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "Channel 2");
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Index(PlotGraph.UserNumber.User1), blueColor, "Channel 1");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsoluteChannel2, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "Channel 2");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGAbsolute, PlotGraph.User.Number(1), blueColor, "Channel 1");
 						}
 						else if (measurementTypes[i] == PlotGraph.MeasurementsType.EMGRaw)
 						{
 							plotGraph[i].impl.LegendShown = PlotGraph.Legend.Shown.WhenApplicable;
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRaw, PlotGraph.User.Index(PlotGraph.UserNumber.User1), plotGraph[i].impl.DefaultLineColor, "Channel 1");
-							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRawChannel2, PlotGraph.User.Index(PlotGraph.UserNumber.User1), blueColor, "Channel 2");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRaw, PlotGraph.User.Number(1), plotGraph[i].impl.DefaultLineColor, "Channel 1");
+							plotGraph[i].impl.SetUserAttributes(PlotGraph.MeasurementsType.EMGRawChannel2, PlotGraph.User.Number(1), blueColor, "Channel 2");
 						}
 						plotGraph[i].impl.Frame = availableGraphRect;
 						if (measurementTypes[i] == PlotGraph.MeasurementsType.SpO2)
@@ -661,14 +661,14 @@ namespace TeldeTix
 		{
 			if (!isEditMode && hrFFTBarGraph != null && hrFFTBarGraphVisible)
 			{
-				GUI.Label(hrFFTBarGraphRect, "", GraphBGStyle);
+				global::UnityEngine.GUI.Label(hrFFTBarGraphRect, "", GraphBGStyle);
 				hrFFTBarGraph.render();
-				GUI.Label(hrFFTBarGraphTitleRect, hrFFTBarGraphTitle, GraphTitleStyle.Internal);
-				GUI.Label(hrFFTStatsRect, hrFFTBarGraphLegend, GraphLegendStyle.Internal);
+				global::UnityEngine.GUI.Label(hrFFTBarGraphTitleRect, hrFFTBarGraphTitle, GraphTitleStyle.Internal);
+				global::UnityEngine.GUI.Label(hrFFTStatsRect, hrFFTBarGraphLegend, GraphLegendStyle.Internal);
 
 				if (hrFFTBarGraphStatusRect.height > 0)
 				{
-					GUI.Label(hrFFTBarGraphStatusRect, hrFFTBarGraphStatus, hrFFTBarGraphStatusStyle.Internal);
+					global::UnityEngine.GUI.Label(hrFFTBarGraphStatusRect, hrFFTBarGraphStatus, hrFFTBarGraphStatusStyle.Internal);
 				}
 				if (hrFFTSubSessionTrendsTable != null)
 				{
@@ -681,7 +681,7 @@ namespace TeldeTix
 				if (plotGraph[i].visible)
 				{
 					plotGraph[i].impl.MarkTime = markTime;
-					GUI.Label(graphRects[i], "", GraphBGStyle);
+					global::UnityEngine.GUI.Label(graphRects[i], "", GraphBGStyle);
 					// transform currently visible rect to normalized space for a quad
 					Rect view;
 					view = new Rect();
@@ -702,12 +702,12 @@ namespace TeldeTix
 					}
 
 					plotGraph[i].impl.render(view, isMouseOverView);
-					GUI.Label(graphTitleRect[i], sessionStats.GetAttributes(measurementTypes[i]).Title, GraphTitleStyle.Internal);
-					GUI.Label(graphStatsRect[i], sessionStats.GetLegend(measurementTypes[i]), GraphLegendStyle.Internal);
+					global::UnityEngine.GUI.Label(graphTitleRect[i], sessionStats.GetAttributes(measurementTypes[i]).Title, GraphTitleStyle.Internal);
+					global::UnityEngine.GUI.Label(graphStatsRect[i], sessionStats.GetLegend(measurementTypes[i]), GraphLegendStyle.Internal);
 
 					if (graphStatusRect[i].height > 0)
 					{
-						GUI.Label(graphStatusRect[i], graphStatus[i], graphStatusStyle[i].Internal);
+						global::UnityEngine.GUI.Label(graphStatusRect[i], graphStatus[i], graphStatusStyle[i].Internal);
 					}
 					if (!isEditMode && subSessionStatTables != null && subSessionStatTables[i] != null)
 					{
@@ -1372,7 +1372,7 @@ namespace TeldeTix
 		/// </summary>
 		static Rect MakeInsetRect(Rect outerRect, float maxPadding)
 		{
-			var result = TeldeTix.UnityEngine.Calc.SizeRectInRect(outerRect, 0.9f, 0.9f, TeldeTix.UnityEngine.Calc.Align.CenterCenter);
+			var result = Calc.SizeRectInRect(outerRect, 0.9f, 0.9f, Calc.Align.CenterCenter);
 			if (result.y - outerRect.y > maxPadding)
 			{
 				result.y = outerRect.y + maxPadding;

@@ -96,7 +96,7 @@ public class FeedbackChannelHandleSet : ICollection<FeedbackChannelHandle>,
 		if(!item.IsValid) { throw new ArgumentException("Item is not valid"); }
 		// Contains is a linear scan, so each add costs time proportional to Count.
 		if(Contains(item)) { return; }
-		if(item.ChannelNumberId.ValueType == NumbersId.ValueTypes.NonNormalized)
+		if(item.ChannelNumberId.ValueType == FeedbackChannelNumberIdValueType.ChannelNumberIndex)
 		{
 			++numNonNormalizedChannels;
 		}
@@ -144,7 +144,7 @@ public class FeedbackChannelHandleSet : ICollection<FeedbackChannelHandle>,
 		}
 		if(handleList.Remove(item))
 		{
-			if(item.ChannelNumberId.ValueType == NumbersId.ValueTypes.NonNormalized)
+			if(item.ChannelNumberId.ValueType == FeedbackChannelNumberIdValueType.ChannelNumberIndex)
 			{
 				--numNonNormalizedChannels;
 			}

@@ -862,7 +862,7 @@ namespace TeldeTix
       if (!Visible || string.IsNullOrEmpty(content.text) || style.font == null)
         return;
 
-      GUI.Label(GUIRect, content.text, style.Internal);
+      global::UnityEngine.GUI.Label(GUIRect, content.text, style.Internal);
     }
 
     /// <summary>

@@ -433,7 +433,7 @@ namespace TeldeTix
 			}
 			
 			Rect correctedRect = RectToGUI (graphRect);
-			GUI.BeginGroup(correctedRect);
+			global::UnityEngine.GUI.BeginGroup(correctedRect);
 			
 			fontStyle.normal.textColor = labelColor;
 			string label = linkProp != null ? linkProp.Label : string.Empty;
@@ -447,24 +447,24 @@ namespace TeldeTix
 
 
 			if (ContentColor!=null) {
-				GUI.color = ContentColor.Value;
+				global::UnityEngine.GUI.color = ContentColor.Value;
 			}
 
 
 			if (ShowLabel) {
 				if (labelBackground != null) {
-					GUI.DrawTexture (new Rect (0, 0, desiredDim.x, desiredDim.y), labelBackground); //Visible area
+					global::UnityEngine.GUI.DrawTexture (new Rect (0, 0, desiredDim.x, desiredDim.y), labelBackground); //Visible area
 				}
 
-				GUI.Label (new Rect (0, 0, desiredDim.x, desiredDim.y), label, fontStyle.Internal); //Visible area
+				global::UnityEngine.GUI.Label (new Rect (0, 0, desiredDim.x, desiredDim.y), label, fontStyle.Internal); //Visible area
 			}
-			GUI.EndGroup ();
+			global::UnityEngine.GUI.EndGroup ();
 
 			if (opacity != 1) {
 				// The cover texture is drawn with alpha 1 - opacity, so an opacity below 1 fades
 				// the graph by covering it.
-				GUI.color = new Color (1f, 1f, 1f, 1 - opacity);
-				GUI.DrawTexture (correctedRect, opacityCover);
+				global::UnityEngine.GUI.color = new Color (1f, 1f, 1f, 1 - opacity);
+				global::UnityEngine.GUI.DrawTexture (correctedRect, opacityCover);
 			}
 
 			if (targetTexture != null) {

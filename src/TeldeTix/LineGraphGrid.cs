@@ -218,8 +218,8 @@ namespace TeldeTix
 			// Works like LineGraph: the cover is more opaque the lower the opacity. opacityCover
 			// has to be assigned whenever the opacity can drop below 1.
 			if (opacity != 1) {
-				GUI.color = new Color (1f, 1f, 1f, 1 - opacity);
-				GUI.DrawTexture (RectToGUI(graphRect), opacityCover);
+				global::UnityEngine.GUI.color = new Color (1f, 1f, 1f, 1 - opacity);
+				global::UnityEngine.GUI.DrawTexture (RectToGUI(graphRect), opacityCover);
 			}
 		}
 	}

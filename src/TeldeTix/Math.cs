@@ -52,10 +52,10 @@ namespace TeldeTix
             /// </summary>
             public Line(Vector2 start, Vector2 end)
             {
-                this.x = Mathf.NaN;
-                this.y = Mathf.NaN;
-                this.slope = Mathf.NaN;
-                this.intercept = Mathf.NaN;
+                this.x = float.NaN;
+                this.y = float.NaN;
+                this.slope = float.NaN;
+                this.intercept = float.NaN;
 
                 if (Mathf.Approximately(start.x, end.x) && Mathf.Approximately(start.y, end.y))
                 {
@@ -225,7 +225,7 @@ namespace TeldeTix
                 // Non-parallel lines return NaN; identical lines give 0.
                 if (!this.IsParallelWith(other))
                 {
-                    return Mathf.NaN;
+                    return float.NaN;
                 }
 
                 // Both lines are cut by one perpendicular through the origin; the gap between the
@@ -235,14 +235,14 @@ namespace TeldeTix
                 if (!this.TryGetIntersectionPoint(orthogonal, out p))
                 {
                     Debug.LogError("Illegal state 1");
-                    return Mathf.NaN;
+                    return float.NaN;
                 }
 
                 Vector2 otherp;
                 if (!other.TryGetIntersectionPoint(orthogonal, out otherp))
                 {
                     Debug.LogError("Illegal state 2");
-                    return Mathf.NaN;
+                    return float.NaN;
                 }
 
                 return (p - otherp).magnitude;
@@ -313,11 +313,11 @@ namespace TeldeTix
 
             public static Line Vertical(float x)
             {
-                return new Line(LineType.Vertical, x, Mathf.NaN, Mathf.NaN, Mathf.NaN);
+                return new Line(LineType.Vertical, x, float.NaN, float.NaN, float.NaN);
             }
             public static Line Horizontal(float y)
             {
-                return new Line(LineType.Horizontal, Mathf.NaN, y, Mathf.NaN, Mathf.NaN);
+                return new Line(LineType.Horizontal, float.NaN, y, float.NaN, float.NaN);
             }
             public static Line Orthogonal(Line line, Vector2 pivot)
             {
@@ -342,7 +342,7 @@ namespace TeldeTix
                     // y = mx + b
                     // b = y - mx
                     float b = pivot.y - n * pivot.x;
-                    return new Line(LineType.Steep, Mathf.NaN, Mathf.NaN, n, b);
+                    return new Line(LineType.Steep, float.NaN, float.NaN, n, b);
                 }
             }
             public static Line Parallel(Line line, float distance)

@@ -13,7 +13,7 @@ namespace TeldeTix
     public sealed class Resources : Singleton<Resources>
     {
         private string assetBundlesDirectory = "";
-        private UnityEngine.AssetBundle assetBundle;
+        private global::UnityEngine.AssetBundle assetBundle;
 
         IEnumerator Start()
         {
@@ -43,7 +43,7 @@ namespace TeldeTix
             path = Path.Combine(path, "Resources");
             string assetBundlePath = Path.Combine(path, "default");
 
-            AssetBundleCreateRequest bundleLoadRequest = UnityEngine.AssetBundle.LoadFromFileAsync(assetBundlePath);
+            AssetBundleCreateRequest bundleLoadRequest = global::UnityEngine.AssetBundle.LoadFromFileAsync(assetBundlePath);
             yield return bundleLoadRequest;
 
             assetBundle = bundleLoadRequest.assetBundle;
@@ -64,14 +64,14 @@ namespace TeldeTix
         /// Returns null with an error while no instance is alive or the bundle is not loaded yet.
         /// Built-in assets are tried only once the bundle is loaded.
         /// </summary>
-        public static T Load<T>(string path) where T : UnityEngine.Object
+        public static T Load<T>(string path) where T : global::UnityEngine.Object
         {
             if (!IsAlive)
             {
                 Debug.LogError("Resources instance not initialized");
                 return default(T);
             }
-            UnityEngine.AssetBundle assetBundle = Instance.assetBundle;
+            global::UnityEngine.AssetBundle assetBundle = Instance.assetBundle;
             if (assetBundle == null)
             {
                 Debug.LogError("Resources asset bundle not loaded");
@@ -79,7 +79,7 @@ namespace TeldeTix
             }
             T result = assetBundle.LoadAsset<T>(path);
             if (result == null)
-                result = UnityEngine.Resources.Load<T>(path);
+                result = global::UnityEngine.Resources.Load<T>(path);
             return result;
         }
 

@@ -14,8 +14,7 @@ using TeldeTix.Alive.Links.Enumeration;
 using TeldeTix.SessionStatistics;
 using Debug = UnityEngine.Debug;
 
-namespace TeldeTix
-{
+using TeldeTix;
 	/// <summary>
 	/// Component that handles communication with the biofeedback server.
 	/// </summary>
@@ -871,4 +870,3 @@ namespace TeldeTix
 			private Dictionary<string, ConfigurationOption> configurationOptionsFullSnapshot;
 		}
 	}
-}

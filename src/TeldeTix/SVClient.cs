@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Xml;
-using TeldeTix.Accumulator;
 using TeldeTix.Activation;
 using TeldeTix.Alive.Links.Enumeration;
 using TeldeTix.Biofeedback;
@@ -21,8 +20,7 @@ using UnityEngine;
 using Debug = UnityEngine.Debug;
 
 
-namespace TeldeTix
-{
+using TeldeTix;
     public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessionStatisticProvider, ILinkPropertyProvider<UtilLinkProperty>, IKeyboardMonitor
         , ISessionManager, IProductActivationManager, IFeedbackActivationManager, IBreathPacer, IDeviceManager, IFeedbackClassRegistry, IDisplayControlSignalsReceiver, ILinkPropertyProvider<FeedbackLinkProperty>, ILinkPropertyProvider<GenericLinkProperty>, IMeasurementRegistry, IEnumerable<Measurement>, IEnumerable, IServerDisplayManager
     {
@@ -718,4 +716,3 @@ namespace TeldeTix
         }
         #endregion
     }
-}

@@ -210,9 +210,9 @@ namespace TeldeTix
       hrvMin.ScreenWidth = screenFixedSize.Width;
       hrvMin.ScreenHeight = screenFixedSize.Height;
 
-      hrvBackground = Resources.Load ("gui/hrv_bg") as Texture;
-      hrvBar = Resources.Load ("gui/hrv_bar") as Texture;
-      hrvDot = Resources.Load ("gui/hrv_dot") as Texture;
+      hrvBackground = Resources.Load<Texture> ("gui/hrv_bg");
+      hrvBar = Resources.Load<Texture> ("gui/hrv_bar");
+      hrvDot = Resources.Load<Texture> ("gui/hrv_dot");
     }
 
     void Start ()
@@ -758,31 +758,31 @@ namespace TeldeTix
         BeginRenderTextureGUI (targetTexture);
       }
 
-      GUI.depth = 301;
+      global::UnityEngine.GUI.depth = 301;
 
       if (GUIColor.HasValue)
       {
         // GUI.color is set here and not restored, so it still applies to IMGUI drawing after this
         // call.
-        GUI.color = GUIColor.Value;
+        global::UnityEngine.GUI.color = GUIColor.Value;
       }
 
       //bg
       if (hrvBackground != null)
       {
-        GUI.DrawTexture (hrvBackgroundRect, hrvBackground);
+        global::UnityEngine.GUI.DrawTexture (hrvBackgroundRect, hrvBackground);
       }
 
       //bar
       if (hrvBar != null)
       {
-        GUI.DrawTexture (hrvBarRect, hrvBar);
+        global::UnityEngine.GUI.DrawTexture (hrvBarRect, hrvBar);
       }
 
       //dot
       if (hrvDot != null)
       {
-        GUI.DrawTexture (hrvDotRect, hrvDot);
+        global::UnityEngine.GUI.DrawTexture (hrvDotRect, hrvDot);
       }
 
       hrvMin.Render ();
@@ -804,14 +804,14 @@ namespace TeldeTix
       }
 
       // middleLabelRect is kept in bottom-up coordinates and flipped only when drawn.
-      GUI.Label (RectToGUI (middleLabelRect), middleLabel, middleLabelStyle.Internal);
+      global::UnityEngine.GUI.Label (RectToGUI (middleLabelRect), middleLabel, middleLabelStyle.Internal);
 
       // The cover over hrvRect gets alpha 1 - opacity: at opacity 0.25 it is drawn at 0.75 alpha,
       // and at 1 it is not drawn.
       if (opacity != 1)
       {
-        GUI.color = new Color(1, 1, 1, 1 - opacity);
-        GUI.DrawTexture (RectToGUI (hrvRect), opacityCover);
+        global::UnityEngine.GUI.color = new Color(1, 1, 1, 1 - opacity);
+        global::UnityEngine.GUI.DrawTexture (RectToGUI (hrvRect), opacityCover);
       }
 
       if (targetTexture != null)

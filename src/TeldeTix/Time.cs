@@ -13,7 +13,7 @@ public static class Time
 		get { return targetTimeScale; }
 		// Setting this also stores the value restored after the alert closes; setting it while the
 		// alert is shown unfreezes game time.
-		set { targetTimeScale = value; UnityEngine.Time.timeScale = targetTimeScale; }
+		set { targetTimeScale = value; global::UnityEngine.Time.timeScale = targetTimeScale; }
 	}
 
 	public static float fixedDeltaTime
@@ -23,30 +23,30 @@ public static class Time
 			// NaN means not read yet, so Unity's current step is taken lazily on first access.
 			if(float.IsNaN(targetFixedDeltaTime))
 			{
-				targetFixedDeltaTime = UnityEngine.Time.fixedDeltaTime;
+				targetFixedDeltaTime = global::UnityEngine.Time.fixedDeltaTime;
 			}
 			return targetFixedDeltaTime;
 		}
 		set
 		{
 			targetFixedDeltaTime = value;
-			UnityEngine.Time.fixedDeltaTime = targetFixedDeltaTime;
+			global::UnityEngine.Time.fixedDeltaTime = targetFixedDeltaTime;
 		}
 	}
 
 	private static void OnStatusAlertBecameShown()
 	{
 		// Stores the current values before they are zeroed so hiding the alert can restore them.
-		targetTimeScale = UnityEngine.Time.timeScale;
-		targetFixedDeltaTime = UnityEngine.Time.fixedDeltaTime;
-		UnityEngine.Time.timeScale = 0f;
-		UnityEngine.Time.fixedDeltaTime = 0f;
+		targetTimeScale = global::UnityEngine.Time.timeScale;
+		targetFixedDeltaTime = global::UnityEngine.Time.fixedDeltaTime;
+		global::UnityEngine.Time.timeScale = 0f;
+		global::UnityEngine.Time.fixedDeltaTime = 0f;
 	}
 
 	private static void OnStatusAlertBecameHidden()
 	{
-		UnityEngine.Time.timeScale = targetTimeScale;
-		UnityEngine.Time.fixedDeltaTime = targetFixedDeltaTime;
+		global::UnityEngine.Time.timeScale = targetTimeScale;
+		global::UnityEngine.Time.fixedDeltaTime = targetFixedDeltaTime;
 	}
 }
 }

@@ -47,5 +47,6 @@ namespace TeldeTix.Activation {
         UnusedTrial,
         Trial,
         Registered,
+        PassedTrial,
     }
 }

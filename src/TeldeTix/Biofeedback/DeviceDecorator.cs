@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using TeldeTix.Collections;
 using TeldeTix.Data;
-using Math;
 
 namespace TeldeTix.Biofeedback
 {
@@ -502,7 +501,7 @@ namespace TeldeTix.Biofeedback
         {
             if (asyncHandler != null)
             {
-                UnityEngine.Object.Destroy(asyncHandler.gameObject);
+                global::UnityEngine.Object.Destroy(asyncHandler.gameObject);
                 asyncHandler = null;
             }
         }

@@ -572,7 +572,7 @@ namespace TeldeTix.Biofeedback
 		/// <summary>
 		/// The returned CallerId comes from the single device that received the option.
 		/// </summary>
-		public TeldeTix.Biofeedback.CallerId SetAnySensorConfigurationOption (DynamicProperty option)
+		public CallerId SetAnySensorConfigurationOption (DynamicProperty option)
 		{
 			if (deviceManager.DeviceCount > 1) {
 				throw new InvalidOperationException ("Two many devices! Can not tell which one to use");

@@ -1,4 +1,3 @@
-using TeldeTix.Partitioning;
 using UnityEngine;
 
 namespace TeldeTix.Diagnostics

@@ -26,7 +26,7 @@ namespace TeldeTix.Diagnostics
         {
             this.isPaused = false;
             this.time = startTime;
-            this.lastTimeStamp = UnityEngine.Time.realtimeSinceStartup;
+            this.lastTimeStamp = global::UnityEngine.Time.realtimeSinceStartup;
             this.startTime = startTime;
         }
 
@@ -40,8 +40,8 @@ namespace TeldeTix.Diagnostics
                 return;
             }
 
-            this.time += UnityEngine.Time.realtimeSinceStartup - this.lastTimeStamp;
-            this.lastTimeStamp = UnityEngine.Time.realtimeSinceStartup;
+            this.time += global::UnityEngine.Time.realtimeSinceStartup - this.lastTimeStamp;
+            this.lastTimeStamp = global::UnityEngine.Time.realtimeSinceStartup;
             this.isPaused = true;
         }
 
@@ -53,7 +53,7 @@ namespace TeldeTix.Diagnostics
             }
 
             // Moving the timestamp forward leaves the paused interval out of the total.
-            this.lastTimeStamp = UnityEngine.Time.realtimeSinceStartup;
+            this.lastTimeStamp = global::UnityEngine.Time.realtimeSinceStartup;
             this.isPaused = false;
         }
 
@@ -71,8 +71,8 @@ namespace TeldeTix.Diagnostics
             {
                 if (!this.isPaused)
                 {
-                    this.time += UnityEngine.Time.realtimeSinceStartup - this.lastTimeStamp;
-                    this.lastTimeStamp = UnityEngine.Time.realtimeSinceStartup;
+                    this.time += global::UnityEngine.Time.realtimeSinceStartup - this.lastTimeStamp;
+                    this.lastTimeStamp = global::UnityEngine.Time.realtimeSinceStartup;
                 }
 
                 return this.time;

@@ -83,8 +83,8 @@ namespace TeldeTix.Extensions
             // kinds, or two non-Simple kinds, can't stand for the same channel, because the
             // equality test above already failed.
             if (firstChannel.ChannelNumberId.ValueType == secondChannel.ChannelNumberId.ValueType ||
-                (firstChannel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.Simple &&
-                 secondChannel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.Simple))
+                (firstChannel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.ChannelNumberIndex &&
+                 secondChannel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.ChannelNumberIndex))
             {
                 return false;
             }
@@ -124,7 +124,7 @@ namespace TeldeTix.Extensions
                 return false;
             }
 
-            if (channel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.Simple)
+            if (channel.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.ChannelNumberIndex)
             {
                 return true;
             }
@@ -182,7 +182,7 @@ namespace TeldeTix.Extensions
             foreach (FeedbackChannelHandle channel in channelSet)
             {
                 FeedbackChannelHandle normalized = channel;
-                if (normalized.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.Simple)
+                if (normalized.ChannelNumberId.ValueType != FeedbackChannelNumberIdValueType.ChannelNumberIndex)
                 {
                     /* Well, the channel handle is already normalized */
                     if (normalizedSet != null)

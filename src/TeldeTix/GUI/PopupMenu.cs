@@ -1,5 +1,4 @@
 using System;
-using Flow;
 using UnityEngine;
 
 namespace TeldeTix.GUI {

@@ -1,5 +1,5 @@
 using TeldeTix;
-using Game;
+using static Game;
 
 namespace TeldeTix.Games {
     /// <summary>

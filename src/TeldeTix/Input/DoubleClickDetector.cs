@@ -41,7 +41,7 @@ namespace TeldeTix.Input
 		void Update()
 		{
 			// Check mouse button state
-			if (UnityEngine.Input.GetMouseButtonDown(0))
+			if (global::UnityEngine.Input.GetMouseButtonDown(0))
 			{
 				// Check length of press up since last trigger
 				if (mouseTimer.Time > mouseButtonReleaseMaxDuration)
@@ -52,7 +52,7 @@ namespace TeldeTix.Input
 
 				mouseTimer.Start();
 			}
-			else if (UnityEngine.Input.GetMouseButtonUp(0))
+			else if (global::UnityEngine.Input.GetMouseButtonUp(0))
 			{
 				// A short press counts as a click; a long hold is treated as a drag.
 				if (mouseTimer.Time <= mouseButtonHoldMaxDuration)

@@ -91,6 +91,6 @@ namespace TeldeTix.Input
 		/// <summary>
 		/// Unity reports Y from the bottom of the screen.
 		/// </summary>
-		public static MousePosition Current { get { return UnityEngine.Input.mousePosition; } }
+		public static MousePosition Current { get { return global::UnityEngine.Input.mousePosition; } }
 	}
 }

@@ -811,7 +811,7 @@ namespace TeldeTix.Links
                 data.LinkProperty.Data = data.LinkPropertyConfigurationSettings.DataFormatter(ch.Value.Get(0.0f));
             }
 
-            if (measurement.Range.Type != DataRangeType.Unknown)
+            if (measurement.Range.Type != Math.RangeType.Empty)
             {
                 // ReverseRange swaps Low and High. For example, a range of 0..10 is shown with Low
                 // 10 and High 0. An unknown range type leaves the previous bounds in place.

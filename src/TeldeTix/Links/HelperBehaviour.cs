@@ -1,4 +1,3 @@
-using TeldeTix.Avatars;
 using UnityEngine;
 
 namespace TeldeTix.Links {

@@ -1,7 +1,5 @@
 using System;
-using TeldeTix.Signals;
 using UnityEngine;
-using Math = Flow.Math;
 
 namespace TeldeTix.Links {
     /// <summary>

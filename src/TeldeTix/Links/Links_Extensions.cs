@@ -378,7 +378,7 @@ public class ConcreteLinkProperty : ILinkProperty {
 			var changeMethod = this.ChangeMethod;
 			conditioned = changeMethod.Apply (conditioned);
 
-			if (RangedResultOutputRange.Type != Math.RangeType.Undefined) {
+			if (RangedResultOutputRange.Type != Math.RangeType.Empty) {
 				var outRange = Math.Range.EnsurePositive (RangedResultOutputRange);
 				conditioned = Mathf.Clamp01 (outRange.Lerp (conditioned));
 			}
@@ -422,7 +422,7 @@ public class ConcreteLinkProperty : ILinkProperty {
 				}
 				var changeMethod = this.ChangeMethod;
 				conditioned = changeMethod.Apply (conditioned);
-				if (RangedResultOutputRange.Type != Math.RangeType.Undefined) {
+				if (RangedResultOutputRange.Type != Math.RangeType.Empty) {
 					var outRange = Math.Range.EnsurePositive (RangedResultOutputRange);
 					conditioned = Mathf.Clamp01 (outRange.Lerp (conditioned));
 				}
@@ -469,7 +469,7 @@ public class ConcreteLinkProperty : ILinkProperty {
 			if (RangedResultOutputRange.Type == Math.RangeType.Negative) {
 				this.rangedResult = 1f - this.rangedResult.Value;
 			}
-			if (RangedResultOutputRange.Type != Math.RangeType.Undefined) {
+			if (RangedResultOutputRange.Type != Math.RangeType.Empty) {
 				var outRange = Math.Range.EnsurePositive (RangedResultOutputRange);
 				this.rangedResult = Mathf.Clamp01 (outRange.Lerp (this.rangedResult.Value));
 			}
@@ -481,7 +481,7 @@ public class ConcreteLinkProperty : ILinkProperty {
 			this.rangedResult = Mathf.Clamp01 (DefaultRangedResult.Value);
 			// Uses Constrain here instead of Lerp as on the other paths, so a default ranged value
 			// is not remapped into the output range the same way.
-			if (RangedResultOutputRange.Type != Math.RangeType.Undefined) {
+			if (RangedResultOutputRange.Type != Math.RangeType.Empty) {
 				this.rangedResult = Mathf.Clamp01 (RangedResultOutputRange.Constrain (this.rangedResult.Value));
 			}
 			if (High != null && Low != null) {

@@ -85,13 +85,13 @@ namespace TeldeTix.Project
 
 				// The prefab is instantiated because its ProjectManifest component is read from a
 				// live instance.
-				var pmPrefab = Resources.Load("ProjectManifest", typeof(GameObject));
+				var pmPrefab = global::UnityEngine.Resources.Load("ProjectManifest", typeof(GameObject));
 				if (pmPrefab == null)
 				{
 					return null;
 				}
 
-				var pmInstance = UnityEngine.Object.Instantiate(pmPrefab) as GameObject;
+				var pmInstance = global::UnityEngine.Object.Instantiate(pmPrefab) as GameObject;
 				if (pmInstance == null)
 				{
 					return null;
@@ -102,7 +102,7 @@ namespace TeldeTix.Project
 				{
 					// The temporary instance is destroyed on every exit path once it exists, so no
 					// stray object is left in the scene.
-					UnityEngine.Object.DestroyImmediate(pmInstance);
+					global::UnityEngine.Object.DestroyImmediate(pmInstance);
 					return null;
 				}
 
@@ -120,7 +120,7 @@ namespace TeldeTix.Project
 				{
 					// DestroyImmediate rather than Destroy, so the instance is gone before the
 					// getter returns.
-					UnityEngine.Object.DestroyImmediate(pmInstance);
+					global::UnityEngine.Object.DestroyImmediate(pmInstance);
 				}
 
 				return currentVersion;

@@ -1,9 +1,7 @@
-using Flow;
 using TeldeTix.SessionReview;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UniExtensions;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

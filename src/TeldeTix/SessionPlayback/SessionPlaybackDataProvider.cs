@@ -7,42 +7,19 @@ using System.Xml;
 using TeldeTix.Biofeedback;
 using TeldeTix.Collections;
 using TeldeTix.Data;
-using TeldeTix.Math;
+using static TeldeTix.Math;
 using UnityEngine;
 using URange = TeldeTix.Math.Range;
 
 namespace TeldeTix.SessionPlayback
 {
     /// <summary>
-    /// Read access to one recorded session's playback data. Lookups by measurement id return null
-    /// or empty results for unknown ids rather than throwing.
-    /// </summary>
-    public interface ISessionPlaybackDataProvider : IDisposable
-    {
-        Collections.IReadOnlyList<float> TimeStamps { get; }
-
-        Collections.IReadOnlyList<SessionComment> Comments { get; }
-
-        IScalarDataChannel GetScalarDataChannel(string measurementId);
-
-        ISpectralDataChannel GetSpectralDataChannel(string measurementId);
-
-        URange GetMeasurementRange(string measurementId);
-
-        Collections.IReadOnlyCollection<DeviceSensorType> GetMeasurementSensorTypes(string measurementId);
-
-        Collections.IReadOnlyList<SessionMarker> GetMarkers(string measurementId);
-
-        Collections.IReadOnlyCollection<string> AllMeasurements { get; }
-    }
-
-    /// <summary>
     /// Reads the ".pb.index" file in the constructor and keeps the playback file open. Time stamps,
     /// comments, markers and channels are each parsed from their own XML fragment on first request
     /// and then cached. Any failure is logged and yields empty data instead of an exception. The
     /// instance reuses a single XmlDocument and its buffers, so it is not meant for concurrent use.
     /// </summary>
-    public class DefaultSessionPlaybackDataProvider : ISessionPlaybackDataProvider
+    public class DefaultSessionPlaybackDataProvider : ISessionPlaybackDataProvider, IDisposable
     {
         #region Inits
         private readonly Dictionary<string, Collections.IReadOnlyList<SessionMarker>> markers =

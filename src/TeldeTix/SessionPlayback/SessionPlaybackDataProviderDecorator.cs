@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Math;
 using TeldeTix.Data;
 using TeldeTix.Biofeedback;
 using TeldeTix.Collections;

@@ -1,4 +1,4 @@
-using TeldeTix.Widgets.Primitives.Grid;
+using static TeldeTix.Widgets.Primitives.Grid;
 using TeldeTix.Widgets.Primitives;
 using System.Collections.Generic;
 using System;
@@ -882,7 +882,7 @@ namespace TeldeTix.Widgets
 
             bool wasElementAcceptsUserInput = true;
             // Element frames are relative to contentBounds, hence the group.
-            GUI.BeginGroup(contentBounds);
+            global::UnityEngine.GUI.BeginGroup(contentBounds);
             {
                 for (int itemIdx = 0; itemIdx < items.Count; ++itemIdx)
                 {
@@ -901,7 +901,7 @@ namespace TeldeTix.Widgets
                     }
                 }
             }
-            GUI.EndGroup();
+            global::UnityEngine.GUI.EndGroup();
         }
 
         /// <summary>

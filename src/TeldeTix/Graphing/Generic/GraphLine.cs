@@ -67,8 +67,8 @@ namespace TeldeTix.Graphing.Generic
 		/// <summary>
 		/// Inverted extremes mean "no points yet"; any first point overwrites both.
 		/// </summary>
-		private Vector2 axisMin = new UnityEngine.Vector2(float.MaxValue, float.MaxValue);
-		private Vector2 axisMax = new UnityEngine.Vector2(float.MinValue, float.MinValue);
+		private Vector2 axisMin = new global::UnityEngine.Vector2(float.MaxValue, float.MaxValue);
+		private Vector2 axisMax = new global::UnityEngine.Vector2(float.MinValue, float.MinValue);
 		#endregion
 
 		public virtual bool TryAddPoint(TPoint point)

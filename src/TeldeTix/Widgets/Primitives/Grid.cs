@@ -848,8 +848,8 @@ public class Grid
     
     public void Render()
     {
-        horizontalScrollbarStyle = GUI.skin.horizontalScrollbar;
-        verticalScrollbarStyle = GUI.skin.verticalScrollbar;
+        horizontalScrollbarStyle = global::UnityEngine.GUI.skin.horizontalScrollbar;
+        verticalScrollbarStyle = global::UnityEngine.GUI.skin.verticalScrollbar;
         
         if (needsLayout)
         {
@@ -893,7 +893,7 @@ public class Grid
             mousePos.x < scrollViewRect.x || mousePos.x > scrollViewRect.x + scrollViewRect.width - vScrollbarWidth ||
             mousePos.y < scrollViewRect.y || mousePos.y > scrollViewRect.y + scrollViewRect.height - hScrollbarHeight;
         
-        scrollPosition = GUI.BeginScrollView(scrollViewRect, scrollPosition, scrollViewContentBounds);
+        scrollPosition = global::UnityEngine.GUI.BeginScrollView(scrollViewRect, scrollPosition, scrollViewContentBounds);
         
         // Read again inside the scroll view, so this is the content-space position that is
         // restored after the loop.
@@ -928,7 +928,7 @@ public class Grid
         if (overridingScrollWheelEvent)
             Event.current.mousePosition = mousePos;
         
-        GUI.EndScrollView();
+        global::UnityEngine.GUI.EndScrollView();
     }
 
     /// <summary>

@@ -59,7 +59,7 @@ namespace TeldeTix.Widgets.Primitives
 			{
 				style.normal.textColor = style.hover.textColor;
 			}
-			GUI.Label(textRect, text, style.Internal);
+			global::UnityEngine.GUI.Label(textRect, text, style.Internal);
 			if (state == ButtonState.Hovered)
 			{
 				style.normal.textColor = textColorBackup;
@@ -525,7 +525,7 @@ namespace TeldeTix.Widgets.Primitives
 			public bool Enabled
 			{
 				// Write-only shorthand that sets Clickability, and so its flag, to Yes or No.
-				set { Clickability = value ? ButtonClickability.Yes : ButtonClickability.No; }
+				set { Clickability = value ? ButtonClickability.Inheritable : ButtonClickability.NotClickable; }
 			}
 			public ButtonClickability Clickability { get => clickability; set { clickability = value; Flags |= Flag.Clickability; } }
 			public int? FontMaxSize { get => fontMaxSize; set { fontMaxSize = value; Flags |= Flag.FontMaxSize; } }

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 namespace TeldeTix.Widgets.Primitives {
-  using GUI = UnityEngine.GUI;
+  using GUI = global::UnityEngine.GUI;
 
   /// <summary>
   /// Button without any background, which content consists of an optional
@@ -80,8 +80,8 @@ namespace TeldeTix.Widgets.Primitives {
     public float iconScaleFactor;
 
     public bool enabled {
-      get { return clickability != ButtonClickability.Disabled; }
-      set { clickability = value ? ButtonClickability.UserInputDependant : ButtonClickability.Disabled; }
+      get { return clickability != ButtonClickability.NotClickable; }
+      set { clickability = value ? ButtonClickability.Inheritable : ButtonClickability.NotClickable; }
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ namespace TeldeTix.Widgets.Primitives {
       bool previouslyEnabled = GUI.enabled;
       // UserInputDependant leaves GUI.enabled as the caller set it. The previous value is restored
       // before returning.
-      if (clickability == ButtonClickability.Disabled)
+      if (clickability == ButtonClickability.NotClickable)
         GUI.enabled = false;
       else if (clickability == ButtonClickability.AlwaysClickable)
         GUI.enabled = true;

@@ -1,5 +1,4 @@
 using TeldeTix.GUI;
-using Flow;
 
 namespace TeldeTix.Widgets.Primitives {
 
@@ -56,7 +55,7 @@ namespace TeldeTix.Widgets.Primitives {
     {
       // base.impl is created by the overridden CreateImplementation during base construction. That
       // is why this cast to ToggleButton holds.
-      impl = (ToggleButton)base.impl;
+      impl = (ToggleButton)base.button;
     }
 
     public ToggleButton.State State

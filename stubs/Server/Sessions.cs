@@ -1,0 +1,319 @@
+// Stand-in of the biofeedback server (the host program the client connects to), not the real one.
+// Records the sessions the client starts, pauses and stops, with the measurements of each tick,
+// into the data folder: the session XML the client parses (SVSession.ParseXML) and the playback
+// files its DefaultSessionPlaybackDataProvider reads (<file>.pb and <file>.pb.index). Session
+// lists, summaries and statistics are computed from those files.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+
+namespace BiofeedbackServerStandIn
+{
+    public sealed class Recording
+    {
+        public string User, Device = "", SessionType = "", SessionSubType = "", Category = "", Item = "", Feedback = "", Display = "";
+        public DateTime Start = DateTime.Now;
+        public bool UserPaused;
+        public readonly Dictionary<string, int> PauseRequests = new Dictionary<string, int>();
+
+        public bool Paused { get { return UserPaused || PauseRequests.Values.Any(n => n > 0); } }
+        public double ActiveTime;
+        public readonly List<double> Times = new List<double>();
+        public readonly Dictionary<string, List<double>> Data = new Dictionary<string, List<double>>();
+        public readonly List<KeyValuePair<double, string>> Comments = new List<KeyValuePair<double, string>>();
+        public readonly Dictionary<string, List<KeyValuePair<double, double>>> Markers = new Dictionary<string, List<KeyValuePair<double, double>>>();
+
+        public void AddSample(IDictionary<string, double> values)
+        {
+            Times.Add(ActiveTime);
+            foreach (var kv in values)
+            {
+                if (!Data.TryGetValue(kv.Key, out var list))
+                    Data[kv.Key] = list = new List<double>();
+                while (list.Count < Times.Count - 1)
+                    list.Add(kv.Value);
+                list.Add(kv.Value);
+            }
+        }
+
+        public void AddMarker(string measurementId, double value)
+        {
+            if (!Markers.TryGetValue(measurementId, out var list))
+                Markers[measurementId] = list = new List<KeyValuePair<double, double>>();
+            list.Add(new KeyValuePair<double, double>(ActiveTime, value));
+        }
+    }
+
+    /// <summary>A recorded session as read back from its XML file, with its per-session statistics.</summary>
+    public sealed class SessionSummary
+    {
+        public string FileName, User, Date, SessionType, SessionSubType, Category, Item, Feedback;
+        public DateTime When;
+        public double Duration;
+        public readonly Dictionary<string, double> Statistics = new Dictionary<string, double>();
+    }
+
+    public static class SessionFiles
+    {
+        const string DateFormat = "yyyy-MM-dd HH:mm:ss";
+
+        /// <summary>Writes the session XML and its playback files; returns the file name (no folder).</summary>
+        public static string Save(Recording r, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            string baseName = r.Start.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture) + " " + Safe(string.IsNullOrEmpty(r.SessionSubType) ? r.SessionType : r.SessionSubType);
+            string fileName = baseName.Trim() + ".xml";
+            for (int i = 2; File.Exists(Path.Combine(folder, fileName)); i++)
+                fileName = baseName.Trim() + " (" + i + ").xml";
+            string path = Path.Combine(folder, fileName);
+
+            var data = new XElement("Data");
+            foreach (var kv in r.Data)
+            {
+                var info = Measurements.Find(kv.Key);
+                var m = new XElement(kv.Key, new XAttribute("Name", info != null ? info.Name : kv.Key));
+                if (info != null)
+                {
+                    m.SetAttributeValue("Units", info.Units);
+                    m.SetAttributeValue("ShortUnits", info.ShortUnits);
+                }
+                if (kv.Key == "PercentToTarget")
+                    m.SetAttributeValue("IsPercent", "1");
+                m.Add(new XElement("RawData", new XAttribute("List", string.Join(",", kv.Value.Select(v => Num.F(v)))), new XAttribute("Separator", ",")));
+                data.Add(m);
+            }
+            var session = new XElement("s",
+                new XAttribute("Description", (r.SessionSubType.Length > 0 ? r.SessionSubType : r.SessionType)),
+                new XAttribute("UserName", r.User ?? ""),
+                new XAttribute("Date", r.Start.ToString(DateFormat, CultureInfo.InvariantCulture)),
+                new XAttribute("Duration", ((int)Math.Round(r.ActiveTime)).ToString(CultureInfo.InvariantCulture)),
+                new XAttribute("SessionType", r.SessionType),
+                new XAttribute("SessionSubType", r.SessionSubType),
+                new XAttribute("Category", r.Category),
+                new XAttribute("SubCategory", r.Item),
+                new XAttribute("FeedbackType", r.Feedback),
+                data,
+                new XElement("Devices", new XElement("a", new XAttribute("Name", r.Device))),
+                new XElement("Feedback", string.IsNullOrEmpty(r.Feedback) ? null : new XElement("a", new XAttribute("Name", r.Feedback), new XAttribute("Type", r.Feedback))),
+                new XElement("Markers", r.Comments.Select(c => new XElement("a", new XAttribute("Name", c.Value), new XAttribute("TimeStamp", Num.F(c.Key))))),
+                new XElement("TimeStamps", new XAttribute("List", string.Join(",", r.Times.Select(t => Num.F(t)))), new XAttribute("Separator", ",")));
+            File.WriteAllText(path, session.Compact(), new UTF8Encoding(false));
+            WritePlayback(r, path);
+            return fileName;
+        }
+
+        // <session>.pb holds XML fragments; <session>.pb.index says where each one is:
+        // "v1", time stamps "pos size", comments "pos size", marker lines "id pos size", "!", then
+        // one "id pos size" line per measurement.
+        static void WritePlayback(Recording r, string sessionPath)
+        {
+            var pb = new MemoryStream();
+            var index = new StringBuilder("v1\n");
+            Func<XElement, string> put = e =>
+            {
+                byte[] bytes = new UTF8Encoding(false).GetBytes(e.Compact());
+                string entry = pb.Position + " " + bytes.Length;
+                pb.Write(bytes, 0, bytes.Length);
+                return entry;
+            };
+            index.Append(put(new XElement("TimeStamps", new XAttribute("Count", r.Times.Count), string.Join(" ", r.Times.Select(t => Num.F(t)))))).Append('\n');
+            index.Append(put(new XElement("Comments", r.Comments.Select(c => new XElement("Comment", new XAttribute("TimeStamp", Num.F(c.Key)), new XAttribute("Text", c.Value)))))).Append('\n');
+            foreach (var kv in r.Markers)
+                index.Append(kv.Key).Append(' ').Append(put(new XElement("Markers", new XAttribute("Count", kv.Value.Count), string.Join("|", kv.Value.Select(m => Num.F(m.Key) + ":" + Num.F(m.Value)))))).Append('\n');
+            index.Append("!\n");
+            foreach (var kv in r.Data)
+            {
+                var info = Measurements.Find(kv.Key);
+                var e = new XElement("Channel", new XAttribute("IsSpectral", "0"), string.Join(" ", kv.Value.Select(v => Num.F(v))));
+                if (info != null)
+                {
+                    e.SetAttributeValue("Low", Num.F(info.Low));
+                    e.SetAttributeValue("High", Num.F(info.High));
+                    if (info.SensorType != null)
+                        e.SetAttributeValue("SensorType", info.SensorType);
+                }
+                index.Append(kv.Key).Append(' ').Append(put(e)).Append('\n');
+            }
+            File.WriteAllBytes(sessionPath + ".pb", pb.ToArray());
+            File.WriteAllText(sessionPath + ".pb.index", index.ToString());
+        }
+
+        public static void Delete(string folder, string fileName)
+        {
+            string path = Path.Combine(folder, Path.GetFileName(fileName));
+            foreach (string p in new[] { path, path + ".pb", path + ".pb.index", path + ".notes" })
+                if (File.Exists(p))
+                    File.Delete(p);
+        }
+
+        /// <summary>All sessions in the folder, oldest first.</summary>
+        public static List<SessionSummary> List(string folder)
+        {
+            var result = new List<SessionSummary>();
+            if (!Directory.Exists(folder))
+                return result;
+            foreach (string path in Directory.GetFiles(folder, "*.xml"))
+            {
+                try
+                {
+                    result.Add(Summarize(path));
+                }
+                catch (Exception)
+                {
+                    // not a session file
+                }
+            }
+            return result.OrderBy(s => s.When).ToList();
+        }
+
+        static readonly Dictionary<string, KeyValuePair<DateTime, SessionSummary>> cache = new Dictionary<string, KeyValuePair<DateTime, SessionSummary>>();
+
+        static SessionSummary Summarize(string path)
+        {
+            DateTime stamp = File.GetLastWriteTimeUtc(path);
+            lock (cache)
+                if (cache.TryGetValue(path, out var hit) && hit.Key == stamp)
+                    return hit.Value;
+            var root = XElement.Load(path);
+            var s = new SessionSummary
+            {
+                FileName = Path.GetFileName(path),
+                User = root.A("UserName") ?? "",
+                Date = root.A("Date") ?? "",
+                SessionType = root.A("SessionType") ?? "",
+                SessionSubType = root.A("SessionSubType") ?? "",
+                Category = root.A("Category") ?? "",
+                Item = root.A("SubCategory") ?? "",
+                Feedback = root.A("FeedbackType") ?? "",
+                Duration = Num.Parse(root.A("Duration"), 0),
+            };
+            DateTime.TryParseExact(s.Date, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out s.When);
+            var series = new Dictionary<string, double[]>();
+            foreach (var m in root.Element("Data").Elements())
+            {
+                string list = (string)m.Element("RawData")?.Attribute("List") ?? "";
+                series[m.Name.LocalName] = list.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
+            }
+            Statistics.Compute(series, s.Duration, s.Statistics);
+            lock (cache)
+                cache[path] = new KeyValuePair<DateTime, SessionSummary>(stamp, s);
+            return s;
+        }
+
+        static string Safe(string name)
+        {
+            foreach (char c in Path.GetInvalidFileNameChars())
+                name = name.Replace(c, '_');
+            return name;
+        }
+    }
+
+    /// <summary>The statistics the client asks for (TeldeTix.SessionStatistics.StatisticType), per session and over sessions.</summary>
+    public static class Statistics
+    {
+        public static void Compute(Dictionary<string, double[]> d, double duration, Dictionary<string, double> into)
+        {
+            void Avg(string stat, string id, Func<double, double> f = null)
+            {
+                if (d.TryGetValue(id, out var v) && v.Length > 0)
+                    into[stat] = f == null ? v.Average() : v.Select(f).Average();
+            }
+            void Trend(string prefix, string id, bool withExtremes)
+            {
+                if (!d.TryGetValue(id, out var v) || v.Length == 0)
+                    return;
+                int n = Math.Max(1, v.Length / 10);
+                double first = v.Take(n).Average(), last = v.Skip(v.Length - n).Average();
+                into[prefix + "Change"] = last - first;
+                if (first != 0)
+                    into[prefix + "PercentChange"] = (last - first) / first * 100;
+                if (withExtremes)
+                {
+                    into[prefix + "Max"] = v.Max();
+                    into[prefix + "Min"] = v.Min();
+                }
+            }
+
+            into["Duration"] = duration;
+            Avg("HRAverage", "WDHRS");
+            Trend("HR", "WDHRS", true);
+            Trend("HRAverage", "WDHRA", true);
+            Avg("SCLAverage", "WDSCL");
+            Trend("SCL", "WDSCL", false);
+            Avg("SCLSTAverage", "WDSCLST");
+            Avg("BVPAmplitudeAverage", "WDZ17");
+            Trend("BVPAmplitude", "WDZ17", false);
+            Avg("BreathTime", "WDZ00SECONDSPERBREATH");
+            Avg("SpO2Average", "SPO2");
+            Avg("HRRangeAverage", "WDHRR");
+            Avg("LFHFRatio", "WDHRVLFHFRATIO");
+            Avg("TempCAverage", "GP8TEMP_CELSIUS");
+            Avg("TempFAverage", "GP8TEMP");
+            Avg("RawSmoothnessAverage", "WDHRVLFPABS");
+            Avg("SmoothnessAverage", "WDHRVLFP");
+            Avg("RespirationRateFromBeltSPBAverage", "REALSECONDSPERBREATH");
+            Avg("RespirationRateFromBeltBPMAverage", "REALSECONDSPERBREATH", x => 60 / Math.Max(1, x));
+            Avg("EMGAverage", "GP8EMG");
+
+            // rMSSD from the beat-to-beat heart rate: successive differences of the intervals.
+            if (d.TryGetValue("WDHR", out var beats))
+            {
+                var rr = new List<double>();
+                for (int i = 0; i < beats.Length; i++)
+                    if (i == 0 || beats[i] != beats[i - 1])
+                        rr.Add(60000 / Math.Max(1, beats[i]));
+                if (rr.Count > 2)
+                    into["rMSSD"] = Math.Sqrt(rr.Zip(rr.Skip(1), (a, b) => (b - a) * (b - a)).Average());
+            }
+
+            if (d.TryGetValue("PercentToTarget", out var p) && p.Length > 0)
+            {
+                into["PercentToTargetMax"] = p.Max();
+                into["PercentToTargetMin"] = p.Min();
+                into["PercentToTargetAverage"] = p.Average();
+                int n = Math.Max(1, p.Length / 10);
+                into["PercentToTargetChange"] = p.Skip(p.Length - n).Average() - p.Take(n).Average();
+                into["PercentToTargetAverageFirst15"] = p.Take(Math.Max(1, (int)Math.Min(p.Length, 150))).Average();
+                into["PercentToTargetAverageLast15"] = p.Skip(Math.Max(0, p.Length - 150)).Average();
+                int third = Math.Max(1, p.Length / 3);
+                into["PercentToTargetAverageFirstThird"] = p.Take(third).Average();
+                into["PercentToTargetAverageMiddleThird"] = p.Skip(third).Take(third).DefaultIfEmpty(0).Average();
+                into["PercentToTargetAverageLastThird"] = p.Skip(p.Length - third).Average();
+                into["SmoothnessDifficultyPercent"] = p.Average();
+            }
+        }
+
+        /// <summary>One statistic over sessions: subset by order modifier, then the method (TeldeTix.SessionStatistics).</summary>
+        public static double Aggregate(List<SessionSummary> sessions, string type, string method, string orderModifier, int limit)
+        {
+            var with = sessions.Where(s => s.Statistics.ContainsKey(type)).ToList();
+            int count = with.Count;
+            switch (orderModifier)
+            {
+                case "First": with = with.Take(limit).ToList(); break;
+                case "Last": with = with.Skip(Math.Max(0, count - limit)).ToList(); break;
+                case "PercentFirst": with = with.Take((int)Math.Ceiling(count * limit / 100.0)).ToList(); break;
+                case "PercentLast": with = with.Skip(count - (int)Math.Ceiling(count * limit / 100.0)).ToList(); break;
+            }
+            if (with.Count == 0)
+                return 0;
+            var v = with.Select(s => s.Statistics[type]).ToList();
+            switch (method)
+            {
+                case "Total": return v.Sum();
+                case "Max": return v.Max();
+                case "Min": return v.Min();
+                case "Change": return v[v.Count - 1] - v[0];
+                case "PercentChange": return v[0] != 0 ? (v[v.Count - 1] - v[0]) / v[0] * 100 : 0;
+                case "AverageWeightedByDuration":
+                    double w = with.Sum(s => s.Duration);
+                    return w > 0 ? with.Sum(s => s.Statistics[type] * s.Duration) / w : v.Average();
+                default: return v.Average();
+            }
+        }
+    }
+}

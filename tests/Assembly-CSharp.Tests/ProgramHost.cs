@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Threading;
+using BiofeedbackServerStandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,14 +45,69 @@ namespace AssemblyCSharp.Tests
 		/// <summary>Runs Startup with the script; returns what the player printed.</summary>
 		public string Run(string script, int frameLimit, string edition = "Alive", bool realTime = true)
 		{
+			var options = Options(new StringReader(script), frameLimit, realTime);
+			Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition });
+			return Output.ToString();
+		}
+
+		readonly ScriptFeed feed = new ScriptFeed();
+		Thread player;
+
+		/// <summary>
+		/// Starts the program on its own thread with a script fed line by line by Send: between two
+		/// Sends the player waits for its next line, so the test may read and set the program's state.
+		/// </summary>
+		public void Start(string edition = "Alive")
+		{
+			var options = Options(feed, 0, true);
+			player = new Thread(() => Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition })) { IsBackground = true };
+			player.Start();
+			WaitForPlayer();
+		}
+
+		/// <summary>Hands the player script lines and returns once it asks for the next one (or has ended).</summary>
+		public string Send(params string[] lines)
+		{
+			foreach (var line in lines)
+			{
+				feed.Add(line);
+				WaitForPlayer();
+			}
+			return Output.ToString();
+		}
+
+		void WaitForPlayer()
+		{
+			while (!feed.WaitForReader(100) && player.IsAlive) { }
+		}
+
+		public bool HasQuit => !player.IsAlive;
+
+		/// <summary>Ends the script and waits for the player to quit.</summary>
+		public string Stop()
+		{
+			feed.Close();
+			player.Join(TimeSpan.FromSeconds(30));
+			return Output.ToString();
+		}
+
+		/// <summary>The server stand-in on the client's port, with a fresh data folder.</summary>
+		public static BiofeedbackServer StartServer(TextWriter log = null)
+		{
+			var server = new BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), log ?? TextWriter.Null);
+			server.Start();
+			return server;
+		}
+
+		object Options(TextReader script, int frameLimit, bool realTime)
+		{
 			var options = Activator.CreateInstance(Type("UnityEngine.PlayerOptions"));
-			Set(options, "Script", new StringReader(script));
+			Set(options, "Script", script);
 			Set(options, "FrameLimit", frameLimit);
 			Set(options, "DataFolder", Path.Combine(Path.GetTempPath(), "player-test-" + Guid.NewGuid().ToString("N")));
 			Set(options, "Output", TextWriter.Synchronized(Output));
 			Set(options, "RealTime", realTime);
-			Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition });
-			return Output.ToString();
+			return options;
 		}
 
 		public int FrameCount => (int)Type("UnityEngine.Time").GetProperty("frameCount").GetValue(null);
@@ -57,6 +115,24 @@ namespace AssemblyCSharp.Tests
 		static void Set(object target, string field, object value)
 		{
 			target.GetType().GetField(field).SetValue(target, value);
+		}
+
+		/// <summary>A script the test writes as it goes; ReadLine blocks the player until a line comes.</summary>
+		sealed class ScriptFeed : TextReader
+		{
+			readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+			readonly SemaphoreSlim reading = new SemaphoreSlim(0);
+
+			public void Add(string line) => lines.Add(line);
+			public void Close() => lines.CompleteAdding();
+			public bool WaitForReader(int milliseconds) => reading.Wait(milliseconds);
+
+			public override string ReadLine()
+			{
+				reading.Release();
+				try { return lines.Take(); }
+				catch (InvalidOperationException) { return null; }
+			}
 		}
 
 		sealed class FreshContext : AssemblyLoadContext

@@ -329,7 +329,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
 
         // When RequiredFeatureName is empty on this path, the lookup still runs with that name. If
         // no product comes back, the status already on the entry is kept.
-        var product = SVClient.instance.GetProduct(pageDataEntry.RequiredFeatureName);
+        var product = pageDataEntry.RequiredFeatureName != null ? SVClient.instance.GetProduct(pageDataEntry.RequiredFeatureName) : null;
         if (product != null)
         {
             pageDataEntry.ProductStatus = product.Status;

@@ -359,8 +359,9 @@ public partial class MMPageMainMenu : MMPageBase
                 }
                 
                 // A NotRegistered status is queried again on every read so that a later
-                // registration shows up. Any other status, once stored, is never refreshed.
-                if (!productStatus.HasValue || (productStatus.Value == ProductStatus.NotRegistered))
+                // registration shows up, and a Pending one until the answer is in. Any other status,
+                // once stored, is never refreshed.
+                if (!productStatus.HasValue || (productStatus.Value == ProductStatus.NotRegistered) || (productStatus.Value == ProductStatus.Pending))
                 {
                     // Note:  Either we haven't yet set the value for this object or, previously, we did set the value for this object.
                     // However, it was 'NotRegistered'.  Better to attempt to get product info now to see if the object's state changed in the intervening time.

@@ -375,7 +375,7 @@ public partial class SVClient : MonoBehaviour
 
 				ActiveUser.instance.Feedback = userPreferred.Name;
 
-				LoadFeedbackChannelSet(new TeldeTix.FeedbackChannelHandleSet(new TeldeTix.FeedbackChannelHandle(ActiveUser.instance.Feedback)));
+				LoadFeedbackChannelSet(new TeldeTix.FeedbackChannelHandleSet(new TeldeTix.FeedbackChannelHandle(userPreferred.Name)));
 			}
 			else
 			{

@@ -102,7 +102,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
     TemperatureScale? currentTemperatureScale = null;
     float? skinConductanceUnits = null;
     SCLUnits? rawSCLUnits = null;
-    RequestResult<string> goNogoSessionsRequest = null;
+    RequestResult<string> goNogoSessionsRequest;
 
     #endregion Members part 2
 

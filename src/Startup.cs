@@ -35,7 +35,10 @@ public static class Startup
 				default: Console.WriteLine(Usage); return args[i] == "--help" ? 0 : 2;
 			}
 		}
-		return Run(options, edition);
+		// The player process ends on quit as Unity's does, even with the connection's receive thread still running.
+		int result = Run(options, edition);
+		Environment.Exit(result);
+		return result;
 	}
 
 	/// <summary>Registers the manifest and the scene table, then runs the player.</summary>
@@ -52,6 +55,152 @@ public static class Startup
 			new GameObject("ConnectGUI").AddComponent<ConnectGUI>();
 		});
 		Player.AddScene("MainMenu", () => new GameObject("MainMenuLayout").AddComponent<MainMenuLayout>());
+		Player.AddScene("Coach", () => CoachScene(false));
+		Player.AddScene("CoachNew", () => CoachScene(false));
+		Player.AddScene("CoachEase", () => CoachScene(false));
+		Player.AddScene("SingleLevelCoach", () => CoachScene(true));
+		Player.AddScene("StroopTest", () =>
+		{
+			GuiLayer();
+			GraphPlaceholders(new GameObject("StroopTestLayout").AddComponent<StroopTestLayout>());
+		});
+		Player.AddScene("Coordinate", MouseGameScene);
+		Player.AddScene("GraphTraining", () => GraphTrainingScene());
+		Player.AddScene("FeedbackCalibration", () => GraphTrainingScene().CalibrationScreenMode = true);
+		Player.AddScene("FeedbackEmptyPage", () => GraphTrainingScene().EmptyPageScreenMode = true);
+		Player.AddScene("SenseOfSafety", () =>
+		{
+			GuiLayoutRoot();
+			var sense = new GameObject("SenseOfSafetyLayout").AddComponent<SenseOfSafetyLayout>();
+			GraphPlaceholders(sense);
+			sense.hrvSlider = HrvSliderPlaceholder("HRV Slider");
+			sense.sliderGraph = HrvSliderPlaceholder("Sense Of Safety Slider");
+		});
+		// The environment items of the catalog (Game.Open -> LoadingScreen.LoadLevel(item name)).
+		// Valley is a terrain scene: TerrainFeedback is the only controller src holds for it.
+		Player.AddScene("Valley", () =>
+		{
+			EnvironmentScene().gameObject.AddComponent<TerrainFeedback>();
+			new GameObject("Terrain").AddComponent<Terrain>();
+		});
+		Player.AddScene("Petals of Light", () => EnvironmentScene());
+		Player.AddScene("Neurons", () => EnvironmentScene());
 		return Player.Run(options);
+	}
+
+	/// <summary>/GUI Layout with its Main Background and Line Graphs (the graph pages' parent).</summary>
+	static void GuiLayoutRoot()
+	{
+		new GameObject("Main Camera", typeof(Camera)).AddComponent<TeldeTix.Compat.UnityEngine.GUILayer>();
+		var gui = new GameObject("GUI Layout");
+		new GameObject("Main Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>().transform.parent = gui.transform;
+		new GameObject("Line Graphs").transform.parent = gui.transform;
+	}
+
+	/// <summary>The graph-training scene; the bottom graphs, numbers and HRV slider stand for its inspector wiring.</summary>
+	static GraphTrainingLayout GraphTrainingScene()
+	{
+		GuiLayoutRoot();
+		var layout = new GameObject("GraphTrainingLayout").AddComponent<GraphTrainingLayout>();
+		layout.bottomGraphBackground = new GameObject("Bottom Graph Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		layout.bottomGraphGrid = new GameObject("Line Graph Grid").AddComponent<LineGraphGrid>();
+		layout.bottomGraphHR = BottomLine("HR Line Graph", ServerData.LinkProperty.HEART_RATE, ServerData.LinkProperty.HEART_RATE_ERROR);
+		layout.bottomGraphPacer = BottomLine("Pacer Line Graph", ServerData.LinkProperty.BREATH_PACER, ServerData.LinkProperty.MAX);
+		layout.bottomGraphRealPacer = BottomLine("Real Pacer Line Graph", ServerData.LinkProperty.BREATH_PACER_REAL, ServerData.LinkProperty.BREATH_PACER_REAL_ERROR);
+		layout.numbersBackground = new GameObject("Numbers Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		layout.numbersHRUnitsText = new GameObject("HR Units Text").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		layout.numbersPacerUnitsText = new GameObject("Pacer Units Text").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		layout.tabBGTex = new GameObject("Tab Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		layout.hrvSlider = HrvSliderPlaceholder("HRV Slider");
+		return layout;
+	}
+
+	static LineGraph BottomLine(string name, ServerData.LinkProperty linkProp, ServerData.LinkProperty errorLinkProp)
+	{
+		var graph = new GameObject(name).AddComponent<LineGraph>();
+		graph.linkProp = linkProp;
+		graph.errorLinkProp = errorLinkProp;
+		return graph;
+	}
+
+	static SliderGraph HrvSliderPlaceholder(string name)
+	{
+		var slider = new GameObject(name).AddComponent<SliderGraph>();
+		slider.hrvBackground = slider.gameObject.AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		slider.hrvBar = new GameObject("HRV Bar").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		slider.hrvBar.texture = new Texture2D(256, 32);
+		slider.hrvDot = new GameObject("HRV Dot").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		slider.hrvDot.texture = new Texture2D(32, 32);
+		slider.hrvMin = new GameObject("HRV Min").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		slider.hrvMax = new GameObject("HRV Max").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		slider.hrvAverage = new GameObject("HRV Average").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		slider.hrvSessionTime = new GameObject("HRV Session Time").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		slider.sessionTimeRemain = new GameObject("Session Time Remain").AddComponent<TeldeTix.Compat.UnityEngine.GUIText>();
+		slider.linkProp = ServerData.LinkProperty.HRV;
+		return slider;
+	}
+
+	/// <summary>A coach scene: GraphLayout with PageNav, PulseAudio and AudioPlayer on one object, and the main background.</summary>
+	static void CoachScene(bool singleSection)
+	{
+		GuiLayer();
+		var layout = new GameObject("GraphLayout");
+		GraphPlaceholders(layout.AddComponent<GraphLayout>());
+		layout.AddComponent<PageNav>().SingleSectionMode = singleSection;
+		layout.AddComponent<PulseAudio>();
+		layout.AddComponent<AudioPlayer>();
+		var background = new GameObject("Main Background");
+		background.transform.parent = new GameObject("Texture Objects").transform;
+		background.AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+	}
+
+	/// <summary>The main camera with the GUILayer that draws the GUITexture and GUIText objects.</summary>
+	static void GuiLayer()
+	{
+		new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" }.AddComponent<TeldeTix.Compat.UnityEngine.GUILayer>();
+	}
+
+	/// <summary>Blank placeholders for the graph fields a GraphLayoutBase scene wires in the inspector.</summary>
+	static void GraphPlaceholders(GraphLayoutBase layout)
+	{
+		layout.graphBackground = new GameObject("Graph Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		layout.numbersBackground = new GameObject("Numbers Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		var grid = new GameObject("Line Graph Grid");
+		layout.graphGrid = grid.AddComponent<LineGraphGrid>();
+		layout.graphHR = grid.AddComponent<LineGraph>();
+		layout.graphPacer = grid.AddComponent<LineGraph>();
+		layout.hrvSlider = HrvSliderPlaceholder("HRV Slider");
+		layout.sclSlider = HrvSliderPlaceholder("SCL Slider");
+	}
+
+	/// <summary>The mouse game: a sprite that drifts away from the object following the mouse, under the main camera.</summary>
+	static void MouseGameScene()
+	{
+		new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+		var mouse = new GameObject("Mouse", typeof(BoxCollider2D));
+		mouse.AddComponent<MiniGameAttachToMouse>();
+		var avoid = new GameObject("Avoider", typeof(SpriteRenderer), typeof(BoxCollider2D)).AddComponent<MiniGameAvoid>();
+		avoid.objectToAvoid = mouse.transform;
+		avoid.timerText = new GameObject("Timer Text").AddComponent<UnityEngine.UI.Text>();
+		avoid.historyText = new GameObject("History Text").AddComponent<UnityEngine.UI.Text>();
+		avoid.hitSound = avoid.gameObject.AddComponent<AudioSource>();
+		avoid.leftCollider = new GameObject("Left Wall").AddComponent<BoxCollider2D>();
+		avoid.rightCollider = new GameObject("Right Wall").AddComponent<BoxCollider2D>();
+	}
+
+	/// <summary>
+	/// An environment scene: the main camera and the Feedback object with blank placeholders for
+	/// the lights, engine sound, flares and particle emitters its inspector wires.
+	/// </summary>
+	static Feedback EnvironmentScene()
+	{
+		var camera = new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" }.GetComponent<Camera>();
+		var feedback = new GameObject("Feedback").AddComponent<Feedback>();
+		feedback.camera = camera;
+		feedback.engine = feedback.gameObject.AddComponent<AudioSource>();
+		feedback.light1 = new GameObject("Light 1").AddComponent<Light>();
+		feedback.flare1 = feedback.light1.gameObject.AddComponent<LensFlare>();
+		feedback.playgroundParticles1 = new GameObject("Particle Playground System").AddComponent<ParticlePlayground.PlaygroundParticlesC>();
+		return feedback;
 	}
 }

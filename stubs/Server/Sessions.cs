@@ -272,6 +272,7 @@ namespace BiofeedbackServerStandIn
 
             if (d.TryGetValue("PercentToTarget", out var p) && p.Length > 0)
             {
+                p = p.Select(x => x / 100).ToArray(); // recorded in percent; the client reads these statistics as fractions (SRBarGraph, MMPageMultiSession)
                 into["PercentToTargetMax"] = p.Max();
                 into["PercentToTargetMin"] = p.Min();
                 into["PercentToTargetAverage"] = p.Average();

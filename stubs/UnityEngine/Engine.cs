@@ -15,8 +15,12 @@ namespace UnityEngine
         internal static float s_TimeScale = 1f;
         internal static float s_FixedDeltaTime = 0.02f;
 
+        // The wall clock since the player started: it runs on within a frame, as the engine's does.
+        static readonly System.Diagnostics.Stopwatch s_Clock = System.Diagnostics.Stopwatch.StartNew();
+
         internal static void Reset()
         {
+            s_Clock.Restart();
             s_Time = s_UnscaledTime = 0; s_FrameCount = 0; s_TimeScale = 1f; s_FixedDeltaTime = 0.02f;
             s_DeltaTime = s_UnscaledDeltaTime = 0.02f;
         }
@@ -46,8 +50,8 @@ namespace UnityEngine
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0, value); }
         public static int frameCount => s_FrameCount;
         public static int renderedFrameCount => s_FrameCount;
-        public static float realtimeSinceStartup => s_UnscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_UnscaledTime;
+        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static int captureFramerate { get; set; }
         public static bool inFixedTimeStep => false;
     }
@@ -340,7 +344,7 @@ namespace UnityEngine
         public static void LogException(Exception exception, Object context)
         {
             if (exception == null) return;
-            Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message + "\n" + exception.StackTrace, context);
+            Write(LogType.Exception, exception.ToString(), context);
         }
         public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }

@@ -145,7 +145,7 @@ namespace UnityEngine
         internal static void ResetState()
         {
             s_Skin = null; color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
-            enabled = true; changed = false; GUIClip.Reset();
+            enabled = true; changed = false; tooltip = ""; GUIClip.Reset();
         }
 
         public static GUISkin skin
@@ -169,20 +169,27 @@ namespace UnityEngine
 
         static string Text(GUIContent c) => c == null ? "" : (c.text.Length > 0 ? c.text : (c.image != null ? c.image.name : ""));
 
+        /// <summary>The tooltip of the control under the mouse becomes GUI.tooltip.</summary>
+        static void Tooltip(Rect position, GUIContent content)
+        {
+            var e = Event.current;
+            if (content != null && !string.IsNullOrEmpty(content.tooltip) && e != null && GUIClip.Hit(position, e.m_ScreenMouse)) tooltip = content.tooltip;
+        }
+
         // ---- labels and boxes ----
         public static void Label(Rect position, string text) => Label(position, GUIContent.Temp(text), skin.label);
         public static void Label(Rect position, Texture image) => Label(position, GUIContent.Temp(image), skin.label);
         public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, GUIContent.Temp(text), style);
         public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, GUIContent.Temp(image), style);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { GUIInput.s_ControlIndex++; GUIRecorder.Record("label", position, Text(content)); }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) { GUIInput.s_ControlIndex++; GUIRecorder.Record("label", position, Text(content)); Tooltip(position, content); }
 
         public static void Box(Rect position, string text) => Box(position, GUIContent.Temp(text), skin.box);
         public static void Box(Rect position, Texture image) => Box(position, GUIContent.Temp(image), skin.box);
         public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, GUIContent.Temp(text), style);
         public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, GUIContent.Temp(image), style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { GUIInput.s_ControlIndex++; GUIRecorder.Record("box", position, Text(content)); }
+        public static void Box(Rect position, GUIContent content, GUIStyle style) { GUIInput.s_ControlIndex++; GUIRecorder.Record("box", position, Text(content)); Tooltip(position, content); }
 
         // ---- textures ----
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0);
@@ -208,6 +215,7 @@ namespace UnityEngine
         {
             GUIInput.s_ControlIndex++; GUIInput.TakeName();
             GUIRecorder.Record("button", position, Text(content));
+            Tooltip(position, content);
             return GUIInput.Clicked(position);
         }
 
@@ -232,6 +240,7 @@ namespace UnityEngine
         {
             GUIInput.s_ControlIndex++; GUIInput.TakeName();
             GUIRecorder.Record(value ? "toggle-on" : "toggle", position, Text(content));
+            Tooltip(position, content);
             return GUIInput.Clicked(position) ? !value : value;
         }
         public static bool Toggle(Rect position, int id, bool value, GUIContent content, GUIStyle style) => Toggle(position, value, content, style);
@@ -341,9 +350,11 @@ namespace UnityEngine
         public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => VerticalSlider(position, value, topValue, bottomValue, skin.verticalSlider, skin.verticalSliderThumb);
         public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue, GUIStyle slider, GUIStyle thumb) => Slider("vslider", position, value, 0, topValue, bottomValue, false);
         public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue) => HorizontalScrollbar(position, value, size, leftValue, rightValue, skin.horizontalScrollbar);
-        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue, GUIStyle style) => Slider("hscrollbar", position, value, size, leftValue, rightValue, true);
+        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue, GUIStyle style) => ClampScroll(Slider("hscrollbar", position, value, size, leftValue, rightValue, true), size, leftValue, rightValue);
         public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue) => VerticalScrollbar(position, value, size, topValue, bottomValue, skin.verticalScrollbar);
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue, GUIStyle style) => Slider("vscrollbar", position, value, size, topValue, bottomValue, false);
+        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue, GUIStyle style) => ClampScroll(Slider("vscrollbar", position, value, size, topValue, bottomValue, false), size, topValue, bottomValue);
+        // A scrollbar keeps its value within the scrollable range, as the engine's does.
+        static float ClampScroll(float value, float size, float start, float end) => start < end ? Mathf.Clamp(value, start, Mathf.Max(start, end - size)) : Mathf.Clamp(value, end, Mathf.Max(end, start - size));
         public static float Slider(Rect position, float value, float size, float start, float end, GUIStyle slider, GUIStyle thumb, bool horiz, int id) => Slider(horiz ? "hslider" : "vslider", position, value, size, start, end, horiz);
 
         static float Slider(string kind, Rect position, float value, float size, float start, float end, bool horizontal)

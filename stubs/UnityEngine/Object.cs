@@ -400,7 +400,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : null) { tag = src.tag, layer = src.layer };
             go.m_ActiveSelf = false; // quiet while built; activated by the caller
             map[src] = go;
             map[src.transform] = go.transform;
@@ -430,7 +430,7 @@ namespace UnityEngine
         static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             if (src is Behaviour sb) ((Behaviour)dst).m_Enabled = sb.m_Enabled;
-            for (Type t = src.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+            for (Type t = src.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
             {
                 bool engine = IsEngineType(t);
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

@@ -133,7 +133,12 @@ namespace UnityEngine
             GUIUtility.ResetState();
             Resources.ResetPlaceholders();
             AssetBundle.ResetLoaded();
-            Cursor.visible = true;
+            Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
+            Screen.fullScreen = true;
+            AudioListener.volume = 1f; AudioListener.pause = false;
+            Physics.gravity = new Vector3(0, -9.81f, 0);
+            QualitySettings.vSyncCount = 1;
+            Debug.unityLogger.logEnabled = true;
             Event.current = null;
         }
 
@@ -360,11 +365,17 @@ namespace UnityEngine
                 return Outcome.Continue;
             }
 
-            static void Click(Vector2 gui, List<Event> events)
+            float s_LastClickTime = -10;
+            Vector2 s_LastClick;
+
+            void Click(Vector2 gui, List<Event> events)
             {
                 Input.s_MousePosition = new Vector3(gui.x, Screen.height - gui.y, 0);
-                events.Add(new Event(EventType.MouseDown) { m_ScreenMouse = gui, button = 0, clickCount = 1 });
-                events.Add(new Event(EventType.MouseUp) { m_ScreenMouse = gui, button = 0, clickCount = 1 });
+                // A second click on the same spot within half a second is a double click.
+                int count = Time.unscaledTime - s_LastClickTime <= 0.5f && (gui - s_LastClick).magnitude <= 4 ? 2 : 1;
+                s_LastClickTime = count == 2 ? -10 : Time.unscaledTime; s_LastClick = gui;
+                events.Add(new Event(EventType.MouseDown) { m_ScreenMouse = gui, button = 0, clickCount = count });
+                events.Add(new Event(EventType.MouseUp) { m_ScreenMouse = gui, button = 0, clickCount = count });
                 Input.s_Down.Add(KeyCode.Mouse0);
                 s_PendingKeyUps.Add(KeyCode.Mouse0);
             }

@@ -82,7 +82,7 @@ public class MMPageEnvironments : MMPageBase {
             allThumbs[vrThumbnailIndex++] = new MediaThumbnail(new Game.Parameters<Game.TrainingCategoryItem>() { Data = (Game.TrainingCategoryItem)curItem, CalibrationAllowed = true }, curItem.UserFriendlyName, thumbsTextures[thumbIndex], thumbTooltip);
     }
 
-        thumbnailContainer.AddElements(allThumbs);
+        thumbnailContainer.AddGroup(new SVGUIElementGroup("", allThumbs));
         thumbnailContainer.InterElementSpacing = new Vector2(10f, 18f);
         thumbnailContainer.ElementHoverCallback = new SVGUIGroupContainerView.ElementStateDelegate(OnThumbnailHover);
         thumbnailContainer.ElementSelectionCallback = new SVGUIGroupContainerView.ElementStateDelegate(OnThumbnailSelected);

@@ -507,7 +507,7 @@ public partial class MMPageMainMenu : MMPageBase
         public string RolloverTextForWhenDisabled { get { return this.rolloverTextForWhenDisabled; } }
 
         /// <summary>
-        /// Returns null when the product is not registered and true otherwise; it never returns
+        /// Returns null while the product status is still pending and true otherwise; it never returns
         /// false.
         /// </summary>
         public virtual bool? IsAvailable
@@ -515,7 +515,7 @@ public partial class MMPageMainMenu : MMPageBase
             get
             {
                 // Note:  Returns null when not registered, true otherwise
-                if (ProductStatus == ProductStatus.NotRegistered)
+                if (ProductStatus == ProductStatus.Pending)
                 {
                     return null;
                 }

@@ -34,7 +34,7 @@ public class MMPageMiniGames : MMPageBase
                 ++j;
             }
         }
-        this.thumbnailContainer.AddElements(elements);
+        this.thumbnailContainer.AddGroup(new SVGUIElementGroup("", elements));
         // 10 on x, 18 on y.
         this.thumbnailContainer.InterElementSpacing = new Vector2(10.0f, 18.0f);
         this.thumbnailContainer.ElementHoverCallback = OnThumbnailHover;

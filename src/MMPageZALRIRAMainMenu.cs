@@ -74,6 +74,15 @@ public class MMPageZALRIRAMainMenu : MMPageBase
         this.toolTip.UseMaxWidthAsFixed = true;
     }
 
+    /// <summary>
+    /// The Relax, Resilience and Perform pages bind their thumbnails to the main menu's game entries,
+    /// which are built once their product statuses are in; reading IsReady builds them.
+    /// </summary>
+    public override void PassUpdate()
+    {
+        bool gameEntriesReady = MMPageMainMenu.GameEntries.IsReady;
+    }
+
     public override void LayoutPage()
     {
         string welcome = "";

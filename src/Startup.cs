@@ -53,6 +53,7 @@ public static class Startup
 			var connection = new GameObject("ServerConnection");
 			connection.AddComponent<ServerConnect>().renreTor = connection.AddComponent<SVClient>();
 			new GameObject("ConnectGUI").AddComponent<ConnectGUI>();
+			new GameObject("ScreenCapture").AddComponent<ScreenCapture>(); // the P-key capture; keeps itself across scenes
 		});
 		Player.AddScene("MainMenu", () => new GameObject("MainMenuLayout").AddComponent<MainMenuLayout>());
 		Player.AddScene("Coach", () => CoachScene(false));
@@ -91,7 +92,7 @@ public static class Startup
 	/// <summary>/GUI Layout with its Main Background and Line Graphs (the graph pages' parent).</summary>
 	static void GuiLayoutRoot()
 	{
-		new GameObject("Main Camera", typeof(Camera)).AddComponent<TeldeTix.Compat.UnityEngine.GUILayer>();
+		new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" }.AddComponent<TeldeTix.Compat.UnityEngine.GUILayer>();
 		var gui = new GameObject("GUI Layout");
 		new GameObject("Main Background").AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>().transform.parent = gui.transform;
 		new GameObject("Line Graphs").transform.parent = gui.transform;
@@ -152,6 +153,19 @@ public static class Startup
 		var background = new GameObject("Main Background");
 		background.transform.parent = new GameObject("Texture Objects").transform;
 		background.AddComponent<TeldeTix.Compat.UnityEngine.GUITexture>();
+		// The spoon that the spoon-bending pages find by name and bend through its animation.
+		var visibility = new GameObject("SpoonVisibility");
+		visibility.transform.parent = new GameObject("Spoon Folder").transform;
+		var spoon = new GameObject("Spoon", typeof(SpoonBending));
+		spoon.transform.parent = visibility.transform;
+		spoon.AddComponent<Animation>().clip = new AnimationClip { name = "Spoon Bend" };
+		// The custom-workshop page's media: AVPro player and its video rect, the two web views, the music source.
+		var media = new GameObject("MediaParent").transform;
+		new GameObject("MediaPlayer", typeof(RenderHeads.Media.AVProVideo.MediaPlayer)).transform.parent = media;
+		new GameObject("VideoTransform", typeof(RectTransform)).transform.parent = media;
+		new GameObject("WebViewTransform", typeof(RectTransform), typeof(Vuplex.WebView.CanvasWebViewPrefab)).transform.parent = media;
+		new GameObject("LeftWebViewTransform", typeof(RectTransform), typeof(Vuplex.WebView.CanvasWebViewPrefab)).transform.parent = media;
+		new GameObject("Music", typeof(AudioSource)).transform.parent = media;
 	}
 
 	/// <summary>The main camera with the GUILayer that draws the GUITexture and GUIText objects.</summary>

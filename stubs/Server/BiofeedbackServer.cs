@@ -45,7 +45,9 @@ namespace BiofeedbackServerStandIn
         bool authenticated;
         string currentUser;
         bool streaming;
+        bool adaptivePacer;
         HashSet<string> requested;
+        readonly HashSet<string> urgent = new HashSet<string>();
         Recording recording;
         KeyValuePair<string, string> lastProgram;
         XElement[] workshopPages;
@@ -233,6 +235,7 @@ namespace BiofeedbackServerStandIn
             client = null;
             authenticated = false;
             streaming = false;
+            urgent.Clear();
         }
 
         void ReadLoop(Socket s)
@@ -429,7 +432,7 @@ namespace BiofeedbackServerStandIn
             {
                 string exports = Path.Combine(DataFolder, "exports");
                 names = Directory.Exists(exports)
-                    ? Directory.GetDirectories(exports).Where(d => File.Exists(Path.Combine(d, "user.xml"))).Select(d => XElement.Load(Path.Combine(d, "user.xml")).A("UserName")).Where(n => users.Find(n) == null)
+                    ? Directory.GetDirectories(exports).Where(d => File.Exists(Path.Combine(d, "user.xml"))).Select(d => XElement.Load(Path.Combine(d, "user.xml")).A("UserName"))
                     : Enumerable.Empty<string>();
             }
             var list = new XElement("n", names.Select(n => new XElement("a", new XAttribute("I", n))));
@@ -451,21 +454,22 @@ namespace BiofeedbackServerStandIn
                 case "GetUserData": UserData(string.IsNullOrEmpty(e.A("I")) ? currentUser : e.A("I")); break;
                 case "c": Send(Registry()); break;
                 case "d":
-                    // All measurements, a listed set (MeasurementId0, 1...), or one more (L).
+                    // All measurements or a listed set (MeasurementId0, 1...), which replaces the last one;
+                    // or one urgent measurement (L), kept apart until its own stop (SubscribeToUrgentMeasurement).
                     var ids = e.Attributes().Where(a => a.Name.LocalName.StartsWith("MeasurementId")).Select(a => a.Value).ToList();
                     if (!string.IsNullOrEmpty(e.A("L")))
-                    {
-                        if (!streaming || requested != null)
-                            (requested = requested ?? new HashSet<string>()).Add(e.A("L"));
-                    }
+                        urgent.Add(e.A("L"));
                     else
+                    {
                         requested = ids.Count == 0 ? null : new HashSet<string>(ids);
-                    streaming = true;
+                        streaming = true;
+                    }
                     break;
                 case "e":
-                    if (!string.IsNullOrEmpty(e.A("L")) && requested != null)
-                        requested.Remove(e.A("L"));
-                    streaming = !string.IsNullOrEmpty(e.A("L")) && (requested == null || requested.Count > 0) && streaming;
+                    if (!string.IsNullOrEmpty(e.A("L")))
+                        urgent.Remove(e.A("L"));
+                    else
+                        streaming = false;
                     break;
                 case "q": RefuseProduct(e); break;
                 case "k":
@@ -664,6 +668,13 @@ namespace BiofeedbackServerStandIn
                     body.SecondsPerBreath = Math.Min(20, body.SecondsPerBreath + 0.5);
                 else if (cmd == "DecBreathTime")
                     body.SecondsPerBreath = Math.Max(2, body.SecondsPerBreath - 0.5);
+                else if (cmd.EndsWith("AdaptiveBehaviour") || cmd.EndsWith("CustomBehaviour"))
+                {
+                    // The pacer in use follows what is allowed: adaptive when allowed (custom excludes it), else the
+                    // client's regular or custom pacer; the client learns it from SetCanUseAdaptivePacer.
+                    adaptivePacer = cmd == "EnableAdaptiveBehaviour" || (adaptivePacer && cmd == "DisableCustomBehaviour");
+                    Send(new XElement("c", new XAttribute("G", "SetCanUseAdaptivePacer"), new XAttribute("L", adaptivePacer ? "1" : "0")));
+                }
                 else
                     NotAnswered("pacer option '" + cmd + "' has no effect in the stand-in");
                 return;
@@ -706,6 +717,8 @@ namespace BiofeedbackServerStandIn
                     {
                         properties[e.A("A")] = e.A("L") ?? "";
                         SaveProperties();
+                        // The client leaves a set property pending until the server answers with its value (SVSetServerProperty).
+                        Send(SetProperty(e.A("A"), properties[e.A("A")]));
                     }
                     break;
                 case "SetBackgroundSoundType":
@@ -843,12 +856,14 @@ namespace BiofeedbackServerStandIn
             string target = Path.Combine(DataFolder, "exports", Path.GetFileName(users.Folder(name)));
             CopyFolder(users.Folder(name), target);
             Log("  (exported to " + target + ")");
+            // The user system reports the finished export (status 10: brief and detailed text).
+            Send(new XElement("b", new XAttribute("B", "10"), new XAttribute("C", "Export User"), new XAttribute("D", "User " + name + " was exported.")));
         }
 
         void ImportUser(string name)
         {
             string source = Path.Combine(DataFolder, "exports", Path.GetFileName(users.Folder(name ?? "")));
-            if (string.IsNullOrEmpty(name) || !File.Exists(Path.Combine(source, "user.xml")) || users.Find(name) != null)
+            if (string.IsNullOrEmpty(name) || !File.Exists(Path.Combine(source, "user.xml")))
             {
                 NotAnswered("nothing to import for '" + name + "'");
                 return;
@@ -856,6 +871,7 @@ namespace BiofeedbackServerStandIn
             CopyFolder(source, users.Folder(name));
             users.Add(name, XElement.Load(Path.Combine(source, "user.xml")));
             Send(UserList(false));
+            Send(new XElement("b", new XAttribute("B", "10"), new XAttribute("C", "Import User"), new XAttribute("D", "User " + name + " was imported.")));
         }
 
         static void CopyFolder(string from, string to)
@@ -954,6 +970,10 @@ namespace BiofeedbackServerStandIn
             string settings = Path.Combine(DataFolder, "workshops", "settings", workshopKey + ".xml");
             if (File.Exists(settings))
                 Send(XElement.Load(settings));
+            else // the defaults: every page enabled, with its own timer
+                Send(new XElement("CustomWorkshopCustomSettings", new XAttribute("Category", "CustomWorkshops"), new XAttribute("Subcategory", item),
+                    workshopPages.Select((p, i) => new XElement("Page", new XAttribute("Number", i + 1), new XAttribute("Name", (string)p.Element("Name") ?? "Page " + (i + 1)),
+                        new XAttribute("Enabled", "1"), new XAttribute("Time", (string)p.Element("Timer") ?? "")))));
         }
 
         void WorkshopPage(int index)
@@ -1337,14 +1357,14 @@ namespace BiofeedbackServerStandIn
                 new XAttribute("w", Num.F(60 / Math.Max(1, body.SecondsPerBreath), 2)));
             Send(link);
 
-            if (streaming)
+            if (streaming || urgent.Count > 0)
             {
                 long ms = (long)(body.Time * 1000);
                 var data = new XElement("l", new XAttribute("H", ms), new XAttribute("I", ms));
                 if (recording != null && recording.Paused)
                     data.SetAttributeValue("IsPaused", "1");
                 foreach (var m in Measurements.All)
-                    if (requested == null || requested.Contains(m.Id))
+                    if ((streaming && (requested == null || requested.Contains(m.Id))) || urgent.Contains(m.Id))
                         data.SetAttributeValue(m.Id, Num.F(v[m.Id], 4));
                 Send(data);
                 foreach (var ev in events)

@@ -403,7 +403,7 @@ namespace UnityEngine
             }
             GUIRecorder.Record("scrollview", position, "");
             s_ScrollViews.Push(position);
-            GUIClip.Push(position, scrollPosition - viewRect.position);
+            GUIClip.Push(position, scrollPosition + viewRect.position); // content at viewRect.position shows at the view's top-left
             return scrollPosition;
         }
         static readonly Stack<Rect> s_ScrollViews = new Stack<Rect>();

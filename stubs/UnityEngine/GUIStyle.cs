@@ -289,6 +289,7 @@ namespace UnityEngine
             label.normal.textColor = new Color(0.9f, 0.9f, 0.9f);
             button.alignment = TextAnchor.MiddleCenter; box.alignment = TextAnchor.UpperCenter; window.alignment = TextAnchor.UpperCenter;
             textArea.wordWrap = true; window.padding = new RectOffset(8, 8, 20, 8);
+            toggle.normal.background = new Texture2D(14, 14) { name = "toggle" };
             horizontalSlider.fixedHeight = 12; horizontalSliderThumb.fixedWidth = 10; horizontalSliderThumb.fixedHeight = 12;
             verticalSlider.fixedWidth = 12; verticalSliderThumb.fixedWidth = 12; verticalSliderThumb.fixedHeight = 10;
             horizontalScrollbar.fixedHeight = 15; verticalScrollbar.fixedWidth = 15;

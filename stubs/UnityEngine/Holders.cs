@@ -1176,6 +1176,27 @@ namespace UnityEngine
         internal static void StepAll(float dt)
         {
             foreach (Rigidbody rb in Runtime.FindObjects(typeof(Rigidbody), false).ToList()) rb.Step(dt);
+            Triggers();
+        }
+
+        static HashSet<(Collider, Collider)> s_Touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>OnTriggerEnter(other) to both objects when a trigger starts to overlap another collider and one of them has a Rigidbody.</summary>
+        static void Triggers()
+        {
+            var all = Colliders(AllLayers, QueryTriggerInteraction.Collide).Where(c => c.gameObject.activeInHierarchy).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < all.Count; i++)
+                for (int j = i + 1; j < all.Count; j++)
+                {
+                    Collider a = all[i], b = all[j];
+                    if (a.gameObject == b.gameObject || !(a.isTrigger || b.isTrigger) || (a.attachedRigidbody == null && b.attachedRigidbody == null) || !a.bounds.Intersects(b.bounds)) continue;
+                    now.Add((a, b));
+                    if (s_Touching.Contains((a, b))) continue;
+                    Runtime.SendMessageTo(a.gameObject, "OnTriggerEnter", b);
+                    Runtime.SendMessageTo(b.gameObject, "OnTriggerEnter", a);
+                }
+            s_Touching = now;
         }
     }
 

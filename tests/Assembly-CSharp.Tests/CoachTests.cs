@@ -1,20 +1,27 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using BiofeedbackServerStandIn;
 using Xunit;
 
 namespace AssemblyCSharp.Tests
 {
+	/// <summary>Coach lessons, tests, custom workshops and the mouse game, run from the program's start.</summary>
 	public class CoachTests
 	{
-		/// <summary>Signs Bob in (coach not completed) with the HRV feedback class set active behind its licence gate.</summary>
-		static ProgramHost SignInBob(BiofeedbackServerStandIn.BiofeedbackServer server)
+		/// <summary>
+		/// Signs the user in from the user list. The server keeps the main menu locked until the coach is
+		/// done, and the HRV feedback class is set active behind its licence gate (the stand-in registers none).
+		/// </summary>
+		static ProgramHost SignIn(BiofeedbackServer server, string user)
 		{
 			var host = new ProgramHost();
 			host.Start();
 			host.Send("wait 4s");
 			server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
 			ActivateFeedbackClass(host, "HRV");
-			host.Send("click \"Bob\"", "wait 3s");
+			host.Send("click \"" + user + "\"", "wait 3s");
 			return host;
 		}
 
@@ -27,22 +34,393 @@ namespace AssemblyCSharp.Tests
 			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
 		}
 
-		[Fact]
-		public void Debug()
+		/// <summary>Alice (coach completed) signed in, then the server directs her to a coach page.</summary>
+		static ProgramHost DirectedTo(BiofeedbackServer server, string page)
 		{
-			using (var server = ProgramHost.StartServer(Console.Out))
+			var host = SignIn(server, "Alice");
+			server.Send("<c G='n' L='" + page + "'/>");
+			host.Send("wait 2s");
+			return host;
+		}
+
+		static string[] CoachStatus(BiofeedbackServer server)
+		{
+			return server.Received.Where(m => m.StartsWith("<b B='n' L='")).Select(m => m.Split('\'')[3]).ToArray();
+		}
+
+		static string Received(BiofeedbackServer server, string part)
+		{
+			return server.WaitForReceived(m => m.Contains(part), 5000);
+		}
+
+		/// <summary>Opens a workshop as its section command does (behind the AlivePioneerPlus gate of the main-menu list).</summary>
+		static void OpenWorkshop(ProgramHost host, string name)
+		{
+			Type singleton = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops"));
+			object workshops = singleton.GetProperty("Instance").GetValue(null);
+			Assert.True((bool)workshops.GetType().GetMethod("OpenSection").Invoke(workshops, new object[] { "Custom Workshop - " + name }));
+		}
+
+		static void WriteWorkshop(BiofeedbackServer server, string name, string pages)
+		{
+			File.WriteAllText(Path.Combine(server.DataFolder, "workshops", name + ".xml"), "<Workshop>" + pages + "</Workshop>");
+		}
+
+		[Fact]
+		public void NewUserTakesTheOrientationInOrderWhileTheBaselineIsRecorded()
+		{
+			using (var server = ProgramHost.StartServer())
 			{
-				var host = SignInBob(server);
+				var host = SignIn(server, "Bob");
+				for (int i = 0; i < 9; i++)
+					host.Send("click \"Next\"", "wait 1s");
+				host.Send("click \"Prev\"", "wait 1s");
+				// The server directs the last orientation page, which completes the coach.
+				server.Send("<c G='n' L='BaselineAndPostMiniGame'/>");
+				string screen = host.Send("wait 2s", "screen");
+				host.Stop();
+				Assert.NotNull(Received(server, "<N />"));
+				Assert.Contains("\"Results\"", screen);
+
+				var pages = CoachStatus(server).SkipWhile(p => p != "Level1IntroVideo").Where(p => p != "BreathingLoading").Distinct().ToArray();
+				Assert.Equal(new[] { "Level1IntroVideo", "Level1Start", "WhatIsStress", "EffectsOfStressBody", "EffectsOfStressMind",
+					"WhatCausesStress", "AmIStressed", "PsychTest", "IntroAverageHR", "IntroECG" }, pages.Take(10));
+				var received = server.Received.ToList();
+				int baseline = received.IndexOf("<o M='Limbus' Q='BaseLine' />");
+				int averageHR = received.IndexOf("<b B='n' L='IntroAverageHR' />");
+				Assert.InRange(baseline, 0, averageHR);
+				Assert.Contains("<p />", received.Skip(averageHR));
+				Assert.Equal("IntroAverageHR", CoachStatus(server).Reverse().Skip(1).First(p => p != "Unknown"));
+			}
+		}
+
+		[Fact]
+		public void BreathingLessonRecordsATechniquesSession()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = DirectedTo(server, "Breathing");
+				string screen = host.Send("screen");
+				host.Stop();
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Breathing' />"));
+				Assert.Contains("\"Next\"", screen);
+			}
+		}
+
+		[Fact]
+		public void PacerLessonStartsThePacerAtTheUsersBreathTime()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = DirectedTo(server, "Pacer");
+				host.Stop();
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='OptimalBreathing' />"));
+				Assert.NotNull(Received(server, "G='SetBreathPercent'"));
+			}
+		}
+
+		[Fact]
+		public void NarratedTechniqueLoadsTheChosenVoiceFromItsBundle()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				string audio = Path.Combine(server.DataFolder, "LimbusStandalone", "Asset Bundles", "Audio");
+				Directory.CreateDirectory(audio);
+				File.WriteAllText(Path.Combine(audio, "body_scan"), "placeholder bundle");
+				var host = DirectedTo(server, "BodyScan");
+				string screen = host.Send("screen");
+				host.Send("click \"Female voice\"", "wait 1s");
+				string voice = (string)host.Type("UnityEngine.PlayerPrefs").GetMethod("GetString", new[] { typeof(string) })
+					.Invoke(null, new object[] { "CoachAudioPlaylist.Item.BodyScan_VoiceOption" });
+				host.Stop();
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Body Scan' />"));
+				Assert.Contains("/ 00:10\"", screen);
+				Assert.Equal("Female", voice);
+			}
+		}
+
+		[Fact]
+		public void IntroVideoPlaysFromItsBundle()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				string video = Path.Combine(server.DataFolder, "LimbusStandalone", "Asset Bundles", "Video");
+				Directory.CreateDirectory(video);
+				File.WriteAllText(Path.Combine(video, "AliveIntro_SM"), "placeholder bundle");
+				var host = SignIn(server, "Bob");
+				string screen = host.Send("wait 2s", "screen");
+				host.Stop();
+				Assert.Equal("Level1IntroVideo", CoachStatus(server).Last());
+				Assert.DoesNotContain("Loading video, please wait...", screen);
+			}
+		}
+
+		[Fact]
+		public void PsychSelfAssessmentSendsTheAnswersAndScores()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignIn(server, "Alice");
+				// A user who has not answered yet: no age and no sex known.
+				object user = host.Static("ActiveUser", "instance");
+				user.GetType().GetField("age", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, -1);
+				user.GetType().GetField("sex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, '\0');
+				server.Send("<c G='n' L='PsychTest'/>");
 				host.Send("wait 2s");
-				var pages = "Breathing Pacer OptimalBreathRate SlowBreathing PacedBreathing BodyScan MuscleRelaxation ProgressiveMuscleRelaxation LettingGo MindfulnessOfBreath MindfulnessOfThoughts MindfulnessDaily SafePlace ZoomOut FindingGratitude AdvancedBreathing Grounding ExtendedMindfulness MentalImagery RemedialClinic TryingTooHard SpoonBending SpoonBendingGame PsychTest MeaningHRV BaselineAndPostMiniGame".Split(' ');
-				foreach (var page in pages)
+				string answers = "ABCDABCDABCD";
+				for (int i = 0; i < 12; i++)
+					host.Send("click 660 " + (270 + 34 * i), "type \"" + answers[i] + "\"");
+				host.Send("click 715 680", "type \"41\"", "click 715 714", "type \"m\"", "wait 2", "click \"Next\"", "wait 1s");
+				host.Stop();
+				string results = Received(server, "Q1='4'");
+				Assert.NotNull(results);
+				Assert.Contains("Q2='3' Q3='2' Q4='1'", results);
+				// Questions 1, 3, 5... sum into Somatic, 2, 4, 6... into Cognitive.
+				Assert.Contains("Cognitive='12' Somatic='18'", results);
+				Assert.Contains("b='41' c='M'", results);
+			}
+		}
+
+		[Fact]
+		public void SpoonBendingSessionAwardsTheBonusWhenTheSpoonIsBent()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = DirectedTo(server, "SpoonBending");
+				host.Send("wait 4s");
+				host.Stop();
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='SpoonBending' />"));
+				Assert.NotNull(Received(server, "G='AwardBonus'"));
+			}
+		}
+
+		[Fact]
+		public void ServerSuggestionAsksYesNoAndSendsTheAnswer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = DirectedTo(server, "IntroRelax");
+				server.Send("<c G='DisplayText' E='Shall we go on?' H='0' L='YesNo'/>");
+				string screen = host.Send("wait 1s", "screen");
+				Assert.Contains("Shall we go on?", screen);
+				host.Send("click \"Yes\"", "wait 1s");
+				server.Send("<c G='DisplayText' E='Breathe a little faster.' H='0' L='BreathFaster'/>");
+				host.Send("wait 1s", "click \"OK\"", "wait 1s");
+				server.Send("<c G='DisplayText' E='Keep going.' H='1' L='NoButtons'/>");
+				string timed = host.Send("wait 10", "screen");
+				string gone = host.Send("wait 2s", "screen");
+				host.Stop();
+				// Answers go back as codes: Yes 1, No 2, OK 3; the session is paused while a box with buttons is up.
+				var answers = server.Received.Where(m => m.Contains("G='SuggestionTextResponse'")).ToArray();
+				Assert.Equal(2, answers.Length);
+				Assert.Contains("L='1'", answers[0]);
+				Assert.Contains("L='3'", answers[1]);
+				Assert.Contains("Keep going.", timed.Substring(screen.Length));
+				Assert.DoesNotContain("Keep going.", gone.Substring(timed.Length));
+			}
+		}
+
+		[Fact]
+		public void CustomWorkshopShowsTheServersPagesAndAdvances()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Quiet Breathing");
+				string settings = host.Send("wait 3s", "screen");
+				host.Send("click 1828 1050", "wait 2s");
+				string first = host.Send("screen");
+				host.Send("click \"Next\"", "wait 2s");
+				string screen = host.Send("screen");
+				host.Stop();
+				Assert.NotNull(Received(server, "A='Program' W='CustomWorkshops' X='Quiet Breathing'"));
+				Assert.Contains("\"Follow the pacer\"", settings);
+				Assert.Contains("Sit comfortably and let your shoulders drop.", first.Substring(settings.Length));
+				Assert.Contains("Breathe in as the pacer rises", screen.Substring(screen.LastIndexOf("-- end screen", screen.Length - 15) + 1));
+			}
+		}
+
+		[Fact]
+		public void WorkshopPagesOpenTheStroopTestAndTheMouseGame()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Tests", "<CustomWorkshopPage><Name>Stroop</Name><Scene>StroopTest</Scene></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Mouse</Name><Scene>MouseGame</Scene></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Tests");
+				host.Send("wait 3s", "click 1828 1050", "wait 2s");
+				string screen = host.Send("screen");
+				string next = host.Send("wait 2s", "screen").Substring(screen.Length);
+				host.Stop();
+				Assert.Contains("Changing section from Coach to StroopTest", host.Output.ToString());
+				Assert.Contains("For each word, name the color the word is written in.", next);
+				Assert.Contains("textfield", next.Split('\n').First(l => l.Contains("1.1")));
+			}
+		}
+
+		[Fact]
+		public void MouseGameOpensFromAWorkshopPageAndCountsTheTime()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Mouse", "<CustomWorkshopPage><Name>Mouse</Name><Scene>Mouse Game</Scene></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Mouse");
+				host.Send("wait 3s", "click 1828 1050", "wait 4s", "click 900 500", "wait 1s");
+				Type gameObject = host.Type("UnityEngine.GameObject");
+				object timer = gameObject.GetMethod("Find").Invoke(null, new object[] { "Timer Text" });
+				object text = gameObject.GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(host.Type("UnityEngine.UI.Text")).Invoke(timer, null);
+				string time = (string)text.GetType().GetProperty("text").GetValue(text);
+				host.Stop();
+				Assert.Contains("Changing section from Coach to MouseGame", host.Output.ToString());
+				Assert.Matches("^[0-9]+\\.[0-9]{2}$", time);
+			}
+		}
+
+		[Fact]
+		public void GoNogoTestWaitsAtItsLicenceGateAndRunsBehindIt()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "GoNogo", "<CustomWorkshopPage><Name>Go No-go</Name><Scene>GoNogoTest</Scene></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "GoNogo");
+				string gated = host.Send("wait 3s", "click 1828 1050", "wait 3s", "screen");
+				// Behind the gate: the AlivePioneerPlus product registered in the program's own state.
+				object client = host.Static("SVClient", "instance");
+				object product = client.GetType().GetMethod("GetProduct").Invoke(client, new object[] { "AlivePioneerPlus" });
+				PropertyInfo status = product.GetType().GetProperty("Status");
+				status.SetValue(product, Enum.Parse(status.PropertyType, "Registered"));
+				OpenWorkshop(host, "GoNogo");
+				string open = host.Send("wait 3s", "click 1828 1050", "wait 3s", "screen");
+				// The analysis at the end of the test run: 36 GO answered in 400 ms, 4 GO missed (2000 ms),
+				// 9 NOGO left alone and 1 NOGO answered.
+				const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+				object layout = host.Static("GraphLayout", "instance");
+				object nav = layout.GetType().GetField("pageNav", all).GetValue(layout);
+				object page = nav.GetType().GetField("currentPageObject", all).GetValue(nav);
+				FieldInfo state = page.GetType().GetField("currentState", all);
+				state.SetValue(page, Enum.Parse(state.FieldType, "Test"));
+				var elements = (Array)page.GetType().GetField("testElements", all).GetValue(page);
+				int go = 0, nogo = 0;
+				foreach (object element in elements)
 				{
-					int start = host.Output.ToString().Length;
-					server.Send("<c G='n' L='" + page + "'/>");
-					host.Send("wait 2s", "screen");
-					System.IO.File.WriteAllText("/tmp/coachdbg/" + page + ".txt", host.Output.ToString().Substring(start));
+					bool isGo = element.GetType().GetField("Type").GetValue(element).ToString() == "Go";
+					bool react = isGo ? go++ < 36 : nogo++ == 0;
+					if (react)
+						element.GetType().GetMethod("React").Invoke(element, new object[] { 0.4f });
+					else
+						element.GetType().GetMethod("Timeout").Invoke(element, null);
 				}
-				System.IO.File.WriteAllText("/tmp/coachdbg/out.txt", host.Stop());
+				page.GetType().GetField("currentElementIndex", all).SetValue(page, elements.Length - 1);
+				page.GetType().GetMethod("SelectNextElement", all).Invoke(page, null);
+				host.Send("wait 1s");
+				host.Stop();
+				string session = Received(server, "G='AddGoNogoSession'");
+				Assert.Contains("ReactionTime='560' Variance='486' MissedGO='0.1000' MissedNOGO='0.1000'", session);
+				Assert.Contains("GoNogoTest", CoachStatus(server));
+				Assert.Contains("loading, please wait...", gated);
+				Assert.DoesNotContain("short practice", gated);
+				Assert.Contains("First we will do a short practice that is not analyzed.", open.Substring(gated.Length));
+			}
+		}
+
+		[Theory]
+		[InlineData("https://youtu.be/B3mVZHUU-Cc", "https://www.youtube.com/embed/B3mVZHUU-Cc")]
+		[InlineData("https://www.youtube.com/watch?v=ZDkEmITVa9c&t=1s", "https://www.youtube.com/embed/ZDkEmITVa9c?start=1s&autoplay=1")]
+		[InlineData("https://youtube.com/shorts/B3mVZHUU-Cc?t=2&si=9qrw2N074x7y2qca", "https://www.youtube.com/embed/B3mVZHUU-Cc?start=2&autoplay=1")]
+		[InlineData("https://www.youtube.com/watch?t=5", null)]
+		[InlineData("https://example.com/watch?v=ZDkEmITVa9c", null)]
+		public void YouTubeLinkIsNormalisedToItsEmbedAddress(string link, string expected)
+		{
+			var host = new ProgramHost();
+			Type dialogType = host.Type("YouTubeWorkshopCreatorDialog");
+			object dialog = Activator.CreateInstance(dialogType);
+			object impl = dialogType.GetField("implDelegate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+			object videoLink = impl.GetType().GetField("videoLink").GetValue(impl);
+			object content = videoLink.GetType().GetField("textFieldValue").GetValue(videoLink);
+			content.GetType().GetField("text").SetValue(content, link);
+			object embed = dialogType.GetMethod("ValidateYouTubeVideoLink", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { false });
+			Assert.Equal(expected, embed);
+		}
+
+		[Fact]
+		public void PsychSelfAssessmentKeepsThePageOnAnAnswerOutsideAToD()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignIn(server, "Alice");
+				object user = host.Static("ActiveUser", "instance");
+				user.GetType().GetField("age", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, -1);
+				user.GetType().GetField("sex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, '\0');
+				server.Send("<c G='n' L='PsychTest'/>");
+				host.Send("wait 2s");
+				for (int i = 0; i < 12; i++)
+					host.Send("click 660 " + (270 + 34 * i), "type \"" + (i == 5 ? 'E' : 'A') + "\"");
+				host.Send("click 715 680", "type \"41\"", "click 715 714", "type \"m\"", "wait 2", "click \"Next\"", "wait 1s");
+				host.Stop();
+				Assert.DoesNotContain(server.Received, m => m.StartsWith("<J "));
+				Assert.Equal("PsychTest", CoachStatus(server).Last());
+			}
+		}
+
+		/// <summary>Whether the first Meditation Bell rule's sound is playing, read from the workshop page.</summary>
+		static bool BellPlaying(ProgramHost host)
+		{
+			const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+			object layout = host.Static("GraphLayout", "instance");
+			object nav = layout.GetType().GetField("pageNav", all).GetValue(layout);
+			object page = nav.GetType().GetField("currentPageObject", all).GetValue(nav);
+			object bell = page.GetType().GetField("meditationBell", all).GetValue(page);
+			object sentence = ((Array)bell.GetType().GetField("sentences", all).GetValue(bell)).GetValue(0);
+			object audio = sentence.GetType().GetField("audioSource").GetValue(sentence);
+			return (bool)audio.GetType().GetProperty("isPlaying").GetValue(audio);
+		}
+
+		[Fact]
+		public void MeditationBellRingsWhenItsMeasureStaysAboveTheThresholdForTheTimeSet()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Bell", "<CustomWorkshopPage><Name>Bell</Name><Text>Sit.</Text><Scene>MeditationBell</Scene></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Bell");
+				// "Sound 5 plays if Heart Rhythm Smoothness is above <its first reading> for 2 seconds"
+				string rule = host.Send("wait 3s", "click 1828 1050", "wait 3s", "click 990 491", "type \"2\"",
+					"click 734 491", "wait 10", "click 834 785", "wait 10", "screen");
+				bool early = BellPlaying(host);
+				bool later = false;
+				for (int i = 0; i < 8 && !later; i++)
+				{
+					host.Send("wait 1s");
+					later = BellPlaying(host);
+				}
+				host.Stop();
+				Assert.Contains("\"Heart Rhythm Smoothness\"", rule);
+				Assert.Contains("textfield 1206 475 55 22 \"2.0\"", rule);
+				Assert.False(early);
+				Assert.True(later);
+			}
+		}
+
+		[Fact]
+		public void DebugSingle()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				object client = host.Static("SVClient", "instance");
+				FieldInfo mode = client.GetType().GetField("runMode", BindingFlags.NonPublic | BindingFlags.Instance);
+				mode.SetValue(client, Enum.Parse(mode.FieldType, "SingleLevel"));
+				host.Send("wait 4s");
+				ActivateFeedbackClass(host, "HRV");
+				server.Send("<c G='SetUser' I='Bob'/>");
+				host.Send("wait 2s");
+				server.Send("<c G='LoadLevel' L='SpoonBending'/>");
+				host.Send("wait 6s", "screen");
+				File.WriteAllText("/tmp/coachdbg/single.txt", host.Stop());
 			}
 		}
 	}

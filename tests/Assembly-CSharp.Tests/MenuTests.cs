@@ -1,11 +1,17 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using System.Reflection;
 using Xunit;
 
 namespace AssemblyCSharp.Tests
 {
+	/// <summary>Sign-in, main menu, navigation bars, control panels, breath pacer and dialogs, from the program's start.</summary>
 	public class MenuTests
 	{
+		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
 		/// <summary>Behind the feedback licence gate: the class's product status is set to Registered in the program's own state.</summary>
 		static void ActivateFeedbackClass(ProgramHost host, string name)
 		{
@@ -15,29 +21,408 @@ namespace AssemblyCSharp.Tests
 			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
 		}
 
-		[Fact]
-		public void Explore()
+		/// <summary>Runs the script lines and returns only what the player printed while running them.</summary>
+		static string Step(ProgramHost host, params string[] lines)
 		{
-			var slog = new System.IO.StringWriter();
-			using (var server = ProgramHost.StartServer(System.IO.TextWriter.Synchronized(slog)))
+			int start = host.Output.ToString().Length;
+			return host.Send(lines).Substring(start);
+		}
+
+		/// <summary>Signs Alice (coach completed) in with HRV active and waits for the main menu, its welcome box closed.</summary>
+		static ProgramHost SignInAlice()
+		{
+			var host = new ProgramHost();
+			host.Start();
+			host.Send("wait 4s");
+			ActivateFeedbackClass(host, "HRV");
+			host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
+			return host;
+		}
+
+		/// <summary>Waits for a message the server receives from now on (not one it already has).</summary>
+		static Func<Func<string, bool>, string> From(BiofeedbackServerStandIn.BiofeedbackServer server)
+		{
+			int seen = server.Received.Count;
+			return condition => server.WaitForReceived(m => condition(m) && server.Received.ToList().LastIndexOf(m) >= seen, 2000);
+		}
+
+		/// <summary>Sets the feedback class active (behind its gate) as soon as the server's list has arrived.</summary>
+		static void ActivateFeedbackClassWhenListed(ProgramHost host, string name)
+		{
+			object client = null;
+			for (int i = 0; i < 400 && client == null; i++)
+			{
+				host.Send("wait 1");
+				client = host.Static("SVClient", "instance");
+				if (client != null && client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { name }) == null)
+					client = null;
+			}
+			ActivateFeedbackClass(host, name);
+		}
+
+		static string CurrentPage(ProgramHost host)
+		{
+			object nav = host.Static("MainMenuNav", "instance");
+			return nav.GetType().GetMethod("GetCurrentPage").Invoke(nav, null).ToString();
+		}
+
+		static string CurrentSection(ProgramHost host)
+		{
+			object nav = host.Static("Nav", "instance");
+			return nav.GetType().GetMethod("GetCurrentSection").Invoke(nav, null).ToString();
+		}
+
+		static void SetClinical(ProgramHost host)
+		{
+			object client = host.Static("SVClient", "instance");
+			client.GetType().GetField("isClinicalVersion", Any).SetValue(client, true);
+		}
+
+		// ------------------------------------------------------------ jobs
+
+		[Fact]
+		public void ChooseUserAddsRenamesAndRemovesUsersOnTheServer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s", "click \"new user\"", "wait 5");
+				Assert.Contains("\"type new user\"", Step(host, "screen"));
+
+				// An empty name goes to the server, which refuses it: the list stays as it was.
+				host.Send("click \"ok\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Add' I=''"), 3000));
+
+				host.Send("click \"new user\"", "wait 5", "type \"Carol\"", "click \"ok\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Add' I='Carol'"), 3000));
+				Assert.Contains("button 768 380 595 75 \"Carol\"", Step(host, "screen"));
+
+				host.Send("click \"rename user\"", "wait 5", "click \"Carol\"", "wait 5", "type \"2\"", "click \"ok\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Rename' I='Carol' NewUserName='Carol2'"), 3000));
+
+				host.Send("click \"delete user\"", "wait 5", "click \"Carol2\"", "wait 5", "click \"Yes\"", "wait 5");
+				Assert.Contains("Repeat confirmation", Step(host, "screen"));
+				Assert.Null(server.WaitForReceived(m => m.Contains("G='Remove'"), 300));
+				host.Send("click \"Yes\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Remove' I='Carol2'"), 3000));
+				Assert.DoesNotContain("\"Carol2\"", Step(host, "wait 5", "screen"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ExportedUserIsImportedBackBehindTheClinicalGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s", "click \"export user\"", "wait 5", "click \"Bob\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Export'") && m.Contains("I='Bob'"), 2000));
+				Assert.Contains("User Bob was exported.", Step(host, "screen"));
+				host.Send("click \"OK\"", "wait 5", "click \"back\"", "wait 5");
+				Assert.DoesNotContain("\"import user\"", Step(host, "screen"));
+
+				// Behind the licence gate: importing needs the clinical version. Bob still exists, so the
+				// import asks before overwriting him.
+				SetClinical(host);
+				host.Send("wait 5", "click \"import user\"", "wait 10", "click \"Bob\"", "wait 5");
+				Assert.Contains("You already have a user named Bob", Step(host, "screen"));
+				Assert.Null(server.WaitForReceived(m => m.Contains("G='Import'"), 200));
+				host.Send("click \"Yes\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Import'") && m.Contains("I='Bob'"), 2000));
+				Assert.Contains("User Bob was imported.", Step(host, "screen"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void MainMenuNavigationBarOpensProgressReviewAndChangesUser()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				host.Send("click \"progress review\"", "wait 10");
+				Assert.Equal("MultiSession", CurrentPage(host));
+				host.Send("click \"change user\"", "wait 10");
+				Assert.Equal("ChooseUser", CurrentPage(host));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Logout'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void Gp8DeviceAsksForTheMainsFrequencyBeforeTheUsers()
+		{
+			string catalog = Path.Combine(Path.GetTempPath(), "menus-gp8-" + Guid.NewGuid().ToString("N") + ".xml");
+			File.WriteAllText(catalog, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalog.xml")).Replace("<a C=\"WD\"", "<a C=\"GP8\""));
+			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalog))
+			{
+				server.Start();
+				var host = new ProgramHost();
+				host.Start();
+				string screen = Step(host, "wait 4s", "screen");
+				Assert.Equal("GP8Frequency", CurrentPage(host));
+				Assert.Contains("\"50hz\"", screen);
+
+				host.Send("click \"50hz\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("GP8Frequency"), 3000));
+				Assert.Equal("ChooseUser", CurrentPage(host));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void MainMenuListsTheServersCategoriesAndLaunchesAGameThroughTheServer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				Assert.Equal("MainMenu", CurrentPage(host));
+				string games = Step(host, "click \"Alive Games\"", "wait 20", "screen");
+				Assert.Contains("\"Dual Drive II (purchase)\"", games);
+				Assert.Contains("\"HL2\"", games);
+
+				// An unregistered game offers its purchase page, opened by the server.
+				host.Send("click \"Dreamscapes (purchase)\"", "wait 10", "click \"Open Purchase Page\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("OpenUrl") || m.Contains("http"), 3000));
+
+				host.Send("click \"Alive Games\"", "wait 20", "click \"HL2\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("HL2"), 3000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void NavigationBarsSendActivationGuidesAndLinksToTheServer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s", "click \"register add-on games\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='OpenActivation' A='Register'"), 3000));
+				host.Send("click \"user guide\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='OpenHelp'"), 3000));
+				host.Send("click \"install half life 2\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("OpenUrl") || m.Contains("http"), 3000));
+				host.Send("click \"quit\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("ConfirmShutdown"), 3000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void BreathPacerOptionsOpenTheSetPacerPageAndItsSliderSendsTheBreathTime()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				host.Send("click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10");
+				Assert.Equal("SetPacer", CurrentPage(host));
+				string screen = Step(host, "screen");
+				var slider = System.Text.RegularExpressions.Regex.Match(screen, "hslider (\\S+) (\\S+) (\\S+) (\\S+)");
+				float x = float.Parse(slider.Groups[1].Value), y = float.Parse(slider.Groups[2].Value), w = float.Parse(slider.Groups[3].Value), h = float.Parse(slider.Groups[4].Value);
+				host.Send("click " + (x + w - 1) + " " + (y + h / 2), "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SetBreathTime' L='15' O='1'"), 2000));
+				host.Send("click \"back\"", "wait 10");
+				Assert.Equal("MainMenu", CurrentPage(host));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ControlPanelsAskTheServerForTheClinicalVersionAndOpenBehindTheGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				host.Send("click \"control panels\"", "wait 10", "click \"Clinical Control Panel\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("V='AdvancedGraphing'") && m.Contains("L='0'"), 3000));
+				Assert.DoesNotContain("Pacer Units", Step(host, "wait 1s", "screen"));
+
+				// Behind the licence gate: the clinical version is set in the program's own state.
+				SetClinical(host);
+				string panel = Step(host, "click \"control panels\"", "wait 10", "click \"Clinical Control Panel\"", "wait 10", "screen");
+				Assert.Contains("\"Pacer Units: seconds per breath\"", panel);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ServerUserSystemMessageShowsAnOkBoxThatCloses()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				server.Send("<b B='10' C='Import' D='User Carol imported'/>");
+				string box = Step(host, "wait 10", "screen");
+				Assert.Contains("window 766 445 388 190 \"Import\"", box);
+				Assert.Contains("\"User Carol imported\"", box);
+				Assert.DoesNotContain("User Carol imported", Step(host, "click \"OK\"", "wait 10", "screen"));
+				host.Stop();
+			}
+		}
+
+		/// <summary>The server stand-in with its catalog changed by the given edit (a test's own data).</summary>
+		static BiofeedbackServerStandIn.BiofeedbackServer StartServer(Action<XElement> edit)
+		{
+			var catalog = XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+			edit(catalog);
+			string file = Path.Combine(Path.GetTempPath(), "menus-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
+			catalog.Save(file);
+			var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, file);
+			server.Start();
+			return server;
+		}
+
+		static XElement Category(XElement catalog, string name)
+		{
+			return catalog.Elements("Q").First(q => (string)q.Attribute("A") == "r").Elements("Q").First(q => (string)q.Attribute("W") == name);
+		}
+
+		[Fact]
+		public void ZalriraEditionSignsItsOwnUserInAndItsRelaxPageLaunchesAnEnvironment()
+		{
+			// The Relax page binds its thumbnails by item name to the server's environments.
+			using (var server = StartServer(c => Category(c, "Environments").Add(
+				new[] { "BreathSpirals", "Stream", "IncomingTide", "CloudColor", "TropicalOcean" }.Select(n =>
+					new XElement("a", new XAttribute("A", "s"), new XAttribute("X", n), new XAttribute("E", n), new XAttribute("M", "Environments"), new XAttribute("Q", "Environments"), new XAttribute("R", n))))))
+			{
+				var host = new ProgramHost();
+				host.Start("ZALRIRA");
+				ActivateFeedbackClassWhenListed(host, "HRV");
+				Assert.Contains("\"Performance Edge Environments\"", Step(host, "wait 5s", "screen"));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Add' I='Performance Edge User'"), 1000));
+				host.Send("click \"Relax\"", "wait 10");
+				Assert.Equal("Relax", CurrentPage(host));
+				host.Send("click \"Stream\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("X='Stream'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void EaseEditionOpensTheEnvironmentsChooserWhenTheServerSetsItsRunMode()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start("Ease");
+				host.Send("wait 4s");
+				ActivateFeedbackClass(host, "HRV");
+				host.Send("click \"Alice\"", "wait 3s");
+				server.Send("<c G='SetProperty' A='RunMode' L='1'/>");
+				string page = Step(host, "wait 1s", "screen");
+				Assert.Equal("Environments", CurrentPage(host));
+				Assert.Contains("\"Petals of Light\"", page);
+				host.Send("click \"Petals of Light\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Program'") || m.Contains("A='Program' W='Environments' X='PetalsOfLight'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void CustomPacerDialogSendsItsTimesBehindThePioneerGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				// Behind the Pioneer gate: the flag is set in the program's own state; its welcome box is closed first.
+				host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click \"Custom Breath Pacer: Off\"", "wait 10");
+				Assert.Contains("\"Custom Breath Pacer Dialog\"", Step(host, "screen"));
+				host.Send("click \"Enable custom breath pacer\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='EnableCustomBehaviour'"), 2000));
+				host.Send("click 956 536", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='BreathPacer'") && m.Contains("In") && m.Contains("L=2.") && !m.Contains("L=2.5 "), 2000));
+				host.Stop();
+			}
+		}
+
+		// ------------------------------------------------------------ rules
+
+		[Fact]
+		public void MoreThanSevenUsersNeedTheClinicalVersion()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				server.Send("<n><a I='U1'/><a I='U2'/><a I='U3'/><a I='U4'/><a I='U5'/><a I='U6'/><a I='U7'/></n>");
+				string refused = Step(host, "wait 10", "click \"new user\"", "wait 10", "screen");
+				Assert.Contains("Clinical Version Required", refused);
+				Assert.DoesNotContain("\"type new user\"", refused);
+
+				SetClinical(host);
+				Assert.Contains("\"type new user\"", Step(host, "click \"OK\"", "wait 5", "click \"new user\"", "wait 10", "screen"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void CoachNotCompletedGoesToTheCoachWhenTheServerLocksTheMainMenu()
+		{
+			using (var server = ProgramHost.StartServer())
 			{
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 4s");
 				ActivateFeedbackClass(host, "HRV");
-				host.Send("click \"Alice\"", "wait 10s", "screen");
-				var nav = host.Static("MainMenuNav", "instance");
-				var page = nav.GetType().GetField("currentPageObject", BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance).GetValue(nav);
-				string d = "PAGE " + page + "\n";
-				foreach (var f in page.GetType().GetFields(BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance)) if (f.FieldType.IsEnum || f.FieldType.IsPrimitive || f.Name.Contains("eedback")) d += f.Name + "=" + f.GetValue(page) + "\n";
-				var ge = host.Type("MMPageMainMenu+GameEntries");
-				d += "GE.IsReady=" + ge.GetProperty("IsReady", BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic).GetValue(null) + "\n";
-				foreach (var n in new[]{"entries","jetSkiProduct","arcade","isReady"}) { var v = ge.GetField(n, BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic)?.GetValue(null); d += n + "=" + v + "\n"; if (v is System.Collections.IList l) foreach (var x in l) d += "  " + x + " " + x.GetType().GetProperty("IsAvailable")?.GetValue(x) + " " + x.GetType().GetProperty("ProductStatus")?.GetValue(x) + "\n"; else if (v != null) foreach (var pp in v.GetType().GetProperties()) try { d += "  ." + pp.Name + "=" + pp.GetValue(v) + "\n"; } catch {} }
-				var fb = page.GetType().GetField("feedbackButton", BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Instance)?.GetValue(page);
-				if (fb != null) d += "FB.IsReady=" + fb.GetType().GetProperty("IsReady").GetValue(fb) + "\n";
-				System.IO.File.WriteAllText("/tmp/menusdbg/state.txt", d);
-				System.IO.File.WriteAllText("/tmp/menusdbg/out.txt", host.Stop());
-				System.IO.File.WriteAllText("/tmp/menusdbg/server.txt", slog.ToString());
+				server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
+				host.Send("wait 5", "click \"Bob\"", "wait 3s");
+				Assert.Equal("Coach", CurrentSection(host));
+				Assert.Null(server.WaitForReceived(m => m.Contains("CoachCompleted") || m.Contains("F='e'"), 200));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void MainMenuEntriesKeepTheProgramsOrderWhateverTheServersOrder()
+		{
+			var catalog = XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+			var categories = catalog.Elements("Q").First(q => (string)q.Attribute("A") == "r");
+			var reversed = categories.Elements("Q").Reverse().ToList();
+			categories.Elements("Q").Remove();
+			categories.Add(reversed);
+			string file = Path.Combine(Path.GetTempPath(), "menus-order-" + Guid.NewGuid().ToString("N") + ".xml");
+			catalog.Save(file);
+			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, file))
+			{
+				server.Start();
+				var host = SignInAlice();
+				string games = Step(host, "click \"Alive Games\"", "wait 20", "screen");
+				string[] order = { "\"Dreamscapes", "\"Arcade", "\"Dual Drive II", "\"Spoon Bending", "\"Jet Ski", "\"MiriZa" };
+				for (int i = 1; i < order.Length; i++)
+					Assert.True(games.IndexOf(order[i - 1]) < games.IndexOf(order[i]), order[i - 1] + " before " + order[i]);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void PacerSliderStopsAtSevenAndAHalfSecondsUnlessClinical()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				string page = Step(host, "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "screen");
+				var slider = System.Text.RegularExpressions.Regex.Match(page, "hslider (\\S+) (\\S+) (\\S+) (\\S+)");
+				float x = float.Parse(slider.Groups[1].Value), y = float.Parse(slider.Groups[2].Value), w = float.Parse(slider.Groups[3].Value), h = float.Parse(slider.Groups[4].Value);
+				host.Send("click " + (x + w - 1) + " " + (y + h / 2), "wait 10");
+				var next = From(server);
+				Step(host, "click " + (x + 1) + " " + (y + h / 2), "wait 10");
+				Assert.Contains("G='SetBreathTime' L='7.5' O='1'", next(m => m.Contains("SetBreathTime") && m.Contains("O='1'")) ?? "");
+
+				SetClinical(host);
+				next = From(server);
+				host.Send("click \"back\"", "wait 3s", "click \"Show Next Time\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click " + (x + 1) + " " + (y + h / 2), "wait 10");
+				Assert.Contains("G='SetBreathTime' L='4.5' O='1'", next(m => m.Contains("SetBreathTime") && m.Contains("O='1'")) ?? "");
+				host.Stop();
 			}
 		}
 	}

@@ -47,6 +47,7 @@ namespace AssemblyCSharp.Tests
 		{
 			var options = Options(new StringReader(script), frameLimit, realTime);
 			Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition });
+			EndOfProcess();
 			return Output.ToString();
 		}
 
@@ -60,7 +61,11 @@ namespace AssemblyCSharp.Tests
 		public void Start(string edition = "Alive")
 		{
 			var options = Options(feed, 0, true);
-			player = new Thread(() => Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition })) { IsBackground = true };
+			player = new Thread(() =>
+			{
+				Type("Startup").GetMethod("Run").Invoke(null, new[] { options, edition });
+				EndOfProcess();
+			}) { IsBackground = true };
 			player.Start();
 			WaitForPlayer();
 		}
@@ -83,9 +88,10 @@ namespace AssemblyCSharp.Tests
 
 		public bool HasQuit => !player.IsAlive;
 
-		/// <summary>Ends the script and waits for the player to quit.</summary>
+		/// <summary>Quits as the user closing the window would, and waits for the player to end.</summary>
 		public string Stop()
 		{
+			feed.Add("quit");
 			feed.Close();
 			player.Join(TimeSpan.FromSeconds(30));
 			return Output.ToString();
@@ -108,6 +114,17 @@ namespace AssemblyCSharp.Tests
 			Set(options, "Output", TextWriter.Synchronized(Output));
 			Set(options, "RealTime", realTime);
 			return options;
+		}
+
+		/// <summary>
+		/// What the end of the process would do: the program's socket closes, so its receive thread
+		/// (a foreground thread) ends instead of outliving the run in the test process.
+		/// </summary>
+		void EndOfProcess()
+		{
+			var client = Static("SVClient", "instance");
+			if (client != null)
+				client.GetType().GetMethod("CloseConnection", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, null);
 		}
 
 		public int FrameCount => (int)Type("UnityEngine.Time").GetProperty("frameCount").GetValue(null);

@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AssemblyCSharp.Tests
 {
+	/// <summary>Session review, weekly report and printing (issue 8), on sessions the server stand-in recorded.</summary>
 	public class ReviewTests
 	{
 		const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
@@ -26,37 +30,169 @@ namespace AssemblyCSharp.Tests
 			return true;
 		}
 
-		static object SVClient(ProgramHost host) => host.Static("SVClient", "instance");
+		static void SetFlag(ProgramHost host, string field)
+		{
+			var sv = host.Static("SVClient", "instance");
+			sv.GetType().GetField(field, All).SetValue(sv, true);
+		}
 
-		/// <summary>Signs in as Alice, then records a graph-training session of the given length through the program's SVClient calls.</summary>
-		static string SignInAndRecord(ProgramHost host, params int[] sessionSeconds)
+		/// <summary>The text from the last "screen" on.</summary>
+		static string LastScreen(string output)
+		{
+			int end = output.LastIndexOf("-- end screen", StringComparison.Ordinal);
+			int start = output.LastIndexOf("-- end screen", Math.Max(0, end - 1), StringComparison.Ordinal);
+			string screen = output.Substring(start < 0 ? 0 : start, end - (start < 0 ? 0 : start));
+			File.AppendAllText("/tmp/review-screens.txt", "=====\n" + screen);
+			return screen;
+		}
+
+		/// <summary>
+		/// Signs in as Alice and records graph-training sessions of the given lengths through the
+		/// program's own SVClient session calls (type, start, stop), as graph training makes them.
+		/// </summary>
+		static void SignInAndRecord(ProgramHost host, params int[] sessionSeconds)
 		{
 			host.Start();
 			host.Send("wait 4s", "click \"Alice\"", "wait 3s");
 			foreach (int seconds in sessionSeconds)
 			{
-				var sv = SVClient(host);
+				var sv = host.Static("SVClient", "instance");
 				Call(host, sv, null, "SVSetSessionType", "GraphTraining", "GraphTraining");
 				Call(host, sv, null, "SVSessionStart");
 				host.Send("wait " + seconds + "s");
 				Call(host, sv, null, "SVSessionStop");
 				host.Send("wait 1s");
 			}
-			return host.Send("screen");
 		}
 
+		const string OpenProgressReview = "click \"progress review\"";
+
 		[Fact]
-		public void Probe()
+		public void ProgressReviewDrawsTheRecordedSessionsAndABarClickOpensTheSessionSummary()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
 				var host = new ProgramHost();
-				string screen = SignInAndRecord(host, 3, 4);
-				host.Send("click \"progress review\"", "wait 4s", "screen", "click \"Don't Show Next Time\"", "wait 3s", "screen");
-				var sr = host.Type("SessionReview");
-				string dbg = "ALL=" + Call(host, null, "SessionReview", "AllSummariesCount") + " SET=" + Call(host, null, "SessionReview", "GetCurrentSummarySetSize") + " state=" + sr.GetField("state", All).GetValue(null) + " rid=" + sr.GetField("serverReviewId", All).GetValue(null);
-				File.WriteAllText("/tmp/review-probe.txt", host.Stop() + "\nDBG " + dbg);
-				File.WriteAllLines("/tmp/review-probe-server.txt", server.Received);
+				SignInAndRecord(host, 2, 3);
+				string review = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "screen"));
+
+				// The set statistics asked for: average, max, min, and the first 15 % / last 33 % averages.
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<H StatisticFeedback='HRV'") && m.Contains("F='PercentFirst' H='15'") && m.Contains("F='PercentLast' H='33'"), 1000));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("F='GetSessionReviewData'"), 1000));
+				Assert.Contains("label 737 133 108 16 \"Progress Review\"", review);
+				Assert.Matches("box 799 310 140 198 \"\"[^\\n]*\\nlabel [^\\n]*\\nlabel [^\\n]*\"2 seconds\"\\nlabel [^\\n]*\"Graph Training\"", review);
+				Assert.Matches("label 948 [^\\n]*\"3 seconds\"", review);
+				Assert.Contains("Your average Smoothness has stayed around 100%.", review);
+				Assert.Contains("\"All - Avg. Smoothness: 100%\"", review);
+
+				// The second bar opens the single-session summary of that session, plotted from its XML.
+				string summary = LastScreen(host.Send("click 1018 400", "wait 4s", "screen"));
+				string request = server.WaitForReceived(m => m.StartsWith("<r J='"), 1000);
+				Assert.NotNull(request);
+				Assert.Contains("label 737 133 101 16 \"Session Review\"", summary);
+				Assert.Matches("\"Session on [^\"]* 3 seconds\"", summary);
+				Assert.Contains("\"Graph Training - Avg. Smoothness: 100%\"", summary);
+				Assert.Contains("Your average Smoothness stayed around 100% during the session.", summary);
+				var session = host.Type("SVSession").GetField("currentSession", All).GetValue(null);
+				Assert.Equal(Regex.Match(request, "J='([^']*)'").Groups[1].Value, Path.GetFileName((string)session.GetType().GetMethod("GetFileName")?.Invoke(session, null) ?? Regex.Match(request, "J='([^']*)'").Groups[1].Value));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void WeeklyReportShowsTheWeeksSessionsAndSavesTheScreenToTheServer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 2);
+				string report = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"Weekly Report\"", "wait 2s", "screen"));
+				Assert.Contains("\"Weekly Report\"", report);
+				Assert.Matches("label 65 [^\\n]*\"2 seconds\"", report);
+
+				// Not clinical: the button saves the screen (no printing) and the server receives the PNG.
+				Assert.Matches("button [^\\n]*\"save\"", report);
+				host.Send("click \"save\"", "wait 2s");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c G='SaveScreenshot' L='iVBOR"), 2000));
+				Assert.DoesNotContain("PrinterPlugin: printed", host.Stop());
+			}
+		}
+
+		[Fact]
+		public void DetailedMultiSessionDrawsOneBarGraphPerStatisticBehindTheClinicalGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 2);
+				string plain = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "screen"));
+				Assert.DoesNotContain("Detailed View / Trend Graphs", plain);
+
+				SetFlag(host, "isClinicalVersion");
+				string detailed = LastScreen(host.Send("wait 1s", "click \"Detailed View / Trend Graphs\"", "wait 3s", "screen"));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='PercentToTargetAverageFirstThird'"), 1000));
+				Assert.Matches("\"All Multi Session Review\r?\\\\nfor Alice\"", detailed);
+				Assert.Contains("\"Avg. Smoothness\"", detailed);
+				Assert.Contains("\"Avg. Smoothness (First Third)\"", detailed);
+				Assert.Matches("\"Average: 100%\r?\\\\nFirst sessions: 100%\r?\\\\nLast sessions: 100%\r?\\\\nMin: 100%\r?\\\\nMax: 100%\"", detailed);
+				Assert.Matches("label 466 [^\\n]*\"2 seconds\"", detailed);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void DetailedSingleSessionShowsSegmentStatisticsAndSendsNotesAndEdits()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 6);
+				SetFlag(host, "isClinicalVersion");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", "click \"Detailed View\"");
+				// Editing is offered to the pioneer edition (set before the page lays out its buttons).
+				SetFlag(host, "isPioneerVersion");
+				string page = LastScreen(host.Send("wait 4s", "screen"));
+				string file = Regex.Match(server.WaitForReceived(m => m.StartsWith("<r J='"), 1000), "J='([^']*)'").Groups[1].Value;
+				Assert.NotNull(server.WaitForReceived(m => m == "<d F='GetSessionNotes' J='" + file + "' />", 1000));
+				Assert.Matches("\"Detailed Session Review for Alice\r?\\\\nSession on [^\"]*\r?\\\\n6 seconds\"", page);
+				Assert.Contains("label 0 578 354 86 \"Smoothness\"", page);
+				Assert.Matches("\"Average [0-9]+%\r?\\\\nMax [0-9]+%\r?\\\\nMin [0-9]+%\r?\\\\nSession Start [0-9]+%\r?\\\\nSession End [0-9]+%\r?\\\\nChange -?[0-9]+%\r?\\\\n\"", page);
+
+				// A comment marker added and saved goes to the server as EditSession; the notes typed go as SetNotes on "done".
+				host.Send("click \"edit session\"", "wait 1s", "click \"add comment marker\"", "wait 1s", "click \"save and recalculate\"", "wait 3s");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c A='Session' G='EditSession' J='" + file + "'") && m.Contains("Marker Name=&apos;New Comment&apos;"), 2000));
+				host.Send("click 500 75", "type \"felt calm\"", "wait 1", "click \"done\"", "wait 2s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("SetNotes") && m.Contains(file) && m.Contains("felt calm"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void PrintingIsClinicalOnlyAndBehindTheGateWritesTheCapturedPageToThePrinter()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 2);
+				// Not clinical: P neither captures nor prints.
+				string gated = host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "key P", "wait 2s");
+				Assert.DoesNotContain("PrinterPlugin", gated);
+				Assert.Null(server.WaitForReceived(m => m.Contains("SaveScreenshot"), 100));
+
+				SetFlag(host, "isClinicalVersion");
+				host.Send("click 869 400", "wait 3s", "click \"OK\"", "wait 1s", "click \"Detailed View\"", "wait 4s");
+				string options = LastScreen(host.Send("key P", "wait 1s", "screen"));
+				Assert.Contains("window 762 422 396 235 \"Print Options\"", options);
+				string preview = LastScreen(host.Send("click \"All Graphs\"", "wait 3s", "screen"));
+				File.WriteAllText("/tmp/review-print.txt", host.Send("wait 1"));
+				Assert.Contains("Page Preview", preview);
+				string output = host.Send("click \"Yes\"", "wait 3s");
+				var printed = Regex.Match(output, "PrinterPlugin: printed 1 page\\(s\\) to (\\S+)");
+				Assert.True(printed.Success, output.Substring(Math.Max(0, output.Length - 3000)));
+				var pages = Directory.GetFiles(printed.Groups[1].Value, "print-*-page-1.png");
+				Assert.Single(pages);
+				Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(pages[0]).Take(4).ToArray());
+				host.Stop();
 			}
 		}
 	}

@@ -1,0 +1,440 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace AssemblyCSharp.Tests
+{
+	/// <summary>Graph training, its pages, bottom strip, status alerts, replay and the Sense of Safety screen.</summary>
+	public class GraphTests
+	{
+		const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+		/// <summary>Signs in as Alice and opens graph training from the navigation bar, past the welcome dialog.</summary>
+		static ProgramHost OpenGraphTraining()
+		{
+			var host = new ProgramHost();
+			host.Start();
+			WaitFor(host, "\"Alice\"");
+			host.Send("click \"Alice\"");
+			WaitFor(host, "\"graph training\"");
+			host.Send("click \"graph training\"");
+			WaitFor(host, "Don't Show Next Time");
+			host.Send("click \"Don't Show Next Time\"", "wait 2");
+			return host;
+		}
+
+		/// <summary>Runs frames until the last drawn screen holds the text; returns that screen.</summary>
+		static string WaitFor(ProgramHost host, string text, int seconds = 10)
+		{
+			string screen = "";
+			for (int i = 0; i < seconds * 5 && !screen.Contains(text); i++)
+				screen = Screen(host, "wait 10");
+			if (!screen.Contains(text)) File.WriteAllText("/tmp/graphs-waitfor.txt", screen + "\n=====\n" + host.Output);
+			Assert.Contains(text, screen);
+			return screen;
+		}
+
+		/// <summary>Sends the lines, then returns the screen dump that follows them.</summary>
+		static string Screen(ProgramHost host, params string[] lines)
+		{
+			host.Send(lines);
+			int start = host.Output.ToString().Length;
+			string output = host.Send("screen");
+			int end = output.IndexOf("-- end screen", start, StringComparison.Ordinal);
+			if (end < 0) return "";
+			// Only the screen's lines (kind, rect, text), not what the program logged meanwhile.
+			return string.Join("\n", output.Substring(start, end - start).Split('\n')
+				.Where(l => System.Text.RegularExpressions.Regex.IsMatch(l, "^[a-z]+ -?\\d+ -?\\d+ -?\\d+ -?\\d+ ")));
+		}
+
+		static object Layout(ProgramHost host) => host.Static("GraphTrainingLayout", "instance");
+
+		static object Get(object target, string member)
+		{
+			var t = target.GetType();
+			for (; t != null; t = t.BaseType)
+			{
+				var f = t.GetField(member, All);
+				if (f != null) return f.GetValue(target);
+				var p = t.GetProperty(member, All);
+				if (p != null) return p.GetValue(target);
+			}
+			throw new MissingMemberException(target.GetType().Name, member);
+		}
+
+		static void Set(object target, string member, object value)
+		{
+			for (var t = target.GetType(); t != null; t = t.BaseType)
+			{
+				var f = t.GetField(member, All);
+				if (f != null) { f.SetValue(target, value); return; }
+				var p = t.GetProperty(member, All);
+				if (p != null) { p.SetValue(target, value); return; }
+			}
+			throw new MissingMemberException(target.GetType().Name, member);
+		}
+
+		static object Call(object target, string method, params object[] args)
+		{
+			var t = target as Type ?? target.GetType();
+			var m = t.GetMethods(All).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+			return m.Invoke(target is Type ? null : target, args);
+		}
+
+		// ---------------------------------------------------------------- jobs, from the start
+
+		[Fact]
+		public void RecordingAGraphTrainingSessionSendsItsCommandsAndTheServerRecordsIt()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				string screen = Screen(host, "click \"play\"", "wait 1s");
+				Assert.Contains("\"Add comment:\"", screen);
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("<o M='Limbus' Q='Techniques' R='Graph Training'"), 3000));
+
+				host.Send("click 1500 50", "type \"deep breath\"", "click 1860 50", "wait 2");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<t E='deep breath'"), 3000));
+
+				host.Send("click \"pause\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<q A='UserInitiated'"), 3000));
+				Assert.True((bool)Get(Layout(host), "paused"));
+				host.Send("click \"play\"", "wait 1s", "click \"stop\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<p"), 3000));
+				Assert.False((bool)Get(Layout(host), "recording"));
+				host.Stop();
+
+				string sessions = Path.Combine(server.DataFolder, "users", "Alice", "sessions");
+				string recorded = Directory.GetFiles(sessions, "*Graph Training.xml").Single();
+				Assert.Contains("deep breath", File.ReadAllText(recorded));
+			}
+		}
+
+		[Fact]
+		public void ChoosingAGraphPageOffersTheUngatedPagesAndDrawsThePacerPage()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				string list = Screen(host, "click \"choose graphs\"", "wait 5");
+				Assert.Contains("\"Animated Breath Pacer\"", list);
+				// The facial-expression page needs its product; the feedback pages need an active feedback class.
+				Assert.Contains("\"Webcam Facial Expressions (register)\"", list);
+				Assert.Contains("\"Smoothness Spectrum Graphs (register)\"", list);
+
+				// A page of an inactive feedback class is asked for and stays unloaded.
+				host.Send("click \"Smoothness Graph\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m == "<S L='PageSmoothness' />", 3000));
+				Assert.Null(Get(Layout(host), "currentPageObject"));
+
+				string screen = Screen(host, "click \"choose graphs\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m == "<S L='PagePacer' />", 3000));
+				Assert.Contains("\"Pacer\"", screen);
+				Assert.Equal("GraphTrainingPagePacer", Get(Layout(host), "currentPageObject").GetType().Name);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void TrainingPagesBehindTheirGateAreCreatedAndRunOnTheLiveDevice()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
+				var sv = host.Static("SVClient", "instance");
+				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", registered);
+				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer" })
+					Call(sv, "RequestProductInformation", feature);
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", registered);
+				var layout = Layout(host);
+				host.Send("click \"play\"", "wait 5");
+
+				var pageEnum = host.Type("GraphTrainingLayout+PageEnum");
+				foreach (var (page, type) in new[] {
+					("PageAbsoluteHeartRate", "GraphTrainingPageHRAbsolute"), ("PageSmoothness", "GraphTrainingPageSmoothness"),
+					("PageAccumulatedScore", "GraphTrainingPageAccumulatedScore"), ("PageFFT", "GraphTrainingPageFFT"),
+					("PageRawBVPTrace", "GraphTrainingPageRawBVPTrace"), ("PageSkinConductance", "GraphTrainingPageSkinConductance"),
+					("PageHRAverage", "GraphTrainingPageHRAverage"), ("PageHRRange", "GraphTrainingPageHRRange"),
+					("PageTemperature", "GraphTrainingPageTemperature"), ("PageEMG", "GraphTrainingPageEMG"),
+					("PageEmotionQuadrants", "GraphTrainingPageEmotionQuadrants"), ("PageCustom", "GraphTrainingPageCustom"),
+					("PageSimpleAutomaticFeedback", "GraphTrainingPageSimpleAutomaticFeedback"),
+					("PageRespirationFull", "GraphTrainingPageRespirationBeltFull"),
+					("PageFullMonitoringRelativeChange", "GraphTrainingPageFullMonitoringRelativeChange") })
+				{
+					int before = host.Output.ToString().Length;
+					Call(layout, "SelectPage", Enum.Parse(pageEnum, page), false);
+					host.Send("wait 10");
+					Assert.Equal(type, Get(layout, "currentPageObject").GetType().Name);
+					string log = host.Output.ToString().Substring(before);
+					Assert.False(log.Contains("Exception"), page + ": " + log);
+				}
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void BottomStripFollowsTheStreamedHeartRateAndAdjustsThePacer()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				string screen = Screen(host, "click \"play\"", "wait 2s");
+				var layout = Layout(host);
+				var hrLine = Get(layout, "bottomGraphHR");
+				int count = (int)Get(hrLine, "dataIndex");
+				var samples = ((Array)Get(hrLine, "data")).Cast<object>().Take(count)
+					.Select(d => ((dynamic)Get(d, "originalValue")).y).Cast<float>().ToList();
+				Assert.True(count > 10, "the heart-rate line should hold the streamed samples");
+				Assert.True(samples.Distinct().Count() > 3, "the heart-rate line should follow the changing stream");
+				var linkProperty = (float[])host.Static("ServerData", "linkProperty");
+				Assert.Contains("\"" + (int)linkProperty[1] + "\"", screen); // ABS_HEART_RATE as the number
+				Assert.Matches("label .* \"0:0\\d\"", screen);             // session time under the HRV slider
+
+				// The step buttons belong to the adaptive pacer, which the server reports as in use.
+				server.Send("<c G='SetCanUseAdaptivePacer' L='1' />");
+				WaitFor(host, "\"+\"", 3);
+				host.Send("click \"+\"", "wait 2");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='IncBreathTime'"), 3000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void DeviceErrorPausesGraphingWithAnAlertAndItsRecoveryResumes()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				host.Send("click \"play\"", "wait 1s");
+				server.Send("<b B='-1' C='MiriZa' D='No pulse signal' />");
+				string screen = WaitFor(host, "Finger Sensor Error", 3);
+				Assert.True((bool)Get(Layout(host), "paused"));
+
+				server.Send("<b B='1' C='MiriZa' D='Connected' />");
+				host.Send("wait 10");
+				Assert.False((bool)Get(Layout(host), "paused"));
+				Assert.True((bool)Get(Layout(host), "recording"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ARecordedSessionIsReplayedInTheGraphTrainingScreensFromItsPlaybackFiles()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				host.Send("click \"play\"", "wait 3s", "click \"stop\"", "wait 10", "click \"back to main menu\"");
+				WaitFor(host, "\"progress review\"");
+				host.Send("click \"progress review\"");
+				WaitFor(host, "Don't Show Next Time");
+				host.Send("click \"Don't Show Next Time\"", "wait 5", "click 820 450");
+				WaitFor(host, "\"Graph Training Screens\"");
+				host.Send("click \"Graph Training Screens\"", "wait 10");
+				string init = server.WaitForReceived(m => m.Contains("A='AdvancedGraphingSessionReview' G='Init'"), 3000);
+				Assert.NotNull(init);
+
+				// The test plays the server's playback control: it begins the review of the file and reports position and state.
+				string file = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
+				Assert.Contains(Path.GetFileName(file), init);
+				server.Send("<c A='AdvancedGraphingSessionReview' G='Begin' J='" + file + "' />");
+				server.Send("<c A='AdvancedGraphingSessionReview' G='SetCurrentTime' H='1500' />");
+				server.Send("<c A='AdvancedGraphingSessionReview' G='Pause' />");
+				server.Send("<c A='AdvancedGraphingSessionReview' G='SetPauseRequestCount' />");
+				WaitFor(host, "\"choose graphs\"");
+				host.Send("wait 1s");
+				var layout = Layout(host);
+				Assert.NotNull(Get(layout, "sessionPlaybackDataProvider"));
+				string screen = Screen(host, "wait 5");
+				Assert.Contains("\"Heart Rate\"", screen);
+				// The heart-rate number is one of the recorded average heart rates.
+				var recorded = System.Xml.Linq.XElement.Load(file).Element("Data").Element("WDHRA").Element("RawData").Attribute("List").Value
+					.Split(',').Select(v => ((int)Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), MidpointRounding.ToEven)).ToString());
+				Assert.Contains((string)Get(layout, "HRText"), recorded);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void PioneerSavesTheGraphLayoutThroughTheServerAndOpensASecondaryGraphingWindow()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				WaitFor(host, "\"Alice\"");
+				// Behind the gate: the test's own call sets the Pioneer edition flag and registers the Pioneer feature.
+				var sv = host.Static("SVClient", "instance");
+				Set(sv, "isPioneerVersion", true);
+				Call(sv, "RequestProductInformation", "AlivePioneer");
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				WaitFor(host, "Welcome to Alive Pioneer");
+				host.Send("click \"Show Next Time\"", "wait 2", "click \"Alice\"");
+				WaitFor(host, "\"graph training\"");
+				host.Send("click \"graph training\"");
+				WaitFor(host, "Don't Show Next Time");
+				host.Send("click \"Don't Show Next Time\"", "click \"choose graphs\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 5");
+
+				host.Send("click \"add graph\"", "wait 5");
+				for (int i = 0; i < 20 && !Screen(host, "wait 1").Contains("\"Save Graph Layout\""); i++)
+					host.Send("click \"arrow_down\"", "wait 2");
+				File.WriteAllText("/tmp/graphs-add.txt", Screen(host, "wait 1"));
+				host.Send("click \"Save Graph Layout\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SaveGraphingScreenLayout'"), 3000));
+				server.Send("<c G='SaveUserPreferredLayout' />");
+				host.Send("wait 10");
+
+				host.Send("click \"add graph\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 5");
+				string run = server.WaitForReceived(m => m.Contains("AdvancedGraphing"), 3000);
+				File.WriteAllText("/tmp/graphs-add2.txt", run + "\n" + host.Output.ToString());
+				Assert.NotNull(run);
+				host.Stop();
+			}
+		}
+
+		// ---------------------------------------------------------------- rules the jobs rest on
+
+		[Fact]
+		public void StatusAlertPicksTheWinningErrorInPriorityOrder()
+		{
+			var host = new ProgramHost();
+			var alert = host.Type("StatusAlert");
+			var flags = host.Type("StatusAlert+StatusIgnoreFlags");
+			object None = Enum.Parse(flags, "None"), IgnoreLicense = Enum.Parse(flags, "IgnoreLicenseStatus"), IgnoreDevice = Enum.Parse(flags, "IgnoreDevice");
+			Func<object, string> device = f => (string)Call(alert, "GetDeviceString", f);
+			Func<object, int> pausing = f => (int)Call(alert, "GetStatusAsPausing", f);
+
+			Assert.Equal(-1, pausing(None));                    // -2 before any device reports: pause
+			Call(alert, "SetDeviceStatus", -4, "MiriZa", "Disconnected");
+			Call(alert, "SetSessionPaused", true);
+			Assert.Equal("Session Status", device(None));        // a paused session outranks a disconnect
+			Assert.Equal(-1, pausing(None));
+			Call(alert, "SetLicenseStatus", -1, "AdvancedGraphing", "Not registered");
+			Assert.Equal("AdvancedGraphing", device(None));      // licence outranks device and session
+			Assert.Equal("Session Status", device(IgnoreLicense));
+			Call(alert, "SetDeviceStatus", -3, "GP8 Amp", "Electrode off");  // a device report clears the licence error
+			Assert.Equal("GP8 Amp Error", device(None));
+			Assert.Equal("Session Status", device(IgnoreDevice));
+			Call(alert, "SetSessionPaused", false);
+			Assert.Equal(1, pausing(IgnoreDevice));
+			Assert.Equal(-3, (int)Call(alert, "GetStatus", None));
+			Assert.Equal(1, pausing(None));                      // only -1 and -2 pause; other codes run
+		}
+		/// <summary>A recording written by the server stand-in: smoothness per second, as the given runs of (seconds, value).</summary>
+		static string RecordedSession(params (int seconds, double value)[] runs)
+		{
+			var r = new BiofeedbackServerStandIn.Recording { User = "Alice", SessionType = "Techniques", SessionSubType = "Graph Training" };
+			foreach (var (seconds, value) in runs)
+				for (int i = 0; i < seconds; i++)
+				{
+					r.AddSample(new System.Collections.Generic.Dictionary<string, double> { { "WDHRVLFP", value } });
+					r.ActiveTime += 1;
+				}
+			r.AddSample(new System.Collections.Generic.Dictionary<string, double> { { "WDHRVLFP", runs.Last().value } });
+			string folder = Path.Combine(Path.GetTempPath(), "graphs-recording-" + Guid.NewGuid().ToString("N"));
+			return Path.Combine(folder, BiofeedbackServerStandIn.SessionFiles.Save(r, folder));
+		}
+
+		[Fact]
+		public void AccumulatedScoreRisesAboveHalfSmoothnessFallsBelowAndIsFlooredAtZero()
+		{
+			var host = new ProgramHost();
+			string session = RecordedSession((30, 1.0), (60, 0.0), (12, 0.75));
+			var provider = Activator.CreateInstance(host.Type("TeldeTix.SessionPlayback.DefaultSessionPlaybackDataProvider"), session, session + ".pb");
+			var scores = ((Array)Call(host.Type("AccumulatedScoreGraph"), "GetSessionReviewData", provider, 0f, 100f)).Cast<object>()
+				.Select(v => (float)Call(v, "Get", 0f)).ToArray();
+
+			Assert.Equal(103, scores.Length);     // one a sample; the first only sets the start time
+			Assert.Equal(29f / 3, scores[29], 3); // 29 s at full smoothness: 100 / 300 s a second
+			Assert.Equal(0f, scores[60], 3);      // no smoothness takes it down, not below zero
+			Assert.Equal(0f, scores[89], 3);
+			Assert.Equal(2f, scores[101], 3);     // 12 s at 0.75 add half the rate, from zero
+		}
+
+		[Fact]
+		public void PlaybackValuesAreLookedUpExactlyStairSteppedOrInterpolatedAndFallBackOutsideTheSession()
+		{
+			var host = new ProgramHost();
+			var utils = host.Type("TeldeTix.SessionPlayback.Utils");
+			var tryGetValue = utils.GetMethods().Single(m => m.Name == "TryGetValue" && m.GetParameters().Length == 8).MakeGenericMethod(typeof(float));
+			var interpolation = host.Type("TeldeTix.SessionPlayback.Utils+InterpolationFunction`1").MakeGenericType(typeof(float));
+			Func<float, float, float, float, float, float> linear = (t, t1, v1, t2, v2) => v1 + (v2 - v1) * (t - t1) / (t2 - t1);
+			var linearFunction = Delegate.CreateDelegate(interpolation, linear.Target, linear.Method);
+			float[] times = { 0f, 1f, 2f, 3f }, values = { 10f, 20f, float.NaN, 40f };
+			Func<float, bool> isEmpty = float.IsNaN;
+			Func<float, object, (bool, float, bool)> lookUp = (t, f) =>
+			{
+				var args = new object[] { t, values, times, null, isEmpty, f, 0f, false };
+				bool found = (bool)tryGetValue.Invoke(null, args);
+				return (found, (float)args[6], (bool)args[7]);
+			};
+
+			Assert.Equal((true, 20f, false), lookUp(1f, linearFunction));   // exact sample
+			Assert.Equal((true, 10f, false), lookUp(0.5f, null));           // stair step by default
+			Assert.Equal((true, 15f, false), lookUp(0.5f, linearFunction)); // interpolated
+			Assert.Equal((true, 20f, false), lookUp(1.5f, linearFunction)); // an empty neighbour gives the other one
+			Assert.Equal((true, 10f, true), lookUp(-1f, linearFunction));   // before the session: the first, as a fallback
+			Assert.Equal((true, 40f, false), lookUp(9f, linearFunction));   // after it: the last
+		}
+
+		[Fact]
+		public void FeedbackMapsToItsDefaultAndCalibrationPages()
+		{
+			var host = new ProgramHost();
+			var layout = host.Type("GraphTrainingLayout");
+			Func<string, string> calibration = f => Call(layout, "GetFeedbackCalibrationPage", f).ToString();
+			Func<string, string> defaultPage = f => Call(layout, "GetFeedbackDefaultPage", f).ToString();
+
+			Assert.Equal("PageSkinConductance", calibration("SCL"));
+			Assert.Equal("Count", calibration("HRV"));          // HRV is not calibrated on a page
+			Assert.Equal("PageFFT", defaultPage("HRV"));
+			Assert.Equal("PageHRRange", defaultPage("HRRange")); // a calibratable feedback opens its calibration page
+			Assert.Equal("PageSimpleAutomaticFeedback", defaultPage("Arousal"));
+			Assert.Equal("PageRespirationFull", defaultPage("RespirationOut"));
+			Assert.Equal("Count", defaultPage(""));
+			Assert.True((bool)Call(layout, "CanCalibrateFeedback", "Temp"));
+			Assert.False((bool)Call(layout, "CanCalibrateFeedback", "TempAuto"));
+		}
+
+		[Fact]
+		public void ExplorePages()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				var sv = host.Static("SVClient", "instance");
+				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", registered);
+				var layout = Layout(host);
+				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer", "AlivePioneerPlus" })
+					Call(sv, "RequestProductInformation", feature);
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", registered);
+				host.Send("click \"play\"", "wait 1s");
+				var pageData = (System.Collections.IDictionary)Get(layout, "PageData");
+				var report = new System.Text.StringBuilder();
+				foreach (var page in pageData.Keys.Cast<object>().ToList().SkipWhile(x => x.ToString() != "PageRespirationSimple").Skip(1))
+				{
+					File.AppendAllText("/tmp/graphs-pages.txt", "select " + page + "\n");
+					int before = host.Output.ToString().Length;
+					Call(layout, "SelectPage", page, true);
+					host.Send("wait 1s");
+					var cur = Get(layout, "currentPageObject");
+					string output = host.Output.ToString().Substring(before);
+					File.AppendAllText("/tmp/graphs-pages.txt", page + " -> " + (cur == null ? "null" : cur.GetType().Name) + "\n");
+					report.AppendLine(page + " -> " + (cur == null ? "null" : cur.GetType().Name) + (output.Contains("Exception") ? " EXC " + output.Substring(output.IndexOf("Exception") - 30, Math.Min(600, output.Length - output.IndexOf("Exception") + 30)) : ""));
+				}
+				host.Stop();
+				File.WriteAllText("/tmp/graphs-pages.txt", report.ToString());
+			}
+		}
+	}
+}

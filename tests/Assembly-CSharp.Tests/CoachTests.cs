@@ -99,11 +99,28 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
+				WriteWorkshop(server, "Assessment", "<CustomWorkshopPage><Name>Assessment</Name><Scene>Paced Breathing</Scene><BreathRate><BPM>6</BPM><BPM>5</BPM></BreathRate><Timer>4</Timer></CustomWorkshopPage>");
 				var host = DirectedTo(server, "Breathing");
 				string screen = host.Send("screen");
+				foreach (var page in new[] { "SlowBreathing", "PacedBreathing", "OptimalBreathRate" })
+				{
+					server.Send("<c G='n' L='" + page + "'/>");
+					host.Send("wait 2s");
+				}
+				OpenWorkshop(host, "Assessment");
+				host.Send("wait 3s", "click 1828 1050", "wait 5s");
 				host.Stop();
 				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Breathing' />"));
 				Assert.Contains("\"Next\"", screen);
+				Assert.NotNull(Received(server, "<c A='BreathPacer' G='SetBreathTime' L='6' O='0' />"));
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Paced Breathing' />"));
+				Assert.NotNull(Received(server, "<d F='p' T='7.5;8.5;"));
+				// The assessment page steps the pacer through its breath rates (6 and 5 per minute), a segment each.
+				var received = server.Received.ToList();
+				int ten = received.IndexOf("<c A='BreathPacer' G='SetBreathTime' L='10' O='0' />");
+				Assert.True(ten >= 0);
+				Assert.InRange(received.IndexOf("<c A='BreathPacer' G='SetBreathTime' L='12' O='0' />"), ten + 1, int.MaxValue);
+				Assert.Contains("AssessmentPacedBreathing", CoachStatus(server));
 			}
 		}
 
@@ -149,9 +166,12 @@ namespace AssemblyCSharp.Tests
 				File.WriteAllText(Path.Combine(video, "AliveIntro_SM"), "placeholder bundle");
 				var host = SignIn(server, "Bob");
 				string screen = host.Send("wait 2s", "screen");
+				object player = PageField(host, "videoPlayer");
+				bool playing = (bool)player.GetType().GetProperty("isPlaying").GetValue(player);
 				host.Stop();
 				Assert.Equal("Level1IntroVideo", CoachStatus(server).Last());
 				Assert.DoesNotContain("Loading video, please wait...", screen);
+				Assert.True(playing);
 			}
 		}
 
@@ -365,6 +385,16 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		/// <summary>A field of the coach page on screen.</summary>
+		static object PageField(ProgramHost host, string name)
+		{
+			const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+			object layout = host.Static("GraphLayout", "instance");
+			object nav = layout.GetType().GetField("pageNav", all).GetValue(layout);
+			object page = nav.GetType().GetField("currentPageObject", all).GetValue(nav);
+			return page.GetType().GetField(name, all).GetValue(page);
+		}
+
 		/// <summary>Whether the first Meditation Bell rule's sound is playing, read from the workshop page.</summary>
 		static bool BellPlaying(ProgramHost host)
 		{
@@ -405,22 +435,106 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void DebugSingle()
+		public void SingleLevelSpoonBendingWaitsForItsTrialSeedAndReportsTheLevelBehindIt()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = new ProgramHost();
-				host.Start();
+				var host = SignIn(server, "Alice");
+				server.Send("<c G='LoadLevel' L='SpoonBending'/>");
+				host.Send("wait 2s");
+				Assert.DoesNotContain("to SingleLevelCoach", host.Output.ToString());
+				// Behind the gate (single-level mode comes only with the trial seed, while Connect is loaded):
+				// the mode set and the section opened as TryOpenSingleLevel does.
 				object client = host.Static("SVClient", "instance");
 				FieldInfo mode = client.GetType().GetField("runMode", BindingFlags.NonPublic | BindingFlags.Instance);
 				mode.SetValue(client, Enum.Parse(mode.FieldType, "SingleLevel"));
-				host.Send("wait 4s");
-				ActivateFeedbackClass(host, "HRV");
-				server.Send("<c G='SetUser' I='Bob'/>");
-				host.Send("wait 2s");
-				server.Send("<c G='LoadLevel' L='SpoonBending'/>");
-				host.Send("wait 6s", "screen");
-				File.WriteAllText("/tmp/coachdbg/single.txt", host.Stop());
+				object user = host.Static("ActiveUser", "instance");
+				user.GetType().GetMethod("SetCoachPage", new[] { typeof(int) }).Invoke(user, new object[] { 23 });
+				user.GetType().GetMethod("SetDirectedFromMMenu").Invoke(user, new object[] { true });
+				Type nav = host.Type("Nav");
+				nav.GetMethod("OpenSection", new[] { host.Type("Nav+Section") }).Invoke(host.Static("Nav", "instance"), new[] { Enum.Parse(host.Type("Nav+Section"), "SingleLevelCoach") });
+				host.Send("wait 5s");
+				host.Stop();
+				Assert.Contains(" to SingleLevelCoach", host.Output.ToString());
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='SpoonBending' />"));
+				Assert.NotNull(Received(server, "<b B='D' L='SpoonBending' />"));
+			}
+		}
+
+		[Fact]
+		public void SpoonBendingGameFromTheMainMenuBendsTheSpoonAndAwardsTheBonus()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignIn(server, "Alice");
+				string game = host.Send("wait 3s", "click 1294 751", "wait 1s", "click \"Alive Games\"", "wait 2s", "click \"Spoon Bending\"", "wait 4s", "screen");
+				host.Send("click \"OK\"", "wait 5s");
+				host.Stop();
+				Assert.Contains("Spoon bending test", game);
+				Assert.Equal("SpoonBendingGame", CoachStatus(server).Last(p => p != "BreathingLoading" && p != "MainMenu"));
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='SpoonBending' />"));
+				Assert.NotNull(Received(server, "<c G='AwardBonus' f='Spoon Bending' e='100' />"));
+			}
+		}
+
+		[Fact]
+		public void YouTubeWorkshopCreatorWritesTheWorkshopFile()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignIn(server, "Alice");
+				// The creator is listed behind the AlivePioneerPlus gate; it is made and filled here as its dialog would be.
+				Type dialogType = host.Type("YouTubeWorkshopCreatorDialog");
+				object dialog = Activator.CreateInstance(dialogType);
+				object impl = dialogType.GetField("implDelegate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+				foreach (var field in new[] { "workshopTitle", "videoLink", "introText", "leftText" })
+				{
+					object input = impl.GetType().GetField(field).GetValue(impl);
+					object content = input.GetType().GetField("textFieldValue").GetValue(input);
+					string text = field == "workshopTitle" ? "Calm Lake" : field == "videoLink" ? "https://youtu.be/B3mVZHUU-Cc" : field == "introText" ? "Watch the lake." : "Breathe slowly.";
+					content.GetType().GetField("text").SetValue(content, text);
+				}
+				dialogType.GetMethod("SaveWorkshop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, null);
+				object client = host.Static("SVClient", "instance");
+				string root = (string)client.GetType().GetProperty("RootDataDirectoryPath").GetValue(client);
+				host.Stop();
+				string file = Path.Combine(root, "Alive Custom Workshops", "Calm Lake.xml");
+				Assert.True(File.Exists(file), file);
+				string xml = File.ReadAllText(file);
+				Assert.Contains("https://www.youtube.com/embed/B3mVZHUU-Cc", xml);
+				Assert.Contains("Watch the lake.", xml);
+			}
+		}
+
+		[Fact]
+		public void WorkshopWebPageWaitsForItsLicenceAndLoadsBehindItThenTheVideoPageOpensItsMedia()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				string video = Path.Combine(server.DataFolder, "lake.mp4");
+				File.WriteAllText(video, "placeholder media");
+				WriteWorkshop(server, "Web", "<CustomWorkshopPage><Name>Web</Name><WebPage>https://example.com/calm</WebPage></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Video</Name><Media>" + video + "</Media></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Web");
+				string gated = host.Send("wait 3s", "click 1828 1050", "wait 3s", "screen");
+				host.Send("click \"Main Menu\"", "wait 2s");
+				object client = host.Static("SVClient", "instance");
+				object product = client.GetType().GetMethod("GetProduct").Invoke(client, new object[] { "AlivePioneerPlus" });
+				PropertyInfo status = product.GetType().GetProperty("Status");
+				status.SetValue(product, Enum.Parse(status.PropertyType, "Registered"));
+				OpenWorkshop(host, "Web");
+				host.Send("wait 3s", "click 1828 1050", "wait 3s");
+				object view = PageField(host, "webView");
+				string url = (string)view.GetType().GetField("InitialUrl").GetValue(view);
+				host.Send("click \"Next\"", "wait 3s");
+				object player = PageField(host, "mediaPlayer");
+				object mediaPath = player.GetType().GetProperty("MediaPath").GetValue(player);
+				string path = (string)mediaPath.GetType().GetProperty("Path").GetValue(mediaPath);
+				host.Stop();
+				Assert.Contains("loading, please wait...", gated);
+				Assert.StartsWith("https://example.com/calm", url);
+				Assert.Equal(video, path);
 			}
 		}
 	}

@@ -87,11 +87,11 @@ namespace AssemblyCSharp.Tests
 				AddHandler(client, "DisplayControlSignalReceived", signals);
 				server.Send("<_l WDHRS='-1'/>");
 				server.Send("<c G='ControlSignal' SignalName='Dim' SignalValue='1'/>");
-				host.Send("wait 2");
+				Until(host, () => signals.Count > 0);
 				Assert.Equal(true, (bool?)Get(Get(Call(device, "GetDataChannel", "WDHRS"), "Value"), "IsError"));
 				Assert.Single(signals);
 				server.Send("<b B='-4' C='WD' D='Sensor off'/>");
-				host.Send("wait 2");
+				Until(host, () => (int)host.Static("StatusAlert", "deviceStatus") == -4);
 				Assert.Equal(-4, (int)host.Static("StatusAlert", "deviceStatus"));
 				Assert.Equal("NonPausingError", Get(device, "LastErrorKind").ToString());
 			}
@@ -119,7 +119,8 @@ namespace AssemblyCSharp.Tests
 				server.Send("<c G='SetAdaptivePacerEnabled'/>");
 				server.Send("<c G='SetPublicConfigurationOption' A='PacerSound' L='Chime'/>");
 				server.Send("<c G='SendBackAllPublicConfigurationOptions'/>");
-				host.Send("wait 10");
+				Until(host, () => Get(request, "Status").ToString() == "Complete" && Get(Call(client, "GetProduct", "AdvancedGraphing"), "Status").ToString() != "Pending"
+					&& Call(client, "SVGetProperty", "AudioFileId").ToString() == "7");
 
 				Assert.Equal("7", Call(client, "SVGetProperty", "AudioFileId").ToString());
 				Assert.True((bool)Get(client, "adaptiveBehaviourAllowed"));
@@ -134,13 +135,13 @@ namespace AssemblyCSharp.Tests
 					Assert.False((bool)Call(client, "IsFeedbackClassActive", (string)Get(feedbackClass, "Name")));
 
 				server.Send("<c G='SessionPause' H='2000'/>");
-				host.Send("wait 5");
+				Until(host, () => (bool)Call(host.Type("StatusAlert"), "GetSessionPaused"));
 				Assert.True((bool)Call(host.Type("StatusAlert"), "GetSessionPaused"));
 				Assert.Equal(2f, (float)Get(client, "SessionTime"), 2);
 
 				// SetUser selects the user and asks for the user's data.
 				server.Send("<c G='SetUser' I='Bob'/>");
-				host.Send("wait 5");
+				Until(host, () => server.Received.Any(m => m.Contains("GetUserData") && m.Contains("Bob")));
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("GetUserData") && m.Contains("Bob"), 3000));
 
 				// Exit quits at once, without the shutdown handshake.
@@ -160,13 +161,13 @@ namespace AssemblyCSharp.Tests
 			using (var fake = new FakeServer())
 			{
 				var host = new ProgramHost();
-				var server = new Thread(() =>
+				var server = new Thread(() => fake.Run(() =>
 				{
 					fake.Accept();
 					fake.Send("<e a='112233'/>");
 					fake.ReadUntil(s => s.Contains("<f "));
 					fake.Send("<g b='1'/>");
-				}) { IsBackground = true };
+				})) { IsBackground = true };
 				server.Start();
 				host.Run("wait 10s\n", 1000);
 
@@ -186,7 +187,7 @@ namespace AssemblyCSharp.Tests
 				Directory.CreateDirectory(bundles);
 				File.WriteAllText(Path.Combine(bundles, "default"), "placeholder");
 				var host = new ProgramHost();
-				var server = new Thread(() =>
+				var server = new Thread(() => fake.Run(() =>
 				{
 					fake.Accept();
 					fake.Send("<e a='112233'/>");
@@ -197,7 +198,7 @@ namespace AssemblyCSharp.Tests
 					fake.ReadUntil(s => s.Contains("SetNumFirstSecondsOfSessionToIgnore"));
 					Thread.Sleep(300);
 					fake.Reset();
-				}) { IsBackground = true };
+				})) { IsBackground = true };
 				server.Start();
 				host.Run("wait 10s\n", 1000);
 
@@ -278,6 +279,13 @@ namespace AssemblyCSharp.Tests
 
 		static object Client(ProgramHost host) => host.Static("SVClient", "instance");
 
+		/// <summary>Runs frames until the condition holds (at most about four seconds).</summary>
+		static void Until(ProgramHost host, Func<bool> condition)
+		{
+			for (int i = 0; i < 40 && !condition(); i++)
+				host.Send("wait 5");
+		}
+
 		static object LinkProperty(ProgramHost host, object client, string enumType, string name)
 		{
 			Type t = host.Type(enumType);
@@ -343,6 +351,14 @@ namespace AssemblyCSharp.Tests
 			public string Received { get { lock (received) return received.ToString(); } }
 
 			public void Accept() { socket = listener.AcceptSocket(); }
+
+			/// <summary>Runs the peer's part; a client that went away ends it quietly (the test's asserts tell).</summary>
+			public void Run(Action part)
+			{
+				try { part(); }
+				catch (SocketException) { }
+				catch (ObjectDisposedException) { }
+			}
 
 			public void Send(string packet) { socket.Send(Encoding.UTF8.GetBytes(packet + "\0")); }
 

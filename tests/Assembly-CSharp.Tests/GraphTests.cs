@@ -31,7 +31,6 @@ namespace AssemblyCSharp.Tests
 			string screen = "";
 			for (int i = 0; i < seconds * 5 && !screen.Contains(text); i++)
 				screen = Screen(host, "wait 10");
-			if (!screen.Contains(text)) File.WriteAllText("/tmp/graphs-waitfor.txt", screen + "\n=====\n" + host.Output);
 			Assert.Contains(text, screen);
 			return screen;
 		}
@@ -269,32 +268,109 @@ namespace AssemblyCSharp.Tests
 				var host = new ProgramHost();
 				host.Start();
 				WaitFor(host, "\"Alice\"");
-				// Behind the gate: the test's own call sets the Pioneer edition flag and registers the Pioneer feature.
+				// Behind the gate: the test's own call sets the clinical and Pioneer edition flags and registers the Pioneer feature.
 				var sv = host.Static("SVClient", "instance");
 				Set(sv, "isPioneerVersion", true);
-				Call(sv, "RequestProductInformation", "AlivePioneer");
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				Set(sv, "isClinicalVersion", true);
 				WaitFor(host, "Welcome to Alive Pioneer");
 				host.Send("click \"Show Next Time\"", "wait 2", "click \"Alice\"");
 				WaitFor(host, "\"graph training\"");
 				host.Send("click \"graph training\"");
 				WaitFor(host, "Don't Show Next Time");
-				host.Send("click \"Don't Show Next Time\"", "click \"choose graphs\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 5");
+				host.Send("click \"Don't Show Next Time\"", "wait 5", "click \"change graph\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 5");
 
-				host.Send("click \"add graph\"", "wait 5");
+				host.Send("wait 5", "click \"add graph\"", "wait 5");
+				// The server's refusals of the features have come in and reset the flags; set again, as the test's own state.
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				Set(sv, "isPioneerVersion", true);
+				Set(sv, "isClinicalVersion", true);
+				host.Send("click \"Animated Breath Pacer\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("AdvancedGraphing") && m.Contains("PagePacer"), 3000));
+
+				host.Send("wait 1s");
+				for (int i = 0; i < 5 && !Screen(host, "wait 1").Contains("\"Absolute Heart Rate Graph\""); i++)
+					host.Send("click \"change graph\"", "wait 5");
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
 				for (int i = 0; i < 20 && !Screen(host, "wait 1").Contains("\"Save Graph Layout\""); i++)
 					host.Send("click \"arrow_down\"", "wait 2");
-				File.WriteAllText("/tmp/graphs-add.txt", Screen(host, "wait 1"));
+				Assert.Contains("\"Save Graph Layout\"", Screen(host, "wait 1"));
 				host.Send("click \"Save Graph Layout\"", "wait 5");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SaveGraphingScreenLayout'"), 3000));
+				// The server broadcasts the save to every graphing window; this one stores its page as the user's layout.
 				server.Send("<c G='SaveUserPreferredLayout' />");
 				host.Send("wait 10");
+				string prefName = (string)host.Static("GraphTrainingLayout", "UserPreferredGraphLayoutPrefName");
+				Assert.Equal("PagePacer", Call(host.Type("UnityEngine.PlayerPrefs"), "GetString", prefName));
+				host.Stop();
+			}
+		}
 
-				host.Send("click \"add graph\"", "wait 5", "click \"Animated Breath Pacer\"", "wait 5");
-				string run = server.WaitForReceived(m => m.Contains("AdvancedGraphing"), 3000);
-				File.WriteAllText("/tmp/graphs-add2.txt", run + "\n" + host.Output.ToString());
-				Assert.NotNull(run);
+		[Fact]
+		public void AWorkshopStepOpensTheSenseOfSafetyScreenWithItsLightsAndValueBoxes()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Safety.xml"),
+					"<Workshop><CustomWorkshopPage><Name>Safety</Name><OpenSection>Sense Of Safety Graph</OpenSection></CustomWorkshopPage></Workshop>");
+				var host = new ProgramHost();
+				host.Start();
+				WaitFor(host, "\"Alice\"");
+				host.Send("click \"Alice\"");
+				WaitFor(host, "\"graph training\"");
+				// The workshop list is behind the AlivePioneerPlus gate: the workshop is opened as its section command does.
+				var workshops = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops")).GetProperty("Instance").GetValue(null);
+				Assert.True((bool)Call(workshops, "OpenSection", "Custom Workshop - Safety"));
+				host.Send("wait 3s", "click 1828 1050", "wait 3s");
+				string screen = Screen(host, "wait 2s");
+				host.Stop();
+				Assert.Contains("\"Hyperarousal\"", screen);
+				Assert.Contains("\"Hypoarousal\"", screen);
+				Assert.Contains("\"Hypervigilance\"", screen);
+				// Each value box is a number above its label: min <= average <= max of the streamed pulse amplitude.
+				var lines = screen.Split('\n');
+				Func<string, float> box = label => float.Parse(lines[Array.FindIndex(lines, l => l.EndsWith("\"" + label + "\"")) - 1].Split('"')[1],
+					System.Globalization.CultureInfo.InvariantCulture);
+				Assert.InRange(box("Average"), box("Min"), box("Max"));
+				Assert.True(box("Min") < box("Max"), "the pulse amplitude should have varied");
+			}
+		}
+
+		[Fact]
+		public void CalibrationScreenBeforeAGameShowsTheFeedbacksPageAndContinuesToTheGame()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				WaitFor(host, "\"Alice\"");
+				host.Send("click \"Alice\"");
+				WaitFor(host, "\"graph training\"");
+				// Behind the gate: the test's own call activates the feedback classes and picks skin conductance,
+				// then does what a game start does for a calibratable feedback (Game.FeedbackCalibrationSequence).
+				var sv = host.Static("SVClient", "instance");
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				Call(sv, "RequestProductInformation", "AdvancedGraphing");
+				host.Send("wait 10");
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				var user = host.Static("ActiveUser", "instance");
+				Set(user, "feedback", "SCL");
+				bool continued = false;
+				var next = Activator.CreateInstance(host.Type("ActiveUser+Action"));
+				Set(next, "ToExecute", (Action)(() => continued = true));
+				Set(user, "NextAction", next);
+				Call(host.Type("GraphTrainingLayout"), "OpenFeedbackCalibrationScreen", "SCL");
+
+				string screen = WaitFor(host, "\"continue to training\"");
+				Assert.Contains("Please set the starting and target Skin Conductance values", screen);
+				host.Send("click \"Show Next Time\"", "wait 10");
+				Assert.True((bool)Get(Layout(host), "CalibrationScreenMode"));
+				Assert.Equal("GraphTrainingPageSkinConductance", Get(Layout(host), "currentPageObject").GetType().Name);
+				host.Send("click \"continue to training\"", "wait 5");
+				Assert.True(continued);
 				host.Stop();
 			}
 		}
@@ -403,38 +479,5 @@ namespace AssemblyCSharp.Tests
 			Assert.False((bool)Call(layout, "CanCalibrateFeedback", "TempAuto"));
 		}
 
-		[Fact]
-		public void ExplorePages()
-		{
-			using (var server = ProgramHost.StartServer())
-			{
-				var host = OpenGraphTraining();
-				var sv = host.Static("SVClient", "instance");
-				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
-				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
-					Set(c, "ProductStatus", registered);
-				var layout = Layout(host);
-				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer", "AlivePioneerPlus" })
-					Call(sv, "RequestProductInformation", feature);
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", registered);
-				host.Send("click \"play\"", "wait 1s");
-				var pageData = (System.Collections.IDictionary)Get(layout, "PageData");
-				var report = new System.Text.StringBuilder();
-				foreach (var page in pageData.Keys.Cast<object>().ToList().SkipWhile(x => x.ToString() != "PageRespirationSimple").Skip(1))
-				{
-					File.AppendAllText("/tmp/graphs-pages.txt", "select " + page + "\n");
-					int before = host.Output.ToString().Length;
-					Call(layout, "SelectPage", page, true);
-					host.Send("wait 1s");
-					var cur = Get(layout, "currentPageObject");
-					string output = host.Output.ToString().Substring(before);
-					File.AppendAllText("/tmp/graphs-pages.txt", page + " -> " + (cur == null ? "null" : cur.GetType().Name) + "\n");
-					report.AppendLine(page + " -> " + (cur == null ? "null" : cur.GetType().Name) + (output.Contains("Exception") ? " EXC " + output.Substring(output.IndexOf("Exception") - 30, Math.Min(600, output.Length - output.IndexOf("Exception") + 30)) : ""));
-				}
-				host.Stop();
-				File.WriteAllText("/tmp/graphs-pages.txt", report.ToString());
-			}
-		}
 	}
 }

@@ -195,6 +195,23 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void MainMenuDifficultyGoesToTheServerAndACoachEntryOpensItsCoachPage()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				var next = From(server);
+				host.Send("click \"Smoothness Difficulty: Standard\"", "wait 10", "click \"Easy\"", "wait 10");
+				Assert.NotNull(next(m => m.StartsWith("<U L='0'")));
+
+				host.Send("click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 2s");
+				Assert.Equal("Coach", CurrentSection(host));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("<b B='n' L='PacedBreathing'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void NavigationBarsSendActivationGuidesAndLinksToTheServer()
 		{
 			using (var server = ProgramHost.StartServer())
@@ -306,7 +323,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void EaseEditionOpensTheEnvironmentsChooserWhenTheServerSetsItsRunMode()
+		public void EaseEditionOpensTheEnvironmentAndMiniGameChoosersWhenTheServerSetsItsRunMode()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -320,7 +337,12 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("Environments", CurrentPage(host));
 				Assert.Contains("\"Petals of Light\"", page);
 				host.Send("click \"Petals of Light\"", "wait 1s");
-				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='Program'") || m.Contains("A='Program' W='Environments' X='PetalsOfLight'"), 2000));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' W='Environments' X='PetalsOfLight'"), 2000));
+
+				server.Send("<c G='SetProperty' A='RunMode' L='2'/>");
+				host.Send("wait 1s", "click \"Breathing\"", "wait 1s");
+				Assert.Equal("MiniGames", CurrentPage(host));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' W='MiniGames' X='Breathing'"), 2000));
 				host.Stop();
 			}
 		}
@@ -341,6 +363,26 @@ namespace AssemblyCSharp.Tests
 				host.Send("click 956 536", "wait 10");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='BreathPacer'") && m.Contains("In") && m.Contains("L=2.") && !m.Contains("L=2.5 "), 2000));
 				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ExploreY()
+		{
+			var slog = new StringWriter();
+			using (var server = ProgramHost.StartServer(TextWriter.Synchronized(slog)))
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				ActivateFeedbackClass(host, "HRV");
+				host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
+				string o = Step(host, "click \"Alive Environments\"", "wait 20", "screen");
+				o += Step(host, "click \"Alive Games\"", "wait 20", "click \"Inner Tube (purchase)\"", "wait 10", "screen", "click \"Open Inner Tube\"", "wait 1s", "screen", "click 400 300", "wait 1s", "screen");
+				o += "\nPAGE " + CurrentPage(host);
+				File.WriteAllText("/tmp/menusdbg/y.txt", o);
+				host.Stop();
+				File.WriteAllText("/tmp/menusdbg/y-server.txt", slog.ToString());
 			}
 		}
 
@@ -383,23 +425,37 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void EmotionDetectionTakesTheSignedInUserToTheEmotionSection()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				ActivateFeedbackClass(host, "HRV");
+				server.Send("<c G='EmotionDetection'/>");
+				host.Send("wait 5", "click \"Alice\"", "wait 2s");
+				Assert.Equal("EmotionDetection", CurrentSection(host));
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void MainMenuEntriesKeepTheProgramsOrderWhateverTheServersOrder()
 		{
-			var catalog = XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
-			var categories = catalog.Elements("Q").First(q => (string)q.Attribute("A") == "r");
-			var reversed = categories.Elements("Q").Reverse().ToList();
-			categories.Elements("Q").Remove();
-			categories.Add(reversed);
-			string file = Path.Combine(Path.GetTempPath(), "menus-order-" + Guid.NewGuid().ToString("N") + ".xml");
-			catalog.Save(file);
-			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, file))
+			using (var server = StartServer(c =>
 			{
-				server.Start();
+				var categories = c.Elements("Q").First(q => (string)q.Attribute("A") == "r");
+				var reversed = categories.Elements("Q").Reverse().ToList();
+				categories.Elements("Q").Remove();
+				categories.Add(reversed);
+			}))
+			{
 				var host = SignInAlice();
 				string games = Step(host, "click \"Alive Games\"", "wait 20", "screen");
 				string[] order = { "\"Dreamscapes", "\"Arcade", "\"Dual Drive II", "\"Spoon Bending", "\"Jet Ski", "\"MiriZa" };
 				for (int i = 1; i < order.Length; i++)
-					Assert.True(games.IndexOf(order[i - 1]) < games.IndexOf(order[i]), order[i - 1] + " before " + order[i]);
+					Assert.True(games.IndexOf(order[i - 1]) >= 0 && games.IndexOf(order[i - 1]) < games.IndexOf(order[i]), order[i - 1] + " before " + order[i]);
 				host.Stop();
 			}
 		}

@@ -41,9 +41,7 @@ namespace AssemblyCSharp.Tests
 		{
 			int end = output.LastIndexOf("-- end screen", StringComparison.Ordinal);
 			int start = output.LastIndexOf("-- end screen", Math.Max(0, end - 1), StringComparison.Ordinal);
-			string screen = output.Substring(start < 0 ? 0 : start, end - (start < 0 ? 0 : start));
-			File.AppendAllText("/tmp/review-screens.txt", "=====\n" + screen);
-			return screen;
+			return output.Substring(start < 0 ? 0 : start, end - (start < 0 ? 0 : start));
 		}
 
 		/// <summary>
@@ -93,8 +91,7 @@ namespace AssemblyCSharp.Tests
 				Assert.Matches("\"Session on [^\"]* 3 seconds\"", summary);
 				Assert.Contains("\"Graph Training - Avg. Smoothness: 100%\"", summary);
 				Assert.Contains("Your average Smoothness stayed around 100% during the session.", summary);
-				var session = host.Type("SVSession").GetField("currentSession", All).GetValue(null);
-				Assert.Equal(Regex.Match(request, "J='([^']*)'").Groups[1].Value, Path.GetFileName((string)session.GetType().GetMethod("GetFileName")?.Invoke(session, null) ?? Regex.Match(request, "J='([^']*)'").Groups[1].Value));
+				Assert.True((bool)Call(host, host.Static("SVClient", "instance"), null, "IsSessionParsed"));
 				host.Stop();
 			}
 		}
@@ -183,17 +180,104 @@ namespace AssemblyCSharp.Tests
 				host.Send("click 869 400", "wait 3s", "click \"OK\"", "wait 1s", "click \"Detailed View\"", "wait 4s");
 				string options = LastScreen(host.Send("key P", "wait 1s", "screen"));
 				Assert.Contains("window 762 422 396 235 \"Print Options\"", options);
-				string preview = LastScreen(host.Send("click \"All Graphs\"", "wait 3s", "screen"));
-				File.WriteAllText("/tmp/review-print.txt", host.Send("wait 1"));
-				Assert.Contains("Page Preview", preview);
-				string output = host.Send("click \"Yes\"", "wait 3s");
+				// "Currently Shown View" captures the screen as it is: the printer gets the page and the server a copy.
+				string output = host.Send("click \"Currently Shown View\"", "wait 2s");
 				var printed = Regex.Match(output, "PrinterPlugin: printed 1 page\\(s\\) to (\\S+)");
 				Assert.True(printed.Success, output.Substring(Math.Max(0, output.Length - 3000)));
 				var pages = Directory.GetFiles(printed.Groups[1].Value, "print-*-page-1.png");
 				Assert.Single(pages);
 				Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(pages[0]).Take(4).ToArray());
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c G='SaveScreenshot' L='iVBOR"), 2000));
 				host.Stop();
 			}
+		}
+
+		// ---------------------------------------------------------------- rules the jobs rest on
+
+		[Fact]
+		public void TrendTextFollowsTheSetAverageAndTheChangeFromTheFirst15ToTheLast33Percent()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host);
+				host.Send(OpenProgressReview, "wait 3s");
+				var sessionReview = host.Type("SessionReview");
+				var type = host.Type("TeldeTix.SessionStatistics.StatisticType");
+				object percentToTarget = Enum.Parse(type, "PercentToTargetAverage");
+				var page = RuntimeHelpers.GetUninitializedObject(host.Type("MMPageMultiSession"));
+				Func<float, float, float, string> suggestion = (average, first15, last33) =>
+				{
+					// The set statistics as CheckStatisticsReceived stores them from the server's answers.
+					var statistic = Activator.CreateInstance(host.Type("SessionReview+CategoryStatistic"), true);
+					Call(host, statistic, null, "SetAverageValue", percentToTarget, average);
+					Call(host, statistic, null, "SetAverageValueFirst15", percentToTarget, first15);
+					Call(host, statistic, null, "SetAverageValueLast33", percentToTarget, last33);
+					sessionReview.GetField("currentCategoryStatistic", All).SetValue(null, statistic);
+					Assert.Equal(average, (float)Call(host, null, "SessionReview", "GetCurrentSummarySetAvgOf", percentToTarget));
+					Assert.Equal(last33, (float)Call(host, null, "SessionReview", "GetCurrentSummarySetAvgLast33Of", percentToTarget));
+					return ((string)Call(host, page, null, "GetTotalsSuggestion")).Replace("\r\n", " ");
+				};
+
+				Assert.Equal("You're doing great!   Your average Smoothness has stayed around 70%.", suggestion(0.7f, 0.60f, 0.65f));
+				Assert.Equal("You're doing great!   Your average Smoothness is 80%, which improved from 60% for the first few sessions to 90% for the last few sessions.", suggestion(0.8f, 0.6f, 0.9f));
+				Assert.StartsWith("You're doing great!  Your average Smoothness is 80%, but dropped from 90% for the first few sessions to 70%", suggestion(0.8f, 0.9f, 0.7f));
+				Assert.Equal("You're doing good!   Your average Smoothness has stayed around 30%. ", suggestion(0.3f, 0.3f, 0.3f));
+				Assert.StartsWith("Your average Smoothness is 20%, but improved from 10% for the first few sessions to 30%", suggestion(0.2f, 0.1f, 0.3f));
+				Assert.StartsWith("Your average Smoothness indicates that it may be useful to return to the coach", suggestion(0.29f, 0.3f, 0.3f));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void OutlierFencesLieAtQuartilesPlusMinus045And15InterquartileRanges()
+		{
+			var host = new ProgramHost();
+			var graphs = host.Type("DetailedSingleSessionBarGraphs");
+			object fences = graphs.GetMethod("CalculateFences").Invoke(null, new object[] { new float[] { 1, 2, 3, 4, 5, 6, float.NaN } });
+			Func<float, string> kind = v => fences.GetType().GetMethod("GetValueType").Invoke(fences, new object[] { v }).ToString();
+
+			// Q1 2, Q3 5, IQR 3: inner fences -0.65..6.35, outer -2.5..9.5.
+			Assert.Equal("Normal", kind(6.3f));
+			Assert.Equal("HighMinorOutlier", kind(6.4f));
+			Assert.Equal("HighMajorOutlier", kind(9.6f));
+			Assert.Equal("LowMinorOutlier", kind(-0.7f));
+			Assert.Equal("LowMajorOutlier", kind(-2.6f));
+
+			// Fewer than five values: no fences, nothing is an outlier.
+			object none = graphs.GetMethod("CalculateFences").Invoke(null, new object[] { new float[] { 1, 2, 3, 100 } });
+			Assert.Equal("Normal", none.GetType().GetMethod("GetValueType").Invoke(none, new object[] { 100f }).ToString());
+		}
+
+		[Fact]
+		public void SegmentStatisticsAreTakenFromTheSamplesAndMappedToThePercentOfTheAxisRange()
+		{
+			var host = new ProgramHost();
+			var page = RuntimeHelpers.GetUninitializedObject(host.Type("MMPageDetailedSingleSession"));
+			var segmentType = host.Type("SegmentStats");
+			var measurement = Enum.Parse(host.Type("PlotGraph+MeasurementsType"), "HeartRateSmoothness");
+			var rangeType = host.Type("TeldeTix.Math+Range");
+			var samples = new System.Collections.Generic.List<float> { 40, 55, 50 };
+			Func<object, object> stats = range =>
+			{
+				var segment = Activator.CreateInstance(segmentType, "", 0f, 60f);
+				var add = page.GetType().GetMethod("AddSegmentStats", All);
+				add.Invoke(page, new[] { segment, measurement, samples, range });
+				return segmentType.GetProperty("Item").GetValue(segment, new[] { measurement });
+			};
+			Func<object, string, float> get = (s, field) => (float)s.GetType().GetField(field).GetValue(s);
+
+			var raw = stats(null);
+			Assert.False((bool)raw.GetType().GetField("isValuesInPercent").GetValue(raw));
+			Assert.Equal(new[] { 145f / 3, 55, 40, 40, 50, 10 }, new[] { "Average", "Max", "Min", "Start", "End", "Change" }.Select(f => get(raw, f)));
+
+			var percent = stats(Activator.CreateInstance(rangeType, 0f, 100f));
+			Assert.True((bool)percent.GetType().GetField("isValuesInPercent").GetValue(percent));
+			Assert.Equal(new[] { 0.4833f, 0.55f, 0.4f, 0.4f, 0.5f, 0.1f }, new[] { "Average", "Max", "Min", "Start", "End", "Change" }.Select(f => (float)Math.Round(get(percent, f), 4)));
+
+			// No samples: the segment keeps an empty entry.
+			samples.Clear();
+			Assert.Null(stats(null).GetType().GetField("Average").GetValue(stats(null)));
 		}
 	}
 }

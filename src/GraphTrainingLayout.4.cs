@@ -232,8 +232,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
 			if (recording) {
 				if (IgnoreStatusAlerts) {
 					// OR-ing the complement of these two flags sets every other ignore bit, so
-					// during a recording with alerts ignored only movement and
-					// respiration-coherence (licence and online service) problems still count.
+					// during a recording with alerts ignored only licence and online-service
+					// problems still count.
 					si_flags |= ~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError);
 				}
 				if (sessionPauseHandle != null) {
@@ -241,8 +241,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
 				}
 			}
 			else {
-				// When not recording, every ignore bit except IgnoreRespirationCoherence is set,
-				// so only respiration-coherence (online service) status is reported.
+				// When not recording, every ignore bit except IgnoreAliveOnlineError is set,
+				// so only online-service status is reported.
 				si_flags = ~StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError;
 			}
 

@@ -514,7 +514,7 @@ public partial class MMPageMainMenu : MMPageBase
         {
             get
             {
-                // Note:  Returns null when not registered, true otherwise
+                // Note:  Returns null while pending, true otherwise
                 if (ProductStatus == ProductStatus.Pending)
                 {
                     return null;

@@ -891,7 +891,7 @@ public class PageCustomWorkshop : PageBase
     }
     else
     {
-      // The alert only appears when no sensor status alert is pausing; skin and EEG are ignored.
+      // The alert only appears when the licence or online-service status is pausing; others are ignored.
       // It is rebuilt only when its caption or text change, which avoids flicker from showing it
       // again every call.
       if (StatusAlert.GetStatusAsPausing(~(StatusAlert.StatusIgnoreFlags.IgnoreLicenseStatus | StatusAlert.StatusIgnoreFlags.IgnoreAliveOnlineError)) == -1)

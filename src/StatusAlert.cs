@@ -36,12 +36,6 @@ public static class StatusAlert
 
     private const string AliveOnlineDeviceString = "Alive Online";
 
-    // Status codes: -2 until a device first reports; GetStatusAsPausing gives -1 (pause) or 1 (play).
-    public const int StatusNotDetermined = -2;
-    public const int StatusIsPausing = -1;
-    public const int DONT_CARE_STATUS = -1;
-    public const int USING_PLAY_STATUS = 1;
-
     private static string deviceString = "";
     private static string deviceStatusString = "";
 	/// <summary>

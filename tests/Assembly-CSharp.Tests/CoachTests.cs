@@ -18,10 +18,10 @@ namespace AssemblyCSharp.Tests
 		{
 			var host = new ProgramHost();
 			host.Start();
-			host.Send("wait 4s");
+			host.Send("wait 3s");
 			server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
 			ActivateFeedbackClass(host, "HRV");
-			host.Send("click \"" + user + "\"", "wait 3s");
+			host.Send("click \"" + user + "\"", "wait 2s");
 			return host;
 		}
 
@@ -245,6 +245,8 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
+				WriteWorkshop(server, "Quiet Breathing", "<CustomWorkshopPage><Name>Settle in</Name><Text>Sit comfortably and let your shoulders drop.</Text></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Follow the pacer</Name><Text>Breathe in as the pacer rises and out as it falls.</Text><Timer>60</Timer><BackButton>true</BackButton></CustomWorkshopPage>");
 				var host = SignIn(server, "Alice");
 				OpenWorkshop(host, "Quiet Breathing");
 				string settings = host.Send("wait 3s", "screen");
@@ -252,8 +254,11 @@ namespace AssemblyCSharp.Tests
 				string first = host.Send("screen");
 				host.Send("click \"Next\"", "wait 2s");
 				string screen = host.Send("screen");
+				string back = host.Send("click \"Prev\"", "wait 2s", "screen").Substring(screen.Length);
 				host.Stop();
 				Assert.NotNull(Received(server, "A='Program' W='CustomWorkshops' X='Quiet Breathing'"));
+				Assert.NotNull(Received(server, "<CustomWorkshopJumpToPage Number='1' />"));
+				Assert.Contains("Sit comfortably and let your shoulders drop.", back);
 				Assert.Contains("\"Follow the pacer\"", settings);
 				Assert.Contains("Sit comfortably and let your shoulders drop.", first.Substring(settings.Length));
 				Assert.Contains("Breathe in as the pacer rises", screen.Substring(screen.LastIndexOf("-- end screen", screen.Length - 15) + 1));
@@ -392,7 +397,10 @@ namespace AssemblyCSharp.Tests
 			object layout = host.Static("GraphLayout", "instance");
 			object nav = layout.GetType().GetField("pageNav", all).GetValue(layout);
 			object page = nav.GetType().GetField("currentPageObject", all).GetValue(nav);
-			return page.GetType().GetField(name, all).GetValue(page);
+			Type type = page.GetType();
+			while (type.GetField(name, all) == null)
+				type = type.BaseType;
+			return type.GetField(name, all).GetValue(page);
 		}
 
 		/// <summary>Whether the first Meditation Bell rule's sound is playing, read from the workshop page.</summary>

@@ -367,22 +367,43 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void ExploreY()
+		public void InnerTubeAndParticleEditorPagesLaunchThroughTheServerFromTheirUnregisteredEntries()
 		{
-			var slog = new StringWriter();
-			using (var server = ProgramHost.StartServer(TextWriter.Synchronized(slog)))
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				host.Send("click \"Alive Games\"", "wait 20", "click \"Inner Tube (purchase)\"", "wait 10", "click \"Open Inner Tube\"", "wait 10");
+				Assert.Equal("InnerTube", CurrentPage(host));
+				host.Send("click \"Pack 1 - Space Station\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' M='InnerTube'") && m.Contains("pack1"), 2000));
+
+				host.Send("click \"main menu\"", "wait 3s", "click \"Show Next Time\"", "wait 5", "click \"Alive Environments\"", "wait 20", "click \"Particle Editor (purchase)\"", "wait 10", "click \"Open Particle Editor\"", "wait 10");
+				Assert.Equal("ParticleEditor", CurrentPage(host));
+				host.Send("click \"Lotus\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' M='ParticleEditor'") && m.Contains("Lotus.par"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void PioneerEnvironmentsPageOpensBehindThePioneerGate()
+		{
+			using (var server = ProgramHost.StartServer())
 			{
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 4s");
 				ActivateFeedbackClass(host, "HRV");
-				host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
-				string o = Step(host, "click \"Alive Environments\"", "wait 20", "screen");
-				o += Step(host, "click \"Alive Games\"", "wait 20", "click \"Inner Tube (purchase)\"", "wait 10", "screen", "click \"Open Inner Tube\"", "wait 1s", "screen", "click 400 300", "wait 1s", "screen");
-				o += "\nPAGE " + CurrentPage(host);
-				File.WriteAllText("/tmp/menusdbg/y.txt", o);
+				// Behind the licence gate: the Pioneer flag is set in the program's own state; its welcome boxes are closed.
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				host.Send("wait 10", "click \"Show Next Time\"", "wait 5", "click \"Alice\"", "wait 7s", "click \"Show Next Time\"", "wait 10", "click \"OK\"", "wait 10", "click \"Show Next Time\"", "wait 10");
+				Assert.Contains("\"Pioneer Environments\"", Step(host, "click \"Alive Environments\"", "wait 20", "screen"));
+				string page = Step(host, "click \"Pioneer Environments\"", "wait 10", "screen");
+				Assert.Equal("PioneerEnvironments", CurrentPage(host));
+				Assert.Contains("Pioneer Environments are separated into the following categories", page);
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("E='FirstAlivePioneer' L='1'"), 1000));
 				host.Stop();
-				File.WriteAllText("/tmp/menusdbg/y-server.txt", slog.ToString());
 			}
 		}
 

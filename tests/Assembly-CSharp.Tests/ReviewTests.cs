@@ -91,7 +91,12 @@ namespace AssemblyCSharp.Tests
 				Assert.Matches("\"Session on [^\"]* 3 seconds\"", summary);
 				Assert.Contains("\"Graph Training - Avg. Smoothness: 100%\"", summary);
 				Assert.Contains("Your average Smoothness stayed around 100% during the session.", summary);
-				Assert.True((bool)Call(host, host.Static("SVClient", "instance"), null, "IsSessionParsed"));
+				// The session XML the server sent is the one the summary's graph plots.
+				var nav = host.Static("MainMenuNav", "instance");
+				var summaryPage = nav.GetType().GetField("currentPageObject", All).GetValue(nav);
+				var plot = summaryPage.GetType().GetField("plotGraph", All).GetValue(summaryPage);
+				Assert.NotNull(host.Static("SVSession", "currentSession"));
+				Assert.Same(host.Static("SVSession", "currentSession"), plot.GetType().GetField("session", All).GetValue(plot));
 				host.Stop();
 			}
 		}

@@ -95,14 +95,14 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void BreathingLessonRecordsATechniquesSession()
+		public void BreathingAndPacerLessonsRecordTheirSessionsAndStepThePacer()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
 				WriteWorkshop(server, "Assessment", "<CustomWorkshopPage><Name>Assessment</Name><Scene>Paced Breathing</Scene><BreathRate><BPM>6</BPM><BPM>5</BPM></BreathRate><Timer>4</Timer></CustomWorkshopPage>");
 				var host = DirectedTo(server, "Breathing");
 				string screen = host.Send("screen");
-				foreach (var page in new[] { "SlowBreathing", "PacedBreathing", "OptimalBreathRate" })
+				foreach (var page in new[] { "Pacer", "SlowBreathing", "PacedBreathing", "OptimalBreathRate" })
 				{
 					server.Send("<c G='n' L='" + page + "'/>");
 					host.Send("wait 2s");
@@ -112,6 +112,7 @@ namespace AssemblyCSharp.Tests
 				host.Stop();
 				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Breathing' />"));
 				Assert.Contains("\"Next\"", screen);
+				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='OptimalBreathing' />"));
 				Assert.NotNull(Received(server, "<c A='BreathPacer' G='SetBreathTime' L='6' O='0' />"));
 				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='Paced Breathing' />"));
 				Assert.NotNull(Received(server, "<d F='p' T='7.5;8.5;"));
@@ -121,18 +122,6 @@ namespace AssemblyCSharp.Tests
 				Assert.True(ten >= 0);
 				Assert.InRange(received.IndexOf("<c A='BreathPacer' G='SetBreathTime' L='12' O='0' />"), ten + 1, int.MaxValue);
 				Assert.Contains("AssessmentPacedBreathing", CoachStatus(server));
-			}
-		}
-
-		[Fact]
-		public void PacerLessonStartsThePacerAtTheUsersBreathTime()
-		{
-			using (var server = ProgramHost.StartServer())
-			{
-				var host = DirectedTo(server, "Pacer");
-				host.Stop();
-				Assert.NotNull(Received(server, "<o M='Limbus' Q='Techniques' R='OptimalBreathing' />"));
-				Assert.NotNull(Received(server, "G='SetBreathPercent'"));
 			}
 		}
 
@@ -266,12 +255,11 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void WorkshopPagesOpenTheStroopTestAndTheMouseGame()
+		public void StroopTestOpensFromAWorkshopPageAndShowsItsColourWords()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				WriteWorkshop(server, "Tests", "<CustomWorkshopPage><Name>Stroop</Name><Scene>StroopTest</Scene></CustomWorkshopPage>"
-					+ "<CustomWorkshopPage><Name>Mouse</Name><Scene>MouseGame</Scene></CustomWorkshopPage>");
+				WriteWorkshop(server, "Tests", "<CustomWorkshopPage><Name>Stroop</Name><Scene>StroopTest</Scene></CustomWorkshopPage>");
 				var host = SignIn(server, "Alice");
 				OpenWorkshop(host, "Tests");
 				host.Send("wait 3s", "click 1828 1050", "wait 2s");

@@ -166,9 +166,13 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("GP8Frequency", CurrentPage(host));
 				Assert.Contains("\"50hz\"", screen);
 
+				// 50 Hz also sets the temperature scale to Celsius; both go to the server, and the user list follows.
+				var next = From(server);
 				host.Send("click \"50hz\"", "wait 10");
-				Assert.NotNull(server.WaitForReceived(m => m.Contains("GP8Frequency"), 3000));
+				Assert.NotNull(next(m => m.Contains("G='SetDeviceConfigurationOption' A='FrequencyHz' L='50' C='GP8'")));
+				Assert.NotNull(next(m => m.Contains("UseCelsiusScale")));
 				Assert.Equal("ChooseUser", CurrentPage(host));
+				Assert.Contains("\"Temperature in ºC\"", Step(host, "wait 10", "screen"));
 				host.Stop();
 			}
 		}
@@ -186,7 +190,7 @@ namespace AssemblyCSharp.Tests
 
 				// An unregistered game offers its purchase page, opened by the server.
 				host.Send("click \"Dreamscapes (purchase)\"", "wait 10", "click \"Open Purchase Page\"", "wait 10");
-				Assert.NotNull(server.WaitForReceived(m => m.Contains("OpenUrl") || m.Contains("http"), 3000));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='OpenUrl'") && m.Contains("Dreamscapes"), 3000));
 
 				host.Send("click \"Alive Games\"", "wait 20", "click \"HL2\"", "wait 1s");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("HL2"), 3000));
@@ -195,7 +199,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void MainMenuDifficultyGoesToTheServerAndACoachEntryOpensItsCoachPage()
+		public void MainMenuDifficultyAndSuggestionGoToTheServerAndACoachEntryOpensItsCoachPage()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -203,6 +207,8 @@ namespace AssemblyCSharp.Tests
 				var next = From(server);
 				host.Send("click \"Smoothness Difficulty: Standard\"", "wait 10", "click \"Easy\"", "wait 10");
 				Assert.NotNull(next(m => m.StartsWith("<U L='0'")));
+				host.Send("click \"Show suggestion\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m == "<c G='GetSuggestion' />", 2000));
 
 				host.Send("click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 2s");
 				Assert.Equal("Coach", CurrentSection(host));
@@ -223,7 +229,7 @@ namespace AssemblyCSharp.Tests
 				host.Send("click \"user guide\"", "wait 5");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='OpenHelp'"), 3000));
 				host.Send("click \"install half life 2\"", "wait 5");
-				Assert.NotNull(server.WaitForReceived(m => m.Contains("OpenUrl") || m.Contains("http"), 3000));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='OpenUrl' L='http://www.vendor.example/installhalflife2'"), 3000));
 				host.Send("click \"quit\"", "wait 1s");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("ConfirmShutdown"), 3000));
 				host.Stop();

@@ -327,8 +327,8 @@ public partial class GraphTrainingLayout : MonoBehaviour
             }
         }
 
-        // When RequiredFeatureName is empty on this path, the lookup still runs with that name. If
-        // no product comes back, the status already on the entry is kept.
+        // A missing RequiredFeatureName finds no product, like a name with no product: the status
+        // already on the entry is kept.
         var product = pageDataEntry.RequiredFeatureName != null ? SVClient.instance.GetProduct(pageDataEntry.RequiredFeatureName) : null;
         if (product != null)
         {

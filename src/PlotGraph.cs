@@ -2823,7 +2823,7 @@ public class PlotGraph : MonoBehaviour
 		textureStyle.normal.background = plotTexture;
 		GUI.Label(graphRect, "", textureStyle);
 
-		if (shownMarkerTypes != MarkerType.None && laidOutComments != null)
+		if (shownMarkerTypes != MarkerType.None)
 		{
 			DrawMarkerLines();
 		}
@@ -2844,7 +2844,7 @@ public class PlotGraph : MonoBehaviour
 			}
 		}
 
-		if ((shownMarkerTypes != MarkerType.None) && (markers != null) && laidOutComments != null)
+		if ((shownMarkerTypes != MarkerType.None) && (markers != null))
 		{
 			if (currentMarkerPlacement != MarkerPlacement.Vertical)
 			{

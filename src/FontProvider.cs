@@ -49,9 +49,8 @@ public class FontProvider {
 				if(newFontSize == recentEntry.AdjustedFontSize || newFontSize == newEntry.AdjustedFontSize) {
 					i++;
 				} else {
-					newEntry.OriginalFontSize = i;
-					newEntry.AdjustedFontSize = newFontSize;
-					recentEntry = newEntry;
+					recentEntry.OriginalFontSize = i;
+					recentEntry.AdjustedFontSize = newFontSize;
 					fontSizeMapEntries.Add(recentEntry);
 					i++;
 				}

@@ -193,6 +193,12 @@ namespace AssemblyCSharp.Tests
 				Assert.Single(pages);
 				Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(pages[0]).Take(4).ToArray());
 				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c G='SaveScreenshot' L='iVBOR"), 2000));
+
+				// "Select Graphs": the ticked graph is laid out at print size (2598 wide), captured and printed as the next job.
+				string selected = host.Send("key P", "wait 1s", "click \"Select Graphs\"", "wait 1s", "click \"Smoothness\"", "click \"Print\"", "wait 6s");
+				Assert.Contains("PrinterPlugin: printed 1 page(s)", selected.Substring(output.Length));
+				byte[] png = File.ReadAllBytes(Assert.Single(Directory.GetFiles(printed.Groups[1].Value, "print-2-page-*.png")));
+				Assert.Equal(2598, png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]);
 				host.Stop();
 			}
 		}

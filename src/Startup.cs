@@ -47,6 +47,8 @@ public static class Startup
 		var manifest = new GameObject("ProjectManifest");
 		manifest.AddComponent<ProjectManifest>().Version = edition;
 		Player.AddResource("ProjectManifest", manifest);
+		// The MoodMe plug-in's prefab, which the facial-expression graph page instantiates.
+		Player.AddResource("MoodMe", new GameObject("MoodMe", typeof(MoodMe.CameraManager), typeof(MoodMe.EmotionsManager)));
 
 		Player.AddScene("Connect", () =>
 		{

@@ -633,6 +633,7 @@ namespace BiofeedbackServerStandIn
             else
             {
                 last.Statistics.TryGetValue("SmoothnessAverage", out double smooth);
+                smooth *= 100; // a fraction, as the client reads it
                 last.Statistics.TryGetValue("BreathTime", out double breath);
                 text = smooth >= 50
                     ? string.Format(CultureInfo.InvariantCulture, "Your heart rhythm was {0:F0}% smooth at {1:F1} seconds per breath. Keep this pace.", smooth, breath)
@@ -1382,7 +1383,7 @@ namespace BiofeedbackServerStandIn
                 var t = TimeSpan.FromSeconds(recording.ActiveTime);
                 Send(new XElement("E",
                     new XElement("a", new XAttribute("I", "SessionTime"), new XAttribute("E", string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}", (int)t.TotalMinutes, t.Seconds))),
-                    new XElement("a", new XAttribute("I", "AverageHRV"), new XAttribute("E", Num.F(smoothness, 0)))));
+                    new XElement("a", new XAttribute("I", "AverageHRV"), new XAttribute("E", Num.F(smoothness * 100, 0) + "%"))));
             }
         }
     }

@@ -36,7 +36,7 @@ namespace BiofeedbackServerStandIn
             new MeasurementInfo("WDHRA", "Average Heart Rate", "beats per minute", "bpm", 40, 120, "HeartRate"),
             new MeasurementInfo("WDHRPA", "Heart Rate (percent of range)", "percent", "%", 0, 100, "HeartRate"),
             new MeasurementInfo("WDHRR", "Heart Rate Range", "beats per minute", "bpm", 0, 40, "HeartRate"),
-            new MeasurementInfo("WDHRVLFP", "Heart Rhythm Smoothness", "percent", "%", 0, 100, "HeartRate"),
+            new MeasurementInfo("WDHRVLFP", "Heart Rhythm Smoothness", "percent", "%", 0, 1, "HeartRate"),
             new MeasurementInfo("WDHRVLFPABS", "Heart Rhythm Smoothness (absolute)", "bpm squared", "bpm²", 0, 100, "HeartRate"),
             new MeasurementInfo("WDHRVLFHFRATIO", "LF/HF Ratio", "", "", 0, 20, "HeartRate"),
             new MeasurementInfo("WDZ41", "Heart Rate Error", "percent", "%", 0, 100, "HeartRate"),
@@ -99,7 +99,7 @@ namespace BiofeedbackServerStandIn
 
         public double Time { get { return time; } }
 
-        public double Smoothness { get { return Values.TryGetValue("WDHRVLFP", out double v) ? v / 100 : 0; } }
+        public double Smoothness { get { return Values.TryGetValue("WDHRVLFP", out double v) ? v : 0; } }
 
         public List<PhysiologyEvent> Step(double dt)
         {
@@ -198,7 +198,7 @@ namespace BiofeedbackServerStandIn
             Values["WDHRA"] = hrMinute.Average();
             Values["WDHRPA"] = Clamp((hrSmooth - 40) / 80, 0, 1) * 100;
             Values["WDHRR"] = hrRange;
-            Values["WDHRVLFP"] = coherence * 100;
+            Values["WDHRVLFP"] = coherence;
             Values["WDHRVLFPABS"] = power;
             Values["WDHRVLFHFRATIO"] = lfHf;
             Values["WDZ41"] = Math.Abs(hrNoise) / 10 * 100 / 4;

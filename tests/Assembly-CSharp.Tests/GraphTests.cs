@@ -163,7 +163,7 @@ namespace AssemblyCSharp.Tests
 					("PageTemperature", "GraphTrainingPageTemperature"), ("PageEMG", "GraphTrainingPageEMG"),
 					("PageEmotionQuadrants", "GraphTrainingPageEmotionQuadrants"), ("PageCustom", "GraphTrainingPageCustom"),
 					("PageSimpleAutomaticFeedback", "GraphTrainingPageSimpleAutomaticFeedback"),
-					("PageRespirationFull", "GraphTrainingPageRespirationBeltFull"),
+					("PageRespirationSimple", "GraphTrainingPageRespirationBeltSimple"), ("PageRespirationFull", "GraphTrainingPageRespirationBeltFull"),
 					("PageFullMonitoringRelativeChange", "GraphTrainingPageFullMonitoringRelativeChange") })
 				{
 					int before = host.Output.ToString().Length;

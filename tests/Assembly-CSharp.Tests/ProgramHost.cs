@@ -92,7 +92,7 @@ namespace AssemblyCSharp.Tests
 		public string Stop()
 		{
 			feed.Add("quit");
-			feed.Close();
+			feed.End();
 			player.Join(TimeSpan.FromSeconds(30));
 			return Output.ToString();
 		}
@@ -141,7 +141,7 @@ namespace AssemblyCSharp.Tests
 			readonly SemaphoreSlim reading = new SemaphoreSlim(0);
 
 			public void Add(string line) => lines.Add(line);
-			public void Close() => lines.CompleteAdding();
+			public void End() => lines.CompleteAdding();
 			public bool WaitForReader(int milliseconds) => reading.Wait(milliseconds);
 
 			public override string ReadLine()

@@ -164,7 +164,6 @@ namespace UnityEngine
 
         static void RunFrame(List<Event> events)
         {
-            Phase(Runtime.ProcessDestroys); // destroys asked for between frames (host paused) land before this frame, as at a frame's end
             Phase(Runtime.RunStarts);
             if (Time.timeScale > 0)
             {

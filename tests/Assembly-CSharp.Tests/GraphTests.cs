@@ -168,6 +168,7 @@ namespace AssemblyCSharp.Tests
 				{
 					int before = host.Output.ToString().Length;
 					Call(layout, "SelectPage", Enum.Parse(pageEnum, page), false);
+					Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys"); // as a click's page change: its Destroy calls land at that frame's end
 					host.Send("wait 10");
 					Assert.Equal(type, Get(layout, "currentPageObject").GetType().Name);
 					string log = host.Output.ToString().Substring(before);

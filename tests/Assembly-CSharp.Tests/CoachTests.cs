@@ -35,6 +35,18 @@ namespace AssemblyCSharp.Tests
 		}
 
 		/// <summary>Alice (coach completed) signed in, then the server directs her to a coach page.</summary>
+		/// <summary>Signs Alice in as a user who has not answered yet (no age, no sex) and opens the psych test.</summary>
+		static ProgramHost OpenPsychTestAsNewUser(BiofeedbackServer server)
+		{
+			var host = SignIn(server, "Alice");
+			object user = host.Static("ActiveUser", "instance");
+			user.GetType().GetField("age", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, -1);
+			user.GetType().GetField("sex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, '\0');
+			server.Send("<c G='n' L='PsychTest'/>");
+			host.Send("wait 2s");
+			return host;
+		}
+
 		static ProgramHost DirectedTo(BiofeedbackServer server, string page)
 		{
 			var host = SignIn(server, "Alice");
@@ -169,13 +181,7 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = SignIn(server, "Alice");
-				// A user who has not answered yet: no age and no sex known.
-				object user = host.Static("ActiveUser", "instance");
-				user.GetType().GetField("age", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, -1);
-				user.GetType().GetField("sex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, '\0');
-				server.Send("<c G='n' L='PsychTest'/>");
-				host.Send("wait 2s");
+				var host = OpenPsychTestAsNewUser(server);
 				string answers = "ABCDABCDABCD";
 				for (int i = 0; i < 12; i++)
 					host.Send("click 660 " + (270 + 34 * i), "type \"" + answers[i] + "\"");
@@ -363,12 +369,7 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = SignIn(server, "Alice");
-				object user = host.Static("ActiveUser", "instance");
-				user.GetType().GetField("age", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, -1);
-				user.GetType().GetField("sex", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, '\0');
-				server.Send("<c G='n' L='PsychTest'/>");
-				host.Send("wait 2s");
+				var host = OpenPsychTestAsNewUser(server);
 				for (int i = 0; i < 12; i++)
 					host.Send("click 660 " + (270 + 34 * i), "type \"" + (i == 5 ? 'E' : 'A') + "\"");
 				host.Send("click 715 680", "type \"41\"", "click 715 714", "type \"m\"", "wait 2", "click \"Next\"", "wait 1s");

@@ -1679,6 +1679,10 @@ public class DropdownList : SVGUIElement
 	private void LayoutDescriptionsAndSubmenus()
 	{
 		Rect frame = Frame;
+		// A hidden item's submenu is laid out too, or it stays counted as needing layout and this list is laid out (and scrolled back) every frame.
+		foreach (AdvancedItem hiddenItem in items)
+			if (hiddenItem.Submenu != null && !visibleItems.Contains(hiddenItem))
+				hiddenItem.Submenu.Offset = Vector2.zero;
 		for (int i = 0; i < visibleItems.Count; i++)
 		{
 			AdvancedItem item = visibleItems[i];

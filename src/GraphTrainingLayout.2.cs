@@ -498,6 +498,12 @@ public partial class GraphTrainingLayout : MonoBehaviour
         PageDataEntry pageDataEntry = FindPageDataEntry(pageId);
         string description;
 
+        // A page RefreshDropdownItem hid for its unregistered feature stays hidden (shown again, it was hidden again: a relayout every frame).
+        if (pageDataEntry.HidePageIfFeatureNotRegistered && pageDataEntry.ProductStatus != null && pageDataEntry.ProductStatus != ProductStatus.Pending && pageDataEntry.ProductStatus != ProductStatus.Registered && pageDataEntry.ProductStatus != ProductStatus.Trial)
+        {
+            return;
+        }
+
         if (!TryGetFeedbackDescription(pageDataEntry.PageRuntimeType, out description, true))
         {
             return;

@@ -26,7 +26,7 @@ public class PageExtendedMindfulness : PageBase
     
 	public override void LayoutPage()
 	{
-		titleText = "Exteneded Mindfulness";
+		titleText = "Extended Mindfulness";
 		textBoxTextStyle.font = Calc.DefaultFontProvider.GetFont(22);
 		
 		textBoxText = "EXTENDED MINDFULNESS\n\n";

@@ -3860,9 +3860,10 @@ public class PlotGraph : MonoBehaviour
 		}
 	}
 
-	private List<LaidOutComment> laidOutComments;
+	// Empty until a layout succeeds (DoLayout fails until GUIStyleStore's first OnGUI), but render draws them every pass.
+	private List<LaidOutComment> laidOutComments = new List<LaidOutComment>();
 
-	private List<string> commentsStrings;
+	private List<string> commentsStrings = new List<string>();
 	private IList<SVSession.SessionMarker> markers;
 
 	private IList<IList<int>> combinedStringsIndexes;

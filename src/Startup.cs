@@ -47,8 +47,14 @@ public static class Startup
 		var manifest = new GameObject("ProjectManifest");
 		manifest.AddComponent<ProjectManifest>().Version = edition;
 		Player.AddResource("ProjectManifest", manifest);
-		// The MoodMe plug-in's prefab, which the facial-expression graph page instantiates.
-		Player.AddResource("MoodMe", new GameObject("MoodMe", typeof(MoodMe.CameraManager), typeof(MoodMe.EmotionsManager)));
+		// The MoodMe plug-in's prefab, which the facial-expression graph page instantiates: Canvas/UI/Emotions Panel as the page finds them.
+		var moodMe = new GameObject("MoodMe", typeof(MoodMe.CameraManager), typeof(MoodMe.EmotionsManager));
+		var moodMeCanvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.CanvasScaler));
+		moodMeCanvas.transform.SetParent(moodMe.transform);
+		var moodMeUI = new GameObject("UI", typeof(RectTransform));
+		moodMeUI.transform.SetParent(moodMeCanvas.transform);
+		new GameObject("Emotions Panel", typeof(RectTransform), typeof(MoodMe.GetLastEmotion)).transform.SetParent(moodMeUI.transform);
+		Player.AddResource("MoodMe", moodMe);
 
 		Player.AddScene("Connect", () =>
 		{
@@ -165,8 +171,13 @@ public static class Startup
 		var media = new GameObject("MediaParent").transform;
 		new GameObject("MediaPlayer", typeof(RenderHeads.Media.AVProVideo.MediaPlayer)).transform.parent = media;
 		new GameObject("VideoTransform", typeof(RectTransform)).transform.parent = media;
-		new GameObject("WebViewTransform", typeof(RectTransform), typeof(Vuplex.WebView.CanvasWebViewPrefab)).transform.parent = media;
-		new GameObject("LeftWebViewTransform", typeof(RectTransform), typeof(Vuplex.WebView.CanvasWebViewPrefab)).transform.parent = media;
+		// The web views start hidden: the page that shows one hooks its script messages before it starts.
+		foreach (var view in new[] { "WebViewTransform", "LeftWebViewTransform" })
+		{
+			var webView = new GameObject(view, typeof(RectTransform), typeof(Vuplex.WebView.CanvasWebViewPrefab));
+			webView.transform.parent = media;
+			webView.SetActive(false);
+		}
 		new GameObject("Music", typeof(AudioSource)).transform.parent = media;
 	}
 
@@ -192,16 +203,21 @@ public static class Startup
 	/// <summary>The mouse game: a sprite that drifts away from the object following the mouse, under the main camera.</summary>
 	static void MouseGameScene()
 	{
-		new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+		// A 2D scene: an orthographic view 10 units high; the avoider's kinematic body runs into the pointer and the walls (triggers).
+		new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" }.GetComponent<Camera>().orthographic = true;
 		var mouse = new GameObject("Mouse", typeof(BoxCollider2D));
 		mouse.AddComponent<MiniGameAttachToMouse>();
-		var avoid = new GameObject("Avoider", typeof(SpriteRenderer), typeof(BoxCollider2D)).AddComponent<MiniGameAvoid>();
+		var avoid = new GameObject("Avoider", typeof(SpriteRenderer), typeof(BoxCollider2D), typeof(Rigidbody2D)).AddComponent<MiniGameAvoid>();
+		avoid.GetComponent<Rigidbody2D>().isKinematic = true;
 		avoid.objectToAvoid = mouse.transform;
 		avoid.timerText = new GameObject("Timer Text").AddComponent<UnityEngine.UI.Text>();
 		avoid.historyText = new GameObject("History Text").AddComponent<UnityEngine.UI.Text>();
 		avoid.hitSound = avoid.gameObject.AddComponent<AudioSource>();
 		avoid.leftCollider = new GameObject("Left Wall").AddComponent<BoxCollider2D>();
 		avoid.rightCollider = new GameObject("Right Wall").AddComponent<BoxCollider2D>();
+		avoid.leftCollider.transform.position = new Vector3(-9, 0, 0);
+		avoid.rightCollider.transform.position = new Vector3(9, 0, 0);
+		avoid.leftCollider.isTrigger = avoid.rightCollider.isTrigger = mouse.GetComponent<BoxCollider2D>().isTrigger = true;
 	}
 
 	/// <summary>

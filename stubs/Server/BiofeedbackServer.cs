@@ -49,11 +49,14 @@ namespace BiofeedbackServerStandIn
         HashSet<string> requested;
         readonly HashSet<string> urgent = new HashSet<string>();
         Recording recording;
+        ReviewPlayback review;
         KeyValuePair<string, string> lastProgram;
         XElement[] workshopPages;
         string workshopKey;
         int workshopIndex, workshopSession;
         int ticks;
+        bool suggestionsEnabled = true, suggestionPending, breathSuggested;
+        string lessonPage;
 
         public BiofeedbackServer(int port, string dataFolder, TextWriter log, string catalogFile = null)
         {
@@ -61,6 +64,10 @@ namespace BiofeedbackServerStandIn
             DataFolder = Path.GetFullPath(dataFolder);
             this.log = log ?? TextWriter.Null;
             catalog = XElement.Load(catalogFile ?? Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+            // A class with two channels: two users' sensors (HRV), or the amplifier's two EMG channels.
+            var classes = catalog.Elements("Q").First(q => q.A("A") == "z").Elements("a");
+            body.SecondUser = classes.Any(c => c.A("L") == "HRV" && (c.A("ChannelNumbers") ?? "").Contains(","));
+            body.SecondEmgChannel = classes.Any(c => c.A("L") == "EMG" && (c.A("ChannelNumbers") ?? "").Contains(","));
         }
 
         /// <summary>The port listened on (the one given, or the one the system chose for 0).</summary>
@@ -219,6 +226,8 @@ namespace BiofeedbackServerStandIn
                     client.SendTimeout = 10000;
                     authenticated = false;
                     authQuery = Challenge.NewQuery();
+                    suggestionsEnabled = true; // the client's default; it sends the setting only when it changes
+                    suggestionPending = false;
                 }
                 Log("client connected");
                 new Thread(() => ReadLoop(s)) { IsBackground = true, Name = "server read" }.Start();
@@ -318,6 +327,8 @@ namespace BiofeedbackServerStandIn
                 case "b": CoachStatus(e); break;
                 case "o": SessionStart(e); break;
                 case "q": SessionPause(e.A("A")); break;
+                case "q2":
+                case "o2": Review(e); break;
                 case "S": UserValue("GraphingScreen", e.A("L")); break;
                 case "p": SessionStop(e.A("A") == "Cancel"); break;
                 case "r": OpenSession(e.A("J")); break;
@@ -380,7 +391,7 @@ namespace BiofeedbackServerStandIn
 
         XElement Registry()
         {
-            return new XElement("m", Measurements.All.Select(m =>
+            return new XElement("m", body.Measured.Select(m =>
             {
                 var x = new XElement("a", new XAttribute("ID", m.Id), new XAttribute("XmlAttribute", m.Id), new XAttribute("Name", m.Name),
                     new XAttribute("Units", m.Units), new XAttribute("ShortUnits", m.ShortUnits), new XAttribute("IsSpectral", "0"),
@@ -489,6 +500,10 @@ namespace BiofeedbackServerStandIn
                 case "f": SessionList(e); break;
                 case "p": PacedBreathingSeries(e.A("T")); break;
                 case "GetSessionReviewData": ReviewData(e); break;
+                case "v":
+                    var subSessions = SessionFiles.SubSessionReview(users.SessionsFolder(currentUser ?? ""), e.A("J"), e.A("L"), e.A("T"));
+                    if (subSessions != null) Send(subSessions); else NotAnswered("sub-session review of no saved session ('" + e.A("J") + "')");
+                    break;
                 case "GetSessionNotes":
                     string notes = Path.Combine(users.SessionsFolder(currentUser ?? ""), Path.GetFileName(e.A("J") ?? "") + ".notes");
                     Send(new XElement("c", new XAttribute("G", "SetSessionNotes"), new XAttribute("J", e.A("J") ?? ""), new XAttribute("L", File.Exists(notes) ? File.ReadAllText(notes) : "")));
@@ -568,6 +583,8 @@ namespace BiofeedbackServerStandIn
             var props = u.Element("Properties");
             p.Add(new XElement("Q", new XAttribute("A", "u"), props?.Elements("x")));
             Send(p);
+            if (name == currentUser)
+                Encourage(u, false);
         }
 
         /// <summary>Progress computed from the recordings: a point per full minute trained, plus bonuses; a level per 30 points.</summary>
@@ -585,6 +602,16 @@ namespace BiofeedbackServerStandIn
             if (level != oldLevel)
                 c.SetAttributeValue("d", level);
             Send(c);
+            Encourage(user, level != oldLevel);
+        }
+
+        /// <summary>The coach's encouragement, from the user's progress: sessions recorded, points still needed for the next level.</summary>
+        void Encourage(XElement user, bool newLevel)
+        {
+            Progress(user, out int points, out int level);
+            int sessions = SessionFiles.List(users.SessionsFolder(user.A("UserName"))).Count;
+            Send(new XElement("c", new XAttribute("G", "DisplayEncouragementMessage"), new XAttribute("E",
+                (newLevel ? "You have reached level " + level + ". " : "") + sessions + " sessions recorded. " + (30 - points % 30) + " more points to level " + (level + 1) + ".")));
         }
 
         void NextSection(XElement user)
@@ -598,6 +625,8 @@ namespace BiofeedbackServerStandIn
         void CoachStatus(XElement e)
         {
             XElement user = users.Find(currentUser);
+            if (e.A("B") == "n")
+                lessonPage = string.IsNullOrEmpty(e.A("L")) || MenuPages.Contains(e.A("L")) ? null : e.A("L");
             if (e.A("B") != "n" || user == null)
             {
                 if (e.A("B") != "n")
@@ -640,6 +669,24 @@ namespace BiofeedbackServerStandIn
                     : string.Format(CultureInfo.InvariantCulture, "Your heart rhythm was {0:F0}% smooth at {1:F1} seconds per breath. Try slowing your breathing a little.", smooth, breath);
             }
             Send(new XElement("c", new XAttribute("G", "DisplayText"), new XAttribute("E", text), new XAttribute("H", "15")));
+        }
+
+        /// <summary>
+        /// The coach's "breathe faster" suggestion (the client's SuggestionType.BreathFaster), while suggestions are on,
+        /// on a coach page during a session (one recorded and running, or a workshop's): a breath a tenth longer than the
+        /// pacer's period (beyond the breathing's own drift). One at a time: none until the last is answered and a breath
+        /// kept the pacer's pace.
+        /// </summary>
+        void BreathSuggestion(double seconds)
+        {
+            if (seconds <= body.SecondsPerBreath * 1.1)
+                breathSuggested = false;
+            else if (suggestionsEnabled && !suggestionPending && !breathSuggested && lessonPage != null && (recording != null ? !recording.Paused : workshopPages != null))
+            {
+                breathSuggested = suggestionPending = true;
+                Send(new XElement("c", new XAttribute("G", "DisplayText"), new XAttribute("H", "0"), new XAttribute("L", "BreathFaster"), new XAttribute("E",
+                    string.Format(CultureInfo.InvariantCulture, "Your last breath took {0:F1} seconds; the pacer is at {1:F1}. Breathe a little faster, with the pacer.", seconds, body.SecondsPerBreath))));
+            }
         }
 
         // ---------------------------------------------------------------- commands (c)
@@ -693,6 +740,11 @@ namespace BiofeedbackServerStandIn
                 }
                 return;
             }
+            if (type == "AdvancedGraphingSessionReview")
+            {
+                Review(e);
+                return;
+            }
             if (type == "Session")
             {
                 string session = currentUser == null ? null : Path.Combine(users.SessionsFolder(currentUser), Path.GetFileName(e.A("J") ?? ""));
@@ -722,6 +774,13 @@ namespace BiofeedbackServerStandIn
                         Send(SetProperty(e.A("A"), properties[e.A("A")]));
                     }
                     break;
+                case "SetDeviceConfigurationOption":
+                    // A GP8 heart-rate source decides which classes can be measured: the client drops its class list and waits for it again.
+                    if (e.A("C") == "GP8" && (e.A("A") == "HRSource" || e.A("A") == "HRSourceUser2"))
+                        Send(FeedbackClasses());
+                    else
+                        NotAnswered("device option '" + e.A("A") + "' has no effect in the stand-in");
+                    break;
                 case "SetBackgroundSoundType":
                 case "UseFahrenheitScale":
                 case "UseCelsiusScale":
@@ -740,6 +799,15 @@ namespace BiofeedbackServerStandIn
                     UserStore.Child(user, "GoNogo").Add(new XElement("Session", e.Attributes().Where(a => a.Name.LocalName != "G")));
                     users.Save(user);
                     break;
+                case "SetCoachSuggestionsEnabled":
+                    if (int.TryParse(e.A("L"), out int on))
+                        suggestionsEnabled = on > 0;
+                    break;
+                case "SuggestionTextResponse":
+                    // The client's codes: Yes 1, No 2, OK 3; an empty answer where no box could be shown.
+                    suggestionPending = false;
+                    Log("  (suggestion answered: " + (e.A("L") == "1" ? "Yes" : e.A("L") == "2" ? "No" : e.A("L") == "3" ? "OK" : "not shown") + ")");
+                    break;
                 case "AwardBonus":
                     if (user == null || !Num.TryParse(e.A("e"), out double bonus))
                     {
@@ -750,6 +818,11 @@ namespace BiofeedbackServerStandIn
                     user.SetAttributeValue("Bonus", (int)Num.Parse(user.A("Bonus"), 0) + (int)bonus);
                     users.Save(user);
                     NotifyProgress(user, before);
+                    break;
+                case "SaveGraphingScreenLayout":
+                case "RestoreGraphingScreenLayout":
+                    // Every graphing window (here: the one client) saves or restores its own page as the user's layout.
+                    Send(new XElement("c", new XAttribute("G", cmd.Replace("GraphingScreenLayout", "UserPreferredLayout"))));
                     break;
                 case "Export": ExportUser(e.A("I")); break;
                 case "Import": ImportUser(e.A("I")); break;
@@ -763,7 +836,10 @@ namespace BiofeedbackServerStandIn
                     Send(new XElement("W", new XAttribute("A", "Screenshot"), new XAttribute("J", shot), new XAttribute("E", "Image Saved")));
                     Log("  (screenshot saved: " + shot + ")");
                     break;
-                default: NotAnswered("command '" + cmd + "' ends here; the stand-in only logs it"); break;
+                default:
+                    if (!body.Levels.Command(cmd, type, e.A("L")))
+                        NotAnswered("command '" + cmd + "' ends here; the stand-in only logs it");
+                    break;
             }
         }
 
@@ -901,6 +977,7 @@ namespace BiofeedbackServerStandIn
             string file = Path.Combine(folder, Path.GetFileName(users.Folder(currentUser)) + " sessions.csv");
             File.WriteAllText(file, csv.ToString());
             Log("  (exported to " + file + ")");
+            Send(new XElement("x", new XAttribute("J", file), new XAttribute("A", "Multisession")));
         }
 
         // ---------------------------------------------------------------- psych tests
@@ -1158,6 +1235,8 @@ namespace BiofeedbackServerStandIn
                 return;
             }
             recording.Comments.Add(new KeyValuePair<double, string>(recording.ActiveTime, e.A("E") ?? ""));
+            if (e.A("A") == "User")
+                recording.SubSessions.Add(recording.Comments[recording.Comments.Count - 1]);
         }
 
         void OpenSession(string fileName)
@@ -1170,6 +1249,32 @@ namespace BiofeedbackServerStandIn
             }
             Send(File.ReadAllText(path));
             Send(new XElement("s"));
+        }
+
+        /// <summary>The playback of a recorded session in the graph-training pages: Init, Finalize, its commands and pause requests.</summary>
+        void Review(XElement e)
+        {
+            string cmd = e.A("G");
+            string path = Path.Combine(users.SessionsFolder(currentUser ?? ""), Path.GetFileName(e.A("J") ?? ""));
+            IEnumerable<XElement> replies = null;
+            if (cmd == "Init" && currentUser != null && File.Exists(path))
+                replies = (review = new ReviewPlayback(path)).Begin();
+            else if (cmd == "Finalize" && review != null)
+            {
+                review = null;
+                replies = new[] { new XElement("c", new XAttribute("A", "AdvancedGraphingSessionReview"), new XAttribute("G", "End")) };
+            }
+            else if (review != null && e.Name.LocalName != "c")
+                replies = review.PauseRequest(e.Name.LocalName == "q2" ? e.A("A") : (e.A("A") ?? "").Replace("Resume", ""), e.Name.LocalName == "q2" ? 1 : -1);
+            else if (review != null)
+                replies = review.Command(cmd, e.A("H"));
+            if (replies == null)
+            {
+                NotAnswered(review == null ? "no session under review (Init names a session file of the current user)" : "review command '" + cmd + "' is not known to the stand-in");
+                return;
+            }
+            foreach (var reply in replies)
+                Send(reply);
         }
 
         List<SessionSummary> UserSessions()
@@ -1336,6 +1441,9 @@ namespace BiofeedbackServerStandIn
             }
             if (client == null || !authenticated)
                 return;
+            foreach (var ev in events)
+                if (!ev.IsBeat)
+                    BreathSuggestion(ev.Value);
 
             // Link properties: the feedback the server computes from the measurements.
             var link = new XElement("a",
@@ -1364,7 +1472,7 @@ namespace BiofeedbackServerStandIn
                 var data = new XElement("l", new XAttribute("H", ms), new XAttribute("I", ms));
                 if (recording != null && recording.Paused)
                     data.SetAttributeValue("IsPaused", "1");
-                foreach (var m in Measurements.All)
+                foreach (var m in body.Measured)
                     if ((streaming && (requested == null || requested.Contains(m.Id))) || urgent.Contains(m.Id))
                         data.SetAttributeValue(m.Id, Num.F(v[m.Id], 4));
                 Send(data);

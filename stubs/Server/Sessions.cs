@@ -1,8 +1,9 @@
 // Stand-in of the biofeedback server (the host program the client connects to), not the real one.
 // Records the sessions the client starts, pauses and stops, with the measurements of each tick,
 // into the data folder: the session XML the client parses (SVSession.ParseXML) and the playback
-// files its DefaultSessionPlaybackDataProvider reads (<file>.pb and <file>.pb.index). Session
-// lists, summaries and statistics are computed from those files.
+// files its DefaultSessionPlaybackDataProvider reads (<file>.pb and <file>.pb.index), with each
+// measurement's trends and the sub-sessions its "User" comments start. Session lists, summaries,
+// statistics and sub-session reviews are computed from those files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,6 +26,8 @@ namespace BiofeedbackServerStandIn
         public readonly List<double> Times = new List<double>();
         public readonly Dictionary<string, List<double>> Data = new Dictionary<string, List<double>>();
         public readonly List<KeyValuePair<double, string>> Comments = new List<KeyValuePair<double, string>>();
+        /// <summary>The comments that start a sub-session (type "User"); each runs to the next one or the end.</summary>
+        public readonly List<KeyValuePair<double, string>> SubSessions = new List<KeyValuePair<double, string>>();
         public readonly Dictionary<string, List<KeyValuePair<double, double>>> Markers = new Dictionary<string, List<KeyValuePair<double, double>>>();
 
         public void AddSample(IDictionary<string, double> values)
@@ -84,6 +87,7 @@ namespace BiofeedbackServerStandIn
                 if (kv.Key == "PercentToTarget")
                     m.SetAttributeValue("IsPercent", "1");
                 m.Add(new XElement("RawData", new XAttribute("List", string.Join(",", kv.Value.Select(v => Num.F(v)))), new XAttribute("Separator", ",")));
+                m.Add(Trends(r.Times, kv.Value));
                 data.Add(m);
             }
             var session = new XElement("s",
@@ -100,6 +104,7 @@ namespace BiofeedbackServerStandIn
                 new XElement("Devices", new XElement("a", new XAttribute("Name", r.Device))),
                 new XElement("Feedback", string.IsNullOrEmpty(r.Feedback) ? null : new XElement("a", new XAttribute("Name", r.Feedback), new XAttribute("Type", r.Feedback))),
                 new XElement("Markers", r.Comments.Select(c => new XElement("a", new XAttribute("Name", c.Value), new XAttribute("TimeStamp", Num.F(c.Key))))),
+                new XElement("Subsessions", r.SubSessions.Select(c => new XElement("a", new XAttribute("Name", c.Value), new XAttribute("StartTime", Num.F(c.Key))))),
                 new XElement("TimeStamps", new XAttribute("List", string.Join(",", r.Times.Select(t => Num.F(t)))), new XAttribute("Separator", ",")));
             File.WriteAllText(path, session.Compact(), new UTF8Encoding(false));
             WritePlayback(r, path);
@@ -199,9 +204,81 @@ namespace BiofeedbackServerStandIn
                 series[m.Name.LocalName] = list.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
             }
             Statistics.Compute(series, s.Duration, s.Statistics);
+            s.Statistics["SubSessionCount"] = root.Element("Subsessions")?.Elements().Count() ?? 0;
             lock (cache)
                 cache[path] = new KeyValuePair<DateTime, SessionSummary>(stamp, s);
             return s;
+        }
+
+        /// <summary>
+        /// The trends of one measurement over the session, in its own units: average, extremes, the
+        /// averages of the first and last 15 seconds and the change between them.
+        /// </summary>
+        static XElement Trends(List<double> times, List<double> values)
+        {
+            var trends = new XElement("Trends");
+            if (values.Count == 0)
+                return trends;
+            double end = times[times.Count - 1];
+            double first = values.Where((v, i) => times[i] < times[0] + 15).Average();
+            double last = values.Where((v, i) => times[i] > end - 15).Average();
+            Action<string, string, double> add = (id, name, v) => trends.Add(new XElement(id, new XAttribute("Name", name), new XAttribute("Value", Num.F(v, 4))));
+            add("Avg", "Average", values.Average());
+            add("Max", "Max", values.Max());
+            add("Min", "Min", values.Min());
+            add("First15", "Session Start", first);
+            add("Last15", "Session End", last);
+            add("Change", "Change", last - first);
+            if (first != 0)
+                add("PercentChange", "Percent Change", (last - first) / first * 100);
+            return trends;
+        }
+
+        /// <summary>
+        /// The sub-session review of a saved session (request F='v'): per sub-session (the session from
+        /// each of its sub-session markers to the next, or to its end) and measurement (all, or L), the
+        /// average, extremes, start, end and change of the samples. T "start;count" limits the sub-sessions.
+        /// Null when the file is not there.
+        /// </summary>
+        public static XElement SubSessionReview(string folder, string fileName, string measurementId, string range)
+        {
+            string path = Path.Combine(folder, Path.GetFileName(fileName ?? ""));
+            if (string.IsNullOrEmpty(fileName) || !File.Exists(path))
+                return null;
+            var root = XElement.Load(path);
+            Func<XElement, double[]> list = e => ((string)e?.Attribute("List") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
+            double[] times = list(root.Element("TimeStamps"));
+            double duration = Num.Parse(root.A("Duration"), 0);
+            var subSessions = root.Element("Subsessions")?.Elements().ToList() ?? new List<XElement>();
+            string[] parts = (range ?? "").Split(';');
+            int start = parts.Length > 0 && int.TryParse(parts[0], out int s0) ? s0 : 0;
+            int count = parts.Length > 1 && int.TryParse(parts[1], out int c0) ? c0 : subSessions.Count;
+            var reply = new XElement("Q", new XAttribute("A", "v"), new XAttribute("J", Path.GetFileName(path)));
+            for (int i = Math.Max(0, start); i < Math.Min(subSessions.Count, start + count); i++)
+            {
+                double from = Num.Parse(subSessions[i].A("StartTime"), 0);
+                double to = i + 1 < subSessions.Count ? Num.Parse(subSessions[i + 1].A("StartTime"), 0) : duration;
+                var sub = new XElement("Q", new XAttribute("A", "w"), new XAttribute("E", subSessions[i].A("Name") ?? ""),
+                    new XAttribute("StartTime", Num.F(from)), new XAttribute("EndTime", Num.F(to)), new XAttribute("Index", i));
+                foreach (var m in root.Element("Data").Elements())
+                {
+                    if (!string.IsNullOrEmpty(measurementId) && m.Name.LocalName != measurementId)
+                        continue;
+                    double[] v = list(m.Element("RawData"));
+                    var inside = v.Where((x, j) => j < times.Length && times[j] >= from && times[j] < to).ToList();
+                    var measurement = new XElement("Q", new XAttribute("A", "x"), new XAttribute("E", m.Name.LocalName));
+                    Action<string, double> add = (name, x) => measurement.Add(new XElement("a", new XAttribute("E", name), new XAttribute("L", inside.Count == 0 ? "NaN" : Num.F(x, 4))));
+                    add("Average", inside.DefaultIfEmpty(0).Average());
+                    add("Max", inside.DefaultIfEmpty(0).Max());
+                    add("Min", inside.DefaultIfEmpty(0).Min());
+                    add("Start", inside.FirstOrDefault());
+                    add("End", inside.LastOrDefault());
+                    add("Change", inside.LastOrDefault() - inside.FirstOrDefault());
+                    sub.Add(measurement);
+                }
+                reply.Add(sub);
+            }
+            return reply;
         }
 
         static string Safe(string name)

@@ -58,6 +58,38 @@ namespace BiofeedbackServerStandIn
             new MeasurementInfo("GP8EMGRMS", "Muscle Tension (RMS)", "microvolts", "µV", 0, 30, "EMG"),
             new MeasurementInfo("GP8EMGRAW", "Muscle Signal", "microvolts", "µV", -60, 60, "EMG"),
             new MeasurementInfo("SPO2", "Blood Oxygen", "percent", "%", 80, 100, "SpO2"),
+            new MeasurementInfo("WDZ28", "Pulse Amplitude - Auto", "", "", 0, 1, "BVP"),
+            new MeasurementInfo("WDHRVLFPRANGED", "Heart Rhythm Smoothness - Auto", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("HR_HF_TO_OTHER_RATIO", "HF / Other Ratio", "", "", 0, 10, "HeartRate"),
+            new MeasurementInfo("WDZ27", "Skin Conductance Stability - Auto", "", "", 0, 1, "SCL"),
+            new MeasurementInfo("GP8EMGS", "Muscle Tension (smoothed)", "microvolts", "µV", 0, 30, "EMG"),
+            new MeasurementInfo("GP8EMGSR", "Muscle Tension - Auto", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMGSRR", "Muscle Tension - Auto (tense)", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMG2CHSUM", "Muscle Tension (sum of channels)", "microvolts", "µV", 0, 60, "EMG"),
+            new MeasurementInfo("GP8EMG2CHDIFF", "Muscle Tension (difference of channels)", "microvolts", "µV", -30, 30, "EMG"),
+            // Percent to target of a feedback class: from the starting and target levels the client set (FeedbackLevels).
+            new MeasurementInfo("WDSCLR", "Skin Conductance % To Target", "", "", 0, 1, "SCL"),
+            new MeasurementInfo("WDHRAP", "Average Heart Rate % To Target", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDHRRP", "Heart Rate Range % To Target", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDBVPRANGEP", "Pulse Amplitude % To Target", "", "", 0, 1, "BVP"),
+            new MeasurementInfo("WDHRVLFPRAW", "LF / HF % To Target", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("HR_HF_TO_OTHER_RATIO_MANUAL_RANGED", "HF / Other % To Target", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDSCLSTP", "Skin Conductance Stability % To Target", "", "", 0, 1, "SCL"),
+            new MeasurementInfo("GP8TEMPP", "Temperature % To Target", "", "", 0, 1, "Temperature"),
+            new MeasurementInfo("GP8EMGSP", "Muscle Tension % To Target", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMG2CHSUMP", "Muscle Tension (sum) % To Target", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMG2CHDIFFP", "Muscle Tension (difference) % To Target", "", "", 0, 1, "EMG"),
+            // The second EMG channel of the amplifier and the second user's sensors: another body (Physiology.Second).
+            new MeasurementInfo("GP8EMGS_CH2", "Muscle Tension (smoothed), channel 2", "microvolts", "µV", 0, 30, "EMG"),
+            new MeasurementInfo("GP8EMGSR_CH2", "Muscle Tension - Auto, channel 2", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMGSRR_CH2", "Muscle Tension - Auto (tense), channel 2", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("GP8EMGRAW_CH2", "Muscle Signal, channel 2", "microvolts", "µV", -60, 60, "EMG"),
+            new MeasurementInfo("GP8EMGSP_CH2", "Muscle Tension % To Target, channel 2", "", "", 0, 1, "EMG"),
+            new MeasurementInfo("WDHRS_D2", "Heart Rate, user 2", "beats per minute", "bpm", 40, 120, "HeartRate"),
+            new MeasurementInfo("WDZ41_D2", "Heart Rate Error, user 2", "percent", "%", 0, 100, "HeartRate"),
+            new MeasurementInfo("WDHRVLFP_D2", "Heart Rhythm Smoothness, user 2", "percent", "%", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDSCL_D2", "Skin Conductance, user 2", "microsiemens", "µS", 0, 20, "SCL"),
+            new MeasurementInfo("GP8TEMP_D2", "Temperature, user 2", "degrees Fahrenheit", "°F", 70, 100, "Temperature"),
         };
 
         public static MeasurementInfo Find(string id)
@@ -80,7 +112,34 @@ namespace BiofeedbackServerStandIn
         const int WindowSamples = 300;          // 30 s at 10 Hz
         const double SampleRate = 10;
 
-        readonly Random random = new Random(20204);
+        readonly Random random;
+        readonly Physiology second;
+
+        /// <summary>The starting and target levels the client set per feedback class.</summary>
+        public readonly FeedbackLevels Levels = new FeedbackLevels();
+
+        /// <summary>Whether a second user's sensors (ids ending _D2) and the amplifier's second EMG channel (_CH2, GP8EMG2CH...) are connected.</summary>
+        public bool SecondUser, SecondEmgChannel;
+
+        /// <summary>What is measured: the connected sensors' measurements.</summary>
+        public IEnumerable<MeasurementInfo> Measured
+        {
+            get { return Measurements.All.Where(m => (SecondUser || !m.Id.EndsWith("_D2")) && (SecondEmgChannel || !(m.Id.EndsWith("_CH2") || m.Id.StartsWith("GP8EMG2CH")))); }
+        }
+
+        public Physiology() : this(20204, 88.5)
+        {
+            second = new Physiology(1306, 87.6);
+        }
+
+        /// <summary>Another body (the second user, or the second EMG channel's muscle), from its own seed and hand temperature.</summary>
+        Physiology(int seed, double handTemperature)
+        {
+            random = new Random(seed);
+            this.handTemperature = handTemperature;
+        }
+
+        readonly double handTemperature;
         readonly Queue<double> hrWindow = new Queue<double>();
         readonly Queue<double> breathPhaseWindow = new Queue<double>();
         readonly Queue<double> emgWindow = new Queue<double>();
@@ -90,7 +149,7 @@ namespace BiofeedbackServerStandIn
         double pacerPhase, breathPhase, beatPhase;
         double hrNoise, hrSmooth = 68, lastBeatTime = -1, beatHr = 68, lastBreathStart = -1, realSecondsPerBreath = 7.5;
         double sclTonic = 5.5, sclPhasic, sclSlow = 5.5, nextResponse = 15, emgTension, nextTension = 40;
-        double hrRange;
+        double hrRange, emgSmooth;
 
         public double SecondsPerBreath = 7.5;
 
@@ -179,7 +238,7 @@ namespace BiofeedbackServerStandIn
             sclSlow += (scl - sclSlow) * Math.Min(1, dt / 30);
 
             // Temperature warms slowly as the hands relax.
-            double tempF = 88.5 + 3 * (1 - Math.Exp(-time / 300)) + 0.15 * Math.Sin(TwoPi * time / 90);
+            double tempF = handTemperature + 3 * (1 - Math.Exp(-time / 300)) + 0.15 * Math.Sin(TwoPi * time / 90);
 
             // Muscle signal: noise whose size follows a resting level and short tension episodes.
             if (time >= nextTension)
@@ -220,6 +279,31 @@ namespace BiofeedbackServerStandIn
             Values["GP8EMGRMS"] = emgRms;
             Values["GP8EMGRAW"] = emgRaw;
             Values["SPO2"] = 97.5 + 0.6 * Math.Sin(TwoPi * time / 120) + 0.1 * Gaussian();
+
+            // Automatic (0 = away from, 1 = at the target state) and derived measurements.
+            double hf = breathFrequency >= 0.15 ? power : 0.1 * rest;
+            emgSmooth += (emgRms - emgSmooth) * Math.Min(1, dt / 1.5);
+            Values["WDZ28"] = Clamp((pulseAmplitude - 42) / 16, 0, 1);
+            Values["WDHRVLFPRANGED"] = Clamp((coherence - 0.2) / 0.6, 0, 1);
+            Values["HR_HF_TO_OTHER_RATIO"] = hf / Math.Max(0.05, variance - hf);
+            Values["WDZ27"] = Clamp(1 - Math.Abs(scl - sclSlow) / 0.5, 0, 1);
+            Values["GP8EMGS"] = emgSmooth;
+            Values["GP8EMGSR"] = Clamp(1 - (emgSmooth - 2) / 8, 0, 1);
+            Values["GP8EMGSRR"] = Clamp((emgSmooth - 2) / 8, 0, 1);
+            if (second != null)
+            {
+                second.Step(dt);
+                foreach (var id in SecondEmgChannel ? new[] { "GP8EMGS", "GP8EMGSR", "GP8EMGSRR", "GP8EMGRAW" } : new string[0])
+                    Values[id + "_CH2"] = second.Values[id];
+                foreach (var id in SecondUser ? new[] { "WDHRS", "WDZ41", "WDHRVLFP", "WDSCL", "GP8TEMP" } : new string[0])
+                    Values[id + "_D2"] = second.Values[id];
+                if (SecondEmgChannel)
+                {
+                    Values["GP8EMG2CHSUM"] = emgSmooth + second.emgSmooth;
+                    Values["GP8EMG2CHDIFF"] = emgSmooth - second.emgSmooth;
+                }
+                Levels.AddPercentToTarget(Values);
+            }
             return events;
         }
 
@@ -245,6 +329,59 @@ namespace BiofeedbackServerStandIn
             double u1 = 1 - random.NextDouble();
             double u2 = random.NextDouble();
             return Math.Sqrt(-2 * Math.Log(u1)) * Math.Cos(TwoPi * u2);
+        }
+    }
+
+    /// <summary>
+    /// Starting and target levels of each feedback class, as the client sets them on the device
+    /// (SetStartingLevel.../SetTargetLevel..., Recalibrate... returns to the measurement's own range),
+    /// and the percent-to-target measurements computed from them: 0 at the starting level, 1 at the target.
+    /// </summary>
+    public sealed class FeedbackLevels
+    {
+        static readonly string[,] PercentToTarget =
+        {
+            // feedback class, measurement its levels are on, percent-to-target measurement
+            { "SCL", "WDSCL", "WDSCLR" }, { "HRAverage", "WDHRA", "WDHRAP" }, { "HRRange", "WDHRR", "WDHRRP" },
+            { "BVPRange", "WDZ17", "WDBVPRANGEP" }, { "HRVRaw", "WDHRVLFHFRATIO", "WDHRVLFPRAW" },
+            { "HRHFOverOther", "HR_HF_TO_OTHER_RATIO", "HR_HF_TO_OTHER_RATIO_MANUAL_RANGED" }, { "SCLStability", "WDSCLST", "WDSCLSTP" },
+            { "Temp", "GP8TEMP", "GP8TEMPP" }, { "EMG", "GP8EMGS", "GP8EMGSP" }, { "EMGCH2", "GP8EMGS_CH2", "GP8EMGSP_CH2" },
+            { "EMGSum", "GP8EMG2CHSUM", "GP8EMG2CHSUMP" }, { "EMGDiff", "GP8EMG2CHDIFF", "GP8EMG2CHDIFFP" },
+        };
+
+        public readonly Dictionary<string, double> Starting = new Dictionary<string, double>(), Target = new Dictionary<string, double>();
+
+        /// <summary>Takes a level command for a feedback class; false when the command is not one.</summary>
+        public bool Command(string command, string feedback, string value)
+        {
+            if (command == null || feedback == null)
+                return false;
+            bool starting = command.StartsWith("SetStartingLevel"), target = command.StartsWith("SetTargetLevel");
+            if ((starting || target) && double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double level))
+            {
+                (starting ? Starting : Target)[feedback] = level;
+                return true;
+            }
+            if (!command.StartsWith("Recalibrate"))
+                return false;
+            if (!command.StartsWith("RecalibrateTarget"))
+                Starting.Remove(feedback);
+            if (!command.StartsWith("RecalibrateStarting"))
+                Target.Remove(feedback);
+            return true;
+        }
+
+        public void AddPercentToTarget(Dictionary<string, double> values)
+        {
+            for (int i = 0; i < PercentToTarget.GetLength(0); i++)
+            {
+                var measured = Measurements.Find(PercentToTarget[i, 1]);
+                if (!values.ContainsKey(measured.Id))
+                    continue;
+                double start = Starting.TryGetValue(PercentToTarget[i, 0], out double s) ? s : measured.Low;
+                double target = Target.TryGetValue(PercentToTarget[i, 0], out double t) ? t : measured.High;
+                values[PercentToTarget[i, 2]] = target == start ? 0 : Physiology.Clamp((values[measured.Id] - start) / (target - start), 0, 1);
+            }
         }
     }
 }

@@ -305,6 +305,9 @@ namespace UnityEngine
             {
                 GUIInput.s_FocusKey = key; GUIInput.s_FocusTaken = true; GUIInput.s_FocusedName = name ?? "";
                 GUIInput.s_KeyboardControl = key.GetHashCode() | 1;
+                // The click puts the caret (here: at the end of the text), and the field's editor keeps it from then on.
+                var clicked = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIInput.s_KeyboardControl);
+                clicked.text = text; clicked.MoveTextEnd(); clicked.controlID = GUIInput.s_KeyboardControl;
                 e.Use();
                 return text;
             }
@@ -312,7 +315,8 @@ namespace UnityEngine
             {
                 // Editing goes through the focused field's TextEditor, so scripts may read and move its cursor.
                 var te = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl);
-                if (te.text != text) { te.text = text; te.MoveTextEnd(); }
+                // As the engine's, text the script set is taken with the caret kept (clamped); a field focused without a click starts at the end.
+                if (te.text != text) { te.text = text; if (te.controlID != GUIUtility.keyboardControl) { te.MoveTextEnd(); te.controlID = GUIUtility.keyboardControl; } }
                 te.position = position; te.multiline = multiline; te.isPasswordField = mask.HasValue;
                 if (e.keyCode == KeyCode.Backspace) te.Backspace();
                 else if (e.keyCode == KeyCode.Delete) te.Delete();

@@ -1055,6 +1055,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
+        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public bool OverlapPoint(Vector2 point) => bounds.Contains(point);
     }
@@ -1177,6 +1178,7 @@ namespace UnityEngine
         {
             foreach (Rigidbody rb in Runtime.FindObjects(typeof(Rigidbody), false).ToList()) rb.Step(dt);
             Triggers();
+            Physics2D.Triggers();
         }
 
         static HashSet<(Collider, Collider)> s_Touching = new HashSet<(Collider, Collider)>();
@@ -1206,6 +1208,28 @@ namespace UnityEngine
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => default;
         public static Collider2D OverlapPoint(Vector2 point) => Runtime.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().FirstOrDefault(c => c.OverlapPoint(point));
+
+        static HashSet<(Collider2D, Collider2D)> s_Touching = new HashSet<(Collider2D, Collider2D)>();
+
+        /// <summary>OnTriggerEnter2D(other) to both objects when a trigger starts to overlap another collider in x and y and one of them has a Rigidbody2D.</summary>
+        internal static void Triggers()
+        {
+            var all = Runtime.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled && c.gameObject.activeInHierarchy).ToList();
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            for (int i = 0; i < all.Count; i++)
+                for (int j = i + 1; j < all.Count; j++)
+                {
+                    Collider2D a = all[i], b = all[j];
+                    Bounds ab = a.bounds, bb = b.bounds;
+                    if (a.gameObject == b.gameObject || !(a.isTrigger || b.isTrigger) || (a.attachedRigidbody == null && b.attachedRigidbody == null)
+                        || ab.min.x > bb.max.x || bb.min.x > ab.max.x || ab.min.y > bb.max.y || bb.min.y > ab.max.y) continue;
+                    now.Add((a, b));
+                    if (s_Touching.Contains((a, b))) continue;
+                    Runtime.SendMessageTo(a.gameObject, "OnTriggerEnter2D", b);
+                    Runtime.SendMessageTo(b.gameObject, "OnTriggerEnter2D", a);
+                }
+            s_Touching = now;
+        }
     }
 
     // ---------------- terrain ----------------

@@ -431,6 +431,145 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		/// <summary>Whether the first Meditation Bell rule rings within the given seconds.</summary>
+		static bool BellRingsWithin(ProgramHost host, int seconds)
+		{
+			for (int i = 0; i < seconds; i++)
+			{
+				host.Send("wait 1s");
+				if (BellPlaying(host))
+					return true;
+			}
+			return false;
+		}
+
+		[Fact]
+		public void MeditationBellTakesTheTypedThresholdAndRingsOnlyOnTheSideOfItsCondition()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Bell", "<CustomWorkshopPage><Name>Bell</Name><Text>Sit.</Text><Scene>MeditationBell</Scene></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Bell");
+				// "Sound 5 plays if Heart Rhythm Smoothness is below, then above, 0.30 for 1 second": the threshold the
+				// first reading filled in (5.xx) is edited in its two-decimal field (-> 5.30 -> 0.30).
+				string rule = host.Send("wait 3s", "click 1828 1050", "wait 3s", "click 990 491", "type \"1\"", "click 734 491", "wait 10", "click 834 785", "wait 10",
+					"click 1040 486", "key LeftArrow", "key LeftArrow", "key Delete", "key Delete", "type \"3\"", "key Home", "key Delete",
+					"click 976 486", "wait 5", "click \"below\"", "wait 10", "screen");
+				bool below = BellRingsWithin(host, 3);
+				host.Send("click 976 486", "wait 5", "click \"above\"", "wait 5");
+				bool above = BellRingsWithin(host, 4);
+				host.Stop();
+				Assert.Contains("textfield 1018 475 63 22 \"0.30\"", rule);
+				Assert.False(below);
+				Assert.True(above);
+			}
+		}
+
+		/// <summary>What the page script of the workshop's web view posts to the program (the web view stand-in runs no scripts).</summary>
+		static void PostFromWebPage(ProgramHost host, string type, string value)
+		{
+			object prefab = PageField(host, "webView");
+			object view = prefab.GetType().GetProperty("WebView").GetValue(prefab);
+			var handlers = (Delegate)view.GetType().GetField("MessageEmitted", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+			Type args = view.GetType().Assembly.GetType("Vuplex.WebView.EventArgs`1").MakeGenericType(typeof(string));
+			handlers.DynamicInvoke(view, Activator.CreateInstance(args, "{\"type\":\"" + type + "\",\"value\":\"" + value + "\"}"));
+		}
+
+		[Fact]
+		public void WorkshopReplacesTheNameAWebPageSetInTheLaterPagesMessageAudioAndAddress()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Names", "<CustomWorkshopPage><Name>Your name</Name><LocalWebPage>/workshops/name.html</LocalWebPage></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Welcome</Name><LocalWebPage>/workshops/welcome.html</LocalWebPage><CustomizableAudio>hello___name__</CustomizableAudio>"
+					+ "<FeedbackLowMessage>Slow down a little, __name__.</FeedbackLowMessage><FeedbackLowThreshold>1</FeedbackLowThreshold><FeedbackLowTime>1</FeedbackLowTime></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Names");
+				host.Send("wait 3s", "click 1828 1050", "wait 2s");
+				PostFromWebPage(host, "setStringReplacement", "__name__|Dana");
+				string screen = host.Send("click \"Next\"", "wait 3s", "screen");
+				object prefab = PageField(host, "webView");
+				object view = prefab.GetType().GetProperty("WebView").GetValue(prefab);
+				string url = (string)view.GetType().GetProperty("Url").GetValue(view);
+				host.Stop();
+				Assert.NotNull(Received(server, "<CustomWorkshopPage PlayAudio='hello_dana' />"));
+				Assert.True(Shown(screen, "Slow down a little, Dana."));
+				Assert.Equal("/workshops/welcome.html?__hebrew__=languageHidden&__name__=Dana", url);
+			}
+		}
+
+		[Fact]
+		public void WorkshopMediaAndMusicVolumesFollowTheStreamedReward()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				string video = Path.Combine(server.DataFolder, "lake.mp4");
+				File.WriteAllText(video, "placeholder media");
+				WriteWorkshop(server, "Lake", "<CustomWorkshopPage><Name>Lake</Name><Media>" + video + "</Media><MediaFeedbackLow>0.2</MediaFeedbackLow><MediaFeedbackHigh>0.8</MediaFeedbackHigh>"
+					+ "<Music>calm</Music><MusicFeedbackLow>0.5</MusicFeedbackLow><MusicFeedbackHigh>0</MusicFeedbackHigh></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Quiet</Name><Text>No music here.</Text></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Lake");
+				host.Send("wait 3s", "click 1828 1050");
+				object client = host.Static("SVClient", "instance");
+				Type linkProperty = host.Type("TeldeTix.Links.Enumeration.FeedbackLinkProperty");
+				var rewards = new System.Collections.Generic.List<float>();
+				for (int i = 0; i < 3; i++)
+				{
+					host.Send("wait 2s");
+					object link = client.GetType().GetMethod("FindLinkProperty", new[] { linkProperty }).Invoke(client, new[] { Enum.Parse(linkProperty, "Reward") });
+					float reward = (float)(link.GetType().GetProperty("RangedResult").GetValue(link) ?? 0f);
+					object player = PageField(host, "mediaPlayer");
+					object music = PageField(host, "musicAudioSource");
+					Assert.Equal(0.2f + 0.6f * reward, (float)player.GetType().GetProperty("AudioVolume").GetValue(player), 3);
+					Assert.Equal(0.5f - 0.5f * reward, (float)music.GetType().GetProperty("volume").GetValue(music), 3);
+					Assert.True(IsActive(music));
+					rewards.Add(reward);
+				}
+				host.Send("click \"Next\"", "wait 2s");
+				bool musicAfter = IsActive(PageField(host, "musicAudioSource"));
+				host.Stop();
+				Assert.True(rewards.Distinct().Count() > 1);
+				Assert.False(musicAfter);
+			}
+		}
+
+		/// <summary>Whether a label on the screens printed in the output shows the text.</summary>
+		static bool Shown(string output, string text)
+		{
+			return output.Split('\n').Any(l => l.StartsWith("label ") && l.Contains(text));
+		}
+
+		static bool IsActive(object component)
+		{
+			object gameObject = component.GetType().GetProperty("gameObject").GetValue(component);
+			return (bool)gameObject.GetType().GetProperty("activeInHierarchy").GetValue(gameObject);
+		}
+
+		[Fact]
+		public void LowFeedbackAsksAndJumpsToThePageTheWorkshopNames()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Focus", "<CustomWorkshopPage><Name>Focus</Name><Text>Keep your attention on the breath.</Text>"
+					+ "<FeedbackLowMessage>Your feedback has stayed low. Try the breathing page?</FeedbackLowMessage><FeedbackLowThreshold>1</FeedbackLowThreshold>"
+					+ "<FeedbackLowTime>2</FeedbackLowTime><FeedbackLowJumpToPage>breathing</FeedbackLowJumpToPage></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Next steps</Name><Text>Well done.</Text></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><ID>breathing</ID><Name>Breathing</Name><Text>Breathe in for five, out for five.</Text></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Focus");
+				string early = host.Send("wait 3s", "click 1828 1050", "wait 1s", "screen");
+				string prompt = host.Send("wait 2s", "screen").Substring(early.Length);
+				string jumped = host.Send("click \"Yes\"", "wait 2s", "screen").Substring(early.Length + prompt.Length);
+				host.Stop();
+				Assert.False(Shown(early, "Try the breathing page?"));
+				Assert.True(Shown(prompt, "Try the breathing page?"));
+				Assert.NotNull(Received(server, "<CustomWorkshopJumpToPage ID='breathing' />"));
+				Assert.True(Shown(jumped, "Breathe in for five, out for five."));
+			}
+		}
+
 		[Fact]
 		public void SingleLevelSpoonBendingWaitsForItsTrialSeedAndReportsTheLevelBehindIt()
 		{

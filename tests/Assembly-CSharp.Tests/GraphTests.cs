@@ -75,6 +75,32 @@ namespace AssemblyCSharp.Tests
 			throw new MissingMemberException(target.GetType().Name, member);
 		}
 
+		/// <summary>The y values of the page's graph line of the measurement (lines found through the page's fields).</summary>
+		static float[] LineValues(object page, Type graphType, string measurement)
+		{
+			var seen = new System.Collections.Generic.HashSet<object>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
+			var pending = new System.Collections.Generic.Queue<(object, int)>(new[] { (page, 0) });
+			while (pending.Count > 0)
+			{
+				var (o, depth) = pending.Dequeue();
+				if (o == null || depth > 5 || o is string || o is Type || o.GetType().IsPrimitive || !seen.Add(o) || (o.GetType().Namespace ?? "").StartsWith("System") && !(o is System.Collections.IEnumerable))
+					continue;
+				if (graphType.IsInstanceOfType(o))
+					foreach (var line in (System.Collections.IEnumerable)Get(o, "graphLines"))
+						if ((string)Get(line, "MeasurementID") == measurement)
+							return ((System.Collections.IEnumerable)Get(line, "data")).Cast<object>().Select(d => (float)((dynamic)Get(d, "originalValue")).y).ToArray();
+				if (o is System.Collections.IEnumerable items)
+					foreach (var item in items.Cast<object>().Take(50))
+						pending.Enqueue((item, depth + 1));
+				else if (!(o.GetType().Namespace ?? "").StartsWith("UnityEngine"))
+					for (var t = o.GetType(); t != null; t = t.BaseType)
+						foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+							if (!f.FieldType.IsPrimitive && !f.FieldType.IsEnum)
+								pending.Enqueue((f.GetValue(o), depth + 1));
+			}
+			return new float[0];
+		}
+
 		static object Call(object target, string method, params object[] args)
 		{
 			var t = target as Type ?? target.GetType();
@@ -119,8 +145,7 @@ namespace AssemblyCSharp.Tests
 				var host = OpenGraphTraining();
 				string list = Screen(host, "click \"choose graphs\"", "wait 5");
 				Assert.Contains("\"Animated Breath Pacer\"", list);
-				// The facial-expression page needs its product; the feedback pages need an active feedback class.
-				Assert.Contains("\"Webcam Facial Expressions (register)\"", list);
+				// The feedback pages need an active feedback class.
 				Assert.Contains("\"Smoothness Spectrum Graphs (register)\"", list);
 
 				// A page of an inactive feedback class is asked for and stays unloaded.
@@ -132,6 +157,13 @@ namespace AssemblyCSharp.Tests
 				Assert.NotNull(server.WaitForReceived(m => m == "<S L='PagePacer' />", 3000));
 				Assert.Contains("\"Pacer\"", screen);
 				Assert.Equal("GraphTrainingPagePacer", Get(Layout(host), "currentPageObject").GetType().Name);
+
+				// Further down the list: the facial-expression page needs its product.
+				list = Screen(host, "click \"choose graphs\"", "wait 5");
+				var arrow = list.Split('\n').First(l => l.StartsWith("button ") && l.EndsWith("\"arrow_down\"")).Split(' ').Skip(1).Take(4).Select(int.Parse).ToArray();
+				for (int i = 0; i < 20 && !list.Contains("\"Webcam Facial Expressions (register)\""); i++)
+					list = Screen(host, "click " + (arrow[0] + arrow[2] / 2) + " " + (arrow[1] + arrow[3] / 2), "wait 2");
+				Assert.Contains("\"Webcam Facial Expressions (register)\"", list);
 				host.Stop();
 			}
 		}
@@ -139,8 +171,15 @@ namespace AssemblyCSharp.Tests
 		[Fact]
 		public void TrainingPagesBehindTheirGateAreCreatedAndRunOnTheLiveDevice()
 		{
-			using (var server = ProgramHost.StartServer())
+			// The test's own data: the server reports a BioSignals device with two users' sensors (group training needs it).
+			var catalog = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "BioSignals");
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "z").Elements("a").First(a => (string)a.Attribute("L") == "HRV").SetAttributeValue("ChannelNumbers", "1,2");
+			string catalogFile = Path.Combine(Path.GetTempPath(), "graphs-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
+			catalog.Save(catalogFile);
+			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalogFile))
 			{
+				server.Start();
 				var host = OpenGraphTraining();
 				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
 				var sv = host.Static("SVClient", "instance");
@@ -155,7 +194,13 @@ namespace AssemblyCSharp.Tests
 				host.Send("click \"play\"", "wait 5");
 
 				var pageEnum = host.Type("GraphTrainingLayout+PageEnum");
-				foreach (var (page, type) in new[] {
+				// Each page with the measurement of its main line, which must follow the stream.
+				foreach (var (page, type, line) in new[] {
+					("PageBVPRange", "GraphTrainingPageBVPRange", "WDZ17"), ("PageRawSmoothness", "GraphTrainingPageRawSmoothness", "WDHRVLFHFRATIO"),
+					("PageHFOverOther", "GraphTrainingPageHFOverOther", "HR_HF_TO_OTHER_RATIO"), ("PageSCLStability", "GraphTrainingPageSCLStability", "WDSCLST"),
+					("PageEMG2Channel", "GraphTrainingPage2ChannelEMG", "GP8EMGS_CH2"), ("PageEMGSum", "GraphTrainingPageEMGSum", "GP8EMG2CHSUM"),
+					("PageEMGDiff", "GraphTrainingPageEMGDiff", "GP8EMG2CHDIFF"), ("PageGroupTraining", "GraphTrainingPageGroupTraining", "WDHRS_D2"),
+					("PageMoodMe", "GraphTrainingPageMoodMe", "WDHRVLFP_D2") }.Concat(new[] {
 					("PageAbsoluteHeartRate", "GraphTrainingPageHRAbsolute"), ("PageSmoothness", "GraphTrainingPageSmoothness"),
 					("PageAccumulatedScore", "GraphTrainingPageAccumulatedScore"), ("PageFFT", "GraphTrainingPageFFT"),
 					("PageRawBVPTrace", "GraphTrainingPageRawBVPTrace"), ("PageSkinConductance", "GraphTrainingPageSkinConductance"),
@@ -164,16 +209,27 @@ namespace AssemblyCSharp.Tests
 					("PageEmotionQuadrants", "GraphTrainingPageEmotionQuadrants"), ("PageCustom", "GraphTrainingPageCustom"),
 					("PageSimpleAutomaticFeedback", "GraphTrainingPageSimpleAutomaticFeedback"),
 					("PageRespirationSimple", "GraphTrainingPageRespirationBeltSimple"), ("PageRespirationFull", "GraphTrainingPageRespirationBeltFull"),
-					("PageFullMonitoringRelativeChange", "GraphTrainingPageFullMonitoringRelativeChange") })
+					("PageFullMonitoringRelativeChange", "GraphTrainingPageFullMonitoringRelativeChange") }.Select(p => (p.Item1, p.Item2, (string)null))))
 				{
 					int before = host.Output.ToString().Length;
 					Call(layout, "SelectPage", Enum.Parse(pageEnum, page), false);
 					Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys"); // as a click's page change: its Destroy calls land at that frame's end
-					host.Send("wait 10");
+					host.Send(line == null ? "wait 10" : "wait 1s");
 					Assert.Equal(type, Get(layout, "currentPageObject").GetType().Name);
 					string log = host.Output.ToString().Substring(before);
 					Assert.False(log.Contains("Exception"), page + ": " + log);
+					if (line == null)
+						continue;
+					var values = LineValues(Get(layout, "currentPageObject"), host.Type("LineGraphTraining"), line);
+					Assert.True(values.Length > 10 && values.Distinct().Count() > 3, page + ": the " + line + " line should follow the stream");
+					if (page != "PageMoodMe")
+						continue;
+					// The facial-expression page: its webcam image toggle, and sensor alerts set aside while it is open.
+					Assert.Contains("\"Hide Facial Image\"", Screen(host, "wait 2"));
+					Assert.True((bool)Get(layout, "IgnoreStatusAlerts"));
+					Assert.NotNull(server.WaitForReceived(m => m.Contains("A='SensorErrorsEnabled' L='No'"), 3000));
 				}
+				Assert.False((bool)Get(layout, "IgnoreStatusAlerts"));
 				host.Stop();
 			}
 		}
@@ -240,14 +296,11 @@ namespace AssemblyCSharp.Tests
 				string init = server.WaitForReceived(m => m.Contains("A='AdvancedGraphingSessionReview' G='Init'"), 3000);
 				Assert.NotNull(init);
 
-				// The test plays the server's playback control: it begins the review of the file and reports position and state.
+				// The server's playback control begins the review of the recorded file, paused at its start; the client reports the session's end.
 				string file = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
 				Assert.Contains(Path.GetFileName(file), init);
-				server.Send("<c A='AdvancedGraphingSessionReview' G='Begin' J='" + file + "' />");
-				server.Send("<c A='AdvancedGraphingSessionReview' G='SetCurrentTime' H='1500' />");
-				server.Send("<c A='AdvancedGraphingSessionReview' G='Pause' />");
-				server.Send("<c A='AdvancedGraphingSessionReview' G='SetPauseRequestCount' />");
 				WaitFor(host, "\"choose graphs\"");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SetEndTime' H='"), 3000));
 				host.Send("wait 1s");
 				var layout = Layout(host);
 				Assert.NotNull(Get(layout, "sessionPlaybackDataProvider"));
@@ -299,8 +352,7 @@ namespace AssemblyCSharp.Tests
 				Assert.Contains("\"Save Graph Layout\"", Screen(host, "wait 1"));
 				host.Send("click \"Save Graph Layout\"", "wait 5");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SaveGraphingScreenLayout'"), 3000));
-				// The server broadcasts the save to every graphing window; this one stores its page as the user's layout.
-				server.Send("<c G='SaveUserPreferredLayout' />");
+				// The server has the save done by every graphing window; this one stores its page as the user's layout.
 				host.Send("wait 10");
 				string prefName = (string)host.Static("GraphTrainingLayout", "UserPreferredGraphLayoutPrefName");
 				Assert.Equal("PagePacer", Call(host.Type("UnityEngine.PlayerPrefs"), "GetString", prefName));
@@ -370,6 +422,19 @@ namespace AssemblyCSharp.Tests
 				host.Send("click \"Show Next Time\"", "wait 10");
 				Assert.True((bool)Get(Layout(host), "CalibrationScreenMode"));
 				Assert.Equal("GraphTrainingPageSkinConductance", Get(Layout(host), "currentPageObject").GetType().Name);
+
+				// The levels typed into their cells reach the device (the server), which then reports the percent to target from them.
+				var lines = Screen(host, "wait 2").Split('\n');
+				Func<string, string> above = label => lines[Array.FindIndex(lines, l => l.EndsWith("\"" + label + "\"")) - 1];
+				Func<string, string> cell = label => "click " + string.Join(" ", above(label).Split(' ').Skip(1).Take(2).Select(v => int.Parse(v) + 10));
+				host.Send(cell("Starting SCL, uSiemens"), "key Home", "type \"7\"", "key Delete", "wait 2");
+				host.Send(cell("Target SCL, uSiemens"), "key Home", "type \"3\"", "key Delete", "wait 2");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c G='SetStartingLevelManual' A='SCL' L='7'"), 3000));
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c G='SetTargetLevelManual' A='SCL' L='3'"), 3000));
+				lines = Screen(host, "wait 1s").Split('\n');
+				Func<string, float> number = label => float.Parse(above(label).Split('"')[1], System.Globalization.CultureInfo.InvariantCulture);
+				Assert.Equal("7.000", above("Starting SCL, uSiemens").Split('"')[1]);
+				Assert.InRange(number("SCL % To Target, %"), (7 - number("Current SCL, uSiemens")) / 4 * 100 - 10, (7 - number("Current SCL, uSiemens")) / 4 * 100 + 10);
 				host.Send("click \"continue to training\"", "wait 5");
 				Assert.True(continued);
 				host.Stop();

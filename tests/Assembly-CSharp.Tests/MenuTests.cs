@@ -413,6 +413,223 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		[Fact]
+		public void UserSearchBehindTheClinicalGateFiltersTheListAndItsClearButtonRestoresIt()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				string list = Step(host, "wait 4s", "screen");
+				Assert.DoesNotContain("textfield", list);
+
+				// Behind the licence gate: the search box is for the clinical version only.
+				SetClinical(host);
+				var field = System.Text.RegularExpressions.Regex.Match(Step(host, "click \"new user\"", "wait 5", "click \"cancel\"", "wait 5", "screen"), "textfield (\\S+) (\\S+)");
+				Assert.True(field.Success);
+				string found = Step(host, "click " + (float.Parse(field.Groups[1].Value) + 5) + " " + (float.Parse(field.Groups[2].Value) + 5), "wait 2", "type \"BO\"", "wait 5", "screen");
+				Assert.Contains("\"Bob\"", found);
+				Assert.DoesNotContain("\"Alice\"", found);
+				var clear = System.Text.RegularExpressions.Regex.Match(found, "button (\\S+) (\\S+) \\S+ \\S+ \"\"");
+				Assert.Contains("\"Alice\"", Step(host, "click " + (float.Parse(clear.Groups[1].Value) + 5) + " " + (float.Parse(clear.Groups[2].Value) + 5), "wait 5", "screen"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void PioneerControlPanelAsksForItsActivationAndBehindTheGateSetsTheIgnoredSeconds()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				SetClinical(host);
+				host.Send("click \"control panels\"", "wait 10", "click \"Pioneer Control Panel\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("V='AlivePioneer'") && m.Contains("L='0'"), 3000));
+				Assert.DoesNotContain("\"Pioneer Control Panel\"", Step(host, "wait 10", "screen"));
+
+				// Behind the licence gate: the Pioneer flag is set in the program's own state; its welcome box is closed first.
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Pioneer Control Panel\"", "wait 10");
+				// A list opens while the pointer is over its button: the pointer first leaves them all.
+				string list = Step(host, "click 748 700", "wait 5", "click \"Ignore First 30 Seconds of Session: Off\"", "wait 10", "screen");
+				Assert.Contains("\"Pioneer Control Panel\"", list);
+				Assert.Contains("\"Set Custom Breath Pacer (Currently Off)\"", list);
+				Assert.Contains("\"Ignore First 30 Seconds of Session: On\"", Step(host, "click \"On\"", "wait 10", "screen"));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SetNumFirstSecondsOfSessionToIgnore' L=30"), 2000));
+				host.Stop();
+			}
+		}
+
+		/// <summary>The server stand-in with a GP8 amplifier as its device.</summary>
+		static BiofeedbackServerStandIn.BiofeedbackServer StartGp8Server()
+		{
+			return StartServer(c => c.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "GP8"));
+		}
+
+		/// <summary>
+		/// Picks 50 Hz and signs Alice in with a GP8. The main menu sets the second user's heart-rate source, on which
+		/// the server sends its classes again (all refused): HRV is set active again behind its gate once they are in.
+		/// </summary>
+		static ProgramHost SignInAliceWithGp8(BiofeedbackServerStandIn.BiofeedbackServer server)
+		{
+			var host = new ProgramHost();
+			host.Start();
+			host.Send("wait 4s");
+			ActivateFeedbackClass(host, "HRV");
+			host.Send("click \"50hz\"", "wait 10", "click \"Alice\"", "wait 1s");
+			Assert.NotNull(server.WaitForReceived(m => m.Contains("A='HRSourceUser2'"), 3000));
+			host.Send("wait 1s");
+			ActivateFeedbackClass(host, "HRV");
+			host.Send("wait 2s", "click \"Show Next Time\"", "wait 5");
+			return host;
+		}
+
+		[Fact]
+		public void Gp8AmpControlPanelSetsTheRespirationBeltBehindTheClinicalGate()
+		{
+			using (var server = StartGp8Server())
+			{
+				var host = SignInAliceWithGp8(server);
+				Assert.DoesNotContain("GP8 Amp Control Panel", Step(host, "click \"control panels\"", "wait 10", "screen"));
+
+				// Behind the licence gate: the clinical version is set in the program's own state.
+				SetClinical(host);
+				host.Send("click \"Close\"", "wait 5", "click \"control panels\"", "wait 10", "click \"GP8 Amp Control Panel\"", "wait 10");
+				// A list opens while the pointer is over its button: the pointer first leaves them all.
+				Assert.Contains("\"No Belts\"", Step(host, "click 10 500", "wait 5", "click \"Respiration Belt: Automatically Detect\"", "wait 10", "screen"));
+				Assert.Contains("\"Respiration Belt: No Belts\"", Step(host, "click \"No Belts\"", "wait 10", "screen"));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SetDeviceConfigurationOption' A='RespirationBeltDetection' L='None' C='GP8'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void HeartRateSourceDropdownSendsTheGp8SourceAndTheMenuWaitsForTheClassesAgain()
+		{
+			using (var server = StartGp8Server())
+			{
+				var host = SignInAliceWithGp8(server);
+				Assert.Contains("\"User 2: None\"", Step(host, "screen"));
+				Assert.Contains("\"ECG - GP8 Electrodes\"", Step(host, "click \"Heart Rate Source: \"", "wait 5", "screen"));
+				var next = From(server);
+				host.Send("click \"ECG - GP8 Electrodes\"", "wait 10");
+				Assert.NotNull(next(m => m.Contains("G='SetDeviceConfigurationOption' A='HRSource' L='GP8ECG' C='GP8'")));
+				// The classes come again, refused as ever: the rebuilt menu waits behind the licence gate.
+				Assert.Contains("\"loading, please wait...\"", Step(host, "wait 1s", "screen"));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void BioSignalsControlPanelOpensBehindTheClinicalGateForABioSignalsOne()
+		{
+			using (var server = StartServer(c => c.Elements("Q").First(q => (string)q.Attribute("A") == "E").Add(
+				new XElement("a", new XAttribute("C", "BioSignals"), new XAttribute("D", "BioSignals One"), new XAttribute("E", "USB1"), new XAttribute("FWVersion", "2")))))
+			{
+				var host = SignInAlice();
+				Assert.DoesNotContain("BioSignals Control Panel", Step(host, "click \"control panels\"", "wait 10", "screen"));
+
+				// Behind the licence gate: the clinical version is set in the program's own state.
+				SetClinical(host);
+				string panel = Step(host, "click \"Close\"", "wait 5", "click \"control panels\"", "wait 10", "click \"BioSignals Control Panel\"", "wait 10", "screen");
+				Assert.Contains("window 817 422 286 237 \"BioSignals Control Panel\"", panel);
+				Assert.Contains("\"Bluetooth Signal Strength\"", panel);
+				host.Stop();
+			}
+		}
+
+		/// <summary>The server stand-in with the given items added to a category (as a server offering them would list them).</summary>
+		static BiofeedbackServerStandIn.BiofeedbackServer StartServerWithItems(string category, params string[] items)
+		{
+			return StartServer(c => Category(c, category).Add(items.Select(n =>
+				new XElement("a", new XAttribute("A", "s"), new XAttribute("X", n), new XAttribute("E", n), new XAttribute("M", category), new XAttribute("Q", "Games"), new XAttribute("R", n)))));
+		}
+
+		/// <summary>Starts the ZALRIRA edition (its user signs in by itself) with HRV set active behind its gate, and opens one of its menu's pages.</summary>
+		static ProgramHost OpenZalriraPage(string page)
+		{
+			var host = new ProgramHost();
+			host.Start("ZALRIRA");
+			ActivateFeedbackClassWhenListed(host, "HRV");
+			host.Send("wait 5s", "click \"" + page + "\"", "wait 10");
+			Assert.Equal(page, CurrentPage(host));
+			return host;
+		}
+
+		[Fact]
+		public void ZalriraResiliencePageLaunchesItsExercisesThroughTheServer()
+		{
+			using (var server = StartServerWithItems("MiniGames", "NightFlight", "DreamHouse", "FourSeasons"))
+			{
+				var host = OpenZalriraPage("Resilience");
+				string page = Step(host, "screen");
+				Assert.Contains("\"Select an Environment to Discover\"", page);
+				Assert.Contains("\"DreamHouse\"", page);
+				host.Send("click \"FourSeasons\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("X='FourSeasons'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ZalriraPerformPageLaunchesDualDriveThroughTheServer()
+		{
+			using (var server = StartServerWithItems("Games", "DualDriveAuto", "DualDriveManual"))
+			{
+				var host = OpenZalriraPage("Perform");
+				Assert.Contains("\"Play DualDriveAuto\"", Step(host, "screen"));
+				host.Send("click \"Play DualDriveManual\"", "wait 1s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("X='DualDriveManual'"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void CustomWorkshopFromTheMainMenuOpensItsSettingsAndStartsBehindThePioneerGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				Assert.DoesNotContain("\"Custom Workshops\"", Step(host, "click \"Alive Workshops\"", "wait 20", "screen"));
+
+				// Behind the licence gate: the Pioneer flag is set in the program's own state; the menu is built again at the next sign-in.
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				host.Send("click \"Alive Workshops\"", "wait 5", "click \"change user\"", "wait 10", "click \"Alice\"", "wait 5s", "click \"OK\"", "wait 10", "click \"Show Next Time\"", "wait 10");
+				Assert.Contains("\"Quiet Breathing\"", Step(host, "click \"Alive Workshops\"", "wait 20", "click \"Custom Workshops\"", "wait 20", "screen"));
+
+				// The entry launches through the server; its settings page lists the workshop's sections until Start.
+				string settings = Step(host, "click \"Quiet Breathing\"", "wait 3s", "screen");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' W='CustomWorkshops' X='Quiet Breathing'"), 2000));
+				Assert.Equal("Coach", CurrentSection(host));
+				Assert.Contains("\"Follow the pacer\"", settings);
+				Assert.Contains("\"Sit comfortably and let your shoulders drop.\"", Step(host, "click \"Start\"", "wait 3s", "screen"));
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("<CustomWorkshopAdvance"), 2000));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void FeedbackSelectorNeedsTwoActiveClassesAndSendsTheChosenOne()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				Assert.DoesNotContain("\"Heart Rhythm Smoothness\"", Step(host, "screen"));
+
+				// Behind the licence gate: a second class is set active in the program's own state; the menu is built again on return.
+				ActivateFeedbackClass(host, "SCL");
+				host.Send("click \"progress review\"", "wait 10", "click \"main menu\"", "wait 2s", "click \"Show Next Time\"", "wait 5");
+				Assert.Contains("\"Skin Conductance\"", Step(host, "click \"Heart Rhythm Smoothness\"", "wait 10", "screen"));
+				var next = From(server);
+				string changed = Step(host, "click \"Skin Conductance\"", "wait 2s", "screen");
+				Assert.NotNull(next(m => m.StartsWith("<h O='SCL' PrimaryFeedbackChannel='0'")));
+				Assert.Contains("You have changed Alive's primary feedback.", changed);
+				host.Stop();
+			}
+		}
+
 		// ------------------------------------------------------------ rules
 
 		[Fact]

@@ -203,6 +203,180 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		/// <summary>Opaque pixels of a PlotGraph's plot texture: what its lines have drawn.</summary>
+		static int PlottedPixels(object plot)
+		{
+			var texture = plot.GetType().GetField("plotTexture", All).GetValue(plot);
+			if (texture == null)
+				return 0;
+			var pixels = (Array)texture.GetType().GetMethod("GetPixels32", Type.EmptyTypes).Invoke(texture, null);
+			var alpha = pixels.GetType().GetElementType().GetField("a");
+			return pixels.Cast<object>().Count(p => (byte)alpha.GetValue(p) > 0);
+		}
+
+		static object CurrentPage(ProgramHost host)
+		{
+			var nav = host.Static("MainMenuNav", "instance");
+			return nav.GetType().GetField("currentPageObject", All).GetValue(nav);
+		}
+
+		/// <summary>Signs in as Alice and records a 6-second session with a comment starting a sub-session at about 2 and 4 seconds.</summary>
+		static void SignInAndRecordWithSubSessions(ProgramHost host)
+		{
+			SignInAndRecord(host);
+			var sv = host.Static("SVClient", "instance");
+			Call(host, sv, null, "SVSetSessionType", "GraphTraining", "GraphTraining");
+			Call(host, sv, null, "SVSessionStart");
+			host.Send("wait 2s");
+			Call(host, sv, null, "SVSessionComment", "breathing", true);
+			host.Send("wait 2s");
+			Call(host, sv, null, "SVSessionComment", "calm", true);
+			host.Send("wait 2s");
+			Call(host, sv, null, "SVSessionStop");
+			host.Send("wait 1s");
+		}
+
+		const string OpenDetailedView = "click \"Detailed View\"";
+
+		[Fact]
+		public void SummaryPlotDrawsTheSmoothnessLineOnlyBehindTheFeedbackLicenceGate()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 3);
+				string output = host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "screen");
+				Assert.Contains("label 737 133 101 16 \"Session Review\"", LastScreen(output));
+				// Drawn from the first frame on, before the graph could lay out, without an exception.
+				Assert.DoesNotContain("at PlotGraph.", output);
+				var plot = CurrentPage(host).GetType().GetField("plotGraph", All).GetValue(CurrentPage(host));
+				var lines = (System.Collections.IList)plot.GetType().GetField("lines", All).GetValue(plot);
+
+				// No active feedback class: its measurement is not named, so no line, though the XML holds it.
+				Assert.Empty(lines);
+				Assert.Equal(0, PlottedPixels(plot));
+				string file = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
+				Assert.NotNull(System.Xml.Linq.XElement.Load(file).Element("Data").Element("WDHRVLFP"));
+
+				// Behind the gate (the HRV class registered in the program's own state) the page plots the class's
+				// primary measurement, WDHRVLFP, from the same session.
+				var client = host.Static("SVClient", "instance");
+				var hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
+				var status = hrv.GetType().GetField("ProductStatus");
+				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.Send("click \"back\"", "wait 2s", "click 869 400", "wait 3s");
+				plot = CurrentPage(host).GetType().GetField("plotGraph", All).GetValue(CurrentPage(host));
+				lines = (System.Collections.IList)plot.GetType().GetField("lines", All).GetValue(plot);
+				var line = Assert.Single(lines);
+				var measurement = line.GetType().GetField("SessionMeasurement").GetValue(line);
+				Assert.Equal("WDHRVLFP", measurement.GetType().GetField("ID").GetValue(measurement));
+				Assert.True(PlottedPixels(plot) > 100);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void MarkedSectionsGetTheServersSubSessionStatisticsAndLegendsItsTrends()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecordWithSubSessions(host);
+				SetFlag(host, "isClinicalVersion");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				SetFlag(host, "isPioneerVersion");
+				string lineGraphs = LastScreen(host.Send("wait 4s", "screen"));
+				string path = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
+				string file = Path.GetFileName(path);
+				Assert.NotNull(server.WaitForReceived(m => m == "<d F='v' J='" + file + "' E='' L='' />", 1000));
+
+				// The legend reads the session's smoothness trends: average, extremes, first and last 15 seconds.
+				var session = System.Xml.Linq.XElement.Load(path);
+				Func<string, double[]> list = e => e.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+				double[] times = list(session.Element("TimeStamps").Attribute("List").Value);
+				double[] smoothness = list(session.Element("Data").Element("WDHRVLFP").Element("RawData").Attribute("List").Value);
+				Func<double, string> percent = v => Math.Round(v * 100).ToString() + "%";
+				Assert.Contains("\"Average " + percent(smoothness.Average()) + "\\nMax " + percent(smoothness.Max()) + "\\nMin " + percent(smoothness.Min()) + "\\nSession Start " + percent(smoothness.Average()), lineGraphs.Replace("\r", ""));
+
+				// One bar per marked section, from its marker to the next one or the session's end.
+				string sections = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"marked section bar graphs\"", "wait 2s", "screen"));
+				var marks = session.Element("Subsessions").Elements().Select(a => double.Parse(a.Attribute("StartTime").Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+				Func<double, double, string> average = (from, to) => Math.Round(smoothness.Where((v, i) => times[i] >= from && times[i] < to).Average() * 100).ToString();
+				Assert.Contains("label 483 479 608 32 \"breathing\\n2s\"", sections);
+				Assert.Contains("label 483 124 608 352 \"" + average(marks[0], marks[1]) + "\"", sections);
+				Assert.Contains("label 1095 124 608 352 \"" + average(marks[1], times.Last() + 1) + "\"", sections);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void MinuteBarViewsAndMultiLineReviewDrawTheRecordedSessionWhichHasNoAudio()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 6);
+				SetFlag(host, "isClinicalVersion");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s");
+				// The bar views, multi-line review and session audio are the pioneer edition's (set before the page loads).
+				SetFlag(host, "isPioneerVersion");
+				string output = host.Send(OpenDetailedView, "wait 4s");
+				// The page looks for the session's microphone recording beside it; none was recorded, so it opens without.
+				string path = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
+				Assert.Contains("Path to audio: " + Path.ChangeExtension(path, ".ogg"), output);
+				Assert.Contains("Cannot load audio", output);
+
+				// A 6-second session is one bar in either view, the average of its samples; the axis spans 1 or 2 minutes.
+				var session = System.Xml.Linq.XElement.Load(path).Element("Data");
+				Func<string, double> average = id => session.Element(id).Element("RawData").Attribute("List").Value.Split(',').Average(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+				string smoothness = "label 483 124 1219 364 \"" + Math.Round(average("WDHRVLFP") * 100) + "\"";
+				string heartRate = "label 490 600 1212 364 \"" + Math.Round(average("WDHRA")) + "\"";
+				string oneMinute = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"1-minute bar graphs\"", "wait 2s", "screen"));
+				Assert.Contains(smoothness, oneMinute);
+				Assert.Contains(heartRate, oneMinute);
+				Assert.Contains("\"0:55\"", oneMinute);
+				string twoMinutes = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"2-minute bar graphs\"", "wait 2s", "screen"));
+				Assert.Contains(smoothness, twoMinutes);
+				Assert.Contains("\"1:50\"", twoMinutes);
+
+				// Multi-line review: the graphs ticked are drawn as lines over the session.
+				string dialog = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"line graphs\"", "wait 2s", "click \"multi-line review\"", "wait 2s", "screen"));
+				Assert.Contains("\"Select Graphs\"", dialog);
+				host.Send("click \"Smoothness\"", "click \"Heart Rate\"", "click \"Review\"", "wait 3s");
+				var view = CurrentPage(host).GetType().GetField("currentView", All).GetValue(CurrentPage(host));
+				Assert.Equal("DetailedSingleSessionMultilineReview", view.GetType().Name);
+				var graphs = ((Array)view.GetType().GetField("plotGraph", All).GetValue(view)).Cast<object>()
+					.Select(g => g.GetType().GetField("impl").GetValue(g)).Where(g => g != null).ToList();
+				Assert.Equal(new[] { 1, 1 }, graphs.Select(g => ((System.Collections.IList)g.GetType().GetField("lines", All).GetValue(g)).Count));
+				Assert.All(graphs, g => Assert.True(PlottedPixels(g) > 100));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void CsvExportOfTheProgressReviewIsClinicalAndTellsWhereTheServerWroteIt()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 2);
+				Assert.DoesNotContain("Export Progress Review", LastScreen(host.Send("click \"control panels\"", "wait 10", "click \"Clinical Control Panel\"", "wait 10", "screen")));
+
+				SetFlag(host, "isClinicalVersion");
+				host.Send("click \"control panels\"", "wait 10", "click \"Clinical Control Panel\"", "wait 10", "click \"Export Progress Review to Excel CSV\"", "wait 2s");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='ExportMultisession'"), 1000));
+				string csv = Path.Combine(server.DataFolder, "exports", "Alice sessions.csv");
+				string[] rows = File.ReadAllLines(csv);
+				Assert.StartsWith("Date,SessionType,SessionSubType,Duration,", rows[0]);
+				Assert.Matches("^[0-9-]+ [0-9:]+,GraphTraining,GraphTraining,2,", rows[1]);
+				string box = LastScreen(host.Send("wait 10", "screen"));
+				Assert.Contains("\"Multisession\"", box);
+				// The folder is named from the server's data folder on.
+				Assert.Contains("\"A Alice sessions.csv file has been exported to your " + Path.Combine(Path.GetFileName(server.DataFolder), "exports") + " folder.", box);
+				host.Stop();
+			}
+		}
+
 		// ---------------------------------------------------------------- rules the jobs rest on
 
 		[Fact]

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace AssemblyCSharp.Tests
+{
+	/// <summary>Suggestions the server stand-in sends on its own during a lesson, run from the program's start.</summary>
+	public class CoachSuggestionTests
+	{
+		[Fact]
+		public void LessonBreathingBehindASpedUpPacerBringsTheServersBreatheFasterBoxAndItsAnswer()
+		{
+			var slog = new StringWriter();
+			using (var server = ProgramHost.StartServer(TextWriter.Synchronized(slog)))
+			{
+				// An assessment lesson that steps the pacer between 4 and 20 breaths a minute every two seconds.
+				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Pace.xml"), "<Workshop><CustomWorkshopPage><Name>Pace</Name>"
+					+ "<Scene>Paced Breathing</Scene><BreathRate><BPM>4</BPM><BPM>20</BPM><BPM>4</BPM><BPM>20</BPM></BreathRate><Timer>8</Timer></CustomWorkshopPage></Workshop>");
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 3s");
+				// Behind the licence gates (shown holding in CoachTests): HRV active, the workshop opened as its section command does.
+				object client = host.Static("SVClient", "instance");
+				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
+				FieldInfo status = hrv.GetType().GetField("ProductStatus");
+				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.Send("click \"Alice\"", "wait 2s");
+				object workshops = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops")).GetProperty("Instance").GetValue(null);
+				Assert.True((bool)workshops.GetType().GetMethod("OpenSection").Invoke(workshops, new object[] { "Custom Workshop - Pace" }));
+				host.Send("wait 3s", "click 1828 1050");
+				string screen = null;
+				for (int i = 0; i < 10 && (screen == null || !screen.Contains("Breathe a little faster")); i++)
+					screen = host.Send("wait 1s", "screen");
+				host.Send("click \"OK\"", "wait 1s");
+				host.Stop();
+				File.WriteAllText("/tmp/sugg-server.log", slog.ToString()); File.WriteAllText("/tmp/sugg-client.log", host.Output.ToString());
+				Assert.Contains("Breathe a little faster, with the pacer.", screen);
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SuggestionTextResponse'") && m.Contains("L='3'"), 3000));
+			}
+		}
+	}
+}

@@ -819,6 +819,12 @@ namespace BiofeedbackServerStandIn
                     users.Save(user);
                     NotifyProgress(user, before);
                     break;
+                case "EnterSubscriptionScope":
+                case "LeaveSubscriptionScope":
+                    // No subscription is held: inside a scope its feature is reported unlicensed (the client's licence alert), outside it no longer.
+                    Send(new XElement("b", new XAttribute("B", cmd[0] == 'E' ? "-1" : "1"), new XAttribute("M", e.A("M") ?? ""), new XAttribute("D", cmd[0] == 'E' ? "Not subscribed" : "")));
+                    Log("  (" + (cmd[0] == 'E' ? "refused" : "left") + ": subscription '" + e.A("M") + "' is not held at the stand-in)");
+                    break;
                 case "SaveGraphingScreenLayout":
                 case "RestoreGraphingScreenLayout":
                     // Every graphing window (here: the one client) saves or restores its own page as the user's layout.
@@ -1265,7 +1271,7 @@ namespace BiofeedbackServerStandIn
                 replies = new[] { new XElement("c", new XAttribute("A", "AdvancedGraphingSessionReview"), new XAttribute("G", "End")) };
             }
             else if (review != null && e.Name.LocalName != "c")
-                replies = review.PauseRequest(e.Name.LocalName == "q2" ? e.A("A") : (e.A("A") ?? "").Replace("Resume", ""), e.Name.LocalName == "q2" ? 1 : -1);
+                replies = review.PauseRequest(e.Name.LocalName == "q2" ? e.A("A") : (e.A("A") ?? "").Replace("Resume", ""), e.Name.LocalName == "q2" ? 1 : e.A("Detached") == "yes" ? 0 : -1); // a detached request stays
             else if (review != null)
                 replies = review.Command(cmd, e.A("H"));
             if (replies == null)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -12,12 +11,11 @@ namespace AssemblyCSharp.Tests
 		[Fact]
 		public void LessonBreathingBehindASpedUpPacerBringsTheServersBreatheFasterBoxAndItsAnswer()
 		{
-			var slog = new StringWriter();
-			using (var server = ProgramHost.StartServer(TextWriter.Synchronized(slog)))
+			using (var server = ProgramHost.StartServer())
 			{
-				// An assessment lesson that steps the pacer between 4 and 20 breaths a minute every two seconds.
+				// An assessment lesson that steps the pacer from 4 to 20 breaths a minute after two seconds.
 				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Pace.xml"), "<Workshop><CustomWorkshopPage><Name>Pace</Name>"
-					+ "<Scene>Paced Breathing</Scene><BreathRate><BPM>4</BPM><BPM>20</BPM><BPM>4</BPM><BPM>20</BPM></BreathRate><Timer>8</Timer></CustomWorkshopPage></Workshop>");
+					+ "<Scene>Paced Breathing</Scene><BreathRate><BPM>4</BPM><BPM>20</BPM></BreathRate><Timer>4</Timer></CustomWorkshopPage></Workshop>");
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 3s");
@@ -35,7 +33,6 @@ namespace AssemblyCSharp.Tests
 					screen = host.Send("wait 1s", "screen");
 				host.Send("click \"OK\"", "wait 1s");
 				host.Stop();
-				File.WriteAllText("/tmp/sugg-server.log", slog.ToString()); File.WriteAllText("/tmp/sugg-client.log", host.Output.ToString());
 				Assert.Contains("Breathe a little faster, with the pacer.", screen);
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SuggestionTextResponse'") && m.Contains("L='3'"), 3000));
 			}

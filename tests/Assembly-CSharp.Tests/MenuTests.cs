@@ -524,7 +524,7 @@ namespace AssemblyCSharp.Tests
 		[Fact]
 		public void BioSignalsControlPanelOpensBehindTheClinicalGateForABioSignalsOne()
 		{
-			using (var server = StartServer(c => c.Elements("Q").First(q => (string)q.Attribute("A") == "E").Add(
+			using (var server = StartServer(c => c.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").ReplaceWith(
 				new XElement("a", new XAttribute("C", "BioSignals"), new XAttribute("D", "BioSignals One"), new XAttribute("E", "USB1"), new XAttribute("FWVersion", "2")))))
 			{
 				var host = SignInAlice();

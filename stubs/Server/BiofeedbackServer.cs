@@ -342,7 +342,11 @@ namespace BiofeedbackServerStandIn
                 case "ConfirmShutdown": Send("<ShutdownConfirmed />"); break;
                 case "CustomWorkshopAdvance": WorkshopPage(workshopIndex + 1); break;
                 case "CustomWorkshopJumpToPage": WorkshopJump(e); break;
-                case "CustomWorkshopComplete": workshopPages = null; break;
+                case "CustomWorkshopComplete":
+                    if (workshopPages != null && workshopIndex >= 0 && recording != null)
+                        SessionStop(false); // leaving a started workshop ends its session
+                    workshopPages = null;
+                    break;
                 case "CustomWorkshopPage": WorkshopPageMessage(e); break;
                 case "CustomWorkshopCustomSettings": WorkshopSettings(e, false); break;
                 case "CustomWorkshopCustomSettingsDelete": WorkshopSettings(e, true); break;
@@ -1067,6 +1071,16 @@ namespace BiofeedbackServerStandIn
                 NotAnswered("no workshop is open");
                 return;
             }
+            // The workshop's session (the SessionId its pages carry) is recorded from its first page, under its
+            // category item, to its stop page.
+            bool inside = index >= 0 && index < workshopPages.Length;
+            if (workshopIndex < 0 && inside)
+            {
+                lastProgram = new KeyValuePair<string, string>("CustomWorkshops", workshopKey.Substring("CustomWorkshops-".Length));
+                SessionStart(new XElement("o", new XAttribute("Q", "Custom Workshops"), new XAttribute("R", lastProgram.Value)));
+            }
+            else if (workshopIndex >= 0 && !inside && recording != null)
+                SessionStop(false);
             workshopIndex = index;
             if (index < 0 || index >= workshopPages.Length)
             {

@@ -90,6 +90,7 @@ namespace BiofeedbackServerStandIn
                 m.Add(Trends(r.Times, kv.Value));
                 data.Add(m);
             }
+            data.Add(HeartRateAnalysis(r));
             var session = new XElement("s",
                 new XAttribute("Description", (r.SessionSubType.Length > 0 ? r.SessionSubType : r.SessionType)),
                 new XAttribute("UserName", r.User ?? ""),
@@ -235,6 +236,97 @@ namespace BiofeedbackServerStandIn
         }
 
         /// <summary>
+        /// The heart rate analysis (spectral measurement HRFFT) of the beat-to-beat intervals the pulse gave: over the
+        /// session, per one and two minutes and per sub-session. Null with fewer than three beats.
+        /// </summary>
+        static XElement HeartRateAnalysis(Recording r)
+        {
+            if (!r.Markers.TryGetValue("WDBVP", out var beats) || beats.Count < 3)
+                return null;
+            double end = Math.Round(r.ActiveTime); // the session's Duration
+            var nn = beats.Select(b => new KeyValuePair<double, double>(b.Key, 60 / Math.Max(1, b.Value))).ToList();
+            var whole = HeartRateTrends(nn, 0, end, out var spectrum);
+            var segments = new XElement("Segments");
+            Action<string, string, double, double> segment = (type, name, from, to) =>
+            {
+                var trends = HeartRateTrends(nn, from, to, out _);
+                if (trends != null)
+                    segments.Add(new XElement("a", new XAttribute("Name", name), new XAttribute("StartTime", Num.F(from)), new XAttribute("EndTime", Num.F(to)), new XAttribute("Type", type), trends));
+            };
+            for (double t = 0; t < end; t += 60)
+                segment("OneMinuteSegment", "", t, t + 60);
+            for (double t = 0; t < end; t += 120)
+                segment("TwoMinuteSegment", "", t, t + 120);
+            for (int i = 0; i < r.SubSessions.Count; i++)
+                segment("SegmentPerMarker", r.SubSessions[i].Value, r.SubSessions[i].Key, i + 1 < r.SubSessions.Count ? r.SubSessions[i + 1].Key : end);
+            return new XElement("HRFFT", new XAttribute("Name", "Heart Rate Analysis"), new XAttribute("IsSpectral", "1"),
+                new XElement("RawData", new XAttribute("List", string.Join(",", spectrum.SelectMany(b => new[] { Num.F(b.Key, 4), Num.F(b.Value, 6) }))), new XAttribute("Separator", ",")),
+                whole, segments);
+        }
+
+        /// <summary>
+        /// Time-domain statistics of the NN intervals (seconds) between from and to, and their power spectrum (s²/Hz):
+        /// Welch's method over the intervals resampled at 4 Hz, 64-second windows (or the span, if shorter) overlapping by half, with the
+        /// VLF, LF and HF band powers (ms²); no spectrum under 25 seconds. Null with fewer than two intervals.
+        /// </summary>
+        static XElement HeartRateTrends(List<KeyValuePair<double, double>> nn, double from, double to, out List<KeyValuePair<double, double>> spectrum)
+        {
+            spectrum = new List<KeyValuePair<double, double>>();
+            var v = nn.Where(b => b.Key >= from && b.Key < to).ToList();
+            if (v.Count < 2)
+                return null;
+            var x = v.Select(b => b.Value).ToList();
+            double mean = x.Average();
+            var diffs = x.Zip(x.Skip(1), (a, b) => b - a).ToList();
+            var trends = new XElement("Trends");
+            Action<string, string, double> add = (id, name, value) => trends.Add(new XElement(id, new XAttribute("Name", name), new XAttribute("Value", Num.F(value, 6))));
+            add("AVNN", "AVNN", mean);
+            add("SDNN", "SDNN", Math.Sqrt(x.Average(a => (a - mean) * (a - mean))));
+            add("rMSSD", "rMSSD", Math.Sqrt(diffs.Average(d => d * d)));
+            add("NN50", "NN50", diffs.Count(d => Math.Abs(d) > 0.05));
+            add("pNN50", "pNN50", diffs.Count(d => Math.Abs(d) > 0.05) / (double)diffs.Count);
+
+            const double rate = 4;
+            int n = (int)(Math.Min(64, to - from) * rate);
+            var samples = new List<double>();
+            for (double t = v[0].Key; t <= v[v.Count - 1].Key; t += 1 / rate)
+            {
+                int j = v.FindLastIndex(b => b.Key <= t);
+                double next = j + 1 < v.Count ? v[j + 1].Key : v[j].Key;
+                samples.Add((next > v[j].Key ? v[j].Value + (v[j + 1].Value - v[j].Value) * (t - v[j].Key) / (next - v[j].Key) : v[j].Value) - mean);
+            }
+            n = Math.Min(n, samples.Count);
+            if (n < 25 * rate)
+                return trends; // shorter than a period of the LF band's lowest frequency (0.04 Hz): no spectrum
+            var window = Enumerable.Range(0, n).Select(i => 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (n - 1))).ToArray();
+            double scale = rate * window.Sum(w => w * w);
+            var power = new double[n / 2 + 1];
+            int windows = 0;
+            for (int start = 0; start + n <= samples.Count; start += Math.Max(1, n / 2), windows++)
+                for (int k = 1; k <= n / 2; k++)
+                {
+                    double re = 0, im = 0;
+                    for (int i = 0; i < n; i++)
+                    {
+                        re += samples[start + i] * window[i] * Math.Cos(2 * Math.PI * k * i / n);
+                        im -= samples[start + i] * window[i] * Math.Sin(2 * Math.PI * k * i / n);
+                    }
+                    power[k] += 2 * (re * re + im * im) / scale;
+                }
+            double df = rate / n;
+            Func<double, double, double> band = (low, high) => Enumerable.Range(1, n / 2).Where(k => k * df >= low && k * df < high).Sum(k => power[k] / windows * df) * 1e6;
+            for (int k = 1; k <= n / 2 && k * df <= 0.5; k++)
+                spectrum.Add(new KeyValuePair<double, double>(k * df, power[k] / windows));
+            add("TOTPWR", "Total Power", band(0, 0.4));
+            add("VLF", "VLF", band(0.0033, 0.04));
+            add("LF", "LF", band(0.04, 0.15));
+            add("HF", "HF", band(0.15, 0.4));
+            add("WINDOWSIZE", "Window Size", n / rate);
+            add("WINDOWOVERLAP", "Window Overlap", n / rate / 2);
+            return trends;
+        }
+
+        /// <summary>
         /// The sub-session review of a saved session (request F='v'): per sub-session (the session from
         /// each of its sub-session markers to the next, or to its end) and measurement (all, or L), the
         /// average, extremes, start, end and change of the samples. T "start;count" limits the sub-sessions.
@@ -262,7 +354,7 @@ namespace BiofeedbackServerStandIn
                     new XAttribute("StartTime", Num.F(from)), new XAttribute("EndTime", Num.F(to)), new XAttribute("Index", i));
                 foreach (var m in root.Element("Data").Elements())
                 {
-                    if (!string.IsNullOrEmpty(measurementId) && m.Name.LocalName != measurementId)
+                    if ((!string.IsNullOrEmpty(measurementId) && m.Name.LocalName != measurementId) || m.A("IsSpectral") == "1")
                         continue;
                     double[] v = list(m.Element("RawData"));
                     var inside = v.Where((x, j) => j < times.Length && times[j] >= from && times[j] < to).ToList();

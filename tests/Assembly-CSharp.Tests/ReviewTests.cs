@@ -285,18 +285,15 @@ namespace AssemblyCSharp.Tests
 				SetFlag(host, "isClinicalVersion");
 				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
 				SetFlag(host, "isPioneerVersion");
-				string lineGraphs = LastScreen(host.Send("wait 4s", "screen"));
+				host.Send("wait 4s");
 				string path = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
 				string file = Path.GetFileName(path);
 				Assert.NotNull(server.WaitForReceived(m => m == "<d F='v' J='" + file + "' E='' L='' />", 1000));
 
-				// The legend reads the session's smoothness trends: average, extremes, first and last 15 seconds.
 				var session = System.Xml.Linq.XElement.Load(path);
 				Func<string, double[]> list = e => e.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 				double[] times = list(session.Element("TimeStamps").Attribute("List").Value);
 				double[] smoothness = list(session.Element("Data").Element("WDHRVLFP").Element("RawData").Attribute("List").Value);
-				Func<double, string> percent = v => Math.Round(v * 100).ToString() + "%";
-				Assert.Contains("\"Average " + percent(smoothness.Average()) + "\\nMax " + percent(smoothness.Max()) + "\\nMin " + percent(smoothness.Min()) + "\\nSession Start " + percent(smoothness.Average()), lineGraphs.Replace("\r", ""));
 
 				// One bar per marked section, from its marker to the next one or the session's end.
 				string sections = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"marked section bar graphs\"", "wait 2s", "screen"));
@@ -305,6 +302,9 @@ namespace AssemblyCSharp.Tests
 				Assert.Contains("label 483 479 608 32 \"breathing\\n2s\"", sections);
 				Assert.Contains("label 483 124 608 352 \"" + average(marks[0], marks[1]) + "\"", sections);
 				Assert.Contains("label 1095 124 608 352 \"" + average(marks[1], times.Last() + 1) + "\"", sections);
+				// The legend reads the session's smoothness trends: average, extremes, first and last 15 seconds.
+				Func<double, string> percent = v => Math.Round(v * 100).ToString() + "%";
+				Assert.Contains("\"Average " + percent(smoothness.Average()) + "\\nMax " + percent(smoothness.Max()) + "\\nMin " + percent(smoothness.Min()) + "\\nSession Start " + percent(smoothness.Average()), sections.Replace("\r", ""));
 				host.Stop();
 			}
 		}
@@ -315,32 +315,36 @@ namespace AssemblyCSharp.Tests
 			using (var server = ProgramHost.StartServer())
 			{
 				var host = new ProgramHost();
-				SignInAndRecord(host, 6);
+				SignInAndRecord(host, 3);
 				SetFlag(host, "isClinicalVersion");
 				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s");
 				// The bar views, multi-line review and session audio are the pioneer edition's (set before the page loads).
 				SetFlag(host, "isPioneerVersion");
-				string output = host.Send(OpenDetailedView, "wait 4s");
+				string output = host.Send(OpenDetailedView, "wait 4s", "screen");
 				// The page looks for the session's microphone recording beside it; none was recorded, so it opens without.
 				string path = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
 				Assert.Contains("Path to audio: " + Path.ChangeExtension(path, ".ogg"), output);
 				Assert.Contains("Cannot load audio", output);
 
-				// A 6-second session is one bar in either view, the average of its samples; the axis spans 1 or 2 minutes.
+				// The session's heart rate analysis (its beat-to-beat intervals) heads the line graphs.
 				var session = System.Xml.Linq.XElement.Load(path).Element("Data");
+				double avnn = double.Parse(session.Element("HRFFT").Element("Trends").Element("AVNN").Attribute("Value").Value, System.Globalization.CultureInfo.InvariantCulture);
+				Assert.Contains("label 0 102 354 86 \"Heart Rate Analysis\"", LastScreen(output));
+				Assert.Contains("\"AVNN " + (1000 * avnn).ToString("#0.0") + " ms\\nSDNN ", LastScreen(output));
+
+				// A 3-second session is one bar in either view, the average of its samples; the axis spans 1 or 2 minutes.
 				Func<string, double> average = id => session.Element(id).Element("RawData").Attribute("List").Value.Split(',').Average(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
 				string smoothness = "label 483 124 1219 364 \"" + Math.Round(average("WDHRVLFP") * 100) + "\"";
-				string heartRate = "label 490 600 1212 364 \"" + Math.Round(average("WDHRA")) + "\"";
-				string oneMinute = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"1-minute bar graphs\"", "wait 2s", "screen"));
+				string oneMinute = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"1-minute bar graphs\"", "wait 1s", "screen"));
 				Assert.Contains(smoothness, oneMinute);
-				Assert.Contains(heartRate, oneMinute);
 				Assert.Contains("\"0:55\"", oneMinute);
-				string twoMinutes = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"2-minute bar graphs\"", "wait 2s", "screen"));
+				Assert.Contains("label 0 578 354 86 \"LF/HF Ratio\"", oneMinute);
+				string twoMinutes = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"2-minute bar graphs\"", "wait 1s", "screen"));
 				Assert.Contains(smoothness, twoMinutes);
 				Assert.Contains("\"1:50\"", twoMinutes);
 
 				// Multi-line review: the graphs ticked are drawn as lines over the session.
-				string dialog = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"line graphs\"", "wait 2s", "click \"multi-line review\"", "wait 2s", "screen"));
+				string dialog = LastScreen(host.Send("click \"change graph view\"", "wait 1s", "click \"line graphs\"", "wait 2s", "click \"multi-line review\"", "wait 1s", "screen"));
 				Assert.Contains("\"Select Graphs\"", dialog);
 				host.Send("click \"Smoothness\"", "click \"Heart Rate\"", "click \"Review\"", "wait 3s");
 				var view = CurrentPage(host).GetType().GetField("currentView", All).GetValue(CurrentPage(host));
@@ -349,6 +353,8 @@ namespace AssemblyCSharp.Tests
 					.Select(g => g.GetType().GetField("impl").GetValue(g)).Where(g => g != null).ToList();
 				Assert.Equal(new[] { 1, 1 }, graphs.Select(g => ((System.Collections.IList)g.GetType().GetField("lines", All).GetValue(g)).Count));
 				Assert.All(graphs, g => Assert.True(PlottedPixels(g) > 100));
+				string all = host.Send("wait 1");
+				Assert.DoesNotContain("Exception", all.Substring(all.IndexOf("Open DetailedSingleSession", StringComparison.Ordinal)));
 				host.Stop();
 			}
 		}

@@ -1153,7 +1153,8 @@ namespace BiofeedbackServerStandIn
                 }
                 else
                     recording.UserPaused = false;
-                if (was && !recording.Paused)
+                // Only a typed pause handle's release is echoed; see SessionPause.
+                if (was && !recording.Paused && a.Length > "Resume".Length)
                     Send(new XElement("c", new XAttribute("G", "SessionResume")));
                 return;
             }
@@ -1206,7 +1207,10 @@ namespace BiofeedbackServerStandIn
                 recording.PauseRequests[type] = n + 1;
                 Send(new XElement("c", new XAttribute("A", "Session"), new XAttribute("G", "SetPauseRequestCount"), new XAttribute(type, n + 1)));
             }
-            if (!was)
+            // A plain <q/> is the client's own dialog pause (suggestion boxes, status messages): the
+            // recording stops, but no SessionPause is echoed, whose "Session Paused" alert would sit
+            // above (and disable) the very dialog that asked for the pause. Typed pause handles are echoed.
+            if (!was && !string.IsNullOrEmpty(type))
                 Send(new XElement("c", new XAttribute("G", "SessionPause"), new XAttribute("H", (long)(recording.ActiveTime * 1000))));
         }
 

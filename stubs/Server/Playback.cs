@@ -1,6 +1,6 @@
 // Stand-in of the biofeedback server (the host program the client connects to), not the real one.
 // The playback control of a recorded session reviewed in the graph-training pages
-// (AdvancedGraphingSessionReview): it begins paused at the session start, counts the client's
+// (AdvancedGraphingSessionReview): it begins playing at the session start, counts the client's
 // pause requests by type (<q2 A='type'/>, <o2 A='Resume<type>'/>), plays at clock speed while
 // none is held, and reports its position and state.
 using System;
@@ -20,6 +20,7 @@ namespace BiofeedbackServerStandIn
         public ReviewPlayback(string sessionFile)
         {
             SessionFile = sessionFile;
+            playingSince = DateTime.UtcNow;
         }
 
         public string SessionFile { get; private set; }
@@ -45,7 +46,7 @@ namespace BiofeedbackServerStandIn
             return Message("SetCurrentTime", new XAttribute("H", (long)Math.Round(Position * 1000)));
         }
 
-        /// <summary>The answer to Init: the session and its playback file, the pause counts, paused at the start.</summary>
+        /// <summary>The answer to Init: the session and its playback file, the pause counts, playing from the start.</summary>
         public IEnumerable<XElement> Begin()
         {
             var begin = Message("Begin", new XAttribute("J", SessionFile));

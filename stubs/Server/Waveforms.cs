@@ -79,7 +79,7 @@ namespace BiofeedbackServerStandIn
             new MeasurementInfo("GP8EMGSP", "Muscle Tension % To Target", "", "", 0, 1, "EMG"),
             new MeasurementInfo("GP8EMG2CHSUMP", "Muscle Tension (sum) % To Target", "", "", 0, 1, "EMG"),
             new MeasurementInfo("GP8EMG2CHDIFFP", "Muscle Tension (difference) % To Target", "", "", 0, 1, "EMG"),
-            // The second EMG channel of the amplifier and the second user's sensors: another body (Physiology.Second).
+            // The second EMG channel of the amplifier and the second user's sensors: another body (Physiology's second).
             new MeasurementInfo("GP8EMGS_CH2", "Muscle Tension (smoothed), channel 2", "microvolts", "µV", 0, 30, "EMG"),
             new MeasurementInfo("GP8EMGSR_CH2", "Muscle Tension - Auto, channel 2", "", "", 0, 1, "EMG"),
             new MeasurementInfo("GP8EMGSRR_CH2", "Muscle Tension - Auto (tense), channel 2", "", "", 0, 1, "EMG"),

@@ -661,6 +661,8 @@ namespace AssemblyCSharp.Tests
 				status.SetValue(product, Enum.Parse(status.PropertyType, "Registered"));
 				OpenWorkshop(host, "Web");
 				host.Send("wait 3s", "click 1828 1050", "wait 3s");
+				// The server refuses the page's AlivePioneerPlus subscription scope too: cleared in the test's own call.
+				host.Type("StatusAlert").GetMethod("SetLicenseStatus").Invoke(null, new object[] { 1, "AlivePioneerPlus", "" });
 				object view = PageField(host, "webView");
 				string url = (string)view.GetType().GetField("InitialUrl").GetValue(view);
 				host.Send("click \"Next\"", "wait 3s");

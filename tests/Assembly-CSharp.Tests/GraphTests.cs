@@ -220,6 +220,13 @@ namespace AssemblyCSharp.Tests
 					Assert.False(log.Contains("Exception"), page + ": " + log);
 					if (line == null)
 						continue;
+					if (page == "PageHFOverOther" || page == "PageMoodMe")
+					{
+						// Behind the AlivePioneerPlus subscription, which the server refuses; the test's own call clears that status.
+						Assert.Contains("\"Not subscribed\"", WaitFor(host, "Not subscribed", 3));
+						Call(host.Type("StatusAlert"), "SetLicenseStatus", 1, "AlivePioneerPlus", "");
+						host.Send("wait 1s");
+					}
 					var values = LineValues(Get(layout, "currentPageObject"), host.Type("LineGraphTraining"), line);
 					Assert.True(values.Length > 10 && values.Distinct().Count() > 3, page + ": the " + line + " line should follow the stream");
 					if (page != "PageMoodMe")
@@ -296,11 +303,15 @@ namespace AssemblyCSharp.Tests
 				string init = server.WaitForReceived(m => m.Contains("A='AdvancedGraphingSessionReview' G='Init'"), 3000);
 				Assert.NotNull(init);
 
-				// The server's playback control begins the review of the recorded file, paused at its start; the client reports the session's end.
+				// The server's playback control begins the review of the recorded file, playing from its start; the client reports the session's end.
 				string file = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
 				Assert.Contains(Path.GetFileName(file), init);
 				WaitFor(host, "\"choose graphs\"");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SetEndTime' H='"), 3000));
+				// The review is behind the AlivePioneerPlus subscription, which the server refuses; behind the gate, the test's own call clears that status.
+				Assert.NotNull(server.WaitForReceived(m => m == "<c G='EnterSubscriptionScope' M='AlivePioneerPlus' />", 3000));
+				Assert.Contains("\"Not subscribed\"", WaitFor(host, "Not subscribed", 3));
+				Call(host.Type("StatusAlert"), "SetLicenseStatus", 1, "AlivePioneerPlus", "");
 				host.Send("wait 1s");
 				var layout = Layout(host);
 				Assert.NotNull(Get(layout, "sessionPlaybackDataProvider"));
@@ -310,6 +321,18 @@ namespace AssemblyCSharp.Tests
 				var recorded = System.Xml.Linq.XElement.Load(file).Element("Data").Element("WDHRA").Element("RawData").Attribute("List").Value
 					.Split(',').Select(v => ((int)Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), MidpointRounding.ToEven)).ToString());
 				Assert.Contains((string)Get(layout, "HRText"), recorded);
+
+				// Pause and play go to the server's control as the user's pause request, taken and given back; it pauses and plays on.
+				var control = Get(layout, "sessionPlaybackControl");
+				Assert.False((bool)Get(control, "IsPlaybackPaused"));
+				host.Send("click \"pause\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<q2 A='UserInitiated'"), 3000));
+				host.Send("wait 10");
+				Assert.True((bool)Get(control, "IsPlaybackPaused"));
+				host.Send("click \"play\"", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<o2 A='ResumeUserInitiated'"), 3000));
+				host.Send("wait 10");
+				Assert.False((bool)Get(control, "IsPlaybackPaused"));
 				host.Stop();
 			}
 		}
@@ -356,6 +379,23 @@ namespace AssemblyCSharp.Tests
 				host.Send("wait 10");
 				string prefName = (string)host.Static("GraphTrainingLayout", "UserPreferredGraphLayoutPrefName");
 				Assert.Equal("PagePacer", Call(host.Type("UnityEngine.PlayerPrefs"), "GetString", prefName));
+
+				// Another page, then Restore: the server has every graphing window restore the user's layout.
+				var layout = Layout(host);
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
+				Call(layout, "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageRawBVPTrace"), false);
+				Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys");
+				host.Send("wait 10");
+				Assert.Equal("GraphTrainingPageRawBVPTrace", Get(layout, "currentPageObject").GetType().Name);
+				string list = Screen(host, "click \"change graph\"", "wait 5");
+				var arrow = list.Split('\n').Last(l => l.StartsWith("button ") && l.EndsWith("\"arrow_down\"")).Split(' ').Skip(1).Take(4).Select(int.Parse).ToArray();
+				for (int i = 0; i < 20 && !list.Contains("\"Restore Graph Layout\""); i++)
+					list = Screen(host, "click " + (arrow[0] + arrow[2] / 2) + " " + (arrow[1] + arrow[3] / 2), "wait 2");
+				host.Send("click \"Restore Graph Layout\"", "wait 5");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='RestoreGraphingScreenLayout'"), 3000));
+				host.Send("wait 10");
+				Assert.Equal("GraphTrainingPagePacer", Get(layout, "currentPageObject").GetType().Name);
 				host.Stop();
 			}
 		}
@@ -436,6 +476,36 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("7.000", above("Starting SCL, uSiemens").Split('"')[1]);
 				Assert.InRange(number("SCL % To Target, %"), (7 - number("Current SCL, uSiemens")) / 4 * 100 - 10, (7 - number("Current SCL, uSiemens")) / 4 * 100 + 10);
 				host.Send("click \"continue to training\"", "wait 5");
+				Assert.True(continued);
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void EmptyPageScreenShowsTheDeviceErrorAndContinuesToTheGameWhenTheDeviceRecovers()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				WaitFor(host, "\"Alice\"");
+				host.Send("click \"Alice\"");
+				WaitFor(host, "\"graph training\"");
+				// The device reports an error; a game start then shows the empty page until it recovers (Game.DelayedOpen).
+				server.Send("<b B='-1' C='WD' D='No pulse signal' />");
+				var user = host.Static("ActiveUser", "instance");
+				bool continued = false;
+				var next = Activator.CreateInstance(host.Type("ActiveUser+Action"));
+				Set(next, "ToExecute", (Action)(() => continued = true));
+				Set(user, "NextAction", next);
+				Call(host.Type("GraphTrainingLayout"), "OpenEmptyPageScreen");
+
+				WaitFor(host, "No pulse signal", 5);
+				Assert.True((bool)Get(Layout(host), "EmptyPageScreenMode"));
+				Assert.Equal("GraphTrainingPageEmpty", Get(Layout(host), "currentPageObject").GetType().Name);
+				Assert.False(continued);
+				server.Send("<b B='1' C='WD' D='Connected' />");
+				host.Send("wait 10");
 				Assert.True(continued);
 				host.Stop();
 			}

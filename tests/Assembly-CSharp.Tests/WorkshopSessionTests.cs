@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Xunit;
+
+namespace AssemblyCSharp.Tests
+{
+	/// <summary>A custom workshop's session, which the server records while the workshop runs, run from the program's start.</summary>
+	public class WorkshopSessionTests
+	{
+		[Fact]
+		public void WorkshopCommentReachesItsSessionWhichIsStoredUnderTheWorkshopWhenItCompletes()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Pace.xml"), "<Workshop><CustomWorkshopPage><Name>Pace</Name><Scene>Paced Breathing</Scene>"
+					+ "<BreathRate><BPM>6</BPM></BreathRate><Timer>60</Timer></CustomWorkshopPage></Workshop>");
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 3s");
+				// The feedback licence gate holds (the stand-in registers no class); behind it, HRV is set registered in the program's own state.
+				object client = host.Static("SVClient", "instance");
+				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
+				FieldInfo status = hrv.GetType().GetField("ProductStatus");
+				Assert.NotEqual("Registered", status.GetValue(hrv).ToString());
+				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.Send("click \"Alice\"", "wait 2s");
+				// The server directs the client to the workshop; Start asks for its first page, whose pacer segment comments the session.
+				server.Send("<CustomWorkshopPage><OpenSection>Custom Workshop - Pace</OpenSection></CustomWorkshopPage>");
+				string workshop = host.Send("wait 2s", "click 1828 1050", "wait 3s");
+				// Then it directs the client to the progress review: the workshop is left (CustomWorkshopComplete).
+				server.Send("<CustomWorkshopPage><OpenSection>Session Review</OpenSection></CustomWorkshopPage>");
+				string review = host.Send("wait 3s", "screen").Substring(workshop.Length);
+				object previous = client.GetType().GetProperty("PreviousSession").GetValue(client);
+				string known = (string)previous?.GetType().GetProperty("FileName").GetValue(previous);
+				host.Stop();
+
+				var received = server.Received.ToList();
+				Assert.InRange(received.IndexOf("<t E='Pace' A='User' />"), 0, received.IndexOf("<CustomWorkshopComplete />"));
+				string folder = Path.Combine(server.DataFolder, "users", "Alice", "sessions");
+				var session = XElement.Load(Directory.GetFiles(folder, "*.xml").Single());
+				Assert.Equal(new[] { "CustomWorkshops", "Pace" }, new[] { (string)session.Attribute("Category"), (string)session.Attribute("SubCategory") });
+				Assert.Equal("Pace", (string)session.Element("Subsessions").Element("a").Attribute("Name"));
+				Assert.Contains(session.Element("Markers").Elements(), m => (string)m.Attribute("Name") == "10 sec. / breath");
+				Assert.Equal(Path.GetFileName(Directory.GetFiles(folder, "*.xml").Single()), known);
+				// The progress review lists the workshop's session.
+				Assert.Contains(received, m => m.StartsWith("<H W='CustomWorkshops' X='Pace'"));
+				Assert.Contains("\"Pace\"", review);
+			}
+		}
+	}
+}

@@ -50,6 +50,7 @@ namespace BiofeedbackServerStandIn
         readonly HashSet<string> urgent = new HashSet<string>();
         Recording recording;
         ReviewPlayback review;
+        readonly WorkshopAudio audio;
         KeyValuePair<string, string> lastProgram;
         XElement[] workshopPages;
         string workshopKey;
@@ -63,6 +64,7 @@ namespace BiofeedbackServerStandIn
             Port = port;
             DataFolder = Path.GetFullPath(dataFolder);
             this.log = log ?? TextWriter.Null;
+            audio = new WorkshopAudio(Path.Combine(DataFolder, "workshops"), Log);
             catalog = XElement.Load(catalogFile ?? Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
             // A class with two channels: two users' sensors (HRV), or the amplifier's two EMG channels.
             var classes = catalog.Elements("Q").First(q => q.A("A") == "z").Elements("a");
@@ -245,6 +247,7 @@ namespace BiofeedbackServerStandIn
             authenticated = false;
             streaming = false;
             urgent.Clear();
+            audio.Stop();
         }
 
         void ReadLoop(Socket s)
@@ -346,6 +349,7 @@ namespace BiofeedbackServerStandIn
                     if (workshopPages != null && workshopIndex >= 0 && recording != null)
                         SessionStop(false); // leaving a started workshop ends its session
                     workshopPages = null;
+                    audio.Stop();
                     break;
                 case "CustomWorkshopPage": WorkshopPageMessage(e); break;
                 case "CustomWorkshopCustomSettings": WorkshopSettings(e, false); break;
@@ -1086,6 +1090,7 @@ namespace BiofeedbackServerStandIn
             {
                 Send(new XElement("CustomWorkshopPage", new XAttribute("IsStop", "1")));
                 workshopPages = null;
+                audio.Stop();
                 return;
             }
             var page = new XElement(workshopPages[index]);
@@ -1117,7 +1122,8 @@ namespace BiofeedbackServerStandIn
         {
             if (e.Attribute("SessionId") != null && e.Attribute("PageNumber") != null)
                 return; // the client confirms the page it shows
-            NotAnswered("workshop audio is played by the real server; the stand-in has none");
+            if (!audio.Handle(e, DateTime.UtcNow)) // the server, not the client, plays a workshop's audio
+                NotAnswered("not a workshop audio message the stand-in knows");
         }
 
         void WorkshopSettings(XElement e, bool delete)
@@ -1465,6 +1471,8 @@ namespace BiofeedbackServerStandIn
             }
             if (client == null || !authenticated)
                 return;
+            if (audio.Advance(DateTime.UtcNow))
+                Send(new XElement("CustomWorkshopPage", new XAttribute("AlertSoundStopped", "1")));
             foreach (var ev in events)
                 if (!ev.IsBeat)
                     BreathSuggestion(ev.Value);

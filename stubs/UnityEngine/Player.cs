@@ -149,6 +149,9 @@ namespace UnityEngine
             Runtime.SendToAll("OnApplicationQuit");
             if (!force && Application.QuitCancelled) return false;
             try { Application.RaiseQuitting(); } catch (Exception e) { Debug.LogException(e); }
+            // As the engine unloads at quit: OnDisable for every object first, while all are still alive; then OnDestroy.
+            foreach (var g in Runtime.AllGameObjects())
+                if (g.transform.parent == null && !g.m_Destroyed) g.SetActive(false);
             foreach (var g in Runtime.AllGameObjects())
                 if (g.transform.parent == null && !g.m_Destroyed) Runtime.DestroyNow(g);
             try { PlayerPrefs.Save(); } catch (Exception e) { Debug.LogException(e); }

@@ -50,5 +50,45 @@ namespace AssemblyCSharp.Tests
 				Assert.Contains("\"Pace\"", review);
 			}
 		}
+
+		[Fact]
+		public void LowFeedbackAlertClosesWhenTheServerReportsItsSoundEnded()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				// The alert's sound in the workshop data: a 4-second WAV (8-bit mono at 1000 Hz), whose end the server reports.
+				using (var wav = new BinaryWriter(File.Create(Path.Combine(server.DataFolder, "workshops", "chime.wav"))))
+				{
+					wav.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); wav.Write(36 + 4000); wav.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); wav.Write(16);
+					wav.Write((short)1); wav.Write((short)1); wav.Write(1000); wav.Write(1000); wav.Write((short)1); wav.Write((short)8);
+					wav.Write(System.Text.Encoding.ASCII.GetBytes("data")); wav.Write(4000); wav.Write(Enumerable.Repeat((byte)128, 4000).ToArray());
+				}
+				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Calm.xml"), "<Workshop><CustomWorkshopPage><Name>Calm</Name><Text>Rest on the breath.</Text>"
+					+ "<FeedbackLowMessage>Let the breath slow down.</FeedbackLowMessage><FeedbackLowThreshold>1</FeedbackLowThreshold><FeedbackLowTime>1</FeedbackLowTime>"
+					+ "<FeedbackLowMessageRepeat>0</FeedbackLowMessageRepeat><FeedbackLowAudio>Chime</FeedbackLowAudio></CustomWorkshopPage></Workshop>");
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 3s");
+				// The feedback licence gate holds; behind it, HRV is set registered in the program's own state.
+				object client = host.Static("SVClient", "instance");
+				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
+				FieldInfo status = hrv.GetType().GetField("ProductStatus");
+				Assert.NotEqual("Registered", status.GetValue(hrv).ToString());
+				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.Send("click \"Alice\"", "wait 2s");
+				server.Send("<CustomWorkshopPage><OpenSection>Custom Workshop - Calm</OpenSection></CustomWorkshopPage>");
+				// Low feedback for a second shows the alert and has the server play its sound; nothing is clicked after.
+				string playing = host.Send("wait 2s", "click 1828 1050", "wait 2s", "screen");
+				string ended = host.Send("wait 5s", "screen").Substring(playing.Length);
+				host.Stop();
+
+				Func<string, string, bool> shown = (output, text) => output.Split('\n').Any(l => l.StartsWith("label ") && l.Contains(text));
+				Assert.Contains("<CustomWorkshopPage PlayAlertSound='chime' />", server.Received);
+				Assert.True(shown(playing, "Let the breath slow down."));
+				Assert.False(shown(ended, "Let the breath slow down."));
+				// The alert closed as its OK button would: main audio resumes.
+				Assert.Contains("<CustomWorkshopPage ResumeMainAudio='1' PositionOffset='-2000' />", server.Received);
+			}
+		}
 	}
 }

@@ -10,24 +10,6 @@ namespace AssemblyCSharp.Tests
 	/// <summary>Coach encouragement and progress messages, the text-only technique pages and the mouse game, run from the program's start.</summary>
 	public class CoachMessageTests
 	{
-		/// <summary>
-		/// Signs the user in from the user list, with the main menu locked until the coach is done and the
-		/// HRV feedback class set active behind its licence gate (the stand-in registers none).
-		/// </summary>
-		static ProgramHost SignIn(BiofeedbackServer server, string user)
-		{
-			var host = new ProgramHost();
-			host.Start();
-			host.Send("wait 3s");
-			server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
-			object client = host.Static("SVClient", "instance");
-			object feedbackClass = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
-			FieldInfo status = feedbackClass.GetType().GetField("ProductStatus");
-			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
-			host.Send("click \"" + user + "\"", "wait 2s");
-			return host;
-		}
-
 		/// <summary>The text of a scene object's UI Text.</summary>
 		static string Text(ProgramHost host, string name)
 		{
@@ -42,7 +24,7 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = SignIn(server, "Alice");
+				var host = CoachTests.SignIn(server, "Alice");
 				string signedIn = host.Send("screen");
 				server.Send("<c G='n' L='TryingTooHard'/>");
 				// Next on the server-directed page awards the lesson's bonus and asks the server where to go.
@@ -64,7 +46,7 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = SignIn(server, "Alice");
+				var host = CoachTests.SignIn(server, "Alice");
 				var titles = new[] { "Grounding and Melting", "Trying Too Hard to Relax", "Extended Mindfulness", "THE POWER OF MENTAL IMAGERY", "Remedial Clinic" };
 				var screens = new string[titles.Length];
 				string output = host.Send("screen");
@@ -99,7 +81,7 @@ namespace AssemblyCSharp.Tests
 			using (var server = ProgramHost.StartServer())
 			{
 				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Mouse.xml"), "<Workshop><CustomWorkshopPage><Name>Mouse</Name><Scene>Mouse Game</Scene></CustomWorkshopPage></Workshop>");
-				var host = SignIn(server, "Alice");
+				var host = CoachTests.SignIn(server, "Alice");
 				Type singleton = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops"));
 				object workshops = singleton.GetProperty("Instance").GetValue(null);
 				Assert.True((bool)workshops.GetType().GetMethod("OpenSection").Invoke(workshops, new object[] { "Custom Workshop - Mouse" }));

@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace AssemblyCSharp.Tests
@@ -20,13 +18,9 @@ namespace AssemblyCSharp.Tests
 				host.Start();
 				host.Send("wait 3s");
 				// Behind the licence gates (shown holding in CoachTests): HRV active, the workshop opened as its section command does.
-				object client = host.Static("SVClient", "instance");
-				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
-				FieldInfo status = hrv.GetType().GetField("ProductStatus");
-				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.ActivateFeedbackClass("HRV");
 				host.Send("click \"Alice\"", "wait 2s");
-				object workshops = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops")).GetProperty("Instance").GetValue(null);
-				Assert.True((bool)workshops.GetType().GetMethod("OpenSection").Invoke(workshops, new object[] { "Custom Workshop - Pace" }));
+				CoachTests.OpenWorkshop(host, "Pace");
 				host.Send("wait 3s", "click 1828 1050");
 				string screen = null;
 				for (int i = 0; i < 10 && (screen == null || !screen.Contains("Breathe a little faster")); i++)

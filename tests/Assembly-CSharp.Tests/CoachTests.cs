@@ -14,24 +14,15 @@ namespace AssemblyCSharp.Tests
 		/// Signs the user in from the user list. The server keeps the main menu locked until the coach is
 		/// done, and the HRV feedback class is set active behind its licence gate (the stand-in registers none).
 		/// </summary>
-		static ProgramHost SignIn(BiofeedbackServer server, string user)
+		internal static ProgramHost SignIn(BiofeedbackServer server, string user)
 		{
 			var host = new ProgramHost();
 			host.Start();
 			host.Send("wait 3s");
 			server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
-			ActivateFeedbackClass(host, "HRV");
+			host.ActivateFeedbackClass("HRV");
 			host.Send("click \"" + user + "\"", "wait 2s");
 			return host;
-		}
-
-		/// <summary>Behind the feedback licence gate: the class's product status is set to Registered in the program's own state.</summary>
-		static void ActivateFeedbackClass(ProgramHost host, string name)
-		{
-			object client = host.Static("SVClient", "instance");
-			object feedbackClass = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { name });
-			FieldInfo status = feedbackClass.GetType().GetField("ProductStatus");
-			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
 		}
 
 		/// <summary>Alice (coach completed) signed in, then the server directs her to a coach page.</summary>
@@ -66,7 +57,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		/// <summary>Opens a workshop as its section command does (behind the AlivePioneerPlus gate of the main-menu list).</summary>
-		static void OpenWorkshop(ProgramHost host, string name)
+		internal static void OpenWorkshop(ProgramHost host, string name)
 		{
 			Type singleton = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops"));
 			object workshops = singleton.GetProperty("Instance").GetValue(null);

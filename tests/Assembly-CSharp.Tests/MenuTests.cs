@@ -12,15 +12,6 @@ namespace AssemblyCSharp.Tests
 	{
 		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-		/// <summary>Behind the feedback licence gate: the class's product status is set to Registered in the program's own state.</summary>
-		static void ActivateFeedbackClass(ProgramHost host, string name)
-		{
-			object client = host.Static("SVClient", "instance");
-			object feedbackClass = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { name });
-			FieldInfo status = feedbackClass.GetType().GetField("ProductStatus");
-			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
-		}
-
 		/// <summary>Runs the script lines and returns only what the player printed while running them.</summary>
 		static string Step(ProgramHost host, params string[] lines)
 		{
@@ -34,7 +25,7 @@ namespace AssemblyCSharp.Tests
 			var host = new ProgramHost();
 			host.Start();
 			host.Send("wait 4s");
-			ActivateFeedbackClass(host, "HRV");
+			host.ActivateFeedbackClass("HRV");
 			host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
 			return host;
 		}
@@ -57,7 +48,7 @@ namespace AssemblyCSharp.Tests
 				if (client != null && client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { name }) == null)
 					client = null;
 			}
-			ActivateFeedbackClass(host, name);
+			host.ActivateFeedbackClass(name);
 		}
 
 		static string CurrentPage(ProgramHost host)
@@ -336,7 +327,7 @@ namespace AssemblyCSharp.Tests
 				var host = new ProgramHost();
 				host.Start("Ease");
 				host.Send("wait 4s");
-				ActivateFeedbackClass(host, "HRV");
+				host.ActivateFeedbackClass("HRV");
 				host.Send("click \"Alice\"", "wait 3s");
 				server.Send("<c G='SetProperty' A='RunMode' L='1'/>");
 				string page = Step(host, "wait 1s", "screen");
@@ -399,7 +390,7 @@ namespace AssemblyCSharp.Tests
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 4s");
-				ActivateFeedbackClass(host, "HRV");
+				host.ActivateFeedbackClass("HRV");
 				// Behind the licence gate: the Pioneer flag is set in the program's own state; its welcome boxes are closed.
 				object client = host.Static("SVClient", "instance");
 				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
@@ -476,11 +467,11 @@ namespace AssemblyCSharp.Tests
 			var host = new ProgramHost();
 			host.Start();
 			host.Send("wait 4s");
-			ActivateFeedbackClass(host, "HRV");
+			host.ActivateFeedbackClass("HRV");
 			host.Send("click \"50hz\"", "wait 10", "click \"Alice\"", "wait 1s");
 			Assert.NotNull(server.WaitForReceived(m => m.Contains("A='HRSourceUser2'"), 3000));
 			host.Send("wait 1s");
-			ActivateFeedbackClass(host, "HRV");
+			host.ActivateFeedbackClass("HRV");
 			host.Send("wait 2s", "click \"Show Next Time\"", "wait 5");
 			return host;
 		}
@@ -619,7 +610,7 @@ namespace AssemblyCSharp.Tests
 				Assert.DoesNotContain("\"Heart Rhythm Smoothness\"", Step(host, "screen"));
 
 				// Behind the licence gate: a second class is set active in the program's own state; the menu is built again on return.
-				ActivateFeedbackClass(host, "SCL");
+				host.ActivateFeedbackClass("SCL");
 				host.Send("click \"progress review\"", "wait 10", "click \"main menu\"", "wait 2s", "click \"Show Next Time\"", "wait 5");
 				Assert.Contains("\"Skin Conductance\"", Step(host, "click \"Heart Rhythm Smoothness\"", "wait 10", "screen"));
 				var next = From(server);
@@ -659,7 +650,7 @@ namespace AssemblyCSharp.Tests
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 4s");
-				ActivateFeedbackClass(host, "HRV");
+				host.ActivateFeedbackClass("HRV");
 				server.Send("<c G='SetAlwaysUnlockMainMenu' L='0'/>");
 				host.Send("wait 5", "click \"Bob\"", "wait 3s");
 				Assert.Equal("Coach", CurrentSection(host));
@@ -676,7 +667,7 @@ namespace AssemblyCSharp.Tests
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 4s");
-				ActivateFeedbackClass(host, "HRV");
+				host.ActivateFeedbackClass("HRV");
 				server.Send("<c G='EmotionDetection'/>");
 				host.Send("wait 5", "click \"Alice\"", "wait 2s");
 				Assert.Equal("EmotionDetection", CurrentSection(host));

@@ -129,6 +129,20 @@ namespace AssemblyCSharp.Tests
 
 		public int FrameCount => (int)Type("UnityEngine.Time").GetProperty("frameCount").GetValue(null);
 
+		/// <summary>
+		/// Behind the feedback licence gate: the class's product status is set to Registered in the program's own
+		/// state (the stand-in registers none). Returns the status it had, so a test can show the gate held.
+		/// </summary>
+		public string ActivateFeedbackClass(string name)
+		{
+			object client = Static("SVClient", "instance");
+			object feedbackClass = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { name });
+			FieldInfo status = feedbackClass.GetType().GetField("ProductStatus");
+			string before = status.GetValue(feedbackClass).ToString();
+			status.SetValue(feedbackClass, Enum.Parse(status.FieldType, "Registered"));
+			return before;
+		}
+
 		static void Set(object target, string field, object value)
 		{
 			target.GetType().GetField(field).SetValue(target, value);

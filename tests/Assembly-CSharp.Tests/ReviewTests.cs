@@ -260,10 +260,7 @@ namespace AssemblyCSharp.Tests
 
 				// Behind the gate (the HRV class registered in the program's own state) the page plots the class's
 				// primary measurement, WDHRVLFP, from the same session.
-				var client = host.Static("SVClient", "instance");
-				var hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
-				var status = hrv.GetType().GetField("ProductStatus");
-				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				host.ActivateFeedbackClass("HRV");
 				host.Send("click \"back\"", "wait 2s", "click 869 400", "wait 3s");
 				plot = CurrentPage(host).GetType().GetField("plotGraph", All).GetValue(CurrentPage(host));
 				lines = (System.Collections.IList)plot.GetType().GetField("lines", All).GetValue(plot);

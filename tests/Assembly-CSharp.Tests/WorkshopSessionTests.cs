@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using Xunit;
 
@@ -21,11 +20,7 @@ namespace AssemblyCSharp.Tests
 				host.Start();
 				host.Send("wait 3s");
 				// The feedback licence gate holds (the stand-in registers no class); behind it, HRV is set registered in the program's own state.
-				object client = host.Static("SVClient", "instance");
-				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
-				FieldInfo status = hrv.GetType().GetField("ProductStatus");
-				Assert.NotEqual("Registered", status.GetValue(hrv).ToString());
-				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				Assert.NotEqual("Registered", host.ActivateFeedbackClass("HRV"));
 				host.Send("click \"Alice\"", "wait 2s");
 				// The server directs the client to the workshop; Start asks for its first page, whose pacer segment comments the session.
 				server.Send("<CustomWorkshopPage><OpenSection>Custom Workshop - Pace</OpenSection></CustomWorkshopPage>");
@@ -33,6 +28,7 @@ namespace AssemblyCSharp.Tests
 				// Then it directs the client to the progress review: the workshop is left (CustomWorkshopComplete).
 				server.Send("<CustomWorkshopPage><OpenSection>Session Review</OpenSection></CustomWorkshopPage>");
 				string review = host.Send("wait 3s", "screen").Substring(workshop.Length);
+				object client = host.Static("SVClient", "instance");
 				object previous = client.GetType().GetProperty("PreviousSession").GetValue(client);
 				string known = (string)previous?.GetType().GetProperty("FileName").GetValue(previous);
 				host.Stop();
@@ -70,11 +66,7 @@ namespace AssemblyCSharp.Tests
 				host.Start();
 				host.Send("wait 3s");
 				// The feedback licence gate holds; behind it, HRV is set registered in the program's own state.
-				object client = host.Static("SVClient", "instance");
-				object hrv = client.GetType().GetMethod("FindFeedbackClass", new[] { typeof(string) }).Invoke(client, new object[] { "HRV" });
-				FieldInfo status = hrv.GetType().GetField("ProductStatus");
-				Assert.NotEqual("Registered", status.GetValue(hrv).ToString());
-				status.SetValue(hrv, Enum.Parse(status.FieldType, "Registered"));
+				Assert.NotEqual("Registered", host.ActivateFeedbackClass("HRV"));
 				host.Send("click \"Alice\"", "wait 2s");
 				server.Send("<CustomWorkshopPage><OpenSection>Custom Workshop - Calm</OpenSection></CustomWorkshopPage>");
 				// Low feedback for a second shows the alert and has the server play its sound; nothing is clicked after.

@@ -201,8 +201,7 @@ namespace BiofeedbackServerStandIn
             var series = new Dictionary<string, double[]>();
             foreach (var m in root.Element("Data").Elements())
             {
-                string list = (string)m.Element("RawData")?.Attribute("List") ?? "";
-                series[m.Name.LocalName] = list.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
+                series[m.Name.LocalName] = Values(m.Element("RawData"));
             }
             Statistics.Compute(series, s.Duration, s.Statistics);
             s.Statistics["SubSessionCount"] = root.Element("Subsessions")?.Elements().Count() ?? 0;
@@ -338,8 +337,7 @@ namespace BiofeedbackServerStandIn
             if (string.IsNullOrEmpty(fileName) || !File.Exists(path))
                 return null;
             var root = XElement.Load(path);
-            Func<XElement, double[]> list = e => ((string)e?.Attribute("List") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
-            double[] times = list(root.Element("TimeStamps"));
+            double[] times = Values(root.Element("TimeStamps"));
             double duration = Num.Parse(root.A("Duration"), 0);
             var subSessions = root.Element("Subsessions")?.Elements().ToList() ?? new List<XElement>();
             string[] parts = (range ?? "").Split(';');
@@ -356,7 +354,7 @@ namespace BiofeedbackServerStandIn
                 {
                     if ((!string.IsNullOrEmpty(measurementId) && m.Name.LocalName != measurementId) || m.A("IsSpectral") == "1")
                         continue;
-                    double[] v = list(m.Element("RawData"));
+                    double[] v = Values(m.Element("RawData"));
                     var inside = v.Where((x, j) => j < times.Length && times[j] >= from && times[j] < to).ToList();
                     var measurement = new XElement("Q", new XAttribute("A", "x"), new XAttribute("E", m.Name.LocalName));
                     Action<string, double> add = (name, x) => measurement.Add(new XElement("a", new XAttribute("E", name), new XAttribute("L", inside.Count == 0 ? "NaN" : Num.F(x, 4))));
@@ -371,6 +369,12 @@ namespace BiofeedbackServerStandIn
                 reply.Add(sub);
             }
             return reply;
+        }
+
+        /// <summary>The numbers of a session file's List attribute (RawData, TimeStamps); none when it is missing.</summary>
+        static double[] Values(XElement e)
+        {
+            return ((string)e?.Attribute("List") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => Num.Parse(v, 0)).ToArray();
         }
 
         static string Safe(string name)

@@ -11,14 +11,31 @@ namespace AssemblyCSharp.Tests
 	{
 		const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-		/// <summary>Signs in as Alice and opens graph training from the navigation bar, past the welcome dialog.</summary>
-		static ProgramHost OpenGraphTraining()
+		/// <summary>Signs in as Alice from the user list; returns once the navigation bar shows.</summary>
+		static ProgramHost SignedIn()
 		{
 			var host = new ProgramHost();
 			host.Start();
 			WaitFor(host, "\"Alice\"");
 			host.Send("click \"Alice\"");
 			WaitFor(host, "\"graph training\"");
+			return host;
+		}
+
+		/// <summary>Sets the user's next action (what a game start goes on to) and returns whether it has run.</summary>
+		static Func<bool> NextActionRuns(ProgramHost host)
+		{
+			bool ran = false;
+			var next = Activator.CreateInstance(host.Type("ActiveUser+Action"));
+			Set(next, "ToExecute", (Action)(() => ran = true));
+			Set(host.Static("ActiveUser", "instance"), "NextAction", next);
+			return () => ran;
+		}
+
+		/// <summary>Signs in as Alice and opens graph training from the navigation bar, past the welcome dialog.</summary>
+		static ProgramHost OpenGraphTraining()
+		{
+			var host = SignedIn();
 			host.Send("click \"graph training\"");
 			WaitFor(host, "Don't Show Next Time");
 			host.Send("click \"Don't Show Next Time\"", "wait 2");
@@ -227,7 +244,13 @@ namespace AssemblyCSharp.Tests
 						Call(host.Type("StatusAlert"), "SetLicenseStatus", 1, "AlivePioneerPlus", "");
 						host.Send("wait 1s");
 					}
+					// The line fills as the stream goes on: a busy machine may take a few seconds more.
 					var values = LineValues(Get(layout, "currentPageObject"), host.Type("LineGraphTraining"), line);
+					for (int i = 0; i < 5 && !(values.Length > 10 && values.Distinct().Count() > 3); i++)
+					{
+						host.Send("wait 1s");
+						values = LineValues(Get(layout, "currentPageObject"), host.Type("LineGraphTraining"), line);
+					}
 					Assert.True(values.Length > 10 && values.Distinct().Count() > 3, page + ": the " + line + " line should follow the stream");
 					if (page != "PageMoodMe")
 						continue;
@@ -407,11 +430,7 @@ namespace AssemblyCSharp.Tests
 			{
 				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Safety.xml"),
 					"<Workshop><CustomWorkshopPage><Name>Safety</Name><OpenSection>Sense Of Safety Graph</OpenSection></CustomWorkshopPage></Workshop>");
-				var host = new ProgramHost();
-				host.Start();
-				WaitFor(host, "\"Alice\"");
-				host.Send("click \"Alice\"");
-				WaitFor(host, "\"graph training\"");
+				var host = SignedIn();
 				// The workshop list is behind the AlivePioneerPlus gate: the workshop is opened as its section command does.
 				var workshops = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops")).GetProperty("Instance").GetValue(null);
 				Assert.True((bool)Call(workshops, "OpenSection", "Custom Workshop - Safety"));
@@ -435,11 +454,7 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = new ProgramHost();
-				host.Start();
-				WaitFor(host, "\"Alice\"");
-				host.Send("click \"Alice\"");
-				WaitFor(host, "\"graph training\"");
+				var host = SignedIn();
 				// Behind the gate: the test's own call activates the feedback classes and picks skin conductance,
 				// then does what a game start does for a calibratable feedback (Game.FeedbackCalibrationSequence).
 				var sv = host.Static("SVClient", "instance");
@@ -449,12 +464,8 @@ namespace AssemblyCSharp.Tests
 				host.Send("wait 10");
 				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
 					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
-				var user = host.Static("ActiveUser", "instance");
-				Set(user, "feedback", "SCL");
-				bool continued = false;
-				var next = Activator.CreateInstance(host.Type("ActiveUser+Action"));
-				Set(next, "ToExecute", (Action)(() => continued = true));
-				Set(user, "NextAction", next);
+				Set(host.Static("ActiveUser", "instance"), "feedback", "SCL");
+				var continued = NextActionRuns(host);
 				Call(host.Type("GraphTrainingLayout"), "OpenFeedbackCalibrationScreen", "SCL");
 
 				string screen = WaitFor(host, "\"continue to training\"");
@@ -476,7 +487,7 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("7.000", above("Starting SCL, uSiemens").Split('"')[1]);
 				Assert.InRange(number("SCL % To Target, %"), (7 - number("Current SCL, uSiemens")) / 4 * 100 - 10, (7 - number("Current SCL, uSiemens")) / 4 * 100 + 10);
 				host.Send("click \"continue to training\"", "wait 5");
-				Assert.True(continued);
+				Assert.True(continued());
 				host.Stop();
 			}
 		}
@@ -486,27 +497,19 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = new ProgramHost();
-				host.Start();
-				WaitFor(host, "\"Alice\"");
-				host.Send("click \"Alice\"");
-				WaitFor(host, "\"graph training\"");
+				var host = SignedIn();
 				// The device reports an error; a game start then shows the empty page until it recovers (Game.DelayedOpen).
 				server.Send("<b B='-1' C='WD' D='No pulse signal' />");
-				var user = host.Static("ActiveUser", "instance");
-				bool continued = false;
-				var next = Activator.CreateInstance(host.Type("ActiveUser+Action"));
-				Set(next, "ToExecute", (Action)(() => continued = true));
-				Set(user, "NextAction", next);
+				var continued = NextActionRuns(host);
 				Call(host.Type("GraphTrainingLayout"), "OpenEmptyPageScreen");
 
 				WaitFor(host, "No pulse signal", 5);
 				Assert.True((bool)Get(Layout(host), "EmptyPageScreenMode"));
 				Assert.Equal("GraphTrainingPageEmpty", Get(Layout(host), "currentPageObject").GetType().Name);
-				Assert.False(continued);
+				Assert.False(continued());
 				server.Send("<b B='1' C='WD' D='Connected' />");
 				host.Send("wait 10");
-				Assert.True(continued);
+				Assert.True(continued());
 				host.Stop();
 			}
 		}

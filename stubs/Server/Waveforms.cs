@@ -42,7 +42,7 @@ namespace BiofeedbackServerStandIn
             new MeasurementInfo("WDZ41", "Heart Rate Error", "percent", "%", 0, 100, "HeartRate"),
             new MeasurementInfo("WDBVP", "Pulse", "", "", 0, 1, "BVP"),
             new MeasurementInfo("WDRAWBVP", "Raw Pulse", "", "", 0, 1, "BVP"),
-            new MeasurementInfo("WDZ17", "Pulse Amplitude", "", "", 0, 100, "BVP"),
+            new MeasurementInfo("WDZ17", "Pulse Amplitude", "", "", 100, 4000, "BVP"),
             new MeasurementInfo("WDBVPERROR", "Pulse Error", "percent", "%", 0, 100, "BVP"),
             new MeasurementInfo("BREATHPACER", "Breath Pacer", "", "", 0, 1, null),
             new MeasurementInfo("WDZ00SECONDSPERBREATH", "Pacer Seconds per Breath", "seconds per breath", "s", 2, 20, null),
@@ -60,6 +60,9 @@ namespace BiofeedbackServerStandIn
             new MeasurementInfo("SPO2", "Blood Oxygen", "percent", "%", 80, 100, "SpO2"),
             new MeasurementInfo("WDZ28", "Pulse Amplitude - Auto", "", "", 0, 1, "BVP"),
             new MeasurementInfo("WDHRVLFPRANGED", "Heart Rhythm Smoothness - Auto", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDHRAR", "Average Heart Rate - Auto", "", "", 0, 1, "HeartRate"),
+            new MeasurementInfo("WDAROUSALEXCITEMENT", "Arousal", "", "", 0, 1, null),
+            new MeasurementInfo("RELAXATION", "Relaxation", "", "", 0, 1, null),
             new MeasurementInfo("HR_HF_TO_OTHER_RATIO", "HF / Other Ratio", "", "", 0, 10, "HeartRate"),
             new MeasurementInfo("WDZ27", "Skin Conductance Stability - Auto", "", "", 0, 1, "SCL"),
             new MeasurementInfo("GP8EMGS", "Muscle Tension (smoothed)", "microvolts", "µV", 0, 30, "EMG"),
@@ -197,7 +200,7 @@ namespace BiofeedbackServerStandIn
                 events.Add(new PhysiologyEvent { IsBeat = true, Time = beatTime, Value = beatHr });
             }
             double p = beatPhase - Math.Floor(beatPhase);
-            double pulseAmplitude = 50 + 8 * Math.Sin(TwoPi * breathPhase) + 4 * Math.Sin(TwoPi * time / 240);
+            double pulseAmplitude = 1000 + 160 * Math.Sin(TwoPi * breathPhase) + 80 * Math.Sin(TwoPi * time / 240);   // on a WD device's scale, 100..4000
             double pulse = Math.Exp(-Math.Pow((p - 0.15) / 0.08, 2)) + 0.35 * Math.Exp(-Math.Pow((p - 0.45) / 0.1, 2));
 
             Push(hrWindow, hrSmooth, WindowSamples);
@@ -283,8 +286,11 @@ namespace BiofeedbackServerStandIn
             // Automatic (0 = away from, 1 = at the target state) and derived measurements.
             double hf = breathFrequency >= 0.15 ? power : 0.1 * rest;
             emgSmooth += (emgRms - emgSmooth) * Math.Min(1, dt / 1.5);
-            Values["WDZ28"] = Clamp((pulseAmplitude - 42) / 16, 0, 1);
+            Values["WDZ28"] = Clamp((pulseAmplitude - 840) / 320, 0, 1);
             Values["WDHRVLFPRANGED"] = Clamp((coherence - 0.2) / 0.6, 0, 1);
+            Values["WDHRAR"] = Clamp((Values["WDHRA"] - 62) / 12, 0, 1);
+            Values["WDAROUSALEXCITEMENT"] = Clamp(0.5 * (hrSmooth - 60) / 20 + 0.5 * (scl - 2) / 8, 0, 1);
+            Values["RELAXATION"] = Clamp(0.5 * coherence + 0.5 * (1 - (scl - 2) / 8), 0, 1);
             Values["HR_HF_TO_OTHER_RATIO"] = hf / Math.Max(0.05, variance - hf);
             Values["WDZ27"] = Clamp(1 - Math.Abs(scl - sclSlow) / 0.5, 0, 1);
             Values["GP8EMGS"] = emgSmooth;

@@ -217,11 +217,11 @@ namespace AssemblyCSharp.Tests
 					("PageHFOverOther", "GraphTrainingPageHFOverOther", "HR_HF_TO_OTHER_RATIO"), ("PageSCLStability", "GraphTrainingPageSCLStability", "WDSCLST"),
 					("PageEMG2Channel", "GraphTrainingPage2ChannelEMG", "GP8EMGS_CH2"), ("PageEMGSum", "GraphTrainingPageEMGSum", "GP8EMG2CHSUM"),
 					("PageEMGDiff", "GraphTrainingPageEMGDiff", "GP8EMG2CHDIFF"), ("PageGroupTraining", "GraphTrainingPageGroupTraining", "WDHRS_D2"),
-					("PageMoodMe", "GraphTrainingPageMoodMe", "WDHRVLFP_D2") }.Concat(new[] {
+					("PageMoodMe", "GraphTrainingPageMoodMe", "WDHRVLFP_D2"), ("PageHRAverage", "GraphTrainingPageHRAverage", "WDHRA") }.Concat(new[] {
 					("PageAbsoluteHeartRate", "GraphTrainingPageHRAbsolute"), ("PageSmoothness", "GraphTrainingPageSmoothness"),
 					("PageAccumulatedScore", "GraphTrainingPageAccumulatedScore"), ("PageFFT", "GraphTrainingPageFFT"),
 					("PageRawBVPTrace", "GraphTrainingPageRawBVPTrace"), ("PageSkinConductance", "GraphTrainingPageSkinConductance"),
-					("PageHRAverage", "GraphTrainingPageHRAverage"), ("PageHRRange", "GraphTrainingPageHRRange"),
+					("PageHRRange", "GraphTrainingPageHRRange"),
 					("PageTemperature", "GraphTrainingPageTemperature"), ("PageEMG", "GraphTrainingPageEMG"),
 					("PageEmotionQuadrants", "GraphTrainingPageEmotionQuadrants"), ("PageCustom", "GraphTrainingPageCustom"),
 					("PageSimpleAutomaticFeedback", "GraphTrainingPageSimpleAutomaticFeedback"),
@@ -436,16 +436,22 @@ namespace AssemblyCSharp.Tests
 				Assert.True((bool)Call(workshops, "OpenSection", "Custom Workshop - Safety"));
 				host.Send("wait 3s", "click 1828 1050", "wait 3s");
 				string screen = Screen(host, "wait 2s");
+				string later = Screen(host, "wait 4s");
 				host.Stop();
 				Assert.Contains("\"Hyperarousal\"", screen);
 				Assert.Contains("\"Hypoarousal\"", screen);
 				Assert.Contains("\"Hypervigilance\"", screen);
 				// Each value box is a number above its label: min <= average <= max of the streamed pulse amplitude.
-				var lines = screen.Split('\n');
-				Func<string, float> box = label => float.Parse(lines[Array.FindIndex(lines, l => l.EndsWith("\"" + label + "\"")) - 1].Split('"')[1],
-					System.Globalization.CultureInfo.InvariantCulture);
-				Assert.InRange(box("Average"), box("Min"), box("Max"));
-				Assert.True(box("Min") < box("Max"), "the pulse amplitude should have varied");
+				Func<string, string, string> above = (dump, label) => { var lines = dump.Split('\n'); return lines[Array.FindIndex(lines, l => l.EndsWith("\"" + label + "\"")) - 1]; };
+				Func<string, string, float> box = (dump, label) => float.Parse(above(dump, label).Split('"')[1], System.Globalization.CultureInfo.InvariantCulture);
+				Assert.InRange(box(screen, "Average"), box(screen, "Min"), box(screen, "Max"));
+				Assert.True(box(screen, "Min") < box(screen, "Max"), "the pulse amplitude should have varied");
+				// The baseline is captured once every graph (pulse amplitude, arousal, relaxation) has a value, and then held.
+				Assert.Equal(box(screen, "Baseline"), box(later, "Baseline"));
+				Assert.True(box(screen, "Current Pulse Amplitude") != box(screen, "Baseline") || box(later, "Current Pulse Amplitude") != box(screen, "Baseline"), "the current value should move away from the baseline");
+				// A WD device's pulse amplitude is on the graph's 100..4000 scale, so the light (below the graph's minimum) is off.
+				Assert.InRange(box(screen, "Current Pulse Amplitude"), 100, 4000);
+				Assert.EndsWith("\"bulb_off\"", above(screen, "Hypervigilance"));
 			}
 		}
 

@@ -758,7 +758,9 @@ namespace BiofeedbackServerStandIn
                 string session = currentUser == null ? null : Path.Combine(users.SessionsFolder(currentUser), Path.GetFileName(e.A("J") ?? ""));
                 if (cmd == "SetNotes" && session != null && File.Exists(session))
                     File.WriteAllText(session + ".notes", e.A("E") ?? "");
-                else if (cmd == "SetNotes")
+                else if (cmd == "EditSession" && session != null && File.Exists(session))
+                    SessionFiles.Edit(session, e.A("Markers"), e.A("Artifacts"));
+                else if (cmd == "SetNotes" || cmd == "EditSession")
                     NotAnswered("no session file '" + e.A("J") + "' of the current user");
                 else if (cmd == "Delete")
                     SessionFiles.Delete(users.SessionsFolder(e.A("I") ?? currentUser ?? ""), e.A("J") ?? "");
@@ -1473,6 +1475,8 @@ namespace BiofeedbackServerStandIn
                 return;
             if (audio.Advance(DateTime.UtcNow))
                 Send(new XElement("CustomWorkshopPage", new XAttribute("AlertSoundStopped", "1")));
+            foreach (var reply in review != null ? review.Advance() : Enumerable.Empty<XElement>())
+                Send(reply);
             foreach (var ev in events)
                 if (!ev.IsBeat)
                     BreathSuggestion(ev.Value);

@@ -2,7 +2,7 @@
 // The playback control of a recorded session reviewed in the graph-training pages
 // (AdvancedGraphingSessionReview): it begins playing at the session start, counts the client's
 // pause requests by type (<q2 A='type'/>, <o2 A='Resume<type>'/>), plays at clock speed while
-// none is held, and reports its position and state.
+// none is held, pauses at the session's end (the end time the client sets), and reports its position and state.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,6 +72,16 @@ namespace BiofeedbackServerStandIn
             if (cmd == "GetStatus")
                 return new[] { Time(), State() };
             return null;
+        }
+
+        /// <summary>Playing into the session's end: pauses there and tells the client (Pause, SetCurrentTime at the end); else nothing.</summary>
+        public IEnumerable<XElement> Advance()
+        {
+            if (playingSince == null || Position < end)
+                return Enumerable.Empty<XElement>();
+            position = end;
+            playingSince = null;
+            return new[] { State(), Time() };
         }
 
         /// <summary>One pause request of the type taken (+1) or given back (-1); plays while none is held.</summary>

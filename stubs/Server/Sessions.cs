@@ -148,6 +148,23 @@ namespace BiofeedbackServerStandIn
             File.WriteAllText(sessionPath + ".pb.index", index.ToString());
         }
 
+        /// <summary>
+        /// Applies a review's edit (EditSession) to the session XML: the markers as sent, each with its time, original
+        /// time, sub-session flag and state, the sub-sessions the kept ones start, and the data artifacts.
+        /// </summary>
+        public static void Edit(string path, string markers, string artifacts)
+        {
+            var root = XElement.Load(path);
+            var sent = string.IsNullOrEmpty(markers) ? new List<XElement>() : XElement.Parse(markers).Elements().ToList();
+            root.Element("Markers").ReplaceNodes(sent.Select(m => new XElement("a", m.Attributes())));
+            root.Element("Subsessions").ReplaceNodes(sent.Where(m => m.A("IsSubSession") == "1" && m.A("State") != "Removed")
+                .Select(m => new XElement("a", new XAttribute("Name", m.A("Name")), new XAttribute("StartTime", m.A("TimeStamp")))));
+            root.Element("DataArtifacts")?.Remove();
+            if (!string.IsNullOrEmpty(artifacts))
+                root.Add(new XElement("DataArtifacts", XElement.Parse(artifacts).Elements().Select(a => new XElement("a", a.Attributes()))));
+            File.WriteAllText(path, root.Compact(), new UTF8Encoding(false));
+        }
+
         public static void Delete(string folder, string fileName)
         {
             string path = Path.Combine(folder, Path.GetFileName(fileName));

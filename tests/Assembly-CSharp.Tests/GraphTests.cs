@@ -356,6 +356,12 @@ namespace AssemblyCSharp.Tests
 				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<o2 A='ResumeUserInitiated'"), 3000));
 				host.Send("wait 10");
 				Assert.False((bool)Get(control, "IsPlaybackPaused"));
+
+				// At the session's end (its last time stamp) the control pauses there: the position does not run past it.
+				host.Send("wait 4s");
+				Assert.True((bool)Get(control, "IsPlaybackPaused"));
+				string end = System.Xml.Linq.XElement.Load(file).Element("TimeStamps").Attribute("List").Value.Split(',').Last();
+				Assert.Equal(double.Parse(end, System.Globalization.CultureInfo.InvariantCulture), (float)Get(control, "PlaybackPosition"), 2);
 				host.Stop();
 			}
 		}

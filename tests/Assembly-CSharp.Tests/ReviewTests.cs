@@ -143,7 +143,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void DetailedSingleSessionShowsSegmentStatisticsAndSendsNotesAndEdits()
+		public void DetailedSingleSessionShowsSegmentStatisticsAndSavesNotesAndEdits()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -163,6 +163,11 @@ namespace AssemblyCSharp.Tests
 				// A comment marker added and saved goes to the server as EditSession; the notes typed go as SetNotes on "done".
 				host.Send("click \"edit session\"", "wait 1s", "click \"add comment marker\"", "wait 1s", "click \"save and recalculate\"", "wait 3s");
 				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<c A='Session' G='EditSession' J='" + file + "'") && m.Contains("Marker Name=&apos;New Comment&apos;"), 2000));
+				// Saving reopens the page from the session XML the server now holds: the marker is there, and starts a sub-session.
+				string reopened = LastScreen(host.Send("wait 3s", "screen"));
+				Assert.Equal(2, server.Received.Count(m => m == "<r J='" + file + "' />"));
+				Assert.Matches("label [^\\n]*\"New Comment\"", reopened);
+				Assert.Matches("textarea [^\\n]*\"New Comment\"", reopened);
 				host.Send("click 500 75", "type \"felt calm\"", "wait 1", "click \"done\"", "wait 2s");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("SetNotes") && m.Contains(file) && m.Contains("felt calm"), 2000));
 				host.Stop();

@@ -436,10 +436,12 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                 {
                     Pair<int, RequestResult<string>> requestResult;
 
-                    // These two properties are pushed by the server unasked. They count as a fresh
-                    // response with no outstanding requests, so their value is always stored.
+                    // These properties are pushed by the server unasked (PlayAudioFile: the display's
+                    // answer to a file to play). They count as a fresh response with no outstanding
+                    // requests, so their value is always stored.
                     if (responseType == "BVPAvailable"
-                        || responseType == "SCLAvailable")
+                        || responseType == "SCLAvailable"
+                        || responseType == "PlayAudioFile")
                     {
                         requestResult = new Pair<int, RequestResult<string>>();
                         requestResult.First = 0;
@@ -463,6 +465,12 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                     {
                         requestResult.Second = val;
                         propertyDictionary[responseType] = requestResult;
+                    }
+
+                    // The display answers a file to play with its duration in seconds.
+                    if (responseType == "PlayAudioFile")
+                    {
+                        CustomAudio.AudioLength = Convert.ToDouble(val);
                     }
 
                     if (responseType == "RunMode")

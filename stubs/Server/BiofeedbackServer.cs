@@ -774,6 +774,16 @@ namespace BiofeedbackServerStandIn
                         UserStore.SetProperty(users.Find(e.A("I")), e.A("A"), e.A("L"));
                         users.Save(users.Find(e.A("I")));
                     }
+                    else if (TrainingCategories().Descendants("a").Any(a => a.A("M") == e.A("M")))
+                    {
+                        // A property of an item's display (ParticlePlay's player, a game), which the client does not wait for;
+                        // the player answers a file to play with its length in seconds (CustomAudio waits for it).
+                        double? length = e.A("A") == "PlayAudioFile" && File.Exists(e.A("L") ?? "") ? WorkshopAudio.ReadLength(File.ReadAllBytes(e.A("L"))) : null;
+                        if (length != null)
+                            Send(SetProperty("PlayAudioFile", Num.F(length.Value)));
+                        else
+                            NotAnswered("display property '" + e.A("A") + "' of '" + e.A("M") + "' (" + e.A("L") + ")");
+                    }
                     else if (!string.IsNullOrEmpty(e.A("A")))
                     {
                         properties[e.A("A")] = e.A("L") ?? "";
@@ -811,6 +821,7 @@ namespace BiofeedbackServerStandIn
                     if (int.TryParse(e.A("L"), out int on))
                         suggestionsEnabled = on > 0;
                     break;
+                case "GetSuggestion": Suggestion(); break; // the main menu's "Show suggestion" (SVRequestSuggestion)
                 case "SuggestionTextResponse":
                     // The client's codes: Yes 1, No 2, OK 3; an empty answer where no box could be shown.
                     suggestionPending = false;

@@ -116,7 +116,7 @@ namespace BiofeedbackServerStandIn
         }
 
         /// <summary>The length in seconds of a WAV or Ogg (Vorbis, Opus) file, or null.</summary>
-        static double? ReadLength(byte[] b)
+        internal static double? ReadLength(byte[] b)
         {
             if (b.Length >= 12 && Tag(b, 0, "RIFF") && Tag(b, 8, "WAVE"))
             {

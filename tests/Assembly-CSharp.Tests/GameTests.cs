@@ -234,6 +234,51 @@ namespace AssemblyCSharp.Tests
 		}
 	
 		[Fact]
+		public void ChosenCustomSongPlaysUntilTheLengthTheDisplayReports()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 2s");
+				// The user's music folder (under Documents) holds a 4-second WAV (8-bit mono at 1000 Hz), chosen last time with custom music on.
+				var customAudio = Add(NewObject(host, "CustomAudio"), host.Type("CustomAudio"));
+				string song = Path.Combine((string)Get(customAudio, "fullPathToAudioFolder"), "test song " + Guid.NewGuid().ToString("N") + ".wav");
+				try
+				{
+					using (var wav = new BinaryWriter(File.Create(song)))
+					{
+						wav.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); wav.Write(36 + 4000); wav.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); wav.Write(16);
+						wav.Write((short)1); wav.Write((short)1); wav.Write(1000); wav.Write(1000); wav.Write((short)1); wav.Write((short)8);
+						wav.Write(System.Text.Encoding.ASCII.GetBytes("data")); wav.Write(4000); wav.Write(Enumerable.Repeat((byte)128, 4000).ToArray());
+					}
+					Set(host.Type("CustomAudio"), "ForceUpdateAudioList", true);
+					Call(host.Type("UnityEngine.PlayerPrefs"), "SetInt", "ValleyMusicFeedback_useCustomMusic", 1);
+					Call(host.Type("UnityEngine.PlayerPrefs"), "SetString", "ValleyMusicFeedback_lastPlayedSong", Path.GetFileName(song));
+					host.Send("wait 2");
+					var music = Add(NewObject(host, "Music"), host.Type("MusicFeedback"));
+					Set(music, "gameName", "Valley");
+					Set(music, "audioSource", Add(Get(music, "gameObject"), host.Type("UnityEngine.AudioSource")));
+					Set(music, "musicSets", Array.CreateInstance(host.Type("MusicSet"), 0));
+					Func<int> plays = () => server.Received.Count(m => m.Contains("A='PlayAudioFile' L='" + song + "'"));
+
+					// Past the client's 2-second wait for the length, the song still plays and is not asked for again.
+					host.Send("wait 3s");
+					Assert.Equal("PLAYING", host.Static("CustomAudio", "audioState").ToString());
+					Assert.Equal(1, plays());
+					// At its end the one-song list starts it again.
+					host.Send("wait 3s");
+					Assert.Equal(2, plays());
+					Assert.DoesNotContain("INVALID PROPERTY RESPONSE COUNT", host.Stop());
+				}
+				finally
+				{
+					File.Delete(song);
+				}
+			}
+		}
+
+		[Fact]
 		public void CoinCollectorFollowsHeartRateAndHrvAndScoresThePickedCoin()
 		{
 			using (var server = ProgramHost.StartServer())

@@ -190,7 +190,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void MainMenuDifficultyAndSuggestionGoToTheServerAndACoachEntryOpensItsCoachPage()
+		public void MainMenuDifficultyGoesToTheServerItsSuggestionShowsAndACoachEntryOpensItsCoachPage()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -198,8 +198,10 @@ namespace AssemblyCSharp.Tests
 				var next = From(server);
 				host.Send("click \"Smoothness Difficulty: Standard\"", "wait 10", "click \"Easy\"", "wait 10");
 				Assert.NotNull(next(m => m.StartsWith("<U L='0'")));
-				host.Send("click \"Show suggestion\"", "wait 5");
-				Assert.NotNull(server.WaitForReceived(m => m == "<c G='GetSuggestion' />", 2000));
+				string shown = Step(host, "click \"Show suggestion\"", "wait 10", "screen");
+				// The server's suggestion for a user with no sessions yet shows in the menu's box.
+				Assert.Contains("Start with a short session", shown);
+				host.Send("click \"OK\"", "wait 5");
 
 				host.Send("click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 2s");
 				Assert.Equal("Coach", CurrentSection(host));

@@ -53,8 +53,10 @@ namespace BiofeedbackServerStandIn
         readonly WorkshopAudio audio;
         KeyValuePair<string, string> lastProgram;
         XElement[] workshopPages;
+        XElement workshopSettings;
         string workshopKey;
         int workshopIndex, workshopSession;
+        double workshopTimeLeft;
         int ticks;
         bool suggestionsEnabled = true, suggestionPending, breathSuggested;
         string lessonPage;
@@ -343,7 +345,7 @@ namespace BiofeedbackServerStandIn
                 case "J": StoreTest(e); break;
                 case "H": StatisticsReply(e); break;
                 case "ConfirmShutdown": Send("<ShutdownConfirmed />"); break;
-                case "CustomWorkshopAdvance": WorkshopPage(workshopIndex + 1); break;
+                case "CustomWorkshopAdvance": WorkshopPage(workshopIndex + 1, true); break;
                 case "CustomWorkshopJumpToPage": WorkshopJump(e); break;
                 case "CustomWorkshopComplete":
                     if (workshopPages != null && workshopIndex >= 0 && recording != null)
@@ -435,7 +437,7 @@ namespace BiofeedbackServerStandIn
         XElement CustomWorkshopCategory()
         {
             var category = new XElement("Q", new XAttribute("A", "s"), new XAttribute("W", "CustomWorkshops"), new XAttribute("E", "Custom Workshops"), new XAttribute("CustomItemsAllowed", "yes"));
-            foreach (string file in Directory.GetFiles(Path.Combine(DataFolder, "workshops"), "*.xml").OrderBy(f => f))
+            foreach (string file in WorkshopFolders.Where(Directory.Exists).SelectMany(f => Directory.GetFiles(f, "*.xml").OrderBy(x => x)))
             {
                 string item = Path.GetFileNameWithoutExtension(file);
                 category.Add(new XElement("a", new XAttribute("A", "s"), new XAttribute("X", item), new XAttribute("E", item),
@@ -1046,35 +1048,60 @@ namespace BiofeedbackServerStandIn
 
         // ---------------------------------------------------------------- workshops
 
+        /// <summary>The stand-in's own workshops, and those the client's YouTube workshop creator writes in the root data directory.</summary>
+        IEnumerable<string> WorkshopFolders => new[] { Path.Combine(DataFolder, "workshops"), Path.Combine(DataFolder, "Alive Custom Workshops") };
+
         void OpenWorkshop(string item)
         {
-            string file = Path.Combine(DataFolder, "workshops", Path.GetFileName(item ?? "") + ".xml");
-            if (!File.Exists(file))
+            string file = WorkshopFolders.Select(f => Path.Combine(f, Path.GetFileName(item ?? "") + ".xml")).FirstOrDefault(File.Exists);
+            if (file == null)
             {
-                NotAnswered("no workshop file " + file);
+                NotAnswered("no workshop file for '" + item + "'");
                 return;
             }
-            workshopPages = XElement.Load(file).Elements("CustomWorkshopPage").ToArray();
+            // The stand-in's files hold CustomWorkshopPage elements; the creator's <Pages> hold Page elements and
+            // workshop-wide ones (IntroText, PioneerPlus), which go with the settings.
+            var workshop = XElement.Load(file);
+            workshopPages = workshop.Elements().Where(p => p.Name == "CustomWorkshopPage" || p.Name == "Page").ToArray();
             workshopKey = "CustomWorkshops-" + Path.GetFileName(item);
             workshopIndex = -1;
             workshopSession++;
             lastProgram = new KeyValuePair<string, string>("CustomWorkshops", item);
+            // The defaults (every page enabled, with its own timer), then the pages the user changed and saved.
+            workshopSettings = new XElement("CustomWorkshopCustomSettings", new XAttribute("Category", "CustomWorkshops"), new XAttribute("Subcategory", item),
+                workshop.Elements().Except(workshopPages),
+                workshopPages.Select((p, i) => new XElement("Page", new XAttribute("Number", i + 1), new XAttribute("Name", (string)p.Element("Name") ?? "Page " + (i + 1)),
+                    new XAttribute("Enabled", "1"), new XAttribute("Time", (string)p.Element("Timer") ?? ""))));
             string settings = Path.Combine(DataFolder, "workshops", "settings", workshopKey + ".xml");
             if (File.Exists(settings))
-                Send(XElement.Load(settings));
-            else // the defaults: every page enabled, with its own timer
-                Send(new XElement("CustomWorkshopCustomSettings", new XAttribute("Category", "CustomWorkshops"), new XAttribute("Subcategory", item),
-                    workshopPages.Select((p, i) => new XElement("Page", new XAttribute("Number", i + 1), new XAttribute("Name", (string)p.Element("Name") ?? "Page " + (i + 1)),
-                        new XAttribute("Enabled", "1"), new XAttribute("Time", (string)p.Element("Timer") ?? "")))));
+                ChangePages(workshopSettings, XElement.Load(settings));
+            Send(workshopSettings);
         }
 
-        void WorkshopPage(int index)
+        /// <summary>Replaces the pages of the settings by the changed ones of the same number (the client sends only those).</summary>
+        static void ChangePages(XElement settings, XElement changed)
+        {
+            foreach (var page in changed.Elements("Page"))
+            {
+                settings.Elements("Page").Where(p => p.A("Number") == page.A("Number")).Remove();
+                settings.Add(new XElement(page));
+            }
+        }
+
+        XElement PageSettings(int index)
+        {
+            return workshopSettings.Elements("Page").FirstOrDefault(p => p.A("Number") == (index + 1).ToString(CultureInfo.InvariantCulture));
+        }
+
+        void WorkshopPage(int index, bool advance = false)
         {
             if (workshopPages == null)
             {
                 NotAnswered("no workshop is open");
                 return;
             }
+            while (advance && index < workshopPages.Length && PageSettings(index)?.A("Enabled") == "0")
+                index++; // a section switched off on the settings page is skipped
             // The workshop's session (the SessionId its pages carry) is recorded from its first page, under its
             // category item, to its stop page.
             bool inside = index >= 0 && index < workshopPages.Length;
@@ -1093,7 +1120,8 @@ namespace BiofeedbackServerStandIn
                 audio.Stop();
                 return;
             }
-            var page = new XElement(workshopPages[index]);
+            var page = new XElement(workshopPages[index]) { Name = "CustomWorkshopPage" };
+            workshopTimeLeft = Num.Parse(PageSettings(index)?.A("Time"), 0); // the server ends a timed page
             page.SetAttributeValue("SessionId", workshopSession);
             page.SetAttributeValue("PageNumber", index + 1);
             Send(page);
@@ -1132,9 +1160,17 @@ namespace BiofeedbackServerStandIn
             Directory.CreateDirectory(folder);
             string file = Path.Combine(folder, Path.GetFileName((e.A("Category") ?? "") + "-" + (e.A("Subcategory") ?? "")) + ".xml");
             if (delete)
+            {
                 File.Delete(file);
-            else
-                e.Save(file);
+                if (workshopPages != null)
+                    OpenWorkshop(e.A("Subcategory")); // the client waits for the defaults
+                return;
+            }
+            var saved = File.Exists(file) ? XElement.Load(file) : new XElement(e.Name, e.Attributes());
+            ChangePages(saved, e);
+            saved.Save(file);
+            if (workshopPages != null)
+                ChangePages(workshopSettings, e);
         }
 
         // ---------------------------------------------------------------- sessions
@@ -1473,6 +1509,8 @@ namespace BiofeedbackServerStandIn
                 return;
             if (audio.Advance(DateTime.UtcNow))
                 Send(new XElement("CustomWorkshopPage", new XAttribute("AlertSoundStopped", "1")));
+            if (workshopPages != null && workshopIndex >= 0 && workshopTimeLeft > 0 && (recording == null || !recording.Paused) && (workshopTimeLeft -= TickSeconds) <= 0)
+                WorkshopPage(workshopIndex + 1, true);
             foreach (var ev in events)
                 if (!ev.IsBeat)
                     BreathSuggestion(ev.Value);

@@ -11,9 +11,9 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				// An assessment lesson that steps the pacer from 4 to 20 breaths a minute after two seconds.
-				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Pace.xml"), "<Workshop><CustomWorkshopPage><Name>Pace</Name>"
-					+ "<Scene>Paced Breathing</Scene><BreathRate><BPM>4</BPM><BPM>20</BPM></BreathRate><Timer>4</Timer></CustomWorkshopPage></Workshop>");
+				// An assessment lesson that steps the pacer from 4 to 20 breaths a minute after two seconds, for ten more seconds (the server ends it then).
+				File.WriteAllText(Path.Combine(server.DataFolder, "workshops", "Pace.xml"), "<Workshop><CustomWorkshopPage><Name>Pace</Name><Scene>Paced Breathing</Scene>"
+					+ "<BreathRate><BPM>4</BPM><BPM>20</BPM><BPM>20</BPM><BPM>20</BPM><BPM>20</BPM><BPM>20</BPM></BreathRate><Timer>12</Timer></CustomWorkshopPage></Workshop>");
 				var host = new ProgramHost();
 				host.Start();
 				host.Send("wait 3s");

@@ -252,6 +252,43 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void WorkshopSectionSwitchedOffOnTheSettingsPageIsSkipped()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Quiet Breathing", "<CustomWorkshopPage><Name>Settle in</Name><Text>Sit comfortably.</Text></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Follow the pacer</Name><Text>Breathe with the pacer.</Text></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Notice</Name><Text>Notice your heart.</Text></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Quiet Breathing");
+				string next = host.Send("wait 3s", "click \"Follow the pacer\"", "wait 5", "click \"Start\"", "wait 2s", "click \"Next\"", "wait 2s");
+				string output = host.Send("screen");
+				host.Stop();
+				Assert.Contains("Notice your heart.", output.Substring(next.Length));
+				Assert.DoesNotContain("Breathe with the pacer.", output);
+			}
+		}
+
+		[Fact]
+		public void WorkshopSectionEndsAfterTheTimeSetOnTheSettingsPage()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				WriteWorkshop(server, "Timed", "<CustomWorkshopPage><Name>Follow the pacer</Name><Text>Breathe with the pacer.</Text><Timer>30</Timer></CustomWorkshopPage>"
+					+ "<CustomWorkshopPage><Name>Notice</Name><Text>Notice your heart.</Text></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Timed");
+				// The section's 30 seconds are made 3 on the settings page; nothing is clicked after Start.
+				string started = host.Send("wait 3s", "click \"30\"", "key Backspace", "wait 5", "click \"Start\"", "wait 1s", "screen");
+				string later = host.Send("wait 4s", "screen").Substring(started.Length);
+				host.Stop();
+				Assert.Contains("Breathe with the pacer.", started);
+				Assert.DoesNotContain("Notice your heart.", started);
+				Assert.Contains("Notice your heart.", later);
+			}
+		}
+
+		[Fact]
 		public void StroopTestOpensFromAWorkshopPageAndShowsItsColourWords()
 		{
 			using (var server = ProgramHost.StartServer())
@@ -601,35 +638,6 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("SpoonBendingGame", CoachStatus(server).Last(p => p != "BreathingLoading" && p != "MainMenu"));
 				Assert.NotNull(Received(server, "<o M='Limbus' Q='SpoonBending' />"));
 				Assert.NotNull(Received(server, "<c G='AwardBonus' f='Spoon Bending' e='100' />"));
-			}
-		}
-
-		[Fact]
-		public void YouTubeWorkshopCreatorWritesTheWorkshopFile()
-		{
-			using (var server = ProgramHost.StartServer())
-			{
-				var host = SignIn(server, "Alice");
-				// The creator is listed behind the AlivePioneerPlus gate; it is made and filled here as its dialog would be.
-				Type dialogType = host.Type("YouTubeWorkshopCreatorDialog");
-				object dialog = Activator.CreateInstance(dialogType);
-				object impl = dialogType.GetField("implDelegate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
-				foreach (var field in new[] { "workshopTitle", "videoLink", "introText", "leftText" })
-				{
-					object input = impl.GetType().GetField(field).GetValue(impl);
-					object content = input.GetType().GetField("textFieldValue").GetValue(input);
-					string text = field == "workshopTitle" ? "Calm Lake" : field == "videoLink" ? "https://youtu.be/B3mVZHUU-Cc" : field == "introText" ? "Watch the lake." : "Breathe slowly.";
-					content.GetType().GetField("text").SetValue(content, text);
-				}
-				dialogType.GetMethod("SaveWorkshop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, null);
-				object client = host.Static("SVClient", "instance");
-				string root = (string)client.GetType().GetProperty("RootDataDirectoryPath").GetValue(client);
-				host.Stop();
-				string file = Path.Combine(root, "Alive Custom Workshops", "Calm Lake.xml");
-				Assert.True(File.Exists(file), file);
-				string xml = File.ReadAllText(file);
-				Assert.Contains("https://www.youtube.com/embed/B3mVZHUU-Cc", xml);
-				Assert.Contains("Watch the lake.", xml);
 			}
 		}
 

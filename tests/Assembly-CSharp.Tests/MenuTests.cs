@@ -602,6 +602,34 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void WorkshopMadeWithTheYouTubeCreatorIsListedAndOpensBehindThePioneerGates()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				// Behind the licence gates: the Pioneer flag and the creator's AlivePioneerPlus feature are set in the program's own state; the menu is built again at the next sign-in.
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				var features = (System.Collections.IDictionary)host.Type("MMPageMainMenu+GameEntries+CustomWorkshop").GetField("ProductFeatureStatuses").GetValue(null);
+				features["AlivePioneerPlus"] = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+				host.Send("click \"Alive Workshops\"", "wait 5", "click \"change user\"", "wait 10", "click \"Alice\"", "wait 5s", "click \"OK\"", "wait 10", "click \"Show Next Time\"", "wait 10");
+				// The creator's dialog: title, YouTube link and introduction, then Create and the confirmation's OK.
+				host.Send("click \"Alive Workshops\"", "wait 20", "click \"Custom Workshops\"", "wait 20", "click \"Create Workshop\"", "wait 20", "click 1000 339", "type \"Calm Lake\"",
+					"click 1000 377", "type \"https://youtu.be/B3mVZHUU-Cc\"", "click 900 500", "type \"Watch the lake.\"", "wait 5", "click \"Create\"", "wait 10", "click \"OK\"", "wait 10");
+				string list = Step(host, "click \"Alive Workshops\"", "wait 20", "click \"Custom Workshops\"", "wait 20", "screen");
+				host.Send("click \"Calm Lake\"", "wait 3s", "click \"Start\"", "wait 3s");
+				object workshops = host.Type("Singleton`1").MakeGenericType(host.Type("CustomWorkshops")).GetProperty("Instance").GetValue(null);
+				object page = workshops.GetType().GetMethod("GetCurrentPage").Invoke(workshops, null);
+				var attributes = (System.Collections.Generic.IDictionary<string, string>)workshops.GetType().GetProperty("WorkshopAttributes").GetValue(workshops);
+				host.Stop();
+				Assert.Contains("\"Calm Lake\"", list);
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='Program' W='CustomWorkshops' X='Calm Lake'"), 2000));
+				Assert.Equal("Watch the lake.", attributes["IntroText"]);
+				Assert.Equal("https://www.youtube.com/embed/B3mVZHUU-Cc", page.GetType().GetField("WebPagePath").GetValue(page));
+			}
+		}
+
+		[Fact]
 		public void FeedbackSelectorNeedsTwoActiveClassesAndSendsTheChosenOne()
 		{
 			using (var server = ProgramHost.StartServer())

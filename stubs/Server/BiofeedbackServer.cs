@@ -1336,14 +1336,11 @@ namespace BiofeedbackServerStandIn
                 q = q.Where(s => s.SessionType == e.A("Q"));
             if (e.A("R") != null)
                 q = q.Where(s => s.SessionSubType == e.A("R"));
-            foreach (var list in e.Elements("Q"))
-            {
-                var entries = list.Elements("a").ToList();
-                if (list.A("A") == "s")
-                    q = q.Where(s => entries.Any(a => a.A("W") == s.Category && a.A("X") == s.Item));
-                else if (list.A("A") == "r")
-                    q = q.Where(s => entries.Any(a => a.A("W") == s.Category));
-            }
+            // The item list (A='s') and the category list (A='r'): a session in either matches.
+            var items = e.Elements("Q").Where(l => l.A("A") == "s").Elements("a").ToList();
+            var categories = e.Elements("Q").Where(l => l.A("A") == "r").Elements("a").ToList();
+            if (items.Count + categories.Count > 0)
+                q = q.Where(s => items.Any(a => a.A("W") == s.Category && a.A("X") == s.Item) || categories.Any(a => a.A("W") == s.Category));
             return q.ToList();
         }
 

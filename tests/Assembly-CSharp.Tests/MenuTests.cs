@@ -345,6 +345,31 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void EnvironmentsTileCountsEachPetalsOfLightSessionAndItsLastSessionsFigure()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				host.ActivateFeedbackClass("HRV");
+				host.Send("click \"Alice\"");
+				// Behind the edition gates, set before the menu lists its entries: the clinical version lists
+				// Petals of Light, the Pioneer version the Pioneer Environments category beside it.
+				SetClinical(host);
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				host.Send("wait 5s", "click \"Show Next Time\"", "wait 5", "click \"OK\"", "wait 5");
+				for (int i = 0; i < 2; i++)
+					host.Send("click \"Alive Environments\"", "wait 20", "click \"Petals of Light\"", "wait 3s", "key Escape", "wait 3s", "click \"Show Next Time\"", "wait 5");
+				string menu = Step(host, "screen");
+				Assert.Contains("\"used 2 times for ", menu);
+				Assert.Matches("\"[1-9][0-9]*% last 2 sessions\"", menu);
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void CustomPacerDialogSendsItsTimesBehindThePioneerGate()
 		{
 			using (var server = ProgramHost.StartServer())

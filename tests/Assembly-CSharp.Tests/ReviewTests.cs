@@ -46,7 +46,8 @@ namespace AssemblyCSharp.Tests
 
 		/// <summary>
 		/// Signs in as Alice and records graph-training sessions of the given lengths through the
-		/// program's own SVClient session calls (type, start, stop), as graph training makes them.
+		/// program's own SVClient session calls (type, start, stop), as graph training makes them
+		/// (GraphTrainingLayout.5.cs: Techniques, "Graph Training").
 		/// </summary>
 		static void SignInAndRecord(ProgramHost host, params int[] sessionSeconds)
 		{
@@ -55,7 +56,7 @@ namespace AssemblyCSharp.Tests
 			foreach (int seconds in sessionSeconds)
 			{
 				var sv = host.Static("SVClient", "instance");
-				Call(host, sv, null, "SVSetSessionType", "GraphTraining", "GraphTraining");
+				Call(host, sv, null, "SVSetSessionType", System.Enum.Parse(host.Type("SVClient+SessionType"), "Techniques"), "Graph Training");
 				Call(host, sv, null, "SVSessionStart");
 				host.Send("wait " + seconds + "s");
 				Call(host, sv, null, "SVSessionStop");
@@ -97,6 +98,24 @@ namespace AssemblyCSharp.Tests
 				var plot = summaryPage.GetType().GetField("plotGraph", All).GetValue(summaryPage);
 				Assert.NotNull(host.Static("SVSession", "currentSession"));
 				Assert.Same(host.Static("SVSession", "currentSession"), plot.GetType().GetField("session", All).GetValue(plot));
+				host.Stop();
+			}
+		}
+
+		[Fact]
+		public void ProgressReviewHistoryListsTheCategoriesOfACoachLessonAndAGraphTrainingSession()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				host.ActivateFeedbackClass("HRV");
+				host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5",
+					"click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 4s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5",
+					"click \"graph training\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 2", "click \"play\"", "wait 3s", "click \"stop\"", "wait 1s", "click \"main menu\"", "wait 3s");
+				string review = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"history\"", "wait 10", "screen"));
+				Assert.Matches("button 1253 292 [^\\n]*\"All\"\r?\nbutton 1253 388 [^\\n]*\"Graph Training\"\r?\nbutton 1253 484 [^\\n]*\"Workshops\"", review);
 				host.Stop();
 			}
 		}
@@ -225,7 +244,7 @@ namespace AssemblyCSharp.Tests
 		{
 			SignInAndRecord(host);
 			var sv = host.Static("SVClient", "instance");
-			Call(host, sv, null, "SVSetSessionType", "GraphTraining", "GraphTraining");
+			Call(host, sv, null, "SVSetSessionType", System.Enum.Parse(host.Type("SVClient+SessionType"), "Techniques"), "Graph Training");
 			Call(host, sv, null, "SVSessionStart");
 			host.Send("wait 2s");
 			Call(host, sv, null, "SVSessionComment", "breathing", true);
@@ -371,7 +390,7 @@ namespace AssemblyCSharp.Tests
 				string csv = Path.Combine(server.DataFolder, "exports", "Alice sessions.csv");
 				string[] rows = File.ReadAllLines(csv);
 				Assert.StartsWith("Date,SessionType,SessionSubType,Duration,", rows[0]);
-				Assert.Matches("^[0-9-]+ [0-9:]+,GraphTraining,GraphTraining,2,", rows[1]);
+				Assert.Matches("^[0-9-]+ [0-9:]+,Techniques,Graph Training,2,", rows[1]);
 				string box = LastScreen(host.Send("wait 10", "screen"));
 				Assert.Contains("\"Multisession\"", box);
 				// The folder is named from the server's data folder on.

@@ -172,6 +172,8 @@ public class LevelManager
                     {
                         CustomAudio.AudioSubFolder = setInfo.GetEnvTitle(levelIndex);
                     }
+
+                    LoadingScreen.LoadLevel(setInfo.GetEnvScene(levelIndex));
                 }
                 else
                 {

@@ -55,6 +55,9 @@ public static class Startup
 		moodMeUI.transform.SetParent(moodMeCanvas.transform);
 		new GameObject("Emotions Panel", typeof(RectTransform), typeof(MoodMe.GetLastEmotion)).transform.SetParent(moodMeUI.transform);
 		Player.AddResource("MoodMe", moodMe);
+		// The scrollable lists' arrows, from the "default" bundle: a list's rows are 1.5 times their height, so blanks a line of text high leave the rows room for the entries.
+		foreach (var arrow in new[] { "arrow_up", "arrow_down" })
+			Player.AddResource("default/gui/" + arrow, new Texture2D(16, 16) { name = arrow });
 
 		Player.AddScene("Connect", () =>
 		{
@@ -94,6 +97,8 @@ public static class Startup
 		});
 		Player.AddScene("Petals of Light", () => EnvironmentScene());
 		Player.AddScene("Neurons", () => EnvironmentScene());
+		// The scene of the built-in environment sets (LevelManager.LoadEnvironment): its switcher moves on to the set's next entry.
+		Player.AddScene("OldParticleSystem", () => EnvironmentScene().gameObject.AddComponent<EnvironmentSwitcher>());
 		return Player.Run(options);
 	}
 

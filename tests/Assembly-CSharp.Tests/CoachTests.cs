@@ -406,7 +406,7 @@ namespace AssemblyCSharp.Tests
 				OpenWorkshop(host, "Bell");
 				// "Sound 5 plays if Heart Rhythm Smoothness is above <its first reading> for 2 seconds"
 				string rule = host.Send("wait 3s", "click 1828 1050", "wait 3s", "click 990 491", "type \"2\"",
-					"click 734 491", "wait 10", "click 834 785", "wait 10", "screen");
+					"click 734 491", "wait 10", "click 775 580", "wait 10", "screen");
 				bool early = BellPlaying(host);
 				bool later = false;
 				for (int i = 0; i < 8 && !later; i++)
@@ -444,7 +444,7 @@ namespace AssemblyCSharp.Tests
 				OpenWorkshop(host, "Bell");
 				// "Sound 5 plays if Heart Rhythm Smoothness is below, then above, 0.30 for 1 second": the threshold the
 				// first reading filled in (5.xx) is edited in its two-decimal field (-> 5.30 -> 0.30).
-				string rule = host.Send("wait 3s", "click 1828 1050", "wait 3s", "click 990 491", "type \"1\"", "click 734 491", "wait 10", "click 834 785", "wait 10",
+				string rule = host.Send("wait 3s", "click 1828 1050", "wait 3s", "click 990 491", "type \"1\"", "click 734 491", "wait 10", "click 775 580", "wait 10",
 					"click 1040 486", "key LeftArrow", "key LeftArrow", "key Delete", "key Delete", "type \"3\"", "key Home", "key Delete",
 					"click 976 486", "wait 5", "click \"below\"", "wait 10", "screen");
 				bool below = BellRingsWithin(host, 3);

@@ -158,7 +158,7 @@ namespace AssemblyCSharp.Tests
 		}
 	
 		[Fact]
-		public void EnvironmentSetAdvancesToTheNextEnvironmentWhenItsIntervalRunsOut()
+		public void EnvironmentSetLoadsItsSceneAndAdvancesToTheNextEnvironmentWhenItsIntervalRunsOut()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -170,23 +170,25 @@ namespace AssemblyCSharp.Tests
 				// The Andromeda set: six presets of one scene; the shortest interval (0.1 min) is stored.
 				Call(levels, "SetEnvironmentsSwitchingInterval", er, "Andromeda", 0.01f);
 				Call(levels, "LoadEnvironment", er, "Andromeda", 4);
-				var feedback = FeedbackObject(host);
-				Add(Get(feedback, "gameObject"), host.Type("EnvironmentSwitcher"));
 				host.Send("wait 2");
+				Assert.Equal("OldParticleSystem", Get(host.Type("UnityEngine.Application"), "loadedLevelName"));
+				var feedback = host.Static("Feedback", "instance");
 				// The feedback session lasts 80% of the stay: (int)(6 s * 0.8).
 				Assert.Equal(4, (int)Get(feedback, "SessionDurationInSec"));
-				Assert.Equal(4, (int)Get(levels, "CurrentLevelIndex"));
 
 				host.Send("wait 5s");
-				Assert.Equal(4, (int)Get(levels, "CurrentLevelIndex"));
+				Assert.Same(feedback, host.Static("Feedback", "instance"));
 				host.Send("wait 2s");
+				// The next entry's scene is loaded afresh.
 				Assert.Equal(5, (int)Get(levels, "CurrentLevelIndex"));
-				Assert.Equal("Andromeda", Get(levels, "CurrentSet"));
+				Assert.NotSame(feedback, host.Static("Feedback", "instance"));
 
 				// Past the last entry the set wraps to its first and moves on to its next set.
-				Call(levels, "LoadNextEnvironment", true);
+				host.Send("wait 7s");
 				Assert.Equal(0, (int)Get(levels, "CurrentLevelIndex"));
 				Assert.Equal("Flying", Get(levels, "CurrentSet"));
+				// The new scene's Feedback starts the Flying set's first environment.
+				Assert.NotNull(server.WaitForReceived(m => m.StartsWith("<o") && m.Contains("R='Aliens'"), 2000));
 				host.Stop();
 			}
 		}

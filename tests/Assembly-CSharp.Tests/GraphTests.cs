@@ -176,11 +176,7 @@ namespace AssemblyCSharp.Tests
 				Assert.Equal("GraphTrainingPagePacer", Get(Layout(host), "currentPageObject").GetType().Name);
 
 				// Further down the list: the facial-expression page needs its product.
-				list = Screen(host, "click \"choose graphs\"", "wait 5");
-				var arrow = list.Split('\n').First(l => l.StartsWith("button ") && l.EndsWith("\"arrow_down\"")).Split(' ').Skip(1).Take(4).Select(int.Parse).ToArray();
-				for (int i = 0; i < 20 && !list.Contains("\"Webcam Facial Expressions (register)\""); i++)
-					list = Screen(host, "click " + (arrow[0] + arrow[2] / 2) + " " + (arrow[1] + arrow[3] / 2), "wait 2");
-				Assert.Contains("\"Webcam Facial Expressions (register)\"", list);
+				Assert.Contains("\"Webcam Facial Expressions (register)\"", Screen(host, "click \"choose graphs\"", "wait 5"));
 				host.Stop();
 			}
 		}
@@ -411,11 +407,7 @@ namespace AssemblyCSharp.Tests
 				Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys");
 				host.Send("wait 10");
 				Assert.Equal("GraphTrainingPageRawBVPTrace", Get(layout, "currentPageObject").GetType().Name);
-				string list = Screen(host, "click \"change graph\"", "wait 5");
-				var arrow = list.Split('\n').Last(l => l.StartsWith("button ") && l.EndsWith("\"arrow_down\"")).Split(' ').Skip(1).Take(4).Select(int.Parse).ToArray();
-				for (int i = 0; i < 20 && !list.Contains("\"Restore Graph Layout\""); i++)
-					list = Screen(host, "click " + (arrow[0] + arrow[2] / 2) + " " + (arrow[1] + arrow[3] / 2), "wait 2");
-				host.Send("click \"Restore Graph Layout\"", "wait 5");
+				host.Send("click \"change graph\"", "wait 5", "click \"Restore Graph Layout\"", "wait 5");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='RestoreGraphingScreenLayout'"), 3000));
 				host.Send("wait 10");
 				Assert.Equal("GraphTrainingPagePacer", Get(layout, "currentPageObject").GetType().Name);

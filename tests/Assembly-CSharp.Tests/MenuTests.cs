@@ -164,6 +164,11 @@ namespace AssemblyCSharp.Tests
 				Assert.NotNull(next(m => m.Contains("UseCelsiusScale")));
 				Assert.Equal("ChooseUser", CurrentPage(host));
 				Assert.Contains("\"Temperature in ºC\"", Step(host, "wait 10", "screen"));
+
+				// The user page's frequency list shows its entries below its button; a click on one sends it.
+				Assert.Contains("\"60hz (U.S.)\"", Step(host, "click \"50hz\"", "wait 10", "screen"));
+				host.Send("click \"60hz (U.S.)\"", "wait 10");
+				Assert.NotNull(next(m => m.Contains("G='SetDeviceConfigurationOption' A='FrequencyHz' L='60' C='GP8'")));
 				host.Stop();
 			}
 		}
@@ -609,8 +614,10 @@ namespace AssemblyCSharp.Tests
 				var host = SignInAlice();
 				Assert.DoesNotContain("\"Heart Rhythm Smoothness\"", Step(host, "screen"));
 
-				// Behind the licence gate: a second class is set active in the program's own state; the menu is built again on return.
+				// Behind the licence gate: two more classes are set active in the program's own state, so that the list
+				// holds three entries and a separator below its button; the menu is built again on return.
 				host.ActivateFeedbackClass("SCL");
+				host.ActivateFeedbackClass("HRRange");
 				host.Send("click \"progress review\"", "wait 10", "click \"main menu\"", "wait 2s", "click \"Show Next Time\"", "wait 5");
 				Assert.Contains("\"Skin Conductance\"", Step(host, "click \"Heart Rhythm Smoothness\"", "wait 10", "screen"));
 				var next = From(server);

@@ -395,8 +395,6 @@ namespace AssemblyCSharp.Tests
 					host.Send("click \"change graph\"", "wait 5");
 				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
 					Set(p.Value, "Status", Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered"));
-				for (int i = 0; i < 20 && !Screen(host, "wait 1").Contains("\"Save Graph Layout\""); i++)
-					host.Send("click \"arrow_down\"", "wait 2");
 				Assert.Contains("\"Save Graph Layout\"", Screen(host, "wait 1"));
 				host.Send("click \"Save Graph Layout\"", "wait 5");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='SaveGraphingScreenLayout'"), 3000));

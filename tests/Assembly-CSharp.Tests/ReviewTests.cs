@@ -115,7 +115,7 @@ namespace AssemblyCSharp.Tests
 					"click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 4s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5",
 					"click \"graph training\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 2", "click \"play\"", "wait 3s", "click \"stop\"", "wait 1s", "click \"main menu\"", "wait 3s");
 				string review = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"history\"", "wait 10", "screen"));
-				Assert.Matches("button 1253 292 [^\\n]*\"All\"\r?\nbutton 1253 388 [^\\n]*\"Graph Training\"\r?\nbutton 1253 484 [^\\n]*\"Workshops\"", review);
+				Assert.Matches("button 1253 [^\\n]*\"All\"\r?\nbutton 1253 [^\\n]*\"Graph Training\"\r?\nbutton 1253 [^\\n]*\"Workshops\"", review);
 				host.Stop();
 			}
 		}

@@ -20,7 +20,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		/// <summary>Signs Alice (coach completed) in with HRV active and waits for the main menu, its welcome box closed.</summary>
-		static ProgramHost SignInAlice()
+		internal static ProgramHost SignInAlice()
 		{
 			var host = new ProgramHost();
 			host.Start();

@@ -107,12 +107,8 @@ namespace AssemblyCSharp.Tests
 		{
 			using (var server = ProgramHost.StartServer())
 			{
-				var host = new ProgramHost();
-				host.Start();
-				host.Send("wait 4s");
-				host.ActivateFeedbackClass("HRV");
-				host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5",
-					"click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 4s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5",
+				var host = MenuTests.SignInAlice();
+				host.Send("click \"Alive Workshops\"", "wait 20", "click \"Paced Breathing\"", "wait 4s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5",
 					"click \"graph training\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 2", "click \"play\"", "wait 3s", "click \"stop\"", "wait 1s", "click \"main menu\"", "wait 3s");
 				string review = LastScreen(host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"history\"", "wait 10", "screen"));
 				Assert.Matches("button 1253 [^\\n]*\"All\"\r?\nbutton 1253 [^\\n]*\"Graph Training\"\r?\nbutton 1253 [^\\n]*\"Workshops\"", review);

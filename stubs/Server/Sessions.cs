@@ -150,7 +150,8 @@ namespace BiofeedbackServerStandIn
 
         /// <summary>
         /// Applies a review's edit (EditSession) to the session XML: the markers as sent, each with its time, original
-        /// time, sub-session flag and state, the sub-sessions the kept ones start, and the data artifacts.
+        /// time, sub-session flag and state, the sub-sessions the kept ones start, and the data artifacts; then
+        /// recalculates the heart rate analysis (the statistics leave the artifacts out as they are read).
         /// </summary>
         public static void Edit(string path, string markers, string artifacts)
         {
@@ -162,7 +163,40 @@ namespace BiofeedbackServerStandIn
             root.Element("DataArtifacts")?.Remove();
             if (!string.IsNullOrEmpty(artifacts))
                 root.Add(new XElement("DataArtifacts", XElement.Parse(artifacts).Elements().Select(a => new XElement("a", a.Attributes()))));
+            // The heart rate analysis again, as at save, over the sub-sessions as edited and the beats outside the artifacts.
+            var inArtifact = InArtifact(root);
+            var r = new Recording { ActiveTime = Num.Parse(root.A("Duration"), 0) };
+            r.Markers["WDBVP"] = Beats(path).Where(b => !inArtifact(b.Key)).ToList();
+            r.SubSessions.AddRange(root.Element("Subsessions").Elements().Select(s => new KeyValuePair<double, string>(Num.Parse(s.A("StartTime"), 0), s.A("Name"))));
+            root.Element("Data").Element("HRFFT")?.Remove();
+            root.Element("Data").Add(HeartRateAnalysis(r));
             File.WriteAllText(path, root.Compact(), new UTF8Encoding(false));
+        }
+
+        /// <summary>The beats (time, heart rate) the session's playback file keeps: its WDBVP marker line.</summary>
+        static List<KeyValuePair<double, double>> Beats(string sessionPath)
+        {
+            var beats = new List<KeyValuePair<double, double>>();
+            string[] entry = File.Exists(sessionPath + ".pb.index") ? File.ReadAllLines(sessionPath + ".pb.index").Skip(3).TakeWhile(l => l != "!")
+                .Select(l => l.Split(' ')).FirstOrDefault(p => p[0] == "WDBVP") : null;
+            if (entry == null)
+                return beats;
+            byte[] bytes = new byte[int.Parse(entry[2])];
+            using (var pb = File.OpenRead(sessionPath + ".pb"))
+            {
+                pb.Position = long.Parse(entry[1]);
+                pb.Read(bytes, 0, bytes.Length);
+            }
+            foreach (string beat in XElement.Parse(Encoding.UTF8.GetString(bytes)).Value.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+                beats.Add(new KeyValuePair<double, double>(Num.Parse(beat.Split(':')[0], 0), Num.Parse(beat.Split(':')[1], 0)));
+            return beats;
+        }
+
+        /// <summary>Whether a time stamp lies inside one of the session's data artifacts (none: never).</summary>
+        static Func<double, bool> InArtifact(XElement root)
+        {
+            var sections = root.Element("DataArtifacts")?.Elements().Select(a => new[] { Num.Parse(a.A("StartTime"), 0), Num.Parse(a.A("EndTime"), 0) }).ToList();
+            return t => sections != null && sections.Any(a => t >= a[0] && t < a[1]);
         }
 
         public static void Delete(string folder, string fileName)
@@ -216,9 +250,11 @@ namespace BiofeedbackServerStandIn
             };
             DateTime.TryParseExact(s.Date, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out s.When);
             var series = new Dictionary<string, double[]>();
+            double[] times = Values(root.Element("TimeStamps"));
+            var inArtifact = InArtifact(root);
             foreach (var m in root.Element("Data").Elements())
             {
-                series[m.Name.LocalName] = Values(m.Element("RawData"));
+                series[m.Name.LocalName] = Values(m.Element("RawData")).Where((v, i) => i >= times.Length || !inArtifact(times[i])).ToArray();
             }
             Statistics.Compute(series, s.Duration, s.Statistics);
             s.Statistics["SubSessionCount"] = root.Element("Subsessions")?.Elements().Count() ?? 0;

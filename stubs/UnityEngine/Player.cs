@@ -339,6 +339,22 @@ namespace UnityEngine
                             return Outcome.Frame;
                         }
                         break;
+                    case "press":
+                    case "move":
+                    case "release":
+                        if (args.Count == 3 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float px)
+                            && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float py))
+                        {
+                            // The mouse button held down (press), the pointer moved with it held or not (move), let go (release).
+                            Input.s_MousePosition = new Vector3(px, Screen.height - py, 0);
+                            bool held = Input.s_Held.Contains(KeyCode.Mouse0);
+                            var type = cmd == "press" ? EventType.MouseDown : cmd == "release" ? EventType.MouseUp : held ? EventType.MouseDrag : EventType.MouseMove;
+                            events.Add(new Event(type) { m_ScreenMouse = new Vector2(px, py), button = 0, clickCount = 1 });
+                            if (cmd == "press") { Input.s_Down.Add(KeyCode.Mouse0); Input.s_Held.Add(KeyCode.Mouse0); }
+                            if (cmd == "release") { Input.s_Held.Remove(KeyCode.Mouse0); Input.s_Up.Add(KeyCode.Mouse0); }
+                            return Outcome.Frame;
+                        }
+                        break;
                     case "key":
                         if (args.Count == 2 && (Enum.TryParse(args[1], true, out KeyCode key) || Input.TryKeyQuiet(args[1], out key)) && key != KeyCode.None)
                         {

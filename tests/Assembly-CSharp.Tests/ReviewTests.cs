@@ -189,6 +189,58 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		/// <summary>A section row of the detailed review's heart rate table: start, length, AVNN, SDNN, rMSSD.</summary>
+		static string[] Row(string screen, string name)
+		{
+			string y = Regex.Match(screen, "textarea 443 (\\d+) 315 22 \"" + name + "\"").Groups[1].Value;
+			return Regex.Matches(screen, "textfield (?:758|837|915|994|1073) " + y + " 79 22 \"([^\"]*)\"").Select(f => f.Groups[1].Value).ToArray();
+		}
+
+		[Fact]
+		public void SaveAndRecalculateGivesEachEditedSectionTheHeartRateFiguresOfItsSpanAndLeavesTheArtifactOut()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				// Hard difficulty, so that the smoothness is not at its target all along; a graph-training session with two comments.
+				var host = MenuTests.SignInAlice();
+				host.Send("click \"Smoothness Difficulty: Standard\"", "wait 10", "click \"Hard\"", "wait 10",
+					"click \"graph training\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 2", "click \"play\"", "wait 5s",
+					"click 1500 50", "type \"deep breath\"", "click 1860 50", "wait 9s", "click 1500 50");
+				host.Send(Enumerable.Repeat("key Backspace", 11).ToArray());
+				host.Send("type \"calm\"", "click 1860 50", "wait 6s", "click \"stop\"", "wait 1s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5");
+				SetFlag(host, "isClinicalVersion");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				SetFlag(host, "isPioneerVersion");
+				string before = LastScreen(host.Send("wait 4s", "screen"));
+
+				// Edited by dragging on the first graph: "deep breath" (at its remove button) to about 3 s, a comment marker
+				// added (at the middle, 10 s), 15.5-18.5 s marked as artifact; then saved.
+				string edit = LastScreen(host.Send("click \"edit session\"", "wait 1s", "screen"));
+				int line = int.Parse(Regex.Match(edit, "button (\\d+) 185 10 10 \"\"").Groups[1].Value) + 15;
+				host.Send("press " + line + " 350", "move 643 350", "release 643 350", "wait 2", "click \"add comment marker\"", "wait 1s",
+					"press 1397 350", "move 1578 350", "release 1578 350", "wait 2", "click \"save and recalculate\"", "wait 5s");
+				string after = LastScreen(host.Send("screen"));
+				Assert.Equal(new[] { "3s", "7s" }, Row(after, "deep breath").Take(2));
+				Assert.NotEqual(Row(before, "deep breath").Skip(2), Row(after, "deep breath").Skip(2));
+				Assert.Matches("^10s [0-9]+s [0-9.]+ [0-9.]+ [0-9.]+$", string.Join(" ", Row(after, "New Comment")));
+				// "calm" keeps its start; its figures and the whole session's leave the artifact's beats out.
+				Assert.Matches("^1[45]s [0-9]+s [0-9.]+ [0-9.]+ [0-9.]+$", string.Join(" ", Row(after, "calm")));
+				Assert.NotEqual(Row(before, "calm").Skip(2), Row(after, "calm").Skip(2));
+				Assert.NotEqual(Regex.Match(before, "\"AVNN [^\"]*\"").Value, Regex.Match(after, "\"AVNN [^\"]*\"").Value);
+
+				// The summary's average smoothness is that of the samples outside the artifact.
+				string summary = LastScreen(host.Send("click \"done\"", "wait 3s", "screen"));
+				var session = System.Xml.Linq.XElement.Load(Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single());
+				Func<string, double[]> list = e => e.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+				double[] times = list(session.Element("TimeStamps").Attribute("List").Value);
+				var artifact = session.Element("DataArtifacts").Elements().Single();
+				double outside = list(session.Element("Data").Element("PercentToTarget").Element("RawData").Attribute("List").Value)
+					.Where((v, i) => times[i] < (double)artifact.Attribute("StartTime") || times[i] >= (double)artifact.Attribute("EndTime")).Average();
+				Assert.Contains("\"Graph Training - Avg. Smoothness: " + Math.Round(outside) + "%\"", summary);
+				host.Stop();
+			}
+		}
+
 		[Fact]
 		public void PrintingIsClinicalOnlyAndBehindTheGateWritesTheCapturedPageToThePrinter()
 		{

@@ -911,9 +911,9 @@ public class MMPageMultiSession : MMPageBase
 				bool buttonOvered = historySection.button.Over();
 				EventType eventType = Event.current.type;
 				
-				// Hovering the history button opens its popup. While any menu is open,
-				// Render(true) is passed to the graph.
-				if (buttonOvered) {
+				// Hovering the history button opens its popup when it has more than one item. While
+				// any menu is open, Render(true) is passed to the graph.
+				if (buttonOvered && historySection.popUp.ItemCount > 1) {
 					barGraph.Render(true);
 					historySection.popUp.Visible = true;
 				}

@@ -548,7 +548,7 @@ public class MMPageSessionReview : MMPageBase
 
                 historyOver = historySection.button.Over();
 
-                if (historyOver)
+                if (historyOver && historySection.popUp.ItemCount > 1)
                 {
                     historySection.popUp.Visible = true;
                 }

@@ -19,14 +19,14 @@ namespace AssemblyCSharp.Tests
 			return host.Send(lines).Substring(start);
 		}
 
-		/// <summary>Signs Alice (coach completed) in with HRV active and waits for the main menu, its welcome box closed.</summary>
-		internal static ProgramHost SignInAlice()
+		/// <summary>Signs Alice (coach completed), or the user named, in with HRV active and waits for the main menu, its welcome box closed.</summary>
+		internal static ProgramHost SignInAlice(string user = "Alice")
 		{
 			var host = new ProgramHost();
 			host.Start();
 			host.Send("wait 4s");
 			host.ActivateFeedbackClass("HRV");
-			host.Send("click \"Alice\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
+			host.Send("click \"" + user + "\"", "wait 5s", "click \"Show Next Time\"", "wait 5");
 			return host;
 		}
 

@@ -117,6 +117,21 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void ProgressReviewOfAUserWithNoSessionsKeepsItsButtonsAfterHistoryIsHovered()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				// Bob has no sessions: the history list holds "All" alone, so hovering "history" opens nothing.
+				var host = MenuTests.SignInAlice("Bob");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"history\"", "wait 10", "click \"Weekly Report\"", "wait 2s");
+				Assert.Equal("MMPageWeeklyReport", CurrentPage(host).GetType().Name);
+				host.Send("click \"back\"", "wait 2s", "click \"history\"", "wait 10", "click \"back\"", "wait 2s");
+				Assert.Equal("MMPageMainMenu", CurrentPage(host).GetType().Name);
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void WeeklyReportShowsTheWeeksSessionsAndSavesTheScreenToTheServer()
 		{
 			using (var server = ProgramHost.StartServer())

@@ -116,6 +116,8 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		const string HoverHistory = "move 1408 217";
+
 		[Fact]
 		public void ProgressReviewOfAUserWithNoSessionsKeepsItsButtonsAfterHistoryIsHovered()
 		{
@@ -123,9 +125,9 @@ namespace AssemblyCSharp.Tests
 			{
 				// Bob has no sessions: the history list holds "All" alone, so hovering "history" opens nothing.
 				var host = MenuTests.SignInAlice("Bob");
-				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click \"history\"", "wait 10", "click \"Weekly Report\"", "wait 2s");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", HoverHistory, "wait 10", "click \"Weekly Report\"", "wait 2s");
 				Assert.Equal("MMPageWeeklyReport", CurrentPage(host).GetType().Name);
-				host.Send("click \"back\"", "wait 2s", "click \"history\"", "wait 10", "click \"back\"", "wait 2s");
+				host.Send("click \"back\"", "wait 2s", HoverHistory, "wait 10", "click \"back\"", "wait 2s");
 				Assert.Equal("MMPageMainMenu", CurrentPage(host).GetType().Name);
 				host.Stop();
 			}

@@ -187,8 +187,8 @@ namespace BiofeedbackServerStandIn
                 pb.Position = long.Parse(entry[1]);
                 pb.Read(bytes, 0, bytes.Length);
             }
-            foreach (string beat in XElement.Parse(Encoding.UTF8.GetString(bytes)).Value.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
-                beats.Add(new KeyValuePair<double, double>(Num.Parse(beat.Split(':')[0], 0), Num.Parse(beat.Split(':')[1], 0)));
+            foreach (string[] beat in XElement.Parse(Encoding.UTF8.GetString(bytes)).Value.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(b => b.Split(':')))
+                beats.Add(new KeyValuePair<double, double>(Num.Parse(beat[0], 0), Num.Parse(beat[1], 0)));
             return beats;
         }
 

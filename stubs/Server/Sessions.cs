@@ -151,7 +151,7 @@ namespace BiofeedbackServerStandIn
         /// <summary>
         /// Applies a review's edit (EditSession) to the session XML: the markers as sent, each with its time, original
         /// time, sub-session flag and state, the sub-sessions the kept ones start, and the data artifacts; then
-        /// recalculates the heart rate analysis (the statistics leave the artifacts out as they are read).
+        /// recalculates the heart rate analysis with the artifact time cut out (the statistics leave the artifacts out as they are read).
         /// </summary>
         public static void Edit(string path, string markers, string artifacts)
         {
@@ -163,13 +163,17 @@ namespace BiofeedbackServerStandIn
             root.Element("DataArtifacts")?.Remove();
             if (!string.IsNullOrEmpty(artifacts))
                 root.Add(new XElement("DataArtifacts", XElement.Parse(artifacts).Elements().Select(a => new XElement("a", a.Attributes()))));
-            // The heart rate analysis again, as at save, over the sub-sessions as edited and the beats outside the artifacts.
+            // The heart rate analysis again, as at save, over the sub-sessions as edited and the beats outside the artifacts,
+            // on the timeline the review shows: the artifact time before each moment cut out (one inside an artifact goes to
+            // its start), so that the review finds each section's segment at the start it gives the section.
             var inArtifact = InArtifact(root);
-            var r = new Recording { ActiveTime = Num.Parse(root.A("Duration"), 0) };
-            r.Markers["WDBVP"] = Beats(path).Where(b => !inArtifact(b.Key)).ToList();
-            r.SubSessions.AddRange(root.Element("Subsessions").Elements().Select(s => new KeyValuePair<double, string>(Num.Parse(s.A("StartTime"), 0), s.A("Name"))));
+            var sections = Artifacts(root);
+            Func<double, double> cut = t => t - sections.Sum(a => Math.Max(0, Math.Min(t, a[1]) - a[0]));
+            var r = new Recording();
+            r.Markers["WDBVP"] = Beats(path).Where(b => !inArtifact(b.Key)).Select(b => new KeyValuePair<double, double>(cut(b.Key), b.Value)).ToList();
+            r.SubSessions.AddRange(root.Element("Subsessions").Elements().Select(s => new KeyValuePair<double, string>(cut(Num.Parse(s.A("StartTime"), 0)), s.A("Name"))));
             root.Element("Data").Element("HRFFT")?.Remove();
-            root.Element("Data").Add(HeartRateAnalysis(r));
+            root.Element("Data").Add(HeartRateAnalysis(r, cut(Num.Parse(root.A("Duration"), 0))));
             File.WriteAllText(path, root.Compact(), new UTF8Encoding(false));
         }
 
@@ -195,8 +199,14 @@ namespace BiofeedbackServerStandIn
         /// <summary>Whether a time stamp lies inside one of the session's data artifacts (none: never).</summary>
         static Func<double, bool> InArtifact(XElement root)
         {
-            var sections = root.Element("DataArtifacts")?.Elements().Select(a => new[] { Num.Parse(a.A("StartTime"), 0), Num.Parse(a.A("EndTime"), 0) }).ToList();
-            return t => sections != null && sections.Any(a => t >= a[0] && t < a[1]);
+            var sections = Artifacts(root);
+            return t => sections.Any(a => t >= a[0] && t < a[1]);
+        }
+
+        /// <summary>The session's data artifacts, each as its start and end time.</summary>
+        static List<double[]> Artifacts(XElement root)
+        {
+            return root.Element("DataArtifacts")?.Elements().Select(a => new[] { Num.Parse(a.A("StartTime"), 0), Num.Parse(a.A("EndTime"), 0) }).ToList() ?? new List<double[]>();
         }
 
         public static void Delete(string folder, string fileName)
@@ -289,13 +299,13 @@ namespace BiofeedbackServerStandIn
 
         /// <summary>
         /// The heart rate analysis (spectral measurement HRFFT) of the beat-to-beat intervals the pulse gave: over the
-        /// session, per one and two minutes and per sub-session. Null with fewer than three beats.
+        /// session (to its Duration, or the end given), per one and two minutes and per sub-session. Null with fewer than three beats.
         /// </summary>
-        static XElement HeartRateAnalysis(Recording r)
+        static XElement HeartRateAnalysis(Recording r, double? sessionEnd = null)
         {
             if (!r.Markers.TryGetValue("WDBVP", out var beats) || beats.Count < 3)
                 return null;
-            double end = Math.Round(r.ActiveTime); // the session's Duration
+            double end = sessionEnd ?? Math.Round(r.ActiveTime); // the session's Duration
             var nn = beats.Select(b => new KeyValuePair<double, double>(b.Key, 60 / Math.Max(1, b.Value))).ToList();
             var whole = HeartRateTrends(nn, 0, end, out var spectrum);
             var segments = new XElement("Segments");

@@ -231,18 +231,20 @@ namespace AssemblyCSharp.Tests
 				string before = LastScreen(host.Send("wait 4s", "screen"));
 
 				// Edited by dragging on the first graph: "deep breath" (at its remove button) to about 3 s, a comment marker
-				// added (at the middle, 10 s), 15.5-18.5 s marked as artifact; then saved.
+				// added (at the middle, 10 s), 11-13 s (before "calm") marked as artifact; then saved.
 				string edit = LastScreen(host.Send("click \"edit session\"", "wait 1s", "screen"));
 				int line = int.Parse(Regex.Match(edit, "button (\\d+) 185 10 10 \"\"").Groups[1].Value) + 15;
 				host.Send("press " + line + " 350", "move 643 350", "release 643 350", "wait 2", "click \"add comment marker\"", "wait 1s",
-					"press 1397 350", "move 1578 350", "release 1578 350", "wait 2", "click \"save and recalculate\"", "wait 5s");
+					"press 1126 350", "move 1246 350", "release 1246 350", "wait 2", "click \"save and recalculate\"", "wait 5s");
 				string after = LastScreen(host.Send("screen"));
 				Assert.Equal(new[] { "3s", "7s" }, Row(after, "deep breath").Take(2));
 				Assert.NotEqual(Row(before, "deep breath").Skip(2), Row(after, "deep breath").Skip(2));
 				Assert.Matches("^10s [0-9]+s [0-9.]+ [0-9.]+ [0-9.]+$", string.Join(" ", Row(after, "New Comment")));
-				// "calm" keeps its start; its figures and the whole session's leave the artifact's beats out.
-				Assert.Matches("^1[45]s [0-9]+s [0-9.]+ [0-9.]+ [0-9.]+$", string.Join(" ", Row(after, "calm")));
-				Assert.NotEqual(Row(before, "calm").Skip(2), Row(after, "calm").Skip(2));
+				// "calm" stands in one row, at its start less the artifact's time, with the figures of its own beats as before;
+				// the whole session's leave the artifact's beats out.
+				Assert.Single(Regex.Matches(after, "textarea 443 \\d+ 315 22 \"calm\""));
+				Assert.Matches("^1[23]s [0-9]+s [0-9.]+ [0-9.]+ [0-9.]+$", string.Join(" ", Row(after, "calm")));
+				Assert.Equal(Row(before, "calm").Skip(2), Row(after, "calm").Skip(2));
 				Assert.NotEqual(Regex.Match(before, "\"AVNN [^\"]*\"").Value, Regex.Match(after, "\"AVNN [^\"]*\"").Value);
 
 				// The summary's average smoothness is that of the samples outside the artifact.

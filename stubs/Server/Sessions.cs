@@ -90,7 +90,7 @@ namespace BiofeedbackServerStandIn
                 m.Add(Trends(r.Times, kv.Value));
                 data.Add(m);
             }
-            data.Add(HeartRateAnalysis(r));
+            data.Add(HeartRateAnalysis(r, Math.Round(r.ActiveTime)));
             var session = new XElement("s",
                 new XAttribute("Description", (r.SessionSubType.Length > 0 ? r.SessionSubType : r.SessionType)),
                 new XAttribute("UserName", r.User ?? ""),
@@ -166,8 +166,8 @@ namespace BiofeedbackServerStandIn
             // The heart rate analysis again, as at save, over the sub-sessions as edited and the beats outside the artifacts,
             // on the timeline the review shows: the artifact time before each moment cut out (one inside an artifact goes to
             // its start), so that the review finds each section's segment at the start it gives the section.
-            var inArtifact = InArtifact(root);
             var sections = Artifacts(root);
+            var inArtifact = InArtifact(sections);
             Func<double, double> cut = t => t - sections.Sum(a => Math.Max(0, Math.Min(t, a[1]) - a[0]));
             var r = new Recording();
             r.Markers["WDBVP"] = Beats(path).Where(b => !inArtifact(b.Key)).Select(b => new KeyValuePair<double, double>(cut(b.Key), b.Value)).ToList();
@@ -197,9 +197,8 @@ namespace BiofeedbackServerStandIn
         }
 
         /// <summary>Whether a time stamp lies inside one of the session's data artifacts (none: never).</summary>
-        static Func<double, bool> InArtifact(XElement root)
+        static Func<double, bool> InArtifact(List<double[]> sections)
         {
-            var sections = Artifacts(root);
             return t => sections.Any(a => t >= a[0] && t < a[1]);
         }
 
@@ -261,7 +260,7 @@ namespace BiofeedbackServerStandIn
             DateTime.TryParseExact(s.Date, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out s.When);
             var series = new Dictionary<string, double[]>();
             double[] times = Values(root.Element("TimeStamps"));
-            var inArtifact = InArtifact(root);
+            var inArtifact = InArtifact(Artifacts(root));
             foreach (var m in root.Element("Data").Elements())
             {
                 series[m.Name.LocalName] = Values(m.Element("RawData")).Where((v, i) => i >= times.Length || !inArtifact(times[i])).ToArray();
@@ -299,13 +298,12 @@ namespace BiofeedbackServerStandIn
 
         /// <summary>
         /// The heart rate analysis (spectral measurement HRFFT) of the beat-to-beat intervals the pulse gave: over the
-        /// session (to its Duration, or the end given), per one and two minutes and per sub-session. Null with fewer than three beats.
+        /// session (to its end), per one and two minutes and per sub-session. Null with fewer than three beats.
         /// </summary>
-        static XElement HeartRateAnalysis(Recording r, double? sessionEnd = null)
+        static XElement HeartRateAnalysis(Recording r, double end)
         {
             if (!r.Markers.TryGetValue("WDBVP", out var beats) || beats.Count < 3)
                 return null;
-            double end = sessionEnd ?? Math.Round(r.ActiveTime); // the session's Duration
             var nn = beats.Select(b => new KeyValuePair<double, double>(b.Key, 60 / Math.Max(1, b.Value))).ToList();
             var whole = HeartRateTrends(nn, 0, end, out var spectrum);
             var segments = new XElement("Segments");

@@ -2080,11 +2080,10 @@ public class AdvancedLineGraph : LineGraphTraining
 
       for (int i = 0; i < graphLines.Count; i++)
       {
-        // Returns at the first line whose Index is not the line of interest. That also skips the
-        // status tracking below for this frame.
+        // Lines whose Index is not the line of interest are skipped.
         if (graphLines[i].Index != graphLineIndexOfInterest)
         {
-          return;
+          continue;
         }
 
         if (graphLines[i].GetDataSampleCount() > dataSamplesCountEnoughForAutoRange)

@@ -513,8 +513,8 @@ public class BarGraph : MonoBehaviour {
 	/// Copies the list of values into an array. The values must be between 0 and 1. In which 0 represents the bottom of the Y axis and 1 the upper limit of the Y axis in the graph.
 	/// </summary>
 	public void setBars (float [] bars, int num, float inBarWidth) {
-		// needsLayout is not set here, so new bars appear only after some other change or an
-		// explicit LayoutAll call.
+		// needsLayout is set here, so new bars are laid out on the next GUI pass.
+		needsLayout = true;
 		numBars = num;
 		barWidth = inBarWidth;
 		barValues = new float[num];

@@ -20,7 +20,7 @@ public class BasicObjectSpawn : NamedEffectRMFX
 
 	private GameObject liveSpawn;
 
-	private float destroyTime;
+	private float destroyTime = Mathf.Infinity;
 
 	private bool nonZeroForce;
 
@@ -76,8 +76,7 @@ public class BasicObjectSpawn : NamedEffectRMFX
 
 	public void FixedUpdate()
 	{
-		// Until OnContinueEffect runs, destroyTime is 0, so this can end the effect before
-		// anything spawns.
+		// Until OnContinueEffect runs, destroyTime is infinite, so the effect waits for the spawn.
 		if (Time.fixedTime >= destroyTime)
 		{
 			if (liveSpawn != null)

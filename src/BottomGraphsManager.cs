@@ -671,12 +671,18 @@ public class BottomGraphsManager : UnityEngine.MonoBehaviour
             TryLayoutTopGraphNumberArea())
         {
             layoutFlags &= ~LayoutFlags.TopGraphNumberArea;
+            topNumberText.PixelOffset += new UnityEngine.Vector2(0, currentPixelOffset);
+            topNumberUnitsText.PixelOffset += new UnityEngine.Vector2(0, currentPixelOffset);
         }
 
         if ((layoutFlags & LayoutFlags.BottomGraphNumberArea) == LayoutFlags.BottomGraphNumberArea &&
             TryLayoutBottomGraphNumberArea())
         {
             layoutFlags &= ~LayoutFlags.BottomGraphNumberArea;
+            bottomNumberText.PixelOffset += new UnityEngine.Vector2(0, currentPixelOffset);
+            bottomNumberUnitsText.PixelOffset += new UnityEngine.Vector2(0, currentPixelOffset);
+            minusRect.y -= currentPixelOffset;
+            plusRect.y -= currentPixelOffset;
         }
     }
 

@@ -84,6 +84,7 @@ public class CellGridView
         newRow.CellValueChangeHandler += new AdvancedRow.CellValueChangeDelegate(OnCellValueChange);
         newRow.Height = cellHeight;
         rows.Add(newRow);
+        needsLayout = true;
         return newRow;
     }
 

@@ -272,7 +272,13 @@ public class CustomWords : MonoBehaviour
 
     void Awake()
     {
-        Destroy(gameObject);
+        if (Instance != null && Instance != this)
+        {
+            Destroy(gameObject);
+            return;
+        }
+
+        Instance = this;
     }
 
     void Start()

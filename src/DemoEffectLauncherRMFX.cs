@@ -93,7 +93,7 @@ public class DemoEffectLauncherRMFX : DemoActionRMFX {
 		Vector3 launchPosition = arg.anchor.position;
 		Quaternion launchRotation = arg.anchor.rotation;
 		
-		launchPosition += freeTargetingParameters.anchorOffset;	// Move in anchor space
+		launchPosition += arg.anchor.rotation * freeTargetingParameters.anchorOffset;	// Move in anchor space
 		// A nonzero aimDirection replaces the anchor rotation entirely and rotationOffset is
 		// ignored. The zero check also keeps a zero vector from being normalized into a look
 		// direction.

@@ -167,10 +167,10 @@ public class DemoInterfaceManagerRMFX : MonoBehaviour
             }
         }
 
-        fpsElapsed += Time.deltaTime;
+        fpsElapsed += Time.unscaledDeltaTime;
         // Each frame adds its own rate scaled by timeScale, so the readout shows 0.00 while time
         // is paused and half the real rate at scale 0.5.
-        accumTime += Time.timeScale / Time.deltaTime;
+        accumTime += Time.timeScale / Time.unscaledDeltaTime;
         ++frameCount;
         if (fpsElapsed > fpsInterval)
         {

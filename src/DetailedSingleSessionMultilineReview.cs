@@ -1118,7 +1118,7 @@ public sealed class DetailedSingleSessionMultilineReview : DetailedSingleSession
 			grouped = true;
 		}
 		if (allEmpty.HasValue)
-			RegroupGraphLines(existingGroups, minGroupCount, allEmpty.Value);
+			RegroupGraphLines(existingGroups, minGroupCount, allEmpty.Value || !grouped);
 		else
 			RegroupGraphLines(existingGroups, minGroupCount, !grouped ? (bool?) true : null);
 	}

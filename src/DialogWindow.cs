@@ -204,9 +204,8 @@ public class DialogWindow
 
     ~DialogWindow()
     {
-        // The finalizer runs on the garbage collector's schedule, so lowering the count here lets
-        // a later instance be handed an instanceID that a live dialog already holds.
-        instanceCount -= 2;
+        // The finalizer runs on the garbage collector's schedule, so the count is not lowered
+        // here; a later instance is never handed an instanceID that a live dialog already holds.
     }
 
     public void Init(Rect _mainRect, string _title, string _message, bool _isModal, Type _dialogType)
@@ -395,6 +394,8 @@ public class DialogWindow
         needsLayout = true;
 
         buttonCount = 0;
+        buttonRatio = 2.5f;
+        buttonArrangement = ButtonArrangement.Center;
         switch (dialogType)
         {
             case Type.OK:
@@ -410,8 +411,8 @@ public class DialogWindow
             case Type.ShowAgainButtons:
                 buttonCount = 2;
                 SetButtonsText("Don't Show Next Time", "Show Next Time", "");
-                // These settings are never reset. After one build of this type, later builds of
-                // other types keep the wider ratio and the side-by-side arrangement.
+                // These settings are reset at the start of every build, so later builds of other
+                // types return to the standard ratio and the centred arrangement.
                 buttonRatio = 3.3f;
                 buttonArrangement = ButtonArrangement.Sides;
                 this.windowID = instanceID;

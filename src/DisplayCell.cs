@@ -199,6 +199,7 @@ public class DisplayCell
 				// needs no relayout there.
 				if (IsFlagSet(DisplayCell.Flags.Editable))
 				{
+					checkUsedStyle = true;
 					needsLayout = true;
 				}
 			}
@@ -533,6 +534,7 @@ public class DisplayCell
 				{
 					bool flag2 = false;
 					bool flag3 = false;
+					float parsedValue;
 					// An empty field is accepted so the user can clear it and type a new number.
 					// numericValue keeps its previous number.
 					if (string.IsNullOrEmpty(text))
@@ -541,19 +543,20 @@ public class DisplayCell
 					}
 					else if (fixedFractionDigitCount < 0)
 					{
-						flag2 = !float.TryParse(text, out numericValue);
+						flag2 = !float.TryParse(text, out parsedValue);
 						if (!flag2)
 						{
 							value = text;
+							numericValue = parsedValue;
 						}
 					}
 					else if (fixedFractionDigitCount == 0)
 					{
-						flag2 = !float.TryParse(text, out numericValue);
+						flag2 = !float.TryParse(text, out parsedValue);
 						if (!flag2)
 						{
 							int num = 0;
-							num = ((!(numericValue >= 0f)) ? Mathf.CeilToInt(numericValue) : Mathf.FloorToInt(numericValue));
+							num = ((!(parsedValue >= 0f)) ? Mathf.CeilToInt(parsedValue) : Mathf.FloorToInt(parsedValue));
 							value = num.ToString();
 							numericValue = num;
 							flag3 = true;
@@ -561,9 +564,10 @@ public class DisplayCell
 					}
 					else if (fixedFractionDigitCount > 0)
 					{
-						flag2 = !float.TryParse(text, out numericValue);
+						flag2 = !float.TryParse(text, out parsedValue);
 						if (!flag2)
 						{
+							numericValue = parsedValue;
 							value = numericValue.ToString("F" + fixedFractionDigitCount.ToString(), null);
 							flag3 = true;
 						}

@@ -63,6 +63,7 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 		// Reset to -1 so the first frame of a new fade always writes, even when its level matches
 		// where the last fade stopped.
 		lastQuantizedFadeLevel = -1;
+		StopAllCoroutines();
 		StartCoroutine(DurationFade_Routine());
 	}
 
@@ -75,6 +76,7 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 
 		// A loop curve whose keys are all at 1 or above would only hold the mesh solid, so it is
 		// dropped and the plain fade-in runs instead.
+		liveFadeLoopCurve = null;
 		if (!curveIsAlwaysOpaque(fadeLoopCurve))
 		{
 			liveFadeLoopCurve = fadeLoopCurve;
@@ -88,6 +90,7 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 
 		lastQuantizedFadeLevel = -1;
 
+		StopAllCoroutines();
 		if (liveFadeLoopCurve == null)
 		{
 			StartCoroutine(FadeIn_Routine());
@@ -107,9 +110,9 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 
 		// A looping fade-in never ends, so it has to be stopped and its material restored before
 		// the fade-out can take over.
+		StopAllCoroutines();
 		if (liveFadeLoopCurve != null)
 		{
-			StopAllCoroutines();
 			postFadeInCleanup();
 		}
 
@@ -231,9 +234,9 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 
 	void preFadeInSetup()
 	{
-		// Swaps in the dissolve material only when it is not already on the renderer, so the saved
+		// Swaps in the dissolve material only when no original is saved yet, so the saved
 		// material is never overwritten with the dissolve one.
-		if (dissolveMaterial != null && dissolveMaterial.GetInstanceID() != GetComponent<Renderer>().material.GetInstanceID())
+		if (dissolveMaterial != null && savedMaterial == null)
 		{
 			savedMaterial = GetComponent<Renderer>().material;
 			GetComponent<Renderer>().material = dissolveMaterial;
@@ -261,7 +264,7 @@ public class DissolveMeshImplantRMFX : FadeMeshImplantBaseRMFX {
 
 	void preFadeOutSetup()
 	{
-		if (dissolveMaterial != null && dissolveMaterial.GetInstanceID() != GetComponent<Renderer>().material.GetInstanceID())
+		if (dissolveMaterial != null && savedMaterial == null)
 		{
 			savedMaterial = GetComponent<Renderer>().material;
 			GetComponent<Renderer>().material = dissolveMaterial;

@@ -201,7 +201,7 @@ public class DropdownListButton
             {
                 // The list stays open only while the pointer is over the button or the list
                 // itself; leaving both hides it on the next Render.
-                this.dropdownList.Visible = (dropdownListState == SVGUIElement.State.Hover || buttonState == SVGUIElement.State.Hover);
+                this.dropdownList.Visible = this.canShowDropdownList && (dropdownListState == SVGUIElement.State.Hover || buttonState == SVGUIElement.State.Hover);
 
                 if (this.dropdownList.HoveredItemData != null)
                 {

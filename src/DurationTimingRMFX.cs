@@ -164,6 +164,8 @@ public class DurationTimingRMFX : EffectTimingRMFX
         for (int i = 0; i < fadeKeys.Length; ++i)
         {
             fadeKeys[ i ].time *= scale;
+            fadeKeys[ i ].inTangent /= scale;
+            fadeKeys[ i ].outTangent /= scale;
         }
         this.fadeCurve.keys = fadeKeys;
     }

@@ -120,9 +120,9 @@ public class EarthquakeRomp : SpellEffectRMFX
     {
         elapsedTime = Time.time - startTime;
 
-        // The state delegate must be non-null here; Start assigns it unless the spell was
-        // destroyed first.
-        updateDelegate();
+        // The state delegate is null when Start destroyed the spell first; nothing runs then.
+        if (updateDelegate != null)
+            updateDelegate();
     }
 
     /// <summary>
@@ -329,9 +329,9 @@ public class EarthquakeRomp : SpellEffectRMFX
             return null;
         }
 
-        // The caster modifies its parameters under the suffixed name, even though it is validated
-        // under the effect name.
-        implant.ModifyEffectParameters(specCondName, this.casterSpellParameters);
+        // The caster modifies its parameters under the effect name, the same name it is validated
+        // under.
+        implant.ModifyEffectParameters(effectName, this.casterSpellParameters);
 
         // Falls back to the caster's own transform when it has no casting anchor.
         this.castingAnchor = implant.GetConstraintTransform(effectName, "Casting Anchor");

@@ -52,8 +52,8 @@ public class ExtendedParticleRMFX
 		float delta = psTime - psLastTime;
 
 		// A slot last touched before the previous update counts as expired and may be reused. On
-		// the first update this wraps to uint.MaxValue.
-		uint seedTimeout = updateCount - 1;
+		// the first update this stays at zero.
+		uint seedTimeout = updateCount > 0 ? updateCount - 1 : 0;
 
 		for( uint i = 0; i < particleCount; ++i ) {
 

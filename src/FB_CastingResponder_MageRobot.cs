@@ -91,7 +91,8 @@ public class FB_CastingResponder_MageRobot : MageRobotResponderBase
 		// Measured from Start, not from BeginEffectResponse, so the warmup only lines up if the
 		// cast begins right after the component starts.
 		elapsedTime = Time.time - startTime; 
-		updateDelegate(); 
+		if (updateDelegate != null)
+			updateDelegate(); 
 	}
 
 	private void Update_DoNothing()

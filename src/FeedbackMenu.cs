@@ -163,7 +163,7 @@ public class FeedbackMenu {
                 CustomItem customItem;
 
                 // A specific feedback added before the list is built lives only in feedbackItems
-                // and gets no label here. The next Reset clears it.
+                // and gets no label here. The build gives it one if it is listed.
                 if (feedbackItems == null) {
                     feedbackItems = new Dictionary<string, CustomItem>();
                     customItem = new CustomItem() { data = item };
@@ -610,7 +610,11 @@ public class FeedbackMenu {
     /// </summary>
     private void Rebuild() {
         // reset to prevent things like sensor types from accumulating
+        Dictionary<string, CustomItem> keptFeedbackItems = feedbackItems;
+        Dictionary<object, CustomItem> keptCustomItems = customItems;
         Reset();
+        feedbackItems = keptFeedbackItems;
+        customItems = keptCustomItems;
 
         if (feedbackClassRegistry == null) {
             return;

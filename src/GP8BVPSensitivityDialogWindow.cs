@@ -264,7 +264,7 @@ public class GP8BVPSensitivityDialogWindow
 			float ratio = textSize.x / textSize.y;
 			if (ratio < PreferredTextSizeAspectRatio)
 			{
-				textWidthCandidate += widthIncrement;
+				textWidthCandidate = Mathf.Min(textWidthCandidate + widthIncrement, clientSize.x);
 			}
 			else if (ratio > PreferredTextSizeAspectRatio)
 			{

@@ -875,8 +875,8 @@ public class GUIUtilities : MonoBehaviour
             {
                 result.First = (int)input;
                 result.Second = dlgWindow.SelectedOptionIndex;
-                // The window only closes when the pressed button also has a chosen option (Second
-                // >= 0). A press that opens a popup leaves the window open.
+                // A chosen option or a persistent button's toggle (Second >= 0) leaves the window
+                // open; a closing button (Second -1) removes it.
                 retVal = result.Second >= 0;
             }
 
@@ -1559,6 +1559,8 @@ public class GUIUtilities : MonoBehaviour
         public void Clear()
         {
             modalGUIStartIndex = -1;
+            for (int i = 0; i < results.Count; ++i)
+                results[i].Index = -1;
             results.Clear();
             renderQueue.Clear();
             bringToFrontAndFocus = false;
@@ -2248,8 +2250,8 @@ public class GUIUtilities : MonoBehaviour
     /// </summary>
     public void Reset()
     {
-        // Windows are dropped without running their close handlers. Their Index is not reset, so
-        // handles that are still held keep passing the index >= 0 checks.
+        // Windows are dropped without running their close handlers. Their Index is set to -1, so
+        // handles that are still held fail the index >= 0 checks.
         modalCounter = 0;
         for(int i = 0; i < (int)DialogWindowModalityClass.Count; ++i)
         {

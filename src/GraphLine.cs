@@ -164,11 +164,22 @@ public class GraphLine : GraphLineBase
         {
             data.Add(newDataSample);
         }
+        else
+        {
+            if (lastNonFakeDataSampleIndex >= addedIndex)
+            {
+                lastNonFakeDataSampleIndex++;
+            }
+            if (firstNonFakeDataSampleIndex >= addedIndex)
+            {
+                firstNonFakeDataSampleIndex++;
+            }
+        }
 
 		if (type != PointType.Fake)
         {
             // The first and last non-fake indices only track the extremes. When an insertion
-            // shifts later samples, these indices are not adjusted.
+            // shifts later samples, these indices are adjusted above.
             if ((lastNonFakeDataSampleIndex < 0) || (addedIndex > lastNonFakeDataSampleIndex))
             {
                 lastNonFakeDataSampleIndex = addedIndex;

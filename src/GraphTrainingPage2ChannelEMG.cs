@@ -305,8 +305,8 @@ public class GraphTrainingPage2ChannelEMG : GraphTrainingPioneerPage
 
       UnityEngine.Object.Destroy(secondaryTemp.gameObject);
       UnityEngine.Object.Destroy(secondarySCL.gameObject);
-    } else if (secondaryBr.CanRun) {
-      // This branch keeps secondaryHr in the list even though its CanRun was not confirmed; only
+    } else if (secondaryHr.CanRun) {
+      // This branch keeps secondaryHr in the list once its CanRun is confirmed; only
       // the tense column, temperature and SCL objects are destroyed here.
       multiLineGraphs = new MultiLineGraph[] { secondaryBr, secondaryHr, breathGraphSec };
 

@@ -589,8 +589,8 @@ public class GraphTrainingPageAccumulatedScore : GraphTrainingPageBase
 
         base.Destroy();
         UnityEngine.Object.Destroy(absHRGraph.gameObject);
-        UnityEngine.Object.Destroy(accumulatedScoreGraph);
-        UnityEngine.Object.Destroy(smoothnessRatioBarGraph);
+        UnityEngine.Object.Destroy(accumulatedScoreGraph.gameObject);
+        UnityEngine.Object.Destroy(smoothnessRatioBarGraph.gameObject);
     }
 
     protected void GetTimeZoneNumbers()

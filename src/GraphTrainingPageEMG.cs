@@ -172,7 +172,7 @@ using TeldeTix.SessionPlayback;
                 UnityEngine.Object.Destroy(skinTemp.gameObject);
                 UnityEngine.Object.Destroy(scl.gameObject);
             }
-            else if (emgRaw.CanRun)
+            else if (emgAutoAverage.CanRun)
             {
                 primaryMultiLineGraphs = new[] { emgRaw, emgAutoAverage, breathPacer };
                 UnityEngine.Object.Destroy(emgAutoTonicSlow.gameObject);

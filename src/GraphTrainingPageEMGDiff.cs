@@ -150,10 +150,10 @@ public class GraphTrainingPageEMGDiff : GraphTrainingPioneerPage
             UnityEngine.Object.Destroy(_2ndTemperatureGraph.gameObject);
             UnityEngine.Object.Destroy(_2ndSCLGraph.gameObject);
         }
-        else if (EMG2ndRawGraph.CanRun)
+        else if (EMG2ndAutoGraph.CanRun)
         {
             // This branch is reached when the auto and auto-tense graphs are not both runnable;
-            // the auto graph is still listed and kept even if it cannot run.
+            // the auto graph is listed and kept because it can run.
             graphsToArrange = new MultiLineGraph[] { EMG2ndRawGraph, EMG2ndAutoGraph, breathPacerSecondaryGraph };
             UnityEngine.Object.Destroy(EMG2ndAutoTenseGraph.gameObject);
             UnityEngine.Object.Destroy(_2ndTemperatureGraph.gameObject);

@@ -172,7 +172,7 @@ public class GraphTrainingPageEMGSum : GraphTrainingPioneerPage
 			UnityEngine.Object.Destroy(SCLMultiLineGraph.gameObject);
 		}
 		//No Temperature or EMG Auto Tense
-		else if (multiLineGraph_EMGRawSecondary_2Channels.CanRun)
+		else if (multiLineGraph_EMGAutoSecondary_2Channels.CanRun)
 		{
 			topRightSiteGraphs = new MultiLineGraph[]{multiLineGraph_EMGRawSecondary_2Channels, multiLineGraph_EMGAutoSecondary_2Channels, breathPacerSecondaryGraph};
 

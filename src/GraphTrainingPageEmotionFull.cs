@@ -442,8 +442,8 @@ public class GraphTrainingPageEmotionFull : GraphTrainingPageBase
     {
         get
         {
-            // Padding is measured from graph 0 in the left column, not from the rightmost column.
-            return contentRect.x + contentRect.width - (lineGraphs[0].GraphRect.x + lineGraphs[0].GraphRect.width);
+            // Padding is measured from the last graph, which is in the rightmost column.
+            return contentRect.x + contentRect.width - (lineGraphs[numLineGraphs - 1].GraphRect.x + lineGraphs[numLineGraphs - 1].GraphRect.width);
         }
     }
  

@@ -1153,8 +1153,8 @@ public class GraphTrainingPageFFT : GraphTrainingPageBase {
 		base.Destroy ();
 
 		GameObject.Destroy (absHRGraph.gameObject);
-		GameObject.Destroy(FFTGraph);
-        GameObject.Destroy(smoothnessRatioBarGraph);
+		GameObject.Destroy(FFTGraph.gameObject);
+        GameObject.Destroy(smoothnessRatioBarGraph.gameObject);
         for (int i = 0; i < bottomLeftGraphs.Length; ++i)
 			GameObject.Destroy (bottomLeftGraphs [i].GameObject);
 	}

@@ -401,7 +401,7 @@ public class GraphTrainingPageRawBVPTrace: GraphTrainingPageBase {
 		if (gp8Device) {
 			UnityEngine.GameObject.Destroy(this.processedBVPGraph.gameObject);
 		}
-		UnityEngine.GameObject.Destroy(this.rawBVPTraceGraph);
+		UnityEngine.GameObject.Destroy(this.rawBVPTraceGraph.gameObject);
 		if (playbackDataProvider==null) {
 			if (SVClient.instance!=null) SVClient.instance.HeartBeatEventHandler-=this.OnHeartBeat;
 		}

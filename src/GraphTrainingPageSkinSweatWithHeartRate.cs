@@ -277,8 +277,13 @@ public class GraphTrainingPageSkinSweatWithHeartRate : GraphTrainingPageBase
 		if (legendRect.height > 0)
 			nonLegendContentHeight -= legendRect.height + spacing;
 
-		// At most two columns. If graphs is empty, columnCount is 0 and the division below fails.
+		// At most two columns. If graphs is empty, columnCount is 0 and there is nothing to lay out.
 		var columnCount = Math.Min(2, graphs.Length);
+		if (columnCount == 0)
+		{
+			contentRect = prevContentRect;
+			return;
+		}
 		// Rows are rounded up. For example, 5 graphs give 3 rows.
 		var rowCount = graphs.Length/columnCount;
 		if ((graphs.Length%columnCount) != 0)

@@ -1579,14 +1579,14 @@ public class GraphTrainingPioneerGraphManager
           IGraphSite topTopGraph = setup.TopRightAdditionalGraph != null ? setup.TopRightAdditionalGraph : setup.TopRightAdditionalGraphs[0];
           float currentGraphX = topTopGraph.Frame.x - graphSpacing;
           float totalGraphWidth = topTopGraph.Frame.width + graphSpacing;
-          float anchorX = contentRect.x + optionalPagePartsStates[index].visibilityPercent * totalGraphWidth - totalGraphWidth;
+          float anchorX = contentRect.x + contentRect.width - optionalPagePartsStates[index].visibilityPercent * totalGraphWidth;
           if (Mathf.Abs(anchorX - currentGraphX) >= 1)
           {
             Vector2 origin = topTopGraph.FrameOrigin;
             origin.x = anchorX + graphSpacing;
             topTopGraph.FrameOrigin = origin;
 
-            float diff = currentGraphX - anchorX;
+            float diff = anchorX - currentGraphX;
             Rect rect = setup.TopRightGraph1.Frame;
             rect.width += diff;
             // Only the width changes here, because the additional graphs are on the right and the

@@ -296,7 +296,7 @@ public class LevelManager
 
         if (packIndex >= 0)
         {
-            SetInfo setInfo = GetSetInfo(set);
+            SetInfo setInfo = GetSetInfo(_pack, set);
 
             if (setInfo != null)
             {
@@ -325,7 +325,7 @@ public class LevelManager
         int packIndex = GetPackIndex(_pack);
         if (packIndex >= 0)
         {
-            SetInfo setInfo = GetSetInfo(set);
+            SetInfo setInfo = GetSetInfo(_pack, set);
 
             if (setInfo != null)
             {

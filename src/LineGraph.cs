@@ -687,12 +687,11 @@ public class LineGraph : MonoBehaviour
 		} else {
 			//draw interpolated sample
 			lastDrawnPoint = default;
-			Range space = playbackDataProvider.GetMeasurementRange(playbackDataChannelMeasurementId);
 			Line line = new Line(data[dataRange.Start - playbackDataBufferStartIndex].originalValue, data[dataRange.End - playbackDataBufferStartIndex].originalValue);
 			float value = line[timer.Time];
 			// The interpolated point takes the colour of the sample it starts from, matching how
 			// segments take the colour of their first point.
-			SetPointData(ref lastDrawnPoint, new Vector2(timer.Time, space.InverseLerp(value)), data[dataRange.Start - playbackDataBufferStartIndex].color);
+			SetPointData(ref lastDrawnPoint, new Vector2(timer.Time, value), data[dataRange.Start - playbackDataBufferStartIndex].color);
 			// End is counted as drawn so that RenderThickLine ends the line at lastDrawnPoint
 			// rather than the stored End sample.
 			dataIndex = dataRange.End - playbackDataBufferStartIndex + 1;

@@ -162,7 +162,7 @@ public class LineGraphComplex : MonoBehaviour {
             for (int i = 0; i < dataIndex; i++) {
 				// Data is in screen pixels, so each point is converted to world space for the
 				// LineRenderer.
-				Vector3 mouse = attachedCam.ScreenToWorldPoint(new Vector3(transformedData[i].x, transformedData[i].y, 0));
+				Vector3 mouse = attachedCam.ScreenToWorldPoint(new Vector3(transformedData[i].x, transformedData[i].y, attachedCam.nearClipPlane));
                 LR.SetPosition(i, mouse);
             }
         }

@@ -3336,6 +3336,12 @@ public class LineGraphTraining : GraphSite, IRunnableGraph
             {
                 devices.RemoveAt(removeIndex);
             }
+            graphLines.Remove(item.graphLine);
+            for (int j = 0; j < graphLines.Count; j++)
+            {
+                graphLines[j].Index = j;
+            }
+            calcFlags |= CalcFlags.YAxisRangeMode;
         }
         items.Remove(measurementID);
     }

@@ -2585,13 +2585,13 @@ public class MMPageDetailedSingleSession : MMPageBase
 							this.subSessionsStats.AddSegment(segment);
 						}
 						
-						// This resumes any statistics already stored for this measurement in this
-						// section, so rows for the same section and measurement that arrive apart
-						// still merge.
-						stats = segment[this.measurementTypes[graphIndex]] ?? new SegmentMeasurementStats();
-						
 						segmentIndex = subSessionReviewResult.SubSessionIndex;
 					}
+					
+					// This resumes any statistics already stored for this measurement in this
+					// section, so rows for the same section and measurement that arrive apart
+					// still merge.
+					stats = segment[this.measurementTypes[graphIndex]] ?? new SegmentMeasurementStats();
 				}
 				
 				float value = subSessionReviewResult.StatisticValue;
@@ -2749,10 +2749,10 @@ public class MMPageDetailedSingleSession : MMPageBase
 				};
 				foreach (PlotGraph.MeasurementsType measureType in measureTypes)
 				{
-					// First() assumes at least one segment, which the Count > 0 check above
-					// guarantees. Only the first segment is checked; when it lacks a value, the
+					// First() needs at least one segment, so an empty set is skipped. Only the
+					// first segment is checked; when it lacks a value, the
 					// statistics for that measurement are recomputed locally for every segment.
-					if (!subSessionsStats.First()[measureType].HasValue)
+					if (subSessionsStats.Count > 0 && !subSessionsStats.First()[measureType].HasValue)
 					{
 						FillSegmentsStats(this.subSessionsStats, measureType);
 					}
@@ -3140,7 +3140,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 			else if (this.measurementTypes[i] == PlotGraph.MeasurementsType.EMGDiff)
 			{
 				standardGraphLegendStringFormat[i] = "{0:0.00}";
-				graphIsPercentage[i] = true;
+				graphIsPercentage[i] = false;
 				shouldRoundToInt[i] = false;
 			} else if (this.measurementTypes[i] == PlotGraph.MeasurementsType.SpO2) {
 				standardGraphLegendStringFormat[i] = "{0}%";

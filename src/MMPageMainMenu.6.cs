@@ -989,13 +989,13 @@ public partial class MMPageMainMenu : MMPageBase
                         continue;
 
                     Arcade arcade = null;
-                    // A count of one adds the first Arcade item reached, which need not be the
-                    // active one counted. Above one, every Arcade item is added, including
+                    // A count of one adds the first active Arcade item reached, the one counted.
+                    // Above one, every Arcade item is added, including
                     // inactive ones, with the upper separator rule used for workshops.
                     if (numOfArcadeGames == 1)
                     {
                         // there is only one arcade and it's active; there should be exactly one registered
-                        if (item != categoryAA.SeparatorItem)
+                        if (item != categoryAA.SeparatorItem && item.IsActive)
                         {
                             arcade = new GameEntries.Arcade(SectionEnum.Games, new TrainingCategoryFilter(item), GameEntry.Flags.All);
                             entryList.Add(arcade);

@@ -304,7 +304,7 @@ public partial class MMPageMainMenuSoldeTo : MMPageBase
                             // the loop below also lists inactive ones.
                             if (actualCount == 1)
                             {
-                                if (item != categoryAA.SeparatorItem)
+                                if (item != categoryAA.SeparatorItem && item.IsActive)
                                 {
                                     arcade = new Arcade(SectionEnum.TrainingGames, new TrainingCategoryFilter(item), GameEntry.Flags.All);
 

@@ -78,6 +78,12 @@ public class MMSoldeToComponentFactory : MMComponentFactory
 			}
 			else
 			{
+				if (!buttons[0].active || !buttons[1].active)
+				{
+					buttons[0].active = true;
+					buttons[1].active = true;
+					needsLayout = true;
+				}
 				// Change user and progress review are active only off user pages; main menu also
 				// hides on the main menu itself.
 				bool flag = !MainMenuNav.instance.userPage;

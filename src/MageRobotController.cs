@@ -31,6 +31,7 @@ public class MageRobotController : MonoBehaviour, IMotorRMFX
 
 	// misc state management
 	private bool isSuspended = false;
+	private bool jumpRequested = false;
 
 	#endregion
 
@@ -41,12 +42,22 @@ public class MageRobotController : MonoBehaviour, IMotorRMFX
 		mecanim = GetComponent<Animator>();
 	} 
 
+	void Update()
+	{
+		if (Input.GetButtonDown("Jump"))
+			jumpRequested = true;
+	}
+
 	/// <summary>
-	/// Input is read here and forwarded to the Animator; while suspended by a casting responder the
-	/// Animator parameters are left unchanged.
+	/// Input is read here, the Jump press as latched by Update, and forwarded to the Animator; while
+	/// suspended by a casting responder the Animator parameters are left unchanged and the press is
+	/// dropped.
 	/// </summary>
 	void FixedUpdate()
 	{
+		bool jump = jumpRequested;
+		jumpRequested = false;
+
 		if (isSuspended)
 			return; 
 
@@ -83,7 +94,7 @@ public class MageRobotController : MonoBehaviour, IMotorRMFX
 		// has fully settled so it does not retrigger.
 		if (mecanimBaseState.nameHash == locoState)
 		{
-			if (Input.GetButtonDown("Jump"))
+			if (jump)
 				mecanim.SetBool("Jump", true);
 		}
 		else if (mecanimBaseState.nameHash == jumpState)

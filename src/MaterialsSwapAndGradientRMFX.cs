@@ -31,7 +31,8 @@ public class MaterialsSwapAndGradientRMFX : MaterialsSwapRMFX
 		Color color = gradient.Evaluate(liveTiming.elapsedTime / liveTiming.duration);
 
 		foreach(MaterialSwapAgentRMFX.MaterialsToModify target in materialsToModify)
-			for (int i = 0; i < target.liveMaterialBlocks.Length; i++)
-				target.liveMaterialBlocks[i].material.SetColor(target.liveMaterialBlocks[i].shaderProperty, color);
+			if (target.liveMaterialBlocks != null)
+				for (int i = 0; i < target.liveMaterialBlocks.Length; i++)
+					target.liveMaterialBlocks[i].material.SetColor(target.liveMaterialBlocks[i].shaderProperty, color);
 	}
 }

@@ -100,36 +100,35 @@ public class PEGeneratedShape : MonoBehaviour {
 		// ROTATION MOVEMENT
 		switch(complexMovement) {
 			case(ComplexMovement.RotateAroundCenterLeft):
-				// Angle grows with Time.time and is applied again each frame, so the turn per
-				// frame increases over the run; the speed is divided by degrees per radian.
-				gameObject.transform.RotateAround(groupCenter,Vector3.forward,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f));
+				// Turns at complexMovementSpeed degrees per second, scaled by the frame time.
+				gameObject.transform.RotateAround(groupCenter,Vector3.forward,Time.deltaTime*Mathf.Abs(complexMovementSpeed));
 				break;
 			case(ComplexMovement.RotateAroundCenterRight):
-				gameObject.transform.RotateAround(groupCenter,Vector3.forward,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*-1);
+				gameObject.transform.RotateAround(groupCenter,Vector3.forward,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*-1);
 				break;
 			case(ComplexMovement.RotateAroundCenter3DLeft):
-				gameObject.transform.RotateAround(groupCenter,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f));
+				gameObject.transform.RotateAround(groupCenter,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed));
 				break;
 			case(ComplexMovement.RotateAroundCenter3DRight):
-				gameObject.transform.RotateAround(groupCenter,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*-1);
+				gameObject.transform.RotateAround(groupCenter,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*-1);
 				break;
 			case(ComplexMovement.RotateAroundSelf3DLeft):
-				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f));
+				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed));
 				break;
 			case(ComplexMovement.RotateAroundSelf3DRight):
-				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*-1);
+				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*-1);
 				break;
 			case(ComplexMovement.RotateAroundSelf3DRandomLeft):
-				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*(Random.value));
+				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*(Random.value));
 				break;
 			case(ComplexMovement.RotateAroundSelf3DRandomRight):
-				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*-1*(Random.value));
+				gameObject.transform.RotateAround(transform.position,complexMovementVector,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*-1*(Random.value));
 				break;
 			case(ComplexMovement.RotateInPlaceLeft):
-				gameObject.transform.RotateAround(transform.position,Vector3.forward,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)); // degrees each update
+				gameObject.transform.RotateAround(transform.position,Vector3.forward,Time.deltaTime*Mathf.Abs(complexMovementSpeed)); // degrees each update
 				break;
 			case(ComplexMovement.RotateInPlaceRight):
-				gameObject.transform.RotateAround(transform.position,Vector3.forward,Time.time*Mathf.Abs(complexMovementSpeed/57.2957795f)*-1);	// degrees each update
+				gameObject.transform.RotateAround(transform.position,Vector3.forward,Time.deltaTime*Mathf.Abs(complexMovementSpeed)*-1);	// degrees each update
 				break;
 		}
 		// Age advances after movement, so the first frame fades from age 0.

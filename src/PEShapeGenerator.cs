@@ -309,7 +309,7 @@ public class PEShapeGenerator : MonoBehaviour
 		if ( startOrientGroupRandomness > 0f ) orientGroupRandomness = Random.insideUnitSphere * startOrientGroupRandomness;
 		
 		currentMaterialVariety = materialVariety;
-		if( currentMaterialVariety == MaterialVariety.RandomOrder ) currentMaterialVariety = (MaterialVariety)Random.Range(0, (int)MaterialVariety.RandomOrder);
+		if( currentMaterialVariety == MaterialVariety.RandomVarietyType ) currentMaterialVariety = (MaterialVariety)Random.Range(0, (int)MaterialVariety.RandomVarietyType);
 		// In AllTheSame mode the material advances once per wave, so consecutive waves step
 		// through sourceMaterials in order.
 		if( currentMaterialVariety == MaterialVariety.AllTheSame )lastMaterialIndex += 1;
@@ -575,9 +575,9 @@ public class PEShapeGenerator : MonoBehaviour
 						nextMaterialIndex = lastMaterialIndex;	//set it back to the standard 'lastMaterialIndex'
 					}
 					whichMaterial = nextMaterialIndex;
-					// The same wrap as shape EveryN. With everyNAmount larger than the material
-					// count, the index can still exceed the array.
-					if(whichMaterial >= sourceMaterials.Length) whichMaterial -= sourceMaterials.Length;
+					// Wraps the index into the material array, even when everyNAmount is larger
+					// than the material count.
+					if(whichMaterial >= sourceMaterials.Length) whichMaterial %= sourceMaterials.Length;
 					break;
 				}
 				currentShape.GetComponent<Renderer>().material = sourceMaterials[whichMaterial];

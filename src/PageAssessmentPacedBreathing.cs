@@ -408,10 +408,12 @@ public sealed class PageAssessmentPacedBreathing : PageBase
             ++currentBreathTimeIndex;
 
             // After the last segment the stopwatch is dropped, which clears the label and stops
-            // any further stepping. The pacer mode stays pushed until cleanup, which only pops it
+            // any further stepping. The pacer mode is popped here, because cleanup only pops it
             // when the stopwatch is non-null.
             if (currentBreathTimeIndex == currentPage.BreathTimes.Length)
             {
+                SVClient.instance.PopPreviousBreathPacerMode();
+
                 segmentStopWatch = null; // stop further processing
 
                 UpdateRemainingTimeLabel(force: false);

@@ -1195,9 +1195,9 @@ public class PageCustomWorkshop : PageBase
       }
       else
       {
-        byte[] fileData = File.ReadAllBytes(currentPage.ImageFilePath);
+        byte[] fileData = File.Exists(currentPage.ImageFilePath) ? File.ReadAllBytes(currentPage.ImageFilePath) : null;
         var tex = new Texture2D(2, 2);
-        if (tex.LoadImage(fileData))
+        if (fileData != null && tex.LoadImage(fileData))
         {
           mainImage = tex;
           enableMainContentMedia = false;

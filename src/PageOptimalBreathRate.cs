@@ -225,7 +225,7 @@ public class PageOptimalBreathRate : PageBase
                 SVClient.instance.SetBreathTime(optimalSecondsPerBreath, true);
             }
         }
-        else if (breathInfoReceived)
+        else if (breathInfoReceived && barGraph != null)
         {
             // The graphs exist only once breathInfoReceived is set, so they are laid out only in
             // this branch.

@@ -247,7 +247,7 @@ public class PageSpoonBendingBase : PageBase
 
             // An animation that finishes before the timer does also ends the test, and the
             // remaining time shown is forced to 0.
-            if (spoonTestExecuting && !spoonAnimation.isPlaying)
+            if (spoonTestExecuting && spoonAnimation != null && !spoonAnimation.isPlaying)
             {
                 if (GraphLayoutImpl.instance != null)
                 {
@@ -269,6 +269,11 @@ public class PageSpoonBendingBase : PageBase
         // The initialized guard keeps cleanup from touching a null layout when InitPage never ran.
         if (initialized)
         {
+            if (spoonTestExecuting)
+            {
+                ActiveUser.instance.SetRecordingSpoonBending(false);
+            }
+
             // The server session is stopped only if the page is left mid-test.
             if (SVClient.instance != null && SVClient.instance.IsConnected() && spoonTestExecuting)
             {

@@ -110,9 +110,8 @@ public class PageSpoonBendingStandalone : PageBase
             }
         }
 
-        // spoonAnimation is used without checking foundSpoon, so a missing spoon throws here while
-        // a test is running.
-        if (spoonTestExecuting && !spoonAnimation.isPlaying)
+        // A missing spoon or animation is treated as a finished animation, so the test still ends.
+        if (spoonTestExecuting && (!foundSpoon || spoonAnimation == null || !spoonAnimation.isPlaying))
         {
             spoonTestExecuting = false;
 

@@ -380,6 +380,7 @@ public class PrintingOptionsDialogTemplate {
     // Refer to class documentation.
     public void RemoveAllGridElements() {
         grid.RemoveAllElements();
+        needsLayout = true;
     }
 
     // Gets the number of elements in the grid that are visible.

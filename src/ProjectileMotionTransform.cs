@@ -39,7 +39,7 @@ public class ProjectileMotionTransform : MonoBehaviour
         pivotLocation.x = base.transform.localPosition.x + distanceToPivot;
         pivotLocation.y = base.transform.localPosition.y;
         pivotLocation.z = base.transform.localPosition.z;
-        startingXLocation = distanceToPivot;
+        startingXLocation = pivotLocation.x;
         // relativeXLocation always starts at -|distanceToPivot|, the left root of the parabola,
         // where the height term is zero.
         if (distanceToPivot >= 0f)

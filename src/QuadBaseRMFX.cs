@@ -35,13 +35,13 @@ public abstract class QuadBaseRMFX : TechEffectRMFX
 
 		int[] trianglesList = new int[6];
 
-		// Two triangles, 2-1-0 and 3-1-2, wound so the front face points up along +Y.
-		trianglesList[0] = 2;
+		// Two triangles, 0-1-2 and 2-1-3, wound so the front face points up along +Y.
+		trianglesList[0] = 0;
 		trianglesList[1] = 1;
-		trianglesList[2] = 0;
-		trianglesList[3] = 3;
+		trianglesList[2] = 2;
+		trianglesList[3] = 2;
 		trianglesList[4] = 1;
-		trianglesList[5] = 2;
+		trianglesList[5] = 3;
 
 		quadmesh.vertices = verticesArray;
 		quadmesh.uv = UVArray;

@@ -451,14 +451,14 @@ public class RMFXCore
 			globalSceneSettings = go.AddComponent<GlobalSceneSettingsRMFX>();
 			globalSceneSettings.hideFlags |= HideFlags.HideInHierarchy;		// hide this shared instance
 			
-			// NameToLayer yields a layer index, not a bit mask; it is stored here as the mask
-			// value itself.
-			globalSceneSettings.walkable = LayerMask.NameToLayer("Default");
-			globalSceneSettings.forceable = LayerMask.NameToLayer("Default");
-			globalSceneSettings.projectable = LayerMask.NameToLayer("Default");
-			globalSceneSettings.character = LayerMask.NameToLayer("Default");
-			globalSceneSettings.rollover = LayerMask.NameToLayer("Default");
-			globalSceneSettings.ragdoll = LayerMask.NameToLayer("Default");
+			// NameToLayer yields a layer index, not a bit mask; it is shifted into a mask
+			// bit here.
+			globalSceneSettings.walkable = 1 << LayerMask.NameToLayer("Default");
+			globalSceneSettings.forceable = 1 << LayerMask.NameToLayer("Default");
+			globalSceneSettings.projectable = 1 << LayerMask.NameToLayer("Default");
+			globalSceneSettings.character = 1 << LayerMask.NameToLayer("Default");
+			globalSceneSettings.rollover = 1 << LayerMask.NameToLayer("Default");
+			globalSceneSettings.ragdoll = 1 << LayerMask.NameToLayer("Default");
 			
 			globalSceneSettings.doNotHideEffects = false;
 			// Verbose logging is on by default when settings are made on the fly.

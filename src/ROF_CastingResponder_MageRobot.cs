@@ -51,7 +51,7 @@ public class ROF_CastingResponder_MageRobot : MageRobotResponderBase
 
 	public override void InterruptEffectResponse(EffectResponderImplantRMFX implant) 
 	{
-		Animator mecanim = liveSpellCaster.GetComponent<Animator>(); 
+		Animator mecanim = liveSpellCaster != null ? liveSpellCaster.GetComponent<Animator>() : null; 
 		if (mecanim != null)
 			mecanim.SetBool("CrouchAndReach", false);
 
@@ -100,9 +100,9 @@ public class ROF_CastingResponder_MageRobot : MageRobotResponderBase
 			if (mecanim != null)
 			{
 				mecanim.SetBool("CrouchAndReach", false);
-
-				liveSpellCaster.EngageCharacterMotor();
 			}
+
+			liveSpellCaster.EngageCharacterMotor();
 		}
 
 		if (elapsedTime > warmupDuration)

@@ -82,8 +82,10 @@ public class Refract2DFeedback : MonoBehaviour
 
         // The distortion scale follows the same ScaleAll range, starting from its own authored
         // values.
-        GetComponent<Renderer>().material.SetFloat("_DistortionScaleX", Mathf.Lerp(ScaleAllMin * startingDistortionScaleX, ScaleAllMax * startingDistortionScaleX, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToScaleAll], ScaleAllLerpWeight)));
-        GetComponent<Renderer>().material.SetFloat("_DistortionScaleY", Mathf.Lerp(ScaleAllMin * startingDistortionScaleY, ScaleAllMax * startingDistortionScaleY, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToScaleAll], ScaleAllLerpWeight)));
+        if (linkToScaleAll != Feedback.Links.None){
+            GetComponent<Renderer>().material.SetFloat("_DistortionScaleX", Mathf.Lerp(ScaleAllMin * startingDistortionScaleX, ScaleAllMax * startingDistortionScaleX, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToScaleAll], ScaleAllLerpWeight)));
+            GetComponent<Renderer>().material.SetFloat("_DistortionScaleY", Mathf.Lerp(ScaleAllMin * startingDistortionScaleY, ScaleAllMax * startingDistortionScaleY, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToScaleAll], ScaleAllLerpWeight)));
+        }
 
         if (linkToBackgroundFade2 != Feedback.Links.None){
             GetComponent<Renderer>().material.SetFloat("_BackgroundFade2", Mathf.Lerp (backgroundFade2Min, backgroundFade2Max, Feedback.GetWeightedLinkValue(Feedback.linkValues[(int)linkToBackgroundFade2], BackgroundFadeLerpWeight)));

@@ -491,10 +491,13 @@ public partial class SVClient : MonoBehaviour,
 							if(feedbackClassesWithChangedChannelNumbers == null) {
 								feedbackClassesWithChangedChannelNumbers = new Dictionary<string, FeedbackClassChannelNumbersChange>();
 							}
-							feedbackClassesWithChangedChannelNumbers.Add(item.Name, new FeedbackClassChannelNumbersChange {
-								OldNumbers = item.ChannelNumbers,
+							FeedbackClassChannelNumbersChange previousChange;
+							feedbackClassesWithChangedChannelNumbers[item.Name] = new FeedbackClassChannelNumbersChange {
+								OldNumbers = feedbackClassesWithChangedChannelNumbers.TryGetValue(item.Name, out previousChange)
+									? previousChange.OldNumbers
+									: item.ChannelNumbers,
 								NewNumbers = ReadOnlyArrayView<OneBasedFeedbackChannelNumber>.Empty
-							});
+							};
 						}
 					}
 
@@ -537,9 +540,14 @@ public partial class SVClient : MonoBehaviour,
 			FeedbackClass activeUserFeedbackClass = this.FindFeedbackClass(ActiveUser.instance.Feedback);
             if(CommonPackageConfig.ClientRole == ClientRole.MainLobby) {
 				if (activeUserFeedbackClass == null || !this.IsFeedbackClassActive(activeUserFeedbackClass.Name)) {
-                    ActiveUser.instance.Feedback = this.DefaultFeedbackClass.Name;
-                    this.LoadFeedbackChannelSet(new FeedbackChannelHandleSet(new FeedbackChannelHandle(ActiveUser.instance.Feedback)));
-                    activeUserFeedbackValid = true;
+                    if (this.DefaultFeedbackClass != null) {
+                        ActiveUser.instance.Feedback = this.DefaultFeedbackClass.Name;
+                        this.LoadFeedbackChannelSet(new FeedbackChannelHandleSet(new FeedbackChannelHandle(ActiveUser.instance.Feedback)));
+                        activeUserFeedbackValid = true;
+                    }
+                    else {
+                        ActiveUser.instance.Feedback = null;
+                    }
                 }
             }
 			else {

@@ -54,7 +54,7 @@ public class ResourceStore : MonoBehaviour
 	
 	private T DoFindResource< T >( string path ) where T: class
 	{
-		if ( string.IsNullOrEmpty( path ) )
+		if ( string.IsNullOrEmpty( path ) || itemDictionary == null )
 			return null;
 		Object o;
 		if ( !itemDictionary.TryGetValue( path, out o ) )

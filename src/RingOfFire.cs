@@ -55,6 +55,7 @@ public class RingOfFire : SpellEffectRMFX {
 		spellCaster = ResolveSpellCaster();
 		if(spellCaster == null)
 		{
+			updateDelegate = new UpdateDelegate(Update_WaitForContinue);
 			Destroy (this.gameObject);
 			return;
 		}

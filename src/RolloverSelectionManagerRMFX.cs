@@ -164,6 +164,7 @@ public class RolloverSelectionManagerRMFX : MonoBehaviour
 
 		selectedObject.GetComponent<SelectableObjectImplantRMFX>().Unhighlight();		
 		selectedObject = null;
+		highlightSelectedObject(null);
 	}
 	
 	

@@ -600,11 +600,11 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager,
     {
       if (high.HasValue)
       {
-        link.Low = high;
+        link.High = high;
       }
       else if (low.HasValue)
       {
-        link.High = low;
+        link.Low = low;
       }
       else
       {

@@ -298,6 +298,7 @@ using UnityEngine.Profiling;
 
         byte[] lastReceivedBytes = new byte[1450];
         char[] lastReceivedChars = new char[1450];
+        int lastNumBytesRead = 0;
 
         Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
 
@@ -305,6 +306,7 @@ using UnityEngine.Profiling;
         {
 	        int numBytesRead = 0;
 	        numBytesRead = m_Socket.Receive(lastReceivedBytes, lastReceivedBytes.Length, SocketFlags.None);
+	        lastNumBytesRead = numBytesRead;
             return utf8Decoder.GetChars(lastReceivedBytes, 0, numBytesRead, buffer, 0);
         }
 		
@@ -322,6 +324,10 @@ using UnityEngine.Profiling;
 				{					
                     xmlPacketAssembler.ProcessNullTerminated(lastReceivedChars, numCharsRead, locker);
 				}
+	            else if (lastNumBytesRead == 0)
+	            {
+	                return false;
+	            }
 			}
 			catch (SocketException se)
 			{

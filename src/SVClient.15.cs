@@ -254,9 +254,9 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ISessio
                 MutableSubSessionReview.MutableSubSession subSession = this.subSessions[subSessionIndex];
 
                 MutableSubSessionReview.MutableSubSession.MutableMeasurement measurement = null;
-                // Sub-sessions that are pending completion or complete are left unlooked-up; their
-                // measurement stays null and they are treated as missing.
-                if (subSession != null && subSession.CurrentState != SubSessionReview.SubSession.State.PendingCompletion && subSession.CurrentState != SubSessionReview.SubSession.State.Complete)
+                // Every present sub-session is looked up, so ones that are pending completion or
+                // complete are only treated as missing when they lack the measurement.
+                if (subSession != null)
                 {
                     measurement = subSession[measurementID] as MutableSubSessionReview.MutableSubSession.MutableMeasurement;
                 }

@@ -64,6 +64,8 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, Session
             if (!ConfigurationOptionChangedEventIsBeingRaised)
             {
                 ConfigurationOptionChangedEventIsBeingRaised = true;
+                try
+                {
                 // Repeats until a pass ends with no nested changes. Each pass may itself set
                 // options and queue one more pass.
                 do
@@ -206,9 +208,13 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, Session
                     }
                 }
 
-                // This flag is not reset in a finally block. If a listener or a send throws, the
-                // flag stays true, and every later call takes the nested path.
+                }
+                finally
+                {
+                // This flag is reset in a finally block, so a listener or a send that throws does
+                // not leave every later call on the nested path.
                 ConfigurationOptionChangedEventIsBeingRaised = false;
+                }
             }
         }
         /// <summary>

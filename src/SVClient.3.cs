@@ -554,9 +554,13 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager
             {
                 var item = ParseTrainingCategorieItem(childNode, result);
 
-                // In this branch the parse result is used without a null check. A child that fails
-                // to parse makes this call throw, unlike the new-category branch, which stops at
-                // the null.
+                // A child that fails to parse is skipped here, unlike the new-category branch,
+                // which stops at the null.
+                if (item == null)
+                {
+                    continue;
+                }
+
                 if (item.Equals(result.SeparatorItem))
                 {
                     result.TryAddItem(result.SeparatorItem);
@@ -981,6 +985,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager
                     Debug.LogError("INVALID PROPERTY RESPONSE COUNT");
                     return;
                 }
+                propertyDictionary[text] = pair;
                 if (pair.First == 0)
                 {
                     // The result is completed only when the last outstanding request is answered.

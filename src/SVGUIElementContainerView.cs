@@ -335,7 +335,7 @@ public class	SVGUIElementContainerView
    				// Example: width 500, cell 110, spacing 10 gives 4.17. With scrolling that becomes
    				// ceil 5, so content overflows to the side; without scrolling it becomes floor 4.
    				fpi		    = (frame.width / (optimalSize.x + interElementSpacing.x));
-    			columnCount = allowHorizontalScrolling == true ? (int)Mathf.Ceil(fpi) : (int)Mathf.Floor(fpi);
+    			columnCount = allowHorizontalScrolling == true ? (int)Mathf.Ceil(fpi) : Mathf.Max(1, (int)Mathf.Floor(fpi));
 
 				if(maxColumnCount > 0 && columnCount > maxColumnCount)
    				{
@@ -367,7 +367,7 @@ public class	SVGUIElementContainerView
     		    else
     		    {
 		    		fpi		    = ((scrollViewRect.width - verticalScrollBarSize.x - 1.0f) / (optimalSize.x + interElementSpacing.x));
-    				columnCount = (int)Mathf.Floor(fpi);
+    				columnCount = Mathf.Max(1, (int)Mathf.Floor(fpi));
 
 					if(maxColumnCount > 0 && columnCount > maxColumnCount)
     				{

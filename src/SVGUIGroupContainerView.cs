@@ -469,7 +469,7 @@ public class SVGUIGroupContainerView
                 // Number of cells (element plus spacing) that fit in the frame width; e.g. 400 /
                 // (120 + 10) = 3.08 gives 4 columns with horizontal scrolling and 3 without.
                 rowsContained = (float)this.frame.width / ((float)optimalElementSize.x + (float)this.interElementSpacing.x);
-                columns = allowHorizontalScrolling ? Mathf.CeilToInt(rowsContained) : Mathf.FloorToInt(rowsContained);
+                columns = allowHorizontalScrolling ? Mathf.CeilToInt(rowsContained) : Mathf.Max(Mathf.FloorToInt(rowsContained), 1);
 
                 if (this.maxColumnCount > 0)
                 {

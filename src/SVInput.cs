@@ -151,8 +151,8 @@ public class SVInput : MonoBehaviour
             v1 = -SVClient.instance.GetJoystickRawAxis(GetMappedAxis(4));
             h2 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(5));
             v2 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(6));
-            h3 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(8));
-            v3 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(7));
+            h3 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(7));
+            v3 = SVClient.instance.GetJoystickRawAxis(GetMappedAxis(8));
         }
         else
         {

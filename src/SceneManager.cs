@@ -126,6 +126,11 @@ public class SceneManager : GlobalSceneSettingsRMFX
 			if (liveSpawns[i].liveSpawn == null)
 			{
 				SpawnData spawnData = liveSpawns[i];
+				if (spawnData.liveFootstepFX != null)
+				{
+					GameObject.Destroy(spawnData.liveFootstepFX);
+				}
+				spawnData.liveFootstepFX = null;
 				
 				// Respawn time counts from when the destruction is noticed. For example, noticed
 				// at 30s with respawnWait 5 gives 35s.

@@ -161,9 +161,9 @@ public class SenseOfSafetyLayout : GraphLayoutBase
                 topGraphs[i].BoundsChanged += GraphBoundsChanged;
             }
         }
-        // This assumes at least one top graph was created. An empty array, for example when the
-        // client is offline, throws here.
-        SetActiveTopGraph(topGraphs[0]);
+        // An empty array, for example when the client is offline, leaves no active top graph.
+        if (topGraphs.Length > 0)
+            SetActiveTopGraph(topGraphs[0]);
 
         // BOTTOM GRAPH
         toggleBottomGraphVisibilityButton = new ToggleButton(isOn: false);
@@ -286,7 +286,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
     /// </summary>
     void GraphBoundsChanged(IGraphSite sender)
     {
-        if (sender == (IGraphSite)activeTopGraph)
+        if (activeTopGraph != null && sender == (IGraphSite)activeTopGraph)
         {
             Vector2 pos = new Vector2()
             {
@@ -306,7 +306,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
                 y = Mathf.Round(Screen.height - (activeBottomGraph.GraphRect.y + activeBottomGraph.GraphRect.height))
             };
             if (activeBottomGraph.DrawBorder) pos += Vector2.one;
-            bottomGraphSelectionButton.Position = pos;
+            if (bottomGraphSelectionButton != null) bottomGraphSelectionButton.Position = pos;
             return;
         }
     }
@@ -467,7 +467,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
             // The flag is set first and then cleared with &= if any graph has no value yet. The
             // baseline capture then repeats on the next frame until every top graph reports a
             // value.
-            if (!wasBaselineSet)
+            if (!wasBaselineSet && activeTopGraph != null)
             {
                 wasBaselineSet = true;
                 for (int i = 0; i < topGraphs.Length; i++)
@@ -503,7 +503,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
         {
             if (isRecording && !IsAlertShown)
             {
-                float? currentTopValue = FixBottomValue(GetMeasurementValue(activeTopGraph.MeasurementOfInterest), true);
+                float? currentTopValue = activeTopGraph != null ? FixBottomValue(GetMeasurementValue(activeTopGraph.MeasurementOfInterest), true) : null;
                 currentValue.Value = currentTopValue;
 
                 float hrv = ServerData.GetNonRangedProp(ServerData.LinkProperty.ABS_HEART_RATE);
@@ -517,10 +517,11 @@ public class SenseOfSafetyLayout : GraphLayoutBase
                 hyperarousalLight.IsOn = hrv > hyperarousalThreshold;
                 hypoarousalLight.IsOn = hrv < hypoarousalThreshold;
 
-                // This indexer throws if there is no BVP amplitude graph, for example when
+                // There may be no BVP amplitude graph, for example when
                 // AddGraph returned null because the client was offline.
-                var bvpGraph = topGraphsDict[SenseOfSafetyGraph.Measurement.BVPAmplitude];
-                float? bvpValue = GetMeasurementValue(bvpGraph.MeasurementOfInterest);
+                SenseOfSafetyGraph bvpGraph;
+                topGraphsDict.TryGetValue(SenseOfSafetyGraph.Measurement.BVPAmplitude, out bvpGraph);
+                float? bvpValue = bvpGraph != null ? GetMeasurementValue(bvpGraph.MeasurementOfInterest) : null;
                 if (bvpValue != null)
                 {
                     // The lamp is updated only when a reading exists. Otherwise it keeps its last
@@ -567,7 +568,7 @@ public class SenseOfSafetyLayout : GraphLayoutBase
             {
                 GUI.backgroundColor = savedBackgroundColor.Value;
             }
-            if (graphTypeObject != null)
+            if (graphTypeObject != null && activeTopGraph != null)
             {
                 var graphType = (SenseOfSafetyGraph.TypeOfYAxis)graphTypeObject;
                 SetYAxisType(graphType);
@@ -1019,31 +1020,30 @@ public class SenseOfSafetyLayout : GraphLayoutBase
             {
                 case LineGraphTraining.GraphLineEventArgs.EventType.MinValueChange:
                     {
-                        // Statistics are stored in whatever axis form the active graph has when
-                        // the event arrives. Events from an inactive graph are still scaled by the
-                        // active graph's range.
-                        statistics[type].min = FixBottomValue(args.MinValue);
+                        // Statistics are stored as absolute values and converted to the active
+                        // graph's axis form only for display.
+                        statistics[type].min = args.MinValue;
                         if (isActiveGraph)
                         {
-                            minValue.Value = statistics[type].min;
+                            minValue.Value = FixBottomValue(statistics[type].min);
                         }
                     }
                     break;
                 case LineGraphTraining.GraphLineEventArgs.EventType.MaxValueChange:
                     {
-                        statistics[type].max = FixBottomValue(args.MaxValue);
+                        statistics[type].max = args.MaxValue;
                         if (isActiveGraph)
                         {
-                            maxValue.Value = statistics[type].max;
+                            maxValue.Value = FixBottomValue(statistics[type].max);
                         }
                     }
                     break;
                 case LineGraphTraining.GraphLineEventArgs.EventType.AverageValueChange:
                     {
-                        statistics[type].average = FixBottomValue(args.AverageValue);
+                        statistics[type].average = args.AverageValue;
                         if (isActiveGraph)
                         {
-                            averageValue.Value = statistics[type].average;
+                            averageValue.Value = FixBottomValue(statistics[type].average);
                         }
                     }
                     break;

@@ -126,7 +126,7 @@ public class ServerConnect : MonoBehaviour {
 	private void ReceiveData(bool recv) {
 		// A Thread object can be started only once; after it has ended, a later true request does
 		// nothing.
-		if (recv && this.rcvDataThread != null && this.rcvDataThread.IsAlive == false) {
+		if (recv && this.rcvDataThread != null && (this.rcvDataThread.ThreadState & ThreadState.Unstarted) != 0) {
 			this.rcvDataThread.Start();
 		} else if (this.rcvDataThread != null && this.rcvDataThread.IsAlive) {
 			Interlocked.Exchange(ref this.workerThreadNeedsQuitting, 1);
@@ -259,8 +259,10 @@ public class ServerConnect : MonoBehaviour {
 		bool done = false;
 		// Busy-waits on the main thread until the server signs in and sends a complete working
 		// directory, or the connection drops.
-		while(done == false){
-			renreTor.ReceiveData (null);
+		while(done == false && renreTor.IsConnected()){
+			if (renreTor.ReceiveData (null) == false) {
+				renreTor.XMLPostQuitPacket (null);
+			}
 			while (renreTor.ParseIncomingXMLPackets (1, null) == 1) {
 				done = renreTor.IsConnected() == false || (renreTor.IsAuth () && renreTor.SVGetWorkingDirectory().IsComplete);
 				if(done) break;

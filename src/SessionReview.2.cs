@@ -591,7 +591,7 @@ public static class SessionReview
 				sessionCount = categoryStatistic.SessionCount;
 			}
 
-			foreach (TeldeTix.SessionStatistics.StatisticType statisticOfInterest in statisticsOfInterest)
+			foreach (TeldeTix.SessionStatistics.StatisticType statisticOfInterest in new List<TeldeTix.SessionStatistics.StatisticType>(statisticsOfInterest))
 			{
 				if (SessionReview.statisticsOfInterest[statisticOfInterest] == StatisticOfInterestStatus.Requested)
 				{
@@ -1351,7 +1351,8 @@ public static class SessionReview
 		{
 			// The current summary changes only when the summary is already loaded or pending; if a
 			// request is sent now, the old current summary stays.
-			if (!RequestSummaryFromCurrentSet(index) && currentSessionSummaries != null && index >= 0 && index < currentSessionSummaries.Length)
+			if (!RequestSummaryFromCurrentSet(index) && currentSessionSummaries != null && index >= 0 && index < currentSessionSummaries.Length
+				&& currentSessionSummaries[index] != null)
 			{
 				// currentSummaryIndex holds the global session index, since CurrentSummary reads
 				// it from allSummariesArray.

@@ -233,7 +233,6 @@ public class ShootingStars : MonoBehaviour
                         tmpValue -= 0.25f;
                         tmpColor.a = Mathf.Lerp(minStarsAlpha, maxStarsAlpha, tmpValue * 4f);
                     }
-                    tmpColor.a = tmpValue;
                     stars[i].GetComponent<Renderer>().material.SetColor("_MainColor", tmpColor);
                 }
             }

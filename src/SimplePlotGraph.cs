@@ -366,7 +366,7 @@ public class SimplePlotGraph : MonoBehaviour {
 				labelsAxisY = new string[ numLabelsAxisY ];
 				if (numLabelsAxisY > 0) {
 					numGridLinesY = 0;
-					var axisRange = YAxisRange;
+					var axisRange = new Range( minValue, maxValue );
 					int j = 0;
 					for (int i = 0; i < yAxisGridData.numLabels; i++) {
 						float value = axisRange.Max - yAxisGridData.increment * i;

@@ -508,6 +508,9 @@ public class SliderGraph : MonoBehaviour
         dotRect = tmp;
         hrvDot.pixelInset = tmp;
 
+        middleLabelRect.x += offset.x;
+        middleLabelRect.y += offset.y;
+
         // Labels move by the same offset instead of being laid out again, so font shrinking done
         // earlier is kept.
         var tmp2 = hrvMin.pixelOffset;

@@ -379,8 +379,8 @@ public class SpectralBarGraph : MonoBehaviour
                     // target band.
                     Color color = targetZoneFrequency.Contains(currentFreq + freqDelta / 2) ? TargetBarsColor : OtherBarsColor;
                     // The bar value is the weighted mean amplitude. If no source interval overlaps
-                    // the bin, w is 0 and the value is a float division by zero, not an exception.
-                    bars.Add(new Bar() { Value = e / w, Color = color });
+                    // the bin, w is 0 and the value is 0.
+                    bars.Add(new Bar() { Value = w > 0 ? e / w : 0, Color = color });
                     e = 0;
                     w = 0;
                     currentFreq += freqDelta;
@@ -975,8 +975,9 @@ public class SpectralBarGraph : MonoBehaviour
             graphRect.x = Mathf.Floor(value.x + (graphRect.x - mainRect.x));
             graphRect.y = Mathf.Floor(value.y + (graphRect.y - mainRect.y));
 
-            plusbtn.position = new Vector2(graphRect.x + graphRect.width + 1, graphRect.y);
-            minusbtn.position = new Vector2(graphRect.x + graphRect.width + 1, graphRect.y + graphRect.height / 2);
+            scrollBarRect.position = new Vector2(graphRect.x, graphRect.y + graphRect.height + 1);
+            minusbtn.position = new Vector2(scrollBarRect.x + scrollBarRect.width + 2, scrollBarRect.y);
+            plusbtn.position = new Vector2(minusbtn.x + minusbtn.width + 2, scrollBarRect.y);
 
             if (showAxisYLabels && numLabelsAxisY > 0)
             {

@@ -171,6 +171,7 @@ namespace TeldeTix.Biofeedback
             units      = measurementInfo.Units;
             shortUnits = measurementInfo.ShortUnits;
             range      = measurementInfo.Range;
+            isSpectral = measurementInfo.IsSpectral;
             // Always marked actual; IDataChannel.IsActual below likewise always reports true.
             isActual   = true;
 

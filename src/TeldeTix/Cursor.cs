@@ -145,6 +145,7 @@ public class Cursor : MonoBehaviour
 			DontDestroyOnLoad(instanceObject);
 			instance = this;
 			isActiveInstance = true;
+			Start();
 		}
 		else if(!isActiveInstance)
 		{

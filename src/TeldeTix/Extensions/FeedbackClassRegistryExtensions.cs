@@ -202,8 +202,16 @@ namespace TeldeTix.Extensions
                 if (normalizedSet == null)
                 {
                     // When the first change turns up here, handles seen earlier in the loop were
-                    // the non-Simple ones that were skipped, and this branch never copies them.
+                    // the already normalized ones that were skipped, so they are copied in first.
                     normalizedSet = new FeedbackChannelHandleSet(primaryNormalized, fallbackNormalized);
+                    foreach (FeedbackChannelHandle earlier in channelSet)
+                    {
+                        if (earlier.ChannelNumberId.ValueType == FeedbackChannelNumberIdValueType.ChannelNumberIndex)
+                        {
+                            break;
+                        }
+                        normalizedSet.Add(earlier);
+                    }
                 }
                 normalizedSet.Add(normalized);
             }

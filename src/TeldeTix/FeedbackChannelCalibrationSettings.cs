@@ -29,24 +29,16 @@ namespace TeldeTix
         }
 
         /// <summary>
-        /// Integer hash of a float: the floor for magnitudes of 1 and above, otherwise the fraction
-        /// scaled by int.MaxValue. Example: 2.7 gives 2, 0.5 gives about 1073741823, -2.7 gives -2.
+        /// Integer hash of a float: the floor for magnitudes of 1 and above, otherwise 0, so nearby
+        /// fractions share one hash. Example: 2.7 gives 2, 0.5 gives 0, -2.7 gives -2.
         /// </summary>
         public static int GetHashCode(float value)
         {
             int r = 0;
             if (value>=+0.0f) {
                 r = Mathf.FloorToInt(value);
-                if (0==r) {
-                    r = Mathf.FloorToInt(value*(float)2147483647UL);
-                }
             } else {
-                r = Mathf.FloorToInt(-0.0f-value);
-                if (0==r) {
-                    r = Mathf.FloorToInt(-0.0f-value*(-(float)2147483647UL));
-                } else {
-                    r = 0-r;
-                }
+                r = 0-Mathf.FloorToInt(-0.0f-value);
             }
             return r;
         }

@@ -374,8 +374,11 @@ namespace TeldeTix
 
         public override int GetHashCode()
         {
-            // Hashes the raw value, so cross-type equal ids (zero-based 0, one-based 1) hash
-            // differently and can miss each other in hashed collections.
+            // Hashes one-based values as zero-based, so cross-type equal ids (zero-based 0,
+            // one-based 1) hash alike.
+            if (FeedbackChannelNumberIdValueType.OneBasedChannelNumber==ValueType) {
+                return Value-1;
+            }
             return Value;
         }
 

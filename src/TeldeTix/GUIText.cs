@@ -96,17 +96,19 @@ namespace TeldeTix
     public bool GetBool(string key, bool defaultValue) { return GetValue<bool>(key, defaultValue, true); }
 
     /// <summary>
-    /// DeleteKey and DeleteAll do not set playerPrefsChanged, so a Flush with nothing else pending
-    /// does not write the removal to the file.
+    /// DeleteKey and DeleteAll set playerPrefsChanged, so the next Flush writes the removal to the
+    /// file.
     /// </summary>
     public void DeleteKey(string key)
     {
       playerPrefsHashtable.Remove(key);
+      playerPrefsChanged = true;
     }
 
     public void DeleteAll()
     {
       playerPrefsHashtable.Clear();
+      playerPrefsChanged = true;
     }
 
     /// <summary>
@@ -211,6 +213,8 @@ namespace TeldeTix
       bool first = true;
       while (enumerator.MoveNext())
       {
+        if (enumerator.Value == null)
+          continue;
         if (!first)
         {
           output.Append(paramSeparatorStr);

@@ -131,8 +131,8 @@ namespace TeldeTix.Graphing.Generic
 			points.RemoveAt(index);
 
 			#region Update axis range
-			// With one or no points left the range getters return null, so marking a rescan is
-			// skipped here.
+			// With one or no points left the range getters return null, but a rescan is still
+			// marked so points added later start from the remaining points' extents.
 			if (points.Count > 1)
 			{
 				// Only a point on or beyond a cached extreme can change the range.
@@ -143,6 +143,10 @@ namespace TeldeTix.Graphing.Generic
 				{
 					calcFlags |= CalcFlags.AxisRanges;
 				}
+			}
+			else
+			{
+				calcFlags |= CalcFlags.AxisRanges;
 			}
 			#endregion
 

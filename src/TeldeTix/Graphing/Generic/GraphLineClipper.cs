@@ -89,10 +89,15 @@ namespace TeldeTix.Graphing.Generic
                 return Mathf.Sqrt(xSquared + ySquared);
             }
 
+            private static bool IsBetween(float value, float a, float b)
+            {
+                return value >= Mathf.Min(a, b) && value <= Mathf.Max(a, b);
+            }
+
             /// <summary>
             /// Tries the edges in order left, right, bottom, top and returns the first edge where
-            /// the line gives a non-NaN coordinate, so the result can sit outside the other axis
-            /// range. NaN in both parts means no crossing was found.
+            /// the line gives a non-NaN coordinate inside the other axis range and on the segment.
+            /// NaN in both parts means no crossing was found.
             /// </summary>
             private Vector2 FindIntersection(TPoint first, TPoint second)
             {
@@ -102,22 +107,22 @@ namespace TeldeTix.Graphing.Generic
 
                 result.x = xAxisRange.Min;
                 result.y = line.GetY(result.x);
-                if (!float.IsNaN(result.y))
+                if (!float.IsNaN(result.y) && yAxisRange.Contains(result.y) && IsBetween(result.x, first.X, second.X))
                     return result;
 
                 result.x = xAxisRange.Max;
                 result.y = line.GetY(result.x);
-                if (!float.IsNaN(result.y))
+                if (!float.IsNaN(result.y) && yAxisRange.Contains(result.y) && IsBetween(result.x, first.X, second.X))
                     return result;
 
                 result.y = yAxisRange.Min;
                 result.x = line.GetX(result.y);
-                if (!float.IsNaN(result.x))
+                if (!float.IsNaN(result.x) && xAxisRange.Contains(result.x) && IsBetween(result.y, first.Y, second.Y))
                     return result;
 
                 result.y = yAxisRange.Max;
                 result.x = line.GetX(result.y);
-                if (!float.IsNaN(result.x))
+                if (!float.IsNaN(result.x) && xAxisRange.Contains(result.x) && IsBetween(result.y, first.Y, second.Y))
                     return result;
 
 
@@ -320,6 +325,8 @@ namespace TeldeTix.Graphing.Generic
                     // Turned off before points are added so only one Rebuilt event is raised per
                     // chunk.
                     currentChunk.SendEvents = false;
+                    if (i > 0)
+                        currentChunk.TryAddPoint(graphLine[i - 1].Value);
                 }
 
                 var point = graphLine[i].Value;

@@ -142,12 +142,20 @@ namespace TeldeTix
 			
 
 			if (renderType==0) {
-				LR.SetVertexCount(dataIndex);
+				int vertexCount = 0;
+				for (int i = 0; i < dataIndex; i++) {
+					if (data[i].transformedValue != null) {
+						vertexCount++;
+					}
+				}
+				LR.SetVertexCount(vertexCount);
+				int vertex = 0;
 				for (int i = 0; i < dataIndex; i++) {
 					Vector2? calcedPoint = data[i].transformedValue;
 					if (calcedPoint != null) {
 						Vector3 worldPoint = attachedCam.ScreenToWorldPoint(new Vector3 (calcedPoint.Value.x, calcedPoint.Value.y, 0));
-						LR.SetPosition(i, worldPoint); //sets the vertex at i
+						LR.SetPosition(vertex, worldPoint); //sets the next kept vertex
+						vertex++;
 					}
 				}
 			}

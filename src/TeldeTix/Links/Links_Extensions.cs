@@ -573,8 +573,8 @@ public abstract class MeasurementId : IEquatable<MeasurementId> {
 		if (other == null) {
 			return false;
 		}
-		// A null Value on this side throws here.
-		return Value.Equals (other.Value);
+		// A null Value is equal only to another null Value.
+		return string.Equals (Value, other.Value);
 	}
 
 	public override bool Equals (object obj)

@@ -176,16 +176,16 @@ namespace TeldeTix
         {
             bool toggled = false;
             Event currentEvent = Event.current;
-            // Event.current is often null inside Update, so the shortcut works only when an IMGUI
-            // event is current.
-            if ((currentEvent != null) && currentEvent.isKey && (EventType.KeyDown==currentEvent.type)) {
+            // Event.current is often null inside Update, so the keyboard is polled directly.
+            if (global::UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter) || global::UnityEngine.Input.GetKeyDown(KeyCode.Return)) {
                 // Either Enter key with Alt held; other modifiers held alongside Alt do not block
                 // it.
-                if (((KeyCode.KeypadEnter==currentEvent.keyCode) || (KeyCode.Return==currentEvent.keyCode)) &&
-                        (0!=(EventModifiers.Alt&currentEvent.modifiers))) {
+                if (global::UnityEngine.Input.GetKey(KeyCode.LeftAlt) || global::UnityEngine.Input.GetKey(KeyCode.RightAlt)) {
                     toggled = true;
-                    // Consumes the event so nothing else acts on the same Alt+Enter.
-                    currentEvent.Use();
+                    // Consumes the event, when one is current, so nothing else acts on the same Alt+Enter.
+                    if (currentEvent != null) {
+                        currentEvent.Use();
+                    }
                 }
             }
 

@@ -163,15 +163,16 @@ public class Grid
         
         items.RemoveAt(elementIndex);
         
-        // Only the first key mapped to the removed index is dropped. Indices stored for items
-        // after it are not shifted here.
-        foreach (var key in elementIndexByKeyDictionary.Keys)
+        // The key mapped to the removed index is dropped. Indices stored for items after it are
+        // shifted down by one.
+        foreach (var key in new List<object>(elementIndexByKeyDictionary.Keys))
         {
             if (elementIndexByKeyDictionary[key] == elementIndex)
             {
                 elementIndexByKeyDictionary.Remove(key);
-                break;
             }
+            else if (elementIndexByKeyDictionary[key] > elementIndex)
+                elementIndexByKeyDictionary[key]--;
         }
         
         needsLayout = true;
@@ -532,7 +533,7 @@ public class Grid
 
             optimalSize.x += elemSize.x;
 
-            if (fontSize < minimalFontSize)
+            if (fontSize > 0 && fontSize < minimalFontSize)
                 minimalFontSize = fontSize;
             
             if (elemSize.y > optimalSize.y)
@@ -571,7 +572,7 @@ public class Grid
 
                 optimalSize.x += elemSize.x;
 
-                if (fontSize < minimalFontSize)
+                if (fontSize > 0 && fontSize < minimalFontSize)
                     minimalFontSize = fontSize;
                 
                 if (elemSize.y > optimalSize.y)
@@ -597,8 +598,8 @@ public class Grid
 
             // Every item gets the smallest font any item needed, so text size is uniform across
             // the row.
-            items[i].element.FontMaxSize = minimalFontSize;
-            items[i].element.FontMinSize = minimalFontSize;
+            items[i].element.FontMaxSize = minimalFontSize == int.MaxValue ? (int?) null : minimalFontSize;
+            items[i].element.FontMinSize = minimalFontSize == int.MaxValue ? (int?) null : minimalFontSize;
 
             elemFrame.width = sizeFractions[i];
             items[i].element.ScreenSpaceOrigin = scrollViewRect.position;

@@ -298,15 +298,21 @@ public class TimeLine<T> where T : struct, ITimeLinePoint {
             var pauseStartTime = (this.points != null && this.points.Count > 0) ?
                                    this.points[this.points.Count - 1].TimeLineTime :
                                    float.NaN;
+            var pauseEndTime = point.TimeLineTime;
+            // Backward playback gives an earlier new point, so the ends are ordered here.
+            if (pauseStartTime > pauseEndTime) {
+                pauseEndTime = pauseStartTime;
+                pauseStartTime = point.TimeLineTime;
+            }
             
             if (this.pauseRanges == null) {
                 
                 this.pauseRanges = new List<Range>();
-                this.pauseRanges.Add(new Range { startTime = pauseStartTime, endTime = point.TimeLineTime });
+                this.pauseRanges.Add(new Range { startTime = pauseStartTime, endTime = pauseEndTime });
             }
             else {
                 
-                var range = new Range { startTime = pauseStartTime, endTime = point.TimeLineTime };
+                var range = new Range { startTime = pauseStartTime, endTime = pauseEndTime };
                 var found = this.pauseRanges.BinarySearch(range, rangeComparer);
                 // A pause overlapping an existing one is merged into it so the list stays free of
                 // overlaps for the binary search.

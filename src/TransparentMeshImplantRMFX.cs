@@ -88,6 +88,7 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 		
 		// A loop curve that never drops below 1 would only hold full opacity, so it is not stored
 		// and the plain fade-in runs.
+		liveFadeLoopCurve = null;
 		if( !curveIsAlwaysOpaque(fadeLoopCurve) ) {
 			liveFadeLoopCurve = fadeLoopCurve;
 		}

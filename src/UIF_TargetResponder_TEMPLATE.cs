@@ -160,9 +160,10 @@ public class UIF_TargetResponder_TEMPLATE : EffectResponderRMFX	//  v1.0.1  TEMP
 
 		if (victimImplant != null)
 		{
-			// The motor is disengaged but RestoreMotor_CALLBACK is never invoked from this class,
-			// so a harmless hit leaves the victim's motor disengaged.
+			// The motor is disengaged briefly and RestoreMotor_CALLBACK re-engages it afterwards,
+			// so a harmless hit does not leave the victim's motor disengaged.
 			victimImplant.DisengageCharacterMotor();
+			Invoke("RestoreMotor_CALLBACK", Random.Range(1.0f, 2.0f));
 		}
 
 		if (victimAnim != null)

@@ -90,7 +90,9 @@ public class FlameBroil : SpellEffectRMFX {
 	/// </summary>
 	protected override void LateUpdate() {
 
-		updateDelegate();
+		if (updateDelegate != null) {
+			updateDelegate();
+		}
 	}
 
 	public void OnContinueEffect() {

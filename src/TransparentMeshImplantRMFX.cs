@@ -77,6 +77,7 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 		// -1 can never match a quantized level from 0 to 255, so the first frame of a new fade
 		// always writes the colour.
 		lastQuantizedFadeLevel = -1;
+		StopAllCoroutines();
 		StartCoroutine(DurationFade_Routine());
 	}
 	
@@ -101,6 +102,7 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 		liveFadeCurve = fadeInCurve;
 		lastQuantizedFadeLevel = -1;
 
+		StopAllCoroutines();
 		if( liveFadeLoopCurve == null ) {
 			StartCoroutine(FadeIn_Routine());
 		}
@@ -117,8 +119,8 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 
 		// A looping fade-in never ends on its own, so it must be stopped and its material restored
 		// before the fade-out swaps again.
+		StopAllCoroutines();
 		if( liveFadeLoopCurve != null ) {
-			StopAllCoroutines();
 			postFadeInCleanup();
 		}
 		
@@ -248,9 +250,9 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 	
 	private void preFadeInSetup()
 	{
-		// Comparing instance IDs stops the transparent material from being saved over itself when
-		// it is already on the renderer.
-		if( transparentMaterial != null && transparentMaterial.GetInstanceID() != GetComponent<Renderer>().material.GetInstanceID() ) {
+		// Swaps in the transparent material only when no original is saved yet, so the saved
+		// material is never overwritten with the transparent one.
+		if( transparentMaterial != null && savedMaterial == null ) {
 			savedMaterial = GetComponent<Renderer>().material;
 			GetComponent<Renderer>().material = transparentMaterial;
 		}
@@ -279,7 +281,7 @@ public class TransparentMeshImplantRMFX : FadeMeshImplantBaseRMFX
 	
 	private void preFadeOutSetup()
 	{
-		if( transparentMaterial != null && transparentMaterial.GetInstanceID() != GetComponent<Renderer>().material.GetInstanceID() ) {
+		if( transparentMaterial != null && savedMaterial == null ) {
 			savedMaterial = GetComponent<Renderer>().material;
 			GetComponent<Renderer>().material = transparentMaterial;
 		}

@@ -360,7 +360,7 @@ public class LineGraph : MonoBehaviour
 			LR.SetVertexCount(dataIndex);
 			for (int i = 0; i < dataIndex; i++)
 			{
-				Vector3 nPoint = attachedCam.ScreenToWorldPoint(new Vector3(data[i].transformedValue.x, data[i].transformedValue.y, 0));
+				Vector3 nPoint = attachedCam.ScreenToWorldPoint(new Vector3(data[i].transformedValue.x, data[i].transformedValue.y, attachedCam.nearClipPlane));
 				LR.SetPosition(i, nPoint); //show the position of data partway along the path							
 			}
 		}

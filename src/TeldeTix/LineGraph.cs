@@ -153,7 +153,7 @@ namespace TeldeTix
 				for (int i = 0; i < dataIndex; i++) {
 					Vector2? calcedPoint = data[i].transformedValue;
 					if (calcedPoint != null) {
-						Vector3 worldPoint = attachedCam.ScreenToWorldPoint(new Vector3 (calcedPoint.Value.x, calcedPoint.Value.y, 0));
+						Vector3 worldPoint = attachedCam.ScreenToWorldPoint(new Vector3 (calcedPoint.Value.x, calcedPoint.Value.y, attachedCam.nearClipPlane));
 						LR.SetPosition(vertex, worldPoint); //sets the next kept vertex
 						vertex++;
 					}

@@ -398,6 +398,29 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void EmgDifferenceLegendShowsTheSessionsMicrovoltsNotPercents()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 3);
+				SetFlag(host, "isClinicalVersion");
+				// Behind the feedback licence gate: the EMG difference class is registered in the program's own state.
+				host.ActivateFeedbackClass("EMGDiff");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s");
+				string page = LastScreen(host.Send(OpenDetailedView, "wait 4s", "screen"));
+				// The difference of the two channels is in microvolts, shown to two decimals as recorded.
+				var session = System.Xml.Linq.XElement.Load(Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single());
+				double average = session.Element("Data").Element("GP8EMG2CHDIFF").Element("RawData").Attribute("List").Value.Split(',')
+					.Average(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+				Match legend = Regex.Match(page, "\"2 Channel EMG DIFF 1 - 2\"\r?\nlabel 0 \\d+ 354 \\d+ \"Average (-?[0-9]+\\.[0-9]{2})\r?\\\\nMax ");
+				Assert.True(legend.Success, page);
+				Assert.InRange(double.Parse(legend.Groups[1].Value), average - 0.006, average + 0.006);
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void MinuteBarViewsAndMultiLineReviewDrawTheRecordedSessionWhichHasNoAudio()
 		{
 			using (var server = ProgramHost.StartServer())

@@ -756,10 +756,10 @@ public class PageGoNogoTest : PageBase
         else
         {
             // A non-resource path is read from disk. A decode failure is logged and leaves the
-            // previous image in place.
-            var bytes = System.IO.File.ReadAllBytes(currentPage.ImageFilePath);
+            // previous image in place, as does a missing file.
+            var bytes = System.IO.File.Exists(currentPage.ImageFilePath) ? System.IO.File.ReadAllBytes(currentPage.ImageFilePath) : null;
             var tex = new Texture2D(2,2);
-            if (!tex.LoadImage(bytes))
+            if (bytes == null || !tex.LoadImage(bytes))
             {
                 Debug.LogError("Can't load image file " + currentPage.ImageFilePath);
             }

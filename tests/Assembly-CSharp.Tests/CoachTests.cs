@@ -563,6 +563,25 @@ namespace AssemblyCSharp.Tests
 			}
 		}
 
+		[Fact]
+		public void WorkshopPageWhoseImageFileIsMissingShowsItsVideoInstead()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				string video = Path.Combine(server.DataFolder, "lake.mp4");
+				File.WriteAllText(video, "placeholder media");
+				WriteWorkshop(server, "Lake", "<CustomWorkshopPage><Name>Lake</Name><Image>" + Path.Combine(server.DataFolder, "lake.png") + "</Image><Media>" + video + "</Media></CustomWorkshopPage>");
+				var host = SignIn(server, "Alice");
+				OpenWorkshop(host, "Lake");
+				host.Send("wait 3s", "click 1828 1050", "wait 2s");
+				object player = PageField(host, "mediaPlayer");
+				object mediaPath = player == null ? null : player.GetType().GetProperty("MediaPath").GetValue(player);
+				host.Stop();
+				Assert.NotNull(Received(server, "PageNumber='1' />"));
+				Assert.Equal(video, (string)mediaPath?.GetType().GetProperty("Path").GetValue(mediaPath));
+			}
+		}
+
 		/// <summary>Whether a label on the screens printed in the output shows the text.</summary>
 		static bool Shown(string output, string text)
 		{

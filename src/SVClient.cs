@@ -466,6 +466,10 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                         requestResult.Second = val;
                         propertyDictionary[responseType] = requestResult;
                     }
+                    else
+                    {
+                        propertyDictionary[responseType] = requestResult;
+                    }
 
                     // The display answers a file to play with its duration in seconds.
                     if (responseType == "PlayAudioFile")

@@ -209,6 +209,18 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void AClosedConnectionQuits()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = Connect(server);
+				server.Stop();
+				host.Send("wait 2s");
+				Assert.True(host.HasQuit, "the program should quit when the server closes the connection");
+			}
+		}
+
+		[Fact]
 		public void PacketAssemblerSplitsOnNulAndJoinsX1Continuations()
 		{
 			var host = new ProgramHost();

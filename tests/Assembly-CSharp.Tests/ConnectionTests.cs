@@ -221,6 +221,28 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void AConnectionLostDuringTheHandshakeQuits()
+		{
+			using (var fake = new FakeServer())
+			{
+				var host = new ProgramHost();
+				var server = new Thread(() => fake.Run(() =>
+				{
+					fake.Accept();
+					fake.Send("<e a='112233'/>");
+					fake.ReadUntil(s => s.Contains("<f "));
+					fake.Reset();
+				})) { IsBackground = true };
+				server.Start();
+				var player = new Thread(() => host.Run("wait 10s\n", 1000)) { IsBackground = true };
+				player.Start();
+
+				Assert.True(player.Join(TimeSpan.FromSeconds(30)), "the program should quit, not wait for the sign-in forever");
+				Assert.True(host.FrameCount < 100, "the program should quit when the connection is lost, not at the script's end");
+			}
+		}
+
+		[Fact]
 		public void PacketAssemblerSplitsOnNulAndJoinsX1Continuations()
 		{
 			var host = new ProgramHost();

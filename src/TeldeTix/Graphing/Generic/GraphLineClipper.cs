@@ -381,6 +381,8 @@ namespace TeldeTix.Graphing.Generic
                     newChunk = chunks[chunkCount - 1];
 
                 newChunk.Configure(bounds);
+                if (graphLine.PointCount > 1)
+                    newChunk.TryAddPoint(graphLine[graphLine.PointCount - 2].Value);
             }
             else
                 newChunk = chunks[chunkCount - 1];

@@ -467,7 +467,7 @@ namespace TeldeTix.Widgets
             }
 
 
-            ++numVisibleElements;
+            if (items[resultHandle.itemIndex].visible) ++numVisibleElements;
             needsLayout = visible;
 
             return resultHandle;

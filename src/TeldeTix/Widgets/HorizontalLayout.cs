@@ -788,7 +788,7 @@ namespace TeldeTix.Widgets
                     Vector2 dimensions = items[itemIdx].element.GetSizeThatFits(frame.width, null, fontMinSize, fontMaxSize, out numFontBreaks);
                     contentBounds.width += dimensions.x;
 
-                    if (numFontBreaks < numFontBreaks_gibGuaranteedFontSize)
+                    if (numFontBreaks > 0 && numFontBreaks < numFontBreaks_gibGuaranteedFontSize)
                         numFontBreaks_gibGuaranteedFontSize = numFontBreaks;
                     if (dimensions.y > contentBounds.height)
                         contentBounds.height = dimensions.y;
@@ -813,7 +813,7 @@ namespace TeldeTix.Widgets
                         Vector2 dimensions = visibleItems[i].element.GetSizeThatFits(frame.width * elementDimensionsArray[i].x / rawTotalWidth, null, fontMinSize, fontMaxSize, out numFontBreaks);
                         contentBounds.width += dimensions.x;
 
-                        if (numFontBreaks < numFontBreaks_gibGuaranteedFontSize)
+                        if (numFontBreaks > 0 && numFontBreaks < numFontBreaks_gibGuaranteedFontSize)
                             numFontBreaks_gibGuaranteedFontSize = numFontBreaks;
                         if (dimensions.y > contentBounds.height)
                             contentBounds.height = dimensions.y;
@@ -853,8 +853,8 @@ namespace TeldeTix.Widgets
 
 
                     // Setting min and max to the same size locks every element to one font size.
-                    visibleItems[i].element.FontMinSize = numFontBreaks_gibGuaranteedFontSize;
-                    visibleItems[i].element.FontMaxSize = numFontBreaks_gibGuaranteedFontSize;
+                    visibleItems[i].element.FontMinSize = numFontBreaks_gibGuaranteedFontSize == int.MaxValue ? (int?) null : numFontBreaks_gibGuaranteedFontSize;
+                    visibleItems[i].element.FontMaxSize = numFontBreaks_gibGuaranteedFontSize == int.MaxValue ? (int?) null : numFontBreaks_gibGuaranteedFontSize;
                     visibleItems[i].element.Frame = new Rect { position = rollingElementPosition, width = elementDimensionsArray[i].x, height = contentBounds.height };
 
                     float widthOccupied = elementDimensionsArray[i].x + fpixelMargin;

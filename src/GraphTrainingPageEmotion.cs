@@ -400,8 +400,8 @@ public class GraphTrainingPageEmotion : GraphTrainingPageBase
     {
         get
         {
-            // Measures from graph 0, which sits in the first column, not from the rightmost cell.
-            return contentRect.x + contentRect.width - (lineGraphs[0].GraphRect.x + lineGraphs[0].GraphRect.width);
+            // Padding is measured from the last graph, which is in the rightmost column.
+            return contentRect.x + contentRect.width - (lineGraphs[numLineGraphs - 1].GraphRect.x + lineGraphs[numLineGraphs - 1].GraphRect.width);
         }
     }
  

@@ -175,6 +175,30 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void ProgressReviewKeepsTheChosenFeedbackWhenTheUserComesBackFromTheWeeklyReport()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				host.Start();
+				host.Send("wait 4s");
+				host.ActivateFeedbackClass("HRV");
+				// Behind the gate: the feedback menu is Pioneer's; the flag is set in the program's own state and its welcome boxes are closed.
+				SetFlag(host, "isPioneerVersion");
+				host.Send("wait 10", "click \"Show Next Time\"", "wait 5", "click \"Alice\"", "wait 7s", "click \"Show Next Time\"", "wait 10", "click \"OK\"", "wait 10", "click \"Show Next Time\"", "wait 10");
+				host.Send(OpenProgressReview, "wait 3s", "click \"All Sessions\"", "wait 10", "click \"Heart Rhythm Smoothness\"", "wait 2s");
+				var filter = host.Type("SessionReview").GetProperty("CurrentFilter", All);
+				Assert.Equal("HRV", (string)((dynamic)filter.GetValue(null)).SessionFeedback);
+
+				// The page is built anew on the way back: it shows the chosen feedback and reviews it still.
+				string back = LastScreen(host.Send("click \"Weekly Report\"", "wait 2s", "click \"back\"", "wait 3s", "screen"));
+				Assert.Matches("button [^\n]*\"Heart Rhythm Smoothness\"", back);
+				Assert.Equal("HRV", (string)((dynamic)filter.GetValue(null)).SessionFeedback);
+				host.Stop();
+			}
+		}
+
+		[Fact]
 		public void DetailedSingleSessionShowsSegmentStatisticsAndSavesNotesAndEdits()
 		{
 			using (var server = ProgramHost.StartServer())

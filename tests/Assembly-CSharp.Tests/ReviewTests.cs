@@ -47,7 +47,7 @@ namespace AssemblyCSharp.Tests
 		/// <summary>
 		/// Signs in as Alice and records graph-training sessions of the given lengths through the
 		/// program's own SVClient session calls (type, start, stop), as graph training makes them
-		/// (GraphTrainingLayout.5.cs: Techniques, "Graph Training").
+		/// (GraphTrainingLayout.OnGUIAndGraphing.cs: Techniques, "Graph Training").
 		/// </summary>
 		static void SignInAndRecord(ProgramHost host, params int[] sessionSeconds)
 		{

@@ -1,5 +1,5 @@
 // Stand-in of the biofeedback server (the host program the client connects to), not the real one.
-// Wire format as the client's code reads and writes it (src/RenviTor.cs, src/SVClient.12.cs):
+// Wire format as the client's code reads and writes it (src/RenviTor.cs, src/SVClient.MessageParsing.cs):
 // packets to the client are NUL-terminated; the client's messages arrive unterminated, one after
 // another, and are not always well-formed (unquoted values, stray text, culture decimal commas).
 using System;

@@ -120,7 +120,7 @@ public partial class GraphTrainingLayout : MonoBehaviour
     // For in session messages.
     private string suggestionText = "";
 
-    //FIVER-4641 Set of iFeel Bluetooth specific code that displays a message if a bluetooth connection is required but not available.
+    // Set of iFeel Bluetooth specific code that displays a message if a bluetooth connection is required but not available.
     private IFeelBluetoothConnectionDialog iFeelBluetoothConnectionDialog = new IFeelBluetoothConnectionDialog();
     private HashSet<PageEnum> alreadyTriedPages = new HashSet<PageEnum>();
     private readonly GP8BVPSensitivityDialogWindow gp8BVPSensitivityDialogWindow = new GP8BVPSensitivityDialogWindow();

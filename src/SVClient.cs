@@ -59,7 +59,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
 
     #endregion Members part 1
 
-    #region MM-1785 Cumulative time calculated by client
+    #region Cumulative time calculated by client
 
     private StopWatch sessionTimer = null;
 
@@ -606,7 +606,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
             mEmotionDetection = true;
         }
 
-        #region MM-507 Switch data rendering from Fahrenheit to Celsius, and vice versa via right-click on the HRV value
+        #region Switch data rendering from Fahrenheit to Celsius, and vice versa via right-click on the HRV value
 
         else if (cmd == "UseFahrenheitScale")
         {
@@ -633,9 +633,9 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
             }
         }
 
-        #endregion MM-507 Switch data rendering from Fahrenheit to Celsius, and vice versa via right-click on the HRV value
+        #endregion Switch data rendering from Fahrenheit to Celsius, and vice versa via right-click on the HRV value
 
-        #region MM-527 User navigates away from "Session Review" dialog window, but window stays open
+        #region Closing the open "Session Review" dialog window when the user navigates away
 
         else if (cmd == "CloseOpenSessionReviewDialog")
         {
@@ -645,7 +645,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
             }
         }
 
-        #endregion MM-527 User navigates away from "Session Review" dialog window, but window stays open
+        #endregion Closing the open "Session Review" dialog window when the user navigates away
 
         else if (cmd == "SetSessionNotes")
         {
@@ -724,7 +724,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                         {
                             if (gameRunnable != null)
                             {
-                                // MM-2071: catch the playfield we're about to open, to close it immediately if
+                                // Catch the playfield we're about to open, to close it immediately if
                                 // a sys hint is received.
                                 ActiveUser.instance.NextAction = new ActiveUser.Action
                                 {

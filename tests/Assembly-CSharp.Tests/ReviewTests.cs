@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AssemblyCSharp.Tests
 {
-	/// <summary>Session review, weekly report and printing (issue 8), on sessions the server stand-in recorded.</summary>
+	/// <summary>Session review, weekly report and printing, on sessions the server stand-in recorded.</summary>
 	public class ReviewTests
 	{
 		const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

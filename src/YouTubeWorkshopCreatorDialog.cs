@@ -263,26 +263,26 @@ public sealed class YouTubeWorkshopCreatorDialog
 			Rect textFieldRect = textInput.textFieldRect;
 			// Each scrollbar takes its thickness out of the text area, and the vertical check uses
 			// the height already reduced by the horizontal bar.
-			bool flag = textInput.intrinsicSize.x > textFieldRect.width;
-			if (flag)
+			bool horizontalScrollbarNeeded = textInput.intrinsicSize.x > textFieldRect.width;
+			if (horizontalScrollbarNeeded)
 			{
 				textFieldRect.height -= this.horizontalScrollbarStyle.fixedHeight;
 			}
-			bool flag2 = textInput.intrinsicSize.y > textFieldRect.height;
-			if (flag2)
+			bool verticalScrollbarNeeded = textInput.intrinsicSize.y > textFieldRect.height;
+			if (verticalScrollbarNeeded)
 			{
 				textFieldRect.width -= this.verticalScrollbarStyle.fixedWidth;
 			}
 			// Captured before rendering, because the text control may mark the key event Used.
 			// That change is how an edit is detected below, and it triggers a re-measure of the
 			// text.
-			bool flag3 = Event.current != null && Event.current.isKey && Event.current.type == EventType.KeyDown;
+			bool wasKeyDown = Event.current != null && Event.current.isKey && Event.current.type == EventType.KeyDown;
 			textInput.textFieldValue.text = textInput.textControl.Render(textFieldRect, textInput.textFieldValue.text, this.textAreaStyle.Internal);
 			if (textInput.textControl.IsFocused)
 			{
 				TextEditor textEditor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl);
 				textInput.lastEditor = textEditor;
-				if (flag3)
+				if (wasKeyDown)
 				{
 					if (Event.current.type == EventType.Used)
 					{
@@ -308,23 +308,23 @@ public sealed class YouTubeWorkshopCreatorDialog
 				}
 				textInput.scrollOffset = textEditor.scrollOffset;
 			}
-			if (flag)
+			if (horizontalScrollbarNeeded)
 			{
-				bool flag4 = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
+				bool wasMouseDownOrDrag = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
 				textInput.scrollOffset.x = UnityEngine.GUI.HorizontalScrollbar(new Rect(textFieldRect.x, textFieldRect.yMax, textFieldRect.width, (float)this.horizontalScrollbarStyle.fixedHeight), textInput.scrollOffset.x, textFieldRect.width, 0f, textInput.intrinsicSize.x, this.horizontalScrollbarStyle);
 				// When the scrollbar used the mouse event, its offset is stored and focus returned
 				// to the text so the editor picks the offset up on the next pass.
-				if (flag4 && Event.current.type == EventType.Used)
+				if (wasMouseDownOrDrag && Event.current.type == EventType.Used)
 				{
 					textInput.editorScrollOffsetX = new float?(textInput.scrollOffset.x);
 					textInput.textControl.Focus();
 				}
 			}
-			if (flag2)
+			if (verticalScrollbarNeeded)
 			{
-				bool flag5 = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
+				bool wasMouseDownOrDrag = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
 				textInput.scrollOffset.y = UnityEngine.GUI.VerticalScrollbar(new Rect(textFieldRect.xMax, textFieldRect.y, (float)this.verticalScrollbarStyle.fixedWidth, textFieldRect.height), textInput.scrollOffset.y, textFieldRect.height, 0f, textInput.intrinsicSize.y, this.verticalScrollbarStyle);
-				if (flag5 && Event.current.type == EventType.Used)
+				if (wasMouseDownOrDrag && Event.current.type == EventType.Used)
 				{
 					textInput.editorScrollOffsetY = new float?(textInput.scrollOffset.y);
 					textInput.textControl.Focus();

@@ -311,22 +311,22 @@ public sealed class YouTubeWorkshopCreatorDialog
 			if (horizontalScrollbarNeeded)
 			{
 				bool wasMouseDownOrDrag = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
-				textInput.scrollOffset.x = UnityEngine.GUI.HorizontalScrollbar(new Rect(textFieldRect.x, textFieldRect.yMax, textFieldRect.width, (float)this.horizontalScrollbarStyle.fixedHeight), textInput.scrollOffset.x, textFieldRect.width, 0f, textInput.intrinsicSize.x, this.horizontalScrollbarStyle);
+				textInput.scrollOffset.x = UnityEngine.GUI.HorizontalScrollbar(new Rect(textFieldRect.x, textFieldRect.yMax, textFieldRect.width, this.horizontalScrollbarStyle.fixedHeight), textInput.scrollOffset.x, textFieldRect.width, 0f, textInput.intrinsicSize.x, this.horizontalScrollbarStyle);
 				// When the scrollbar used the mouse event, its offset is stored and focus returned
 				// to the text so the editor picks the offset up on the next pass.
 				if (wasMouseDownOrDrag && Event.current.type == EventType.Used)
 				{
-					textInput.editorScrollOffsetX = new float?(textInput.scrollOffset.x);
+					textInput.editorScrollOffsetX = textInput.scrollOffset.x;
 					textInput.textControl.Focus();
 				}
 			}
 			if (verticalScrollbarNeeded)
 			{
 				bool wasMouseDownOrDrag = Event.current != null && Event.current.isMouse && (Event.current.type == EventType.MouseDown || Event.current.type == EventType.MouseDrag);
-				textInput.scrollOffset.y = UnityEngine.GUI.VerticalScrollbar(new Rect(textFieldRect.xMax, textFieldRect.y, (float)this.verticalScrollbarStyle.fixedWidth, textFieldRect.height), textInput.scrollOffset.y, textFieldRect.height, 0f, textInput.intrinsicSize.y, this.verticalScrollbarStyle);
+				textInput.scrollOffset.y = UnityEngine.GUI.VerticalScrollbar(new Rect(textFieldRect.xMax, textFieldRect.y, this.verticalScrollbarStyle.fixedWidth, textFieldRect.height), textInput.scrollOffset.y, textFieldRect.height, 0f, textInput.intrinsicSize.y, this.verticalScrollbarStyle);
 				if (wasMouseDownOrDrag && Event.current.type == EventType.Used)
 				{
-					textInput.editorScrollOffsetY = new float?(textInput.scrollOffset.y);
+					textInput.editorScrollOffsetY = textInput.scrollOffset.y;
 					textInput.textControl.Focus();
 				}
 			}

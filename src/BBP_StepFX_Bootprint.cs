@@ -26,7 +26,7 @@ public class BBP_StepFX_Bootprint : ZodiacProjectorRMFX
 	{
 		startAngle += owner.angle;
 		// Example: stepScale 2 gives an orthographic size of 0.36.
-		projector.orthographicSize = 0.18f * owner.stepScale;
+		projector.orthographicSize = ORTHO_SIZE_BIAS * owner.stepScale;
 		// A negative aspect ratio mirrors the projection for the left foot.
 		projector.aspectRatio = ((!owner.rightFoot) ? (-1f) : 1f);
 	}

@@ -9,7 +9,7 @@ public class EnvironmentSwitcher : MonoBehaviour
 {
     public static readonly float DefaultSwitchingIntervalInSec = 300.0f;
 
-    private float switchingInterval = 300.0f;//in sec;
+    private float switchingInterval = DefaultSwitchingIntervalInSec;//in sec;
 
     private void Start()
     {

@@ -184,11 +184,11 @@ public sealed class YouTubeWorkshopCreatorDialog
 			}
 			// Reassigns fonts and the content offset on every layout, while the styles themselves
 			// are built only once from the current skin.
-			this.labelStyle.font = Calc.DefaultFontProvider.GetFont(16);
+			this.labelStyle.font = Calc.DefaultFontProvider.GetFont(FontSize);
 			this.labelStyle.contentOffset = this.labelStyleOriginalContentOffset;
-			this.textFieldStyle.font = Calc.DefaultFontProvider.GetFont(16);
+			this.textFieldStyle.font = Calc.DefaultFontProvider.GetFont(FontSize);
 			this.textFieldStyle.contentOffset = this.textFieldStyleOriginalContentOffset;
-			this.textAreaStyle.font = Calc.DefaultFontProvider.GetFont(16);
+			this.textAreaStyle.font = Calc.DefaultFontProvider.GetFont(FontSize);
 			float num = 0f;
 			// The two single-line fields sit one margin apart. The text areas are separated by two
 			// margins.

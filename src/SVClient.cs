@@ -763,8 +763,8 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                     }
                     else
                     {
-                        bool flag = false;
-                        // For versions not listed here, flag stays false, no coach page is set,
+                        bool directedByServer = false;
+                        // For versions not listed here, directedByServer stays false, no coach page is set,
                         // and the server-directed state is not raised before the Coach section
                         // opens.
                         switch (Config.CurrentVersion.Value)
@@ -775,20 +775,20 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                             case Version.SoldeTo:
                             case Version.AdvancedGraphingSoldeTo:
                                 {
-                                    flag = true;
+                                    directedByServer = true;
                                     ActiveUser.instance.SetCoachPage(section);
                                 }
                                 break;
                             case Version.ZALRIRA:
                                 {
                                     MMHPIComponentFactory.MMHPIVerticalNavBar.DifficultyIndex = ActiveUser.instance.CurrentDifficultyLevel.Number ?? 0;
-                                    flag = true;
+                                    directedByServer = true;
                                     ActiveUser.instance.SetCoachPage(section);
                                 }
                                 break;
                             case Version.Ease:
                                 {
-                                    bool flag2 = true;
+                                    bool fallBackToVideoPage = true;
                                     // Ease maps the section name to a coach video item. Any name
                                     // that is unknown or fails to parse falls back to page 10,
                                     // shown as a video.
@@ -798,14 +798,14 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                                         {
                                             CoachVideoPlaylist.Item page = (CoachVideoPlaylist.Item)Enum.Parse(typeof(CoachVideoPlaylist.Item), section);
                                             ActiveUser.instance.SetCoachPage(Convert.ToInt32(page));
-                                            flag2 = false;
+                                            fallBackToVideoPage = false;
                                         }
-                                        catch (ArgumentException ex10)
+                                        catch (ArgumentException ex)
                                         {
-                                            Debug.Log(ex10.Message);
+                                            Debug.Log(ex.Message);
                                         }
                                     }
-                                    if (flag2)
+                                    if (fallBackToVideoPage)
                                     {
                                         ActiveUser.instance.SetCoachPage(10);
                                         ActiveUser.instance.CoachPageType = ActiveUser.CoachPageTypeEnum.Video;
@@ -827,7 +827,7 @@ public partial class SVClient : MonoBehaviour, ITrainingCategoryManager, ILinkPr
                         }
                         else
                         {
-                            if (flag)
+                            if (directedByServer)
                             {
                                 ActiveUser.instance.SetDirectedByServer(true);
                             }

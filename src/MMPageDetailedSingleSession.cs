@@ -2098,7 +2098,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 								
 								if (SVClient.instance != null && SVClient.instance.mAdvancedGraphing)
 								{
-									// FEL-4378: open graph training dashboard
+									// Open graph training dashboard
 									Nav.instance.OpenSection(Nav.Section.GraphTraining);
 								}
 								else
@@ -2730,8 +2730,6 @@ public class MMPageDetailedSingleSession : MMPageBase
 				}
 			}
 			
-			// VIVO-4810 RSA Pacer Stats wrong for all sessions
-			// FEL-4201 HRS Stats FIXED in sessions
 			{
 				// These measurements get their per-section statistics from local samples whenever
 				// the server review left the first section without a value for them.
@@ -3008,7 +3006,6 @@ public class MMPageDetailedSingleSession : MMPageBase
 			}
 			else if (this.measurementTypes[i] == PlotGraph.MeasurementsType.SCL)
 			{
-				//FEL-5005
 				standardGraphLegendStringFormat[i] = "{0:0.0}";
 				SVSession.ScalarMeasurement m;
 				session.TryGetMeasurement(PlotGraph.GetMeasurementId(PlotGraph.MeasurementsType.SCL), out m);
@@ -3216,7 +3213,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 								// For example, 0.62 − 0.48 gives 0.14.
 								if (prevTrendValue == null || prevTrendValue.Value == 0)
 								{
-									//FEL-5228 try calculating the change based on the avg values in first and last 15
+									// Try calculating the change based on the avg values in first and last 15
 									System.Nullable<float> firstValue = SessionReview.CurrentSummary[TeldeTix.SessionStatistics.StatisticType.PercentToTargetAverageFirst15];
 									System.Nullable<float> lastValue = SessionReview.CurrentSummary[TeldeTix.SessionStatistics.StatisticType.PercentToTargetAverageLast15];
 
@@ -3251,7 +3248,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 							// meaning missing. The check below relies on that.
 							prevTrendValue = session.GetTrendValue(measureId, fixedTrendName);
 
-							//FEL-5392 the sensor with the intermittent problem might return 0 instead of NaN for the Change statistic
+							// The sensor with the intermittent problem might return 0 instead of NaN for the Change statistic
 							if (!float.IsNaN(prevTrendValue.Value))
 							{
 								if (fixedTrendName == "Change")
@@ -3261,7 +3258,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 									// absolute values, so their difference is already a delta.
 									if (Mathf.Approximately(prevTrendValue.Value, 0f))
 									{
-										//FEL-5228 try calculating the change based on the avg values in first and last 15
+										// Try calculating the change based on the avg values in first and last 15
 										System.Nullable<float> firstValue = yAxisRange.InverseLerp(session.GetTrendValue(measureId, "First15"));
 										System.Nullable<float> lastValue = yAxisRange.InverseLerp(session.GetTrendValue(measureId, "Last15"));
 
@@ -3437,7 +3434,6 @@ public class MMPageDetailedSingleSession : MMPageBase
 				spectralTrends.HFPower = srcSegment.Trends["HF"];
 				spectralTrends.WindowSize = srcSegment.Trends["WINDOWSIZE"];
 
-				// FEL-4201 HRS Stats FIXED in sessions
 				SegmentMeasurementStats? heartRateMeasurementStats = dstSegment[PlotGraph.MeasurementsType.HeartRate];
 				if (heartRateMeasurementStats == null)
 				{
@@ -3838,7 +3834,6 @@ public class MMPageDetailedSingleSession : MMPageBase
 				buttonMultilineReviewLayoutDetails = new SimpleButton.LayoutDetails();
 			}
 			
-			// FEL-4652
 			if (session != null && DefaultSessionPlaybackDataProvider.SessionMayHavePlaybackData(session.FullPath))
 			{
 				buttonAdvancedGraphingLayoutDetails = buttonAdvancedGraphing.CalculateContentIntrinsicSize(bottomButtonStyle.Internal);
@@ -3866,7 +3861,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 				reservedLayoutSpace.x += BottomButtonsSpacing + viewSelectionSize.x;
 			}
 			
-			// FEL-4677: hide revert button if both source and sessions notes are the same
+			// Hide revert button if both source and sessions notes are the same
 			bool isRevertButtonVisible = this.IsRevertButtonVisible;
 			if (isRevertButtonVisible)
 			{
@@ -4033,7 +4028,7 @@ public class MMPageDetailedSingleSession : MMPageBase
 			buttonPrint.rect.x = topLeft.x;
 			buttonPrint.rect.y = topLeft.y + usedHeight;
 			
-			// FEL-4677: hide revert button if both source and sessions notes are the same
+			// Hide revert button if both source and sessions notes are the same
 			if (IsRevertButtonVisible)
 			{
 				topLeft.x -= BottomButtonsSpacing + buttonRevert.rect.width;

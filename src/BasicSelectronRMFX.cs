@@ -49,6 +49,7 @@ public class BasicSelectronRMFX : NamedEffectRMFX
 	private Transform centerMountPoint = null;
 	
 	private bool didGroundConform = false;
+	private bool groundConformed = false;
 	private float groundHeight = 0.0f;
 	private Vector3 groundNormal = Vector3.zero;
 	private LayerMask walkable;
@@ -248,7 +249,7 @@ public class BasicSelectronRMFX : NamedEffectRMFX
 			//  Cached answer already available for this frame...
 			groundHeight_ = groundHeight;
 			groundNormal_ = groundNormal;
-			return true;
+			return groundConformed;
 		}
 		else
 		{
@@ -257,7 +258,8 @@ public class BasicSelectronRMFX : NamedEffectRMFX
 
 			//  Going with 0.5m offset instead of 1m -- A touch quicker to ground and away from side of head
 
-			if (mountPoint != null && RMFXCore.SampleGroundInRange(mountPoint.position, walkable, 0.5f, 0.5f, out groundHeight, out groundNormal))
+			groundConformed = mountPoint != null && RMFXCore.SampleGroundInRange(mountPoint.position, walkable, 0.5f, 0.5f, out groundHeight, out groundNormal);
+			if (groundConformed)
 			{
 				//  Answer: Cache new floor elevation
 				groundNormal_ = groundNormal;
@@ -267,8 +269,8 @@ public class BasicSelectronRMFX : NamedEffectRMFX
 			else
 			{
 				//  Failure: no mount point, or probing failed
-				groundHeight_ = 0;
-				groundNormal_ = Vector3.zero;
+				groundHeight_ = groundHeight = 0;
+				groundNormal_ = groundNormal = Vector3.zero;
 				return false;
 			}
 		}

@@ -421,7 +421,6 @@ namespace TeldeTix
 				
 				if (targetTexture != null) {
 					RenderTexture.active = targetTexture;
-					GL.Clear (false, true, new Color(0,0,0,0));
 				}
 			}
 		}

@@ -636,7 +636,7 @@ namespace TeldeTix.Widgets
             }
         }
 
-        // Rect outlining the contents defined by this layout, within the same parent as its own fram
+        // Rect outlining the contents defined by this layout, relative to its own frame's origin
         public Rect ContentBounds 
         { 
             get
@@ -966,7 +966,7 @@ namespace TeldeTix.Widgets
             if (needsLayout && Layout())
                 needsLayout = false;
 
-            // Converted back from group-relative to the same space as ContentBounds.
+            // Converted back from group-relative to the same parent space as Frame.
             Rect result = items[elementIndex].element.Frame;
             result.x += contentBounds.x;
             result.y += contentBounds.y;

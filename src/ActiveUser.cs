@@ -203,12 +203,6 @@ public class ActiveUser {
 		userFlagStrings.Clear();
 		userFlagInts.Clear();
 		
-		// Flags are restored from local PlayerPrefs on every reset, before the pacer defaults
-		// below. SetUserFlags reads customBreathPacer* values that have not been reset yet.
-		packedUserFlags = PlayerPrefs.GetString("UserFlags", string.Empty);
-		if(!string.IsNullOrEmpty(packedUserFlags))
-			SetUserFlags(packedUserFlags, false);
-		
 		wantsAdaptiveBreathPacer 	= false;
 		wantsCustomBreathPacer		= false;
 		optimalSecondsPerBreath 	= null;
@@ -216,6 +210,12 @@ public class ActiveUser {
 		customBreathPacerHoldIn 	= 1.0f;
 		customBreathPacerOut 		= 4.5f;
 		customBreathPacerHoldOut 	= 2.0f;
+		
+		// Flags are restored from local PlayerPrefs on every reset, after the pacer defaults
+		// above, so the pacer wishes come from the flags and SetUserFlags sends the reset timings.
+		packedUserFlags = PlayerPrefs.GetString("UserFlags", string.Empty);
+		if(!string.IsNullOrEmpty(packedUserFlags))
+			SetUserFlags(packedUserFlags, false);
 		
 		
 		ResetOther();

@@ -778,5 +778,24 @@ namespace AssemblyCSharp.Tests
 				host.Stop();
 			}
 		}
+
+		[Fact]
+		public void ChangingUserSendsTheResetCustomPacerTimesNotThePreviousUsers()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = SignInAlice();
+				object client = host.Static("SVClient", "instance");
+				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+				// Behind the Pioneer gate: Alice's custom pacer is on (a saved flag) and her in-time is no longer 2.5.
+				host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click \"Custom Breath Pacer: Off\"", "wait 10");
+				host.Send("click \"Enable custom breath pacer\"", "wait 10", "click 956 536", "wait 10");
+				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='BreathPacer'") && m.Contains("In") && m.Contains("L=2.") && !m.Contains("L=2.5 "), 2000));
+				var next = From(server);
+				host.Send("click \"Close\"", "wait 10", "click \"change user\"", "wait 1s", "click \"Show Next Time\"", "wait 5", "click \"Bob\"", "wait 2s");
+				Assert.Contains("L=2.5 ", next(m => m.Contains("A='BreathPacer'") && m.Contains("SetBreathPacerIn")) ?? "");
+				host.Stop();
+			}
+		}
 	}
 }

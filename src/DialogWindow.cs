@@ -832,9 +832,8 @@ public class DialogWindow
 
     private void ButtonPressed(int buttonIndex)
     {
-        // The press index is mapped to a ButtonType by dialog type. A fourth custom button, and
-        // any press in a dialog with no buttons, leave pressedButton unchanged, so only Result
-        // reports them.
+        // The press index is mapped to a ButtonType by dialog type. A press in a dialog with no
+        // buttons leaves pressedButton unchanged, so only Result reports it.
         if (dialogType == Type.OK)
             pressedButton = ButtonType.OK;
         else if (dialogType == Type.YesNo)
@@ -861,6 +860,9 @@ public class DialogWindow
                     break;
                 case 2:
                     pressedButton = ButtonType.Third;
+                    break;
+                case 3:
+                    pressedButton = ButtonType.Fourth;
                     break;
             }
         }
@@ -904,6 +906,7 @@ public class DialogWindow
         First,
         Second,
         Third,
+        Fourth,
         DontShowAgain,
         MainMenu
     };

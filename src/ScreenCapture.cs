@@ -541,23 +541,21 @@ public class ScreenCapture : MonoBehaviour
 
     private void OnScreenshotSaved(object sender, SVClient.FileSavedEventArgs eventArgs)
     {
-        // An empty file name returns before screenshotSavingInProgress is cleared, so queued
-        // uploads stay pending until a later event carries a file name.
-        if (string.IsNullOrEmpty(eventArgs.FileName))
-        {
-            // We only show a message box if a file name is given, which represents
-            // a successful save to the server.
-            return;
-        }
-
         // The queue is drained one item per saved event, in FIFO order, so each upload starts only
-        // after the previous one reported a file name.
+        // after the previous one reported back, with or without a file name.
         screenshotSavingInProgress = false;
         if (screenshotsToSave.First != null)
         {
             screenshotSavingInProgress = true;
             SVClient.instance.SVSaveScreenshot(screenshotsToSave.First.Value, "png");
             screenshotsToSave.RemoveFirst();
+        }
+
+        if (string.IsNullOrEmpty(eventArgs.FileName))
+        {
+            // We only show a message box if a file name is given, which represents
+            // a successful save to the server.
+            return;
         }
 
         if (!string.IsNullOrEmpty(eventArgs.Message))

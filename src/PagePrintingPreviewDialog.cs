@@ -31,11 +31,11 @@ public class PagePrintingPreviewDialog
 
     this.template.AddButton("No", () =>
     {
+      this.template.Hide();
       if(this.NextClick != null)
       {
         this.NextClick();
       }
-      this.template.Hide();
     });
 
     this.template.ContentMarginPercent = 0.014f;

@@ -124,12 +124,12 @@ public class MMPageZALRIRAPerform : MMPageBase
     }
 
 	/// <summary>
-	/// A null element means nothing is hovered. The tooltip stays hidden while its text is empty,
-	/// so it is only enabled again once Text holds a value.
+	/// A null element means nothing is hovered. The tooltip stays hidden while the IMGUI tooltip
+	/// string is empty, so it is only enabled again once that string holds a value.
 	/// </summary>
 	protected void OnThumbnailHover(SVGUIElement element)
     {
-        if (toolTip.Text == "")
+        if (GUI.tooltip == "")
         {
             if (toolTip.enabled)
             {

@@ -86,18 +86,29 @@ public class GraphTrainingPageHRAverage : GraphTrainingPioneerPage
             HRAveragePercentToTargetBarGraph.Pause();
         }
 
-        // Unlike the HF/Other page, the auto-ranged graph is always arranged and is never checked
-        // with CanRun or destroyed.
+        // As on the HF/Other page, the auto-ranged graph is arranged only when it can run;
+        // otherwise it is destroyed and the secondary graph takes the bottom-right area alone.
         var autoAverageHRConfig = MultiUserGraphConfig.Get(MultiUserGraphConfig.Type.AverageHeartRateAutoSecondary).Value;
         autoAverageHRConfig.SingleLineColor = new Color(138f / 255, 209f / 255, 238f / 255, 1f);
 
         var autoAverageHRMultiLineGraph = graphFactory.NewMultiLineGraph(autoAverageHRConfig);
 
+        IGraphSite[] bottomRightGraphs = null;
+        if (autoAverageHRMultiLineGraph.CanRun)
+        {
+            bottomRightGraphs = ArrangeGraphs(new[] { secondaryMultiLineGraph, autoAverageHRMultiLineGraph }, graphFactory.CurrentFeedback);
+        }
+        else
+        {
+            bottomRightGraphs = new IGraphSite[] { secondaryMultiLineGraph };
+            UnityEngine.Object.Destroy(autoAverageHRMultiLineGraph.gameObject);
+        }
+
         var gm = new GraphTrainingPioneerGraphManager.Setup(GraphTrainingPioneerGraphManager.Setup.Default)
         {
             TopLeftGraph1 = HRAveragePercentToTargetBarGraph,
             TopRightGraph1 = primaryMultiLineGraph,
-            BottomRightGraphs = ArrangeGraphs(new[] { secondaryMultiLineGraph, autoAverageHRMultiLineGraph }, graphFactory.CurrentFeedback),
+            BottomRightGraphs = bottomRightGraphs,
         };
 
         // With two users the table is five cells wide, and cells are reordered so User1 and User2

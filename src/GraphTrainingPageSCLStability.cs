@@ -78,13 +78,22 @@ public class GraphTrainingPageSCLStability : GraphTrainingPioneerPage
             managerSetup.TopLeftGraph1 = SCLStabilityPercentToTargetBarGraph;
             managerSetup.TopRightGraph1 = multiGraph;
             // Both secondary graphs are passed to ArrangeGraphs, which receives the current
-            // feedback channel.
-            managerSetup.BottomRightGraphs = ArrangeGraphs(new MultiLineGraph[]{
-        multiGraph2, // Needed for 2 users
-        multiGraphAuto2 //Needed for HomeVersion
-    },
-        graphFactory.CurrentFeedback
-            );
+            // feedback channel. The auto-ranged graph is arranged only when it can run; otherwise
+            // it is destroyed and the secondary graph takes the bottom-right area alone.
+            if (multiGraphAuto2.CanRun)
+            {
+                managerSetup.BottomRightGraphs = ArrangeGraphs(new MultiLineGraph[]{
+            multiGraph2, // Needed for 2 users
+            multiGraphAuto2 //Needed for HomeVersion
+        },
+            graphFactory.CurrentFeedback
+                );
+            }
+            else
+            {
+                managerSetup.BottomRightGraphs = new IGraphSite[] { multiGraph2 };
+                UnityEngine.Object.Destroy(multiGraphAuto2.gameObject);
+            }
 
             // For two users the table widens to 5 cells per row and the cells are reordered.
             // Otherwise the dictionary's cell set is used with no explicit CellOrder.

@@ -649,5 +649,35 @@ namespace AssemblyCSharp.Tests
 				host.Stop();
 			}
 		}
+
+		[Fact]
+		public void SclStabilityPageLeavesOutTheAutoRangedGraphThatCannotRun()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = OpenGraphTraining();
+				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
+				var sv = host.Static("SVClient", "instance");
+				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", registered);
+				Call(sv, "RequestProductInformation", "AlivePioneer");
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", registered);
+				// The test's own data: the server measures no automatic SCL stability.
+				var measurements = (System.Collections.IDictionary)Get(sv, "measurementByIdMap");
+				measurements.Remove("WDZ27");
+				measurements.Remove("WDZ27_D2");
+				var layout = Layout(host);
+				Call(layout, "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageSCLStability"), false);
+				host.Send("wait 10");
+				var page = Get(layout, "currentPageObject");
+				Assert.Equal("GraphTrainingPageSCLStability", page.GetType().Name);
+				// Only the secondary graph is arranged; the auto-ranged one is gone from the scene.
+				Assert.Single((Array)Get(Get(Get(page, "CurrentSetup"), "GraphManagerSetup"), "BottomRightGraphs"));
+				Assert.Null(Call(host.Type("UnityEngine.GameObject"), "Find", "SCL Stability - Automatic (Target is a Higher Stability) Graph"));
+				host.Stop();
+			}
+		}
 	}
 }

@@ -419,12 +419,12 @@ public class PagePsychTest : PageBase {
 				break;
 			}
 
-			// Even indices, meaning questions 1, 3, 5 and so on, sum into SOM, and odd indices
-			// into COG. Each total ranges from 6 to 24.
+			// Even indices, meaning the thought questions 1, 3, 5 and so on, sum into COG, and odd
+			// indices, the bodily ones, into SOM. Each total ranges from 6 to 24.
 			if (i % 2 == 0) {
-				q.SOM += (int)q.data[i];
-			} else {
 				q.COG += (int)q.data[i];
+			} else {
+				q.SOM += (int)q.data[i];
 			}
 		}
 

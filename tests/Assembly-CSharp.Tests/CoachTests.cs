@@ -181,8 +181,8 @@ namespace AssemblyCSharp.Tests
 				string results = Received(server, "Q1='4'");
 				Assert.NotNull(results);
 				Assert.Contains("Q2='3' Q3='2' Q4='1'", results);
-				// Questions 1, 3, 5... sum into Somatic, 2, 4, 6... into Cognitive.
-				Assert.Contains("Cognitive='12' Somatic='18'", results);
+				// Questions 1, 3, 5... (thoughts) sum into Cognitive, 2, 4, 6... (the body) into Somatic.
+				Assert.Contains("Cognitive='18' Somatic='12'", results);
 				Assert.Contains("b='41' c='M'", results);
 			}
 		}

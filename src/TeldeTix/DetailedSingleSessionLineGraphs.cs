@@ -424,9 +424,8 @@ namespace TeldeTix
 				hrFFTSubSessionTrendsTableNeedsLayout = false;
 			}
 
-			// SVClient.instance is dereferenced here even when FixedColorScheme is set, because
-			// the default argument is evaluated eagerly.
-			var blueColor = GraphColorSchemes.get(FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme)).SecondaryUserLineColor;
+			// SVClient.instance is read only when FixedColorScheme is not set.
+			var blueColor = GraphColorSchemes.get(FixedColorScheme ?? SVClient.instance.GraphColorScheme).SecondaryUserLineColor;
 
 			for (int i = 0; i < graphNum; i++)
 			{

@@ -460,7 +460,7 @@ public class PlotGraph : MonoBehaviour
 
 	private void Awake()
 	{
-		var colorScheme = FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme);
+		var colorScheme = FixedColorScheme ?? SVClient.instance.GraphColorScheme;
 		GridColor = colorScheme == GraphColorSchemes.SchemeType.HighContrast
 			? new Color(0.5f, 0.5f, 0.5f, 0.6f)
 			: new Color(1f, 1f, 1f, 0.6f);
@@ -919,7 +919,7 @@ public class PlotGraph : MonoBehaviour
 		axisLabelStyleX.alignment = TextAnchor.MiddleCenter;
 
 		commentsTextStyle.font = fontProvider.GetFont(16);
-		commentsTextStyle.normal.textColor = FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme)  == GraphColorSchemes.SchemeType.HighContrast
+		commentsTextStyle.normal.textColor = (FixedColorScheme ?? SVClient.instance.GraphColorScheme)  == GraphColorSchemes.SchemeType.HighContrast
 		                                     ? Color.black
 		                                     : Color.white;
 
@@ -3833,7 +3833,7 @@ public class PlotGraph : MonoBehaviour
 	{
 		get
 		{
-			var colorScheme = FixedColorScheme.GetValueOrDefault(SVClient.instance.GraphColorScheme);
+			var colorScheme = FixedColorScheme ?? SVClient.instance.GraphColorScheme;
 			// The lightened texture is cached until the colour scheme changes.
 			if (graphBGtexture == null || bgTextureStyle != colorScheme)
 			{

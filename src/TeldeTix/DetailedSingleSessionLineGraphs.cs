@@ -1517,7 +1517,7 @@ namespace TeldeTix
 					updatedMarkers.Add(restoredMarker);
 				}
 			}
-			sessionMarkers = SVSession.SortMarkers(updatedMarkers).ToList();
+			SetSessionMarkers(updatedMarkers);
 			SaveSessionChanges(sessionFileName, 0);
 		}
 

@@ -3125,17 +3125,9 @@ public class PlotGraph : MonoBehaviour
 		objectIndex = -1;
 		objectType = SelectedObjectType.Marker;
 
-		float xAxisMin, xAxisMax;
-		GetXAxisRange(out xAxisMin, out xAxisMax);
-		float totalRange = xAxisMax - xAxisMin;
-		var visibleRange = horizontalScroll.getVisibleRange(xAxisMin, xAxisMax);
 		var mousePosition = MousePostionToGUI();
-		float windowPixels = graphRect.width * 100 / horizontalScroll.Size;
-		// Artifact rects are in whole-session pixels, so the mouse is moved by the scroll offset;
-		// marker baselines are already in visible pixels.
-		float scrollOffset = (visibleRange.Min - xAxisMin) / totalRange * windowPixels;
+		// Artifact rects and marker baselines are both in visible pixels, relative to the graph rect.
 		float mouseX = Mathf.Clamp(mousePosition.x, graphRect.xMin, graphRect.xMax) - graphRect.xMin;
-		float absoluteMouseX = scrollOffset + mouseX;
 
 		for (int i = 0; i < laidOutComments.Count; i++)
 		{
@@ -3160,13 +3152,13 @@ public class PlotGraph : MonoBehaviour
 
 		for (int i = 0; i < artifactRects.Count; i++)
 		{
-			if (Mathf.Abs(artifactRects[i].xMin - absoluteMouseX) <= 5)
+			if (Mathf.Abs(artifactRects[i].xMin - mouseX) <= 5)
 			{
 				selectedObjectIndex = i;
 				selectedObjectType = SelectedObjectType.ArtifactStartTime;
 				return true;
 			}
-			if (Mathf.Abs(artifactRects[i].xMax - absoluteMouseX) <= 5)
+			if (Mathf.Abs(artifactRects[i].xMax - mouseX) <= 5)
 			{
 				selectedObjectIndex = i;
 				selectedObjectType = SelectedObjectType.ArtifactEndTime;

@@ -605,5 +605,28 @@ namespace AssemblyCSharp.Tests
 			samples.Clear();
 			Assert.Null(stats(null).GetType().GetField("Average").GetValue(stats(null)));
 		}
+
+		[Fact]
+		public void DraggingAnArtifactEdgeOnAZoomedAndScrolledGraphMovesThatEdge()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				var host = new ProgramHost();
+				SignInAndRecord(host, 24);
+				SetFlag(host, "isClinicalVersion");
+				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				SetFlag(host, "isPioneerVersion");
+				// On the first graph (plot 459-1687): zoomed in once ("+"), scrolled to the end, an artifact
+				// dragged out, then its right edge dragged back halfway; then saved.
+				host.Send("wait 4s", "click \"edit session\"", "wait 1s", "click 1677 511", "wait 2", "click 1640 511", "wait 2",
+					"press 800 350", "move 900 350", "release 900 350", "wait 2",
+					"press 900 350", "move 850 350", "release 850 350", "wait 2", "click \"save and recalculate\"", "wait 5s");
+				var session = System.Xml.Linq.XElement.Load(Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single());
+				var artifact = session.Element("DataArtifacts").Elements().Single();
+				// 50 pixels of a 12-second window that is 1228 pixels wide.
+				Assert.InRange((double)artifact.Attribute("EndTime") - (double)artifact.Attribute("StartTime"), 0.4, 0.6);
+				host.Stop();
+			}
+		}
 	}
 }

@@ -4687,6 +4687,7 @@ public class PlotGraph : MonoBehaviour
 		{
 			yAxisZoomLevels = value.ToEnumerable();
 			yAxisDefaultZoomLevel = value.DefaultLevel;
+			yAxisDefaultZoomLevel.IsPercent = value.DefaultLevel.IsPercent.GetValueOrDefault(value.DefaultIsPercent);
 			yAxisZoomLevelsValidForRange = value.IsValidForRange;
 			yAxisZoomLevelsChanged = true;
 		}

@@ -508,12 +508,12 @@ public static class GraphSiteUtils
 
       if (axisParameters.FirstLabelVisible)
       {
+        orthPos.y += max.y / 2;
         orthPos.height -= max.y / 2;
       }
 
       if (axisParameters.LastLabelVisible)
       {
-        orthPos.y += max.y / 2;
         orthPos.height -= max.y / 2;
       }
     }

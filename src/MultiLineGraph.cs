@@ -284,9 +284,9 @@ public class MultiLineGraph : AdvancedLineGraph
                 }
             }
 
-            // ti walks the table in step with config.Lines. Lines skipped by the continue
-            // statements above do not advance it, so a missing channel shifts later values into
-            // earlier cells.
+            // ti walks the table in step with config.Lines. Lines without a channel or measurement
+            // have no table entry and do not advance it; a line whose value is unset keeps its
+            // cell and does.
             int ti = 0;
             for (int li = 0; li < config.Lines.Length; ++li)
             {
@@ -309,6 +309,7 @@ public class MultiLineGraph : AdvancedLineGraph
 
                         if (!dataChannel.Value.IsSet)
                         {
+                            ti++;
                             continue;
                         }
 

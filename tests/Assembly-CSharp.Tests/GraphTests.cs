@@ -679,5 +679,51 @@ namespace AssemblyCSharp.Tests
 				host.Stop();
 			}
 		}
+
+		[Fact]
+		public void AMultiUserValueCellKeepsItsUserWhileAnEarlierUsersValueIsUnset()
+		{
+			// The test's own data: the server reports a BioSignals device with two users' sensors.
+			var catalog = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "BioSignals");
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "z").Elements("a").First(a => (string)a.Attribute("L") == "HRV").SetAttributeValue("ChannelNumbers", "1,2");
+			string catalogFile = Path.Combine(Path.GetTempPath(), "graphs-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
+			catalog.Save(catalogFile);
+			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalogFile))
+			{
+				server.Start();
+				var host = OpenGraphTraining();
+				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
+				var sv = host.Static("SVClient", "instance");
+				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+					Set(c, "ProductStatus", registered);
+				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer" })
+					Call(sv, "RequestProductInformation", feature);
+				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+					Set(p.Value, "Status", registered);
+				host.Send("click \"play\"", "wait 5");
+				Call(Layout(host), "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageCustom"), false);
+				Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys");
+				host.Send("wait 2s");
+
+				// The heart rate graph's value cells: user 1 (WDHRS), then user 2 (WDHRS_D2).
+				var graphs = (Array)host.Type("UnityEngine.Object").GetMethods(All).First(m => m.Name == "FindObjectsOfType" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(Type))
+					.Invoke(null, new object[] { host.Type("MultiLineGraph") });
+				var graph = graphs.Cast<object>().First(g => string.Join(",", ((Array)Get(Get(g, "config"), "Lines")).Cast<object>().Select(l => Get(l, "MeasurementId"))) == "WDHRS,WDHRS_D2");
+				Func<float[]> cells = () => ((Array)Get(graph, "table")).Cast<object>().Select(e => (float)Get(Get(e, "Cell"), "NumericValue")).ToArray();
+				// A reading with no heart rate for user 1 and 111 bpm for user 2 (the stream's next reading may come in the same frame: then again).
+				float[] shown = cells();
+				for (int i = 0; i < 10 && !shown.Contains(111f); i++)
+				{
+					server.Send("<l WDHRS='' WDHRS_D2='111' />");
+					host.Send("wait 1");
+					shown = cells();
+				}
+				Assert.Equal(111f, shown[1]);
+				Assert.NotEqual(111f, shown[0]);
+				host.Stop();
+			}
+		}
 	}
 }

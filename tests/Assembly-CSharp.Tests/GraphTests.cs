@@ -621,7 +621,7 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
-		public void AverageHeartRatePageLeavesOutTheAutoRangedGraphThatCannotRun()
+		public void AutoRangedGraphsThatCannotRunAreLeftOutOfTheAverageHeartRateAndSclStabilityPages()
 		{
 			using (var server = ProgramHost.StartServer())
 			{
@@ -634,48 +634,25 @@ namespace AssemblyCSharp.Tests
 				Call(sv, "RequestProductInformation", "AlivePioneer");
 				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
 					Set(p.Value, "Status", registered);
-				// The test's own data: the server measures no automatic average heart rate.
-				var measurements = (System.Collections.IDictionary)Get(sv, "measurementByIdMap");
-				measurements.Remove("WDHRAR");
-				measurements.Remove("WDHRAR_D2");
-				var layout = Layout(host);
-				Call(layout, "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageHRAverage"), false);
+				// The test's own data: the server's registry lists no automatic average heart rate or SCL stability.
+				var registry = (System.Xml.Linq.XElement)Call(server, "Registry");
+				System.Xml.Linq.Extensions.Remove(registry.Elements().Where(a => ((string)a.Attribute("ID")).StartsWith("WDHRAR") || ((string)a.Attribute("ID")).StartsWith("WDZ27")));
+				server.Send(registry.ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
 				host.Send("wait 10");
-				var page = Get(layout, "currentPageObject");
-				Assert.Equal("GraphTrainingPageHRAverage", page.GetType().Name);
-				// Only the secondary heart-rate graph is arranged; the auto-ranged one is gone from the scene.
-				Assert.Single((Array)Get(Get(Get(page, "CurrentSetup"), "GraphManagerSetup"), "BottomRightGraphs"));
-				Assert.Null(Call(host.Type("UnityEngine.GameObject"), "Find", "Average Heart Rate - Automatic (Lower the Heart Rate Line) Graph"));
-				host.Stop();
-			}
-		}
-
-		[Fact]
-		public void SclStabilityPageLeavesOutTheAutoRangedGraphThatCannotRun()
-		{
-			using (var server = ProgramHost.StartServer())
-			{
-				var host = OpenGraphTraining();
-				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
-				var sv = host.Static("SVClient", "instance");
-				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
-				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
-					Set(c, "ProductStatus", registered);
-				Call(sv, "RequestProductInformation", "AlivePioneer");
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", registered);
-				// The test's own data: the server measures no automatic SCL stability.
-				var measurements = (System.Collections.IDictionary)Get(sv, "measurementByIdMap");
-				measurements.Remove("WDZ27");
-				measurements.Remove("WDZ27_D2");
 				var layout = Layout(host);
-				Call(layout, "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageSCLStability"), false);
-				host.Send("wait 10");
-				var page = Get(layout, "currentPageObject");
-				Assert.Equal("GraphTrainingPageSCLStability", page.GetType().Name);
-				// Only the secondary graph is arranged; the auto-ranged one is gone from the scene.
-				Assert.Single((Array)Get(Get(Get(page, "CurrentSetup"), "GraphManagerSetup"), "BottomRightGraphs"));
-				Assert.Null(Call(host.Type("UnityEngine.GameObject"), "Find", "SCL Stability - Automatic (Target is a Higher Stability) Graph"));
+				foreach (var (page, type, autoGraph) in new[] {
+					("PageHRAverage", "GraphTrainingPageHRAverage", "Average Heart Rate - Automatic (Lower the Heart Rate Line) Graph"),
+					("PageSCLStability", "GraphTrainingPageSCLStability", "SCL Stability - Automatic (Target is a Higher Stability) Graph") })
+				{
+					Call(layout, "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), page), false);
+					Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys"); // as a click's page change: its Destroy calls land at that frame's end
+					host.Send("wait 10");
+					var current = Get(layout, "currentPageObject");
+					Assert.Equal(type, current.GetType().Name);
+					// Only the secondary graph is arranged; the auto-ranged one is gone from the scene.
+					Assert.Single((Array)Get(Get(Get(current, "CurrentSetup"), "GraphManagerSetup"), "BottomRightGraphs"));
+					Assert.Null(Call(host.Type("UnityEngine.GameObject"), "Find", autoGraph));
+				}
 				host.Stop();
 			}
 		}

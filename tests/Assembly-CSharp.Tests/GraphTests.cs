@@ -67,6 +67,32 @@ namespace AssemblyCSharp.Tests
 
 		static object Layout(ProgramHost host) => host.Static("GraphTrainingLayout", "instance");
 
+		// The test's own data: the server reports a BioSignals device with two users' sensors.
+		static BiofeedbackServerStandIn.BiofeedbackServer StartTwoUserBioSignalsServer()
+		{
+			var catalog = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "BioSignals");
+			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "z").Elements("a").First(a => (string)a.Attribute("L") == "HRV").SetAttributeValue("ChannelNumbers", "1,2");
+			string catalogFile = Path.Combine(Path.GetTempPath(), "graphs-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
+			catalog.Save(catalogFile);
+			var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalogFile);
+			server.Start();
+			return server;
+		}
+
+		// Behind the gate: the test's own call makes the feedback classes and the given page features registered.
+		static void RegisterFeedbackClassesAndFeatures(ProgramHost host, params string[] features)
+		{
+			var sv = host.Static("SVClient", "instance");
+			var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
+			foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
+				Set(c, "ProductStatus", registered);
+			foreach (string feature in features)
+				Call(sv, "RequestProductInformation", feature);
+			foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
+				Set(p.Value, "Status", registered);
+		}
+
 		static object Get(object target, string member)
 		{
 			var t = target.GetType();
@@ -184,25 +210,11 @@ namespace AssemblyCSharp.Tests
 		[Fact]
 		public void TrainingPagesBehindTheirGateAreCreatedAndRunOnTheLiveDevice()
 		{
-			// The test's own data: the server reports a BioSignals device with two users' sensors (group training needs it).
-			var catalog = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
-			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "BioSignals");
-			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "z").Elements("a").First(a => (string)a.Attribute("L") == "HRV").SetAttributeValue("ChannelNumbers", "1,2");
-			string catalogFile = Path.Combine(Path.GetTempPath(), "graphs-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
-			catalog.Save(catalogFile);
-			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalogFile))
+			// Group training needs the two users' sensors.
+			using (var server = StartTwoUserBioSignalsServer())
 			{
-				server.Start();
 				var host = OpenGraphTraining();
-				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
-				var sv = host.Static("SVClient", "instance");
-				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
-				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
-					Set(c, "ProductStatus", registered);
-				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer" })
-					Call(sv, "RequestProductInformation", feature);
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", registered);
+				RegisterFeedbackClassesAndFeatures(host, "AdvancedGraphing", "AlivePioneer");
 				var layout = Layout(host);
 				host.Send("click \"play\"", "wait 5");
 
@@ -626,14 +638,7 @@ namespace AssemblyCSharp.Tests
 			using (var server = ProgramHost.StartServer())
 			{
 				var host = OpenGraphTraining();
-				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
-				var sv = host.Static("SVClient", "instance");
-				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
-				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
-					Set(c, "ProductStatus", registered);
-				Call(sv, "RequestProductInformation", "AlivePioneer");
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", registered);
+				RegisterFeedbackClassesAndFeatures(host, "AlivePioneer");
 				// The test's own data: the server's registry lists no automatic average heart rate or SCL stability.
 				var registry = (System.Xml.Linq.XElement)Call(server, "Registry");
 				System.Xml.Linq.Extensions.Remove(registry.Elements().Where(a => ((string)a.Attribute("ID")).StartsWith("WDHRAR") || ((string)a.Attribute("ID")).StartsWith("WDZ27")));
@@ -660,25 +665,10 @@ namespace AssemblyCSharp.Tests
 		[Fact]
 		public void AMultiUserValueCellKeepsItsUserWhileAnEarlierUsersValueIsUnset()
 		{
-			// The test's own data: the server reports a BioSignals device with two users' sensors.
-			var catalog = System.Xml.Linq.XElement.Load(Path.Combine(AppContext.BaseDirectory, "catalog.xml"));
-			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "E").Element("a").SetAttributeValue("C", "BioSignals");
-			catalog.Elements("Q").First(q => (string)q.Attribute("A") == "z").Elements("a").First(a => (string)a.Attribute("L") == "HRV").SetAttributeValue("ChannelNumbers", "1,2");
-			string catalogFile = Path.Combine(Path.GetTempPath(), "graphs-catalog-" + Guid.NewGuid().ToString("N") + ".xml");
-			catalog.Save(catalogFile);
-			using (var server = new BiofeedbackServerStandIn.BiofeedbackServer(20204, Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N")), TextWriter.Null, catalogFile))
+			using (var server = StartTwoUserBioSignalsServer())
 			{
-				server.Start();
 				var host = OpenGraphTraining();
-				// Behind the gate: the test's own call makes the feedback classes and the page features registered.
-				var sv = host.Static("SVClient", "instance");
-				var registered = Enum.Parse(host.Type("TeldeTix.Activation.ProductStatus"), "Registered");
-				foreach (var c in (System.Collections.IEnumerable)Get(sv, "feedbackList"))
-					Set(c, "ProductStatus", registered);
-				foreach (string feature in new[] { "AdvancedGraphing", "AlivePioneer" })
-					Call(sv, "RequestProductInformation", feature);
-				foreach (System.Collections.DictionaryEntry p in (System.Collections.IDictionary)Get(sv, "products"))
-					Set(p.Value, "Status", registered);
+				RegisterFeedbackClassesAndFeatures(host, "AdvancedGraphing", "AlivePioneer");
 				host.Send("click \"play\"", "wait 5");
 				Call(Layout(host), "SelectPage", Enum.Parse(host.Type("GraphTrainingLayout+PageEnum"), "PageCustom"), false);
 				Call(host.Type("UnityEngine.Runtime"), "ProcessDestroys");

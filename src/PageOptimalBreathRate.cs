@@ -528,19 +528,17 @@ public class PageOptimalBreathRate : PageBase
                         }
                     
 
-                        // The new rate is pushed and stored only when none was saved before.
-                        // Otherwise the flag is cleared so that LayoutPage shows the graphs and
-                        // not the short message.
-                        if (!optimalBreathRateFound)
+                        // The new rate is pushed and stored when none was saved before, or when
+                        // the clinical text above announces it as the pacer's rate. The flag is
+                        // then cleared so that LayoutPage shows the graphs and not the short
+                        // message.
+                        if (!optimalBreathRateFound || (isClinical && !isReview))
                         {
                             // No null check on SVClient here, unlike in InitPage and LayoutPage.
                             SVClient.instance.SetBreathTime(optimalSecondsPerBreath, true);
                             ActiveUser.instance.OptimalBreathTime = optimalSecondsPerBreath;
                         }
-                        else
-                        {
-                            optimalBreathRateFound = false;
-                        }
+                        optimalBreathRateFound = false;
 
                         InitBarGraph();
 

@@ -129,6 +129,30 @@ namespace AssemblyCSharp.Tests
 		}
 
 		[Fact]
+		public void ClinicalOptimalBreathRatePushesAndSavesTheRatePickedFromTheRecordedSeries()
+		{
+			using (var server = ProgramHost.StartServer())
+			{
+				// Alice trained at 10 and 12 s a breath; her HR Max-Min is much greater at 12 s.
+				string sessions = Path.Combine(server.DataFolder, "users", "Alice", "sessions");
+				foreach (var (seconds, range) in new[] { (10.0, 10.0), (12.0, 20.0) })
+				{
+					var r = new Recording { User = "Alice", SessionType = "Techniques", SessionSubType = "OptimalBreathing" };
+					for (int i = 0; i < 3; i++, r.ActiveTime += 1)
+						r.AddSample(new System.Collections.Generic.Dictionary<string, double> { { "WDZ00SECONDSPERBREATH", seconds }, { "WDHRR", range }, { "WDHRVLFP", range / 40 }, { "WDHRVLFPABS", range / 10 } });
+					SessionFiles.Save(r, sessions);
+				}
+				var host = SignIn(server, "Alice");
+				MenuTests.SetClinical(host);
+				server.Send("<c G='n' L='OptimalBreathRate'/>");
+				string screen = host.Send("wait 3s", "screen");
+				host.Stop();
+				Assert.Contains("The breath pacer will now use 12.0 seconds", screen);
+				Assert.NotNull(Received(server, "<c A='BreathPacer' G='SetBreathTime' L='12' O='1' />"));
+			}
+		}
+
+		[Fact]
 		public void NarratedTechniqueLoadsTheChosenVoiceFromItsBundle()
 		{
 			using (var server = ProgramHost.StartServer())

@@ -63,7 +63,7 @@ namespace AssemblyCSharp.Tests
 			return nav.GetType().GetMethod("GetCurrentSection").Invoke(nav, null).ToString();
 		}
 
-		static void SetClinical(ProgramHost host)
+		internal static void SetClinical(ProgramHost host)
 		{
 			object client = host.Static("SVClient", "instance");
 			client.GetType().GetField("isClinicalVersion", Any).SetValue(client, true);

@@ -69,6 +69,14 @@ namespace AssemblyCSharp.Tests
 			client.GetType().GetField("isClinicalVersion", Any).SetValue(client, true);
 		}
 
+		/// <summary>Behind the Pioneer gate (the flag is set in the program's own state; its welcome box is closed first): the custom breath pacer dialog.</summary>
+		static void OpenCustomPacerDialogBehindThePioneerGate(ProgramHost host)
+		{
+			object client = host.Static("SVClient", "instance");
+			client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
+			host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click \"Custom Breath Pacer: Off\"", "wait 10");
+		}
+
 		// ------------------------------------------------------------ jobs
 
 		[Fact]
@@ -382,10 +390,7 @@ namespace AssemblyCSharp.Tests
 			using (var server = ProgramHost.StartServer())
 			{
 				var host = SignInAlice();
-				object client = host.Static("SVClient", "instance");
-				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
-				// Behind the Pioneer gate: the flag is set in the program's own state; its welcome box is closed first.
-				host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click \"Custom Breath Pacer: Off\"", "wait 10");
+				OpenCustomPacerDialogBehindThePioneerGate(host);
 				Assert.Contains("\"Custom Breath Pacer Dialog\"", Step(host, "screen"));
 				host.Send("click \"Enable custom breath pacer\"", "wait 10");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("G='EnableCustomBehaviour'"), 2000));
@@ -785,10 +790,8 @@ namespace AssemblyCSharp.Tests
 			using (var server = ProgramHost.StartServer())
 			{
 				var host = SignInAlice();
-				object client = host.Static("SVClient", "instance");
-				client.GetType().GetField("isPioneerVersion", Any).SetValue(client, true);
-				// Behind the Pioneer gate: Alice's custom pacer is on (a saved flag) and her in-time is no longer 2.5.
-				host.Send("wait 10", "click \"OK\"", "wait 5", "click \"control panels\"", "wait 10", "click \"Breath Pacer Options\"", "wait 10", "click \"Custom Breath Pacer: Off\"", "wait 10");
+				// Alice's custom pacer is on (a saved flag) and her in-time is no longer 2.5.
+				OpenCustomPacerDialogBehindThePioneerGate(host);
 				host.Send("click \"Enable custom breath pacer\"", "wait 10", "click 956 536", "wait 10");
 				Assert.NotNull(server.WaitForReceived(m => m.Contains("A='BreathPacer'") && m.Contains("In") && m.Contains("L=2.") && !m.Contains("L=2.5 "), 2000));
 				var next = From(server);

@@ -205,8 +205,7 @@ namespace AssemblyCSharp.Tests
 			{
 				var host = new ProgramHost();
 				SignInAndRecord(host, 6);
-				SetFlag(host, "isClinicalVersion");
-				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", "click \"Detailed View\"");
+				OpenDetailedViewBehindTheClinicalGate(host);
 				// Editing is offered to the pioneer edition (set before the page lays out its buttons).
 				SetFlag(host, "isPioneerVersion");
 				string page = LastScreen(host.Send("wait 4s", "screen"));
@@ -249,8 +248,7 @@ namespace AssemblyCSharp.Tests
 					"click 1500 50", "type \"deep breath\"", "click 1860 50", "wait 9s", "click 1500 50");
 				host.Send(Enumerable.Repeat("key Backspace", 11).ToArray());
 				host.Send("type \"calm\"", "click 1860 50", "wait 6s", "click \"stop\"", "wait 1s", "click \"main menu\"", "wait 3s", "click \"Don't Show Next Time\"", "wait 5");
-				SetFlag(host, "isClinicalVersion");
-				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				OpenDetailedViewBehindTheClinicalGate(host);
 				SetFlag(host, "isPioneerVersion");
 				string before = LastScreen(host.Send("wait 4s", "screen"));
 
@@ -353,6 +351,13 @@ namespace AssemblyCSharp.Tests
 
 		const string OpenDetailedView = "click \"Detailed View\"";
 
+		/// <summary>Behind the clinical gate: from the main menu, the first recorded session's detailed view.</summary>
+		static void OpenDetailedViewBehindTheClinicalGate(ProgramHost host)
+		{
+			SetFlag(host, "isClinicalVersion");
+			host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+		}
+
 		[Fact]
 		public void SummaryPlotDrawsTheSmoothnessLineOnlyBehindTheFeedbackLicenceGate()
 		{
@@ -394,8 +399,7 @@ namespace AssemblyCSharp.Tests
 			{
 				var host = new ProgramHost();
 				SignInAndRecordWithSubSessions(host);
-				SetFlag(host, "isClinicalVersion");
-				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				OpenDetailedViewBehindTheClinicalGate(host);
 				SetFlag(host, "isPioneerVersion");
 				host.Send("wait 4s");
 				string path = Directory.GetFiles(Path.Combine(server.DataFolder, "users", "Alice", "sessions"), "*.xml").Single();
@@ -613,8 +617,7 @@ namespace AssemblyCSharp.Tests
 			{
 				var host = new ProgramHost();
 				SignInAndRecord(host, 24);
-				SetFlag(host, "isClinicalVersion");
-				host.Send(OpenProgressReview, "wait 3s", "click \"Don't Show Next Time\"", "wait 1s", "click 869 400", "wait 3s", "click \"OK\"", "wait 1s", OpenDetailedView);
+				OpenDetailedViewBehindTheClinicalGate(host);
 				SetFlag(host, "isPioneerVersion");
 				// On the first graph (plot 459-1687): zoomed in once ("+"), scrolled to the end, an artifact
 				// dragged out, then its right edge dragged back halfway; then saved.
